@@ -1,0 +1,14 @@
+using SQLite.Net.Attributes;
+using Newtonsoft.Json;
+
+namespace com.torrolix.mobile.core.BL
+{
+    public class CustomFieldScriptHistory : BusinessEntityBase
+    {
+        [JsonProperty("id")]
+        [Indexed]
+        public string Id { get; set; }
+
+        public string HistoryData { get; set; }       
+    }
+}

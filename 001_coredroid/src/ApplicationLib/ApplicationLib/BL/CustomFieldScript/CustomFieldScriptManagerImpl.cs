@@ -1,0 +1,12 @@
+using com.torrolix.mobile.core.exception;
+using com.torrolix.mobile.core.DAL;
+
+namespace com.torrolix.mobile.core.BL
+{
+	class CustomFieldScriptManagerImpl : ICustomFieldScriptManager
+	{
+		public CustomFieldScriptManagerImpl ()
+		{
+		}
+	}
+}

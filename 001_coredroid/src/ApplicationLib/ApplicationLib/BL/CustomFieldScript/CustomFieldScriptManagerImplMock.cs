@@ -1,0 +1,11 @@
+using com.torrolix.mobile.core.exception;
+
+namespace com.torrolix.mobile.core.BL
+{
+	public class CustomFieldScriptManagerImplMock : ICustomFieldScriptManager
+	{
+		public CustomFieldScriptManagerImplMock ()
+		{
+		}
+	}
+}

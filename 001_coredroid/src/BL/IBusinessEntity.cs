@@ -1,0 +1,8 @@
+namespace com.torrolix.mobile.core.BL
+{
+    public interface IBusinessEntity
+    {
+        int Identifier { get; set; }
+        bool IsChanged { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace com.torrolix.mobile.core.BL
+{
+    public interface IStatusObject
+    {
+        StatusType Status { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace com.torrolix.mobile.core.BL {
+
+	public class ExpenseReportList {
+
+		[JsonProperty("expenseReports")]
+		public List<ExpenseReport> ExpenseReports { get; set; }
+
+		[JsonProperty("searchCount")]
+		public int SearchCount { get; set; }
+
+		[JsonProperty("totalCount")]
+		public int TotalCount { get; set; }
+
+		[JsonProperty("newCount")]
+		public int NewCount { get; set; }
+
+		[JsonProperty("serverTime")]
+		public DateTime ServerTime { get; set; }
+
+	}
+}

@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+
+namespace com.torrolix.mobile.core.BL
+{
+    public class ExpenseCategoryList
+    {
+        [JsonProperty ("categories")]
+        public List<ExpenseCategory> ExpenseCategories { get; set; }
+    }
+}

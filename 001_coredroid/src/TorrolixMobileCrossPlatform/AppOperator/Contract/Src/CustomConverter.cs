@@ -1,0 +1,71 @@
+using System;
+using RestSharp;
+using RestSharp.Deserializers;
+using System.Web;
+using Newtonsoft.Json;
+
+namespace com.torrolix.mobile.core
+{
+	class CustomConverter : RestSharp.Serializers.ISerializer, RestSharp.Deserializers.IDeserializer
+	{
+
+		private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
+		{
+			NullValueHandling = NullValueHandling.Include,
+			DateFormatHandling = DateFormatHandling.IsoDateFormat,
+			DateTimeZoneHandling = DateTimeZoneHandling.Utc
+		};
+		public string Serialize (object obj)
+		{
+			return JsonConvert.SerializeObject (obj, Newtonsoft.Json.Formatting.None, SerializerSettings);
+		}
+
+		public T Deserialize<T> (IRestResponse response)
+		{
+			var type = typeof(T);
+
+			return (T)JsonConvert.DeserializeObject (response.Content, type, SerializerSettings);
+
+
+		}
+
+		string RestSharp.Deserializers.IDeserializer.RootElement { get; set; }
+
+		string RestSharp.Deserializers.IDeserializer.Namespace { get; set; }
+
+		string RestSharp.Deserializers.IDeserializer.DateFormat { get; set; }
+
+		string RestSharp.Serializers.ISerializer.RootElement { get; set; }
+
+		string RestSharp.Serializers.ISerializer.Namespace { get; set; }
+
+		string RestSharp.Serializers.ISerializer.DateFormat { get; set; }
+
+		public string ContentType { get; set; }
+	}
+
+	class CustomConverterPassThrough : RestSharp.Serializers.ISerializer, RestSharp.Deserializers.IDeserializer
+	{
+		public string Serialize (object obj)
+		{
+			return obj.ToString();
+		}
+		public T Deserialize<T> (IRestResponse response)
+		{
+			throw new NotImplementedException();
+		}
+		string RestSharp.Deserializers.IDeserializer.RootElement { get; set; }
+
+		string RestSharp.Deserializers.IDeserializer.Namespace { get; set; }
+
+		string RestSharp.Deserializers.IDeserializer.DateFormat { get; set; }
+
+		string RestSharp.Serializers.ISerializer.RootElement { get; set; }
+
+		string RestSharp.Serializers.ISerializer.Namespace { get; set; }
+
+		string RestSharp.Serializers.ISerializer.DateFormat { get; set; }
+
+		public string ContentType { get; set; }
+	}
+}

@@ -1,0 +1,33 @@
+namespace com.torrolix.mobile.core.BL
+{
+    public enum MileageCarTypeEnum
+    {
+        UNKNOWN = -1,
+        PRIVATE_CAR = 0,
+        COMPANY_CAR_DIESEL = 1,
+        COMPANY_CAR_OTHER = 2,
+        COMPANY_CAR_ELECTRICITY = 3,
+        MOTOR_CYCLE_GT_125CC = 4,
+        MOTOR_CYCLE_LTE_125CC = 5,
+        SNOW_MOBILE = 6,
+        BOAT_WITH_ENGINE = 7,
+        COMPANY_CAR = 8,
+        MOPED = 9,
+        MOTOR_CYCLE = 10,
+        ALL_TERRAIN_VEHICLE = 11,
+        BOAT_WITH_ENGINE_GT_50HK = 12,
+        BOAT_WITH_ENGINE_LTE_50HK = 13,
+        PRIVATE_CAR_OR_MOTOR_CYCLE = 14,
+        PRIVATE_CYCLE_OR_MOPED = 15,
+        OTHER_VEHICLE = 16,
+        COMPANY_CAR_LTE_1400CC_PETROL = 17,
+        COMPANY_CAR_LTE_1400CC_LPG = 18,
+        COMPANY_CAR_LTE_1600CC_DIESEL = 19,
+        COMPANY_CAR_1401_2000CC_PETROL = 20,
+        COMPANY_CAR_1401_2000CC_LPG = 21,
+        COMPANY_CAR_1601_2000CC_DIESEL = 22,
+        COMPANY_CAR_GT_2000CC_PETROL = 23,
+        COMPANY_CAR_GT_2000CC_LPG = 24,
+        COMPANY_CAR_GT_2000CC_DIESEL = 25
+    }
+}

@@ -1,0 +1,10 @@
+namespace com.torrolix.mobile.core.BL
+{
+    public enum ProjectStatusType
+    {
+        NOTSTARTED,
+        ONGOING,
+        COMPLETED
+    }
+
+}
