@@ -2,7 +2,8 @@ namespace com.torrolix.mobile.core.BL
 {
     public enum StatusType
     {
-        NEW = 0,
+        NONE = 0,
+        NEW = 17,
         NORMAL = 1,
         ARCHIVED = 2,
         DELETED = 3,
@@ -18,6 +19,7 @@ namespace com.torrolix.mobile.core.BL
         ERROR = 13,
         READY_TO_SEND = 14,
         PAID = 15,
-        USED_AS_EXPENSE = 16
+        USED_AS_EXPENSE = 16,
+        PREPERATION = 18
     }
 }

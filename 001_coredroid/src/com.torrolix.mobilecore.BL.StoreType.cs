@@ -10,7 +10,8 @@ namespace com.torrolix.mobile.core.BL
         FOURSQUARE = 5,
         CASH_REGISTER_DEMO = 6,
         ONLINE = 7,
-        ONLINE_INACTIVE = 8
+        ONLINE_INACTIVE = 8,
+        COMPANY_CREATED = 9
     }
 
 }

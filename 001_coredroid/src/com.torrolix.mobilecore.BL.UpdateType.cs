@@ -2,22 +2,25 @@ namespace com.torrolix.mobile.core.BL
 {
     public enum UpdateType
     {
-        Receipts = 0,
+        Receipts = 4,
         Person = 1,
-        Organizations = 2,
-        Device = 3,
-        Stores = 4,
-        Expenses = 5,
-        ExpenseReports = 6,
-        Offers = 7,
-        Notifications = 8,
-        Tags = 9,
-        Countries = 10,
-        CardTransactions = 11,
-        CustomFieldScripts = 12,
-        CustomFieldScriptLists = 13,
-        ClientApplication = 14,
-        OptionalServicesLicenses = 15
+        Organizations = 512,
+        Device = 1024,
+        Stores = 2,
+        Expenses = 8,
+        ExpenseReports = 16,
+        Offers = 32,
+        Notifications = 64,
+        Tags = 128,
+        Countries = 256,
+        CardTransactions = 16384,
+        CustomFieldScripts = 32768,
+        CustomFieldScriptLists = 262144,
+        ClientApplication = 65536,
+        OptionalServicesLicenses = 131072,
+        ExpenseReportAndExpenses = 2048,
+        ExpenseReportAndExpenses_UP = 4096,
+        ExpenseReportAndExpenses_DOWN = 8192
     }
 
 }

@@ -2,17 +2,17 @@ namespace com.torrolix.mobile.core.BL
 {
     public enum UploadType
     {
-        Receipts = 0,
+        Receipts = 4,
         Person = 1,
-        Organizations = 2,
-        Device = 3,
-        Stores = 4,
-        ExpenseReports = 5,
-        Offers = 6,
-        Notifications = 7,
-        Tags = 8,
-        ExpenseRecords = 9,
-        CardTransactions = 10,
-        CustomFieldScripts = 11
+        Organizations = 512,
+        Device = 1024,
+        Stores = 2,
+        ExpenseReports = 16,
+        Offers = 32,
+        Notifications = 64,
+        Tags = 128,
+        ExpenseRecords = 8,
+        CardTransactions = 16384,
+        CustomFieldScripts = 32768
     }
 }

@@ -3,6 +3,7 @@ namespace com.torrolix.mobile.core.BL
     public enum VerificationType
     {
         UNKNOWN = 0,
+        NONE = UNKNOWN,
         RECEIPT = 1,
         CAR_SPECIFICATION = 2,
         SUBSISTENCE_ALLOWANCE = 3,

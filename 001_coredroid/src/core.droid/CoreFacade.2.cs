@@ -503,7 +503,7 @@ namespace com.torrolix.mobile.core
 					Instance.PopulateExpenseRecord(record);
 
 					//Special business rule for representation, always an custom field mapped here
-					if (oldCategory != null && oldCategory.CategoryType == ExpenseCategory.Type.RECEIPT && newCategory.CategoryType != ExpenseCategory.Type.RECEIPT)
+					if (oldCategory != null && oldCategory.CategoryType == ExpenseCategoryType.REPRESENTATION && newCategory.CategoryType != ExpenseCategoryType.REPRESENTATION)
 					{
 						if (record.Representation != null && !String.IsNullOrEmpty(record.Representation.Id))
 						{
@@ -514,7 +514,7 @@ namespace com.torrolix.mobile.core
 							record.Representation = null;
 						}
 					}
-					else if (newCategory.CategoryType == ExpenseCategory.Type.RECEIPT && record.Representation != null && !String.IsNullOrEmpty(record.Representation.Id))
+					else if (newCategory.CategoryType == ExpenseCategoryType.REPRESENTATION && record.Representation != null && !String.IsNullOrEmpty(record.Representation.Id))
 					{
 						record.Representation.Delete = false;
 					}

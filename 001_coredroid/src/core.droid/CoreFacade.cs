@@ -22,8 +22,6 @@ using Android.Content.PM;
 using Android.Text;
 using AndroidX.Core.App;
 using Android.Support.V4.Content;
-using Android.Icu.Util;
-using Android.Telephony;
 using Android.Locations;
 using System.Linq;
 using Jint;

@@ -12,7 +12,7 @@ namespace com.torrolix.mobile.core.BL
         /// <summary>
         /// Id for an object in the business database.
         /// </summary>
-        [PrimaryKey, AutoIncrement, JsonIgnore]
+        [SQLite.PrimaryKey, SQLite.AutoIncrement, JsonIgnore]
         public int Identifier { get; set; }
 
         /// <summary>

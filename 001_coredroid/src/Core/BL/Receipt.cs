@@ -50,7 +50,7 @@ namespace com.torrolix.mobile.core.BL
 				string url = null;
 				if (Content != null) {
 					foreach (Content content in Content) {
-						if (content.Type == ContentType.RECEIPT)
+						if (content.Type == com.torrolix.mobile.core.BL.Content.AttachmentType.RECEIPT)
 							url = content.Url;
 					}
 				}
@@ -109,7 +109,7 @@ namespace com.torrolix.mobile.core.BL
 				string url = null;
 				if (Content != null) {
 					foreach (Content content in Content) {
-						if (content.Type == ContentType.RECEIPT) {
+						if (content.Type == com.torrolix.mobile.core.BL.Content.AttachmentType.RECEIPT) {
 							url = content.ThumbnailUrl;
 							break;
 						}

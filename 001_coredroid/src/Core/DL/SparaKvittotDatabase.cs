@@ -7,9 +7,7 @@ using SQLiteNetExtensions.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using com.torrolix.mobile.core.SAL.Handlers;
 using System.IO;
-using SparaKvittot.Droid;
 using SQLite.Net;
 
 namespace com.torrolix.mobile.core.DL
@@ -1070,6 +1068,34 @@ namespace com.torrolix.mobile.core.DL
 				}
 			}
 			return items;
+		}
+
+		public static IEnumerable<ExpenseReport> GetExpenseReportsByStatus(StatusType[] statuses)
+		{
+			return me.Table<ExpenseReport>().ToList().Where(i => statuses.Contains(i.Status)).OrderByDescending(i => i.DateCreated).Select(i => GetExpenseReport(i.Identifier)).ToList();
+		}
+
+		public static IEnumerable<ExpenseReport> GetExpenseReportsByOrgnizationAndStatus(string organizationId, StatusType[] statuses)
+		{
+			return GetExpenseReportsByStatus(statuses).Where(i => i.OrganizationId == organizationId).ToList();
+		}
+
+		public static int GetExpenseReportCountByOrganization(string organizationId, StatusType[] statuses)
+		{
+			return me.Table<ExpenseReport>().Where(i => i.OrganizationId == organizationId).ToList().Count(i => statuses.Contains(i.Status));
+		}
+
+		public static bool ExpenseReportLocked(string expenseReportId)
+		{
+			ExpenseReport report = me.Table<ExpenseReport>().Where(i => i.Id == expenseReportId).FirstOrDefault();
+			return report != null && !report.IsEditable();
+		}
+
+		public static StoreList FindStores(string freeText, int offset, int max)
+		{
+			string text = (freeText ?? string.Empty).ToLower();
+			List<Store> stores = GetStores().Where(s => s.Name != null && s.Name.ToLower().Contains(text)).ToList();
+			return new StoreList { Stores = stores.Skip(offset).Take(max).ToList(), SearchCount = stores.Count, TotalCount = me.Table<Store>().Count() };
 		}
 
 		public static int GetUnusedExpenseRecordCountByOrganization(string organizationId)

@@ -151,12 +151,12 @@ namespace com.torrolix.mobile.core
                 {
                     if (_jintEngineExtra != null)
                     {
-                        if (_jintEngineExtra.GetCurrentOrganizationId() != orgId)
+                        if (JintHelper.GetCurrentOrganizationId(_jintEngineExtra) != orgId)
                         {
-                            _jintEngineExtra.SetOrganisationAndCategoryName(orgId, null, null);
+                            JintHelper.SetOrganisationAndCategoryName(_jintEngineExtra, orgId, null, null);
                         }
 
-                        ret = _jintEngineExtra.GetCustomField(id);
+                        ret = JintHelper.GetCustomField(_jintEngineExtra, id);
                     }
                     else
                     {
@@ -181,7 +181,7 @@ namespace com.torrolix.mobile.core
                 {
                     if (_jintEngine != null)
                     {
-                        ret = _jintEngine.GetCustomField(id);
+                        ret = JintHelper.GetCustomField(_jintEngine, id);
                     }
                     else
                     {
@@ -206,7 +206,7 @@ namespace com.torrolix.mobile.core
                 {
                     if (_jintEngine != null)
                     {
-                        ret = _jintEngine.GetCustomFieldByKey(key);
+                        ret = JintHelper.GetCustomFieldByKey(_jintEngine, key);
                     }
                     else
                     {
@@ -296,7 +296,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.SetListValue(definition.Id, tag);
+                    JintHelper.SetListValue(_jintEngine, definition.Id, tag);
                 }
                 else
                 {
@@ -463,7 +463,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.ClearFieldValues();
+                    JintHelper.ClearFieldValues(_jintEngine);
                 }
                 else
                 {
@@ -478,7 +478,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.CarTypeUpdated(carType);
+                    JintHelper.CarTypeUpdated(_jintEngine, carType);
                 }
                 else
                 {
@@ -496,7 +496,7 @@ namespace com.torrolix.mobile.core
                 {
                     if (_jintEngine != null)
                     {
-                        ret = _jintEngine.GetCustomFieldByTranslationKey(key);
+                        ret = JintHelper.GetCustomFieldByTranslationKey(_jintEngine, key);
                     }
                     else
                     {
@@ -519,7 +519,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    ret = _jintEngine.Translate(translationKey, locale, containerObject);
+                    ret = JintHelper.Translate(_jintEngine, translationKey, locale, containerObject);
                     return ret;
                 }
 
@@ -535,7 +535,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.LoadExternalReceipt(id, receiptType, ignorePopulatedFields);
+                    JintHelper.LoadExternalReceipt(_jintEngine, id, receiptType, ignorePopulatedFields);
                 }
                 else
                 {
@@ -561,7 +561,7 @@ namespace com.torrolix.mobile.core
                 {
                     if (_jintEngine != null)
                     {
-                        ret = _jintEngine.ShouldStartOCR(ignorePopulatedFields);
+                        ret = JintHelper.ShouldStartOCR(_jintEngine, ignorePopulatedFields);
                         return ret;
                     }
 
@@ -578,7 +578,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.StopOCR();
+                    JintHelper.StopOCR(_jintEngine);
                 }
                 else
                 {
@@ -593,7 +593,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.LoadFromOCRResponse(response, ignorePopulatedFields);
+                    JintHelper.LoadFromOCRResponse(_jintEngine, response, ignorePopulatedFields);
                 }
                 else
                 {
@@ -645,7 +645,7 @@ namespace com.torrolix.mobile.core
             {
                 // When validating specific records we return the isolated record so that it will use
                 // the passed orgId and categoryName as reference
-                return _currentValidateRecord.SerializeAll();
+                return Helpers.SerializeAll(_currentValidateRecord);
             }
             if (_jintCallback != null)
             {
@@ -661,17 +661,17 @@ namespace com.torrolix.mobile.core
             list.Add(new ServiceClassTypeJsonConverter());
             if (type == "ORGANIZATION")
             {
-                return Instance.GetOrganization(id).SerializeAll(list);
+                return Helpers.SerializeAll(Instance.GetOrganization(id), list);
             }
 
             if (type == "PERSON")
             {
-                return Instance.Person.SerializeAll();
+                return Helpers.SerializeAll(Instance.Person);
             }
 
             if (type == "CARD_TRANSACTION")
             {
-                return Instance.GetCardTransaction(id).SerializeAll();
+                return Helpers.SerializeAll(Instance.GetCardTransaction(id));
             }
 
             return null;
@@ -916,7 +916,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    _jintEngine.OnClickResponse(definition, response);
+                    JintHelper.OnClickResponse(_jintEngine, definition, response);
                 }
                 else
                 {
@@ -931,7 +931,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    return _jintEngine.OnSearch(definition, query).OrderBy(item => item.SortOrder).ToList();
+                    return JintHelper.OnSearch(_jintEngine, definition, query).OrderBy(item => item.SortOrder).ToList();
                 }
                 else
                 {
@@ -999,7 +999,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    return _jintEngine.PopulateContainerObject(record);
+                    return JintHelper.PopulateContainerObject(_jintEngine, record);
                 }
                 else
                 {
@@ -1017,7 +1017,7 @@ namespace com.torrolix.mobile.core
             {
                 if (_jintEngine != null)
                 {
-                    return _jintEngine.PopulateContainerObject(container);
+                    return JintHelper.PopulateContainerObject(_jintEngine, container);
                 }
                 else
                 {

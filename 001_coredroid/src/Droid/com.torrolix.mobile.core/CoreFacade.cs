@@ -18,7 +18,7 @@ namespace com.torrolix.mobile.core
         {
             RecordAndSyncStatus recordAndSyncStatus = await GetExpenseRecordAsync(expenseRecord.Id);
 
-            if (recordAndSyncStatus.SyncStatus != SyncStatus.OK)
+            if (recordAndSyncStatus.SyncStatus != RecordSyncStatus.NORMAL)
             {
                 return recordAndSyncStatus;
             }

@@ -956,7 +956,7 @@ namespace com.torrolix.mobile.core.BL
 
                     IsUpdating = false;
 
-                    CoreFacade.Instance.Sync((int)TorrolixMobileCore.SyncType.RemainingSlotsLimitBackend, true);
+                    CoreFacade.Instance.Sync((int)SyncType.RemainingSlotsLimitBackend, true);
 
                 }
                 else

@@ -431,7 +431,7 @@ namespace com.torrolix.mobile.core
 			return needProcessing;
 		}
 
-		public bool IsSynchronizing(int[] types)
+		public bool IsSynchronizing(params int[] types)
 		{
 			lock (_syncQueue)
 			{

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DAL;
 using com.torrolix.mobile.core.SAL;
-using Mobile.Core.utils;
 using Newtonsoft.Json;
 using Formatting = Newtonsoft.Json.Formatting;
 
@@ -451,7 +450,7 @@ namespace com.torrolix.mobile.core
 
                         Int32 recordId = DataManager.SaveExpenseRecord(remoteRecord);
 
-                        var updateArgs = new UpdateFinishedEventArgs(UpdateType.Records, true, 1, new List<Int32> { recordId });
+                        var updateArgs = new UpdateFinishedEventArgs(UpdateType.Expenses, true, 1, new List<Int32> { recordId });
                         HandleFinishedUpdateInternal(updateArgs);
 
                         Synchronized.Invoke(this, updateArgs);
@@ -548,7 +547,7 @@ namespace com.torrolix.mobile.core
                     if (save)
                     {
                         DataManager.SaveExpenseReport(remoteReport);
-                        var updateArgs = new UpdateFinishedEventArgs(UpdateType.Reports, true, 1, new List<int> { remoteReport.Identifier });
+                        var updateArgs = new UpdateFinishedEventArgs(UpdateType.ExpenseReports, true, 1, new List<int> { remoteReport.Identifier });
                         HandleFinishedUpdateInternal(updateArgs);
                         Synchronized.Invoke(this, updateArgs);
                         Sync(8192, true);

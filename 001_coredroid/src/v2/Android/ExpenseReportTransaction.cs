@@ -295,8 +295,9 @@ namespace com.torrolix.mobile.core
             return result || ExcludedExpenses.ExpenseExistInMemory(id);
         }
 
-        internal ExpenseRecord GetExpenseRecord(string id, ref bool inMemory)
+        internal ExpenseRecord GetExpenseRecord(string id, out bool inMemory)
         {
+            inMemory = false;
             ExpenseRecord record = IncludedExpenses.FindRecord(id, ref inMemory);
             if (record != null)
             {
@@ -310,8 +311,9 @@ namespace com.torrolix.mobile.core
             return MovedExpenses.FindRecord(id, ref inMemory);
         }
 
-        internal ExpenseRecord GetExpenseRecord(int identifier, ref bool inMemory)
+        internal ExpenseRecord GetExpenseRecord(int identifier, out bool inMemory)
         {
+            inMemory = false;
             ExpenseRecord record = IncludedExpenses.FindRecord(identifier, ref inMemory);
             if (record != null)
             {
@@ -325,7 +327,7 @@ namespace com.torrolix.mobile.core
             return MovedExpenses.FindRecord(identifier, ref inMemory);
         }
 
-        internal Receipt GetReceipt(string receiptId, ref bool inMemory)
+        internal Receipt GetReceipt(string receiptId, out bool inMemory)
         {
             ExpenseContainer container = IncludedExpenses.GetReceiptContainer(receiptId);
             if (container != null)
@@ -351,7 +353,7 @@ namespace com.torrolix.mobile.core
             return container?.Receipt;
         }
 
-        internal Receipt GetReceipt(int receiptIdentifier, ref bool inMemory)
+        internal Receipt GetReceipt(int receiptIdentifier, out bool inMemory)
         {
             ExpenseContainer container = IncludedExpenses.GetReceiptContainer(receiptIdentifier);
             if (container != null)
@@ -570,7 +572,7 @@ namespace com.torrolix.mobile.core
         public async Task<bool> DeleteExpenseReportAsync()
         {
             var remoteReport = await CoreFacade.Instance.GetExpenseReportAsync(_report.Id);
-            if (remoteReport.SyncStatus == SyncStatus.Ok)
+            if (remoteReport.SyncStatus == ReportSyncStatus.NORMAL)
             {
                 return DeleteExpenseReport();
             }
@@ -626,7 +628,7 @@ namespace com.torrolix.mobile.core
             if (!_newReport)
             {
                 var remoteReport = await CoreFacade.Instance.GetExpenseReportAsync(_report.Id);
-                if (remoteReport.SyncStatus != SyncStatus.Ok)
+                if (remoteReport.SyncStatus != ReportSyncStatus.NORMAL)
                 {
                     CloseTransaction();
                     return false;

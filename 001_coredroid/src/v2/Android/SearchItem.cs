@@ -12,7 +12,6 @@ using Android.Webkit;
 using Java.IO;
 using Android.Locations;
 using Android.Graphics;
-using Java.Text;
 using Java.Util;
 using com.torrolix.mobile.resources;
 using RestSharp.Deserializers;

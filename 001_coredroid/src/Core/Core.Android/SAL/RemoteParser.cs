@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using com.torrolix.mobile.core.sgnt.Util;
 using com.torrolix.mobile.core.BL;
 using Newtonsoft.Json.Linq;
 
@@ -231,7 +230,7 @@ namespace com.torrolix.mobile.core.SAL
             }
         }
 
-		public async Task<TList> GetObjects(string resource, Dictionary<String, string> parameters)
+		public async Task<TList> GetObjects(string resource, Dictionary<String, string> parameters = null)
 		{
 			var tcs = new TaskCompletionSource<TList>();
 

@@ -4,7 +4,6 @@ using System.Linq;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DL;
 using Android.Content;
-using Android.App;
 using Android.Preferences;
 
 namespace com.torrolix.mobile.core.DAL

@@ -51,7 +51,7 @@ namespace com.torrolix.mobile.core
                             Person.ReceiptCount = result2.TotalCount;
                             Person.NewReceiptCount = result2.NewCount;
 
-                            DataManager.SavePerson(Person, clearImages: false, saveDevices: false, saveSettings: true, doUpdateDeviceList: true);
+                            DataManager.SavePerson(Person, false, false, true, true);
                         }
 
 						if (result2 == null || result2.Receipts == null || result2.Receipts.Count == 0) {
@@ -677,7 +677,7 @@ namespace com.torrolix.mobile.core
 							if (result2 != null && Person != null) {
 								Person.StoreCount = result2.TotalCount;
 
-								DataManager.SavePerson(Person, clearImages: false, saveDevices: false, saveSettings: true, doUpdateDeviceList: true);
+								DataManager.SavePerson(Person, false, false, true, true);
 							}
 
 							if (result2 == null || result2.Stores == null || result2.Stores.Count == 0) {

@@ -9,7 +9,7 @@ using com.torrolix.mobile.resources;
 
 namespace com.torrolix.mobile.core.BL
 {
-    public class CardTransaction : BusinessEntityBase, IStatusObject
+    public class CardTransaction : BusinessEntityBase, IStatusObject, SAL.IRemoteObject
     {
         public const string EVENT_TYPE_AUTHORIZATION_ACCEPTED = "AUTHORIZATION_ACCEPTED";
         public const string EVENT_TYPE_AUTHORIZATION_REJECTED = "AUTHORIZATION_REJECTED";

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using com.torrolix.mobile.core.exception;
 using com.torrolix.mobile.core.DAL;
 using RestSharp;
 using Newtonsoft.Json;

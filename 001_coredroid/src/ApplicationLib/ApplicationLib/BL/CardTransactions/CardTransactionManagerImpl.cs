@@ -1,4 +1,3 @@
-using com.torrolix.mobile.core.exception;
 using System.Collections.Generic;
 
 namespace com.torrolix.mobile.core.BL

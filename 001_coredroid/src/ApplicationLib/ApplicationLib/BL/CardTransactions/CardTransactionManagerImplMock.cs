@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using com.torrolix.mobile.core.exception;
 using System;
 
 namespace com.torrolix.mobile.core.BL

@@ -4,11 +4,10 @@ using SQLiteNetExtensions.Attributes;
 using System.Collections.Generic;
 using SQLite.Net.Attributes;
 using Newtonsoft.Json.Linq;
-using com.torrolix.mobile.core.utils;
 
 namespace com.torrolix.mobile.core.BL
 {
-    public class CustomFieldScript : BusinessEntityBase, IStatusObject
+    public class CustomFieldScript : BusinessEntityBase, IStatusObject, SAL.IRemoteObject
     {
         [JsonProperty("scriptPackage")]
         public string ScriptPackage

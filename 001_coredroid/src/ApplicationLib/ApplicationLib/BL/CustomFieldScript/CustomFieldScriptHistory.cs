@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace com.torrolix.mobile.core.BL
 {
-    public class CustomFieldScriptHistory : BusinessEntityBase
+    public class CustomFieldScriptHistory : BusinessEntityBase, SAL.IRemoteObject
     {
         [JsonProperty("id")]
         [Indexed]

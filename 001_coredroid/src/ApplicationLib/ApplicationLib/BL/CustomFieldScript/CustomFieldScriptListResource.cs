@@ -6,7 +6,7 @@ using SQLite.Net.Attributes;
 
 namespace com.torrolix.mobile.core.BL
 {
-	public class CustomFieldScriptListResource : BusinessEntityBase
+	public class CustomFieldScriptListResource : BusinessEntityBase, SAL.IRemoteObject
 	{
 		[JsonProperty("id")]
 		[Indexed]

@@ -5,7 +5,7 @@ using SQLite.Net.Attributes;
 
 namespace com.torrolix.mobile.core.BL
 {
-	public class CustomFieldScriptListResourceValue : BusinessEntityBase
+	public class CustomFieldScriptListResourceValue : BusinessEntityBase, SAL.IRemoteObject
 	{
 		public string InternalId
 		{

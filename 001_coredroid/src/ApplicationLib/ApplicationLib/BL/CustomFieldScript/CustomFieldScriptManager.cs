@@ -2,9 +2,7 @@ using Newtonsoft.Json.Linq;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using RestSharp;
-using com.torrolix.mobile.core.exception;
 using com.torrolix.mobile.core.DAL;
-using com.torrolix.mobile.core.utils;
 
 namespace com.torrolix.mobile.core.BL
 {

@@ -1,4 +1,3 @@
-using com.torrolix.mobile.core.exception;
 using com.torrolix.mobile.core.DAL;
 
 namespace com.torrolix.mobile.core.BL

@@ -1,4 +1,3 @@
-using com.torrolix.mobile.core.exception;
 
 namespace com.torrolix.mobile.core.BL
 {

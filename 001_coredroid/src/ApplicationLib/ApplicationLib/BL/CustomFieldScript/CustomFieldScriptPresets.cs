@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace com.torrolix.mobile.core.BL
 {
-    public class CustomFieldScriptPresets : BusinessEntityBase
+    public class CustomFieldScriptPresets : BusinessEntityBase, SAL.IRemoteObject
     {
         [JsonProperty("id")]
         [Indexed]

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace com.torrolix.mobile.core.BL
 {
-    public class FleetManagementTrip : BusinessEntityBase
+    public class FleetManagementTrip : BusinessEntityBase, SAL.IRemoteObject
     {
         [JsonProperty("id")]
         [Indexed]

@@ -240,7 +240,7 @@ namespace com.torrolix.mobile.core.SAL
 
             try
             {
-                IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+                IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
 
                 var req = RestRequestBuilder.CreateNewRestRequest(resource, Method.POST)
@@ -296,7 +296,7 @@ namespace com.torrolix.mobile.core.SAL
 
             try
             {
-                IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+                IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
 
                 var req = RestRequestBuilder.CreateNewRestRequest(resource, Method.DELETE)
@@ -352,7 +352,7 @@ namespace com.torrolix.mobile.core.SAL
             var tcs = new System.Threading.Tasks.TaskCompletionSource<JObject>();
             try
             {
-                IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+                IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
 
                 var req = RestRequestBuilder.CreateNewRestRequest(resource, Method.POST)
@@ -409,7 +409,7 @@ namespace com.torrolix.mobile.core.SAL
 
             try
             {
-                IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+                IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
 
                 var req = RestRequestBuilder.CreateNewRestRequest(resource, Method.POST)
@@ -456,7 +456,7 @@ namespace com.torrolix.mobile.core.SAL
 		{
 			try
 			{
-                IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+                IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
 
 				var req = RestRequestBuilder.CreateNewRestRequest(resource, Method.POST)
@@ -493,7 +493,7 @@ namespace com.torrolix.mobile.core.SAL
 
 			try
 			{
-				IRestClient client = RestClientFactory.CreateRestClient(com.torrolix.mobile.core.SAL.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
+				IRestClient client = RestClientFactory.CreateRestClient(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL);
                 client.CookieContainer = Utilities.CookieContainer;
                 string aString = Utilities.ConstructQueryString(parameters);
 

@@ -1,5 +1,4 @@
 using com.torrolix.mobile.core.DAL;
-using com.torrolix.mobile.core.Loggers;
 using com.torrolix.mobile.core.SAL;
 using System;
 using System.Collections.Generic;

@@ -29,17 +29,11 @@ namespace com.torrolix.mobile.core
 
 		}
 
-		string RestSharp.Deserializers.IDeserializer.RootElement { get; set; }
 
-		string RestSharp.Deserializers.IDeserializer.Namespace { get; set; }
 
-		string RestSharp.Deserializers.IDeserializer.DateFormat { get; set; }
 
-		string RestSharp.Serializers.ISerializer.RootElement { get; set; }
 
-		string RestSharp.Serializers.ISerializer.Namespace { get; set; }
 
-		string RestSharp.Serializers.ISerializer.DateFormat { get; set; }
 
 		public string ContentType { get; set; }
 	}
@@ -54,17 +48,11 @@ namespace com.torrolix.mobile.core
 		{
 			throw new NotImplementedException();
 		}
-		string RestSharp.Deserializers.IDeserializer.RootElement { get; set; }
 
-		string RestSharp.Deserializers.IDeserializer.Namespace { get; set; }
 
-		string RestSharp.Deserializers.IDeserializer.DateFormat { get; set; }
 
-		string RestSharp.Serializers.ISerializer.RootElement { get; set; }
 
-		string RestSharp.Serializers.ISerializer.Namespace { get; set; }
 
-		string RestSharp.Serializers.ISerializer.DateFormat { get; set; }
 
 		public string ContentType { get; set; }
 	}

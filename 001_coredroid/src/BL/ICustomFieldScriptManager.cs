@@ -1,0 +1,6 @@
+namespace com.torrolix.mobile.core.BL
+{
+	public interface ICustomFieldScriptManager
+	{
+	}
+}

@@ -1,0 +1,45 @@
+// Stand-in for Android.Content.PM (package manager, package and activity info, permission and orientation enums).
+using System.Collections.Generic;
+using System.Linq;
+using Android.Host;
+
+namespace Android.Content.PM
+{
+	public class PackageManager : Java.Lang.Object
+	{
+		internal static readonly PackageManager Instance = new PackageManager();
+		public const string FeatureCamera = "android.hardware.camera", FeatureCameraFlash = "android.hardware.camera.flash", FeatureCameraAutofocus = "android.hardware.camera.autofocus";
+		public PackageInfo GetPackageInfo(string packageName, int flags)
+		{
+			if (packageName != Device.PackageName) throw new NameNotFoundException(packageName);
+			return new PackageInfo { PackageName = packageName, VersionName = Device.VersionName, VersionCode = Device.VersionCode };
+		}
+		public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags) => GetPackageInfo(packageName, (int)flags);
+		// Only the app's own activities are known: an explicit intent resolves to its class, an implicit one to nothing.
+		public IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags) =>
+			intent.ComponentType == null ? new List<ResolveInfo>() : new List<ResolveInfo> { new ResolveInfo { ActivityInfo = new ActivityInfo { PackageName = Device.PackageName, Name = intent.ComponentType.FullName } } };
+		public bool HasSystemFeature(string name) => true;
+		public Intent GetLaunchIntentForPackage(string packageName) => null;
+		public class NameNotFoundException : Util.AndroidException { public NameNotFoundException(string name) : base(name) { } }
+	}
+
+	public class PackageInfo : Java.Lang.Object
+	{
+		public string PackageName { get; set; }
+		public string VersionName { get; set; }
+		public int VersionCode { get; set; }
+		public long LongVersionCode => VersionCode;
+	}
+
+	public enum PackageInfoFlags { Activities = 1 }
+
+	public class ResolveInfo : Java.Lang.Object { public ActivityInfo ActivityInfo { get; set; } }
+	public class ActivityInfo : Java.Lang.Object
+	{
+		public string PackageName { get; set; }
+		public string Name { get; set; }
+	}
+
+	public enum Permission { Denied = -1, Granted = 0 }
+	public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, Sensor = 4, SensorLandscape = 6, SensorPortrait = 7 }
+}

@@ -1,0 +1,293 @@
+// Stand-in for Android.Content (Context, Intent, dialog interfaces, shared preferences, broadcast receivers, content resolver).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Android.App;
+using Android.Content.PM;
+using Android.Content.Res;
+using Android.Host;
+using Android.OS;
+using Android.Runtime;
+using Java.Lang;
+using Uri = Android.Net.Uri;
+
+namespace Android.Content
+{
+	public abstract class Context : Java.Lang.Object
+	{
+		public const string ConnectivityService = "connectivity", InputMethodService = "input_method", NotificationService = "notification",
+			LocationService = "location", LayoutInflaterService = "layout_inflater", ActivityService = "activity", WindowService = "window";
+		static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>();
+		protected Context() { }
+		protected Context(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public virtual Context ApplicationContext => Application.Context;
+		public virtual Resources Resources => Resources.System;
+		public virtual PackageManager PackageManager => PackageManager.Instance;
+		public virtual AssetManager Assets => AssetManager.Instance;
+		public virtual ContentResolver ContentResolver => ContentResolver.Instance;
+		public virtual string PackageName => Device.PackageName;
+		public virtual Java.IO.File FilesDir => new Java.IO.File(Device.Dir("files"));
+		public virtual Java.IO.File CacheDir => new Java.IO.File(Device.Dir("cache"));
+		public virtual Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(Device.Dir(Path.Combine("external", type ?? "")));
+		public int ThemeResId { get; private set; }
+		public virtual void SetTheme(int resid) { ThemeResId = resid; }
+		public virtual void StartActivity(Intent intent) { Device.Started.Add(new ActivityStart(this, intent, -1)); }
+		public void StartActivity(Type type) => StartActivity(new Intent(this, type));
+		public virtual Java.Lang.Object GetSystemService(string name)
+		{
+			if (name == LayoutInflaterService) return Views.LayoutInflater.From(this);
+			lock (services)
+			{
+				if (!services.TryGetValue(name, out var s))
+				{
+					s = name switch
+					{
+						ConnectivityService => new Net.ConnectivityManager(),
+						InputMethodService => new Views.InputMethods.InputMethodManager(),
+						NotificationService => new NotificationManager(),
+						LocationService => new Locations.LocationManager(),
+						ActivityService => new ActivityManager(),
+						_ => null
+					};
+					services[name] = s;
+				}
+				return s;
+			}
+		}
+		public string GetString(int resId) => Resources.GetString(resId);
+		public string GetString(int resId, params Java.Lang.Object[] formatArgs) => Resources.GetString(resId, formatArgs);
+		public Graphics.Drawables.Drawable GetDrawable(int id) => Resources.GetDrawable(id);
+		public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Get(name);
+	}
+
+	public enum FileCreationMode { Private = 0 }
+
+	public class ContextWrapper : Context
+	{
+		public ContextWrapper() { }
+		public ContextWrapper(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+	}
+
+	public class Intent : Java.Lang.Object, IParcelable
+	{
+		public const string ActionView = "android.intent.action.VIEW", ActionSend = "android.intent.action.SEND", ActionSendto = "android.intent.action.SENDTO",
+			ActionPick = "android.intent.action.PICK", ActionGetContent = "android.intent.action.GET_CONTENT", ActionChooser = "android.intent.action.CHOOSER",
+			ExtraStream = "android.intent.extra.STREAM", ExtraText = "android.intent.extra.TEXT", ExtraIntent = "android.intent.extra.INTENT",
+			ExtraTitle = "android.intent.extra.TITLE", ExtraInitialIntents = "android.intent.extra.INITIAL_INTENTS", CategoryDefault = "android.intent.category.DEFAULT";
+		Bundle extras;
+		List<string> categories;
+		public Intent() { }
+		public Intent(string action) { Action = action; }
+		public Intent(string action, Uri uri) { Action = action; Data = uri; }
+		public Intent(Context packageContext, Type type) { ComponentType = type; }
+		public Intent(Intent o)
+		{
+			Action = o.Action; Data = o.Data; Type = o.Type; Flags = o.Flags; Package = o.Package; ComponentType = o.ComponentType;
+			if (o.extras != null) extras = new Bundle(o.extras);
+			if (o.categories != null) categories = new List<string>(o.categories);
+		}
+		// The activity (or service) class the intent names; null for an implicit intent.
+		public Type ComponentType { get; set; }
+		public string Action { get; set; }
+		public Uri Data { get; set; }
+		public string DataString => Data?.ToString();
+		public string Type { get; set; }
+		public ActivityFlags Flags { get; set; }
+		public string Package { get; set; }
+		public ICollection<string> Categories => categories;
+		public Bundle Extras => extras == null ? null : new Bundle(extras);
+		Bundle E => extras ??= new Bundle();
+		public Intent SetAction(string action) { Action = action; return this; }
+		public Intent SetType(string type) { Type = type; Data = null; return this; }
+		public Intent SetData(Uri data) { Data = data; Type = null; return this; }
+		public Intent SetDataAndType(Uri data, string type) { Data = data; Type = type; return this; }
+		public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
+		public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
+		public Intent SetPackage(string packageName) { Package = packageName; return this; }
+		public Intent AddCategory(string category) { (categories ??= new List<string>()).Add(category); return this; }
+		public string ResolveType(ContentResolver resolver) => Type ?? (Data == null ? null : resolver.GetType(Data));
+		public static Intent CreateChooser(Intent target, string title)
+		{
+			var i = new Intent(ActionChooser);
+			i.PutExtra(ExtraIntent, target);
+			i.PutExtra(ExtraTitle, title);
+			return i;
+		}
+		public Intent PutExtra(string name, string value) { E.PutString(name, value); return this; }
+		public Intent PutExtra(string name, bool value) { E.PutBoolean(name, value); return this; }
+		public Intent PutExtra(string name, int value) { E.PutInt(name, value); return this; }
+		public Intent PutExtra(string name, long value) { E.PutLong(name, value); return this; }
+		public Intent PutExtra(string name, double value) { E.PutDouble(name, value); return this; }
+		public Intent PutExtra(string name, IParcelable value) { E.PutParcelable(name, value); return this; }
+		public Intent PutExtra(string name, IParcelable[] value) { E.PutParcelableArray(name, value); return this; }
+		public Intent PutExtra(string name, string[] value) { E.PutStringArray(name, value); return this; }
+		public Intent PutExtras(Bundle extras) { E.PutAll(extras); return this; }
+		public Intent PutExtras(Intent src) { if (src.extras != null) E.PutAll(src.extras); return this; }
+		public Intent PutStringArrayListExtra(string name, IList<string> value) { E.PutStringArrayList(name, value); return this; }
+		public Intent PutIntegerArrayListExtra(string name, IList<Integer> value) { E.PutIntegerArrayList(name, value); return this; }
+		public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
+		public string GetStringExtra(string name) => extras?.GetString(name);
+		public bool GetBooleanExtra(string name, bool defaultValue) => extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
+		public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.GetInt(name, defaultValue);
+		public long GetLongExtra(string name, long defaultValue) => extras == null ? defaultValue : extras.GetLong(name, defaultValue);
+		public double GetDoubleExtra(string name, double defaultValue) => extras == null ? defaultValue : extras.GetDouble(name, defaultValue);
+		public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetParcelable(name);
+		public IList<string> GetStringArrayListExtra(string name) => extras?.GetStringArrayList(name);
+		public IList<Integer> GetIntegerArrayListExtra(string name) => extras?.GetIntegerArrayList(name);
+		public string[] GetStringArrayExtra(string name) => extras?.GetStringArray(name);
+		public int DescribeContents() => 0;
+		public void WriteToParcel(Parcel dest, ParcelableWriteFlags flags) { }
+		public override string ToString() => "Intent { " + (Action != null ? "act=" + Action + " " : "") + (Data != null ? "dat=" + Data + " " : "") + (ComponentType != null ? "cmp=" + ComponentType.Name + " " : "") + "}";
+	}
+
+	[Flags]
+	public enum ActivityFlags { NoHistory = 0x40000000, ClearTop = 0x4000000, NewTask = 0x10000000, IncludeStoppedPackages = 0x20, ClearTask = 0x8000, SingleTop = 0x20000000 }
+
+	public class IntentFilter : Java.Lang.Object
+	{
+		readonly List<string> actions = new List<string>();
+		public IntentFilter(string action) { actions.Add(action); }
+		public bool HasAction(string action) => actions.Contains(action);
+	}
+
+	public class IntentSender : Java.Lang.Object
+	{
+		public class SendIntentException : Util.AndroidException { public SendIntentException() { } }
+	}
+
+	public class ActivityNotFoundException : Util.AndroidRuntimeException
+	{
+		public ActivityNotFoundException() { }
+		public ActivityNotFoundException(string message) : base(message) { }
+	}
+
+	public abstract class BroadcastReceiver : Java.Lang.Object
+	{
+		public abstract void OnReceive(Context context, Intent intent);
+	}
+
+	public class ContentResolver : Java.Lang.Object
+	{
+		internal static readonly ContentResolver Instance = new ContentResolver();
+		public Database.ICursor Query(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder) => Database.Cursor.For(uri, projection);
+		// content:// and file:// URIs both name files of the device here (Uri.Path).
+		public Stream OpenInputStream(Uri uri) => File.OpenRead(uri.Path);
+		public Stream OpenOutputStream(Uri uri) => File.Create(uri.Path);
+		public string GetType(Uri uri) => Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(uri.Path ?? "").TrimStart('.').ToLowerInvariant());
+	}
+
+	public enum DialogButtonType { Positive = -1, Negative = -2, Neutral = -3 }
+
+	public class DialogClickEventArgs : EventArgs
+	{
+		public DialogClickEventArgs(int which) { Which = which; }
+		public int Which { get; }
+	}
+
+	public interface IDialogInterface : IJavaObject { void Cancel(); void Dismiss(); }
+	public interface IDialogInterfaceOnClickListener : IJavaObject { void OnClick(IDialogInterface dialog, int which); }
+	public interface IDialogInterfaceOnCancelListener : IJavaObject { void OnCancel(IDialogInterface dialog); }
+	public interface IDialogInterfaceOnDismissListener : IJavaObject { void OnDismiss(IDialogInterface dialog); }
+	public interface IDialogInterfaceOnShowListener : IJavaObject { void OnShow(IDialogInterface dialog); }
+
+	public interface ISharedPreferences : IJavaObject
+	{
+		ISharedPreferencesEditor Edit();
+		bool GetBoolean(string key, bool defValue);
+		string GetString(string key, string defValue);
+		int GetInt(string key, int defValue);
+		long GetLong(string key, long defValue);
+		float GetFloat(string key, float defValue);
+		bool Contains(string key);
+		IDictionary<string, object> All { get; }
+		void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
+		void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
+	}
+	public interface ISharedPreferencesEditor : IJavaObject
+	{
+		ISharedPreferencesEditor PutString(string key, string value);
+		ISharedPreferencesEditor PutBoolean(string key, bool value);
+		ISharedPreferencesEditor PutInt(string key, int value);
+		ISharedPreferencesEditor PutLong(string key, long value);
+		ISharedPreferencesEditor PutFloat(string key, float value);
+		ISharedPreferencesEditor Remove(string key);
+		ISharedPreferencesEditor Clear();
+		bool Commit();
+		void Apply();
+	}
+	public interface ISharedPreferencesOnSharedPreferenceChangeListener : IJavaObject
+	{
+		void OnSharedPreferenceChanged(ISharedPreferences sharedPreferences, string key);
+	}
+
+	// Preferences kept as one JSON file per name under the device folder's shared_prefs.
+	sealed class SharedPreferences : Java.Lang.Object, ISharedPreferences
+	{
+		static readonly Dictionary<string, SharedPreferences> all = new Dictionary<string, SharedPreferences>();
+		readonly string path;
+		readonly Dictionary<string, object> values;
+		readonly List<ISharedPreferencesOnSharedPreferenceChangeListener> listeners = new List<ISharedPreferencesOnSharedPreferenceChangeListener>();
+		SharedPreferences(string path)
+		{
+			this.path = path;
+			values = new Dictionary<string, object>();
+			if (File.Exists(path))
+				foreach (var p in System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateObject())
+					values[p.Name] = p.Value.ValueKind switch
+					{
+						System.Text.Json.JsonValueKind.String => p.Value.GetString(),
+						System.Text.Json.JsonValueKind.True => true,
+						System.Text.Json.JsonValueKind.False => false,
+						System.Text.Json.JsonValueKind.Number => p.Value.TryGetInt64(out var l) ? (object)l : p.Value.GetDouble(),
+						_ => null
+					};
+		}
+		public static SharedPreferences Get(string name)
+		{
+			var path = Path.Combine(Device.Dir("shared_prefs"), name + ".json");
+			lock (all) { if (!all.TryGetValue(path, out var p)) all[path] = p = new SharedPreferences(path); return p; }
+		}
+		T Read<T>(string key, T def, Func<object, T> conv) { lock (values) return values.TryGetValue(key, out var v) && v != null ? conv(v) : def; }
+		public bool GetBoolean(string key, bool defValue) => Read(key, defValue, v => (bool)v);
+		public string GetString(string key, string defValue) => Read(key, defValue, v => v.ToString());
+		public int GetInt(string key, int defValue) => Read(key, defValue, Convert.ToInt32);
+		public long GetLong(string key, long defValue) => Read(key, defValue, Convert.ToInt64);
+		public float GetFloat(string key, float defValue) => Read(key, defValue, Convert.ToSingle);
+		public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
+		public IDictionary<string, object> All { get { lock (values) return new Dictionary<string, object>(values); } }
+		public void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) => listeners.Add(listener);
+		public void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) => listeners.Remove(listener);
+		public ISharedPreferencesEditor Edit() => new Editor(this);
+
+		sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
+		{
+			readonly SharedPreferences prefs;
+			readonly Dictionary<string, object> changes = new Dictionary<string, object>();
+			bool clear;
+			public Editor(SharedPreferences prefs) { this.prefs = prefs; }
+			ISharedPreferencesEditor Put(string key, object value) { changes[key] = value; return this; }
+			public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
+			public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
+			public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, (long)value);
+			public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
+			public ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, (double)value);
+			public ISharedPreferencesEditor Remove(string key) => Put(key, null);
+			public ISharedPreferencesEditor Clear() { clear = true; return this; }
+			public void Apply() => Commit();
+			public bool Commit()
+			{
+				string json;
+				lock (prefs.values)
+				{
+					if (clear) prefs.values.Clear();
+					foreach (var c in changes) if (c.Value == null) prefs.values.Remove(c.Key); else prefs.values[c.Key] = c.Value;
+					json = System.Text.Json.JsonSerializer.Serialize(prefs.values);
+				}
+				File.WriteAllText(prefs.path, json);
+				foreach (var l in prefs.listeners.ToList()) foreach (var k in changes.Keys) l.OnSharedPreferenceChanged(prefs, k);
+				return true;
+			}
+		}
+	}
+}

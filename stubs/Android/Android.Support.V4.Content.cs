@@ -1,0 +1,10 @@
+// Stand-in for Android.Support.V4.Content (ContextCompat, LocalBroadcastManager).
+using Android.Content;
+
+namespace Android.Support.V4.Content
+{
+	public class ContextCompat : Java.Lang.Object
+	{
+		public static int GetColor(Context context, int id) => context.Resources.GetColor(id);
+	}
+}

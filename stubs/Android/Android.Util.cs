@@ -1,0 +1,30 @@
+// Stand-in for Android.Util (Log, DisplayMetrics, attribute sets, Android's exception bases).
+using System;
+using Android.Runtime;
+
+namespace Android.Util
+{
+	public sealed class Log : Java.Lang.Object
+	{
+		public static int Debug(string tag, string msg) { Console.Error.WriteLine("D/" + tag + ": " + msg); return 0; }
+		public static void WriteLine(string msg) => Console.Error.WriteLine(msg);
+	}
+	public class DisplayMetrics : Java.Lang.Object
+	{
+		public float Density { get; set; } = 1f;
+		public int WidthPixels { get; set; } = 1080;
+		public int HeightPixels { get; set; } = 1920;
+	}
+	public interface IAttributeSet : IJavaObject { }
+	public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+	public class AndroidException : Java.Lang.Exception
+	{
+		public AndroidException() { }
+		public AndroidException(string message) : base(message) { }
+	}
+	public class AndroidRuntimeException : Java.Lang.RuntimeException
+	{
+		public AndroidRuntimeException() { }
+		public AndroidRuntimeException(string message) : base(message) { }
+	}
+}

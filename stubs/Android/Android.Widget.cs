@@ -1,0 +1,640 @@
+// Stand-in for Android.Widget (widgets and layouts holding their state, adapter views asking their adapters, toasts, popup menus).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.Content.Res;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.Host;
+using Android.Runtime;
+using Android.Text;
+using Android.Text.Method;
+using Android.Util;
+using Android.Views;
+using Android.Views.InputMethods;
+using Java.Lang;
+
+namespace Android.Widget
+{
+	public enum ToastLength { Short = 0, Long = 1 }
+	public enum Orientation { Horizontal = 0, Vertical = 1 }
+	[Flags] public enum ShowDividers { None = 0, Beginning = 1, Middle = 2, End = 4 }
+	public enum ChoiceMode { None = 0, Single = 1, Multiple = 2, MultipleModal = 3 }
+	public enum ScrollState { Idle = 0, TouchScroll = 1, Fling = 2 }
+	public enum LayoutRules { AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12, CenterInParent = 13 }
+
+	public class Toast : Java.Lang.Object
+	{
+		readonly string text;
+		Toast(string text) { this.text = text; }
+		public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
+		public static Toast MakeText(Context context, int resId, ToastLength duration) => new Toast(context.GetString(resId));
+		public void SetGravity(GravityFlags gravity, int xOffset, int yOffset) { }
+		public void Show() { lock (Device.Toasts) Device.Toasts.Add(text); }
+	}
+
+	public class TextView : View
+	{
+		ICharSequence text = new Java.Lang.String("");
+		Editable editable;
+		readonly List<ITextWatcher> watchers = new List<ITextWatcher>();
+		IOnEditorActionListener editorActionListener; EventHandler<EditorActionEventArgs> editorAction;
+		public TextView(Context context) : base(context) { }
+		public TextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public TextView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
+		protected TextView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+		public string Text { get => text.ToString(); set => SetText(value, BufferType.Normal); }
+		public ICharSequence TextFormatted { get => text; set => SetText(value, BufferType.Normal); }
+		public string Hint { get; set; }
+		public IEditable EditableText => editable ??= new Editable(this);
+		public InputTypes InputType { get; set; }
+		public GravityFlags Gravity { get; set; }
+		public IMovementMethod MovementMethod { get; set; }
+		public Color CurrentTextColor { get; private set; } = Color.Black;
+		public Color HintTextColor { get; private set; } = Color.Gray;
+		public Color HighlightColor { get; private set; }
+		public Typeface Typeface { get; private set; } = Typeface.Default;
+		public float TextSize { get; private set; } = 14;
+		public int MaxLines { get; private set; } = int.MaxValue;
+		public int MaxEms { get; private set; }
+		public int Lines { get; private set; }
+		public bool SingleLine { get; private set; }
+		Drawable[] compound = new Drawable[4];
+
+		public void SetText(string text, BufferType type) => SetText(new Java.Lang.String(text ?? ""), type);
+		public void SetText(int resid, BufferType type) => SetText(Context.GetString(resid), type);
+		public void SetText(int resid) => SetText(resid, BufferType.Normal);
+		public void SetText(ICharSequence text, BufferType type)
+		{
+			var old = this.text;
+			var now = text ?? new Java.Lang.String("");
+			foreach (var w in watchers.ToList()) w.BeforeTextChanged(old, 0, old.Length(), now.Length());
+			BeforeTextChanged?.Invoke(this, new TextChangedEventArgs(old, 0, old.Length(), now.Length()));
+			this.text = now;
+			foreach (var w in watchers.ToList()) w.OnTextChanged(now, 0, old.Length(), now.Length());
+			TextChanged?.Invoke(this, new TextChangedEventArgs(now, 0, old.Length(), now.Length()));
+			foreach (var w in watchers.ToList()) w.AfterTextChanged(EditableText);
+			AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(EditableText));
+		}
+		public int Length() => text.Length();
+		public void SetHint(int resid) => Hint = Context.GetString(resid);
+		public void SetTextColor(Color color) => CurrentTextColor = color;
+		public void SetHintTextColor(Color color) => HintTextColor = color;
+		public void SetHighlightColor(Color color) => HighlightColor = color;
+		public void SetTypeface(Typeface tf, TypefaceStyle style) => Typeface = tf;
+		public void SetTextSize(ComplexUnitType unit, float size) => TextSize = size;
+		public void SetSingleLine(bool singleLine) => SingleLine = singleLine;
+		public void SetMaxLines(int maxLines) => MaxLines = maxLines;
+		public void SetMaxEms(int maxems) => MaxEms = maxems;
+		public void SetLines(int lines) => Lines = lines;
+		public void SetShadowLayer(float radius, float dx, float dy, Color color) { }
+		public void SetCompoundDrawables(Drawable left, Drawable top, Drawable right, Drawable bottom) => compound = new[] { left, top, right, bottom };
+		public void SetCompoundDrawablesWithIntrinsicBounds(Drawable left, Drawable top, Drawable right, Drawable bottom) => SetCompoundDrawables(left, top, right, bottom);
+		public void SetCompoundDrawablesWithIntrinsicBounds(int left, int top, int right, int bottom)
+		{
+			Drawable D(int id) => id == 0 ? null : Context.Resources.GetDrawable(id);
+			SetCompoundDrawables(D(left), D(top), D(right), D(bottom));
+		}
+		public Drawable[] GetCompoundDrawables() => (Drawable[])compound.Clone();
+		public void AddTextChangedListener(ITextWatcher watcher) => watchers.Add(watcher);
+		public void RemoveTextChangedListener(ITextWatcher watcher) => watchers.Remove(watcher);
+		public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
+		public event EventHandler<TextChangedEventArgs> TextChanged;
+		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
+		public void SetOnEditorActionListener(IOnEditorActionListener l) { editorActionListener = l; editorAction = null; }
+		public event EventHandler<EditorActionEventArgs> EditorAction { add { editorAction += value; editorActionListener = null; } remove { editorAction -= value; } }
+		// The keyboard's action key (Done, Search, ...) pressed in this view.
+		public virtual void OnEditorAction(ImeAction actionCode)
+		{
+			if (editorActionListener != null) { editorActionListener.OnEditorAction(this, actionCode, null); return; }
+			editorAction?.Invoke(this, new EditorActionEventArgs(false, actionCode, null));
+		}
+
+		public enum BufferType { Normal = 0, Spannable = 1, Editable = 2 }
+		public interface IOnEditorActionListener : IJavaObject { bool OnEditorAction(TextView v, ImeAction actionId, KeyEvent e); }
+		public class EditorActionEventArgs : EventArgs
+		{
+			public EditorActionEventArgs(bool handled, ImeAction actionId, KeyEvent e) { Handled = handled; ActionId = actionId; Event = e; }
+			public bool Handled { get; set; }
+			public ImeAction ActionId { get; }
+			public KeyEvent Event { get; }
+		}
+
+		// The view's text as an editable: reads the current text, and edits go back through SetText.
+		sealed class Editable : Java.Lang.Object, IEditable
+		{
+			readonly TextView view;
+			public Editable(TextView view) { this.view = view; }
+			string S => view.text.ToString();
+			public char CharAt(int index) => S[index];
+			public int Length() => S.Length;
+			public ICharSequence SubSequenceFormatted(int start, int end) => new Java.Lang.String(S.Substring(start, end - start));
+			public override string ToString() => S;
+			public IEnumerator<char> GetEnumerator() => S.GetEnumerator();
+			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => S.GetEnumerator();
+			public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) { }
+			public IEditable Append(string text) { view.SetText(S + text, BufferType.Editable); return this; }
+			public void Clear() => view.SetText("", BufferType.Editable);
+		}
+	}
+
+	public class EditText : TextView
+	{
+		public EditText(Context context) : base(context) { Focusable = FocusableInTouchMode = true; }
+		public EditText(Context context, IAttributeSet attrs) : base(context, attrs) { Focusable = FocusableInTouchMode = true; }
+		public EditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { Focusable = FocusableInTouchMode = true; }
+		protected EditText(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public int SelectionStart { get; private set; }
+		public void SetSelection(int index)
+		{
+			if (index < 0 || index > Length()) throw new IndexOutOfRangeException("setSelection " + index + " out of bounds");
+			SelectionStart = index;
+		}
+	}
+
+	public class AutoCompleteTextView : EditText
+	{
+		AdapterView.IOnItemClickListener itemClickListener;
+		public AutoCompleteTextView(Context context) : base(context) { }
+		public AutoCompleteTextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public IListAdapter Adapter { get; set; }
+		public int Threshold { get; set; } = 2;
+		public AdapterView.IOnItemClickListener OnItemClickListener { get => itemClickListener; set => itemClickListener = value; }
+		public bool IsPopupShowing { get; private set; }
+		public void ShowDropDown() => IsPopupShowing = true;
+		public void DismissDropDown() => IsPopupShowing = false;
+		// A choice from the drop-down: its text goes into the view, then the listener hears of it.
+		public void PerformCompletion(int position)
+		{
+			var item = Adapter.GetItem(position);
+			SetText(item?.ToString(), BufferType.Normal);
+			DismissDropDown();
+			itemClickListener?.OnItemClick(null, null, position, Adapter.GetItemId(position));
+		}
+	}
+
+	public class Button : TextView
+	{
+		public Button(Context context) : base(context) { }
+		public Button(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public Button(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		protected Button(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+	}
+
+	public abstract class CompoundButton : Button
+	{
+		bool isChecked;
+		IOnCheckedChangeListener checkedListener; EventHandler<CheckedChangeEventArgs> checkedChange;
+		protected CompoundButton(Context context) : base(context) { }
+		protected CompoundButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public bool Checked
+		{
+			get => isChecked;
+			set
+			{
+				if (isChecked == value) return;
+				isChecked = value;
+				if (checkedListener != null) checkedListener.OnCheckedChanged(this, value);
+				else checkedChange?.Invoke(this, new CheckedChangeEventArgs(value));
+			}
+		}
+		public Drawable ButtonDrawable { get; private set; }
+		public void SetButtonDrawable(Drawable drawable) => ButtonDrawable = drawable;
+		public void Toggle() => Checked = !Checked;
+		public override bool PerformClick() { Toggle(); return base.PerformClick(); }
+		public void SetOnCheckedChangeListener(IOnCheckedChangeListener listener) { checkedListener = listener; checkedChange = null; }
+		public event EventHandler<CheckedChangeEventArgs> CheckedChange { add { checkedChange += value; checkedListener = null; } remove { checkedChange -= value; } }
+		public interface IOnCheckedChangeListener : IJavaObject { void OnCheckedChanged(CompoundButton buttonView, bool isChecked); }
+		public class CheckedChangeEventArgs : EventArgs
+		{
+			public CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
+			public bool IsChecked { get; }
+		}
+	}
+
+	public class CheckBox : CompoundButton
+	{
+		public CheckBox(Context context) : base(context) { }
+		public CheckBox(Context context, IAttributeSet attrs) : base(context, attrs) { }
+	}
+	public class RadioButton : CompoundButton
+	{
+		public RadioButton(Context context) : base(context) { }
+		public RadioButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public override bool PerformClick() { if (!Checked) Checked = true; return base.PerformClick() || true; }
+	}
+	public class Switch : CompoundButton
+	{
+		public Switch(Context context) : base(context) { }
+		public Switch(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public string TextOn { get; set; }
+		public string TextOff { get; set; }
+	}
+
+	public class ImageView : View
+	{
+		public ImageView(Context context) : base(context) { }
+		public ImageView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public ImageView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		protected ImageView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public Drawable Drawable { get; private set; }
+		public int ImageResource { get; private set; }
+		public bool AdjustViewBounds { get; private set; }
+		public ScaleType CurrentScaleType { get; private set; }
+		public void SetImageBitmap(Bitmap bm) { Drawable = bm == null ? null : new BitmapDrawable(bm); ImageResource = 0; }
+		public void SetImageDrawable(Drawable drawable) { Drawable = drawable; ImageResource = 0; }
+		public void SetImageResource(int resId) { Drawable = resId == 0 ? null : Context.Resources.GetDrawable(resId); ImageResource = resId; }
+		public void SetAdjustViewBounds(bool adjustViewBounds) => AdjustViewBounds = adjustViewBounds;
+		public void SetScaleType(ScaleType scaleType) => CurrentScaleType = scaleType;
+		public sealed class ScaleType : Java.Lang.Object
+		{
+			public static ScaleType FitXy { get; } = new ScaleType();
+			public static ScaleType CenterCrop { get; } = new ScaleType();
+			public static ScaleType FitCenter { get; } = new ScaleType();
+		}
+	}
+	public class ImageButton : ImageView
+	{
+		public ImageButton(Context context) : base(context) { }
+		public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
+	}
+
+	public class ProgressBar : View
+	{
+		public ProgressBar(Context context) : base(context) { }
+		public ProgressBar(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public bool Indeterminate { get; set; } = true;
+		public int Progress { get; set; }
+		public int Max { get; set; } = 100;
+	}
+
+	public sealed class Space : View
+	{
+		public Space(Context context) : base(context) { }
+		public Space(Context context, IAttributeSet attrs) : base(context, attrs) { }
+	}
+
+	public class FrameLayout : ViewGroup
+	{
+		public FrameLayout(Context context) : base(context) { }
+		public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
+		protected FrameLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public new class LayoutParams : MarginLayoutParams
+		{
+			public LayoutParams(int width, int height) : base(width, height) { }
+			public LayoutParams(int width, int height, GravityFlags gravity) : base(width, height) { Gravity = gravity; }
+			public GravityFlags Gravity { get; set; }
+		}
+	}
+
+	public class LinearLayout : ViewGroup
+	{
+		public LinearLayout(Context context) : base(context) { }
+		public LinearLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		protected LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public Orientation Orientation { get; set; }
+		public ShowDividers ShowDividers { get; set; }
+		public Drawable DividerDrawable { get; private set; }
+		public void SetDividerDrawable(Drawable divider) => DividerDrawable = divider;
+		public new class LayoutParams : MarginLayoutParams
+		{
+			public LayoutParams(int width, int height) : base(width, height) { }
+			public LayoutParams(int width, int height, float weight) : base(width, height) { Weight = weight; }
+			public LayoutParams(MarginLayoutParams source) : base(source) { }
+			public float Weight { get; set; }
+			public GravityFlags Gravity { get; set; }
+		}
+	}
+
+	public class RelativeLayout : ViewGroup
+	{
+		public RelativeLayout(Context context) : base(context) { }
+		public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public new class LayoutParams : MarginLayoutParams
+		{
+			public LayoutParams(int w, int h) : base(w, h) { }
+			public readonly List<LayoutRules> Rules = new List<LayoutRules>();
+			public void AddRule(LayoutRules verb) => Rules.Add(verb);
+		}
+	}
+
+	public class TableLayout : LinearLayout
+	{
+		readonly HashSet<int> shrinkable = new HashSet<int>();
+		public TableLayout(Context context) : base(context) { Orientation = Orientation.Vertical; }
+		public TableLayout(Context context, IAttributeSet attrs) : base(context, attrs) { Orientation = Orientation.Vertical; }
+		public bool StretchAllColumns { get; set; }
+		public void SetColumnShrinkable(int columnIndex, bool isShrinkable) { if (isShrinkable) shrinkable.Add(columnIndex); else shrinkable.Remove(columnIndex); }
+		public new class LayoutParams : LinearLayout.LayoutParams { public LayoutParams(int w, int h) : base(w, h) { } }
+	}
+	public class TableRow : LinearLayout
+	{
+		public TableRow(Context context) : base(context) { }
+		public TableRow(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public new class LayoutParams : LinearLayout.LayoutParams { public LayoutParams(int w, int h) : base(w, h) { } }
+	}
+
+	public class GridLayout : ViewGroup
+	{
+		public GridLayout(Context context) : base(context) { }
+		public GridLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public int ColumnCount { get; set; }
+		public int RowCount { get; set; }
+		public bool UseDefaultMargins { get; set; }
+		public static Spec InvokeSpec(int start) => new Spec(start, 1);
+		public static Spec InvokeSpec(int start, int size) => new Spec(start, size);
+		public class Spec : Java.Lang.Object
+		{
+			internal Spec(int start, int size) { Start = start; Size = size; }
+			public int Start { get; }
+			public int Size { get; }
+		}
+		public new class LayoutParams : MarginLayoutParams
+		{
+			public LayoutParams() : base(WrapContent, WrapContent) { }
+			public Spec ColumnSpec { get; set; }
+			public Spec RowSpec { get; set; }
+			public GravityFlags Gravity { get; private set; }
+			public void SetGravity(GravityFlags gravity) => Gravity = gravity;
+		}
+	}
+
+	public class ScrollView : FrameLayout
+	{
+		public ScrollView(Context context) : base(context) { }
+		public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
+		public int ScrollY { get; private set; }
+		public void SmoothScrollTo(int x, int y) => ScrollY = y;
+	}
+	public class HorizontalScrollView : FrameLayout
+	{
+		public HorizontalScrollView(Context context) : base(context) { }
+		public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public HorizontalScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+	}
+	public class AbsoluteLayout : ViewGroup
+	{
+		public AbsoluteLayout(Context context) : base(context) { }
+		public AbsoluteLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public AbsoluteLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public AbsoluteLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
+	}
+
+	public class SearchView : LinearLayout
+	{
+		public SearchView(Context context) : base(context) { }
+		public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public string Query { get; private set; } = "";
+		public string QueryHint { get; private set; }
+		public bool Iconified { get; set; } = true;
+		public void SetQueryHint(string hint) => QueryHint = hint;
+		public void SetQuery(string query, bool submit)
+		{
+			Query = query ?? "";
+			QueryTextChange?.Invoke(this, new QueryTextChangeEventArgs(false, Query));
+			if (submit) QueryTextSubmit?.Invoke(this, new QueryTextSubmitEventArgs(false, Query));
+		}
+		// The close (X) button: clears the query unless a Close handler takes it.
+		public void PerformClose()
+		{
+			var e = new CloseEventArgs(false);
+			Close?.Invoke(this, e);
+			if (!e.Handled) { SetQuery("", false); Iconified = true; }
+		}
+		public event EventHandler<QueryTextChangeEventArgs> QueryTextChange;
+		public event EventHandler<QueryTextSubmitEventArgs> QueryTextSubmit;
+		public event EventHandler<CloseEventArgs> Close;
+		public class QueryTextChangeEventArgs : EventArgs
+		{
+			public QueryTextChangeEventArgs(bool handled, string newText) { Handled = handled; NewText = newText; }
+			public bool Handled { get; set; }
+			public string NewText { get; }
+		}
+		public class QueryTextSubmitEventArgs : EventArgs
+		{
+			public QueryTextSubmitEventArgs(bool handled, string query) { Handled = handled; Query = query; }
+			public bool Handled { get; set; }
+			public string Query { get; }
+		}
+		public class CloseEventArgs : EventArgs
+		{
+			public CloseEventArgs(bool handled) { Handled = handled; }
+			public bool Handled { get; set; }
+		}
+	}
+
+	public interface IAdapter : IJavaObject
+	{
+		int Count { get; }
+		Java.Lang.Object GetItem(int position);
+		long GetItemId(int position);
+		View GetView(int position, View convertView, ViewGroup parent);
+	}
+	public interface IListAdapter : IAdapter
+	{
+		bool AreAllItemsEnabled();
+		bool IsEnabled(int position);
+	}
+	public interface ISpinnerAdapter : IAdapter { View GetDropDownView(int position, View convertView, ViewGroup parent); }
+	public interface IFilterable : IJavaObject { Filter Filter { get; } }
+
+	public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
+	{
+		protected BaseAdapter() { }
+		protected BaseAdapter(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public abstract int Count { get; }
+		public abstract Java.Lang.Object GetItem(int position);
+		public abstract long GetItemId(int position);
+		public abstract View GetView(int position, View convertView, ViewGroup parent);
+		public virtual bool AreAllItemsEnabled() => true;
+		public virtual bool IsEnabled(int position) => true;
+		public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
+		internal event Action Changed;
+		public virtual void NotifyDataSetChanged() => Changed?.Invoke();
+	}
+
+	public abstract class BaseAdapter<T> : BaseAdapter
+	{
+		protected BaseAdapter() { }
+		public abstract T this[int position] { get; }
+		public override Java.Lang.Object GetItem(int position) => Wrap(this[position]);
+		internal static Java.Lang.Object Wrap(object o) => o switch { null => null, Java.Lang.Object j => j, string s => s, int i => i, _ => new Java.Lang.Object.Boxed(o) };
+	}
+
+	public class ArrayAdapter : BaseAdapter, IFilterable
+	{
+		readonly int resource;
+		internal readonly List<object> Items = new List<object>();
+		public ArrayAdapter(Context context, int textViewResourceId) { Context = context; resource = textViewResourceId; }
+		public Context Context { get; }
+		public override int Count => Items.Count;
+		public override Java.Lang.Object GetItem(int position) => BaseAdapter<object>.Wrap(Items[position]);
+		public override long GetItemId(int position) => position;
+		// The item's text in a view made from the adapter's layout (a TextView when the layout is one).
+		public override View GetView(int position, View convertView, ViewGroup parent)
+		{
+			var view = convertView ?? LayoutInflater.From(Context).Inflate(resource, parent, false);
+			var text = view as TextView ?? new TextView(Context);
+			text.Text = Items[position]?.ToString();
+			return text;
+		}
+		public virtual Filter Filter => new ItemFilter(this);
+		sealed class ItemFilter : Filter
+		{
+			readonly ArrayAdapter adapter;
+			public ItemFilter(ArrayAdapter adapter) { this.adapter = adapter; }
+			protected override FilterResults PerformFiltering(ICharSequence constraint) => new FilterResults { Count = adapter.Items.Count };
+			protected override void PublishResults(ICharSequence constraint, FilterResults results) => adapter.NotifyDataSetChanged();
+		}
+	}
+
+	public class ArrayAdapter<T> : ArrayAdapter
+	{
+		public ArrayAdapter(Context context, int textViewResourceId) : base(context, textViewResourceId) { }
+		public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects) : base(context, textViewResourceId) { Items.AddRange(objects.Cast<object>()); }
+		public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : base(context, textViewResourceId) { Items.AddRange(objects.Cast<object>()); }
+		public new T GetItem(int position) => (T)Items[position];
+		public void Add(T @object) { Items.Add(@object); NotifyDataSetChanged(); }
+		public void Clear() { Items.Clear(); NotifyDataSetChanged(); }
+	}
+
+	public abstract class Filter : Java.Lang.Object
+	{
+		protected abstract FilterResults PerformFiltering(ICharSequence constraint);
+		protected abstract void PublishResults(ICharSequence constraint, FilterResults results);
+		// Filters on a worker, publishes on the UI thread, as Android does.
+		public void InvokeFilter(string constraint)
+		{
+			var c = constraint == null ? null : new Java.Lang.String(constraint);
+			System.Threading.Tasks.Task.Run(() => { var r = PerformFiltering(c); Device.Post(() => PublishResults(c, r)); });
+		}
+		public class FilterResults : Java.Lang.Object
+		{
+			public int Count { get; set; }
+			public Java.Lang.Object Values { get; set; }
+		}
+	}
+
+	public abstract class AdapterView : ViewGroup
+	{
+		protected AdapterView(Context context) : base(context) { }
+		protected AdapterView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		internal abstract IAdapter RawAdapter { get; }
+		public IOnItemClickListener OnItemClickListener { get; set; }
+		public IOnItemSelectedListener OnItemSelectedListener { get; set; }
+		public int Count => RawAdapter?.Count ?? 0;
+		public int SelectedItemPosition { get; private set; } = -1;
+		public Java.Lang.Object GetItemAtPosition(int position) => RawAdapter?.GetItem(position);
+		public virtual void SetSelection(int position)
+		{
+			SelectedItemPosition = position;
+			OnItemSelectedListener?.OnItemSelected(this, null, position, RawAdapter?.GetItemId(position) ?? position);
+		}
+		public virtual bool PerformItemClick(View view, int position, long id)
+		{
+			if (OnItemClickListener == null) return false;
+			OnItemClickListener.OnItemClick(this, view, position, id);
+			return true;
+		}
+		public interface IOnItemClickListener : IJavaObject { void OnItemClick(AdapterView parent, View view, int position, long id); }
+		public interface IOnItemSelectedListener : IJavaObject
+		{
+			void OnItemSelected(AdapterView parent, View view, int position, long id);
+			void OnNothingSelected(AdapterView parent);
+		}
+	}
+
+	public abstract class AdapterView<T> : AdapterView where T : class, IAdapter
+	{
+		protected AdapterView(Context context) : base(context) { }
+		protected AdapterView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public virtual T Adapter { get; set; }
+		internal override IAdapter RawAdapter => Adapter;
+	}
+
+	public abstract class AbsListView : AdapterView<IListAdapter>
+	{
+		readonly HashSet<int> checkedPositions = new HashSet<int>();
+		IMultiChoiceModeListener multiChoiceListener;
+		DeviceActionMode actionMode;
+		protected AbsListView(Context context) : base(context) { }
+		protected AbsListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public ChoiceMode ChoiceMode { get; set; }
+		public IOnScrollListener ScrollListener { get; private set; }
+		public int CheckedItemPosition => ChoiceMode == ChoiceMode.Single && checkedPositions.Count == 1 ? checkedPositions.First() : -1;
+		public int CheckedItemCount => checkedPositions.Count;
+		public bool IsItemChecked(int position) => checkedPositions.Contains(position);
+		// Checking an item in MultipleModal mode starts the action mode; unchecking the last ends it.
+		public void SetItemChecked(int position, bool value)
+		{
+			if (ChoiceMode == ChoiceMode.Single) checkedPositions.Clear();
+			if (value == checkedPositions.Contains(position)) return;
+			if (value) checkedPositions.Add(position); else checkedPositions.Remove(position);
+			if (ChoiceMode != ChoiceMode.MultipleModal || multiChoiceListener == null) return;
+			if (value && (actionMode == null || actionMode.Finished))
+			{
+				actionMode = new DeviceActionMode(Context, multiChoiceListener);
+				if (!actionMode.Start()) { actionMode = null; checkedPositions.Clear(); return; }
+			}
+			if (actionMode == null) return;
+			multiChoiceListener.OnItemCheckedStateChanged(actionMode, position, RawAdapter?.GetItemId(position) ?? position, value);
+			if (checkedPositions.Count == 0) actionMode.Finish();
+		}
+		public void ClearChoices() => checkedPositions.Clear();
+		public void SetOnScrollListener(IOnScrollListener l) => ScrollListener = l;
+		public void SetMultiChoiceModeListener(IMultiChoiceModeListener listener) => multiChoiceListener = listener;
+		public interface IOnScrollListener : IJavaObject
+		{
+			void OnScroll(AbsListView view, int firstVisibleItem, int visibleItemCount, int totalItemCount);
+			void OnScrollStateChanged(AbsListView view, ScrollState scrollState);
+		}
+		public interface IMultiChoiceModeListener : ActionMode.ICallback
+		{
+			void OnItemCheckedStateChanged(ActionMode mode, int position, long id, bool @checked);
+		}
+		public new class LayoutParams : ViewGroup.LayoutParams { public LayoutParams(int w, int h) : base(w, h) { } }
+	}
+
+	public class ListView : AbsListView
+	{
+		public ListView(Context context) : base(context) { }
+		public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public int SelectionFromTop { get; private set; }
+		public void SetSelectionFromTop(int position, int y) { SelectionFromTop = y; SetSelection(position); }
+	}
+
+	public class PopupMenu : Java.Lang.Object
+	{
+		readonly Context context;
+		public PopupMenu(Context context, View anchor) { this.context = context; Anchor = anchor; }
+		public PopupMenu(Context context, View anchor, GravityFlags gravity) : this(context, anchor) { }
+		public View Anchor { get; }
+		public IMenu Menu { get; } = new Views.Menu();
+		public void Inflate(int menuRes) => new MenuInflater(context).Inflate(menuRes, Menu);
+		public void Show() { lock (Device.Windows) if (!Device.Windows.Contains(this)) Device.Windows.Add(this); }
+		public void Dismiss() { lock (Device.Windows) Device.Windows.Remove(this); }
+		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
+		// A choice of item: the menu closes and the handler hears of it.
+		public bool PerformItemClick(IMenuItem item)
+		{
+			Dismiss();
+			var e = new MenuItemClickEventArgs(true, item);
+			MenuItemClick?.Invoke(this, e);
+			return e.Handled;
+		}
+		public class MenuItemClickEventArgs : EventArgs
+		{
+			public MenuItemClickEventArgs(bool handled, IMenuItem item) { Handled = handled; Item = item; }
+			public bool Handled { get; set; }
+			public IMenuItem Item { get; }
+		}
+	}
+}
