@@ -10,7 +10,6 @@ using Android.OS;
 using Android.Support.V4.Widget;
 using Android.Views;
 using Android.Widget;
-using Android.Gms.Analytics;
 
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
@@ -83,7 +82,7 @@ namespace com.torrolix.mobile.droid {
 			if (!_isRefreshing) {
 				_swipeContainer.Refreshing = true;
 				_isRefreshing = true;
-				CoreFacade.Instance.Sync(SynchronizationDirectionType.Down);
+				CoreFacade.Instance.Sync(UpdateType.Notifications);
 			}
 		}
 
@@ -122,7 +121,7 @@ namespace com.torrolix.mobile.droid {
 				var ab = (AppCompatActivity)(Activity);
 				ab.SupportActionBar.TitleFormatted = Helpers.ToSpannableString(StringResourceAccessor.GetString("ACTION_MESSAGES"), Activity.Assets);
 
-				CoreFacade.Instance.Sync(SynchronizationDirectionType.Down);
+				CoreFacade.Instance.Sync(UpdateType.Notifications);
 				if (CoreFacade.Instance.CurrentlySelectedOrganization != null && CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor != null) {
 					try {
 						_adapter.MyColor = Color.ParseColor(CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor);
@@ -133,7 +132,7 @@ namespace com.torrolix.mobile.droid {
 
 			} else {
 				if (_newMessageWasOpend) {
-					CoreFacade.Instance.Sync(SynchronizationItemType.Notification);
+					CoreFacade.Instance.Sync(UpdateType.Notifications);
 					_newMessageWasOpend = false;
 				}
 
@@ -145,7 +144,7 @@ namespace com.torrolix.mobile.droid {
 
 			if (_refreshInOnResume) {
 				_refreshInOnResume = false;
-				CoreFacade.Instance.Sync(SynchronizationDirectionType.Down);
+				CoreFacade.Instance.Sync(UpdateType.Notifications);
 			}
 
 			if (_onResumedCalled) {
@@ -226,7 +225,7 @@ namespace com.torrolix.mobile.droid {
 				Helpers.CreateGAScreenView(_app.GATracker, "Message");
 				var message = _messages[position];
 
-				if (message.Status == StatusType.New) {
+				if (message.Status == StatusType.NEW) {
 					_app.ResetFeeds();
 					_refreshInOnResume = true;
 					_newMessageWasOpend = true;
@@ -261,7 +260,7 @@ namespace com.torrolix.mobile.droid {
 					StringResourceAccessor.GetString("YES"),
 					StringResourceAccessor.GetString("NO"),
 					(result) => {
-						if (result.Result == DialogHelper.AskResult.ResultType.Yes) {
+						if (result.Result == DialogHelper.DialogResult.OK) {
 							_app.ResetFeeds();
 							Utilities.WriteLine("Following messages will be deleted:");
 							_statusText.SetText(StringResourceAccessor.GetString("DELETING"), TextView.BufferType.Normal);
@@ -272,7 +271,7 @@ namespace com.torrolix.mobile.droid {
 								for (int i = _messages.Count - 1; i > -1; i--) {
 									if (_selectedPositions.Contains(i)) {
 										var m = _messages[i];
-										m.Status = StatusType.Deleted;
+										m.Status = StatusType.DELETED;
 										m.IsChanged = true;
 										notificationsToRemove.Add(m);
 										idxsToRemove.Add(i);

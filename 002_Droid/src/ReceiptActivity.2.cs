@@ -15,15 +15,11 @@ using com.torrolix.mobile.core;
 using Java.Lang;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.resources;
-using OpenCV.Android;
 using Android.Support.Design.Widget;
-using Com.Sothree.Slidinguppanel;
 using Android.Support.V7.Widget;
 using Android.Webkit;
 using com.torrolix.mobile.core.jint;
-using ZXing.Net.Mobile.Android;
 using Android.Content.Res;
-using Java.Util.Concurrent.Atomic;
 using Android.Media;
 using Android.Database;
 using Android.Support.V4.Content;
@@ -31,7 +27,6 @@ using Android.Support.V7.App;
 using Android.Provider;
 using ZXing;
 using Android.Support.V4.App;
-using static droid.lanvirix.ToastHelper;
 
 namespace com.torrolix.mobile.droid
 {
@@ -56,8 +51,8 @@ namespace com.torrolix.mobile.droid
 	    		}
 	    	}
 
-	    	new DialogHelper(SupportFragmentManager, this).SingleChoice(StringResourceAccessor.GetString("CHOOSE_EXPENSE_REPORT"),
-                    StringResourceAccessor.GetString("CHOOSE"), (result) =>
+	    	new DialogHelper(SupportFragmentManager, this).AskForOption(StringResourceAccessor.GetString("CHOOSE_EXPENSE_REPORT"),
+                    ongoingReportNames, currentReportIndex + 2, (result) =>
                     {
 
                         if (result.Result == DialogHelper.DialogResult.OK)
@@ -81,17 +76,18 @@ namespace com.torrolix.mobile.droid
 
                                 new DialogHelper(SupportFragmentManager, this)
                                     .EditValue(StringResourceAccessor.GetString("NEW_EXPENSE_REPORT"), name, false, false, false, StringResourceAccessor.GetString("NAME"),
-                                    (string resultValue, bool payed, bool other) =>
+                                    (DialogHelper.EditResult resultEdit) =>
                                     {
+                                        string resultValue = resultEdit.Result == DialogHelper.DialogResult.OK ? resultEdit.Value1 : null;
                                         if (resultValue == null || resultValue.Length == 0) return;
 
                                         DialogHelper dlg = new DialogHelper(SupportFragmentManager, this);
-                                        dlg.YesNo(StringResourceAccessor.GetString("NEW_EXPENSE_REPORT"), StringResourceAccessor.GetString("PERSONAL_EXPENSE_BUSINESS_PURPOSE"), (resultInner) =>
+                                        dlg.AskForConfirmation(StringResourceAccessor.GetString("NEW_EXPENSE_REPORT"), StringResourceAccessor.GetString("PERSONAL_EXPENSE_BUSINESS_PURPOSE"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), (resultInner) =>
                                         {
                                         if (resultInner.Result == DialogHelper.DialogResult.CANCEL)
                                             return;
 
-                                            ExpenseReport newReport = CoreFacade.Instance.CreateExpenseReport(resultValue, resultInner.Result == DialogHelper.DialogResult.YES);
+                                            ExpenseReport newReport = CoreFacade.Instance.CreateExpenseReport(resultValue, resultInner.Result == DialogHelper.DialogResult.OK ? CoreFacade.Instance.Person.Organizations.Find(o => o.IsDefault)?.Id : _organizationId);
                                             if (newReport != null)
                                             {
                                                 SetExpenseReport(newReport, til, def);
@@ -103,10 +99,10 @@ namespace com.torrolix.mobile.droid
                             {
                                 ExpenseReport report = ongoingExpenseReports[result.Selected - 2];
 
-                                if (CoreFacade.Instance.Sync.SettingsManager.IsExpenseReportEscalationActivated() && !report.IsPersonal)
+                                if (report.Status == StatusType.APPROVAL && !report.IsPersonal)
                                 {
                                     DialogHelper dlg = new DialogHelper(SupportFragmentManager, this);
-                                    dlg.YesNo(StringResourceAccessor.GetString("NOTE"), string.Format(StringResourceAccessor.GetString("EXPENSE_REPORT_ESCALATE"), report.Name),
+                                    dlg.AskForConfirmation(StringResourceAccessor.GetString("NOTE"), string.Format(StringResourceAccessor.GetString("EXPENSE_REPORT_ESCALATE"), report.Name), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"),
                                     (resultInner) =>
                                     {
                                     if (resultInner.Result != DialogHelper.DialogResult.CANCEL)

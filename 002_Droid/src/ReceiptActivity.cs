@@ -13,17 +13,11 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.BL.Content;
+using static com.torrolix.mobile.core.BL.Content;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
 using Java.Lang;
-using Java.Text;
 using Newtonsoft.Json.Linq;
-using NineOldAndroids.View;
-using OpenCV.Android;
-using OpenCV.Core;
-using OpenCV.Imgproc;
-using Org.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,7 +54,7 @@ namespace com.torrolix.mobile.droid
                         orientation = 90;
                 }
 
-                if (type == AttachmentType.AvatarImage)
+                if (type == AttachmentType.ATTACHMENT)
                     thumbnail = CreateThumbnail(imagePath, type, photoWasTaken);
 
                 var options = new BitmapFactory.Options();
@@ -94,7 +88,7 @@ namespace com.torrolix.mobile.droid
                 {
                     Java.IO.File newFile = null;
 
-                    if (type == AttachmentType.CardImage || type == AttachmentType.ReceiptImage)
+                    if (type == AttachmentType.RECEIPT_VERIFICATION || type == AttachmentType.RECEIPT)
                     {
                         if (string.IsNullOrEmpty(_photoAbsolutePath))
                         {
@@ -141,7 +135,7 @@ namespace com.torrolix.mobile.droid
 
                 AddContentToVerification(temp, type, imagePath);
 
-                return type == AttachmentType.AvatarImage ? thumbnail : null;
+                return type == AttachmentType.ATTACHMENT ? thumbnail : null;
 
             }
             catch (OutOfMemoryError ex)
@@ -162,7 +156,7 @@ namespace com.torrolix.mobile.droid
             }
         }
 
-        private Bitmap CreateThumbnail(string imagePath, AttachmentType type, bool photoWasTaken)
+        private Bitmap CreateThumbnail(string imagePath, AttachmentType type, bool photoWasTaken = false)
         {
             byte[] temp = null;
             Bitmap thumbnail = null;
@@ -214,7 +208,7 @@ namespace com.torrolix.mobile.droid
 
             List<Content> ContentList = null;
             
-            if (_containerType == CustomFieldContainerType.Verification)
+            if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
             {
                 if (_record.ReceiptVerification.Content == null)
                     _record.ReceiptVerification.Content = ContentList = new List<Content>();
@@ -222,7 +216,7 @@ namespace com.torrolix.mobile.droid
                     ContentList = _record.ReceiptVerification.Content;
             }
 
-            if (_containerType == CustomFieldContainerType.Receipt)
+            if (_containerType == CustomFieldContainerType.RECEIPT)
             {
                 if (_receipt.Content == null)
                     _receipt.Content = ContentList = new List<Content>();
@@ -230,9 +224,9 @@ namespace com.torrolix.mobile.droid
                     ContentList = _receipt.Content;
             }
 
-            if (type == AttachmentType.CardImage || type == AttachmentType.ReceiptImage)
+            if (type == AttachmentType.RECEIPT_VERIFICATION || type == AttachmentType.RECEIPT)
             {
-                AttachmentType type_to_find = _containerType == CustomFieldContainerType.Receipt ? AttachmentType.ReceiptImage : AttachmentType.CardImage;
+                AttachmentType type_to_find = _containerType == CustomFieldContainerType.RECEIPT ? AttachmentType.RECEIPT : AttachmentType.RECEIPT_VERIFICATION;
                 Content content = ContentList.SingleOrDefault(c => c.Type == type_to_find);
 
                 if (content != null)
@@ -264,7 +258,7 @@ namespace com.torrolix.mobile.droid
 
                 _receiptHasImage = true;
             }
-            else if (type == AttachmentType.AvatarImage)
+            else if (type == AttachmentType.ATTACHMENT)
             {
                 var content = ContentList.SingleOrDefault(c => c.Identifier == _currentAttachmentHolder.Content.Identifier);
                  
@@ -272,7 +266,7 @@ namespace com.torrolix.mobile.droid
                 {
                     _currentAttachmentHolder.Content.FileName = imagePath;
                     _currentAttachmentHolder.Content.ContentType = "image/jpg";
-                    _currentAttachmentHolder.Content.Type = AttachmentType.AvatarImage;
+                    _currentAttachmentHolder.Content.Type = AttachmentType.ATTACHMENT;
                     _currentAttachmentHolder.Content.Url = null;
                     _currentAttachmentHolder.Content.ThumbnailUrl = null;
 

@@ -111,7 +111,7 @@ namespace com.torrolix.mobile.droid {
 					editIcon.Visibility = ViewStates.Invisible;
 				} else {
 					editIcon.Visibility = ViewStates.Visible;
-					if (item.Tag.Identifier < 0 || CoreFacade.Instance.IsLocked(item.Tag.Identifier, UploadType.Tag)) {
+					if (item.Tag.Identifier < 0 || CoreFacade.Instance.IsLocked(item.Tag.Identifier, UploadType.Tags)) {
 						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230909 : 2131230908, 0, 0));
 					} else {
 						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));

@@ -14,8 +14,8 @@ using Java.Lang;
 
 namespace Android.App
 {
-	public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
-	public enum Importance { Foreground = 100, Visible = 200, Service = 300, Background = 400 }
+	public enum Result { Canceled = 0, Ok = -1 }
+	public enum Importance { Foreground = 100 }
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ActivityAttribute : Attribute
@@ -31,7 +31,7 @@ namespace Android.App
 	public sealed class IntentFilterAttribute : Attribute
 	{
 		public IntentFilterAttribute(string[] actions) { Actions = actions; }
-		public string[] Actions { get; }
+		internal string[] Actions { get; }
 		public string[] Categories { get; set; }
 		public string DataHost { get; set; }
 		public string[] DataSchemes { get; set; }
@@ -48,7 +48,7 @@ namespace Android.App
 		static Application current;
 		internal static readonly List<IActivityLifecycleCallbacks> LifecycleCallbacks = new List<IActivityLifecycleCallbacks>();
 		public Application() { current = this; }
-		public Application(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { current = this; }
+		public Application(IntPtr javaReference, JniHandleOwnership transfer) { current = this; }
 		public static Context Context => current ??= new Application();
 		public override Context ApplicationContext => this;
 		public virtual void OnCreate() { }
@@ -88,8 +88,8 @@ namespace Android.App
 		public View CurrentFocus => decor.Traverse().FirstOrDefault(v => v.IsFocused);
 		public FragmentManager FragmentManager => fragmentManager ??= new FragmentManager(this);
 		public ActionBar ActionBar { get; } = new ActionBar();
-		public bool IsFinishing { get; private set; }
-		public bool IsDestroyed { get; internal set; }
+		internal bool IsFinishing { get; private set; }
+		internal bool IsDestroyed { get; set; }
 		internal WindowFeatures Features;
 		internal ActionMode CurrentActionMode;
 		// What Finish hands back to the activity that started this one for a result.
@@ -170,20 +170,31 @@ namespace Android.App
 			ContentResolver.Query(uri, projection, selection, selectionArgs, sortOrder);
 
 		// Lifecycle steps for the device, which calls them in Android's order.
-		internal void PerformCreate(Bundle state) { OnCreate(state); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityCreated(this, state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
-		internal void PerformStart() { OnStart(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStarted(this); }
+		internal void PerformCreate(Bundle state) { OnCreate(state); StateChanged(1); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityCreated(this, state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
+		internal void PerformStart() { OnStart(); StateChanged(2); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStarted(this); }
 		internal void PerformRestart() => OnRestart();
-		internal void PerformResume() { OnResume(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); }
-		internal void PerformPause() { OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
-		internal void PerformStop() { OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
-		internal void PerformDestroy() { OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
+		internal void PerformResume() { OnResume(); StateChanged(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); }
+		internal void PerformPause() { StateChanged(2); OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
+		internal void PerformStop() { StateChanged(1); OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
+		internal void PerformDestroy() { StateChanged(0); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
 		internal void PerformSaveInstanceState(Bundle outState) { OnSaveInstanceState(outState); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivitySaveInstanceState(this, outState); }
-		internal virtual void DeliverResult(Java.Lang.Object source, int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
+		// 0 none, 1 created, 2 started, 3 resumed: the state the activity's fragments follow.
+		internal virtual void StateChanged(int state) { }
+		// A finished activity's result goes to whoever started it for a result: this activity or one of its fragments.
+		internal void DeliverResult(Java.Lang.Object source, int requestCode, Result resultCode, Intent data)
+		{
+			switch (source)
+			{
+				case Android.Support.V4.App.Fragment f: f.OnActivityResult(requestCode, (int)resultCode, data); break;
+				case Fragment f: f.OnActivityResult(requestCode, resultCode, data); break;
+				default: OnActivityResult(requestCode, resultCode, data); break;
+			}
+		}
 	}
 
 	public class ActionBar : Java.Lang.Object
 	{
-		public Drawable Background { get; private set; }
+		internal Drawable Background { get; private set; }
 		public void SetBackgroundDrawable(Drawable d) => Background = d;
 	}
 
@@ -199,26 +210,20 @@ namespace Android.App
 		IDialogInterfaceOnShowListener showListener;
 		IDialogInterfaceOnDismissListener dismissListener;
 		IDialogInterfaceOnCancelListener cancelListener;
-		public Dialog(Context context) : this(context, 0) { }
-		public Dialog(Context context, int themeResId)
+		internal Dialog(Context context)
 		{
 			Context = context;
 			content = new FrameLayout(context) { Id = Android.Resource.Id.Content };
 			Window = new DeviceWindow(content);
 		}
-		protected Dialog(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-		public Context Context { get; }
-		public Window Window { get; }
+		internal Context Context { get; }
+		internal Window Window { get; }
 		public bool IsShowing { get; private set; }
-		public bool Cancelable { get; private set; } = true;
-		public string Title { get; private set; }
-		public void SetTitle(string title) => Title = title;
+		internal bool Cancelable { get; private set; } = true;
+		internal string Title { get; private set; }
+		internal void SetTitle(string title) => Title = title;
 		public void SetCancelable(bool flag) => Cancelable = flag;
-		public void SetCanceledOnTouchOutside(bool cancel) { }
-		public void SetContentView(View view) { content.RemoveAllViews(); content.AddView(view); }
-		public void SetContentView(int layoutResID) { content.RemoveAllViews(); LayoutInflater.From(Context).Inflate(layoutResID, content, true); }
-		public View FindViewById(int id) => content.FindViewById(id);
-		public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
+		internal void SetContentView(View view) { content.RemoveAllViews(); content.AddView(view); }
 		public void SetOnShowListener(IDialogInterfaceOnShowListener listener) => showListener = listener;
 		public void SetOnDismissListener(IDialogInterfaceOnDismissListener listener) => dismissListener = listener;
 		public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) => cancelListener = listener;
@@ -237,7 +242,7 @@ namespace Android.App
 			lock (Device.Windows) Device.Windows.Remove(this);
 			if (dismissListener != null) Device.Post(() => dismissListener.OnDismiss(this));
 		}
-		public void Cancel()
+		internal void Cancel()
 		{
 			if (cancelListener != null) Device.Post(() => cancelListener.OnCancel(this));
 			Dismiss();
@@ -249,24 +254,22 @@ namespace Android.App
 	public class AlertDialog : Dialog
 	{
 		readonly Dictionary<int, Button> buttons = new Dictionary<int, Button>();
-		protected AlertDialog(Context context) : this(context, 0) { }
-		protected AlertDialog(Context context, int theme) : base(context, theme)
+		internal AlertDialog(Context context) : base(context)
 		{
 			foreach (DialogButtonType t in new[] { DialogButtonType.Positive, DialogButtonType.Negative, DialogButtonType.Neutral })
 				buttons[(int)t] = new Button(context) { Visibility = ViewStates.Gone };
 		}
-		public string Message { get; private set; }
-		public View View { get; private set; }
-		public string[] Items { get; private set; }
-		public int CheckedItem { get; private set; } = -1;
+		internal string Message { get; private set; }
+		internal View View { get; private set; }
+		internal string[] Items { get; private set; }
+		internal int CheckedItem { get; private set; } = -1;
 		EventHandler<DialogClickEventArgs> itemHandler;
 		public ListView ListView { get; private set; }
 		public void SetMessage(string message) => Message = message;
-		public void SetMessage(ICharSequence message) => Message = message?.ToString();
-		public void SetView(View view) { View = view; SetContentView(view); }
+		internal void SetView(View view) { View = view; SetContentView(view); }
 		public Button GetButton(int whichButton) => buttons.TryGetValue(whichButton, out var b) ? b : null;
 		// A button clicked calls its handler, then closes the dialog.
-		public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
+		internal void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
 		{
 			var b = buttons[whichButton];
 			b.Text = text;
@@ -280,7 +283,7 @@ namespace Android.App
 			if (checkedItem >= 0) ListView.SetItemChecked(checkedItem, true);
 		}
 		// A list item chosen: its handler hears of it (single-choice lists stay open, as on Android).
-		public void ChooseItem(int which)
+		internal void ChooseItem(int which)
 		{
 			CheckedItem = which;
 			ListView?.SetItemChecked(which, true);
@@ -298,7 +301,6 @@ namespace Android.App
 			string[] items; int checkedItem = -1; EventHandler<DialogClickEventArgs> itemHandler;
 			public Builder(Context context) { this.context = context; }
 			public Builder SetTitle(string title) { this.title = title; return this; }
-			public Builder SetTitle(int titleId) => SetTitle(context.GetString(titleId));
 			public Builder SetMessage(string message) { this.message = message; return this; }
 			public Builder SetMessage(ICharSequence message) => SetMessage(message?.ToString());
 			public Builder SetView(View view) { this.view = view; return this; }
@@ -308,10 +310,9 @@ namespace Android.App
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(DialogButtonType.Positive, text, handler);
 			public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler) => Button(DialogButtonType.Positive, context.GetString(textId), handler);
 			public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(DialogButtonType.Negative, text, handler);
-			public Builder SetNegativeButton(int textId, EventHandler<DialogClickEventArgs> handler) => Button(DialogButtonType.Negative, context.GetString(textId), handler);
 			public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(DialogButtonType.Neutral, text, handler);
 			public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler) { this.items = items; this.checkedItem = checkedItem; itemHandler = handler; return this; }
-			protected virtual AlertDialog NewDialog(Context context) => new AlertDialog(context);
+			internal virtual AlertDialog NewDialog(Context context) => new AlertDialog(context);
 			public AlertDialog Create()
 			{
 				var d = NewDialog(context);
@@ -330,8 +331,7 @@ namespace Android.App
 
 	public class ProgressDialog : AlertDialog
 	{
-		public ProgressDialog(Context context) : base(context) { }
-		public ProgressDialog(Context context, int theme) : base(context, theme) { }
+		public ProgressDialog(Context context, int theme) : base(context) { }
 		public bool Indeterminate { get; set; }
 	}
 
@@ -342,17 +342,16 @@ namespace Android.App
 			UpdateDate(year, monthOfYear, dayOfMonth);
 			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(this, new DateSetEventArgs(Year, MonthOfYear, DayOfMonth)));
 		}
-		public int Year { get; private set; }
-		public int MonthOfYear { get; private set; }
-		public int DayOfMonth { get; private set; }
-		public void UpdateDate(int year, int monthOfYear, int dayOfMonth) { Year = year; MonthOfYear = monthOfYear; DayOfMonth = dayOfMonth; }
+		internal int Year { get; private set; }
+		internal int MonthOfYear { get; private set; }
+		internal int DayOfMonth { get; private set; }
+		internal void UpdateDate(int year, int monthOfYear, int dayOfMonth) { Year = year; MonthOfYear = monthOfYear; DayOfMonth = dayOfMonth; }
 		public class DateSetEventArgs : EventArgs
 		{
-			public DateSetEventArgs(int year, int monthOfYear, int dayOfMonth) { Year = year; MonthOfYear = monthOfYear; DayOfMonth = dayOfMonth; }
+			internal DateSetEventArgs(int year, int monthOfYear, int dayOfMonth) { Year = year; MonthOfYear = monthOfYear; DayOfMonth = dayOfMonth; }
 			public int Year { get; }
 			public int MonthOfYear { get; }
 			public int DayOfMonth { get; }
-			public DateTime Date => new DateTime(Year, MonthOfYear + 1, DayOfMonth);
 		}
 	}
 
@@ -363,12 +362,12 @@ namespace Android.App
 			UpdateTime(hourOfDay, minute);
 			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(this, new TimeSetEventArgs(HourOfDay, Minute)));
 		}
-		public int HourOfDay { get; private set; }
-		public int Minute { get; private set; }
-		public void UpdateTime(int hourOfDay, int minute) { HourOfDay = hourOfDay; Minute = minute; }
+		internal int HourOfDay { get; private set; }
+		internal int Minute { get; private set; }
+		internal void UpdateTime(int hourOfDay, int minute) { HourOfDay = hourOfDay; Minute = minute; }
 		public class TimeSetEventArgs : EventArgs
 		{
-			public TimeSetEventArgs(int hourOfDay, int minute) { HourOfDay = hourOfDay; Minute = minute; }
+			internal TimeSetEventArgs(int hourOfDay, int minute) { HourOfDay = hourOfDay; Minute = minute; }
 			public int HourOfDay { get; }
 			public int Minute { get; }
 		}
@@ -381,9 +380,8 @@ namespace Android.App
 		public View View { get; internal set; }
 		public Content.Res.Resources Resources => Activity.Resources;
 		public virtual void OnCreate(Bundle savedInstanceState) { }
-		public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
+		internal virtual View CreateView(LayoutInflater inflater, ViewGroup container) => null;
 		public virtual void OnResume() { }
-		public virtual void OnPause() { }
 		public virtual void OnDestroy() { }
 		public virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
 		public void StartActivityForResult(Intent intent, int requestCode) { lock (Device.Started) Device.Started.Add(new ActivityStart(this, intent, requestCode)); }
@@ -411,12 +409,12 @@ namespace Android.App
 				foreach (var (container, fragment) in replaces)
 				{
 					var group = manager.Host.FindViewById(container) as ViewGroup;
-					foreach (var old in manager.Fragments.ToList()) { old.OnPause(); old.OnDestroy(); manager.Fragments.Remove(old); }
+					foreach (var old in manager.Fragments.ToList()) { old.OnDestroy(); manager.Fragments.Remove(old); }
 					group?.RemoveAllViews();
 					fragment.Activity = manager.Host;
 					manager.Fragments.Add(fragment);
 					fragment.OnCreate(null);
-					fragment.View = fragment.OnCreateView(manager.Host.LayoutInflater, group, null);
+					fragment.View = fragment.CreateView(manager.Host.LayoutInflater, group);
 					if (fragment.View != null) group?.AddView(fragment.View);
 					fragment.OnResume();
 				}
@@ -438,23 +436,24 @@ namespace Android.App
 	public class NotificationChannel : Java.Lang.Object
 	{
 		public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; Importance = importance; }
-		public string Id { get; }
-		public string Name { get; }
-		public NotificationImportance Importance { get; }
+		internal string Id { get; }
+		internal string Name { get; }
+		internal NotificationImportance Importance { get; }
 	}
 	public class NotificationManager : Java.Lang.Object
 	{
 		// Posted notifications by id, and the channels made.
-		public readonly Dictionary<int, Notification> Posted = new Dictionary<int, Notification>();
-		public readonly List<NotificationChannel> Channels = new List<NotificationChannel>();
+		internal readonly Dictionary<int, Notification> Posted = new Dictionary<int, Notification>();
+		internal readonly List<NotificationChannel> Channels = new List<NotificationChannel>();
 		public void Notify(int id, Notification notification) { lock (Posted) Posted[id] = notification; }
+		public void CancelAll() { lock (Posted) Posted.Clear(); }
 		public void CreateNotificationChannels(IList<NotificationChannel> channels) => Channels.AddRange(channels);
 	}
 	[Flags] public enum PendingIntentFlags { OneShot = 0x40000000, UpdateCurrent = 0x8000000 }
 	public class PendingIntent : Java.Lang.Object
 	{
 		PendingIntent(Intent intent) { Intent = intent; }
-		public Intent Intent { get; }
+		internal Intent Intent { get; }
 		public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
 	}
 }

@@ -20,12 +20,12 @@ namespace Android.Content.PM
 			intent.ComponentType == null ? new List<ResolveInfo>() : new List<ResolveInfo> { new ResolveInfo { ActivityInfo = new ActivityInfo { PackageName = Device.PackageName, Name = intent.ComponentType.FullName } } };
 		public bool HasSystemFeature(string name) => true;
 		public Intent GetLaunchIntentForPackage(string packageName) => null;
-		public class NameNotFoundException : Util.AndroidException { public NameNotFoundException(string name) : base(name) { } }
+		public class NameNotFoundException : Util.AndroidException { internal NameNotFoundException(string name) : base(name) { } }
 	}
 
 	public class PackageInfo : Java.Lang.Object
 	{
-		public string PackageName { get; set; }
+		internal string PackageName { get; set; }
 		public string VersionName { get; set; }
 		public int VersionCode { get; set; }
 		public long LongVersionCode => VersionCode;
@@ -41,5 +41,5 @@ namespace Android.Content.PM
 	}
 
 	public enum Permission { Denied = -1, Granted = 0 }
-	public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, Sensor = 4, SensorLandscape = 6, SensorPortrait = 7 }
+	public enum ScreenOrientation { Landscape = 0, Portrait = 1, SensorLandscape = 6, SensorPortrait = 7 }
 }

@@ -15,14 +15,6 @@ namespace Android.Content.Res
 		public Util.DisplayMetrics DisplayMetrics { get; } = new Util.DisplayMetrics();
 		static string Value(int id) { lock (Device.ResourceValues) return Device.ResourceValues.TryGetValue(id, out var v) ? v : null; }
 		public string GetString(int id) => Value(id) ?? "";
-		public string GetString(int id, params Java.Lang.Object[] formatArgs)
-		{
-			var s = GetString(id);
-			int n = 0;
-			// Java's %s / %d / %1$s placeholders
-			s = global::System.Text.RegularExpressions.Regex.Replace(s, @"%(\d+\$)?[sd]", m => "{" + (m.Groups[1].Success ? int.Parse(m.Groups[1].Value.TrimEnd('$')) - 1 : n++) + "}");
-			return string.Format(s, formatArgs.Cast<object>().ToArray());
-		}
 		// Unknown ids give gray, as colour resources without a value.
 		public Color GetColor(int id) => Value(id) is string v && v.StartsWith("#") ? Color.ParseColor(v) : Color.Gray;
 		public int GetInteger(int id) => int.TryParse(Value(id), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : 0;
@@ -67,12 +59,12 @@ namespace Android.Content.Res
 	public class Configuration : Java.Lang.Object
 	{
 		public Orientation Orientation { get; set; } = Orientation.Portrait;
-		public UiMode UiMode { get; set; } = UiMode.NightNo | UiMode.TypeNormal;
+		public UiMode UiMode { get; set; }
 		public Java.Util.Locale Locale => Java.Util.Locale.Default;
 		public OS.LocaleList Locales => new OS.LocaleList(Java.Util.Locale.Default);
 	}
 
-	public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
+	public enum Orientation { Portrait = 1, Landscape = 2 }
 	[Flags]
-	public enum UiMode { TypeNormal = 1, NightNo = 0x10, NightYes = 0x20 }
+	public enum UiMode { NightYes = 0x20 }
 }

@@ -17,10 +17,9 @@ namespace Android.Content
 	public abstract class Context : Java.Lang.Object
 	{
 		public const string ConnectivityService = "connectivity", InputMethodService = "input_method", NotificationService = "notification",
-			LocationService = "location", LayoutInflaterService = "layout_inflater", ActivityService = "activity", WindowService = "window";
+			LocationService = "location", LayoutInflaterService = "layout_inflater";
 		static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>();
 		protected Context() { }
-		protected Context(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public virtual Context ApplicationContext => Application.Context;
 		public virtual Resources Resources => Resources.System;
 		public virtual PackageManager PackageManager => PackageManager.Instance;
@@ -30,7 +29,7 @@ namespace Android.Content
 		public virtual Java.IO.File FilesDir => new Java.IO.File(Device.Dir("files"));
 		public virtual Java.IO.File CacheDir => new Java.IO.File(Device.Dir("cache"));
 		public virtual Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(Device.Dir(Path.Combine("external", type ?? "")));
-		public int ThemeResId { get; private set; }
+		internal int ThemeResId { get; private set; }
 		public virtual void SetTheme(int resid) { ThemeResId = resid; }
 		public virtual void StartActivity(Intent intent) { Device.Started.Add(new ActivityStart(this, intent, -1)); }
 		public void StartActivity(Type type) => StartActivity(new Intent(this, type));
@@ -47,7 +46,6 @@ namespace Android.Content
 						InputMethodService => new Views.InputMethods.InputMethodManager(),
 						NotificationService => new NotificationManager(),
 						LocationService => new Locations.LocationManager(),
-						ActivityService => new ActivityManager(),
 						_ => null
 					};
 					services[name] = s;
@@ -56,45 +54,35 @@ namespace Android.Content
 			}
 		}
 		public string GetString(int resId) => Resources.GetString(resId);
-		public string GetString(int resId, params Java.Lang.Object[] formatArgs) => Resources.GetString(resId, formatArgs);
 		public Graphics.Drawables.Drawable GetDrawable(int id) => Resources.GetDrawable(id);
-		public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Get(name);
+		internal ISharedPreferences GetSharedPreferences(string name) => SharedPreferences.Get(name);
 	}
-
-	public enum FileCreationMode { Private = 0 }
 
 	public class ContextWrapper : Context
 	{
 		public ContextWrapper() { }
-		public ContextWrapper(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 	}
 
 	public class Intent : Java.Lang.Object, IParcelable
 	{
+		internal const string ActionChooser = "android.intent.action.CHOOSER", ExtraIntent = "android.intent.extra.INTENT", ExtraTitle = "android.intent.extra.TITLE";
 		public const string ActionView = "android.intent.action.VIEW", ActionSend = "android.intent.action.SEND", ActionSendto = "android.intent.action.SENDTO",
-			ActionPick = "android.intent.action.PICK", ActionGetContent = "android.intent.action.GET_CONTENT", ActionChooser = "android.intent.action.CHOOSER",
-			ExtraStream = "android.intent.extra.STREAM", ExtraText = "android.intent.extra.TEXT", ExtraIntent = "android.intent.extra.INTENT",
-			ExtraTitle = "android.intent.extra.TITLE", ExtraInitialIntents = "android.intent.extra.INITIAL_INTENTS", CategoryDefault = "android.intent.category.DEFAULT";
+			ActionPick = "android.intent.action.PICK", ActionGetContent = "android.intent.action.GET_CONTENT",
+			ExtraStream = "android.intent.extra.STREAM", ExtraText = "android.intent.extra.TEXT", ExtraInitialIntents = "android.intent.extra.INITIAL_INTENTS", CategoryDefault = "android.intent.category.DEFAULT";
 		Bundle extras;
 		List<string> categories;
 		public Intent() { }
 		public Intent(string action) { Action = action; }
 		public Intent(string action, Uri uri) { Action = action; Data = uri; }
 		public Intent(Context packageContext, Type type) { ComponentType = type; }
-		public Intent(Intent o)
-		{
-			Action = o.Action; Data = o.Data; Type = o.Type; Flags = o.Flags; Package = o.Package; ComponentType = o.ComponentType;
-			if (o.extras != null) extras = new Bundle(o.extras);
-			if (o.categories != null) categories = new List<string>(o.categories);
-		}
 		// The activity (or service) class the intent names; null for an implicit intent.
-		public Type ComponentType { get; set; }
+		internal Type ComponentType { get; set; }
 		public string Action { get; set; }
 		public Uri Data { get; set; }
 		public string DataString => Data?.ToString();
 		public string Type { get; set; }
-		public ActivityFlags Flags { get; set; }
-		public string Package { get; set; }
+		internal ActivityFlags Flags { get; set; }
+		internal string Package { get; set; }
 		public ICollection<string> Categories => categories;
 		public Bundle Extras => extras == null ? null : new Bundle(extras);
 		Bundle E => extras ??= new Bundle();
@@ -117,11 +105,8 @@ namespace Android.Content
 		public Intent PutExtra(string name, string value) { E.PutString(name, value); return this; }
 		public Intent PutExtra(string name, bool value) { E.PutBoolean(name, value); return this; }
 		public Intent PutExtra(string name, int value) { E.PutInt(name, value); return this; }
-		public Intent PutExtra(string name, long value) { E.PutLong(name, value); return this; }
-		public Intent PutExtra(string name, double value) { E.PutDouble(name, value); return this; }
 		public Intent PutExtra(string name, IParcelable value) { E.PutParcelable(name, value); return this; }
 		public Intent PutExtra(string name, IParcelable[] value) { E.PutParcelableArray(name, value); return this; }
-		public Intent PutExtra(string name, string[] value) { E.PutStringArray(name, value); return this; }
 		public Intent PutExtras(Bundle extras) { E.PutAll(extras); return this; }
 		public Intent PutExtras(Intent src) { if (src.extras != null) E.PutAll(src.extras); return this; }
 		public Intent PutStringArrayListExtra(string name, IList<string> value) { E.PutStringArrayList(name, value); return this; }
@@ -130,25 +115,22 @@ namespace Android.Content
 		public string GetStringExtra(string name) => extras?.GetString(name);
 		public bool GetBooleanExtra(string name, bool defaultValue) => extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
 		public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.GetInt(name, defaultValue);
-		public long GetLongExtra(string name, long defaultValue) => extras == null ? defaultValue : extras.GetLong(name, defaultValue);
-		public double GetDoubleExtra(string name, double defaultValue) => extras == null ? defaultValue : extras.GetDouble(name, defaultValue);
 		public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetParcelable(name);
 		public IList<string> GetStringArrayListExtra(string name) => extras?.GetStringArrayList(name);
 		public IList<Integer> GetIntegerArrayListExtra(string name) => extras?.GetIntegerArrayList(name);
-		public string[] GetStringArrayExtra(string name) => extras?.GetStringArray(name);
 		public int DescribeContents() => 0;
 		public void WriteToParcel(Parcel dest, ParcelableWriteFlags flags) { }
 		public override string ToString() => "Intent { " + (Action != null ? "act=" + Action + " " : "") + (Data != null ? "dat=" + Data + " " : "") + (ComponentType != null ? "cmp=" + ComponentType.Name + " " : "") + "}";
 	}
 
 	[Flags]
-	public enum ActivityFlags { NoHistory = 0x40000000, ClearTop = 0x4000000, NewTask = 0x10000000, IncludeStoppedPackages = 0x20, ClearTask = 0x8000, SingleTop = 0x20000000 }
+	public enum ActivityFlags { NoHistory = 0x40000000, ClearTop = 0x4000000, NewTask = 0x10000000, IncludeStoppedPackages = 0x20 }
 
 	public class IntentFilter : Java.Lang.Object
 	{
 		readonly List<string> actions = new List<string>();
 		public IntentFilter(string action) { actions.Add(action); }
-		public bool HasAction(string action) => actions.Contains(action);
+		internal bool HasAction(string action) => actions.Contains(action);
 	}
 
 	public class IntentSender : Java.Lang.Object
@@ -159,7 +141,6 @@ namespace Android.Content
 	public class ActivityNotFoundException : Util.AndroidRuntimeException
 	{
 		public ActivityNotFoundException() { }
-		public ActivityNotFoundException(string message) : base(message) { }
 	}
 
 	public abstract class BroadcastReceiver : Java.Lang.Object
@@ -173,19 +154,18 @@ namespace Android.Content
 		public Database.ICursor Query(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder) => Database.Cursor.For(uri, projection);
 		// content:// and file:// URIs both name files of the device here (Uri.Path).
 		public Stream OpenInputStream(Uri uri) => File.OpenRead(uri.Path);
-		public Stream OpenOutputStream(Uri uri) => File.Create(uri.Path);
-		public string GetType(Uri uri) => Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(uri.Path ?? "").TrimStart('.').ToLowerInvariant());
+		internal string GetType(Uri uri) => Webkit.MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(uri.Path ?? "").TrimStart('.').ToLowerInvariant());
 	}
 
 	public enum DialogButtonType { Positive = -1, Negative = -2, Neutral = -3 }
 
 	public class DialogClickEventArgs : EventArgs
 	{
-		public DialogClickEventArgs(int which) { Which = which; }
+		internal DialogClickEventArgs(int which) { Which = which; }
 		public int Which { get; }
 	}
 
-	public interface IDialogInterface : IJavaObject { void Cancel(); void Dismiss(); }
+	public interface IDialogInterface : IJavaObject { }
 	public interface IDialogInterfaceOnClickListener : IJavaObject { void OnClick(IDialogInterface dialog, int which); }
 	public interface IDialogInterfaceOnCancelListener : IJavaObject { void OnCancel(IDialogInterface dialog); }
 	public interface IDialogInterfaceOnDismissListener : IJavaObject { void OnDismiss(IDialogInterface dialog); }
@@ -197,11 +177,8 @@ namespace Android.Content
 		bool GetBoolean(string key, bool defValue);
 		string GetString(string key, string defValue);
 		int GetInt(string key, int defValue);
-		long GetLong(string key, long defValue);
 		float GetFloat(string key, float defValue);
 		bool Contains(string key);
-		IDictionary<string, object> All { get; }
-		void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
 		void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
 	}
 	public interface ISharedPreferencesEditor : IJavaObject
@@ -209,9 +186,7 @@ namespace Android.Content
 		ISharedPreferencesEditor PutString(string key, string value);
 		ISharedPreferencesEditor PutBoolean(string key, bool value);
 		ISharedPreferencesEditor PutInt(string key, int value);
-		ISharedPreferencesEditor PutLong(string key, long value);
 		ISharedPreferencesEditor PutFloat(string key, float value);
-		ISharedPreferencesEditor Remove(string key);
 		ISharedPreferencesEditor Clear();
 		bool Commit();
 		void Apply();
@@ -227,7 +202,6 @@ namespace Android.Content
 		static readonly Dictionary<string, SharedPreferences> all = new Dictionary<string, SharedPreferences>();
 		readonly string path;
 		readonly Dictionary<string, object> values;
-		readonly List<ISharedPreferencesOnSharedPreferenceChangeListener> listeners = new List<ISharedPreferencesOnSharedPreferenceChangeListener>();
 		SharedPreferences(string path)
 		{
 			this.path = path;
@@ -252,12 +226,9 @@ namespace Android.Content
 		public bool GetBoolean(string key, bool defValue) => Read(key, defValue, v => (bool)v);
 		public string GetString(string key, string defValue) => Read(key, defValue, v => v.ToString());
 		public int GetInt(string key, int defValue) => Read(key, defValue, Convert.ToInt32);
-		public long GetLong(string key, long defValue) => Read(key, defValue, Convert.ToInt64);
 		public float GetFloat(string key, float defValue) => Read(key, defValue, Convert.ToSingle);
 		public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
-		public IDictionary<string, object> All { get { lock (values) return new Dictionary<string, object>(values); } }
-		public void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) => listeners.Add(listener);
-		public void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) => listeners.Remove(listener);
+		public void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) { }
 		public ISharedPreferencesEditor Edit() => new Editor(this);
 
 		sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
@@ -270,9 +241,7 @@ namespace Android.Content
 			public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
 			public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
 			public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, (long)value);
-			public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
 			public ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, (double)value);
-			public ISharedPreferencesEditor Remove(string key) => Put(key, null);
 			public ISharedPreferencesEditor Clear() { clear = true; return this; }
 			public void Apply() => Commit();
 			public bool Commit()
@@ -284,8 +253,9 @@ namespace Android.Content
 					foreach (var c in changes) if (c.Value == null) prefs.values.Remove(c.Key); else prefs.values[c.Key] = c.Value;
 					json = System.Text.Json.JsonSerializer.Serialize(prefs.values);
 				}
+				changes.Clear();
+				clear = false;
 				File.WriteAllText(prefs.path, json);
-				foreach (var l in prefs.listeners.ToList()) foreach (var k in changes.Keys) l.OnSharedPreferenceChanged(prefs, k);
 				return true;
 			}
 		}

@@ -9,9 +9,7 @@ namespace Android.Database
 	public interface ICursor : IJavaObject
 	{
 		bool IsClosed { get; }
-		int Count { get; }
 		bool MoveToFirst();
-		bool MoveToNext();
 		int GetColumnIndex(string columnName);
 		int GetColumnIndexOrThrow(string columnName);
 		string GetString(int columnIndex);
@@ -34,9 +32,7 @@ namespace Android.Database
 			return new Cursor(new[] { "_id", "_data" }, rows);
 		}
 		public bool IsClosed { get; private set; }
-		public int Count => rows.Count;
 		public bool MoveToFirst() { position = 0; return rows.Count > 0; }
-		public bool MoveToNext() { position++; return position < rows.Count; }
 		public int GetColumnIndex(string columnName) => Array.IndexOf(columns, columnName);
 		public int GetColumnIndexOrThrow(string columnName) { var i = GetColumnIndex(columnName); return i >= 0 ? i : throw new Java.Lang.IllegalArgumentException("column '" + columnName + "' does not exist"); }
 		public string GetString(int columnIndex) => rows[position][columnIndex];

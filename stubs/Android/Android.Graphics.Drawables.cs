@@ -8,7 +8,7 @@ namespace Android.Graphics.Drawables
 		public Rect Bounds { get; set; } = new Rect();
 		public virtual int IntrinsicWidth => -1;
 		public virtual int IntrinsicHeight => -1;
-		public Color? ColorFilter { get; private set; }
+		internal Color? ColorFilter { get; private set; }
 		public void SetBounds(int left, int top, int right, int bottom) => Bounds = new Rect(left, top, right, bottom);
 		public void SetColorFilter(Color color, PorterDuff.Mode mode) { ColorFilter = color; }
 		public void ClearColorFilter() { ColorFilter = null; }
@@ -18,7 +18,7 @@ namespace Android.Graphics.Drawables
 	public class ColorDrawable : Drawable
 	{
 		public ColorDrawable(Color color) { Color = color; }
-		public Color Color { get; set; }
+		internal Color Color { get; set; }
 	}
 
 	public class BitmapDrawable : Drawable
@@ -32,13 +32,13 @@ namespace Android.Graphics.Drawables
 	public class GradientDrawable : Drawable
 	{
 		public GradientDrawable(Orientation orientation, int[] colors) { Colors = colors; }
-		public int[] Colors { get; }
-		public enum Orientation { TopBottom = 0, TrBl = 1, RightLeft = 2, BrTl = 3, BottomTop = 4, BlTr = 5, LeftRight = 6, TlBr = 7 }
+		internal int[] Colors { get; }
+		public enum Orientation { TopBottom = 0 }
 	}
 
 	public class StateListDrawable : Drawable
 	{
-		public readonly List<(int[] states, Drawable drawable)> States = new List<(int[], Drawable)>();
+		internal readonly List<(int[] states, Drawable drawable)> States = new List<(int[], Drawable)>();
 		public void AddState(int[] stateSet, Drawable drawable) => States.Add((stateSet, drawable));
 	}
 }

@@ -6,20 +6,27 @@ using System.IO.Compression;
 
 namespace Android.Graphics
 {
+	public struct AndroidBitmapInfo
+	{
+		public uint Width;
+		public uint Height;
+	}
+	public static class AndroidBitmap
+	{
+		public static AndroidBitmapInfo GetBitmapInfo(this Bitmap bitmap) => new AndroidBitmapInfo { Width = (uint)bitmap.Width, Height = (uint)bitmap.Height };
+	}
+
 	public struct Color
 	{
 		readonly uint argb;
 		public Color(int argb) { this.argb = (uint)argb; }
 		public Color(int r, int g, int b) : this(r, g, b, 255) { }
-		public Color(int r, int g, int b, int a) { argb = (uint)(((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF)); }
-		public byte A => (byte)(argb >> 24);
-		public byte R => (byte)(argb >> 16);
-		public byte G => (byte)(argb >> 8);
-		public byte B => (byte)argb;
-		public int ToArgb() => (int)argb;
+		internal Color(int r, int g, int b, int a) { argb = (uint)(((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF)); }
+		internal byte A => (byte)(argb >> 24);
+		internal byte R => (byte)(argb >> 16);
+		internal byte G => (byte)(argb >> 8);
+		internal byte B => (byte)argb;
 		public static implicit operator int(Color c) => (int)c.argb;
-		public static bool operator ==(Color a, Color b) => a.argb == b.argb;
-		public static bool operator !=(Color a, Color b) => a.argb != b.argb;
 		public override bool Equals(object o) => o is Color c && c.argb == argb;
 		public override int GetHashCode() => (int)argb;
 		public override string ToString() => "#" + argb.ToString("X8");
@@ -64,7 +71,7 @@ namespace Android.Graphics
 		Bitmap(int width, int height, byte[] encoded) { Width = width; Height = height; this.encoded = encoded; }
 		public int Width { get; }
 		public int Height { get; }
-		public bool IsRecycled { get; private set; }
+		internal bool IsRecycled { get; private set; }
 		public void Recycle() { IsRecycled = true; }
 		public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height, null);
 		public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height) => new Bitmap(width, height, source.encoded);
@@ -156,7 +163,7 @@ namespace Android.Graphics
 		public sealed class CompressFormat : Java.Lang.Object
 		{
 			public static CompressFormat Jpeg { get; } = new CompressFormat();
-			public static CompressFormat Png { get; } = new CompressFormat();
+			internal static CompressFormat Png { get; } = new CompressFormat();
 		}
 	}
 
@@ -218,8 +225,8 @@ namespace Android.Graphics
 		public bool AntiAlias { get; set; }
 		public bool FilterBitmap { get; set; }
 		public bool Dither { get; set; }
-		public Style CurrentStyle { get; private set; }
-		public Typeface Typeface { get; private set; }
+		internal Style CurrentStyle { get; private set; }
+		internal Typeface Typeface { get; private set; }
 		public void SetStyle(Style style) { CurrentStyle = style; }
 		public PathEffect SetPathEffect(PathEffect effect) => effect;
 		public Xfermode SetXfermode(Xfermode xfermode) => xfermode;
@@ -248,19 +255,18 @@ namespace Android.Graphics
 		public int Top { get; set; }
 		public int Right { get; set; }
 		public int Bottom { get; set; }
-		public void Set(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+		internal void Set(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
 		public int Width() => Right - Left;
-		public int Height() => Bottom - Top;
 		public bool Contains(int x, int y) => Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
 	}
 
 	public class Typeface : Java.Lang.Object
 	{
 		Typeface(TypefaceStyle style) { Style = style; }
-		public TypefaceStyle Style { get; }
-		public static Typeface Default { get; } = new Typeface(TypefaceStyle.Normal);
+		internal TypefaceStyle Style { get; }
+		internal static Typeface Default { get; } = new Typeface(TypefaceStyle.Normal);
 		public static Typeface DefaultBold { get; } = new Typeface(TypefaceStyle.Bold);
 	}
 	public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
-	public enum Format { Unknown = 0, Rgba8888 = 1, Rgb565 = 4, Opaque = -1 }
+	public enum Format { Unknown = 0 }
 }

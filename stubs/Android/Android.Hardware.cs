@@ -8,7 +8,7 @@ using Android.Views;
 namespace Android.Hardware
 {
 	public enum CameraFacing { Back = 0, Front = 1 }
-	public enum SensorDelay { Fastest = 0, Game = 1, Ui = 2, Normal = 3 }
+	public enum SensorDelay { Normal = 3 }
 
 	public class Camera : Java.Lang.Object
 	{
@@ -17,8 +17,8 @@ namespace Android.Hardware
 		public static int NumberOfCameras => 1;
 		public static Camera Open(int cameraId) => new Camera();
 		public static void GetCameraInfo(int cameraId, CameraInfo cameraInfo) { cameraInfo.Facing = CameraFacing.Back; cameraInfo.Orientation = 90; }
-		public bool Previewing { get; private set; }
-		public int DisplayOrientation { get; private set; }
+		internal bool Previewing { get; private set; }
+		internal int DisplayOrientation { get; private set; }
 		public Parameters GetParameters() => parameters;
 		public void SetParameters(Parameters @params) { parameters = @params; }
 		public void SetPreviewDisplay(ISurfaceHolder holder) { }
@@ -58,8 +58,8 @@ namespace Android.Hardware
 			public IList<Size> SupportedPictureSizes => sizes;
 			public string FlashMode { get; set; } = FlashModeOff;
 			public string FocusMode { get; set; } = FocusModeAuto;
-			public Size PreviewSize { get; private set; } = sizes[0];
-			public Size PictureSize { get; private set; } = sizes[0];
+			internal Size PreviewSize { get; private set; } = sizes[0];
+			internal Size PictureSize { get; private set; } = sizes[0];
 			public void SetPreviewSize(int width, int height) { PreviewSize = new Size(width, height); }
 			public void SetPictureSize(int width, int height) { PictureSize = new Size(width, height); }
 		}

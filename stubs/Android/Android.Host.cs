@@ -4,9 +4,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Torrolix.Device")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Torrolix.Tests")]
+
 namespace Android.Host
 {
-	public sealed class ActivityStart
+	sealed class ActivityStart
 	{
 		public ActivityStart(Java.Lang.Object source, Content.Intent intent, int requestCode) { Source = source; Intent = intent; RequestCode = requestCode; }
 		public Java.Lang.Object Source { get; }
@@ -14,7 +17,7 @@ namespace Android.Host
 		public int RequestCode { get; }
 	}
 
-	public static class Device
+	static class Device
 	{
 		public static string Folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".torrolix-device");
 		public static string PackageName = "com.torrolix.mobile.droid";
@@ -24,12 +27,16 @@ namespace Android.Host
 		public static Thread UiThread;
 		public static bool IsUiThread => UiThread == null || Thread.CurrentThread == UiThread;
 		public static bool Connected = true;
+		// Where the device is; null until the host sets a position.
+		public static Locations.Location Location;
 		// Activities asked for (StartActivity/StartActivityForResult), in order; the host takes them from here.
 		public static readonly List<ActivityStart> Started = new List<ActivityStart>();
 		// Raw resource values by id (string, color "#AARRGGBB", integer), filled from the app's values XML.
 		public static readonly Dictionary<int, string> ResourceValues = new Dictionary<int, string>();
 		// Set by a camera waiting for a picture; the host calls it with the photo's bytes.
 		public static Action<byte[]> PendingPhoto;
+		// Set by a barcode scanner waiting for a code; the host calls it with the code (null: cancelled).
+		public static Action<string> PendingScan;
 		public static readonly List<string> Toasts = new List<string>();
 		// Shown dialogs and popups, topmost last.
 		public static readonly List<Java.Lang.Object> Windows = new List<Java.Lang.Object>();

@@ -3,8 +3,7 @@ namespace Android.Locations
 {
 	public class Location : Java.Lang.Object
 	{
-		public Location(string provider) { Provider = provider; }
-		public string Provider { get; }
+		internal Location() { }
 		public double Latitude { get; set; }
 		public double Longitude { get; set; }
 	}

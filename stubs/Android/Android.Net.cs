@@ -6,8 +6,10 @@ using Android.Host;
 
 namespace Android.Net
 {
-	public abstract class Uri : Java.Lang.Object
+	public abstract class Uri : Java.Lang.Object, OS.IParcelable
 	{
+		public int DescribeContents() => 0;
+		public void WriteToParcel(OS.Parcel dest, OS.ParcelableWriteFlags flags) => dest.WriteString(ToString());
 		public abstract string Scheme { get; }
 		public abstract string Path { get; }
 		public string LastPathSegment => Path?.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();

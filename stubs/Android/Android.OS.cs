@@ -13,13 +13,11 @@ namespace Android.OS
 	{
 		readonly Dictionary<string, object> map = new Dictionary<string, object>();
 		public Bundle() { }
-		public Bundle(Bundle b) { PutAll(b); }
-		public void PutAll(Bundle b) { foreach (var kv in b.map) map[kv.Key] = kv.Value; }
-		public bool ContainsKey(string key) => map.ContainsKey(key);
-		public ICollection<string> KeySet() => map.Keys.ToList();
-		public void Remove(string key) => map.Remove(key);
+		internal Bundle(Bundle b) { PutAll(b); }
+		internal void PutAll(Bundle b) { foreach (var kv in b.map) map[kv.Key] = kv.Value; }
+		internal bool ContainsKey(string key) => map.ContainsKey(key);
 		T Get<T>(string key, T def) => map.TryGetValue(key, out var v) && v is T t ? t : def;
-		public Java.Lang.Object Get(string key) => map.TryGetValue(key, out var v) ? v switch { null => null, Java.Lang.Object o => o, string s => s, int i => i, long l => l, bool b => b, double d => d, _ => new Java.Lang.Object.Boxed(v) } : null;
+		public Java.Lang.Object Get(string key) => map.TryGetValue(key, out var v) ? v switch { null => null, Java.Lang.Object o => o, string s => s, int i => i, _ => new Java.Lang.Object.Boxed(v) } : null;
 		public void PutString(string key, string value) => map[key] = value;
 		public string GetString(string key) => Get<string>(key, null);
 		public string GetString(string key, string defaultValue) => Get<string>(key, null) ?? defaultValue;
@@ -30,10 +28,6 @@ namespace Android.OS
 		public void PutInt(string key, int value) => map[key] = value;
 		public int GetInt(string key) => Get(key, 0);
 		public int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-		public void PutLong(string key, long value) => map[key] = value;
-		public long GetLong(string key, long defaultValue) => Get(key, defaultValue);
-		public void PutDouble(string key, double value) => map[key] = value;
-		public double GetDouble(string key, double defaultValue) => Get(key, defaultValue);
 		public void PutStringArray(string key, string[] value) => map[key] = value;
 		public string[] GetStringArray(string key) => Get<string[]>(key, null);
 		public void PutStringArrayList(string key, IList<string> value) => map[key] = value?.ToList();
@@ -42,9 +36,9 @@ namespace Android.OS
 		public IList<Integer> GetIntegerArrayList(string key) => Get<List<Integer>>(key, null);
 		public void PutBundle(string key, Bundle value) => map[key] = value;
 		public Bundle GetBundle(string key) => Get<Bundle>(key, null);
-		public void PutParcelable(string key, IParcelable value) => map[key] = value;
-		public Java.Lang.Object GetParcelable(string key) => Get<Java.Lang.Object>(key, null);
-		public void PutParcelableArray(string key, IParcelable[] value) => map[key] = value;
+		internal void PutParcelable(string key, IParcelable value) => map[key] = value;
+		internal Java.Lang.Object GetParcelable(string key) => Get<Java.Lang.Object>(key, null);
+		internal void PutParcelableArray(string key, IParcelable[] value) => map[key] = value;
 	}
 
 	public interface IParcelable : IJavaObject
@@ -58,18 +52,16 @@ namespace Android.OS
 		Java.Lang.Object[] NewArray(int size);
 	}
 	[Flags]
-	public enum ParcelableWriteFlags { None = 0, ReturnValue = 1 }
+	public enum ParcelableWriteFlags { None = 0 }
 
 	public sealed class Parcel : Java.Lang.Object
 	{
 		readonly List<object> values = new List<object>();
 		int position;
-		public static Parcel Obtain() => new Parcel();
 		public void WriteString(string val) => values.Add(val);
 		public void WriteInt(int val) => values.Add(val);
 		public string ReadString() => (string)values[position++];
 		public int ReadInt() => (int)values[position++];
-		public void SetDataPosition(int pos) { position = pos; }
 	}
 
 	public interface IBinder : IJavaObject { }
@@ -86,14 +78,11 @@ namespace Android.OS
 		public Handler() { }
 		public Handler(Looper looper) { }
 		public bool Post(IRunnable r) { Device.Post(r.Run); return true; }
-		public bool Post(Action action) { Device.Post(action); return true; }
-		public bool PostDelayed(Action action, long delayMillis) { Device.Post(action, delayMillis); return true; }
 	}
 
 	public class Build : Java.Lang.Object
 	{
 		public static string Model { get; } = "Torrolix Device";
-		public static string Manufacturer { get; } = "Torrolix";
 		public class VERSION : Java.Lang.Object
 		{
 			public static BuildVersionCodes SdkInt => (BuildVersionCodes)Device.SdkInt;
@@ -101,12 +90,11 @@ namespace Android.OS
 		}
 	}
 
-	public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29 }
+	public enum BuildVersionCodes { Lollipop = 21, P = 28 }
 
 	public class Environment : Java.Lang.Object
 	{
 		public static string DirectoryDownloads { get; } = "Download";
-		public static string DirectoryPictures { get; } = "Pictures";
 		public static Java.IO.File GetExternalStoragePublicDirectory(string type) => new Java.IO.File(Device.Dir(Path.Combine("sdcard", type)));
 	}
 
@@ -120,7 +108,6 @@ namespace Android.OS
 	public class OperationCanceledException : Util.AndroidRuntimeException
 	{
 		public OperationCanceledException() { }
-		public OperationCanceledException(string message) : base(message) { }
 	}
 
 	public sealed class StrictMode : Java.Lang.Object

@@ -6,20 +6,20 @@ using System.Collections.Generic;
 namespace Android.Runtime
 {
 	public interface IJavaObject : IDisposable { IntPtr Handle { get; } }
-	public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+	public enum JniHandleOwnership { DoNotTransfer = 0 }
 	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.Property | AttributeTargets.Field)]
 	public sealed class GeneratedEnumAttribute : Attribute { }
 	public class RaiseThrowableEventArgs : EventArgs
 	{
-		public RaiseThrowableEventArgs(Exception exception) { Exception = exception; }
+		internal RaiseThrowableEventArgs(Exception exception) { Exception = exception; }
 		public Exception Exception { get; }
-		public bool Handled { get; set; }
+		internal bool Handled { get; set; }
 	}
 	public static class AndroidEnvironment
 	{
 		public static event EventHandler<RaiseThrowableEventArgs> UnhandledExceptionRaiser;
 		// Raised by the device when an exception escapes app code on the UI thread; true when a handler took it.
-		public static bool RaiseThrowable(Exception e)
+		internal static bool RaiseThrowable(Exception e)
 		{
 			var args = new RaiseThrowableEventArgs(e);
 			UnhandledExceptionRaiser?.Invoke(null, args);

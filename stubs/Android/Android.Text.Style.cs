@@ -10,14 +10,10 @@ namespace Android.Text.Style
 {
 	public abstract class CharacterStyle : Java.Lang.Object
 	{
-		protected CharacterStyle() { }
-		protected CharacterStyle(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public abstract void UpdateDrawState(TextPaint tp);
 	}
 	public abstract class MetricAffectingSpan : CharacterStyle
 	{
-		protected MetricAffectingSpan() { }
-		protected MetricAffectingSpan(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public abstract void UpdateMeasureState(TextPaint p);
 	}
 	public abstract class ClickableSpan : CharacterStyle
@@ -28,13 +24,13 @@ namespace Android.Text.Style
 	public class ImageSpan : CharacterStyle
 	{
 		public ImageSpan(Context context, int resourceId) { ResourceId = resourceId; }
-		public int ResourceId { get; }
+		internal int ResourceId { get; }
 		public override void UpdateDrawState(TextPaint tp) { }
 	}
 	public class StyleSpan : MetricAffectingSpan
 	{
 		public StyleSpan(TypefaceStyle style) { Style = style; }
-		public TypefaceStyle Style { get; }
+		internal TypefaceStyle Style { get; }
 		public override void UpdateDrawState(TextPaint tp) { }
 		public override void UpdateMeasureState(TextPaint p) { }
 	}
@@ -42,8 +38,8 @@ namespace Android.Text.Style
 	{
 		public TypefaceSpan(string family) { Family = family; }
 		public TypefaceSpan(Parcel src) { Family = src.ReadString(); }
-		protected TypefaceSpan(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-		public string Family { get; }
+		protected TypefaceSpan(IntPtr javaReference, JniHandleOwnership transfer) { }
+		internal string Family { get; }
 		public override void UpdateDrawState(TextPaint ds) { }
 		public override void UpdateMeasureState(TextPaint paint) { }
 	}

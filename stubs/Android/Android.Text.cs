@@ -15,11 +15,7 @@ namespace Android.Text
 
 	public interface ISpanned : ICharSequence { }
 	public interface ISpannable : ISpanned { void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags); }
-	public interface IEditable : ICharSequence, ISpannable
-	{
-		IEditable Append(string text);
-		void Clear();
-	}
+	public interface IEditable : ICharSequence, ISpannable { }
 
 	public interface ITextWatcher : IJavaObject
 	{
@@ -30,27 +26,22 @@ namespace Android.Text
 
 	public class AfterTextChangedEventArgs : EventArgs
 	{
-		public AfterTextChangedEventArgs(IEditable editable) { Editable = editable; }
+		internal AfterTextChangedEventArgs(IEditable editable) { Editable = editable; }
 		public IEditable Editable { get; }
 	}
 	public class TextChangedEventArgs : EventArgs
 	{
-		public TextChangedEventArgs(ICharSequence text, int start, int beforeCount, int afterCount) { Text = text; Start = start; BeforeCount = beforeCount; AfterCount = afterCount; }
+		internal TextChangedEventArgs(ICharSequence text) { Text = text; }
 		public ICharSequence Text { get; }
-		public int Start { get; }
-		public int BeforeCount { get; }
-		public int AfterCount { get; }
 	}
 
 	// Text with spans; the spans are kept and change nothing of the text.
-	public abstract class SpannedText : Java.Lang.Object, ISpannable
+	public class SpannableString : Java.Lang.Object, ISpannable
 	{
-		protected string text;
-		public readonly List<(Java.Lang.Object what, int start, int end)> Spans = new List<(Java.Lang.Object, int, int)>();
-		protected SpannedText(string text) { this.text = text ?? ""; }
-		public char CharAt(int index) => text[index];
+		private protected string text;
+		internal readonly List<(Java.Lang.Object what, int start, int end)> Spans = new List<(Java.Lang.Object, int, int)>();
+		public SpannableString(string source) { text = source ?? ""; }
 		public int Length() => text.Length;
-		public ICharSequence SubSequenceFormatted(int start, int end) => new Java.Lang.String(text.Substring(start, end - start));
 		public override string ToString() => text;
 		public IEnumerator<char> GetEnumerator() => text.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => text.GetEnumerator();
@@ -61,16 +52,11 @@ namespace Android.Text
 		}
 	}
 
-	public class SpannableString : SpannedText
-	{
-		public SpannableString(string source) : base(source) { }
-	}
-
-	public class SpannableStringBuilder : SpannedText, IEditable
+	// Built up by Append (here a SpannableString that grows).
+	public class SpannableStringBuilder : SpannableString, IEditable
 	{
 		public SpannableStringBuilder() : base("") { }
-		public IEditable Append(string text) { this.text += text; return this; }
-		public void Clear() { text = ""; Spans.Clear(); }
+		public SpannableStringBuilder Append(string text) { this.text += text; return this; }
 		public void SetSpan(Java.Lang.Object what, int start, int end, int flags) => SetSpan(what, start, end, (SpanTypes)flags);
 	}
 

@@ -12,11 +12,11 @@ namespace Android.Util
 	public class DisplayMetrics : Java.Lang.Object
 	{
 		public float Density { get; set; } = 1f;
-		public int WidthPixels { get; set; } = 1080;
-		public int HeightPixels { get; set; } = 1920;
+		internal int WidthPixels { get; set; } = 1080;
+		internal int HeightPixels { get; set; } = 1920;
 	}
 	public interface IAttributeSet : IJavaObject { }
-	public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+	public enum ComplexUnitType { Sp = 2 }
 	public class AndroidException : Java.Lang.Exception
 	{
 		public AndroidException() { }

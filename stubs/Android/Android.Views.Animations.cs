@@ -5,7 +5,7 @@ namespace Android.Views.Animations
 {
 	public abstract class Animation : Java.Lang.Object
 	{
-		public bool Cancelled { get; private set; }
+		internal bool Cancelled { get; private set; }
 		public void Cancel() { Cancelled = true; }
 	}
 

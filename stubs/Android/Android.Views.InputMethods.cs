@@ -7,14 +7,14 @@ namespace Android.Views.InputMethods
 {
 	public class EditorInfo : Java.Lang.Object { }
 	public interface IInputConnection : IJavaObject { }
-	public enum ImeAction { None = 1, Go = 2, Search = 3, Send = 4, Next = 5, Done = 6 }
-	[Flags] public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1 }
-	[Flags] public enum ShowFlags { Implicit = 1, Forced = 2 }
-	[Flags] public enum ShowSoftInputFlags { None = 0, Implicit = 1, Forced = 2 }
+	public enum ImeAction { Search = 3 }
+	[Flags] public enum HideSoftInputFlags { None = 0 }
+	[Flags] public enum ShowFlags { Implicit = 1 }
+	[Flags] public enum ShowSoftInputFlags { Forced = 2 }
 
 	public sealed class InputMethodManager : Java.Lang.Object
 	{
-		public bool IsKeyboardShown { get; private set; }
+		internal bool IsKeyboardShown { get; private set; }
 		public bool ShowSoftInput(View view, ShowFlags flags) { IsKeyboardShown = true; return true; }
 		public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) { var was = IsKeyboardShown; IsKeyboardShown = false; return was; }
 		public void ToggleSoftInputFromWindow(IBinder windowToken, ShowSoftInputFlags showFlags, HideSoftInputFlags hideFlags) { IsKeyboardShown = !IsKeyboardShown; }

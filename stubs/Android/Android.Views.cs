@@ -15,35 +15,34 @@ using Android.Views.InputMethods;
 
 namespace Android.Views
 {
+	using Animation = Android.Views.Animations.Animation;
+
 	public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
 	[Flags]
-	public enum GravityFlags { NoGravity = 0, CenterHorizontal = 1, Left = 3, Right = 5, FillHorizontal = 7, CenterVertical = 16, Center = 17, Top = 48, Bottom = 80, Start = 8388611, End = 8388613 }
-	public enum FocusSearchDirection { Up = 33, Down = 130 }
+	public enum GravityFlags { CenterHorizontal = 1, Right = 5, CenterVertical = 16, Center = 17, Top = 48 }
+	public enum FocusSearchDirection { Down = 130 }
 	public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
-	public enum Keycode { Back = 4, Enter = 66 }
-	public enum ShowAsAction { Never = 0, IfRoom = 1, Always = 2 }
+	public enum Keycode { Back = 4 }
+	public enum ShowAsAction { Never = 0 }
 	[Flags]
-	public enum SoftInput { StateHidden = 2, AdjustResize = 16, AdjustPan = 32 }
+	public enum SoftInput { StateHidden = 2, AdjustResize = 16 }
 	public enum SurfaceOrientation { Rotation0 = 0, Rotation90 = 1, Rotation180 = 2, Rotation270 = 3 }
-	public enum SurfaceType { Normal = 0, PushBuffers = 3 }
+	public enum SurfaceType { PushBuffers = 3 }
 	public enum WindowFeatures { NoTitle = 1 }
 	[Flags]
 	public enum WindowManagerFlags { Fullscreen = 0x400 }
 
 	public interface IViewParent : IJavaObject { }
-	public interface IViewManager : IJavaObject { }
 
 	public class View : Java.Lang.Object
 	{
 		Context context;
 		IOnClickListener clickListener; EventHandler click;
 		IOnLongClickListener longClickListener; EventHandler<LongClickEventArgs> longClick;
-		IOnTouchListener touchListener; EventHandler<TouchEventArgs> touch;
+		IOnTouchListener touchListener;
 		IOnFocusChangeListener focusListener; EventHandler<FocusChangeEventArgs> focusChange;
 		public View(Context context) { this.context = context; }
 		public View(Context context, IAttributeSet attrs) : this(context) { }
-		public View(Context context, IAttributeSet attrs, int defStyleAttr) : this(context) { }
-		public View(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : this(context) { }
 		protected View(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
 		public Context Context => context;
@@ -55,7 +54,7 @@ namespace Android.Views
 		public bool FocusableInTouchMode { get; set; }
 		public bool Clickable { get; set; }
 		public bool LongClickable { get; set; }
-		public bool IsFocused { get; private set; }
+		internal bool IsFocused { get; private set; }
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 		public Drawable Background { get; set; }
 		public ColorStateList BackgroundTintList { get; set; }
@@ -65,13 +64,8 @@ namespace Android.Views
 		public int Left { get; internal set; }
 		public int Top { get; internal set; }
 		public int Right { get; internal set; }
-		public int Bottom { get; internal set; }
 		public float Elevation { get; set; }
 		public float TranslationZ { get; set; }
-		public int PaddingLeft { get; private set; }
-		public int PaddingTop { get; private set; }
-		public int PaddingRight { get; private set; }
-		public int PaddingBottom { get; private set; }
 		// Shown when it and all its parents are visible and it hangs in a window.
 		public bool IsShown
 		{
@@ -92,10 +86,9 @@ namespace Android.Views
 		public event EventHandler<FocusChangeEventArgs> FocusChange { add { focusChange += value; focusListener = null; } remove { focusChange -= value; } }
 		public event EventHandler Click { add { click += value; clickListener = null; } remove { click -= value; } }
 		public event EventHandler<LongClickEventArgs> LongClick { add { longClick += value; longClickListener = null; } remove { longClick -= value; } }
-		public event EventHandler<TouchEventArgs> Touch { add { touch += value; touchListener = null; } remove { touch -= value; } }
 		public void SetOnClickListener(IOnClickListener l) { clickListener = l; click = null; Clickable = true; }
 		public void SetOnLongClickListener(IOnLongClickListener l) { longClickListener = l; longClick = null; LongClickable = true; }
-		public void SetOnTouchListener(IOnTouchListener l) { touchListener = l; touch = null; }
+		public void SetOnTouchListener(IOnTouchListener l) => touchListener = l;
 
 		public virtual bool PerformClick()
 		{
@@ -103,7 +96,7 @@ namespace Android.Views
 			if (click != null) { click(this, EventArgs.Empty); return true; }
 			return false;
 		}
-		public bool PerformLongClick()
+		internal bool PerformLongClick()
 		{
 			if (longClickListener != null) return longClickListener.OnLongClick(this);
 			if (longClick != null) { var e = new LongClickEventArgs(true); longClick(this, e); return e.Handled; }
@@ -113,7 +106,6 @@ namespace Android.Views
 		public virtual bool DispatchTouchEvent(MotionEvent e)
 		{
 			if (Enabled && touchListener != null && touchListener.OnTouch(this, e)) return true;
-			if (Enabled && touch != null) { var a = new TouchEventArgs(true, e); touch(this, a); if (a.Handled) return true; }
 			return OnTouchEvent(e);
 		}
 		public virtual bool OnTouchEvent(MotionEvent e)
@@ -137,27 +129,24 @@ namespace Android.Views
 		{
 			IsFocused = f;
 			if (focusListener != null) focusListener.OnFocusChange(this, f);
-			else focusChange?.Invoke(this, new FocusChangeEventArgs(true, f));
+			else focusChange?.Invoke(this, new FocusChangeEventArgs(f));
 		}
 		internal View Root { get { var v = this; while (v.Parent is View p) v = p; return v; } }
 		internal virtual IEnumerable<View> Traverse() { yield return this; }
 
 		public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 		public View FindViewById(int id) => id == -1 ? null : Traverse().FirstOrDefault(v => v.Id == id);
-		public View FindViewWithTag(Java.Lang.Object tag) => Traverse().FirstOrDefault(v => Equals(v.Tag, tag));
 
 		public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
 		public void SetBackgroundDrawable(Drawable background) => Background = background;
 		public void SetBackgroundResource(int resid) => Background = resid == 0 ? null : context?.Resources.GetDrawable(resid) ?? Resources.System.GetDrawable(resid);
-		public void SetPadding(int left, int top, int right, int bottom) { PaddingLeft = left; PaddingTop = top; PaddingRight = right; PaddingBottom = bottom; }
+		public void SetPadding(int left, int top, int right, int bottom) { }
 		public bool GetGlobalVisibleRect(Rect r) { r.Set(Left, Top, Left + Width, Top + Height); return IsShown; }
 		public void RequestLayout() { }
 		public void Invalidate() { }
 		public void SetWillNotDraw(bool willNotDraw) { }
-		public Animation Animation { get; private set; }
+		internal Animation Animation { get; private set; }
 		public void StartAnimation(Animation animation) { Animation = animation; }
-		public void ClearAnimation() { Animation = null; }
-		public bool Post(Action action) { Device.Post(action); return true; }
 		public bool PostDelayed(Action action, long delayMillis) { Device.Post(action, delayMillis); return true; }
 
 		public interface IOnClickListener : IJavaObject { void OnClick(View v); }
@@ -166,39 +155,28 @@ namespace Android.Views
 		public interface IOnFocusChangeListener : IJavaObject { void OnFocusChange(View v, bool hasFocus); }
 		public class LongClickEventArgs : EventArgs
 		{
-			public LongClickEventArgs(bool handled) { Handled = handled; }
-			public bool Handled { get; set; }
-		}
-		public class TouchEventArgs : EventArgs
-		{
-			public TouchEventArgs(bool handled, MotionEvent e) { Handled = handled; Event = e; }
-			public bool Handled { get; set; }
-			public MotionEvent Event { get; }
+			internal LongClickEventArgs(bool handled) { Handled = handled; }
+			internal bool Handled { get; set; }
 		}
 		public class FocusChangeEventArgs : EventArgs
 		{
-			public FocusChangeEventArgs(bool handled, bool hasFocus) { Handled = handled; HasFocus = hasFocus; }
-			public bool Handled { get; set; }
+			internal FocusChangeEventArgs(bool hasFocus) { HasFocus = hasFocus; }
 			public bool HasFocus { get; }
 		}
 	}
 
-	public class ViewGroup : View, IViewParent, IViewManager
+	public class ViewGroup : View, IViewParent
 	{
 		readonly List<View> children = new List<View>();
 		public ViewGroup(Context context) : base(context) { }
 		public ViewGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		public ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
 		protected ViewGroup(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public int ChildCount => children.Count;
 		public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
-		public int IndexOfChild(View child) => children.IndexOf(child);
 		public void AddView(View child) => AddView(child, -1, child.LayoutParameters);
 		public void AddView(View child, int index) => AddView(child, index, child.LayoutParameters);
 		public void AddView(View child, LayoutParams @params) => AddView(child, -1, @params);
-		public void AddView(View child, int width, int height) => AddView(child, -1, new LayoutParams(width, height));
-		public virtual void AddView(View child, int index, LayoutParams @params)
+		internal void AddView(View child, int index, LayoutParams @params)
 		{
 			if (child.Parent != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent. You must call removeView() on the child's parent first.");
 			child.LayoutParameters = @params ?? child.LayoutParameters ?? new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
@@ -221,15 +199,14 @@ namespace Android.Views
 		{
 			public const int MatchParent = -1, FillParent = -1, WrapContent = -2;
 			public LayoutParams(int width, int height) { Width = width; Height = height; }
-			public LayoutParams(LayoutParams source) : this(source.Width, source.Height) { }
+			internal LayoutParams(LayoutParams source) : this(source.Width, source.Height) { }
 			public int Width { get; set; }
 			public int Height { get; set; }
 		}
 		public class MarginLayoutParams : LayoutParams
 		{
 			public MarginLayoutParams(int width, int height) : base(width, height) { }
-			public MarginLayoutParams(LayoutParams source) : base(source) { }
-			public MarginLayoutParams(MarginLayoutParams source) : base(source) { SetMargins(source.LeftMargin, source.TopMargin, source.RightMargin, source.BottomMargin); }
+			internal MarginLayoutParams(MarginLayoutParams source) : base(source) { SetMargins(source.LeftMargin, source.TopMargin, source.RightMargin, source.BottomMargin); }
 			public int LeftMargin { get; set; }
 			public int TopMargin { get; set; }
 			public int RightMargin { get; set; }
@@ -240,9 +217,10 @@ namespace Android.Views
 
 	public abstract class LayoutInflater : Java.Lang.Object
 	{
-		protected LayoutInflater(Context context) { Context = context; }
-		public Context Context { get; }
+		private protected LayoutInflater(Context context) { Context = context; }
+		internal Context Context { get; }
 		public static LayoutInflater From(Context context) => new DeviceLayoutInflater(context);
+		public static LayoutInflater FromContext(Context context) => From(context);
 		public View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
 		public View Inflate(int resource, ViewGroup root, bool attachToRoot)
 		{
@@ -253,8 +231,8 @@ namespace Android.Views
 		sealed class DeviceLayoutInflater : LayoutInflater { public DeviceLayoutInflater(Context context) : base(context) { } }
 	}
 
-	// Makes the view tree of a layout resource. Plain version: an empty FrameLayout carrying the layout's id as its tag-less root;
-	// the device's layout XML reader replaces this body.
+	// Makes the view tree of a layout resource and fills a menu from a menu resource. Plain version until the device reads the
+	// app's layout and menu XML: an empty FrameLayout, and no items.
 	static class Layouts
 	{
 		internal static View Create(Context context, int layoutId, ViewGroup parent) => new Widget.FrameLayout(context);
@@ -271,7 +249,6 @@ namespace Android.Views
 	public interface IMenu : IJavaObject
 	{
 		IMenuItem FindItem(int id);
-		IMenuItem Add(string title);
 		IMenuItem Add(int groupId, int itemId, int order, string title);
 		int Size();
 		IMenuItem GetItem(int index);
@@ -286,7 +263,6 @@ namespace Android.Views
 		IMenuItem SetVisible(bool visible);
 		IMenuItem SetEnabled(bool enabled);
 		IMenuItem SetIcon(int iconRes);
-		IMenuItem SetIcon(Drawable icon);
 		IMenuItem SetShowAsAction(ShowAsAction actionEnum);
 	}
 
@@ -295,12 +271,9 @@ namespace Android.Views
 	{
 		public readonly List<MenuItem> Items = new List<MenuItem>();
 		public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
-		public IMenuItem Add(string title) => Add(0, 0, 0, title);
 		public IMenuItem Add(int groupId, int itemId, int order, string title) { var i = new MenuItem(itemId, title); Items.Add(i); return i; }
 		public int Size() => Items.Count;
 		public IMenuItem GetItem(int index) => Items[index];
-		public void Clear() => Items.Clear();
-		public void RemoveItem(int id) => Items.RemoveAll(i => i.ItemId == id);
 	}
 
 	sealed class MenuItem : Java.Lang.Object, IMenuItem
@@ -310,16 +283,12 @@ namespace Android.Views
 		public string TitleText { get; private set; }
 		public bool IsEnabled { get; private set; } = true;
 		public bool IsVisible { get; private set; } = true;
-		public bool IsChecked { get; private set; }
-		public Drawable Icon { get; private set; }
 		public int IconRes { get; private set; }
 		public ShowAsAction ShowAsAction { get; private set; }
 		public IMenuItem SetTitle(string title) { TitleText = title; return this; }
 		public IMenuItem SetVisible(bool visible) { IsVisible = visible; return this; }
 		public IMenuItem SetEnabled(bool enabled) { IsEnabled = enabled; return this; }
-		public IMenuItem SetChecked(bool @checked) { IsChecked = @checked; return this; }
-		public IMenuItem SetIcon(int iconRes) { IconRes = iconRes; Icon = null; return this; }
-		public IMenuItem SetIcon(Drawable icon) { Icon = icon; IconRes = 0; return this; }
+		public IMenuItem SetIcon(int iconRes) { IconRes = iconRes; return this; }
 		public IMenuItem SetShowAsAction(ShowAsAction actionEnum) { ShowAsAction = actionEnum; return this; }
 		public override string ToString() => TitleText;
 	}
@@ -357,11 +326,9 @@ namespace Android.Views
 	public class InputEvent : Java.Lang.Object { }
 	public class KeyEvent : InputEvent
 	{
-		public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
-		public KeyEventActions Action { get; }
-		public Keycode KeyCode { get; }
+		internal KeyEvent(Keycode code) { KeyCode = code; }
+		internal Keycode KeyCode { get; }
 	}
-	public enum KeyEventActions { Down = 0, Up = 1 }
 
 	public sealed class MotionEvent : InputEvent
 	{
@@ -384,20 +351,14 @@ namespace Android.Views
 	public abstract class OrientationEventListener : Java.Lang.Object
 	{
 		protected OrientationEventListener(Context context, Hardware.SensorDelay rate) { }
-		public bool Enabled { get; private set; }
-		public void Enable() { Enabled = true; }
-		public void Disable() { Enabled = false; }
 		public abstract void OnOrientationChanged(int orientation);
 	}
 
 	public abstract class Window : Java.Lang.Object
 	{
 		public abstract View DecorView { get; }
-		public WindowManagerFlags Flags { get; private set; }
-		public SoftInput SoftInputMode { get; private set; }
+		internal WindowManagerFlags Flags { get; private set; }
 		public void AddFlags(WindowManagerFlags flags) { Flags |= flags; }
-		public void ClearFlags(WindowManagerFlags flags) { Flags &= ~flags; }
-		public void SetSoftInputMode(SoftInput mode) { SoftInputMode = mode; }
 	}
 	// A window around a view tree: an activity's or a dialog's.
 	sealed class DeviceWindow : Window
@@ -407,7 +368,7 @@ namespace Android.Views
 		public override View DecorView => decor;
 	}
 
-	public interface IWindowManager : IViewManager { Display DefaultDisplay { get; } }
+	public interface IWindowManager : IJavaObject { Display DefaultDisplay { get; } }
 	sealed class WindowManager : Java.Lang.Object, IWindowManager
 	{
 		public static readonly WindowManager Instance = new WindowManager();
@@ -437,7 +398,7 @@ namespace Android.Views
 	{
 		public SurfaceView(Context context) : base(context) { }
 		public SurfaceView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public SurfaceView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public SurfaceView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
 		public ISurfaceHolder Holder { get; } = new SurfaceHolder();
 		sealed class SurfaceHolder : Java.Lang.Object, ISurfaceHolder
 		{

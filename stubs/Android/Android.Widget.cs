@@ -19,17 +19,16 @@ namespace Android.Widget
 {
 	public enum ToastLength { Short = 0, Long = 1 }
 	public enum Orientation { Horizontal = 0, Vertical = 1 }
-	[Flags] public enum ShowDividers { None = 0, Beginning = 1, Middle = 2, End = 4 }
-	public enum ChoiceMode { None = 0, Single = 1, Multiple = 2, MultipleModal = 3 }
+	[Flags] public enum ShowDividers { None = 0, Beginning = 1, Middle = 2 }
+	public enum ChoiceMode { None = 0, Single = 1, MultipleModal = 3 }
 	public enum ScrollState { Idle = 0, TouchScroll = 1, Fling = 2 }
-	public enum LayoutRules { AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12, CenterInParent = 13 }
+	public enum LayoutRules { AlignParentRight = 11 }
 
 	public class Toast : Java.Lang.Object
 	{
 		readonly string text;
 		Toast(string text) { this.text = text; }
 		public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
-		public static Toast MakeText(Context context, int resId, ToastLength duration) => new Toast(context.GetString(resId));
 		public void SetGravity(GravityFlags gravity, int xOffset, int yOffset) { }
 		public void Show() { lock (Device.Toasts) Device.Toasts.Add(text); }
 	}
@@ -39,12 +38,11 @@ namespace Android.Widget
 		ICharSequence text = new Java.Lang.String("");
 		Editable editable;
 		readonly List<ITextWatcher> watchers = new List<ITextWatcher>();
-		IOnEditorActionListener editorActionListener; EventHandler<EditorActionEventArgs> editorAction;
+		IOnEditorActionListener editorActionListener;
 		public TextView(Context context) : base(context) { }
 		public TextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		public TextView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
-		protected TextView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+		public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
+		public TextView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs) { }
 
 		public string Text { get => text.ToString(); set => SetText(value, BufferType.Normal); }
 		public ICharSequence TextFormatted { get => text; set => SetText(value, BufferType.Normal); }
@@ -53,34 +51,32 @@ namespace Android.Widget
 		public InputTypes InputType { get; set; }
 		public GravityFlags Gravity { get; set; }
 		public IMovementMethod MovementMethod { get; set; }
-		public Color CurrentTextColor { get; private set; } = Color.Black;
-		public Color HintTextColor { get; private set; } = Color.Gray;
-		public Color HighlightColor { get; private set; }
-		public Typeface Typeface { get; private set; } = Typeface.Default;
-		public float TextSize { get; private set; } = 14;
-		public int MaxLines { get; private set; } = int.MaxValue;
-		public int MaxEms { get; private set; }
-		public int Lines { get; private set; }
-		public bool SingleLine { get; private set; }
+		internal Color CurrentTextColor { get; private set; } = Color.Black;
+		internal Color HintTextColor { get; private set; } = Color.Gray;
+		internal Color HighlightColor { get; private set; }
+		internal Typeface Typeface { get; private set; } = Typeface.Default;
+		internal float TextSize { get; private set; } = 14;
+		internal int MaxLines { get; private set; } = int.MaxValue;
+		internal int MaxEms { get; private set; }
+		internal int Lines { get; private set; }
+		internal bool SingleLine { get; private set; }
 		Drawable[] compound = new Drawable[4];
 
 		public void SetText(string text, BufferType type) => SetText(new Java.Lang.String(text ?? ""), type);
-		public void SetText(int resid, BufferType type) => SetText(Context.GetString(resid), type);
-		public void SetText(int resid) => SetText(resid, BufferType.Normal);
 		public void SetText(ICharSequence text, BufferType type)
 		{
 			var old = this.text;
 			var now = text ?? new Java.Lang.String("");
 			foreach (var w in watchers.ToList()) w.BeforeTextChanged(old, 0, old.Length(), now.Length());
-			BeforeTextChanged?.Invoke(this, new TextChangedEventArgs(old, 0, old.Length(), now.Length()));
 			this.text = now;
 			foreach (var w in watchers.ToList()) w.OnTextChanged(now, 0, old.Length(), now.Length());
-			TextChanged?.Invoke(this, new TextChangedEventArgs(now, 0, old.Length(), now.Length()));
+			TextChanged?.Invoke(this, new TextChangedEventArgs(now));
 			foreach (var w in watchers.ToList()) w.AfterTextChanged(EditableText);
 			AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(EditableText));
 		}
 		public int Length() => text.Length();
 		public void SetHint(int resid) => Hint = Context.GetString(resid);
+		public void SetHint(string hint) => Hint = hint;
 		public void SetTextColor(Color color) => CurrentTextColor = color;
 		public void SetHintTextColor(Color color) => HintTextColor = color;
 		public void SetHighlightColor(Color color) => HighlightColor = color;
@@ -92,7 +88,6 @@ namespace Android.Widget
 		public void SetLines(int lines) => Lines = lines;
 		public void SetShadowLayer(float radius, float dx, float dy, Color color) { }
 		public void SetCompoundDrawables(Drawable left, Drawable top, Drawable right, Drawable bottom) => compound = new[] { left, top, right, bottom };
-		public void SetCompoundDrawablesWithIntrinsicBounds(Drawable left, Drawable top, Drawable right, Drawable bottom) => SetCompoundDrawables(left, top, right, bottom);
 		public void SetCompoundDrawablesWithIntrinsicBounds(int left, int top, int right, int bottom)
 		{
 			Drawable D(int id) => id == 0 ? null : Context.Resources.GetDrawable(id);
@@ -100,28 +95,14 @@ namespace Android.Widget
 		}
 		public Drawable[] GetCompoundDrawables() => (Drawable[])compound.Clone();
 		public void AddTextChangedListener(ITextWatcher watcher) => watchers.Add(watcher);
-		public void RemoveTextChangedListener(ITextWatcher watcher) => watchers.Remove(watcher);
-		public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
 		public event EventHandler<TextChangedEventArgs> TextChanged;
 		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
-		public void SetOnEditorActionListener(IOnEditorActionListener l) { editorActionListener = l; editorAction = null; }
-		public event EventHandler<EditorActionEventArgs> EditorAction { add { editorAction += value; editorActionListener = null; } remove { editorAction -= value; } }
+		public void SetOnEditorActionListener(IOnEditorActionListener l) => editorActionListener = l;
 		// The keyboard's action key (Done, Search, ...) pressed in this view.
-		public virtual void OnEditorAction(ImeAction actionCode)
-		{
-			if (editorActionListener != null) { editorActionListener.OnEditorAction(this, actionCode, null); return; }
-			editorAction?.Invoke(this, new EditorActionEventArgs(false, actionCode, null));
-		}
+		internal void OnEditorAction(ImeAction actionCode) => editorActionListener?.OnEditorAction(this, actionCode, null);
 
-		public enum BufferType { Normal = 0, Spannable = 1, Editable = 2 }
+		public enum BufferType { Normal = 0 }
 		public interface IOnEditorActionListener : IJavaObject { bool OnEditorAction(TextView v, ImeAction actionId, KeyEvent e); }
-		public class EditorActionEventArgs : EventArgs
-		{
-			public EditorActionEventArgs(bool handled, ImeAction actionId, KeyEvent e) { Handled = handled; ActionId = actionId; Event = e; }
-			public bool Handled { get; set; }
-			public ImeAction ActionId { get; }
-			public KeyEvent Event { get; }
-		}
 
 		// The view's text as an editable: reads the current text, and edits go back through SetText.
 		sealed class Editable : Java.Lang.Object, IEditable
@@ -129,15 +110,11 @@ namespace Android.Widget
 			readonly TextView view;
 			public Editable(TextView view) { this.view = view; }
 			string S => view.text.ToString();
-			public char CharAt(int index) => S[index];
 			public int Length() => S.Length;
-			public ICharSequence SubSequenceFormatted(int start, int end) => new Java.Lang.String(S.Substring(start, end - start));
 			public override string ToString() => S;
 			public IEnumerator<char> GetEnumerator() => S.GetEnumerator();
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => S.GetEnumerator();
 			public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) { }
-			public IEditable Append(string text) { view.SetText(S + text, BufferType.Editable); return this; }
-			public void Clear() => view.SetText("", BufferType.Editable);
 		}
 	}
 
@@ -145,9 +122,7 @@ namespace Android.Widget
 	{
 		public EditText(Context context) : base(context) { Focusable = FocusableInTouchMode = true; }
 		public EditText(Context context, IAttributeSet attrs) : base(context, attrs) { Focusable = FocusableInTouchMode = true; }
-		public EditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { Focusable = FocusableInTouchMode = true; }
-		protected EditText(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-		public int SelectionStart { get; private set; }
+		internal int SelectionStart { get; private set; }
 		public void SetSelection(int index)
 		{
 			if (index < 0 || index > Length()) throw new IndexOutOfRangeException("setSelection " + index + " out of bounds");
@@ -158,7 +133,6 @@ namespace Android.Widget
 	public class AutoCompleteTextView : EditText
 	{
 		AdapterView.IOnItemClickListener itemClickListener;
-		public AutoCompleteTextView(Context context) : base(context) { }
 		public AutoCompleteTextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public IListAdapter Adapter { get; set; }
 		public int Threshold { get; set; } = 2;
@@ -167,7 +141,7 @@ namespace Android.Widget
 		public void ShowDropDown() => IsPopupShowing = true;
 		public void DismissDropDown() => IsPopupShowing = false;
 		// A choice from the drop-down: its text goes into the view, then the listener hears of it.
-		public void PerformCompletion(int position)
+		internal void PerformCompletion(int position)
 		{
 			var item = Adapter.GetItem(position);
 			SetText(item?.ToString(), BufferType.Normal);
@@ -180,15 +154,13 @@ namespace Android.Widget
 	{
 		public Button(Context context) : base(context) { }
 		public Button(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public Button(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		protected Button(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 	}
 
 	public abstract class CompoundButton : Button
 	{
 		bool isChecked;
 		IOnCheckedChangeListener checkedListener; EventHandler<CheckedChangeEventArgs> checkedChange;
-		protected CompoundButton(Context context) : base(context) { }
+		private protected CompoundButton(Context context) : base(context) { }
 		protected CompoundButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public bool Checked
 		{
@@ -203,14 +175,15 @@ namespace Android.Widget
 		}
 		public Drawable ButtonDrawable { get; private set; }
 		public void SetButtonDrawable(Drawable drawable) => ButtonDrawable = drawable;
-		public void Toggle() => Checked = !Checked;
+		public void SetButtonDrawable(int resId) => ButtonDrawable = resId == 0 ? null : Context.Resources.GetDrawable(resId);
+		internal void Toggle() => Checked = !Checked;
 		public override bool PerformClick() { Toggle(); return base.PerformClick(); }
 		public void SetOnCheckedChangeListener(IOnCheckedChangeListener listener) { checkedListener = listener; checkedChange = null; }
 		public event EventHandler<CheckedChangeEventArgs> CheckedChange { add { checkedChange += value; checkedListener = null; } remove { checkedChange -= value; } }
 		public interface IOnCheckedChangeListener : IJavaObject { void OnCheckedChanged(CompoundButton buttonView, bool isChecked); }
 		public class CheckedChangeEventArgs : EventArgs
 		{
-			public CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
+			internal CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
 			public bool IsChecked { get; }
 		}
 	}
@@ -222,13 +195,11 @@ namespace Android.Widget
 	}
 	public class RadioButton : CompoundButton
 	{
-		public RadioButton(Context context) : base(context) { }
 		public RadioButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public override bool PerformClick() { if (!Checked) Checked = true; return base.PerformClick() || true; }
 	}
 	public class Switch : CompoundButton
 	{
-		public Switch(Context context) : base(context) { }
 		public Switch(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public string TextOn { get; set; }
 		public string TextOff { get; set; }
@@ -238,22 +209,17 @@ namespace Android.Widget
 	{
 		public ImageView(Context context) : base(context) { }
 		public ImageView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public ImageView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		protected ImageView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public Drawable Drawable { get; private set; }
-		public int ImageResource { get; private set; }
-		public bool AdjustViewBounds { get; private set; }
-		public ScaleType CurrentScaleType { get; private set; }
+		internal int ImageResource { get; private set; }
+		internal ScaleType CurrentScaleType { get; private set; }
 		public void SetImageBitmap(Bitmap bm) { Drawable = bm == null ? null : new BitmapDrawable(bm); ImageResource = 0; }
 		public void SetImageDrawable(Drawable drawable) { Drawable = drawable; ImageResource = 0; }
 		public void SetImageResource(int resId) { Drawable = resId == 0 ? null : Context.Resources.GetDrawable(resId); ImageResource = resId; }
-		public void SetAdjustViewBounds(bool adjustViewBounds) => AdjustViewBounds = adjustViewBounds;
+		public void SetAdjustViewBounds(bool adjustViewBounds) { }
 		public void SetScaleType(ScaleType scaleType) => CurrentScaleType = scaleType;
 		public sealed class ScaleType : Java.Lang.Object
 		{
 			public static ScaleType FitXy { get; } = new ScaleType();
-			public static ScaleType CenterCrop { get; } = new ScaleType();
-			public static ScaleType FitCenter { get; } = new ScaleType();
 		}
 	}
 	public class ImageButton : ImageView
@@ -267,8 +233,6 @@ namespace Android.Widget
 		public ProgressBar(Context context) : base(context) { }
 		public ProgressBar(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public bool Indeterminate { get; set; } = true;
-		public int Progress { get; set; }
-		public int Max { get; set; } = 100;
 	}
 
 	public sealed class Space : View
@@ -281,9 +245,6 @@ namespace Android.Widget
 	{
 		public FrameLayout(Context context) : base(context) { }
 		public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
-		protected FrameLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public new class LayoutParams : MarginLayoutParams
 		{
 			public LayoutParams(int width, int height) : base(width, height) { }
@@ -296,19 +257,15 @@ namespace Android.Widget
 	{
 		public LinearLayout(Context context) : base(context) { }
 		public LinearLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		protected LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public Orientation Orientation { get; set; }
 		public ShowDividers ShowDividers { get; set; }
-		public Drawable DividerDrawable { get; private set; }
+		internal Drawable DividerDrawable { get; private set; }
 		public void SetDividerDrawable(Drawable divider) => DividerDrawable = divider;
 		public new class LayoutParams : MarginLayoutParams
 		{
 			public LayoutParams(int width, int height) : base(width, height) { }
-			public LayoutParams(int width, int height, float weight) : base(width, height) { Weight = weight; }
 			public LayoutParams(MarginLayoutParams source) : base(source) { }
-			public float Weight { get; set; }
-			public GravityFlags Gravity { get; set; }
+			internal GravityFlags Gravity { get; set; }
 		}
 	}
 
@@ -319,7 +276,7 @@ namespace Android.Widget
 		public new class LayoutParams : MarginLayoutParams
 		{
 			public LayoutParams(int w, int h) : base(w, h) { }
-			public readonly List<LayoutRules> Rules = new List<LayoutRules>();
+			internal readonly List<LayoutRules> Rules = new List<LayoutRules>();
 			public void AddRule(LayoutRules verb) => Rules.Add(verb);
 		}
 	}
@@ -342,7 +299,6 @@ namespace Android.Widget
 
 	public class GridLayout : ViewGroup
 	{
-		public GridLayout(Context context) : base(context) { }
 		public GridLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public int ColumnCount { get; set; }
 		public int RowCount { get; set; }
@@ -352,15 +308,15 @@ namespace Android.Widget
 		public class Spec : Java.Lang.Object
 		{
 			internal Spec(int start, int size) { Start = start; Size = size; }
-			public int Start { get; }
-			public int Size { get; }
+			internal int Start { get; }
+			internal int Size { get; }
 		}
 		public new class LayoutParams : MarginLayoutParams
 		{
 			public LayoutParams() : base(WrapContent, WrapContent) { }
 			public Spec ColumnSpec { get; set; }
 			public Spec RowSpec { get; set; }
-			public GravityFlags Gravity { get; private set; }
+			internal GravityFlags Gravity { get; private set; }
 			public void SetGravity(GravityFlags gravity) => Gravity = gravity;
 		}
 	}
@@ -369,43 +325,40 @@ namespace Android.Widget
 	{
 		public ScrollView(Context context) : base(context) { }
 		public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
-		public int ScrollY { get; private set; }
+		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
+		public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs) { }
+		internal int ScrollY { get; private set; }
 		public void SmoothScrollTo(int x, int y) => ScrollY = y;
 	}
 	public class HorizontalScrollView : FrameLayout
 	{
 		public HorizontalScrollView(Context context) : base(context) { }
 		public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public HorizontalScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public HorizontalScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
 	}
 	public class AbsoluteLayout : ViewGroup
 	{
 		public AbsoluteLayout(Context context) : base(context) { }
 		public AbsoluteLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public AbsoluteLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		public AbsoluteLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
 	}
 
 	public class SearchView : LinearLayout
 	{
-		public SearchView(Context context) : base(context) { }
 		public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public string Query { get; private set; } = "";
-		public string QueryHint { get; private set; }
+		internal string QueryHint { get; private set; }
 		public bool Iconified { get; set; } = true;
 		public void SetQueryHint(string hint) => QueryHint = hint;
 		public void SetQuery(string query, bool submit)
 		{
 			Query = query ?? "";
-			QueryTextChange?.Invoke(this, new QueryTextChangeEventArgs(false, Query));
-			if (submit) QueryTextSubmit?.Invoke(this, new QueryTextSubmitEventArgs(false, Query));
+			QueryTextChange?.Invoke(this, new QueryTextChangeEventArgs(Query));
+			if (submit) QueryTextSubmit?.Invoke(this, new QueryTextSubmitEventArgs());
 		}
 		// The close (X) button: clears the query unless a Close handler takes it.
-		public void PerformClose()
+		internal void PerformClose()
 		{
-			var e = new CloseEventArgs(false);
+			var e = new CloseEventArgs();
 			Close?.Invoke(this, e);
 			if (!e.Handled) { SetQuery("", false); Iconified = true; }
 		}
@@ -414,20 +367,17 @@ namespace Android.Widget
 		public event EventHandler<CloseEventArgs> Close;
 		public class QueryTextChangeEventArgs : EventArgs
 		{
-			public QueryTextChangeEventArgs(bool handled, string newText) { Handled = handled; NewText = newText; }
-			public bool Handled { get; set; }
+			internal QueryTextChangeEventArgs(string newText) { NewText = newText; }
 			public string NewText { get; }
 		}
 		public class QueryTextSubmitEventArgs : EventArgs
 		{
-			public QueryTextSubmitEventArgs(bool handled, string query) { Handled = handled; Query = query; }
-			public bool Handled { get; set; }
-			public string Query { get; }
+			internal QueryTextSubmitEventArgs() { }
 		}
 		public class CloseEventArgs : EventArgs
 		{
-			public CloseEventArgs(bool handled) { Handled = handled; }
-			public bool Handled { get; set; }
+			internal CloseEventArgs() { }
+			internal bool Handled { get; set; }
 		}
 	}
 
@@ -449,7 +399,6 @@ namespace Android.Widget
 	public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
 	{
 		protected BaseAdapter() { }
-		protected BaseAdapter(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 		public abstract int Count { get; }
 		public abstract Java.Lang.Object GetItem(int position);
 		public abstract long GetItemId(int position);
@@ -473,7 +422,7 @@ namespace Android.Widget
 	{
 		readonly int resource;
 		internal readonly List<object> Items = new List<object>();
-		public ArrayAdapter(Context context, int textViewResourceId) { Context = context; resource = textViewResourceId; }
+		private protected ArrayAdapter(Context context, int textViewResourceId) { Context = context; resource = textViewResourceId; }
 		public Context Context { get; }
 		public override int Count => Items.Count;
 		public override Java.Lang.Object GetItem(int position) => BaseAdapter<object>.Wrap(Items[position]);
@@ -500,10 +449,8 @@ namespace Android.Widget
 	{
 		public ArrayAdapter(Context context, int textViewResourceId) : base(context, textViewResourceId) { }
 		public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects) : base(context, textViewResourceId) { Items.AddRange(objects.Cast<object>()); }
-		public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : base(context, textViewResourceId) { Items.AddRange(objects.Cast<object>()); }
 		public new T GetItem(int position) => (T)Items[position];
 		public void Add(T @object) { Items.Add(@object); NotifyDataSetChanged(); }
-		public void Clear() { Items.Clear(); NotifyDataSetChanged(); }
 	}
 
 	public abstract class Filter : Java.Lang.Object
@@ -511,7 +458,7 @@ namespace Android.Widget
 		protected abstract FilterResults PerformFiltering(ICharSequence constraint);
 		protected abstract void PublishResults(ICharSequence constraint, FilterResults results);
 		// Filters on a worker, publishes on the UI thread, as Android does.
-		public void InvokeFilter(string constraint)
+		internal void InvokeFilter(string constraint)
 		{
 			var c = constraint == null ? null : new Java.Lang.String(constraint);
 			System.Threading.Tasks.Task.Run(() => { var r = PerformFiltering(c); Device.Post(() => PublishResults(c, r)); });
@@ -529,27 +476,20 @@ namespace Android.Widget
 		protected AdapterView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		internal abstract IAdapter RawAdapter { get; }
 		public IOnItemClickListener OnItemClickListener { get; set; }
-		public IOnItemSelectedListener OnItemSelectedListener { get; set; }
 		public int Count => RawAdapter?.Count ?? 0;
-		public int SelectedItemPosition { get; private set; } = -1;
+		internal int SelectedItemPosition { get; private set; } = -1;
 		public Java.Lang.Object GetItemAtPosition(int position) => RawAdapter?.GetItem(position);
-		public virtual void SetSelection(int position)
+		internal void SetSelection(int position)
 		{
 			SelectedItemPosition = position;
-			OnItemSelectedListener?.OnItemSelected(this, null, position, RawAdapter?.GetItemId(position) ?? position);
 		}
-		public virtual bool PerformItemClick(View view, int position, long id)
+		internal bool PerformItemClick(View view, int position, long id)
 		{
 			if (OnItemClickListener == null) return false;
 			OnItemClickListener.OnItemClick(this, view, position, id);
 			return true;
 		}
 		public interface IOnItemClickListener : IJavaObject { void OnItemClick(AdapterView parent, View view, int position, long id); }
-		public interface IOnItemSelectedListener : IJavaObject
-		{
-			void OnItemSelected(AdapterView parent, View view, int position, long id);
-			void OnNothingSelected(AdapterView parent);
-		}
 	}
 
 	public abstract class AdapterView<T> : AdapterView where T : class, IAdapter
@@ -568,12 +508,11 @@ namespace Android.Widget
 		protected AbsListView(Context context) : base(context) { }
 		protected AbsListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public ChoiceMode ChoiceMode { get; set; }
-		public IOnScrollListener ScrollListener { get; private set; }
+		internal IOnScrollListener ScrollListener { get; private set; }
 		public int CheckedItemPosition => ChoiceMode == ChoiceMode.Single && checkedPositions.Count == 1 ? checkedPositions.First() : -1;
-		public int CheckedItemCount => checkedPositions.Count;
-		public bool IsItemChecked(int position) => checkedPositions.Contains(position);
+		internal bool IsItemChecked(int position) => checkedPositions.Contains(position);
 		// Checking an item in MultipleModal mode starts the action mode; unchecking the last ends it.
-		public void SetItemChecked(int position, bool value)
+		internal void SetItemChecked(int position, bool value)
 		{
 			if (ChoiceMode == ChoiceMode.Single) checkedPositions.Clear();
 			if (value == checkedPositions.Contains(position)) return;
@@ -588,7 +527,6 @@ namespace Android.Widget
 			multiChoiceListener.OnItemCheckedStateChanged(actionMode, position, RawAdapter?.GetItemId(position) ?? position, value);
 			if (checkedPositions.Count == 0) actionMode.Finish();
 		}
-		public void ClearChoices() => checkedPositions.Clear();
 		public void SetOnScrollListener(IOnScrollListener l) => ScrollListener = l;
 		public void SetMultiChoiceModeListener(IMultiChoiceModeListener listener) => multiChoiceListener = listener;
 		public interface IOnScrollListener : IJavaObject
@@ -607,23 +545,22 @@ namespace Android.Widget
 	{
 		public ListView(Context context) : base(context) { }
 		public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public int SelectionFromTop { get; private set; }
+		internal int SelectionFromTop { get; private set; }
 		public void SetSelectionFromTop(int position, int y) { SelectionFromTop = y; SetSelection(position); }
 	}
 
 	public class PopupMenu : Java.Lang.Object
 	{
 		readonly Context context;
-		public PopupMenu(Context context, View anchor) { this.context = context; Anchor = anchor; }
+		public PopupMenu(Context context, View anchor) { this.context = context; }
 		public PopupMenu(Context context, View anchor, GravityFlags gravity) : this(context, anchor) { }
-		public View Anchor { get; }
 		public IMenu Menu { get; } = new Views.Menu();
 		public void Inflate(int menuRes) => new MenuInflater(context).Inflate(menuRes, Menu);
 		public void Show() { lock (Device.Windows) if (!Device.Windows.Contains(this)) Device.Windows.Add(this); }
 		public void Dismiss() { lock (Device.Windows) Device.Windows.Remove(this); }
 		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
 		// A choice of item: the menu closes and the handler hears of it.
-		public bool PerformItemClick(IMenuItem item)
+		internal bool PerformItemClick(IMenuItem item)
 		{
 			Dismiss();
 			var e = new MenuItemClickEventArgs(true, item);
@@ -632,8 +569,8 @@ namespace Android.Widget
 		}
 		public class MenuItemClickEventArgs : EventArgs
 		{
-			public MenuItemClickEventArgs(bool handled, IMenuItem item) { Handled = handled; Item = item; }
-			public bool Handled { get; set; }
+			internal MenuItemClickEventArgs(bool handled, IMenuItem item) { Handled = handled; Item = item; }
+			internal bool Handled { get; set; }
 			public IMenuItem Item { get; }
 		}
 	}

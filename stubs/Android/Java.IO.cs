@@ -10,13 +10,12 @@ namespace Java.IO
 		readonly string path;
 		public File(string pathname) { path = pathname; }
 		public File(File parent, string child) { path = System.IO.Path.Combine(parent.path, child); }
-		public File(string parent, string child) { path = System.IO.Path.Combine(parent, child); }
 		public static string Separator { get; } = "/";
-		public string Path => path;
+		internal string Path => path;
 		public string AbsolutePath => System.IO.Path.GetFullPath(path);
 		public string Name => System.IO.Path.GetFileName(path.TrimEnd('/'));
 		public bool IsFile => System.IO.File.Exists(path);
-		public bool IsDirectory => Directory.Exists(path);
+		internal bool IsDirectory => Directory.Exists(path);
 		public bool Exists() => IsFile || IsDirectory;
 		public bool Delete()
 		{
@@ -40,16 +39,14 @@ namespace Java.IO
 		public long LastModified() => Exists() ? new DateTimeOffset(System.IO.File.GetLastWriteTimeUtc(path)).ToUnixTimeMilliseconds() : 0;
 		public File[] ListFiles() => IsDirectory ? Directory.EnumerateFileSystemEntries(path).OrderBy(x => x, StringComparer.Ordinal).Select(x => new File(x)).ToArray() : null;
 		public override string ToString() => path;
-		public override bool Equals(object o) => o is File f && f.AbsolutePath == AbsolutePath;
-		public override int GetHashCode() => AbsolutePath.GetHashCode();
 	}
 
 	public class InputStream : Java.Lang.Object
 	{
-		protected Stream stream;
-		protected InputStream(Stream stream) { this.stream = stream; }
+		private protected Stream stream;
+		private protected InputStream(Stream stream) { this.stream = stream; }
 		public int Read(byte[] buffer) => Read(buffer, 0, buffer.Length);
-		public int Read(byte[] buffer, int offset, int length) { var n = stream.Read(buffer, offset, length); return n == 0 && length > 0 ? -1 : n; }
+		int Read(byte[] buffer, int offset, int length) { var n = stream.Read(buffer, offset, length); return n == 0 && length > 0 ? -1 : n; }
 		public virtual void Close() => stream.Dispose();
 		protected override void Dispose(bool disposing) { if (disposing) stream.Dispose(); }
 	}
@@ -62,8 +59,8 @@ namespace Java.IO
 
 	public class OutputStream : Java.Lang.Object
 	{
-		protected Stream stream;
-		protected OutputStream(Stream stream) { this.stream = stream; }
+		private protected Stream stream;
+		private protected OutputStream(Stream stream) { this.stream = stream; }
 		public void Write(byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
 		public void Write(byte[] buffer, int offset, int length) { if (length > 0) stream.Write(buffer, offset, length); }
 		public void Flush() => stream.Flush();
@@ -88,5 +85,5 @@ namespace Java.IO
 		public IOException(string message) : base(message) { }
 	}
 	public class FileNotFoundException : IOException { public FileNotFoundException(string message) : base(message) { } }
-	public class UnsupportedEncodingException : IOException { public UnsupportedEncodingException(string message) : base(message) { } }
+	public class UnsupportedEncodingException : IOException { internal UnsupportedEncodingException(string message) : base(message) { } }
 }

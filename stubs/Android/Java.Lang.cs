@@ -20,16 +20,8 @@ namespace Java.Lang
 		protected virtual void Dispose(bool disposing) { }
 		public static implicit operator Object(string value) => value == null ? null : new String(value);
 		public static implicit operator Object(int value) => new Integer(value);
-		public static implicit operator Object(long value) => new Boxed(value);
-		public static implicit operator Object(bool value) => new Boxed(value);
-		public static implicit operator Object(double value) => new Boxed(value);
 		public static implicit operator Object(Object[] value) => value == null ? null : new Boxed(value);
-		public static explicit operator string(Object value) => value?.ToString();
 		public static explicit operator int(Object value) => value is Integer i ? i.IntValue() : Convert.ToInt32(((Boxed)value).Value);
-		public static explicit operator long(Object value) => Convert.ToInt64(value is Integer i ? i.IntValue() : ((Boxed)value).Value);
-		public static explicit operator bool(Object value) => (bool)((Boxed)value).Value;
-		public static explicit operator double(Object value) => Convert.ToDouble(value is Integer i ? i.IntValue() : ((Boxed)value).Value);
-		public static explicit operator Object[](Object value) => (Object[])((Boxed)value)?.Value;
 		internal sealed class Boxed : Object
 		{
 			public readonly object Value;
@@ -42,9 +34,7 @@ namespace Java.Lang
 
 	public interface ICharSequence : IEnumerable<char>, IJavaObject
 	{
-		char CharAt(int index);
 		int Length();
-		ICharSequence SubSequenceFormatted(int start, int end);
 		string ToString();
 	}
 	public interface IRunnable : IJavaObject { void Run(); }
@@ -53,10 +43,8 @@ namespace Java.Lang
 	{
 		readonly string value;
 		public String() : this("") { }
-		public String(string value) { this.value = value ?? ""; }
-		public char CharAt(int index) => value[index];
+		internal String(string value) { this.value = value ?? ""; }
 		public int Length() => value.Length;
-		public ICharSequence SubSequenceFormatted(int start, int end) => new String(value.Substring(start, end - start));
 		public override string ToString() => value;
 		public override bool Equals(object o) => o is String s && s.value == value;
 		public override int GetHashCode() => value.GetHashCode();
@@ -120,7 +108,6 @@ namespace Java.Lang
 			if (m == null) throw new NoSuchMethodException(name);
 			return new Reflect.Method(m);
 		}
-		public override string ToString() => "class " + type.FullName;
 	}
 
 	public class Throwable : System.Exception, IJavaObject
@@ -140,8 +127,9 @@ namespace Java.Lang
 		public Exception(string message, System.Exception cause) : base(message, cause) { }
 	}
 	public class Error : Throwable { public Error() { } public Error(string message) : base(message) { } }
-	public class OutOfMemoryError : Error { public OutOfMemoryError() { } public OutOfMemoryError(string message) : base(message) { } }
+	public class OutOfMemoryError : Error { public OutOfMemoryError() { } }
 	public class RuntimeException : Exception { public RuntimeException() { } public RuntimeException(string message) : base(message) { } }
+	public class UnsupportedOperationException : RuntimeException { public UnsupportedOperationException(string message) : base(message) { } }
 	public class IllegalStateException : RuntimeException { public IllegalStateException(string message) : base(message) { } }
 	public class IllegalArgumentException : RuntimeException { public IllegalArgumentException() { } public IllegalArgumentException(string message) : base(message) { } }
 	public class ClassNotFoundException : Exception { public ClassNotFoundException(string message) : base(message) { } }

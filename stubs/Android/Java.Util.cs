@@ -9,7 +9,6 @@ namespace Java.Util
 		Locale(CultureInfo culture) { this.culture = culture; }
 		public static Locale Default => new Locale(CultureInfo.CurrentCulture);
 		public string Country => culture.Name.Contains('-') ? culture.Name.Substring(culture.Name.IndexOf('-') + 1).ToUpperInvariant() : "";
-		public string Language => culture.TwoLetterISOLanguageName;
 		public override string ToString() => culture.Name.Replace('-', '_');
 	}
 }

@@ -167,7 +167,7 @@ namespace SQLiteNetExtensions.Extensions
 					var key = rel is ManyToOneAttribute m && m.ForeignKey != null ? type.GetProperty(m.ForeignKey) : ForeignKey(type, ElementType(p));
 					var related = p.GetValue(owner);
 					if (key != null && related != null)
-						key.SetValue(owner, PrimaryKey(conn, related));
+						key.SetValue(owner, Convert.ChangeType(PrimaryKey(conn, related), key.PropertyType));
 				}
 			}
 			conn.Update(owner);
@@ -188,8 +188,8 @@ namespace SQLiteNetExtensions.Extensions
 					foreach (var item in items)
 					{
 						var link = Activator.CreateInstance(many.IntermediateType);
-						ownerKey.SetValue(link, pk);
-						otherKey.SetValue(link, PrimaryKey(conn, item));
+						ownerKey.SetValue(link, Convert.ChangeType(pk, ownerKey.PropertyType));
+						otherKey.SetValue(link, Convert.ChangeType(PrimaryKey(conn, item), otherKey.PropertyType));
 						conn.Insert(link);
 					}
 					continue;
@@ -203,7 +203,7 @@ namespace SQLiteNetExtensions.Extensions
 				conn.Execute($"update \"{otherMap.TableName}\" set \"{fk}\" = 0 where \"{fk}\" = ? and \"{otherMap.PK.Name}\" not in ({string.Join(",", keys.Select(_ => "?"))})", new[] { pk }.Concat(keys).ToArray());
 				foreach (var item in items)
 				{
-					inverse.SetValue(item, pk);
+					inverse.SetValue(item, Convert.ChangeType(pk, inverse.PropertyType));
 					conn.Execute($"update \"{otherMap.TableName}\" set \"{fk}\" = ? where \"{otherMap.PK.Name}\" = ?", pk, PrimaryKey(conn, item));
 				}
 			}

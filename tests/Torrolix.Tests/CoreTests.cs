@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using com.torrolix.mobile.core.jint;
 using Xunit;
 
 namespace Torrolix.Tests
@@ -28,6 +29,33 @@ namespace Torrolix.Tests
 			Assert.Equal("Coffee House", read.StoreName);
 			Assert.Equal("receipt.jpg", Assert.Single(read.Content).FileName);
 			Assert.Equal("P-7", Assert.Single(read.CustomFieldValues).StringValue);
+		}
+	
+		class ScriptCallback : IJintScriptCallback
+		{
+			public List<CustomFieldDefinition> Changed = new List<CustomFieldDefinition>();
+			public bool BeforePropertyChanged(object[] definitions) => true;
+			public void PropertyChanged(object[] definitions) => Changed.AddRange(JintHelper.ParseCustomFieldDefinitions(definitions));
+			public void PropertyStatusChanged(object[] definitions) { }
+			public void ExternalReceiptLoaded(object receipt) { }
+			public void Confirm(string definitionId, string dialogText) { }
+			public string JsonIfyContainer(bool includeImages = false, bool populateContainerObject = true) => null;
+		}
+
+		// The organization's script package (from the server) runs in Jint: typing the amount of a meal makes it set the VAT.
+		[Fact]
+		public void CustomFieldScriptSetsTheVatFromTheAmount()
+		{
+			ServerSyncTests.SignIn();
+			CoreFacade.Instance.Sync((int)UpdateType.CustomFieldScripts, true);
+			Assert.True(TestSetup.WaitFor(() => CoreFacade.Instance.SetContainer(CustomFieldContainerType.EXPENSE_RECORD)), "script engine loaded");
+			var callback = new ScriptCallback();
+			CoreFacade.Instance.SetJintCallback(callback);
+			CoreFacade.Instance.SetOrginsationAndCategoryName(CoreFacade.Instance.Person.Organizations[0].Id, "com.torrolix.economy.accounting.OtherExpenseCategory", "cat-meals");
+
+			CoreFacade.Instance.SetValue(CoreFacade.Instance.GetCustomFieldDefinitions().First(d => d.Id == "AMOUNT"), "112");
+
+			Assert.Equal("12", callback.Changed.Single(d => d.Id == "TAX_AMOUNT").SelectedValue);
 		}
 	}
 }

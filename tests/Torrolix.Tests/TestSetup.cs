@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
-
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -10,15 +14,61 @@ namespace Torrolix.Tests
 {
 	static class TestSetup
 	{
-		// The core keeps its database under the user's home folder: give each test run a fresh one.
+		public static string BaseUrl;
+		public static string RepoRoot;
+		static Process _server;
+
+		// A fresh device folder (the core keeps its database in $HOME/Documents, .NET's SpecialFolder.Personal) and the app's server setting pointed at
+		// the server stand-in on a free loopback port, before the core is first touched.
 		[ModuleInitializer]
 		internal static void Init()
 		{
 			var home = Path.Combine(Path.GetTempPath(), "torrolix-tests-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(home);
+			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			Environment.SetEnvironmentVariable("HOME", home);
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			Environment.SetEnvironmentVariable("TORROLIX_BASE_URL", BaseUrl);
+			RepoRoot = AppContext.BaseDirectory;
+			while (!File.Exists(Path.Combine(RepoRoot, "Torrolix.sln")))
+				RepoRoot = Path.GetDirectoryName(RepoRoot.TrimEnd('/'));
 			// As the app does at its start: the core's Utilities first, then CoreFacade.
 			com.torrolix.mobile.core.Utilities.SetAndroidContext(null);
+		}
+
+		// The backend stand-in, started once for the test run.
+		public static void StartServer()
+		{
+			lock (typeof(TestSetup))
+			{
+				if (_server != null)
+					return;
+				var dll = Path.Combine(RepoRoot, "stubs/Server/bin/Debug/net10.0/Torrolix.Server.dll");
+				_server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {new Uri(BaseUrl).Port}") { RedirectStandardOutput = true, UseShellExecute = false });
+				_server.OutputDataReceived += (s, e) => { };
+				_server.BeginOutputReadLine();
+				AppDomain.CurrentDomain.ProcessExit += (s, e) => _server.Kill();
+				using var http = new HttpClient();
+				for (int i = 0; i < 100; i++)
+				{
+					try { http.GetAsync(BaseUrl + "/login/").Wait(); return; }
+					catch (AggregateException) { Thread.Sleep(100); }
+				}
+				throw new TimeoutException("The server stand-in did not start");
+			}
+		}
+
+		public static bool WaitFor(Func<bool> condition, int seconds = 20)
+		{
+			for (int i = 0; i < seconds * 10; i++)
+			{
+				if (condition())
+					return true;
+				Thread.Sleep(100);
+			}
+			return condition();
 		}
 	}
 }

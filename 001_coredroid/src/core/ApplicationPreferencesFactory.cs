@@ -8,9 +8,9 @@ namespace com.torrolix.mobile.core
 	/// </summary>
 	public static class ApplicationPreferencesFactory
 	{
-		public static IApplicationPreferences Preferences(Context ctx)
+		public static IApplicationPreferences Preferences(Context context)
 		{
-			return new ApplicationPreferences(PreferenceManager.GetDefaultSharedPreferences(ctx));
+			return new ApplicationPreferences(PreferenceManager.GetDefaultSharedPreferences(context));
 		}
 
 		class ApplicationPreferences : IApplicationPreferences

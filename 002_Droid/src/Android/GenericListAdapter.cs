@@ -5,7 +5,6 @@ using Android.Widget;
 using Android.Views;
 using Android.Graphics.Drawables;
 using Android.Graphics;
-using Xamarin.Android;
 using com.torrolix.mobile.core;
 using Android.Support.Design.Widget;
 using com.torrolix.mobile.core.BL;
@@ -14,6 +13,7 @@ using Android.Text;
 using Android.Text.Style;
 using Android.OS;
 using Android.Util;
+using FL_WK_DroidLayout;
 
 namespace com.torrolix.mobile.droid
 {
@@ -742,15 +742,15 @@ namespace com.torrolix.mobile.droid
                 view = GetView(convertView, parent, ViewTag.TagType.EXPENSE, 2131492956, out reused);
                 TextView textView = view.FindViewById(2131296742) as TextView;
                 string typeName = "";
-                if (item.VerificationType == VerificationType.Mileage)
+                if (item.VerificationType == VerificationType.CAR_SPECIFICATION)
                     typeName = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_MILEAGE", null);
-                else if (item.VerificationType == VerificationType.SubsistenceAllowance)
+                else if (item.VerificationType == VerificationType.SUBSISTENCE_ALLOWANCE)
                     typeName = core.Utilities.GetStringByBookingCountry("CATEGORY_TYPE_NAME_SUBSISTENCE_ALLOWANCE");
-                else if (item.VerificationType == VerificationType.FoodBenefit)
+                else if (item.VerificationType == VerificationType.FOOD_BENEFIT)
                     typeName = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_FOOD_BENEFIT", null);
-                else if (item.VerificationType == VerificationType.FuelBenefit)
+                else if (item.VerificationType == VerificationType.FUEL_BENEFITS)
                     typeName = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_FUEL_BENEFIT", null);
-                else if (item.VerificationType == VerificationType.Other)
+                else if (item.VerificationType == VerificationType.UNKNOWN)
                     typeName = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_OTHER", null);
 
                 string title = item.Title;
@@ -1161,7 +1161,7 @@ namespace com.torrolix.mobile.droid
                     addButton.Elevation = 10f;
                     addButton.TranslationZ = 12f;
                 }
-                if (((ExpenseReport)item.Tag).Status == StatusType.Closed)
+                if (((ExpenseReport)item.Tag).Status == StatusType.PAID)
                 {
                     addButton.Visibility = ViewStates.Gone;
                 }

@@ -63,15 +63,15 @@ namespace com.torrolix.mobile.droid
             switch (def.ControlType)
             {
                 
-                case CustomFieldControlType.Memo:
-                case CustomFieldControlType.Label:
+                case CustomFieldControlType.MULTI_LINE_TEXT:
+                case CustomFieldControlType.READONLY_TEXT:
                     view = inflater.Inflate(Resource.Layout.CustomField, null);                    
                     root.AddView(view);
                     topLMain = view.FindViewById<TextInputLayout>(Resource.Id.textInputLayout1);
                     view.Tag = tag = new CustomFieldDefinitionTag() { CustomFieldDefinition = def, SubView = topLMain, RootView = view };
                     topLMain.Hint = def.GetPlaceholder(OriginalExpenseRecord);
                     topLMain.EditText.Text = def.SelectedValue;
-                    if (def.ControlType == CustomFieldControlType.Label)
+                    if (def.ControlType == CustomFieldControlType.READONLY_TEXT)
                         topLMain.EditText.Enabled = false;
                     else
                         topLMain.EditText.Enabled = !def.Disabled;
@@ -92,12 +92,12 @@ namespace com.torrolix.mobile.droid
                     _customViews.Add(def.Id, view);
                     if (def.Hidden)
                         view.Visibility = ViewStates.Gone;
-                    if (def.ControlType != CustomFieldControlType.Label)
+                    if (def.ControlType != CustomFieldControlType.READONLY_TEXT)
                     {
                         Helpers.SetupBranding(topLMain, organization, focusListener);
                     }
                     break;
-                case CustomFieldControlType.Text:
+                case CustomFieldControlType.TEXT:
                     view = inflater.Inflate(Resource.Layout.CustomField, null);
                     root.AddView(view);
                     topLMain = view.FindViewById<TextInputLayout>(Resource.Id.textInputLayout1);
@@ -118,14 +118,14 @@ namespace com.torrolix.mobile.droid
                         view.Visibility = ViewStates.Gone;
                     Helpers.SetupBranding(topLMain, organization, focusListener);
                     break;
-                case CustomFieldControlType.Amount:
-                case CustomFieldControlType.Quantity:
+                case CustomFieldControlType.DOUBLE:
+                case CustomFieldControlType.INTEGER:
                     view = inflater.Inflate(Resource.Layout.CustomField, null);
                     root.AddView(view);
                     topLMain = view.FindViewById<TextInputLayout>(Resource.Id.textInputLayout1);
                     view.Tag = tag = new CustomFieldDefinitionTag() { CustomFieldDefinition = def, SubView = topLMain, RootView = view };
                     topLMain.Hint = def.GetPlaceholder(OriginalExpenseRecord);
-                    if (def.ControlType == CustomFieldControlType.Amount)
+                    if (def.ControlType == CustomFieldControlType.DOUBLE)
                         topLMain.EditText.InputType = InputTypes.NumberFlagDecimal | InputTypes.NumberFlagSigned | InputTypes.ClassNumber;
                     else
                         topLMain.EditText.InputType = InputTypes.ClassNumber;
@@ -143,7 +143,7 @@ namespace com.torrolix.mobile.droid
                         view.Visibility = ViewStates.Gone;
                     Helpers.SetupBranding(topLMain, organization, focusListener);
                     break;
-                case CustomFieldControlType.SelectOne:
+                case CustomFieldControlType.LIST:
                     
                     view = inflater.Inflate(Resource.Layout.CustomField, null);
                     
@@ -191,7 +191,7 @@ namespace com.torrolix.mobile.droid
                                 DialogHelper dh = new DialogHelper(context.SupportFragmentManager, context, null);
                                 dh.AskForOption(def.Placeholder, rsrc.Values.Select(val => val.Value).ToArray(), (index != -1) ? index : 0, (DialogHelper.SingleChoiceResult result) =>
                                 {
-                                    if (result.Result == DialogResult.Positive)
+                                    if (result.Result == DialogHelper.DialogResult.OK)
                                     {
                                         CustomFieldScriptListResourceValue val = rsrc.Values[result.Selected];
                                         topLMain.EditText.Text = val.Value;
@@ -208,7 +208,7 @@ namespace com.torrolix.mobile.droid
                     _customViews.Add(def.Id, view);
                     break;
 
-                case CustomFieldControlType.SelectSearch:
+                case CustomFieldControlType.LIST_SEARCHABLE:
                     
                     view = inflater.Inflate(Resource.Layout.CustomFieldSearch, null);
                     topLMain = view.FindViewById<TextInputLayout>(Resource.Id.textInputLayout1);
@@ -292,7 +292,7 @@ namespace com.torrolix.mobile.droid
 
                     break;
 
-                case CustomFieldControlType.Date:
+                case CustomFieldControlType.DATE:
                     
                     view = inflater.Inflate(Resource.Layout.CustomField, null);
                     topLMain = view.FindViewById<TextInputLayout>(Resource.Id.textInputLayout1);
@@ -313,7 +313,7 @@ namespace com.torrolix.mobile.droid
                         DialogHelper dh = new DialogHelper(context.SupportFragmentManager, context, null);
                         dh.EditDate(def.Name, def.Date, (DialogHelper.EditDateResult result) =>
                         {
-                            if (result.Result == DialogResult.Positive)
+                            if (result.Result == DialogHelper.DialogResult.OK)
                             {
                                 def.Date = result.Date;
                                 topLMain.EditText.Text = def.DateInLocalTime;
@@ -328,7 +328,7 @@ namespace com.torrolix.mobile.droid
                     if (def.Hidden)
                         view.Visibility = ViewStates.Gone;
                     break;
-                case CustomFieldControlType.Invalid:
+                case CustomFieldControlType.HEADER:
                 default:
                     break;
             }
@@ -340,7 +340,7 @@ namespace com.torrolix.mobile.droid
             AutoCompleteTextView searchView = (v as AutoCompleteTextView);
             if (CustomFieldDefinitionTag != null)
             {
-                if (CustomFieldDefinitionTag.CustomFieldDefinition.ControlType == CustomFieldControlType.SelectSearch || CustomFieldDefinitionTag.CustomFieldDefinition.ControlType == CustomFieldControlType.SelectOne)
+                if (CustomFieldDefinitionTag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE || CustomFieldDefinitionTag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST)
                 {
                     EditText inputText = (v as EditText);
                     if (e.RawX >= (v.Right - inputText.GetCompoundDrawables()[2].Bounds.Width()))
@@ -421,16 +421,16 @@ namespace com.torrolix.mobile.droid
 
                         switch (tag.CustomFieldDefinition.ControlType)
                         {
-                            case CustomFieldControlType.Label:
-                            case CustomFieldControlType.Memo:
-                            case CustomFieldControlType.Text:
-                            case CustomFieldControlType.Quantity:
-                            case CustomFieldControlType.Amount:
-                            case CustomFieldControlType.SelectOne:
-                            case CustomFieldControlType.Invalid:
-                            case CustomFieldControlType.Attachment:
-                            case CustomFieldControlType.Date:
-                            case CustomFieldControlType.DateTime:
+                            case CustomFieldControlType.READONLY_TEXT:
+                            case CustomFieldControlType.MULTI_LINE_TEXT:
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.LIST:
+                            case CustomFieldControlType.HEADER:
+                            case CustomFieldControlType.ATTACHMENTS:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
                                 
 
                                 tag.DoSave = false;
@@ -439,7 +439,7 @@ namespace com.torrolix.mobile.droid
 
                                 if (_mainLayout != null)
                                 {
-                                    if (tag.CustomFieldDefinition.ControlType != CustomFieldControlType.Attachment)
+                                    if (tag.CustomFieldDefinition.ControlType != CustomFieldControlType.ATTACHMENTS)
                                     {
                                         if (definition.SetActive)
                                         {
@@ -467,11 +467,11 @@ namespace com.torrolix.mobile.droid
                                             tag.RightImageView.Visibility = ViewStates.Invisible;
                                         }
 
-                                        if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Date)
+                                        if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE)
                                         {
                                             _mainLayout.EditText.Text = definition.DateInLocalTime;
                                         }
-                                        else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DateTime)
+                                        else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE_TIME)
                                         {
                                             _mainLayout.EditText.Text = definition.DateTimeInLocalTime;
                                         }
@@ -488,7 +488,7 @@ namespace com.torrolix.mobile.droid
                                 _mainLayout.Enabled = !definition.Disabled;
                                 break;
 
-                            case CustomFieldControlType.SelectSearch:
+                            case CustomFieldControlType.LIST_SEARCHABLE:
                                 _mainLayout = (tag.SubView as TextInputLayout);
                                 _mainLayout.EditText.Enabled = !definition.Disabled;
                                 _mainLayout.EditText.Text = definition.SelectedValue;
@@ -503,7 +503,7 @@ namespace com.torrolix.mobile.droid
                                 }
                                 break;
 
-                            case CustomFieldControlType.DateWeeknumber:
+                            case CustomFieldControlType.EXPENSE_CATEGORY:
                                 if (definition.ShowSpinner)
                                     tag.ProgressBar.Visibility = ViewStates.Visible;
                                 else
@@ -548,13 +548,13 @@ namespace com.torrolix.mobile.droid
 
                         switch (tag.CustomFieldDefinition.ControlType)
                         {
-                            case CustomFieldControlType.Text:
-                            case CustomFieldControlType.Quantity:
-                            case CustomFieldControlType.Amount:
-                            case CustomFieldControlType.Date:
-                            case CustomFieldControlType.DateTime:
-                            case CustomFieldControlType.Attachment:
-                            case CustomFieldControlType.Memo:
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
+                            case CustomFieldControlType.ATTACHMENTS:
+                            case CustomFieldControlType.MULTI_LINE_TEXT:
                                 _mainLayout = (tag.SubView as TextInputLayout);
                                 if (_mainLayout != null)
                                 {
@@ -581,7 +581,7 @@ namespace com.torrolix.mobile.droid
 
                                 _mainLayout.Enabled = !definition.Disabled;
                                 break;
-                            case CustomFieldControlType.SelectSearch:
+                            case CustomFieldControlType.LIST_SEARCHABLE:
                                 _mainLayout = (tag.SubView as TextInputLayout);
                                 _mainLayout.EditText.Enabled = !definition.Disabled;                                
                                 break;

@@ -17,13 +17,11 @@ using Android.Graphics;
 using Android.Support.Design.Widget;
 
 using com.torrolix.mobile.core;
-using com.torrolix.mobile.droid.Library;
 using com.torrolix.mobile.resources;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.SAL;
 using Android.Text;
 using Java.IO;
-using Android.Nfc;
 
 
 namespace com.torrolix.mobile.droid
@@ -64,7 +62,7 @@ namespace com.torrolix.mobile.droid
 			View gViewName = LayoutInflater.Inflate(Resource.Layout.GuestRow, null);
 			TextInputLayout tilName = gViewName.FindViewById<TextInputLayout>(Resource.Id.tilName);
 			tilName.Hint = StringResourceAccessor.GetString("NAME");
-			Helpers.SetupBranding(tilName, pk, this);
+			Helpers.SetupBranding(tilName, _organization, this);
 			AutoCompleteTextView actv = gViewName.FindViewById<AutoCompleteTextView>(Resource.Id.actv);
 			actv.Threshold = 1;
 
@@ -81,7 +79,7 @@ namespace com.torrolix.mobile.droid
 			TextInputLayout tilCompany = gViewName.FindViewById<TextInputLayout>(Resource.Id.tilCustomer);
 			tilCompany.Hint = StringResourceAccessor.GetString("COMPANY");
 			((TextView)tilCompany.EditText).Text = guest.Company;
-			Helpers.SetupBranding(tilCompany, pk, this);
+			Helpers.SetupBranding(tilCompany, _organization, this);
 
 			actv.Tag = new CustomFieldDefinitionTag() { CustomFieldDefinition = def, Tag = new GuestHolder() { Guest = guest }, SubView = tilCompany, RootView = tilName };
 
@@ -169,14 +167,14 @@ namespace com.torrolix.mobile.droid
 
 		void SetupRepresentation(ExpenseCategory category)
 		{
-			if (category.CategoryType == ExpenseCategoryType.Representation && _record.Representation == null)
+			if (category.CategoryType == ExpenseCategoryType.REPRESENTATION && _record.Representation == null)
 			{
 				_record.Representation = new Representation();
 				_record.Representation.NumberOfGuests = 1;
-				_record.Representation.Type = _customRepresentationTypes != null && _customRepresentationTypes.Count > 0 ? _customRepresentationTypes[0].Code : Representation.RepresentationType.Private.ToString();
+				_record.Representation.Type = _customRepresentationTypes != null && _customRepresentationTypes.Count > 0 ? _customRepresentationTypes[0].Code : Representation.RepresentationType.DEFAULT.ToString();
 				Guest guest = new Guest();
 				guest.Name = CoreFacade.Instance.Person.FirstName + " " + CoreFacade.Instance.Person.LastName;
-				guest.Company = pk != null ? (pk.IsDefault ? "" : pk.Name) : "";
+				guest.Company = _organization != null ? (_organization.IsDefault ? "" : _organization.Name) : "";
 				_record.Representation.Guests = new List<Guest>();
 				_record.Representation.Guests.Add(guest);
 			}
@@ -190,13 +188,13 @@ namespace com.torrolix.mobile.droid
 				return index >= 0 ? index : 0;
 			}
 			
-			if (type == Representation.RepresentationType.Private.ToString())
+			if (type == Representation.RepresentationType.DEFAULT.ToString())
 				return 0;
-			else if (type == Representation.RepresentationType.Role.ToString())
+			else if (type == Representation.RepresentationType.LUNCH.ToString())
 				return 1;
-			else if (type == Representation.RepresentationType.Individual.ToString())
+			else if (type == Representation.RepresentationType.DINNER.ToString())
 				return 2;
-			else if (type == Representation.RepresentationType.Anonymous.ToString())
+			else if (type == Representation.RepresentationType.OTHER.ToString())
 				return 3;
 			else
 				return 0;
@@ -261,7 +259,7 @@ namespace com.torrolix.mobile.droid
 				textView.Text = StringResourceAccessor.GetString("NEW");
 
 				imageViewAction.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.StenPlusAdd, 0, 0));
-				Helpers.SetupBranding(imageViewAction, pk);
+				Helpers.SetupBranding(imageViewAction, _organization);
 				if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
 				{
 					imageViewImage.Elevation = 10f;
@@ -317,13 +315,13 @@ namespace com.torrolix.mobile.droid
 					ShowAttachmentPicture();
 				}
 				else
-					PictureSelected(Content.AttachmentType.Picture);
+					PictureSelected(Content.AttachmentType.ATTACHMENT);
 			};
 
 			rootView.LongClick += delegate(object sender, View.LongClickEventArgs e)
 			{
 				_currentAttachmentHolder = (sender as View).Tag as AttachmentHolder;
-				PictureSelected(Content.AttachmentType.Picture);
+				PictureSelected(Content.AttachmentType.ATTACHMENT);
 			};
 
 			if (content != null)
@@ -346,7 +344,7 @@ namespace com.torrolix.mobile.droid
 				}
 				else if (!string.IsNullOrEmpty(((AttachmentHolder)rootView.Tag).Content.FileName) && new Java.IO.File(((AttachmentHolder)rootView.Tag).Content.FileName).Exists())
 				{
-					Bitmap bitmap = CreateThumbnail(((AttachmentHolder)rootView.Tag).Content.FileName, Content.AttachmentType.Picture);
+					Bitmap bitmap = CreateThumbnail(((AttachmentHolder)rootView.Tag).Content.FileName, Content.AttachmentType.ATTACHMENT);
 
 					((AttachmentHolder)rootView.Tag).Bitmap = bitmap;
 					
@@ -380,7 +378,7 @@ namespace com.torrolix.mobile.droid
 					outStream.Write(decodedString.ToArray());
 					outStream.Close();
 					outStream.Dispose();
-					Bitmap bitmap = CreateThumbnail(file.AbsolutePath, Content.AttachmentType.Picture);
+					Bitmap bitmap = CreateThumbnail(file.AbsolutePath, Content.AttachmentType.ATTACHMENT);
 
 					((AttachmentHolder)rootView.Tag).Bitmap = bitmap;
 
@@ -444,7 +442,7 @@ namespace com.torrolix.mobile.droid
 					DialogHelper dialogHelper = new DialogHelper(this.SupportFragmentManager, this);
 					dialogHelper.AskForConfirmation(StringResourceAccessor.GetString("VALIDATION_FAILED"), ValidateResponse.FormatText(validationResult) + "\r\n" + StringResourceAccessor.GetString("VALIDATION_FAILED_SAVE_ANYWAY"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), (result) =>
 					{
-						if (result.Result == DialogHelper.AskResult.OK)
+						if (result.Result == DialogHelper.DialogResult.OK)
 						{
 							tcs.SetResult(true);
 						}
@@ -468,7 +466,7 @@ namespace com.torrolix.mobile.droid
 			DialogHelper dialogHelper = new DialogHelper(this.SupportFragmentManager, this, result.UserObject);
 			dialogHelper.EditValue(StringResourceAccessor.GetString("ENTER_RECEIPT_CODE_AND_AMOUNT"), StringResourceAccessor.GetString("RECEIPT_CODE"), StringResourceAccessor.GetString("AMOUNT"), result.Value1, result.Value2, true, true, async (r) =>
 			{
-				if (r.Result == DialogHelper.EditResult.OK)
+				if (r.Result == DialogHelper.DialogResult.OK)
 				{
 					try
 					{

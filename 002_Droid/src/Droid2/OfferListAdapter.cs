@@ -64,7 +64,7 @@ namespace com.torrolix.mobile.droid {
 
 			TextView tv;
 			tv = view.FindViewById<TextView>(Resource.Id.list_item_offer_bottom_text);
-			if (offer.Status == StatusType.New) {
+			if (offer.Status == StatusType.NEW) {
 				tv.SetTypeface(null, TypefaceStyle.BoldItalic);
 			} else {
 				tv.SetTypeface(null, TypefaceStyle.Normal);
@@ -72,7 +72,7 @@ namespace com.torrolix.mobile.droid {
 			tv.SetText(offer.Header, TextView.BufferType.Normal);
 
 			tv = view.FindViewById<TextView>(Resource.Id.list_item_offers_center_text);
-			if (offer.Status == StatusType.New) {
+			if (offer.Status == StatusType.NEW) {
 				tv.SetTypeface(null, TypefaceStyle.Italic);
 			} else {
 				tv.SetTypeface(null, TypefaceStyle.Normal);

@@ -19,7 +19,6 @@ using Android.Media;
 using Android.Provider;
 using Android.Support.V4.Content;
 using Android.Util;
-using Android.Graphics.Drawables.Shapes;
 using Android.Views.Animations;
 
 using Java.IO;
@@ -179,7 +178,7 @@ namespace com.torrolix.mobile.droid {
 					HandlePersonUpdated(sender, e);
 				}
 			} else if (e is UploadFinishedEventArgs) {
-				if ((e as UploadFinishedEventArgs).UploadType == UploadType.OffersAndOfferStatusChange) {
+				if ((e as UploadFinishedEventArgs).UploadType == UploadType.Offers) {
 					HandleOffersUploaded(sender, e);
 				}
 			}
@@ -244,7 +243,7 @@ namespace com.torrolix.mobile.droid {
 				Offer offer = _offers[position];
 				string offerId = offer.Id;
 
-				if (offer.Status == StatusType.New) {
+				if (offer.Status == StatusType.NEW) {
 					_app.ResetFeeds();
 					_refreshInActivityResult = true;
 				}
@@ -279,7 +278,7 @@ namespace com.torrolix.mobile.droid {
 			if (item.ItemId == Resource.Id.action_delete) {
 				DialogHelper helper = new DialogHelper(Activity);
 				helper.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_OFFERS"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), (DialogHelper.AskResult result) => {
-					if (result.Result == DialogHelper.AskResult.ResultType.POSITIVE) {
+					if (result.Result == DialogHelper.DialogResult.OK) {
 						_app.ResetFeeds();
 
 						Utilities.WriteLine("Following offers will be deleted:");
@@ -293,7 +292,7 @@ namespace com.torrolix.mobile.droid {
 							for (int i = _offers.Count - 1; i > -1; i--) {
 								if (_selectedPositions.Contains(i)) {
 									Offer offer = _offers[i];
-									offer.Status = StatusType.Removed;
+									offer.Status = StatusType.DELETED;
 									offer.IsChanged = true;
 
 									offersToRemove.Add(offer);

@@ -519,30 +519,30 @@ namespace com.torrolix.mobile.droid
                 if (CoreFacade.Instance.CurrentlySelectedOrganization != null)
                 {
 					orgName = CoreFacade.Instance.CurrentlySelectedOrganization.Name;
-					service = CoreFacade.Instance.CurrentlySelectedOrganization.Services.FirstOrDefault(s => s.ClassType == com.torrolix.mobile.core.BL.Service.ServiceType.Private_user_service);
+					service = CoreFacade.Instance.CurrentlySelectedOrganization.Services.FirstOrDefault(s => s.ClassType == com.torrolix.mobile.core.BL.Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE);
 
 					if (service != null)
 					{
-						mileageCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Mileage).ToList();
+						mileageCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.MILEAGE).ToList();
 						if (mileageCategories?.Count > 0)
 						{
 							showMileageOption = true;
 						}
 
-						allowanceCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Dietary_Allowance).ToList();
+						allowanceCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.SUBSISTENCE_ALLOWANCE).ToList();
 						if (allowanceCategories?.Count > 0)
 						{
 							showAllowanceOption = true;
 						}
 
-						nonMileageCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Base || 
-                                                                             c.CategoryType == ExpenseCategoryType.Base_with_duration).ToList();
+						nonMileageCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.OTHER || 
+                                                                             c.CategoryType == ExpenseCategoryType.OTHER).ToList();
 						if (nonMileageCategories?.Count > 0)
 						{
 							showCorporateCardPayment = true;
 						}
 
-						foodBenefitCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Food_Bonus).ToList();
+						foodBenefitCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.FOOD_BENEFIT).ToList();
 						if (foodBenefitCategories?.Count > 0)
 						{
 							showFoodBenefitOption = true;
@@ -561,13 +561,13 @@ namespace com.torrolix.mobile.droid
 						}
 						if (e2.Item.ItemId == Resource.Id.newReceipt)
 						{
-							this.AddExpense(VerificationType.Receipt);
+							this.AddExpense(VerificationType.RECEIPT);
 						}
 						else if (e2.Item.ItemId == Resource.Id.newMileage)
 						{
 							if (mileageCategories.Count > 1)
 							{
-								this.AddExpense(VerificationType.Mileage);
+								this.AddExpense(VerificationType.CAR_SPECIFICATION);
 							}
 							else
 							{
@@ -609,7 +609,7 @@ namespace com.torrolix.mobile.droid
 						{
 							if (allowanceCategories.Count > 1)
 							{
-								this.AddExpense(VerificationType.Dietary_Allowance);
+								this.AddExpense(VerificationType.SUBSISTENCE_ALLOWANCE);
 							}
 							else if (allowanceCategories[0].Domestic)
 							{
@@ -636,7 +636,7 @@ namespace com.torrolix.mobile.droid
 						}
 						else if (e2.Item.ItemId == Resource.Id.newExpense)
 						{
-							var foodBenefitCategory = pk.GetExpenseCategory(ExpenseCategoryType.Food_Bonus);
+							var foodBenefitCategory = pk.GetExpenseCategory(ExpenseCategoryType.FOOD_BENEFIT);
 							var intentWebView = new Intent(this, typeof(WebViewActivity));
 							intentWebView.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(Constants.FOOD_BENEFIT_URL + "?id=new&organizationId=" + 
 								CoreFacade.Instance.CurrentlySelectedOrganization.Id + "&categoryId=" + foodBenefitCategory.Id));
@@ -668,17 +668,17 @@ namespace com.torrolix.mobile.droid
 			this.StartActivity(intent);
 		}
 
-		private void AddExpense(VerificationType verType = VerificationType.None)
+		private void AddExpense(VerificationType verType = VerificationType.NONE)
 		{
 			var usesExpenseCategories = pk.UsesExpenseCategories;
 			Intent intent = null;
-			if (verType == VerificationType.Receipt)
+			if (verType == VerificationType.RECEIPT)
 			{
 				intent = new Intent(this, typeof(ReceiptActivity));
 				intent.PutExtra("param_receipt_new", true);
                 intent.PutExtra("param_readonly", false);
 			}
-			else if (verType != VerificationType.None && usesExpenseCategories)
+			else if (verType != VerificationType.NONE && usesExpenseCategories)
 			{
 				intent = new Intent(this, typeof(ExpenseCategoryListActivity));
 				intent.PutExtra("param_verification_type", (int)verType);
@@ -729,7 +729,7 @@ namespace com.torrolix.mobile.droid
 									  StringResourceAccessor.GetString("CANCEL"),
 									  StringResourceAccessor.GetString("SYNCHRONIZE"), async (result) =>
 									  {
-										  if (result.Result == DialogHelper.DialogResult.NO) //Logout
+										  if (result.Result == DialogHelper.DialogResult.OK) //Logout
 										  {
 											  this.CleanUpAndLogout();
 										  }

@@ -11,23 +11,14 @@ using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 
-using Com.Torrolix.Mobile.Datalogic;
 
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DL;
-using com.torrolix.mobile.core.DL.Default;
 using com.torrolix.mobile.core.jint;
-using com.torrolix.mobile.droid.Controls;
-using com.torrolix.mobile.droid.Helpers;
+using static com.torrolix.mobile.droid.Helpers;
 using com.torrolix.mobile.resources;
-using com.torrolix.mobile.core.bl.report;
-using com.torrolix.mobile.core.BL.Transactions;
-using Square.Picasso;
-using com.torrolix.mobile.data;
 using com.torrolix.mobile.droid.Adapters;
-using ImageViews.Photo;
-using com.torrolix.mobile.droid.Models;
 
 using Formatting = Newtonsoft.Json.Formatting;
 
@@ -48,7 +39,7 @@ namespace com.torrolix.mobile.droid
                     var comfirm = true;
                     if (tag.ExpenseHolder.Expense.ReceiptVerification != null && tag.ExpenseHolder.Expense.ReceiptVerification.CardTransaction != null && tag.ExpenseHolder.Expense.ReceiptVerification.CardTransaction.EventType != null)
                     {
-                        comfirm = await Alert.Confirm(StringResourceAccessor.GetString("WANT_TO_INCLUDE_CARD_TRANSACTION"));
+                        comfirm = await Alert.Confirm(StringResourceAccessor.GetString("WANT_TO_INCLUDE_CARD_TRANSACTION"), this);
                     }
 
                     if (comfirm)

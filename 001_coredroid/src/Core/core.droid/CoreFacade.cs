@@ -275,7 +275,7 @@ namespace com.torrolix.mobile.core
                     // set the null so that it doesn't get stuck with a default value
                     if (typedValue != null || (typedValue == null && definition.DataType == CustomFieldDataType.DOUBLE))
                     {
-                        _jintEngine.SetValue(definition.Id, typedValue);
+                        JintHelper.SetValue(_jintEngine, definition.Id, typedValue);
                     }
                     else
                     {

@@ -326,6 +326,10 @@ namespace com.torrolix.mobile.core
 			}
 		}
 
+		public void Sync(params UpdateType[] types) => Sync(Array.ConvertAll(types, t => (int)t));
+
+		public bool Sync(UpdateType type, bool doSync = true) => Sync((int)type, doSync);
+
 		public bool Sync(int type, bool doSync = true)
 		{
 			bool needProcessing = false;
@@ -430,6 +434,8 @@ namespace com.torrolix.mobile.core
 
 			return needProcessing;
 		}
+
+		public bool IsSynchronizing(UpdateType type) => IsSynchronizing((int)type);
 
 		public bool IsSynchronizing(params int[] types)
 		{

@@ -9,6 +9,7 @@ namespace com.torrolix.mobile.core.SAL
         public static IRestClient CreateRestClient(string baseUrl)
         {
             var restClient = new RestClient(baseUrl);
+            restClient.UseSerializer(() => new RestSerializer());
 
             // Add common headers for all web api calls
             restClient.AddDefaultHeader("X-Torrolix-AppVersion", Utilities.AppVersion);

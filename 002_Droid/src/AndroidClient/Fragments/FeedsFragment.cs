@@ -166,7 +166,7 @@ namespace com.torrolix.mobile.droid
 								Url = d.Link,
 								ImageUrl = d.Image, 
 								DateTimeString = d.Date != DateTime.MinValue ? Helpers.FormatDateTime(d.Date, _person.Preferences) : null,
-								Type = string.IsNullOrEmpty (d.Image) ? ViewTag.TagType.COLLECTIONS_SIMPLEITEM : ViewTag.TagType.COLLECTIONS_SIMPLEITEM_PIC 
+								Type = string.IsNullOrEmpty (d.Image) ? ViewTag.TagType.FIRSTPAGE_FEEDITEM : ViewTag.TagType.FIRSTPAGE_FEEDITEM_PIC 
 							});
 						} 
 						else 
@@ -198,7 +198,7 @@ namespace com.torrolix.mobile.droid
 									ImageUrl = ftg.IconUrl,
 									Uniqueid = ftg.Identifier,
 									Tag = report,
-									Listener = report.IsFtg || report.Status == com.torrolix.mobile.core.BL.StatusType.CANCELLED ? null : this
+									Listener = report.IsFtg || report.Status == com.torrolix.mobile.core.BL.StatusType.CANCELED ? null : this
 								});
 							}
 							else if (d.Id == "ab7d7981-d812-4767-83e0-ee687a4a4848")
@@ -431,7 +431,7 @@ namespace com.torrolix.mobile.droid
                                                    resources.StringResourceAccessor.GetString("CANCEL"), 
                                                    (result) =>
                             {
-                                if (result.Result == core.Constants.DialogResult.OK)
+                                if (result.Result == DialogHelper.DialogResult.OK)
                                 {
                                     trans.IsPrivate = true;
                                     core.CoreFacade.Instance.UpdateCardTransaction(trans, true);
@@ -457,7 +457,7 @@ namespace com.torrolix.mobile.droid
 
                 });
             }
-            else if (item.ItemType == (int)core.BL.FeedItem.FeedItemType.TEXT_WITH_URL && !string.IsNullOrEmpty(item.Url))
+            else if (item.ItemType == (int)core.BL.FeedItem.FeedItemType.WEB && !string.IsNullOrEmpty(item.Url))
             {
                 Helpers.CreateGAEvent(_app.GATracker, "Overview", "ButtonPressed", "News");
                 Intent i = new Intent(Activity, typeof (WebViewActivity));
@@ -473,11 +473,11 @@ namespace com.torrolix.mobile.droid
                     var t = (core.BL.FeedItem.FeedItemType)(item.ItemType);
                     switch (t)
                     {
-                        case core.BL.FeedItem.FeedItemType.MESSAGE:
+                        case core.BL.FeedItem.FeedItemType.NOTIFICATION:
                             Helpers.CreateGAEvent(_app.GATracker, "Overview", "ButtonPressed", "Message");
                             i.PutExtra("expense_preview_url", core.Utilities.UriWithAuthToken(core.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL + "notifications/" + item.UniqueidStr));
                             break;
-                        case core.BL.FeedItem.FeedItemType.NEW_OFFER:
+                        case core.BL.FeedItem.FeedItemType.OFFER:
                             Helpers.CreateGAEvent(_app.GATracker, "Overview", "ButtonPressed", "Offer");
                             i.PutExtra("expense_preview_url", core.Utilities.UriWithAuthToken(core.AppTargetSelector.Instance.CurrentTarget.BaseAPIURL + "offers/" + item.UniqueidStr));
                             break;
@@ -502,7 +502,7 @@ namespace com.torrolix.mobile.droid
                             Intent i = new Intent("TorrolixFragmentChangeBroadcast");
                             LocalBroadcastManager.GetInstance(Activity).SendBroadcast(i);
                             break;
-                        case core.BL.FeedItem.FeedItemType.MESSAGE:
+                        case core.BL.FeedItem.FeedItemType.NOTIFICATION:
                             com.torrolix.mobile.core.Utilities.WriteLine("Start message activity");
                             i = new Intent("TorrolixFragmentChangeBroadcast");
                             LocalBroadcastManager.GetInstance(Activity).SendBroadcast(i);
@@ -595,7 +595,7 @@ namespace com.torrolix.mobile.droid
 				var org = _organization;
 				if (org != null)
 				{
-					service = org.Services.FirstOrDefault(s => s.ClassType == core.BL.Service.ServiceType.TRAVEL_EXPENSE);
+					service = org.Services.FirstOrDefault(s => s.ClassType == core.BL.Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE);
 					if (service != null)
 					{
 						mileageCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.MILEAGE).ToList();
@@ -603,7 +603,7 @@ namespace com.torrolix.mobile.droid
 						{
 							hasMileage = true;
 						}
-						allowanceCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.ALLOWANCE).ToList();
+						allowanceCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.SUBSISTENCE_ALLOWANCE).ToList();
 						if (allowanceCategories != null && allowanceCategories.Count > 0)
 						{
 							if (allowanceCategories != null && allowanceCategories.Count > 0)
@@ -611,13 +611,13 @@ namespace com.torrolix.mobile.droid
 								hasAllowance = true;
 							}
 						}
-						expenseCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.EXPENSE 
-																|| c.CategoryType == core.BL.ExpenseCategoryType.BASIC_EXPENSE).ToList();
+						expenseCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.OTHER 
+																|| c.CategoryType == core.BL.ExpenseCategoryType.OTHER).ToList();
 						if (expenseCategories != null && expenseCategories.Count > 0)
 						{
 							hasExpense = true;
 						}
-						ftgCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.MOTORCYCLE_BENEFIT).ToList();
+						ftgCategories = service.Categories.Where(c => c.CategoryType == core.BL.ExpenseCategoryType.FOOD_BENEFIT).ToList();
 						if (ftgCategories != null && ftgCategories.Count > 0)
 						{
 							hasFtg = true;
@@ -646,7 +646,7 @@ namespace com.torrolix.mobile.droid
 							{
 								if (mileageCategories.Count > 1)
 								{
-									AddExpense(report, core.BL.VerificationType.MILEAGE);
+									AddExpense(report, core.BL.VerificationType.CAR_SPECIFICATION);
 								}
 								else
 								{
@@ -721,7 +721,7 @@ namespace com.torrolix.mobile.droid
 							}
 							else if (e.Item.ItemId == Resource.Id.report_motorcycle_benefit_id)
 							{
-								var ftgCategory = _organization.GetExpenseCategory(core.BL.ExpenseCategoryType.MOTORCYCLE_BENEFIT);
+								var ftgCategory = _organization.GetExpenseCategory(core.BL.ExpenseCategoryType.FOOD_BENEFIT);
 								Intent i = new Intent (this.Activity, typeof (WebViewActivity));
 								i.PutExtra ("expense_preview_url", core.Utilities.UriWithAuthToken (com.torrolix.mobile.core.Constants.FOOD_BENEFIT_URL+"?id=new&organizationId="+_organization.Id+"&categoryId="+ftgCategory.Id));
 								i.PutExtra ("param_webview_use_cache", false);

@@ -5,7 +5,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Support.V4.Content.Res;
 using Android.Support.V7.App;
 using Android.Support.V7.Widget;
 using Android.Views;
@@ -246,7 +245,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("NO"),
                     delegate (DialogHelper.AskResult result)
                     {
-                        if (result.Result == DialogHelper.DialogResult.Positive)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             _fragment.PreferenceManager.FindPreference(FirstNameKey).SharedPreferences.Edit().PutString(FirstNameKey, CoreFacade.Instance.Person.FirstName).Commit();
                             _fragment.PreferenceManager.FindPreference(LastNameKey).SharedPreferences.Edit().PutString(LastNameKey, CoreFacade.Instance.Person.LastName).Commit();
@@ -388,7 +387,7 @@ namespace com.torrolix.mobile.droid
                 helper.EditValue(StringResourceAccessor.GetString("VERIFICATION_CODE_TEXT"), "", true, false, false, StringResourceAccessor.GetString("VERIFICATION_CODE"),
                         async delegate (DialogHelper.EditResult innerResult)
                         {
-                            if (innerResult.Result == DialogHelper.DialogResult.Positive)
+                            if (innerResult.Result == DialogHelper.DialogResult.OK)
                             {
                                 try
                                 {
@@ -426,7 +425,7 @@ namespace com.torrolix.mobile.droid
                                           StringResourceAccessor.GetString("CANCEL"),
                                           delegate (DialogHelper.AskResult result)
                                           {
-                                              if (result.Result == DialogHelper.DialogResult.Positive)
+                                              if (result.Result == DialogHelper.DialogResult.OK)
                                               {
                                                   doDeleteAccount();
                                               }

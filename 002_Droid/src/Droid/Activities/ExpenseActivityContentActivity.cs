@@ -15,9 +15,7 @@ using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 using AlertDialog = Android.App.AlertDialog;
-using AlertDialogExtensions = com.torrolix.mobile.core.AlertDialogExtensions;
 using Color = Android.Graphics.Color;
 using Uri = Android.Net.Uri;
 
@@ -226,7 +224,7 @@ namespace com.torrolix.mobile.droid
                     {
                         if (expense.Verification.Date != null)
                         {
-                            if (expense.VerificationType != VerificationType.Car)
+                            if (expense.VerificationType != VerificationType.CAR_SPECIFICATION)
                             {
                                 text4 = Helpers.FormatDateTime((expense.Verification.Date == null) ? DateTime.MinValue : expense.Verification.Date.Value, CoreFacade.Instance.Person?.Preferences);
                             }
@@ -247,7 +245,7 @@ namespace com.torrolix.mobile.droid
                     {
                         imgvStatus.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_edited));
                     }
-                    else if (expense.Status == StatusType.Completed)
+                    else if (expense.Status == StatusType.APPROVED)
                     {
                         imgvStatus.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_complete));
                     }
@@ -313,7 +311,7 @@ namespace com.torrolix.mobile.droid
                         }
 
                         bool bNotCompletedPeriod = false;
-                        if ((expense.VerificationType == VerificationType.Milage) && (expense.FuelBenefitsSpecificationVerification.IsNotCompletedPeriod))
+                        if ((expense.VerificationType == VerificationType.CAR_SPECIFICATION) && (expense.FuelBenefitsSpecificationVerification.IsNotCompletedPeriod))
                         {
                             bNotCompletedPeriod = true;
                             _exlcudedExpenseRecord = expense;
@@ -377,7 +375,7 @@ namespace com.torrolix.mobile.droid
                         {
                             if (expense.Verification.Date != null)
                             {
-                                if (expense.VerificationType != VerificationType.Car)
+                                if (expense.VerificationType != VerificationType.CAR_SPECIFICATION)
                                 {
                                     text6 = Helpers.FormatDateTime((expense.Verification.Date == null) ? DateTime.MinValue : expense.Verification.Date.Value, CoreFacade.Instance.Person?.Preferences);
                                 }
@@ -422,7 +420,7 @@ namespace com.torrolix.mobile.droid
                         }
                         else
                         {
-                            SetDispatcher(ctrl, expense.Identifier, HandleIncludeExpense, false);
+                            SetDispatcher(ctrl, expense.Identifier, OnClickListener, false);
                         }
 
                         imgvStoreLogo = inflatedView.FindViewById<ImageView>(Resource.Id.i_expincluded_new);
@@ -434,7 +432,7 @@ namespace com.torrolix.mobile.droid
                         {
                             imgvStatus.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_edited));
                         }
-                        else if (expense.Status == StatusType.Completed)
+                        else if (expense.Status == StatusType.APPROVED)
                         {
                             imgvStatus.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_complete));
                         }
@@ -533,7 +531,7 @@ namespace com.torrolix.mobile.droid
                     DialogHelper dialog = new DialogHelper(this.SupportFragmentManager, this);
                     dialog.EditValue(StringResourceAccessor.GetString("EMAIL"), email, false, false, false, "", delegate (DialogHelper.EditResult result)
                     {
-                        if (result.Result == DialogHelper.Result.Ok)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             SetRecipientEmail(tag, result.Value1);
                         }
@@ -553,7 +551,7 @@ namespace com.torrolix.mobile.droid
                 StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"),
                 async (result) =>
                 {
-                    if (result.Result == DialogHelper.Result.Ok)
+                    if (result.Result == DialogHelper.DialogResult.OK)
                     {
                         if (await CoreFacade.Instance.ExpenseReportTransaction.DeleteExpenseReportAsync())
                         {

@@ -19,9 +19,7 @@ using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.core.SAL;
-using com.torrolix.mobile.labels;
 using com.torrolix.mobile.resources;
-using Mobile;
 using Exception = System.Exception;
 using String = System.String;
 using Utilities = com.torrolix.mobile.core.Utilities;
@@ -118,7 +116,7 @@ namespace com.torrolix.mobile.droid
 
 			CoreFacade.Instance.SetJintCallback(this);
 
-			CoreFacade.Instance.SetContainer(CustomFieldContainerType.ExpenseRecord);
+			CoreFacade.Instance.SetContainer(CustomFieldContainerType.EXPENSE_RECORD);
 
 			_syncHelper = new SynchronizedHelper
 			{
@@ -368,7 +366,7 @@ namespace com.torrolix.mobile.droid
 								 StringResourceAccessor.GetString("NO"),
 								 result =>
 								 {
-									 if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+									 if (result.Result == DialogHelper.DialogResult.OK)
 									 {
 										 Save();
 									 }
@@ -395,9 +393,9 @@ namespace com.torrolix.mobile.droid
 							StringResourceAccessor.GetString("CANCEL"),
 							async result =>
 							{
-								if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+								if (result.Result == DialogHelper.DialogResult.OK)
 								{
-									_record.Status = StatusType.Removed;
+									_record.Status = StatusType.DELETED;
 									if (await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _record) == null)
 									{
 										SetResult(Result.Canceled);
@@ -453,7 +451,7 @@ namespace com.torrolix.mobile.droid
 				 selectedIndex,
 				 result =>
 				 {
-					 if (result.Result == DialogHelper.SingleChoiceResult.ResultType.Positive)
+					 if (result.Result == DialogHelper.DialogResult.OK)
 					 {
 						 _travelExpense.AccommodationType = _accommodationTypes[result.Selected].Type;
 						 _tlAccomodation.EditText.Text = options[result.Selected];
@@ -639,7 +637,7 @@ namespace com.torrolix.mobile.droid
 				 (currentReportIndex != -1) ? currentReportIndex + 2 : 0,
 				 result =>
 				 {
-					 if (result.Result == DialogHelper.SingleChoiceResult.ResultType.Positive)
+					 if (result.Result == DialogHelper.DialogResult.OK)
 					 {
 						 if (result.Selected == 0)
 						 {
@@ -663,7 +661,7 @@ namespace com.torrolix.mobile.droid
 							  StringResourceAccessor.GetString("NAME"),
 							  resultName =>
 							  {
-								  if (resultName.Result == DialogHelper.EditResult.ResultType.Positive)
+								  if (resultName.Result == DialogHelper.DialogResult.OK)
 								  {
 									  _report = CoreFacade.Instance.CreateExpenseReport((string)resultName.Value1, _organization_id);
 									  _tlActivity.EditText.Text = resultName.Value1;
@@ -726,7 +724,7 @@ namespace com.torrolix.mobile.droid
 							 StringResourceAccessor.GetString("NO"),
 							 result =>
 							 {
-								 if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+								 if (result.Result == DialogHelper.DialogResult.OK)
 								 {
 									 task.SetResult(true);
 								 }
@@ -897,7 +895,7 @@ namespace com.torrolix.mobile.droid
 								 StringResourceAccessor.GetString("NO"),
 								 result =>
 								 {
-									 if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+									 if (result.Result == DialogHelper.DialogResult.OK)
 									 {
 										 Save();
 									 }
@@ -919,9 +917,9 @@ namespace com.torrolix.mobile.droid
 								StringResourceAccessor.GetString("CANCEL"),
 								async result =>
 								{
-									if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+									if (result.Result == DialogHelper.DialogResult.OK)
 									{
-										_record.Status = StatusType.Removed;
+										_record.Status = StatusType.DELETED;
 										if (await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _record) == null)
 										{
 											SetResult(Result.Canceled);
@@ -956,7 +954,7 @@ namespace com.torrolix.mobile.droid
 					 StringResourceAccessor.GetString("NO"),
 					 result =>
 					 {
-						 if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+						 if (result.Result == DialogHelper.DialogResult.OK)
 						 {
 							 SetResult(Result.Canceled);
 							 Finish();
@@ -1213,7 +1211,7 @@ namespace com.torrolix.mobile.droid
 							StringResourceAccessor.GetString("NO"),
 							result =>
 							{
-								if (result.Result == DialogHelper.AskResult.ResultType.Positive)
+								if (result.Result == DialogHelper.DialogResult.OK)
 								{
 									tcs.SetResult(true);
 								}

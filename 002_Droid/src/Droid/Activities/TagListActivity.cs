@@ -19,8 +19,6 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.Extentions;
-using com.torrolix.mobile.droid.listadapters;
 using com.torrolix.mobile.resources;
 using Java.Lang;
 
@@ -568,7 +566,7 @@ namespace com.torrolix.mobile.droid
 		                        if (_selectedRowsInActionMode .Contains (i)) 
                                 {
 		                            TagListItem tagListItem = _tagListItem [i];
-		                            tagListItem.Tag.Status = StatusType.Deleted;
+		                            tagListItem.Tag.Status = StatusType.DELETED;
 		                            tagListItem.Tag.IsChanged = true;
 
                                     allTags.Add(tagListItem.Tag);
@@ -716,7 +714,7 @@ namespace com.torrolix.mobile.droid
 			    if (result.Result == DialogHelper.DialogResult.OK)
 			    {
 					// Did the user enter a tag name?
-					if (String.IsNullOrEmpty (result.Value1)) {
+					if (string.IsNullOrEmpty (result.Value1)) {
 						CreateNewTag("");
 					} else {						
 
@@ -743,7 +741,7 @@ namespace com.torrolix.mobile.droid
 						tag.NotInBackend = true;
 						tag.DateCreated = System.DateTime.Now;
 						tag.LastUpdated = System.DateTime.Now;
-						tag.Status = StatusType.New;
+						tag.Status = StatusType.NEW;
 						tag.TagGroupId = _privateTagGroup.Identifier;
 
 						if(_view_context == Constants.TAGLIST_CONTEXT_CORE_RECEIPT_TAGS 

@@ -28,7 +28,7 @@ namespace com.torrolix.mobile.droid.dialogs
 		public DateDialog()
 		{
 		}
-		public void Show(Android.Support.V4.App.FragmentTransaction transaction, Activity context, Bundle args, OnResultListener listener, ViewTag tag)
+		public void Show(Android.Support.V4.App.FragmentTransaction transaction, Android.App.Activity context, Bundle args, OnResultListener listener, ViewTag tag)
 		{
 			_dt = DateTime.Parse(args.GetString("param_value"));
 			_dlg = new DatePickerDialogFragment(context, _dt, OnSetDataListener, this);

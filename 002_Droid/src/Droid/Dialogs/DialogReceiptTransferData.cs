@@ -303,7 +303,7 @@ namespace com.torrolix.mobile.droid.dialogs
             base.OnActivityResult(requestCode, resultCode, data);
         }
 
-        private void AfterEdit(object sender, AfterTextChangedEventArgs e)
+        private void AfterEdit(object sender, Android.Text.AfterTextChangedEventArgs e)
         {
             View v = sender as View;
 

@@ -8,10 +8,9 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.App;
-using com.torrolix.mobile.droid.Helpers;
+using static com.torrolix.mobile.droid.Helpers;
 using com.torrolix.mobile.resources;
 using com.torrolix.mobile.core;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 
 namespace com.torrolix.mobile.droid.dialogs
 {

@@ -8,7 +8,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.App;
-using com.torrolix.mobile.droid.Helpers;
+using static com.torrolix.mobile.droid.Helpers;
 using com.torrolix.mobile.resources;
 
 namespace com.torrolix.mobile.droid.dialogs
@@ -87,7 +87,7 @@ namespace com.torrolix.mobile.droid.dialogs
             notifyListener(new KeyValEventArgs(DialogResult.CANCEL));
         }
 
-        private void AfterEdit(object sender, AfterTextChangedEventArgs e)
+        private void AfterEdit(object sender, Android.Text.AfterTextChangedEventArgs e)
         {
             _value = e.Editable.ToString();
 

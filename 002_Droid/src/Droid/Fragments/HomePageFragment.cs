@@ -19,7 +19,6 @@ using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.droid;
 using com.torrolix.mobile.resources;
 using DK.Ostebaronen.Droid.ViewPagerIndicator;
-using Org.Json;
 using Android.Support.V4.App;
 using Android.Text.Style;
 using Android.Text;
@@ -212,7 +211,7 @@ namespace com.torrolix.mobile.droid
                 UpdateFinishedEventArgs args = e as UpdateFinishedEventArgs;
                 if (args.NewCount == 0)
                 {
-                    if (args.UpdateType != UpdateType.Person && (args.UpdateType != UpdateType.ExpenseRecord || !_expenseReportWasSent))
+                    if (args.UpdateType != UpdateType.Person && (args.UpdateType != UpdateType.Expenses || !_expenseReportWasSent))
                     {
                         return; // Im getting floods of update events no need to refresh that often
                     }
@@ -228,17 +227,17 @@ namespace com.torrolix.mobile.droid
                 }
                 if (args.UpdateType == UpdateType.Person)
                     PersonUpdatedEvent(sender, e);
-                else if (args.UpdateType == UpdateType.Organization)
+                else if (args.UpdateType == UpdateType.Organizations)
                     HandleOrganizationsUpdated(sender, e);
-                else if (args.UpdateType == UpdateType.ExpenseReport)
+                else if (args.UpdateType == UpdateType.ExpenseReports)
                     HandleExpenseReportsUpdated(sender, e);
-                else if (args.UpdateType == UpdateType.Receipt)
+                else if (args.UpdateType == UpdateType.Receipts)
                     HandleReceiptsUpdated(sender, e);
-                else if (args.UpdateType == UpdateType.ExpenseRecord)
+                else if (args.UpdateType == UpdateType.Expenses)
                     HandleExpenseRecordsUpdated(sender, e);
                 else if (args.UpdateType == UpdateType.Notifications)
                     HandleNotificationsUpdated(sender, e);
-                else if (args.UpdateType == UpdateType.CardTransactionStage)
+                else if (args.UpdateType == UpdateType.CardTransactions)
                     HandleCardTransactionsUpdated(sender, e);
                 else if (args.UpdateType == UpdateType.ClientApplication && Utilities.LoginInfo.ClientApplication != null)
                 {
@@ -273,16 +272,16 @@ namespace com.torrolix.mobile.droid
                     if (args.Success || !success)
                         HandlePersonUploaded(sender, e);
                 }
-                else if (args.UploadType == UploadType.ExpenseReport)
+                else if (args.UploadType == UploadType.ExpenseReports)
                 {
                     if (args.Success || !success)
                         HandleExpenseReportsUploaded(sender, e);
                 }
-                else if (args.UploadType == UploadType.ExpenseRecord)
+                else if (args.UploadType == UploadType.ExpenseRecords)
                 {
                     HandleExpenseRecordsUploaded(sender, e);
                 }
-                else if (args.UploadType == UploadType.Receipt)
+                else if (args.UploadType == UploadType.Receipts)
                 {
                     if (args.Success || !success)
                         HandleReceiptsUploaded(sender, e);
@@ -292,7 +291,7 @@ namespace com.torrolix.mobile.droid
                     if (args.Success || !success)
                         HandleNotificationsUploaded(sender, e);
                 }
-                else if (args.UploadType == UploadType.CardTransactionStage)
+                else if (args.UploadType == UploadType.CardTransactions)
                 {
                     if (args.Success || !success)
                         HandleCardTransactionsUploaded(sender, e);
@@ -624,7 +623,7 @@ namespace com.torrolix.mobile.droid
                 var conn = (Android.Net.ConnectivityManager)Activity.GetSystemService(Android.Content.Context.ConnectivityService);
                 if (conn != null)
                 {
-                    _netWorkStatusReciever = new NetworkBroadcastReciever(Activity);
+                    _netWorkStatusReciever = new NetworkBroadcastReciever(Activity, null);
                     conn.RegisterNetworkCallback(new Android.Net.NetworkRequest.Builder()
                         .AddTransportType(Android.Net.TransportType.Cellular)
                         .AddTransportType(Android.Net.TransportType.Wifi)
@@ -735,12 +734,12 @@ namespace com.torrolix.mobile.droid
         public static void RefreshFirstPage(Organization page)
         {
             Content content = null;
-            content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.ProfilePictureThumb);
+            content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.PROFILE_IMAGE);
             if (content != null)
                 page.LogoUrl = content.Url;
             else
                 page.LogoUrl = null;
-            content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.OrganizationLogo);
+            content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.COVER_IMAGE);
             if (content != null)
                 page.IconUrl = content.Url;
             else
@@ -860,11 +859,11 @@ namespace com.torrolix.mobile.droid
             }
             else if (v.Id == Resource.Id.newReceiptButton)
             {
-                AddExpense(VerificationType.Receipt);
+                AddExpense(VerificationType.RECEIPT);
             }
         }
 
-        private void AddExpense(VerificationType verType = VerificationType.NotSet)
+        private void AddExpense(VerificationType verType = VerificationType.NONE)
         {
             if (_currentAdapter == null)
                 return;
@@ -874,13 +873,13 @@ namespace com.torrolix.mobile.droid
             bool expenseCategoriesEnabled = (!isFirstPage && _currentAdapter.Organization.UsesExpenseCategories);
 
             Intent intent = null;
-            if (verType == VerificationType.Receipt)
+            if (verType == VerificationType.RECEIPT)
             {
                 intent = new Intent(Activity, typeof(ReceiptActivity));
                 intent.PutExtra(Constants.PARAM_RECEIPT_IS_NEW, true);
                 intent.PutExtra("param_readonly", false);
             }
-            else if (verType != VerificationType.NotSet && expenseCategoriesEnabled)
+            else if (verType != VerificationType.NONE && expenseCategoriesEnabled)
             {
                 intent = new Intent(Activity, typeof(ExpenseCategoryListActivity));
                 intent.PutExtra(Constants.PARAM_VERIFICATION_TYPE, (int)verType);

@@ -228,7 +228,7 @@ namespace com.torrolix.mobile.droid
 						Receipt r = _receipts.FirstOrDefault( receipt => receipt.Identifier == id );
 						if( r != null )
 						{
-							if( r.Status == StatusType.Deleted )
+							if( r.Status == StatusType.DELETED )
 							{
 								_receipts.Remove( r );
 							}
@@ -361,7 +361,7 @@ namespace com.torrolix.mobile.droid
 				{
 					_searchTimer.Elapsed -= DoSearch;
 				}
-				CoreFacade.Instance.SearchFinished( CoreFacade.SearchType.Receipt );
+				CoreFacade.Instance.SearchFinished( CoreFacade.SearchType.RECEIPTS );
 
 				if( _swipeContainer != null )
 					_swipeContainer.Refresh -= HandleRefresh;
@@ -512,13 +512,13 @@ namespace com.torrolix.mobile.droid
 			}
 			var receipt = _receipts[position];
 
-			if ( _lockedReceipts.Contains( receipt.Identifier ) || CoreFacade.Instance.IsLocked( receipt.Identifier, UploadType.Receipt ) )
+			if ( _lockedReceipts.Contains( receipt.Identifier ) || CoreFacade.Instance.IsLocked( receipt.Identifier, UploadType.Receipts ) )
 			{
 				Toast.MakeText( Activity, StringResourceAccessor.GetString( "UPLOADING_IN_PROGRESS" ), ToastLength.Short ).Show();
 				return;
 			}
 
-			if( receipt.Status == StatusType.New )
+			if( receipt.Status == StatusType.NEW )
 			{
 				_app.ResetFeeds();
 				CoreFacade.Instance.Person.NewReceiptCount--;
@@ -591,7 +591,7 @@ namespace com.torrolix.mobile.droid
 					}
 					_loading_new_receipts = true;
 					_latestSearch = "";
-					CoreFacade.Instance.SearchFinished( CoreFacade.SearchType.Receipt );
+					CoreFacade.Instance.SearchFinished( CoreFacade.SearchType.RECEIPTS );
 
 					_receipts = CoreFacade.Instance.Receipts;
 					UpdateListAdapter( _receipts );
@@ -706,7 +706,7 @@ namespace com.torrolix.mobile.droid
 				helper.AskForConfirmation( StringResourceAccessor.GetString( "WARNING" ), StringResourceAccessor.GetString( "CONFIRM_REMOVE_RECEIPTS" ), 
 					StringResourceAccessor.GetString( "YES" ), StringResourceAccessor.GetString( "NO" ), ( result ) =>
 				{
-					if( result.Result == DialogResultType.OK )
+					if( result.Result == DialogHelper.DialogResult.OK )
 					{
 						List<Receipt> removedReceipts = new List<Receipt>();
 						foreach( var selectedIndex in _selectedPositions )
@@ -736,7 +736,7 @@ namespace com.torrolix.mobile.droid
 					receiptIdList.Add( new Java.Lang.Integer( _receipts[position].Identifier ) );
 				}
 				var intent = new Intent( Activity, typeof( TagListActivity ) );
-				intent.PutExtra( "param_taglist_context", (int)TagListActivity.TagContext.Receipt );
+				intent.PutExtra( "param_taglist_context", Constants.TAGLIST_CONTEXT_CORE_RECEIPT_TAGS );
 				intent.PutIntegerArrayListExtra( "selected_objects", receiptIdList );
 				if( _actionMode!=null)
 				{

@@ -192,7 +192,7 @@ namespace com.torrolix.mobile.droid
                     for (int i = _record.ReceiptVerification.Content.Count - 1; i >= 0; i--)
                     {
                         var content = _record.ReceiptVerification.Content[i];
-                        if (content.Type == Content.AttachmentType.CustomImage)
+                        if (content.Type == Content.AttachmentType.RECEIPT_VERIFICATION)
                             _record.ReceiptVerification.Content.Remove(content);
                     }
 
@@ -250,19 +250,19 @@ namespace com.torrolix.mobile.droid
                         TextInputLayout subView;
                         switch (tag.CustomFieldDefinition.ControlType)
                         {
-                            case CustomFieldControlType.Text:
-                            case CustomFieldControlType.EscapesMoney:
-                            case CustomFieldControlType.Select:
-                            case CustomFieldControlType.Date:
-                            case CustomFieldControlType.Time:
-                            case CustomFieldControlType.Number:
-                            case CustomFieldControlType.Email:
-                            case CustomFieldControlType.Percentage:
-                            case CustomFieldControlType.Money:
-                            case CustomFieldControlType.Gps:
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.CARD_TRANSACTION:
+                            case CustomFieldControlType.LIST:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.EMAIL:
+                            case CustomFieldControlType.VERIFICATION_NUMBER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.STORE:
                                 tag.DoSave = false;
                                 subView = tag.SubView as TextInputLayout;
-                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.EscapesMoney)
+                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.CARD_TRANSACTION)
                                 {
                                     if (definition.SetActive)
                                     {
@@ -299,15 +299,15 @@ namespace com.torrolix.mobile.droid
                                     {
                                         tag.RightImageView.Visibility = ViewStates.Invisible;
                                     }
-                                    if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Date)
+                                    if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE)
                                     {
                                         subView.EditText.Text = definition.DateInLocalTime;
                                     }
-                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Time)
+                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE_TIME)
                                     {
                                         subView.EditText.Text = definition.DateTimeInLocalTime;
                                     }
-                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Text && _containerType == CustomFieldContainerType.Persons)
+                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.TEXT && _containerType == CustomFieldContainerType.RECEIPT)
                                     {
                                         subView.EditText.Text = definition.SelectedValue != null ? definition.SelectedValue : _receipt?.StoreName;
                                     }
@@ -330,7 +330,7 @@ namespace com.torrolix.mobile.droid
                                 }
                                 subView.EditText.Enabled = !definition.Disabled;
 
-                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.EscapesMoney)
+                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.CARD_TRANSACTION)
                                 {
                                     if (definition.Hidden)
                                     {
@@ -354,7 +354,7 @@ namespace com.torrolix.mobile.droid
                                 }
                                
                                 break;
-                            case CustomFieldControlType.Search:
+                            case CustomFieldControlType.LIST_SEARCHABLE:
                                 subView = tag.SubView as TextInputLayout;
                                 subView.EditText.Enabled = !definition.Disabled;
                                 subView.EditText.Text = definition.SelectedValue;
@@ -368,7 +368,7 @@ namespace com.torrolix.mobile.droid
                                 }
 
                                 break;
-                            case CustomFieldControlType.Boolean:
+                            case CustomFieldControlType.EXPENSE_CATEGORY:
                                 if (definition.ShowSpinner)
                                 {
                                     tag.ProgressBar.Visibility = ViewStates.Visible;
@@ -421,18 +421,18 @@ namespace com.torrolix.mobile.droid
 
                         switch (tag.CustomFieldDefinition.ControlType)
                         {
-                            case CustomFieldControlType.Text:
-                            case CustomFieldControlType.EscapesMoney:
-                            case CustomFieldControlType.Select:
-                            case CustomFieldControlType.Date:
-                            case CustomFieldControlType.Time:
-                            case CustomFieldControlType.Number:
-                            case CustomFieldControlType.Email:
-                            case CustomFieldControlType.Percentage:
-                            case CustomFieldControlType.Money:
-                            case CustomFieldControlType.Gps:
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.CARD_TRANSACTION:
+                            case CustomFieldControlType.LIST:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.EMAIL:
+                            case CustomFieldControlType.VERIFICATION_NUMBER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.STORE:
                                 subView = tag.SubView as TextInputLayout;
-                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.EscapesMoney)
+                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.CARD_TRANSACTION)
                                 {
                                     if (definition.SetActive)
                                     {
@@ -479,7 +479,7 @@ namespace com.torrolix.mobile.droid
                                 }
                                 subView.EditText.Enabled = !definition.Disabled;
 
-                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.EscapesMoney)
+                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.CARD_TRANSACTION)
                                 {
                                     if (definition.Hidden)
                                     {
@@ -492,12 +492,12 @@ namespace com.torrolix.mobile.droid
                                 }
 
                                 break;
-                            case CustomFieldControlType.Search:
+                            case CustomFieldControlType.LIST_SEARCHABLE:
                                 subView = tag.SubView as TextInputLayout;
                                 subView.EditText.Enabled = !definition.Disabled;
 
                                 break;
-                            case CustomFieldControlType.Boolean:
+                            case CustomFieldControlType.EXPENSE_CATEGORY:
                                 if (definition.ShowSpinner)
                                 {
                                     tag.ProgressBar.Visibility = ViewStates.Visible;
@@ -568,7 +568,7 @@ namespace com.torrolix.mobile.droid
         {
             CustomFieldDefinitionTag tag = view.Tag as CustomFieldDefinitionTag;
 
-            if (tag != null && tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Guest && position < tag.SearchItems.Count)
+            if (tag != null && tag.CustomFieldDefinition.ControlType == CustomFieldControlType.REPRESENTATION && position < tag.SearchItems.Count)
             {
                 GuestHolder holder = tag.Tag as GuestHolder;
                 if (holder != null)
@@ -616,7 +616,7 @@ namespace com.torrolix.mobile.droid
                     {
                         editText.Text = "";
                         SetDirty();
-                        if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Search || tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Select)
+                        if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE || tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST)
                         {
                             tag.CustomFieldDefinition.selectedItem = null;
                             CustomFieldValueTag value = new CustomFieldValueTag() { Id = null, Value = null, SortOrder = -1 };
@@ -630,7 +630,7 @@ namespace com.torrolix.mobile.droid
                         autoCompleteTextView != null &&
                         e.Action == MotionEventActions.Up &&
                         autoCompleteTextView.EditableText.Length() == 0 &&
-                        tag.CustomFieldDefinition.ControlType == CustomFieldControlType.Search)
+                        tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE)
                 {
                     SearchViewAdapter.SearchFilter filter = (SearchViewAdapter.SearchFilter)((SearchViewAdapter)autoCompleteTextView.Adapter).Filter;
                     filter.Search("");

@@ -28,7 +28,6 @@ using com.torrolix.mobile.resources;
 using Java.IO;
 using Java.Lang;
 using Java.Net;
-using Java.Security;
 
 using Math = System.Math;
 using Stream = System.IO.Stream;
@@ -38,7 +37,6 @@ using File = Java.IO.File;
 using Object = Java.Lang.Object;
 using CoreHelpers = com.torrolix.mobile.core.SAL.Helpers;
 using Android.Support.Design.Widget;
-using Android.Support.V7.Text;
 using Android.Views.InputMethods;
 using Android.Text;
 
@@ -76,7 +74,7 @@ namespace com.torrolix.mobile.droid
 				}
 				if (_newExpense)
 				{
-					if (_containerType == CustomFieldContainerType.ExpenseRecord)
+					if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 					{
 						_record = new ExpenseRecord();
 						_record.DateCreated = DateTime.UtcNow;
@@ -108,7 +106,7 @@ namespace com.torrolix.mobile.droid
 				}
 				else
 				{
-					if (_containerType == CustomFieldContainerType.ExpenseRecord)
+					if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 					{
 						// This attributes are only for a verification
 						_record = CoreFacade.Instance.ExpenseReportTransaction.StartExpenseRecordTransaction(_expenseId);
@@ -116,7 +114,7 @@ namespace com.torrolix.mobile.droid
 						if (_record == null || string.IsNullOrEmpty(_record.ExpenseReportId))
 							_expenseReport = null;
 
-						if (_record != null && _record.VerificationType == VerificationType.Verification)
+						if (_record != null && _record.VerificationType == VerificationType.RECEIPT)
 						{
 							if (!string.IsNullOrEmpty(_organizationId))
 							{
@@ -182,7 +180,7 @@ namespace com.torrolix.mobile.droid
 			else
 			{
 				_restoredFromSavedInstance = true;
-				if (_containerType == CustomFieldContainerType.ExpenseRecord)
+				if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 				{
 					// Restore expense report
 					string expenseReportString = savedInstanceState.GetString(NewExpenseReportKey);
@@ -209,7 +207,7 @@ namespace com.torrolix.mobile.droid
 											Content = c
 										};
 										Bitmap bmap = PrepareImageAndAddToContent(c.FileName, c.Type, false, false, false);
-										if (c.Type == Content.AttachmentType.ReceiptImage && bmap != null)
+										if (c.Type == Content.AttachmentType.ATTACHMENT && bmap != null)
 										{
 											_bitmapAndKeysTable.Add(c.Identifier, bmap);
 										}
@@ -410,7 +408,7 @@ namespace com.torrolix.mobile.droid
 				var moveImage = (_currentRequestCode == 10);
 				_currentRequestCode = 0;
 				if(!string.IsNullOrEmpty(fileName)) {
-					Bitmap bmap = PrepareImageAndAddToContent(fileName, Content.AttachmentType.ReceiptImage, true, true, moveImage);
+					Bitmap bmap = PrepareImageAndAddToContent(fileName, Content.AttachmentType.ATTACHMENT, true, true, moveImage);
 					if(bmap != null) {
 						_currentAttachmentHolder.Bitmap = bmap;
 						_currentAttachmentHolder.ImageView.SetAdjustViewBounds(true);
@@ -422,7 +420,7 @@ namespace com.torrolix.mobile.droid
 							dialogHelper.EditValue(StringResourceAccessor.GetString("ENTER_NAME"), "", false, false, false,
 								StringResourceAccessor.GetString("DESCRIPTION"), (result) =>
 								{
-									if (result.Result == DialogHelper.EditResult.ResultType.Ok)
+									if (result.Result == DialogHelper.DialogResult.OK)
 									{
 										_currentAttachmentHolder.Content.Description = result.Value1;
 										_currentAttachmentHolder.TextView.Text = result.Value1;
@@ -472,7 +470,7 @@ namespace com.torrolix.mobile.droid
 				_menu.FindItem(Resource.Id.menu_camera).SetTitle(StringResourceAccessor.GetString("CHOOSE_IMAGE"));
 
 				var menu_remove_receipt = _menu.FindItem(Resource.Id.menu_remove_receipt);
-				if (_containerType == CustomFieldContainerType.ExpenseRecord)
+				if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 				{
 					menu_remove_receipt.SetTitle(StringResourceAccessor.GetString("REMOVE_EXPENSE_RECORD"));
 				}
@@ -480,18 +478,18 @@ namespace com.torrolix.mobile.droid
 				{
 					menu_remove_receipt.SetTitle( StringResourceAccessor.GetString("REMOVE_RECEIPT"));
 				}
-				if (_containerType == CustomFieldContainerType.ExpenseRecord && (_record.ReceiptVerification != null))
+				if (_containerType == CustomFieldContainerType.EXPENSE_RECORD && (_record.ReceiptVerification != null))
 				{
 					menu_remove_receipt.SetVisible(_newExpense || (_record.ReceiptVerification.CardTransaction != null 
 					                               && _record.ReceiptVerification.CardTransaction.IsFtg) ? false : true);
 				}
 
 				var menu_ocr_scan = _menu.FindItem(Resource.Id.menu_ocr_scan);
-				if (_containerType == CustomFieldContainerType.ExpenseRecord && (_record.ReceiptVerification != null))
+				if (_containerType == CustomFieldContainerType.EXPENSE_RECORD && (_record.ReceiptVerification != null))
 				{
 					if ((_record.ReceiptVerification != null) && (_record.ReceiptVerification.Content != null))
 					{
-						c = _record.ReceiptVerification.Content.FirstOrDefault(p => p.Type == Content.AttachmentType.VerificationImage);
+						c = _record.ReceiptVerification.Content.FirstOrDefault(p => p.Type == Content.AttachmentType.RECEIPT_VERIFICATION);
 						if (c != null && !c.IsCustomerCreated) {
 							menu_ocr_scan.SetEnabled (false);
 						}
@@ -501,7 +499,7 @@ namespace com.torrolix.mobile.droid
 				}
 				else if (_receipt != null && _receipt.Content != null)
 				{
-					c = _receipt.Content.FirstOrDefault(p => p.Type == Content.AttachmentType.Image);
+					c = _receipt.Content.FirstOrDefault(p => p.Type == Content.AttachmentType.RECEIPT);
 					if (c != null && !c.IsCustomerCreated) {
 						menu_ocr_scan.SetEnabled (false);
 					}
@@ -516,15 +514,15 @@ namespace com.torrolix.mobile.droid
 				menu_ocr_scan.SetTitle(StringResourceAccessor.GetString("OCR_SCAN_OPTION"));
 
 				IMenuItem sharemenu = menu.FindItem(Resource.Id.menu_share_receipt);
-				if (_containerType == CustomFieldContainerType.Receipt)
+				if (_containerType == CustomFieldContainerType.RECEIPT)
 				{
 					if (_receipt != null && _receipt.Content != null)
 					{
-						c = _receipt.Content.Find(delegate (Content _c) { return _c.Type == Content.AttachmentType.Image; });
+						c = _receipt.Content.Find(delegate (Content _c) { return _c.Type == Content.AttachmentType.RECEIPT; });
 					}
 					if (_receipt != null && sharemenu != null)
 					{
-						if (_receipt.Status == StatusType.Spent || _newExpense || _containerType == CustomFieldContainerType.ExpenseRecord || c?.Identifier < 0)
+						if (_receipt.Status == StatusType.USED_AS_EXPENSE || _newExpense || _containerType == CustomFieldContainerType.EXPENSE_RECORD || c?.Identifier < 0)
 						{
 							sharemenu.SetVisible(false);
 						}
@@ -540,9 +538,9 @@ namespace com.torrolix.mobile.droid
 				}
 				
 				var handOverToCustomer = _menu.FindItem(Resource.Id.menu_hand_over_to_customer);
-				if (_receipt != null && _containerType == CustomFieldContainerType.Receipt)
+				if (_receipt != null && _containerType == CustomFieldContainerType.RECEIPT)
 				{
-					if (_receipt.Status != StatusType.Spent)
+					if (_receipt.Status != StatusType.USED_AS_EXPENSE)
 					{
 						handOverToCustomer.SetVisible(false);
 					}

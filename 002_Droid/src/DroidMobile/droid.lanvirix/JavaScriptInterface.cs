@@ -2,7 +2,6 @@ using System;
 using Android.Webkit;
 using Java.Interop;
 using Java.Lang;
-using Com.Torrolix.Mobile.Extensions;
 using com.torrolix.mobile.core;
 
 namespace com.torrolix.mobile.droid
@@ -39,7 +38,7 @@ namespace com.torrolix.mobile.droid
                     string originalUrl = _view.CopyBackForwardList().GetItemAtIndex(0).Url;
                     _view.ClearHistory();
                     // Reload the URL and add some authentication headers to the new URL
-                    WebViewLoadUrlHelper.LoadUrlWithAuthentication(ref _view, originalUrl, WebViewLoadUrlHelper.authenticationAction.ADD_AUTH, WebViewLoadUrlHelper.authenticationAction.LEAVE_AS_IS, reloadPage : true);
+                    WebViewLoadUrlHelper.LoadUrlWithAuthentication(ref _view, originalUrl, WebViewLoadUrlHelper.authenticationAction.ADD_AUTH, WebViewLoadUrlHelper.authenticationAction.LEAVE_AS_IS);
                 });
             }, 100);
         }

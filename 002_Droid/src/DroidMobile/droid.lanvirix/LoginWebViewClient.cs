@@ -6,7 +6,6 @@ using Android.Net;
 using Android.Webkit;
 using Newtonsoft.Json;
 using com.torrolix.mobile.core;
-using com.torrolix.mobile.droid.connect;
 using System.Collections.Generic;
 
 namespace com.torrolix.mobile.droid

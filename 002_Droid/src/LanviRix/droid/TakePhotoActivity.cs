@@ -7,6 +7,7 @@ using Android.Support.V4.Content;
 using Android.App;
 using Android.Content;
 using Android.Hardware;
+using Android.Content.PM;
 using Android.Media;
 using Android.OS;
 using Android.Runtime;
@@ -20,13 +21,12 @@ using com.torrolix.mobile.core;
 using com.torrolix.mobile.resources;
 using System.Diagnostics;
 using Debug = System.Diagnostics.Debug;
-using com.torrolix.mobile.appcenter;
 
 
 namespace com.torrolix.mobile.droid
 {
 	[Activity(Label = "TakePhotoActivity")]
-    public class TakePhotoActivity : Activity, Camera.IPictureCallback, View.IOnClickListener, ISurfaceHolderCallback, Camera.IAutoFocusCallback, View.IOnTouchListener
+    public class TakePhotoActivity : Android.App.Activity, Camera.IPictureCallback, View.IOnClickListener, ISurfaceHolderCallback, Camera.IAutoFocusCallback, View.IOnTouchListener
     {
         protected Camera _camera = null;
         protected TakePhotoSurfaceView _surfaceView;

@@ -12,12 +12,9 @@ using Android.Webkit;
 using Java.IO;
 using com.torrolix.mobile;
 using com.torrolix.mobile.core;
-using com.torrolix.mobile.droid.Extensions;
+using static com.torrolix.mobile.droid.Extensions;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.BL.Profile;
 using com.torrolix.mobile.resources;
-using Firebase.Analytics;
-using com.torrolix.mobile.droid.SparaKvittot;
 using System.Threading.Tasks;
 using Android.Support.V4.Content;
 using Android.Provider;
@@ -654,7 +651,7 @@ namespace com.torrolix.mobile.droid
 					                     ExpenseReport expenseReport = CoreFacade.Instance.GetExpenseReport(_reportId);
 					                     if (expenseReport != null)
 					                     {
-						                     IExpenseResponse ieR = await CoreFacade.Instance.ChangeExpenseReportStatus(expenseReport, StatusType.Open);
+						                     IExpenseResponse ieR = await CoreFacade.Instance.ChangeExpenseReportStatus(expenseReport, StatusType.NORMAL);
 
 						                     if (ieR.Success)
 						                     {

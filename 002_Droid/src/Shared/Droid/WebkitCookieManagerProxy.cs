@@ -6,7 +6,6 @@ using Android.Webkit;
 using Android.Content;
 using Java.Net;
 using Java.Lang;
-using Java.Text;
 using com.torrolix.mobile.core;
 
 namespace com.torrolix.mobile.droid

@@ -12,13 +12,11 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Graphics;
 using Android.Provider;
-using ZXing.Net.Mobile.Android;
 using Android.Media;
 using Android.Net;
 using Android.Graphics.Drawables;
 using System.Text;
 
-using Java.Math;
 using Android.Hardware;
 using Android.Database;
 
@@ -49,18 +47,18 @@ namespace com.torrolix.mobile.droid
         {
             var item = this._items[position];
 
-            var view = convertView ?? _context.LayoutInflater.Inflate(Droid.Resource.Layout.ReceiptPickerListItem, parent, false);
+            var view = convertView ?? _context.LayoutInflater.Inflate(Resource.Layout.ReceiptPickerListItem, parent, false);
 
             view.Tag = position;
 
-            var image = view.FindViewById<ImageView>(Droid.Resource.Id.StoreIconImageView);
-            var progress = view.FindViewById<ProgressBar>(Droid.Resource.Id.StoreIconProgressBar);
-            var amount = view.FindViewById<TextView>(Droid.Resource.Id.AmountTextView);
-            var shop = view.FindViewById<TextView>(Droid.Resource.Id.StoreTextView);
-            var dateTime =  view.FindViewById<TextView>(Droid.Resource.Id.DateTimeTextView);
-            var preview = view.FindViewById<ImageView>(Droid.Resource.Id.PreviewImageButton);
+            var image = view.FindViewById<ImageView>(Resource.Id.StoreIconImageView);
+            var progress = view.FindViewById<ProgressBar>(Resource.Id.StoreIconProgressBar);
+            var amount = view.FindViewById<TextView>(Resource.Id.AmountTextView);
+            var shop = view.FindViewById<TextView>(Resource.Id.StoreTextView);
+            var dateTime =  view.FindViewById<TextView>(Resource.Id.DateTimeTextView);
+            var preview = view.FindViewById<ImageView>(Resource.Id.PreviewImageButton);
 
-            var description = view.FindViewById<TextView>(Droid.Resource.Id.DescriptionTextView);
+            var description = view.FindViewById<TextView>(Resource.Id.DescriptionTextView);
             description.Text = item.Description;
 
             amount.Text = item.AmountFormatted;
@@ -94,7 +92,7 @@ namespace com.torrolix.mobile.droid
             else
             // we need to use empty store icon
             {  
-                image.SetImageBitmap(Helpers.GetResourceBitmap(Droid.Resource.Drawable.StoreIconEmpty, 0, 0));
+                image.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.StoreIconEmpty, 0, 0));
                 progress.Visibility = ViewStates.Invisible;
             }
 
@@ -143,7 +141,7 @@ namespace com.torrolix.mobile.droid
             var holder = (v.Tag as ItemHolder<Receipt>);
             Receipt  item = holder.Item;
 
-            Content c = item.Content.FirstOrDefault(x => x.Type == Content.AttachmentType.Receipt);
+            Content c = item.Content.FirstOrDefault(x => x.Type == Content.AttachmentType.RECEIPT);
             if (c == null) 
                 return ;
 

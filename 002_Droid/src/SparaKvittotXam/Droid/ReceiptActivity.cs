@@ -68,7 +68,7 @@ namespace com.torrolix.mobile.droid
 					Task timeoutTask = Task.Delay (TimeSpan.FromSeconds (60));
 					Task<OCRResponse> ocrTask = Helpers.WithWaitCancellation (
 						CoreFacade.Instance.GetOCRResponse (imageBytes,
-							_containerType == CustomFieldContainerType.ExpenseRecord ? _record.ReceiptVerification.Id : _receipt.Id,
+							_containerType == CustomFieldContainerType.EXPENSE_RECORD ? _record.ReceiptVerification.Id : _receipt.Id,
 							"swe", null, _categoryId, _organizationId),
 						_ocrCancellationTokenSource.Token);
 
@@ -92,13 +92,13 @@ namespace com.torrolix.mobile.droid
 						if (response.Suggestions != null && response.Suggestions.Store != null) {
 							Store store = response.Suggestions.Store;
 
-							if (_containerType == CustomFieldContainerType.Receipt) {
+							if (_containerType == CustomFieldContainerType.RECEIPT) {
 								_receipt.Store = store;
 								_receipt.StoreName = store.Name;
 								_receipt.Location = store.StoreLocation;
 								_receipt.StoreIdentifier = store.Id;
-							} else if (_containerType == CustomFieldContainerType.ExpenseRecord) {
-								if (store.Type == StoreType.PaymentMethod) {
+							} else if (_containerType == CustomFieldContainerType.EXPENSE_RECORD) {
+								if (store.Type == StoreType.CONNECTED) {
 									_record.ReceiptVerification.StoreNameFromStoreId = store.Name;
 									_record.ReceiptVerification.StoreIconUrl = store.StoreLogoUrl;
 									_record.ReceiptVerification.StoreId = store.StoreId;
@@ -108,7 +108,7 @@ namespace com.torrolix.mobile.droid
 									ClearStoreName ();
 								}
 							}
-						} else if (_containerType == CustomFieldContainerType.Receipt) {
+						} else if (_containerType == CustomFieldContainerType.RECEIPT) {
 							_receipt.Store = null;
 							_receipt.StoreName = null;
 							_receipt.Location = null;
@@ -117,7 +117,7 @@ namespace com.torrolix.mobile.droid
 
 						if (response.Suggestions != null) {
 							if (response.Suggestions.Categories != null && response.Suggestions.Categories.Count > 0 &&
-								_containerType == CustomFieldContainerType.ExpenseRecord) {
+								_containerType == CustomFieldContainerType.EXPENSE_RECORD) {
 								_suggestedCategories = response.Suggestions.Categories;
 								_category = CoreFacade.Instance.GetExpenseCategory (response.Suggestions.CategoryId ?? response.Suggestions.Categories[0].Id);
 
@@ -229,7 +229,7 @@ namespace com.torrolix.mobile.droid
 				hasAttachment = _currentAttachmentHolder.Bitmap != null || !string.IsNullOrEmpty (_currentAttachmentHolder.Content.ShareUrl);
 			}
 
-			if (!_hasCameraPermission && !_hasStoragePermission && type == Content.AttachmentType.Image) {
+			if (!_hasCameraPermission && !_hasStoragePermission && type == Content.AttachmentType.ATTACHMENT) {
 				Helpers.ShowLackOfPermissionsDialog (this, StringResourceAccessor.GetString ("PERMISSIONS_REQUIRED_TEXT_STORAGE_AND_CAMERA"), false);
 				return;
 			}
@@ -240,11 +240,11 @@ namespace com.torrolix.mobile.droid
 			string deleteAttachment = StringResourceAccessor.GetString ("DELETE_ATTACHMENT");
 			string editDescription = StringResourceAccessor.GetString ("EDIT_DESCRIPTION");
 
-			if (type == Content.AttachmentType.Verification) {
+			if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 				bool canAddMainImage = true;
 
-				var mainImageType = _containerType == CustomFieldContainerType.Receipt ? Content.AttachmentType.Receipt : Content.AttachmentType.Verification;
-				List<Content> contents = _containerType == CustomFieldContainerType.Receipt ? _receipt.Content : _record.ReceiptVerification.Content;
+				var mainImageType = _containerType == CustomFieldContainerType.RECEIPT ? Content.AttachmentType.RECEIPT : Content.AttachmentType.RECEIPT_VERIFICATION;
+				List<Content> contents = _containerType == CustomFieldContainerType.RECEIPT ? _receipt.Content : _record.ReceiptVerification.Content;
 
 				if (contents != null) {
 					Content mainImage = contents.SingleOrDefault (c => c.Type == mainImageType);
@@ -254,7 +254,7 @@ namespace com.torrolix.mobile.droid
 				}
 
 				if (canAddMainImage && _hasCamera && _hasCameraPermission && _hasStoragePermission) {
-					if (_containerType == CustomFieldContainerType.Receipt) {
+					if (_containerType == CustomFieldContainerType.RECEIPT) {
 						if (!isFtg) {
 							options = new string[] { takePhoto, chooseFromLibrary };
 						} else {
@@ -270,7 +270,7 @@ namespace com.torrolix.mobile.droid
 					takePhotoSelection = 0;
 					selectImageSelection = 1;
 				} else if (canAddMainImage && _hasCamera && _hasCameraPermission) {
-					if (_containerType == CustomFieldContainerType.Receipt && isFtg) {
+					if (_containerType == CustomFieldContainerType.RECEIPT && isFtg) {
 						options = new string[] { takePhoto, fetchFromOngoingExpenses };
 						getFromOngoingExpensesSelection = 1;
 					} else {
@@ -288,10 +288,10 @@ namespace com.torrolix.mobile.droid
 				} else if (isFtg) {
 					options = new string[] { fetchFromOngoingExpenses };
 					getFromOngoingExpensesSelection = 0;
-				} else if (_containerType == CustomFieldContainerType.Receipt) {
+				} else if (_containerType == CustomFieldContainerType.RECEIPT) {
 					options = new string[0];
 				}
-			} else if (type == Content.AttachmentType.Image) {
+			} else if (type == Content.AttachmentType.ATTACHMENT) {
 				if (_hasCamera && _hasCameraPermission && _hasStoragePermission) {
 					if (hasAttachment) {
 						options = new string[] { takePhoto, chooseFromLibrary, deleteAttachment, editDescription };
@@ -345,14 +345,14 @@ namespace com.torrolix.mobile.droid
 					intent.SetType ("image/*");
 					intent.SetAction (Intent.ActionGetContent);
 
-					if (type == Content.AttachmentType.Verification) {
+					if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 						_currentRequestCode = 6;
 						StartActivityForResult (Intent.CreateChooser (intent, StringResourceAccessor.GetString ("CHOOSE_IMAGE")), 6);
-					} else if (type == Content.AttachmentType.Image) {
+					} else if (type == Content.AttachmentType.ATTACHMENT) {
 						_currentRequestCode = 11;
 						StartActivityForResult (Intent.CreateChooser (intent, StringResourceAccessor.GetString ("CHOOSE_IMAGE")), 11);
 					}
-				} else if (result.Selected == deleteAttachmentSelection && type == Content.AttachmentType.Image) {
+				} else if (result.Selected == deleteAttachmentSelection && type == Content.AttachmentType.ATTACHMENT) {
 					new DialogHelper (SupportFragmentManager, this, null).AskForConfirmation (StringResourceAccessor.GetString ("DELETE_ATTACHMENT"),
 						StringResourceAccessor.GetString ("CONFIRM_REMOVE_ATTACHMENT"),
 						StringResourceAccessor.GetString ("YES"),
@@ -363,7 +363,7 @@ namespace com.torrolix.mobile.droid
 
 							if (_currentAttachmentHolder.Content.Identifier > 0) {
 								_currentAttachmentHolder.Content.Delete = true;
-							} else if (_containerType == CustomFieldContainerType.ExpenseRecord) {
+							} else if (_containerType == CustomFieldContainerType.EXPENSE_RECORD) {
 								_record.ReceiptVerification.Content.Remove (_currentAttachmentHolder.Content);
 							} else {
 								_receipt.Content.Remove (_currentAttachmentHolder.Content);
@@ -408,7 +408,7 @@ namespace com.torrolix.mobile.droid
 			_views.Clear ();
 			InitUI ();
 
-			Content receiptContent = receipt.Content.Find (c => c.Type == Content.AttachmentType.Receipt);
+			Content receiptContent = receipt.Content.Find (c => c.Type == Content.AttachmentType.RECEIPT);
 			DisplayReceiptContent (receiptContent);
 		}
 
@@ -423,9 +423,9 @@ namespace com.torrolix.mobile.droid
 				}
 
 				string fileName = "";
-				if (type == Content.AttachmentType.Image) {
+				if (type == Content.AttachmentType.ATTACHMENT) {
 					fileName = string.Format ("ATT{0}.jpg", Guid.NewGuid ());
-				} else if (type == Content.AttachmentType.Verification) {
+				} else if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 					fileName = string.Format ("MAIN{0}.jpg", Guid.NewGuid ());
 				}
 
@@ -439,16 +439,16 @@ namespace com.torrolix.mobile.droid
 				intent.PutExtra ("param_long_photo", true);
 				intent.PutExtra ("output", _photoAbsolutePath);
 
-				if (_containerType == CustomFieldContainerType.ExpenseRecord && !string.IsNullOrEmpty (_record.ReceiptVerification.VerificationNumber)) {
+				if (_containerType == CustomFieldContainerType.EXPENSE_RECORD && !string.IsNullOrEmpty (_record.ReceiptVerification.VerificationNumber)) {
 					intent.PutExtra ("param_verification_number", _record.ReceiptVerification.VerificationNumber);
 				}
 
 				photoFile.Dispose ();
 
-				if (type == Content.AttachmentType.Verification) {
+				if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 					_currentRequestCode = 34;
 					StartActivityForResult (intent, 34);
-				} else if (type == Content.AttachmentType.Image) {
+				} else if (type == Content.AttachmentType.ATTACHMENT) {
 					_currentRequestCode = 10;
 					StartActivityForResult (intent, 10);
 				}
@@ -483,9 +483,9 @@ namespace com.torrolix.mobile.droid
 			var intent = new Intent (this, typeof (TakePhotoOpenCVActivity));
 
 			string fileName = "";
-			if (type == Content.AttachmentType.Image) {
+			if (type == Content.AttachmentType.ATTACHMENT) {
 				fileName = string.Format ("ATT{0}.jpg", Guid.NewGuid ());
-			} else if (type == Content.AttachmentType.Verification) {
+			} else if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 				fileName = string.Format ("MAIN{0}.jpg", Guid.NewGuid ());
 			}
 
@@ -504,13 +504,13 @@ namespace com.torrolix.mobile.droid
 			intent.PutExtra ("param_long_photo", true);
 			intent.PutExtra ("output", _photoAbsolutePath);
 
-			if (_containerType == CustomFieldContainerType.ExpenseRecord && !string.IsNullOrEmpty (_record.ReceiptVerification.VerificationNumber)) {
+			if (_containerType == CustomFieldContainerType.EXPENSE_RECORD && !string.IsNullOrEmpty (_record.ReceiptVerification.VerificationNumber)) {
 				intent.PutExtra ("param_verification_number", _record.ReceiptVerification.VerificationNumber);
 			}
 
 			photoFile.Dispose ();
 
-			if (type == Content.AttachmentType.Verification) {
+			if (type == Content.AttachmentType.RECEIPT_VERIFICATION) {
 				StartActivityForResult (intent, 34);
 				return;
 			}

@@ -26,16 +26,12 @@ using Android.Views;
 using Android.Views.InputMethods;
 using Android.Webkit;
 using Android.Widget;
-using BadgeView;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.Camera;
-using droid.Support;
 using Java.IO;
 using Java.Lang;
 using Java.Net;
 using Java.Util;
-using Java.Util.Concurrent.Locks;
 using Newtonsoft.Json;
 using com.torrolix.mobile.resources;
 using Android.Runtime;
@@ -210,15 +206,15 @@ namespace com.torrolix.mobile.droid
 			var text = new SpannableString(description == null ? "" : description);
 			try
 			{
-				if (record.VerificationType == Core.BL.VerificationType.Mileage)
+				if (record.VerificationType == Core.BL.VerificationType.CAR_SPECIFICATION)
 					typeText = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_MILEAGE");
-				else if (record.VerificationType == Core.BL.VerificationType.DietaryAllowance)
+				else if (record.VerificationType == Core.BL.VerificationType.SUBSISTENCE_ALLOWANCE)
 					typeText = Utilities.GetStringByBookingCountry("CATEGORY_TYPE_NAME_SUBSISTENCE_ALLOWANCE");
-				else if (record.VerificationType == Core.BL.VerificationType.FreeOrDiscountedMeal)
+				else if (record.VerificationType == Core.BL.VerificationType.FOOD_BENEFIT)
 					typeText = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_FOOD_BENEFIT");
-				else if (record.VerificationType == Core.BL.VerificationType.VoucherFuelVAT)
+				else if (record.VerificationType == Core.BL.VerificationType.FUEL_BENEFITS)
 					typeText = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_FUEL_BENEFIT");
-				else if (record.VerificationType == Core.BL.VerificationType.GeneralAllocation)
+				else if (record.VerificationType == Core.BL.VerificationType.UNKNOWN)
 					typeText = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_OTHER");
 
 				description = typeText + ((description != null && description.Length > 0 && typeText.Length > 0) ? ": " : "") + description + posName;
@@ -341,7 +337,7 @@ namespace com.torrolix.mobile.droid
 			}
 		}
 
-		public static async void BeginDownloadingImageAsync(string url, ImageView imageView, bool cache, ProgressBar progressBar, TextView labelAddPic, int sizeW, int sizeH, Bitmap alternativImage = null, ImageView alternativImageView = null, bool crop = false)
+		public static async void BeginDownloadingImageAsync(string url, ImageView imageView, bool cache = true, ProgressBar progressBar = null, TextView labelAddPic = null, int sizeW = 0, int sizeH = 0, Bitmap alternativImage = null, ImageView alternativImageView = null, bool crop = false)
 		{
 			Bitmap img = null;
 			if (progressBar != null) progressBar.Visibility = ViewStates.Visible;
@@ -490,7 +486,7 @@ namespace com.torrolix.mobile.droid
 			return img;
 		}
 
-		public static Bitmap BeginDownloadingImage(string url, bool cache, int sizeW, int sizeH)
+		public static Bitmap BeginDownloadingImage(string url, bool cache, int sizeW = 0, int sizeH = 0)
 		{
 			Bitmap img = null;
 			try
@@ -660,12 +656,12 @@ namespace com.torrolix.mobile.droid
 
 		static void StartActivity(Activity activity, Intent data)
 		{
-			activity.StartActivityForResult(data, (int)CaptureResult.Edit);
+			activity.StartActivityForResult(data, Application.Constants.REQUEST_SHOW_RECEIPT);
 		}
 
 		static void StartActivity(Android.App.Fragment fragment, Intent data)
 		{
-			fragment.StartActivityForResult(data, (int)CaptureResult.Edit);
+			fragment.StartActivityForResult(data, Application.Constants.REQUEST_SHOW_RECEIPT);
 		}
 
 		public static void SetupBranding(TextInputLayout til, Core.BL.Organization organization, View.IOnFocusChangeListener listener)
@@ -800,7 +796,7 @@ namespace com.torrolix.mobile.droid
 			var tcs = new TaskCompletionSource<ExpenseRecord>();
 
 			RecordAndSyncStatus recordAndSyncStatus = await Core.CoreFacade.Instance.GetExpenseRecordAsync(recordId);
-			if (recordAndSyncStatus.SyncStatus != RecordSyncStatus.Synced && recordAndSyncStatus.SyncStatus != RecordSyncStatus.RecordNotOutOfSync)
+			if (recordAndSyncStatus.SyncStatus != RecordSyncStatus.NORMAL && recordAndSyncStatus.SyncStatus != RecordSyncStatus.UPDATED)
 			{
 				new DialogHelper(fragmentManager, activity, null)
 										.AskForConfirmation(StringResourceAccessor.GetString("INFORMATION"),
@@ -808,7 +804,7 @@ namespace com.torrolix.mobile.droid
 												StringResourceAccessor.GetString("OK"),
 												(res) =>
 												{
-													if (recordAndSyncStatus.SyncStatus == RecordSyncStatus.RecordNotOutOfSync)
+													if (recordAndSyncStatus.SyncStatus == RecordSyncStatus.UPDATED)
 														tcs.SetResult(recordAndSyncStatus.Record);
 													else
 														tcs.SetResult(null);
@@ -827,7 +823,7 @@ namespace com.torrolix.mobile.droid
 			var tcs = new TaskCompletionSource<ExpenseRecord>();
 
 			RecordAndSyncStatus recordAndSyncStatus = await Core.CoreFacade.Instance.UpdateExpenseRecordAsync(record, true, true);
-			if (recordAndSyncStatus.SyncStatus != RecordSyncStatus.Synced && recordAndSyncStatus.SyncStatus != RecordSyncStatus.RecordNotOutOfSync)
+			if (recordAndSyncStatus.SyncStatus != RecordSyncStatus.NORMAL && recordAndSyncStatus.SyncStatus != RecordSyncStatus.UPDATED)
 			{
 				new DialogHelper(fragmentManager, activity, null)
 										.AskForConfirmation(StringResourceAccessor.GetString("INFORMATION"),
@@ -851,7 +847,7 @@ namespace com.torrolix.mobile.droid
 			var tcs = new TaskCompletionSource<ExpenseReport>();
 
 			ReportAndSyncStatus reportAndSyncStatus = await Core.CoreFacade.Instance.GetExpenseReportAsync(reportId);
-			if (reportAndSyncStatus.SyncStatus != ReportSyncStatus.Synced && reportAndSyncStatus.SyncStatus != ReportSyncStatus.ReportNotOutOfSync)
+			if (reportAndSyncStatus.SyncStatus != ReportSyncStatus.NORMAL && reportAndSyncStatus.SyncStatus != ReportSyncStatus.UPDATED)
 			{
 				new DialogHelper(fragmentManager, activity, null)
 										.AskForConfirmation(StringResourceAccessor.GetString("INFORMATION"),
@@ -859,7 +855,7 @@ namespace com.torrolix.mobile.droid
 												StringResourceAccessor.GetString("OK"),
 												(res) =>
 												{
-													if (reportAndSyncStatus.SyncStatus == ReportSyncStatus.ReportNotOutOfSync)
+													if (reportAndSyncStatus.SyncStatus == ReportSyncStatus.UPDATED)
 														tcs.SetResult(reportAndSyncStatus.Report);
 													else
 														tcs.SetResult(null);
@@ -949,7 +945,7 @@ namespace com.torrolix.mobile.droid
 														var intent = new Intent(Android.Provider.Settings.ActionApplicationDetailsSettings);
 														Android.Net.Uri uri = Android.Net.Uri.FromParts("package", activity.PackageName, null);
 														intent.SetData(uri);
-														activity.StartActivityForResult(intent, (int)CaptureResult.Permission);
+														activity.StartActivityForResult(intent, Application.Constants.REQUEST_PERMISSION_SETTING);
 													}
 													else
 													{
@@ -1093,7 +1089,7 @@ namespace com.torrolix.mobile.droid
 
 		public static string FormatDateTime(DateTime date, Preferences preferences)
 		{
-			if (preferences == null || preferences.DateDisplayType == DateDisplayType.Date)
+			if (preferences == null || preferences.DateDisplayType == DateDisplayType.TIME_AGO)
 				return Utilities.GetTimeAgo(date.ToLocalTime());
 			return date.ToLocalTime().ToString(Utilities.GetShortFormatDateTime(), CultureInfo.InvariantCulture);
 
@@ -1509,7 +1505,7 @@ namespace com.torrolix.mobile.droid
 		{
 			protected FragmentActivity _parent;
 
-			public Alert(string message, string title, Context context, FragmentActivity parent)
+			public Alert(string message, string title, Context context, FragmentActivity parent = null)
 			{
 				_parent = parent;
 				Android.App.AlertDialog.Builder builder = new Android.App.AlertDialog.Builder(context);
@@ -1529,6 +1525,13 @@ namespace com.torrolix.mobile.droid
 					{
 					}
 				}
+			}
+
+			public static Task<bool> Confirm(string message, FragmentActivity activity)
+			{
+				var tcs = new TaskCompletionSource<bool>();
+				new DialogHelper(activity.SupportFragmentManager, activity).AskForConfirmation(StringResourceAccessor.GetString("CONFIRM"), message, StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result => tcs.TrySetResult(result.Result == DialogHelper.DialogResult.OK));
+				return tcs.Task;
 			}
 
 			void AlertResponse(object sender, DialogClickEventArgs args)

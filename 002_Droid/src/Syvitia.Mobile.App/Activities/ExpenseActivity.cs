@@ -11,7 +11,6 @@ using Android.Content.PM;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Graphics.Drawables.Shapes;
 using Android.OS;
 using Android.Provider;
 using Android.Runtime;
@@ -21,33 +20,23 @@ using Android.Util;
 using Android.Views;
 using Android.Views.Animations;
 using Android.Widget;
-using BadgeView;
 using com.torrolix.mobile.core;
-using com.torrolix.mobile.core.Barcode;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.core.SAL;
-using com.torrolix.mobile.core.SAL.Binary;
-using com.torrolix.mobile.droid.data;
 using Newtonsoft.Json;
-using Util;
 using ZXing;
 using Environment = Android.OS.Environment;
 using Math = System.Math;
 using String = System.String;
-using City = com.torrolix.mobile.core.SAL.SAL.NotificationProtocol.City;
 using CoreFacade = com.torrolix.mobile.core.CoreFacade;
-using GpsIntervalType = com.torrolix.mobile.core.SAL.GpsIntervalType;
 using Notification = Android.App.Notification;
-using Query = com.torrolix.mobile.core.SAL.Query;
-using Resource = com.torrolix.mobile.resources.Resource;
 using StringResourceAccessor = com.torrolix.mobile.resources.StringResourceAccessor;
 using Uri = Android.Net.Uri;
 using ValidateResponse = com.torrolix.mobile.core.BL.ValidateResponse;
 
 using ActivityCompat = Android.Support.V4.App.ActivityCompat;
-using com.torrolix.mobile.core.pdf;
-using static com.torrolix.mobile.core.pdf.PerDiemPDFRenderer;
+using FL_WK_DroidLayout;
 
 namespace com.torrolix.mobile.droid {
     [Activity(Label = "", Theme = "@style/SparaKvittot.Theme7.Back", Icon = "@drawable/icon", ScreenOrientation = Android.Content.PM.ScreenOrientation.SensorPortrait, WindowSoftInputMode = Android.Views.SoftInput.AdjustResize | Android.Views.SoftInput.StateHidden)]
@@ -241,9 +230,9 @@ namespace com.torrolix.mobile.droid {
                 _organizationId = savedInstanceState.GetString("param_organization_id");
             }
 
-            org = CoreFacade.Instance.GetOrganization(_organizationId);
+            pk = CoreFacade.Instance.GetOrganization(_organizationId);
 
-            if (Resources.GetString(Resource.String.AppTheme_Color).Substring(3) != org.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
+            if (Resources.GetString(Resource.String.AppTheme_Color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
                 SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
             }
 
@@ -373,8 +362,8 @@ namespace com.torrolix.mobile.droid {
                 _activityStarted = true;
             }
 
-            CoreFacade.Instance.Sync(8192, auto: true);
-            CoreFacade.Instance.Sync(512, auto: true);
+            CoreFacade.Instance.Sync(8192, true);
+            CoreFacade.Instance.Sync(512, true);
 
             if (_btnExcludeAll != null)
                 _btnExcludeAll.Click += HandleExcludeAllExpense;
@@ -394,13 +383,13 @@ namespace com.torrolix.mobile.droid {
             _fab_show_animation = AnimationUtils.LoadAnimation(this, 2130771989);
             _fab_hide_animation = AnimationUtils.LoadAnimation(this, 2130771988);
 
-            if (!CoreFacade.Instance.ExpenseReportTransaction.Report.IsFtg && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.uploaded) {
+            if (!CoreFacade.Instance.ExpenseReportTransaction.Report.IsFtg && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.SENT) {
                 _fab_button.Visibility = ViewStates.Visible;
 
-                if ((Int32)Build.VERSION.SdkInt >= 21 && string.IsNullOrEmpty(org.AccentColor)) {
+                if ((Int32)Build.VERSION.SdkInt >= 21 && string.IsNullOrEmpty(pk.AccentColor)) {
                     SetButtonColor(_fab_button);
                 } else {
-                    Helpers.SetupBranding(_fab_button, org);
+                    Helpers.SetupBranding(_fab_button, pk);
                 }
 
                 _fab_button.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_menu_mylocation, 0, 0));
@@ -420,28 +409,28 @@ namespace com.torrolix.mobile.droid {
                     List<ExpenseCategory> categoryFoundFood = new List<ExpenseCategory>();
                     List<ExpenseCategory> categoryFoundFuel = new List<ExpenseCategory>();
 
-                    if (org.Id != null) {
-                        organization = org;
+                    if (pk.Id != null) {
+                        organization = pk;
 
                         if (organization != null) {
-                            serviceFound = organization.Services.FirstOrDefault(s => s.ClassType == core.BL.Service.ServiceType.TransportationExpenseService);
+                            serviceFound = organization.Services.FirstOrDefault(s => s.ClassType == core.BL.Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE);
                             if (serviceFound != null) {
-                                categoryFoundMileage = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Mileage).ToList();
+                                categoryFoundMileage = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.MILEAGE).ToList();
                                 if (categoryFoundMileage != null && categoryFoundMileage.Count > 0) {
                                     showItemMileage = true;
                                 }
 
-                                categoryFoundAllowance = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.PerDiem).ToList();
+                                categoryFoundAllowance = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.SUBSISTENCE_ALLOWANCE).ToList();
                                 if (categoryFoundAllowance != null && categoryFoundAllowance.Count > 0 || (categoryFoundAllowance != null && categoryFoundAllowance.Count > 0)) {
                                     showItemAllowance = true;
                                 }
 
-                                categoryFoundExpense = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.Purchase || c.CategoryType == ExpenseCategoryType.InvoiceCollapsed).ToList();
+                                categoryFoundExpense = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.OTHER || c.CategoryType == ExpenseCategoryType.OTHER).ToList();
                                 if (categoryFoundExpense != null && categoryFoundExpense.Count > 0) {
                                     showNewExpense = true;
                                 }
 
-                                categoryFoundFood = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.FoodBenefit).ToList();
+                                categoryFoundFood = serviceFound.Categories.Where(c => c.CategoryType == ExpenseCategoryType.FOOD_BENEFIT).ToList();
                                 if (categoryFoundFood != null && categoryFoundFood.Count > 0) {
                                     showNewFoodBenefit = true;
                                 }
@@ -449,14 +438,14 @@ namespace com.torrolix.mobile.droid {
                         }
                     }
 
-                    Helpers.SetupFABMenu(this, _fab_button, org, false, showItemMileage, showItemAllowance, showNewExpense, showNewFoodBenefit, showNewFuelBenefit, false, false, "", (sender2, e2) => {
+                    Helpers.SetupFABMenu(this, _fab_button, pk, false, showItemMileage, showItemAllowance, showNewExpense, showNewFoodBenefit, showNewFuelBenefit, false, false, "", (sender2, e2) => {
 
                         try {
                             if (e2.Item.ItemId == 2131296434) {
-                                AddExpense(VerificationType.Manual);
+                                AddExpense(VerificationType.NONE);
                             } else if (e2.Item.ItemId == 2131296436) {
                                 if (categoryFoundMileage.Count > 1) {
-                                    AddExpense(VerificationType.Mileage);
+                                    AddExpense(VerificationType.CAR_SPECIFICATION);
                                 } else if (categoryFoundMileage[0].HasFleetManagement) {
                                     Intent intent = new Intent(this, typeof(FleetManagementTripsActivity));
                                     intent.PutExtra("param_organization_id", organization.Id);
@@ -493,10 +482,10 @@ namespace com.torrolix.mobile.droid {
                                 StartActivityForResult(newReportIntent, 9);
                             } else if (e2.Item.ItemId == 2131296438) {
                                 if (categoryFoundAllowance.Count > 1) {
-                                    AddExpense(VerificationType.PerDiem);
+                                    AddExpense(VerificationType.SUBSISTENCE_ALLOWANCE);
                                 } else if (categoryFoundAllowance[0].Domestic) {
                                     Intent intent = new Intent(this, typeof(SubsistenceAllowanceActivity));
-                                    intent.PutExtra("param_organization_id", org.Id);
+                                    intent.PutExtra("param_organization_id", pk.Id);
                                     intent.PutExtra("param_account_id", categoryFoundAllowance[0].AccountingNumberId);
                                     intent.PutExtra("param_tax_account_number_selected", serviceFound.TaxAccountingNumberId);
                                     intent.PutExtra("param_category_id", categoryFoundAllowance[0].Id);
@@ -507,7 +496,7 @@ namespace com.torrolix.mobile.droid {
                                     StartActivityForResult(intent, 30);
                                 } else {
                                     Intent intent = new Intent(this, typeof(SubsistenceAllowanceInternationalActivity));
-                                    intent.PutExtra("param_organization_id", org.Id);
+                                    intent.PutExtra("param_organization_id", pk.Id);
                                     intent.PutExtra("param_account_id", categoryFoundAllowance[0].AccountingNumberId);
                                     intent.PutExtra("param_tax_account_number_selected", serviceFound.TaxAccountingNumberId);
                                     intent.PutExtra("param_category_id", categoryFoundAllowance[0].Id);
@@ -518,10 +507,10 @@ namespace com.torrolix.mobile.droid {
                                     StartActivityForResult(intent, 30);
                                 }
                             } else if (e2.Item.ItemId == 2131296435) {
-                                var category = org.GetExpenseCategory(ExpenseCategoryType.FoodBenefit);
+                                var category = pk.GetExpenseCategory(ExpenseCategoryType.FOOD_BENEFIT);
                                 Intent intent = new Intent(this, typeof(WebViewActivity));
                                 intent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(Constants.FOOD_BENEFIT_URL +
-                                                                                                       "?id=new&organizationId=" + org.Id +
+                                                                                                       "?id=new&organizationId=" + pk.Id +
                                                                                                        "&categoryId=" + category.Id +
                                                                                                        "&expenseReportId=" + _reportId));
                                 intent.PutExtra("param_webview_use_cache", false);

@@ -99,7 +99,7 @@ namespace com.torrolix.mobile.droid {
 		ProgressDialog _progressDlg;
 		WebView _webViewRoute;
 
-        protected MileageCarTypeEnum                        _carType = MileageCarTypeEnum.Undefined;
+        protected MileageCarTypeEnum                        _carType = MileageCarTypeEnum.UNKNOWN;
         protected List<MileageCarTypeEnum>                  _carTypesActive = new List<MileageCarTypeEnum>();
         protected List<string>                              _carTypeRemunerations = new List<string>();
 
@@ -156,7 +156,7 @@ namespace com.torrolix.mobile.droid {
                 CoreFacade.Instance.PushJintEngine();
             }
             CoreFacade.Instance.SetJintCallback(this);
-            CoreFacade.Instance.SetContainer(CustomFieldContainerType.Tag_Mileage);
+            CoreFacade.Instance.SetContainer(CustomFieldContainerType.MILEAGE);
 
 			
 
@@ -212,7 +212,7 @@ namespace com.torrolix.mobile.droid {
                 if (Resources.GetString(Resource.String.primary_color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
                     SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
                 }
-                service = pk.Services.Where(s => s.ClassType == Service.ServiceType.mileage).FirstOrDefault();
+                service = pk.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();
 				if(service != null) {
 	
 					if(String.IsNullOrEmpty(_expenseRecordId) && category != null)
@@ -330,7 +330,7 @@ namespace com.torrolix.mobile.droid {
                         tripIds.Add(trp.TripId);
                         if(trp.Distance.HasValue)
                             distanceTot += trp.Distance.Value;
-                        _mileage_description += $"{trp.StartAddress} - {trp.EndAddress} ({trp.Distance} {(trp.DistanceUnit == CarSpecificationVerification.DistanceUnitType.Miles ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM"))})\n";
+                        _mileage_description += $"{trp.StartAddress} - {trp.EndAddress} ({trp.Distance} {(trp.DistanceUnit == CarSpecificationVerification.DistanceUnitType.MILES ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM"))})\n";
                     }
                     _fleetManagementTripsIDs = String.Join(",",tripIds);
                     _mileage_destination = _fleetManagementTrips[0].EndAddress;
@@ -342,7 +342,7 @@ namespace com.torrolix.mobile.droid {
             }
 			else {
 				if(_expenseRecord != null) {
-                    CoreFacade.Instance.PrepareCarSpecificationVerification(_expenseRecord, null, null, CarSpecificationVerification.DistanceUnitType.Kilometer);
+                    CoreFacade.Instance.PrepareCarSpecificationVerification(_expenseRecord, null, null, CarSpecificationVerification.DistanceUnitType.KM);
 					_mileage_destination = _expenseRecord.CarSpecificationVerification.Destination;
 					_mileage_distance_km = _expenseRecord.CarSpecificationVerification.Distance.ToString();
 					_mileage = _expenseRecord.CarSpecificationVerification.AmountPerDistanceUnit.HasValue ? _expenseRecord.CarSpecificationVerification.AmountPerDistanceUnit.Value.ToString() : _defaultAmountPerDistance.ToString();
@@ -370,7 +370,7 @@ namespace com.torrolix.mobile.droid {
 
 			_disableExpenseReportChange = Intent.GetBooleanExtra("param_disable_expensereport_change", false);
 
-            UseNewMileage = pk.Services.Where(s => s.ClassType == Service.ServiceType.mileage).FirstOrDefault().UseNewMileageView;
+            UseNewMileage = pk.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault().UseNewMileageView;
 
             if (UseNewMileage) {
                 CoreFacade.Instance.CarTypeUpdated(_carType);
@@ -497,7 +497,7 @@ namespace com.torrolix.mobile.droid {
 				dlg.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_EXPENSE_RECORD"), StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"), async result => {
 					if (result.Result == DialogHelper.DialogResult.OK) {
                         if (!String.IsNullOrEmpty(_expenseRecord.Id)) {
-                            _expenseRecord.Status = StatusType.cancelled;
+                            _expenseRecord.Status = StatusType.DELETED;
                             _expenseRecord.IsChanged = true;
                             await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _expenseRecord);
                             _hasChanged = true;
@@ -528,7 +528,7 @@ namespace com.torrolix.mobile.droid {
             if (_newRecord) {
                 _expenseRecord.Id = Guid.NewGuid().ToString("N");
 				_expenseRecord.DateCreated = Utilities.ToUTC(DateTime.Now);
-                _expenseRecord.VerificationType = VerificationType.carspecification;
+                _expenseRecord.VerificationType = VerificationType.CAR_SPECIFICATION;
                 _expenseRecord.OrganizationId = _organization_id;
 			}
 
@@ -884,7 +884,7 @@ namespace com.torrolix.mobile.droid {
                 _tilDistance.EditText.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
 				_tilDistance.EditText.SetSingleLine(true);
 				_tilDistance.EditText.Text = _mileage_distance_km;
-				_tilDistance.Hint = _distanceHint = String.Format("{0} {1} {2}", StringResourceAccessor.GetString("NUMBER_OF"), _distanceUnitType == CarSpecificationVerification.DistanceUnitType.Miles ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM"), "*");
+				_tilDistance.Hint = _distanceHint = String.Format("{0} {1} {2}", StringResourceAccessor.GetString("NUMBER_OF"), _distanceUnitType == CarSpecificationVerification.DistanceUnitType.MILES ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM"), "*");
 
 				Helpers.SetupBranding(_tilDistance, pk, this);
 
@@ -1136,7 +1136,7 @@ namespace com.torrolix.mobile.droid {
 			
 			if(route.Result != null) {
 
-                if (_distanceUnitType == CarSpecificationVerification.DistanceUnitType.Kilometer) {
+                if (_distanceUnitType == CarSpecificationVerification.DistanceUnitType.KM) {
                     _mileage_distance_km = route.Result.Distance;
                 } else {
                     _mileage_distance_km = Math.Round(Convert.ToInt32(route.Result.Distance) * 0.621371192237334, 0).ToString();

@@ -213,7 +213,7 @@ namespace com.torrolix.mobile.droid
 			        StringResourceAccessor.GetString("INSTALL_PASSWALLET"),
 					StringResourceAccessor.GetString("CANCEL"), result => 
 			    {
-			    	if (result.Result == DialogHelper.AskResult.ResultCode.BUTTON_ONE)
+			    	if (result.Result == DialogHelper.DialogResult.OK)
 			    	{
 						var goToMarket = new Intent();
 						goToMarket.SetFlags(ActivityFlags.NewTask);

@@ -10,8 +10,6 @@ using Android.Widget;
 
 using Android.Support.V7.App;
 
-using torrolix.mobile.core;
-using torrolix.mobile.resources;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.resources;

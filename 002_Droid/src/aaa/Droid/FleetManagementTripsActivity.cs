@@ -10,9 +10,8 @@ using Android.Views;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using Service = com.torrolix.mobile.core.BL.Service;
 using com.torrolix.mobile.resources;
-using torrolix.mobile.core;
-using torrolix.mobile.resources;
 using Android.Graphics;
 
 namespace com.torrolix.mobile.droid
@@ -68,7 +67,7 @@ namespace com.torrolix.mobile.droid
 
 		    if (_organization != null && _organization.Services != null)
 		    {
-		        _service = _organization.Services.Where(s => s.ClassType == Service.ServiceType.Distance).FirstOrDefault();
+		        _service = _organization.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();
 		    }
 
 		    try
@@ -186,7 +185,7 @@ namespace com.torrolix.mobile.droid
             TextView tvDistance = view.FindViewById<TextView>(Resource.Id.tripDistanceText);
             tvDistance.SetTypeface(Typeface.DefaultBold, TypefaceStyle.Bold);
             tvDistance.Text = string.Format("{0} {1}", trip.Distance.ToString(),
-                trip.DistanceUnit == CarSpecificationVerification.DistanceUnitType.Miles
+                trip.DistanceUnit == CarSpecificationVerification.DistanceUnitType.MILES
                     ? StringResourceAccessor.GetString("MILES")
                     : StringResourceAccessor.GetString("KM"));
 

@@ -11,6 +11,7 @@ using Android.Views;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using Service = com.torrolix.mobile.core.BL.Service;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
 using System;
@@ -51,7 +52,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("NO"),
                     (result) =>
                     {
-                        if (result.Result == Result.Ok)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             CheckAndUpdateExpenseReport(false, true, true, async (ok) =>
                             {
@@ -74,7 +75,7 @@ namespace com.torrolix.mobile.droid
                                         intent.PutExtra("expense_preview_url", url);
                                         intent.PutExtra("param_webview_use_cache", false);
 
-                                        StartActivityForResult(intent, (int)ActivityForResultCodes.Webview);
+                                        StartActivityForResult(intent, Application.Constants.REQUEST_PREVIEW_REPORT);
                                     }
                                     else
                                     {
@@ -106,7 +107,7 @@ namespace com.torrolix.mobile.droid
                         intent.PutExtra("expense_preview_url", url);
                         intent.PutExtra("param_webview_use_cache", false);
 
-                        StartActivityForResult(intent, (int)ActivityForResultCodes.Webview);
+                        StartActivityForResult(intent, Application.Constants.REQUEST_PREVIEW_REPORT);
                     }
 
                     _disableDispatch = false;
@@ -172,7 +173,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("CANCEL"),
                     async (result) =>
                     {
-                        if (result.Result == Result.Ok)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             if (await CoreFacade.Instance.ExpenseReportTransaction.DeleteExpenseReportAsync())
                             {
@@ -244,7 +245,7 @@ namespace com.torrolix.mobile.droid
                 StringResourceAccessor.GetString("CANCEL"),
                 async (result) =>
                 {
-                    if (result.Result == Result.Ok)
+                    if (result.Result == DialogHelper.DialogResult.OK)
                     {
                         if (CoreFacade.Instance.ExpenseReportTransaction.Report != null)
                         {
@@ -455,7 +456,7 @@ namespace com.torrolix.mobile.droid
                 return;
             }
 
-            if (requestCode == (int)ActivityForResultCodes.Webview)
+            if (requestCode == Application.Constants.REQUEST_PREVIEW_REPORT)
             {
                 _disableDispatch = false;
             }
@@ -463,7 +464,7 @@ namespace com.torrolix.mobile.droid
             if (resultCode == Result.Ok && data != null)
             {
 
-                if (requestCode == (int)ActivityForResultCodes.PickContact)
+                if (requestCode == Application.Constants.REQUEST_PICK_EMAIL)
                 {
                     try
                     {
@@ -483,7 +484,7 @@ namespace com.torrolix.mobile.droid
 
                     }
                 }
-                else if (requestCode == (int)ActivityForResultCodes.EditExpenseRecordExpenseId)
+                else if (requestCode == Application.Constants.REQUEST_SHOW_RECEIPT)
                 {
                     bool changed = data.GetBooleanExtra("param_expenserecord_changed", false);
                     bool receiptDeleted = data.GetBooleanExtra("param_receipt_deleted", false);
@@ -501,7 +502,7 @@ namespace com.torrolix.mobile.droid
                        
                     }
                 }
-                else if (requestCode == (int)ActivityForResultCodes.PickReceipt)
+                else if (requestCode == Application.Constants.REQUEST_SHOW_MILEAGE)
                 {
                     bool changed = data.GetBooleanExtra("param_expenserecord_changed", false);
                     if (changed || _expenseWasReverted)
@@ -517,7 +518,7 @@ namespace com.torrolix.mobile.droid
 
                     }
                 }
-                else if (requestCode == (int)ActivityForResultCodes.Editsubsistenseallowence)
+                else if (requestCode == Application.Constants.REQUEST_SHOW_SUBSISTENCE_ALLOWANCE)
                 {
                     bool changed = data.GetBooleanExtra("param_subsistence_allowance_changed", false);
                     if (changed || _expenseWasReverted)
@@ -531,7 +532,7 @@ namespace com.torrolix.mobile.droid
                         EnableDisableViews();
                     }
                 }
-                else if (requestCode == (int)ActivityForResultCodes.Editexpencereceiptoffline)
+                else if (requestCode == Application.Constants.REQUEST_SHOW_FUEL_BENEFITS)
                 {
                     bool changed = data.GetBooleanExtra("param_expenserecord_changed", false);
                     if (changed || _expenseWasReverted)
@@ -574,7 +575,7 @@ namespace com.torrolix.mobile.droid
             {
                 foreach (Service s in pk.Services)
                 {
-                    if (s.ClassType == Service.ServiceType.Expense)
+                    if (s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE)
                     {
                         _usesProjects = s.UsesProjects;
                         _usesCostCenters = s.UsesCostCenters;
@@ -614,7 +615,7 @@ namespace com.torrolix.mobile.droid
 
                 optionsMenuItem = menu.FindItem(Resource.Id.expenseEditNewExpenseMenuItem);
                 optionsMenuItem.SetTitle(StringResourceAccessor.GetString("ACTION_NEW_EXPENSE"));
-                if (!isFtg && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.Accepted)
+                if (!isFtg && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.ACCEPTED)
                 {
                     optionsMenuItem.SetVisible(!_readonly);
                 }
@@ -635,7 +636,7 @@ namespace com.torrolix.mobile.droid
 
                 if (!isFtg)
                 {
-                    if (CoreFacade.Instance.ExpenseReportTransaction.InTransaction && !_readonly && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.QueuedForConfirmation && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.NotConfirmed && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.Submitted)
+                    if (CoreFacade.Instance.ExpenseReportTransaction.InTransaction && !_readonly && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.SEND && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.READY_TO_SEND && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.SENT)
                     {
                         optionsMenuItem.SetVisible(false);
                     }

@@ -8,7 +8,6 @@ using com.torrolix.mobile.core;
 using Android.Widget;
 using Android.Graphics.Drawables;
 using Android.Graphics;
-using Android.Graphics.Pdf;
 using Java.Net;
 using Android.Content;
 using Android.Database;

@@ -14,8 +14,6 @@ using Android.Widget;
 using Android.Support.V4.App;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.XPlatform;
-using com.torrolix.mobile.core.Exceptions;
 using com.torrolix.mobile.resources;
 using List = System.Collections.Generic.List<object>;
 using ListView = Android.Widget.ListView;
@@ -375,7 +373,7 @@ namespace com.torrolix.mobile.droid
 			{
 				//check again for the profile pic
 				var profilePic = CoreFacade.Instance.Person?.Content.SingleOrDefault(
-					c => c.Type == Content.AttachmentType.ProfilePicture);
+					c => c.Type == Content.AttachmentType.PROFILE_IMAGE);
 
 				// if the user has a profile picture on her account then set that
 				// as the IconUrl holder for the rest of this method to use
@@ -555,7 +553,7 @@ namespace com.torrolix.mobile.droid
 					string[] choices;
 
 					//this allows us to remove the profile picture
-					if (CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.ProfilePicture) == null)
+					if (CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.PROFILE_IMAGE) == null)
 					{
 						choices = new[]{ StringResourceAccessor.GetString("TAKE_PHOTO"), StringResourceAccessor.GetString("CHOOSE_FROM_LIBRARY")};
 					}
@@ -565,18 +563,18 @@ namespace com.torrolix.mobile.droid
 					}
 
 					var takeProfile = true;
-					var request = ReceiptCreateActivity.TAKE_PROFILE_PHOTO;
+					var request = Application.Constants.REQUEST_TAKE_PROFILE_PHOTO;
 
 					new DialogHelper(Activity.SupportFragmentManager).AskForOption(StringResourceAccessor.GetString("ADD_IMAGE"), choices, 0, result =>
 					{
-						if (result.Result == DialogResult.Ok)
+						if (result.Result == DialogHelper.DialogResult.OK)
 						{
 							Helpers.CreateGAEvent(_app.GATracker, "Overview", "ButtonPressed", "EditProfileImage");
 							
 							if (result.Selected == 0)
 							{
 								var cameraIntent = new Intent(Activity, typeof(TakePhotoActivityPortrait));
-								cameraIntent.PutExtra(CameraActivity.PARAM_FRONTCAMERA, takeProfile);
+								cameraIntent.PutExtra(Application.Constants.PARAM_TAKE_PROFILE_PICTURE, takeProfile);
 
 								ParentFragment.StartActivityForResult(cameraIntent, request);
 							}
@@ -585,12 +583,12 @@ namespace com.torrolix.mobile.droid
 								var intent = new Intent();
 								intent.SetType("image/*");
 								intent.SetAction(Intent.ActionGetContent);
-								ParentFragment.StartActivityForResult(Intent.CreateChooser(intent, StringResourceAccessor.GetString("CHOOSE_IMAGE")), EditExpenseActivity.CHOOSE_PROFILEIMAGE);
+								ParentFragment.StartActivityForResult(Intent.CreateChooser(intent, StringResourceAccessor.GetString("CHOOSE_IMAGE")), Application.Constants.REQUEST_SELECT_IMAGE);
 							}
 							else if (result.Selected == 2)
 							{
 								//remove photo
-								var content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.ProfilePicture);
+								var content = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.PROFILE_IMAGE);
 
 								if (content != null)
 								{
@@ -605,11 +603,11 @@ namespace com.torrolix.mobile.droid
 				else
 				{
 					var intent = new Intent(Activity, typeof(ReceiptActivity));
-					intent.PutExtra(ReceiptActivity.PARAM_RECEIPT_NEW, true);
-					intent.PutExtra(ReceiptActivity.PARAM_READONLY, false);
-					intent.PutExtra(ReceiptActivity.PARAM_ORG_ID, this._org.Id);
+					intent.PutExtra(Application.Constants.PARAM_RECEIPT_NEW, true);
+					intent.PutExtra(Application.Constants.PARAM_READONLY, false);
+					intent.PutExtra(Application.Constants.PARAM_ORGANIZATION_ID, this._org.Id);
 					
-					this.StartActivityForResult(intent, HomePageFragment.CREATE_NEW_EXPENSE);
+					this.StartActivityForResult(intent, Application.Constants.REQUEST_ADD_EXPENSE);
 				}
 
 			}
@@ -625,18 +623,18 @@ namespace com.torrolix.mobile.droid
 	        {
 	            var bPhotoTaken = false;
 
-	            if (requestCode == ReceiptCreateActivity.TAKE_PROFILE_PHOTO)
+	            if (requestCode == Application.Constants.REQUEST_TAKE_PROFILE_PHOTO)
 	            {
 	                this._app.CreateProfilePicture();
 	                this.SetupPage();
 	                bPhotoTaken = true;
 
 	            }
-	            else if (requestCode == EditExpenseActivity.CHOOSE_PROFILEIMAGE)
+	            else if (requestCode == Application.Constants.REQUEST_SELECT_IMAGE)
 	            {
 	                var pathToFile = ImageUtils.GetPathToImage(data.Data, Activity);
 
-	                if (requestCode == EditExpenseActivity.CHOOSE_PROFILEIMAGE)
+	                if (requestCode == Application.Constants.REQUEST_SELECT_IMAGE)
 	                {
 	                    this._app.CreateProfilePicture(pathToFile);
 	                }
@@ -647,7 +645,7 @@ namespace com.torrolix.mobile.droid
 
 	            if (bPhotoTaken)
 	            {
-	                this._app.UpdateAccountPictures(bgUpdated: true, profileUpdated: false,
+	                this._app.UpdateAccountPictures(background: true, profile: false,
 	                    person: CoreFacade.Instance.Person);
 
 	                CoreFacade.Instance.UpdatePerson(CoreFacade.Instance.Person, true, false, true);

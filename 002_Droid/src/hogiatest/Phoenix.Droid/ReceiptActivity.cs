@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using System;
 using System.Linq;
 using Java.IO;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 using Android.Graphics;
 using Android.Text;
 using Android.Support.V4.Widget;
@@ -30,15 +29,12 @@ using Android.Views.Animations;
 using Android.Media;
 using System.Text;
 using Android.Support.V7.Widget;
-using Com.Google.Android.Gms.Location;
 using Android.Support.V4.View;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DAL;
-using com.torrolix.mobile.core.Exceptions;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
-using Syvitia.Expense.Droid.Location;
 
 namespace com.torrolix.mobile.droid
 {
@@ -121,11 +117,11 @@ namespace com.torrolix.mobile.droid
             var oldCustomFields = Intent.GetBooleanExtra("old_receipt_container_type", false);
             if (oldCustomFields)
             {
-                _containerType = CustomFieldContainerType.Receipt;
+                _containerType = CustomFieldContainerType.RECEIPT;
             }
             else
             {
-                _containerType = CustomFieldContainerType.ExpenseRecord;
+                _containerType = CustomFieldContainerType.EXPENSE_RECORD;
             }
 
             if (savedInstanceState != null)
@@ -138,7 +134,7 @@ namespace com.torrolix.mobile.droid
                 _latestRepCompanyUsed = savedInstanceState.GetString(LastRepCompanyUsedKey, _latestRepCompanyUsed);
             }
 
-            if (_currentRequestCode == (int)RequestCode.INCOMING_SHARE || _currentRequestCode == (int)RequestCode.CAMERA || _currentRequestCode == (int)RequestCode.IMAGE_GALLERY || _currentRequestCode == (int)RequestCode.PDF_GALLERY)
+            if (_currentRequestCode == Application.Constants.REQUEST_TAKE_ATTACHMENT_PHOTO || _currentRequestCode == Application.Constants.REQUEST_TAKE_RECEIPT_PHOTO || _currentRequestCode == Application.Constants.REQUEST_SELECT_IMAGE || _currentRequestCode == Application.Constants.REQUEST_SELECT_ATTACHMENT_IMAGE)
             {
                 PrepareExpense(savedInstanceState);
             }
@@ -235,23 +231,23 @@ namespace com.torrolix.mobile.droid
 
             Content receiptPicContent = null;
 
-            if (_containerType == CustomFieldContainerType.ExpenseRecord)
+            if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
             {
                 if (_record?.ReceiptVerification?.Content != null)
                 {
                     receiptPicContent = _record.ReceiptVerification.Content.Find(c =>
                     {
-                        return c.Type == Content.AttachmentType.ReceiptPicture;
+                        return c.Type == Content.AttachmentType.RECEIPT_VERIFICATION;
                     });
                 }
             }
-            else if (_containerType == CustomFieldContainerType.Receipt)
+            else if (_containerType == CustomFieldContainerType.RECEIPT)
             {
                 if (_receipt?.Content != null)
                 {
                     receiptPicContent = _receipt.Content.Find(c =>
                     {
-                        return c.Type == Content.AttachmentType.Picture;
+                        return c.Type == Content.AttachmentType.RECEIPT;
                     });
                 }
             }
@@ -354,21 +350,21 @@ namespace com.torrolix.mobile.droid
                 {
                     if (!_receiptHasImage)
                     {
-                        PictureSelected(Content.AttachmentType.ReceiptPicture);
+                        PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
                     }
                 };
                 _receiptWebView.Click += delegate
                 {
                     if (!_receiptHasImage)
                     {
-                        PictureSelected(Content.AttachmentType.ReceiptPicture);
+                        PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
                     }
                 };
                 _receiptWebView.LongClick += delegate (object sender, View.LongClickEventArgs e)
                 {
                     if (_receiptHasImage)
                     {
-                        PictureSelected(Content.AttachmentType.ReceiptPicture);
+                        PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
                     }
                 };
             }
@@ -383,7 +379,7 @@ namespace com.torrolix.mobile.droid
                 }
                 else
                 {
-                    var organization = CoreFacade.Instance.GetOrganizationLocalDb(_record.GetOrganizationId());
+                    var organization = CoreFacade.Instance.GetOrganization(_record.OrganizationId);
                     if (organization is not null) {
                         if (organization.UsesExpenseCategories) {
                         }
@@ -477,7 +473,7 @@ namespace com.torrolix.mobile.droid
 
             if (_showCameraRequest)
             {
-                _receiptPicRoot.PostDelayed(() => StartPhotoActivity(Content.AttachmentType.ReceiptPicture), 700);
+                _receiptPicRoot.PostDelayed(() => StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION), 700);
             }
             else if (_expenseRefund)
             {
@@ -487,7 +483,7 @@ namespace com.torrolix.mobile.droid
                     {
                         switch (result.Result)
                         {
-                            case DialogHelper.Answer.Yes:
+                            case DialogHelper.DialogResult.OK:
                                 DeleteExpense();
                                 break;
                             default:
@@ -504,7 +500,7 @@ namespace com.torrolix.mobile.droid
                     {
                         switch (result.Result)
                         {
-                            case DialogHelper.Answer.Yes:
+                            case DialogHelper.DialogResult.OK:
                                 DeleteExpense();
                                 break;
                             default:
@@ -516,13 +512,13 @@ namespace com.torrolix.mobile.droid
             else if (_newExpense && savedInstanceState == null && !requestingPermissions && !_newRecordReceived)
             {
                 bool directImageCapture = ApplicationPreferencesFactory.Preferences(this).GetBoolean("ShowCameraOnNewExpense");
-                if (!directImageCapture && _containerType != CustomFieldContainerType.Receipt)
+                if (!directImageCapture && _containerType != CustomFieldContainerType.RECEIPT)
                 {
-                    StartPhotoActivity(Content.AttachmentType.ReceiptPicture);
+                    StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
                 }
                 else
                 {
-                    PictureSelected(Content.AttachmentType.ReceiptPicture);
+                    PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
                 }
             }
 
@@ -537,7 +533,7 @@ namespace com.torrolix.mobile.droid
                     {
                         switch (result.Result)
                         {
-                            case DialogHelper.Answer.Yes:
+                            case DialogHelper.DialogResult.OK:
                                 ClearStoreName();
                                 SetDirty();
                                 break;
@@ -568,7 +564,7 @@ namespace com.torrolix.mobile.droid
             }
             string url = "";
             string addTrail = "";
-            if (_containerType == CustomFieldContainerType.ExpenseRecord)
+            if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
             {
                 addTrail = _record.ReceiptVerification.ReceiptRenderUrl.Contains("?") ? "&" : "?";
                 url = _record.ReceiptVerification.ReceiptRenderUrl + addTrail + query;

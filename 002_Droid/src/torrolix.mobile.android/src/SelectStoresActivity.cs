@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using Android.Graphics;
 using System.Linq;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
-using DK.Ostebaronen.Droid.ViewPagerIndicator.Lib;
 using Android.Views.InputMethods;
 using Android.Graphics.Drawables;
 using Android.Text;
@@ -67,7 +65,7 @@ namespace com.torrolix.mobile.droid
 			base.OnCreate(bundle);
 			_app = ApplicationContext as Application;
 
-            HockeyAppHelper.CreateGAScreenView(_app.GATracker, "Stores");
+            Helpers.CreateGAScreenView(_app.GATracker, "Stores");
             SupportActionBar.Title = StringResourceAccessor.GetString("STORES");
             SetContentView(Resource.Layout.activity_selectstore);
             _outOfSyncImage = FindViewById<ImageView>(Resource.Id.imageViewOutOfSync);
@@ -178,7 +176,7 @@ namespace com.torrolix.mobile.droid
             var intent = new Intent(this, typeof(StoreSearchActivity));
             intent.PutExtra("param_store_standalone", _inStandaloneMode);
             intent.PutExtra("param_enable_editing_tags", _enable_tags);
-            StartActivityForResult(intent, (int)RequestCode.SEARCH_STORE);
+            StartActivityForResult(intent, Application.Constants.REQUEST_SEARCH_STORE);
         }
 
         void HandleSearchClick(object sender, EventArgs e)
@@ -187,7 +185,7 @@ namespace com.torrolix.mobile.droid
             var intent = new Intent(this, typeof(StoreSearchActivity));
             intent.PutExtra("param_store_standalone", _inStandaloneMode);
             intent.PutExtra("param_enable_editing_tags", _enable_tags);
-            StartActivityForResult(intent, (int)RequestCode.SEARCH_STORE);
+            StartActivityForResult(intent, Application.Constants.REQUEST_SEARCH_STORE);
         }
 
         void HandleCountriesUpdated(object sender, EventArgs e)
@@ -209,7 +207,7 @@ namespace com.torrolix.mobile.droid
                         storeIntent.PutExtra("param_store_parcelable", new StoreParcelable(currentStore));
                         storeIntent.PutExtra("param_do_save_store_edit", true);
                         storeIntent.PutExtra("param_enable_editing_tags", _enable_tags);
-                        StartActivityForResult(storeIntent, (int)RequestCode.NEW_STORE); // edit store selected
+                        StartActivityForResult(storeIntent, Application.Constants.REQUEST_NEW_STORE); // edit store selected
                     }
                 }
             }
@@ -310,7 +308,7 @@ namespace com.torrolix.mobile.droid
 
             Helpers.HideSoftKeyboard(this);
 
-            CoreFacade.Instance.Sync(Synchronization.SyncType.AllStores, true);
+            CoreFacade.Instance.Sync(UpdateType.Stores, true);
         }
 
         protected override void OnPause()
@@ -365,7 +363,7 @@ namespace com.torrolix.mobile.droid
                 }
                 else
                 {
-                    CoreFacade.Instance.Sync(Synchronization.SyncType.CountriesOracles, true);
+                    CoreFacade.Instance.Sync(UpdateType.Countries, true);
 
                     var args = (UpdateFinishedEventArgs)e;
                     _lockedStores.Clear();
@@ -480,7 +478,7 @@ namespace com.torrolix.mobile.droid
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Android.App.Result resultCode, Intent data)
         {
-            if (requestCode == (int)RequestCode.NEW_STORE)
+            if (requestCode == Application.Constants.REQUEST_NEW_STORE)
             {
                 if (data != null && resultCode == Android.App.Result.Ok)
                 {
@@ -550,7 +548,7 @@ namespace com.torrolix.mobile.droid
                     PrepareLastUsedTags(null, ref add_curr_tag);
                 }
             }
-            else if (resultCode == Android.App.Result.Ok && requestCode == (int)RequestCode.SEARCH_STORE)
+            else if (resultCode == Android.App.Result.Ok && requestCode == Application.Constants.REQUEST_SEARCH_STORE)
             {
                 var intent = new Intent();
                 var store = data.GetParcelableExtra("param_store_parcelable") as StoreParcelable;
@@ -627,7 +625,7 @@ namespace com.torrolix.mobile.droid
                 storeIntent.PutExtra("param_store_parcelable", new StoreParcelable(currentStore));
                 storeIntent.PutExtra("param_do_save_store_edit", currentStore.Identifier > 0);
                 storeIntent.PutExtra("param_enable_editing_tags", _enable_tags);
-                StartActivityForResult(storeIntent, (int)RequestCode.NEW_STORE); // edit store selected
+                StartActivityForResult(storeIntent, Application.Constants.REQUEST_NEW_STORE); // edit store selected
             }
             else if (tag.Type == ViewTag.TagType.HEADER3)
             {
@@ -645,7 +643,7 @@ namespace com.torrolix.mobile.droid
                 newStoreIntent.PutExtra("param_enable_store_edit", true);
                 newStoreIntent.PutExtra("param_readonly", false);
                 newStoreIntent.PutExtra("param_enable_editing_tags", _enable_tags);
-                StartActivityForResult(newStoreIntent, (int)RequestCode.NEW_STORE); // add new store
+                StartActivityForResult(newStoreIntent, Application.Constants.REQUEST_NEW_STORE); // add new store
             }
         }
 
@@ -704,7 +702,7 @@ namespace com.torrolix.mobile.droid
                 new DialogHelper(this, null).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_STORES"),
                     StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 				{
-					if (result.Result == DialogHelper.ResultType.Positive)
+					if (result.Result == DialogHelper.DialogResult.OK)
 					{
                         Utilities.WriteLine("Following stores will be deleted:");
                         bool storeIsRequested = false;
@@ -715,7 +713,7 @@ namespace com.torrolix.mobile.droid
                             {
                                 storeIsRequested = true;
                                 store.IsChanged = true;
-                                store.Status = StatusType.Deleted;
+                                store.Status = StatusType.DELETED;
                                 CoreFacade.Instance.UpdateStore(store);
                             }
                             else if(store.Identifier > 0)
@@ -738,7 +736,7 @@ namespace com.torrolix.mobile.droid
                     storesIdentifiers.Add(new Java.Lang.Integer(storeId));
                 }
                 var intent = new Intent(this, typeof(TagListActivity));
-                intent.PutExtra("param_taglist_context", (int)AppContext.Store);
+                intent.PutExtra("param_taglist_context", Constants.TAGLIST_CONTEXT_CORE_STORE_TAGS);
                 intent.PutIntegerArrayListExtra("selected_objects", storesIdentifiers);
                 if (_actionMode != null)
                 {

@@ -66,6 +66,10 @@ namespace com.torrolix.mobile.core.BL
 			return false;
 		}
 
+		// A report of the person's own (default) organization holds personal expenses.
+		[JsonIgnore, Ignore]
+		public bool IsPersonal => CoreFacade.Instance.GetOrganization(OrganizationId)?.IsDefault == true;
+
 		[JsonIgnore, Ignore]
 		public string ReportStatus
 		{

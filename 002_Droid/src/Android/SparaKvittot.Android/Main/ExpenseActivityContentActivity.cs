@@ -77,7 +77,7 @@ namespace com.torrolix.mobile.droid
 
 
 
-            AddView(_recipientsTableLayout);
+            AddView(_recipientsTableLayout, RECIPIENTS_VIEW_ID);
         }
 
         protected void SetupIncludedExpensesHeaderUI()
@@ -90,7 +90,7 @@ namespace com.torrolix.mobile.droid
                     TextView.BufferType.Normal);
             _btnExcludeAll.SetBackgroundColor(Color.Transparent);
 
-            if (CoreFacade.Instance.ExpenseReportTransaction.Report.Status == StatusType.Refunded)
+            if (CoreFacade.Instance.ExpenseReportTransaction.Report.Status == StatusType.PAID)
                 _btnExcludeAll.SetTextColor(Color.Gray);
             else
                 _btnExcludeAll.Enabled = true;
@@ -119,7 +119,7 @@ namespace com.torrolix.mobile.droid
                 _btnIncludeAll.SetText(StringResourceAccessor.GetString("ADD_ALL_EXPENSES"), TextView.BufferType.Normal);
                 _btnIncludeAll.SetBackgroundColor(Color.Transparent);
 
-                if (CoreFacade.Instance.ExpenseReportTransaction.Report.Status == StatusType.Refunded)
+                if (CoreFacade.Instance.ExpenseReportTransaction.Report.Status == StatusType.PAID)
                     _btnIncludeAll.SetTextColor(Color.Gray);
                 else
                     _btnIncludeAll.Enabled = true;
@@ -445,7 +445,7 @@ namespace com.torrolix.mobile.droid
         private async Task<bool> DeletedRecordIsReverted(ExpenseRecord record)
         {
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
-            if (record.Status == StatusType.For_deletion)
+            if (record.Status == StatusType.DELETED)
             {
 
                 DialogHelper dialogHelper = new DialogHelper(this.SupportFragmentManager, this);
@@ -459,7 +459,7 @@ namespace com.torrolix.mobile.droid
                                      if (result.Result == DialogHelper.DialogResult.OK)
                                      {
                                          _expenseWasReverted = true;
-                                         record.Status = StatusType.New;
+                                         record.Status = StatusType.NORMAL;
                                          record.IsChanged = false;
                                          CoreFacade.Instance.UpdateExpenseRecord(record);
                                          tcs.SetResult(true);

@@ -208,7 +208,7 @@ namespace com.torrolix.mobile.droid
 
 								// If report has status set, show it
 								// Show different status message when report status is REJECTED and there are still expenses without issues
-								if (r.HasRejectedExpenseRecords && r.Status == StatusType.Rejected) {
+								if (r.HasRejectedExpenseRecords && r.Status == StatusType.REJECTED) {
 									desc = string.Format ("{0} - {1} {2}", StringResourceAccessor.GetString("REPORT_STATUS_REJECTED"), totalCount.ToString (), totalCount > 1 ? StringResourceAccessor.GetString ("EXPENSES") : StringResourceAccessor.GetString("EXPENSE"));
 								} else {
 									desc = string.Format ("{0} - {1} {2}", r.ReportStatus, totalCount.ToString (), totalCount > 1 ? StringResourceAccessor.GetString ("EXPENSES") : StringResourceAccessor.GetString("EXPENSE"));

@@ -14,14 +14,11 @@ using Android.Support.V7.App;
 using Android.Graphics.Drawables;
 using Android.Graphics;
 using com.torrolix.mobile.core;
-using com.torrolix.mobile.DataAccess.Sqlite;
-using NineOldAndroids.Util;
 using Android.Content.PM;
 using Android.Support.V4.Content;
 using Android.Runtime;
 using System.Threading;
 using Firebase.Iid;
-using System.Json;
 using Android.Webkit;
 using Android.Locations;
 using com.torrolix.mobile.core.BL;
@@ -30,9 +27,7 @@ using com.torrolix.mobile.resources;
 using System.Threading.Tasks;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using TorrolixPlatform.BL;
 using Android.Net;
-using Android.Telephony;
 #if ANDROID_50
 using Android.Hardware.Camera2;
 #else
@@ -922,7 +917,7 @@ namespace com.torrolix.mobile.droid
 
         private void UpdateProfilePicture(ImageView iv)
         {
-            Content cont = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.ProfileImage);
+            Content cont = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.PROFILE_IMAGE);
             if (cont != null && !string.IsNullOrEmpty(cont.Url))
                 Helpers.BeginDownloadingImageAsync(cont.Url, iv);
             else if (_app.ProfilePicture != null)
@@ -942,7 +937,7 @@ namespace com.torrolix.mobile.droid
             int noCategoriesCount = 0;
             foreach (var org in CoreFacade.Instance.Person.Organizations)
             {
-                if (org.HasCategoryType(ExpenseCategoryType.Basic))
+                if (org.HasCategoryType(ExpenseCategoryType.OTHER))
                     noCategoriesCount++;
             }
 
@@ -951,7 +946,7 @@ namespace com.torrolix.mobile.droid
             int counter = 0;
             foreach (var org in CoreFacade.Instance.Person.Organizations)
             {
-                if (org.HasCategoryType(ExpenseCategoryType.Basic))
+                if (org.HasCategoryType(ExpenseCategoryType.OTHER))
                 {
                     string name = org.IsDefault ? StringResourceAccessor.GetString("PRIVATE") : org.Name;
                     items[counter] = name;
@@ -969,7 +964,7 @@ namespace com.torrolix.mobile.droid
             _dialogHelper.AskForOption(StringResourceAccessor.GetString("SELECT_ORGANIZATION"), items, 0,
                 (DialogHelper.SingleChoiceResult result) =>
                 {
-                    if (result.Result == DialogHelper.DialogResult.POSITIVE)
+                    if (result.Result == DialogHelper.DialogResult.OK)
                     {
                         string id = _orgnameAndIds[result.Selected].Id;
 
@@ -1022,7 +1017,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("CANCEL"),
                     (DialogHelper.AskResult result) =>
                     {
-                        if (result.Result == DialogHelper.DialogResult.POSITIVE)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                             ShowEmailSupport();
                     }
                 );
@@ -1052,7 +1047,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("CANCEL"),
                     (DialogHelper.AskResult result) =>
                     {
-                        if (result.Result == DialogHelper.DialogResult.POSITIVE)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                             ShowAdditionalServices();
                     }
                 );
@@ -1072,7 +1067,7 @@ namespace com.torrolix.mobile.droid
                     StringResourceAccessor.GetString("SYNCHRONIZE"),
                     async (DialogHelper.AskResult result) =>
                     {
-                        if (result.Result == DialogHelper.DialogResult.POSITIVE)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             CleanUpAndLogout();
                         }

@@ -17,11 +17,9 @@ using Android.Webkit;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.exceptions;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
 using Java.Lang;
-using ZXing.Mobile;
 using Exception = System.Exception;
 using File = Java.IO.File;
 using Object = Java.Lang.Object;
@@ -31,7 +29,6 @@ using Android.Media;
 using Android.Provider;
 using Android.Graphics.Drawables;
 using Com.Sothree.Slidinguppanel;
-using com.torrolix.mobile.core.utilities;
 
 namespace com.torrolix.mobile.droid
 {
@@ -109,8 +106,8 @@ namespace com.torrolix.mobile.droid
                 {
                     try
                     {
-                        if ((content.Type == Content.AttachmentType.html && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(_receipt.ReceiptRenderUrl)) ||
-                            (content.Type == Content.AttachmentType.image && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(content.ShareUrl)))
+                        if ((content.Type == Content.AttachmentType.RECEIPT && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(_receipt.ReceiptRenderUrl)) ||
+                            (content.Type == Content.AttachmentType.ATTACHMENT && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(content.ShareUrl)))
                         {
                             if (!await PrepareContentDataBeforeSave(content, true))
                             {
@@ -141,7 +138,7 @@ namespace com.torrolix.mobile.droid
                 }
             }
 
-            if (_containerType == CustomFieldContainerType.receipts)
+            if (_containerType == CustomFieldContainerType.RECEIPT)
             {
                 foreach (Tag tag in _receipt.Tags)
                 {
@@ -216,7 +213,7 @@ namespace com.torrolix.mobile.droid
             if (!string.IsNullOrEmpty(_categoryId))
             {
                 ExpenseCategory category = CoreFacade.Instance.GetExpenseCategory(_categoryId);
-                if (category != null && category.CategoryType == ExpenseCategoryType.Representation)
+                if (category != null && category.CategoryType == ExpenseCategoryType.REPRESENTATION)
                 {
                     // Check if number of guest is 1 or less and if yes give a warning
                     // Number of guests could be set in the participant list or in the governmental reprentation dialog
@@ -295,8 +292,8 @@ namespace com.torrolix.mobile.droid
                 {
                     try
                     {
-                        if ((content.Type == Content.AttachmentType.pdf && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(_record.ReceiptVerification.ReceiptRenderUrl))
-                            || (content.Type == Content.AttachmentType.image && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(content.ShareUrl)))
+                        if ((content.Type == Content.AttachmentType.RECEIPT_VERIFICATION && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(_record.ReceiptVerification.ReceiptRenderUrl))
+                            || (content.Type == Content.AttachmentType.ATTACHMENT && string.IsNullOrEmpty(content.Data) && string.IsNullOrEmpty(content.ShareUrl)))
                         {
                             if (!await PrepareContentDataBeforeSave(content, true))
                             {
@@ -395,7 +392,7 @@ namespace com.torrolix.mobile.droid
             _dialogHelper.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), message,
                     StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), async result =>
                     {
-                        if (result.Result == DialogHelper.AskResult.PositiveButton) {
+                        if (result.Result == DialogHelper.DialogResult.OK) {
                             tcs.SetResult(true);
                         }
                         else {
@@ -409,10 +406,10 @@ namespace com.torrolix.mobile.droid
             if (warn)
             {
                 var _dialogHelper = new DialogHelper(SupportFragmentManager, this);
-                _dialogHelper.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), _containerType == CustomFieldContainerType.expenserecords ? StringResourceAccessor.GetString("CONFIRM_REMOVE_EXPENSE_RECORD") : StringResourceAccessor.GetString("CONFIRM_REMOVE_RECEIPT"),
+                _dialogHelper.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), _containerType == CustomFieldContainerType.EXPENSE_RECORD ? StringResourceAccessor.GetString("CONFIRM_REMOVE_EXPENSE_RECORD") : StringResourceAccessor.GetString("CONFIRM_REMOVE_RECEIPT"),
                     StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
                     {
-                        if (result.Result == DialogHelper.AskResult.PositiveButton)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             DoDeleteExpense();
                         }
@@ -429,9 +426,9 @@ namespace com.torrolix.mobile.droid
         {
             Intent intent = new Intent();
 
-            if (_containerType == CustomFieldContainerType.expenserecords)
+            if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
             {
-                _record.Status = StatusType.deleted;
+                _record.Status = StatusType.DELETED;
                 var record = await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _record);
                 if (record == null)
                 {
@@ -445,7 +442,7 @@ namespace com.torrolix.mobile.droid
                 intent.PutExtra("param_receipt_id", _receipt.Identifier);
                 intent.PutExtra("param_receipt_changed", false);
 
-                _receipt.Status = StatusType.deleted;
+                _receipt.Status = StatusType.DELETED;
                 _receipt.IsChanged = true;
                 var r = CoreFacade.Instance.GetReceipt(_receipt.Id);
                 if (r != null)

@@ -3,7 +3,6 @@ namespace com.torrolix.mobile.droid
 	using Android.App;
 	using Android.Content;
 	using Android.Content.PM;
-	using Android.Icu.Util;
 	using Android.Net;
 	using Android.OS;
 	using Android.Runtime;

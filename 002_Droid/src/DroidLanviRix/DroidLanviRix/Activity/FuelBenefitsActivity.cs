@@ -15,9 +15,9 @@ using Android.Views;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using Service = com.torrolix.mobile.core.BL.Service;
 using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
-using droid.lanvirix;
 
 namespace com.torrolix.mobile.droid
 {
@@ -31,6 +31,8 @@ namespace com.torrolix.mobile.droid
         protected ExpenseReport _report;
         protected SynchronizedHelper _syncHelper;
         protected string _organizationId;
+        protected TableLayout.LayoutParams _rowLayoutMatchParent = new TableLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+        protected TableRow.LayoutParams _cellLayout = new TableRow.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
         protected string _categoryId;
         protected string _expenseRecordId;
         private ProgressDialog _progressDlg;
@@ -114,7 +116,7 @@ namespace com.torrolix.mobile.droid
             }
 
             CoreFacade.Instance.SetJintCallback(this);
-            CoreFacade.Instance.SetContainer(CustomFieldContainerType.TripSpecification);
+            CoreFacade.Instance.SetContainer(CustomFieldContainerType.FUEL_BENEFITS);
 
 
             if (savedInstanceState == null)
@@ -257,7 +259,7 @@ namespace com.torrolix.mobile.droid
             var _outerView = LayoutInflater.Inflate (Resource.Layout.VerificationLayout, null);
             _root.AddView (_outerView);
 
-            string distanceUnits = _fuelBenefits.DistanceUnit == CarSpecificationVerification.DistanceUnitType.Miles ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM");
+            string distanceUnits = _fuelBenefits.DistanceUnit == CarSpecificationVerification.DistanceUnitType.MILES ? StringResourceAccessor.GetString("MILES") : StringResourceAccessor.GetString("KM");
 
             _periodTil = _outerView.FindViewById<TextInputLayout>(Resource.Id.TextInputLayoutEditText);
             _periodTil.SetPadding(0, (int)ScreenMetrics.DpToPixels(10, this), 0, 0);
@@ -362,11 +364,11 @@ namespace com.torrolix.mobile.droid
 
                         if (org != null)
                         {
-                            service = org.Services.FirstOrDefault(s => s.ClassType == Service.ServiceType.Expenses);
+                            service = org.Services.FirstOrDefault(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE);
 
                             if (service != null)
                             {
-                                businessTripCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.BusinessTrip).ToList();
+                                businessTripCategories = service.Categories.Where(c => c.CategoryType == ExpenseCategoryType.MILEAGE).ToList();
 
                                 if (businessTripCategories != null && businessTripCategories.Count > 0)
                                 {
@@ -437,7 +439,7 @@ namespace com.torrolix.mobile.droid
             }
         }
 
-        protected void AddBusinessTrip(VerificationType verType = VerificationType.Unknown)
+        protected void AddBusinessTrip(VerificationType verType = VerificationType.UNKNOWN)
         {
             if (_organization == null)
             {
@@ -450,7 +452,7 @@ namespace com.torrolix.mobile.droid
 
             bool showCategories = _organization.UsesExpenseCategories;
 
-            if (verType != VerificationType.Unknown && showCategories)
+            if (verType != VerificationType.UNKNOWN && showCategories)
             {
                 intent = new Intent(this, typeof (ExpenseCategoryListActivity));
                 intent.PutExtra("param_verification_type", (int)verType);
@@ -524,7 +526,7 @@ namespace com.torrolix.mobile.droid
                     {
                         switch (result.Result)
                         {
-                            case DialogHelper.DialogResult.OK_RESULT:
+                            case DialogHelper.DialogResult.OK:
                                 {
                                     task.SetResult(true);
                                     break;
@@ -701,7 +703,7 @@ namespace com.torrolix.mobile.droid
 
         private void HandleBusinessTripsLists()
         {
-            var carSpecificationRecords = CoreFacade.Instance.GetExpenseRecordsByVerificationTypeAndOrganization(VerificationType.CarSpecification, _organizationId, true);
+            var carSpecificationRecords = CoreFacade.Instance.GetExpenseRecordsByVerificationTypeAndOrganization(VerificationType.CAR_SPECIFICATION, _organizationId, true);
 
             if (carSpecificationRecords.Count > 0 && _fuelBenefits != null)
             {
@@ -810,15 +812,15 @@ namespace com.torrolix.mobile.droid
             bool doNavigateToExpense = true;
 
             var task = new TaskCompletionSource<bool>();
-            if (record.Status == StatusType.MARKED_FOR_DELETION)
+            if (record.Status == StatusType.DELETED)
             {
                 new DialogHelper(this.SupportFragmentManager, this).AskForConfirmation(
                     StringResourceAccessor.GetString("DELETED"), StringResourceAccessor.GetString("EXPENSE_MARKED_FOR_DELETION"),
                     StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
                         {
-                            if (result.Result == DialogHelper.DialogResult.OK_RESULT)
+                            if (result.Result == DialogHelper.DialogResult.OK)
                             {
-                                record.Status = StatusType.ACTIVE;
+                                record.Status = StatusType.NORMAL;
                                 record.IsChanged = false;
                                 CoreFacade.Instance.UpdateExpenseRecord(record, true, true);
                                 task.SetResult(true);
@@ -1124,7 +1126,7 @@ namespace com.torrolix.mobile.droid
                 {
                     iv.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_unsaved_36dp, 0, 0));
                 }
-                else if (record.Status == StatusType.MARKED_FOR_DELETION)
+                else if (record.Status == StatusType.DELETED)
                 {
                     iv.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_delete_36dp, 0, 0));
                 }
@@ -1269,7 +1271,7 @@ namespace com.torrolix.mobile.droid
                 {
                     iv.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_unsaved_36dp, 0, 0));
                 }
-                else if (record.Status == StatusType.MARKED_FOR_DELETION)
+                else if (record.Status == StatusType.DELETED)
                 {
                     iv.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_delete_36dp, 0, 0));
                 }

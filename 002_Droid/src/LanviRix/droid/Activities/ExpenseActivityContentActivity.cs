@@ -4,7 +4,6 @@ using System.Timers;
 
 using Android.App;
 using Android.Content;
-using Android.Customs;
 using Android.Graphics;
 using Android.OS;
 using Android.Runtime;
@@ -13,27 +12,12 @@ using Android.Widget;
 
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.Data.Model;
-using com.torrolix.mobile.core.Storage;
 using com.torrolix.mobile.core.jint;
-using com.torrolix.mobile.decorators1;
 using com.torrolix.mobile.droid.Adapters;
-using com.torrolix.mobile.droid.BCL;
-using com.torrolix.mobile.droid.BL;
-using com.torrolix.mobile.droid.Js;
-using com.torrolix.mobile.droid.Settings;
-using com.torrolix.mobile.drools;
-using com.torrolix.mobile.googleanalytics;
-using com.torrolix.mobile.interfaces;
 using com.torrolix.mobile.resources;
-using com.torrolix.mobile.server;
-using com.torrolix.mobile.server.data;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
-using Firebase.Iid;
 using Java.IO;
 using Java.Lang;
 using Java.Util;
-using Java.Util.Concurrent;
 using Object = Java.Lang.Object;
 using ZXing;
 using ZXing.Common;
@@ -44,30 +28,17 @@ using Integer = System.Int32;
 using String = System.String;
 using Uri = Android.Net.Uri;
 using Android.Content.PM;
-using com.torrolix.mobile.droid.Utils;
-using Android.Gestures;
 using Android.Support.Design.Widget;
-using Java.Nio;
-using com.torrolix.mobile.droid.Interfaces;
-using Android.Customs.Drawable;
-using Android.Customs.TextView;
-using Android.Customs.Util;
 using Android.Views.InputMethods;
 using System.Text;
-using com.torrolix.mobile.core.BL.BCL;
 
 using static Android.Support.V4.View.ViewPager;
 using static Android.Views.View;
-using com.torrolix.mobile.droid.Map;
-using com.torrolix.mobile.core.Data.Model.Interfaces;
-using Android.Gms.Common;
-using Android.Gms.Location;
 using Android.Support.V4.View;
 using Android.Database;
 using Android.Provider;
 using Newtonsoft.Json;
-using com.torrolix.mobile.core.Book;
-using com.torrolix.mobile.core.Data.DataProviderLayer;
+using FL_WK_DroidLayout;
 
 namespace com.torrolix.mobile.droid
 {
@@ -142,7 +113,7 @@ namespace com.torrolix.mobile.droid
                         Android.Views.View view2 = tableRow.GetChildAt(0);
                         Android.Widget.RadioButton radioButton = view2.FindViewById<Android.Widget.RadioButton>(Resource.Id.select);
                         radioButton.Enabled = !_readonly;
-                        SetDispatcher(radioButton, 0, HandleIncludeExpense);
+                        SetDispatcher(radioButton, 0, OnClickListener);
                         ExpenseActivityContentActivity.Tag tag = radioButton.Tag as ExpenseActivityContentActivity.Tag;
                         if (tag != null)
                         {
@@ -474,7 +445,7 @@ namespace com.torrolix.mobile.droid
                     DialogHelper dialogHelper = new DialogHelper(this.SupportFragmentManager, this);
                     dialogHelper.AskForOption(StringResourceAccessor.GetString("COST_CENTER"), _costCenters.Select(val => val.Name).ToArray(), _spinnerSelectionCostCenter < 0 ? 0 : _spinnerSelectionCostCenter, (DialogHelper.SingleChoiceResult result) =>
                     {
-                        if (result.Result == DialogHelper.SingleChoiceResult.ResultCode.OK)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             if (result.Selected >= 0)
                             {
@@ -528,7 +499,7 @@ namespace com.torrolix.mobile.droid
                     DialogHelper dialogHelper = new DialogHelper(this.SupportFragmentManager, this);
                     dialogHelper.AskForOption(StringResourceAccessor.GetString("PROJECT"), _projects.Select(val => val.Name).ToArray(), _spinnerSelectionProject < 0 ? 0 : _spinnerSelectionProject, (DialogHelper.SingleChoiceResult result) =>
                     {
-                        if (result.Result == DialogHelper.SingleChoiceResult.ResultCode.OK)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             if (result.Selected >= 0)
                             {

@@ -17,22 +17,16 @@ using com.torrolix.mobile.core;
 using tip = com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
-using com.torrolix.mobile.remote;
 using Android.Webkit;
 using Android.Database;
 using Android.Provider;
 using Android.Support.V4.View;
 using Android.Views;
 using com.torrolix.mobile.resources;
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 using Uri = Android.Net.Uri;
 using Java.IO;
 using Helpers = com.torrolix.mobile.droid.Helpers;
 using Java.Lang;
-using Android.Gms.Samples.Vision.Face.FaceTracker;
-using Org.Opencv.Android;
-using Org.Opencv.Core;
-using Org.Opencv.Imgproc;
 
 namespace com.torrolix.mobile.droid
 {
@@ -54,7 +48,7 @@ namespace com.torrolix.mobile.droid
 			var menuItemFetchExpenses = menu.Menu.FindItem(Resource.Id.action_Fetch_Expenses);
 			menuItemFetchExpenses.SetTitle(StringResourceAccessor.GetString("FETCH_FROM_ONGOING_EXPENSES"));
 			menuItemFetchExpenses.SetVisible(false);
-			if (_containerType == CustomFieldContainerType.Erecord)
+			if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 			{
 				menuItemRemove.SetTitle(StringResourceAccessor.GetString("REMOVE_EXPENSE_RECORD"));
 
@@ -64,18 +58,18 @@ namespace com.torrolix.mobile.droid
 				menuItemRemove.SetTitle(StringResourceAccessor.GetString("REMOVE_RECEIPT"));
 			}
 			menuItemRemove.SetVisible(_newExpense ||
-				(_containerType == CustomFieldContainerType.Erecord
+				(_containerType == CustomFieldContainerType.EXPENSE_RECORD
 					&& _record.ReceiptVerification.CardTransaction != null
 					&& _record.ReceiptVerification.CardTransaction.IsFtg) ? false : true);
 
 			var menuItemOCR = menu.Menu.FindItem(Resource.Id.action_OCR);
-			if (_containerType == CustomFieldContainerType.Erecord)
+			if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 			{
 				if (_record.ReceiptVerification.CardTransaction != null)
 					menuItemFetchExpenses.SetVisible(true);
 				if (_record.ReceiptVerification != null && _record.ReceiptVerification.Content != null)
 				{
-					content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.EReceiptPicture);
+					content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT_VERIFICATION);
 					if (content != null && !content.IsCustomerCreated)
 						menuItemOCR.SetEnabled(false);
 				}
@@ -86,7 +80,7 @@ namespace com.torrolix.mobile.droid
 			}
 			else if (_receipt.Content != null)
 			{
-				content = _receipt.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.Picture);
+				content = _receipt.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT);
 				if (content != null && !content.IsCustomerCreated)
 					menuItemOCR.SetEnabled(false);
 			}
@@ -103,13 +97,13 @@ namespace com.torrolix.mobile.droid
 
 
 			var menuItemShare = menu.Menu.FindItem(Resource.Id.action_Share);
-			if (_containerType == CustomFieldContainerType.Receipt)
+			if (_containerType == CustomFieldContainerType.RECEIPT)
 			{
 				if (_receipt.Content != null)
 				{
-					content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.Picture); });
+					content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.RECEIPT); });
 				}
-				if (menuItemShare != null && (_receipt.Status == StatusType.OutgoingTransfer || _newExpense || _containerType == CustomFieldContainerType.Erecord || content?.Identifier < 0))
+				if (menuItemShare != null && (_receipt.Status == StatusType.TRANSFER || _newExpense || _containerType == CustomFieldContainerType.EXPENSE_RECORD || content?.Identifier < 0))
 				{
 					menuItemShare.SetVisible(false);
 				}
@@ -124,9 +118,9 @@ namespace com.torrolix.mobile.droid
 			}
 
 			var menuItemCancel = menu.Menu.FindItem(Resource.Id.action_CancelHandOverReceipt);
-			if (_containerType == CustomFieldContainerType.Receipt)
+			if (_containerType == CustomFieldContainerType.RECEIPT)
 			{
-				if (_receipt.Status != StatusType.OutgoingTransfer)
+				if (_receipt.Status != StatusType.TRANSFER)
 				{
 					menuItemCancel.SetVisible(false);
 				}
@@ -149,17 +143,17 @@ namespace com.torrolix.mobile.droid
 						DeleteExpense(true);
 						break;
 					case Resource.Id.action_AddReceiptPicture:
-						PictureSelected(Content.AttachmentType.EReceiptPicture);
+						PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
 						break;
 					case Resource.Id.action_SaveExpense:
 
 						DoSaveExpense();
 						break;
 					case Resource.Id.action_OCR:
-						if (_containerType == CustomFieldContainerType.Erecord && _record.ReceiptVerification != null && _record.ReceiptVerification.Content != null)
-							content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.EReceiptPicture);
-						else if (_containerType == CustomFieldContainerType.Receipt)
-							content = _receipt.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.Picture);
+						if (_containerType == CustomFieldContainerType.EXPENSE_RECORD && _record.ReceiptVerification != null && _record.ReceiptVerification.Content != null)
+							content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT_VERIFICATION);
+						else if (_containerType == CustomFieldContainerType.RECEIPT)
+							content = _receipt.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT);
 						if (content != null)
 							StartOCR(content, false, false, false);
 						else
@@ -172,7 +166,7 @@ namespace com.torrolix.mobile.droid
 						content = null;
 						if (_receipt.Content != null)
 						{
-							content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.Picture); });
+							content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.RECEIPT); });
 						}
 						if (content != null)
 						{
@@ -210,7 +204,7 @@ namespace com.torrolix.mobile.droid
 					case Resource.Id.action_Fetch_Expenses:
 						var intent = new Intent(this, typeof(TransactionExpenseListActivity));
 						intent.PutExtra("param_expense_record_id", _record.Id);
-						intent.PutExtra("param_organization_id", pk.Id);
+						intent.PutExtra("param_organization_id", _organization.Id);
 						intent.PutExtra("param_transaction_id", _record.ReceiptVerification.CardTransaction.Id);
 						StartActivityForResult(intent, 39);
 						break;
@@ -265,7 +259,7 @@ namespace com.torrolix.mobile.droid
 				return;
 
 
-			if (_containerType == CustomFieldContainerType.Erecord)
+			if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 				await SaveExpense();
 			else
 				await SaveReceipt();
@@ -282,12 +276,12 @@ namespace com.torrolix.mobile.droid
 					DeleteExpense(true);
 					return true;
 				case Resource.Id.action_AddReceiptPicture:
-					PictureSelected(Content.AttachmentType.EReceiptPicture);
+					PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
 					return true;
 				case Resource.Id.action_OCR:
 					if (_record.ReceiptVerification != null && _record.ReceiptVerification.Content != null)
 					{
-						var content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.EReceiptPicture);
+						var content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT_VERIFICATION);
 						if (content != null)
 							StartOCR(content, false, false, false);
 						else
@@ -303,7 +297,7 @@ namespace com.torrolix.mobile.droid
 					Content content2 = null;
 					if (_receipt.Content != null)
 					{
-						content2 = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.Picture); });
+						content2 = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.RECEIPT); });
 					}
 					if (content2 != null && content2?.Identifier > 0)
 					{
@@ -353,7 +347,7 @@ namespace com.torrolix.mobile.droid
 					switch (result.Result)
 					{
 						case DialogHelper.DialogResult.OK:
-							_receipt.Transfer.Action = ActionType.OutgoingTransfer;
+							_receipt.Transfer.Action = ActionType.HAND_OVER;
 							_receipt.Transfer.RecipientEmail = result.Value1;
 							_receipt.Transfer.Message = result.Value2;
 							_receipt.IsChanged = true;
@@ -374,7 +368,7 @@ namespace com.torrolix.mobile.droid
 						case DialogHelper.DialogResult.OK:
 							_receipt.Transfer = new ReceiptTransfer
 							{
-								Action = ActionType.IncomingTransfer
+								Action = ActionType.TAKE_BACK
 							};
 							_receipt.IsChanged = true;
 							SaveReceipt().Wait();
@@ -387,7 +381,7 @@ namespace com.torrolix.mobile.droid
 			if (_receipt.Content != null)
 			{
 				Content content = null;
-				content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.Picture); });
+				content = _receipt.Content.Find(delegate (Content c) { return (c.Type == Content.AttachmentType.RECEIPT); });
 				if (content != null)
 				{
 					Helpers.CreateGAEvent(_app.GATracker, "EditReceipt", "ButtonPressed", "Share");
@@ -467,7 +461,7 @@ namespace com.torrolix.mobile.droid
 			{
 				_currentRequestCode = requestCode;
 				_receiptPictureAdd.Visibility = ViewStates.Invisible;
-				PrepareImageAndAddToContent(_photoAbsolutePath, _containerType == CustomFieldContainerType.Erecord ? Content.AttachmentType.EReceiptPicture : Content.AttachmentType.Picture, true, true, true);
+				PrepareImageAndAddToContent(_photoAbsolutePath, _containerType == CustomFieldContainerType.EXPENSE_RECORD ? Content.AttachmentType.RECEIPT_VERIFICATION : Content.AttachmentType.RECEIPT, true, true, true);
 				_receiptWebView.LoadUrl("file://" + _photoAbsolutePath);
 				_receiptWebView.Visibility = ViewStates.Visible;
 				InvalidateOptionsMenu();
@@ -487,7 +481,7 @@ namespace com.torrolix.mobile.droid
 				if (Helpers.ResolveImagePath(this, contentUri, ref path, "image/jpg"))
 				{
 					_photoAbsolutePath = path;
-					PrepareImageAndAddToContent(path, _containerType == CustomFieldContainerType.Erecord ? Content.AttachmentType.EReceiptPicture : Content.AttachmentType.Picture, true, true, false);
+					PrepareImageAndAddToContent(path, _containerType == CustomFieldContainerType.EXPENSE_RECORD ? Content.AttachmentType.RECEIPT_VERIFICATION : Content.AttachmentType.RECEIPT, true, true, false);
 					_receiptWebView.LoadUrl("file://" + path);
 					_receiptWebView.Visibility = ViewStates.Visible;
 					InvalidateOptionsMenu();
@@ -534,14 +528,14 @@ namespace com.torrolix.mobile.droid
 			else if (resultCode == Result.Ok && requestCode == 1 && data != null)
 			{
 				var storeParcelable = data.GetParcelableExtra("param_store_parcelable") as StoreParcelable;
-				if (storeParcelable != null && storeParcelable.Store.Type != StoreType.LocalSearch)
+				if (storeParcelable != null && storeParcelable.Store.Type != StoreType.FOURSQUARE)
 				{
 					_currentStore = storeParcelable.Store;
 					_receipt.StoreIconUrl = "";
 					_receipt.StoreIdentifier = "";
 					_receipt.StoreName = "";
 				}
-				else if (storeParcelable != null && storeParcelable.Store.Type == StoreType.LocalSearch)
+				else if (storeParcelable != null && storeParcelable.Store.Type == StoreType.FOURSQUARE)
 				{
 					_currentStore = storeParcelable.Store;
 				}
@@ -643,7 +637,7 @@ namespace com.torrolix.mobile.droid
 											}
 											_record.ReceiptVerification.Content.Remove(content);
 										}
-										if (content.Type == Content.AttachmentType.EReceiptPicture)
+										if (content.Type == Content.AttachmentType.RECEIPT_VERIFICATION)
 										{
 											content.Data = null;
 											content.FileName = null;
@@ -692,11 +686,11 @@ namespace com.torrolix.mobile.droid
 					}
 				}
 
-				if (_receipt != null && _containerType == CustomFieldContainerType.Receipt)
+				if (_receipt != null && _containerType == CustomFieldContainerType.RECEIPT)
 				{
-					if (!_newExpense && !_isDirty && _receipt.Status == StatusType.Resolved)
+					if (!_newExpense && !_isDirty && _receipt.Status == StatusType.NEW)
 					{
-						_receipt.Status = StatusType.Completed;
+						_receipt.Status = StatusType.NORMAL;
 						CoreFacade.Instance.UpdateReceipt(_receipt, true);
 						var intent = new Intent();
 						intent.PutExtra("param_receipt_changed", true);

@@ -8,7 +8,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.App;
-using com.torrolix.mobile.droid.Helpers;
+using static com.torrolix.mobile.droid.Helpers;
 using com.torrolix.mobile.resources;
 using Android.Views.InputMethods;
 using com.torrolix.mobile.core;

@@ -18,9 +18,6 @@ using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DAL;
 using com.torrolix.mobile.droid.dialogs;
-using com.torrolix.mobile.droid.dialogs.AddExpense;
-using com.torrolix.mobile.droid.dialogs.StoreDlg;
-using Dk.Ostebaronen.Droid.Viewpagerindicator;
 using Java.Net;
 
 namespace com.torrolix.mobile.droid
@@ -598,7 +595,7 @@ namespace com.torrolix.mobile.droid
 			Content profileContent = null;
 			foreach (Content c in CoreFacade.Instance.Person.Content)
 			{
-				if (c.Type.Equals(Content.AttachmentType.ImagePostProfile))
+				if (c.Type.Equals(Content.AttachmentType.PROFILE_IMAGE))
 				{
 					profileContent = c;
 					break;
@@ -1155,7 +1152,7 @@ namespace com.torrolix.mobile.droid
 				else
 				{
 					content = person.Content.SingleOrDefault(c => {
-						return c.Type == Content.AttachmentType.ImagePostProfile;
+						return c.Type == Content.AttachmentType.PROFILE_IMAGE;
 					});
 					if (content == null)
 					{
@@ -1169,7 +1166,7 @@ namespace com.torrolix.mobile.droid
 
 				MemoryStream profileStream = new MemoryStream();
 				ProfilePicture.Compress(Bitmap.CompressFormat.Jpeg, 100, profileStream);
-				content.Type = Content.AttachmentType.ImagePostProfile;
+				content.Type = Content.AttachmentType.PROFILE_IMAGE;
 				content.ContentType = "image/jpeg"; //used to be image/PNG before 
 				content.Data = System.Convert.ToBase64String(profileStream.ToArray());
 				content.Url = ""; //Url should NOT contain any character which is unsafe (!, ~, *,
@@ -1191,7 +1188,7 @@ namespace com.torrolix.mobile.droid
 				{
 					content = person.Content.SingleOrDefault(c =>
 					{
-						return c.Type == Content.AttachmentType.ImagePostBackground;
+						return c.Type == Content.AttachmentType.COVER_IMAGE;
 					});
 					if (content == null)
 					{
@@ -1207,7 +1204,7 @@ namespace com.torrolix.mobile.droid
 
 				ProfileBackgroundPictureLarge.Compress(Bitmap.CompressFormat.Jpeg, 100, ProfileBackgroundPictureLargeStream);
 
-				content.Type = Content.AttachmentType.ImagePostBackground;
+				content.Type = Content.AttachmentType.COVER_IMAGE;
 				content.ContentType = "image/jpeg"; //used to be image/PNG before
 				content.Data = System.Convert.ToBase64String(ProfileBackgroundPictureLargeStream.ToArray());
 				content.Url = "";   //  Url should NOT contain any character which is unsafe (!, ~, *,

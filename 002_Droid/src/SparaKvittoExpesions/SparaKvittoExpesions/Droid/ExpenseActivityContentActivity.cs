@@ -16,10 +16,6 @@ using com.torrolix.mobile.core.jint;
 using com.torrolix.mobile.resources;
 using com.torrolix.mobile.core;
 using Service = com.torrolix.mobile.core.BL.Service;
-using static com.torrolix.mobile.core.jint.JintCallback;
-using droid.common;
-using droid.common.UICustomElements;
-using droid.common.UICustomElements.DialogFragments;
 using RelativeLayout = Android.Widget.RelativeLayout;
 using Android.Text;
 using Android.Views.InputMethods;
@@ -140,7 +136,7 @@ namespace com.torrolix.mobile.droid
             return "";
         }
 
-        private void AddExpense(VerificationType verType = VerificationType.Manual)
+        private void AddExpense(VerificationType verType = VerificationType.NONE)
         {
             if( pk == null )
                 return;
@@ -149,13 +145,13 @@ namespace com.torrolix.mobile.droid
             int requestCode = 2;
             bool usesExpenseCategories = pk.UsesExpenseCategories;
             Intent intent = null;
-            if (verType == VerificationType.Receipt)
+            if (verType == VerificationType.RECEIPT)
             {
                 intent = new Intent(this, typeof(ReceiptActivity));
                 intent.PutExtra("param_receipt_new", true);
                 intent.PutExtra("param_readonly", false);
             }
-            else if( verType != VerificationType.Manual && usesExpenseCategories )
+            else if( verType != VerificationType.NONE && usesExpenseCategories )
             {
                 intent = new Intent(this, typeof(ExpenseCategoryListActivity));
                 intent.PutExtra("param_verification_type", (int)verType);
@@ -207,7 +203,7 @@ namespace com.torrolix.mobile.droid
         {
             foreach (Service service in pk.Services)
             {
-                if (service.ClassType == Service.ServiceType.Email && service.ShowOpenEmailField)
+                if (service.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE && service.ShowOpenEmailField)
                     return true;
             }
             return false;

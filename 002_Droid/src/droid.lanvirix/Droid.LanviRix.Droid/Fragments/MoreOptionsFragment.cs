@@ -201,7 +201,7 @@ namespace com.torrolix.mobile.droid.Fragments
 				var args = e as UpdateFinishedEventArgs;
 
 				if (args.UpdateType == UpdateType.Person
-					|| args.UpdateType == UpdateType.FullSync)
+					|| args.UpdateType == UpdateType.ExpenseReportAndExpenses)
 				{
 					Helpers.SafeRunOnUiThread(Activity, () =>
 					{
@@ -350,7 +350,7 @@ namespace com.torrolix.mobile.droid.Fragments
 		/// <param name="iv">ImageView for setting picture</param>
 		protected void SetProfilePicture(ImageView iv)
 		{
-			var profilePicture = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.ProfilePicture);
+			var profilePicture = CoreFacade.Instance.Person.Content.SingleOrDefault(c => c.Type == Content.AttachmentType.PROFILE_IMAGE);
 			if (profilePicture != null && !string.IsNullOrEmpty(profilePicture.Url))
 			{
 				Helpers.BeginDownloadingImageAsync(profilePicture.Url,
@@ -481,7 +481,7 @@ namespace com.torrolix.mobile.droid.Fragments
                     StringResourceAccessor.GetString("CANCEL"),
                     (result) =>
                     {
-                        if (result.Result == DialogHelper.AskResult.Choice.Option1)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             ShowAdditionalServices();
                         }
@@ -514,7 +514,7 @@ namespace com.torrolix.mobile.droid.Fragments
 				                                                         StringResourceAccessor.GetString("CANCEL"),
 				                                                         (result) =>
 				                                                         {
-					                                                         if (result.Result == DialogHelper.AskResult.Choice.Option1)
+					                                                         if (result.Result == DialogHelper.DialogResult.OK)
 					                                                         {
 						                                                         ShowEmailSupport();
 					                                                         }
@@ -554,7 +554,7 @@ namespace com.torrolix.mobile.droid.Fragments
                     StringResourceAccessor.GetString("CANCEL"),
                     (result) =>
                     {
-                        if (result.Result == DialogHelper.AskResult.Choice.Option1)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             ShowSupportPage();
                         }
@@ -630,7 +630,7 @@ namespace com.torrolix.mobile.droid.Fragments
 			}
 			new DialogHelper(Activity.SupportFragmentManager, Activity, null).AskForOption("Select target environment. Current target is: " + AppTargetSelector.Instance.CurrentTarget.TargetEnv, availableTargetEnvs.ToArray(), 0, (result) =>
 			{
-				if (result.Result == DialogHelper.SingleChoiceResult.Choice.Ok)
+				if (result.Result == DialogHelper.DialogResult.OK)
 				{
 					if (result.Selected >= 0 && result.Selected < targetDefs.Count)
 					{
@@ -665,7 +665,7 @@ namespace com.torrolix.mobile.droid.Fragments
 			List<string> availableTargetNames = AppTargetSelector.Instance.GetTargetNames();
 			new DialogHelper(Activity.SupportFragmentManager, Activity, null).AskForOption("Select the target CA. Current target is: " + AppTargetSelector.Instance.CurrentTarget.TargetName, availableTargetNames.ToArray(), 0, (result) =>
 			{
-				if (result.Result == DialogHelper.SingleChoiceResult.Choice.Ok)
+				if (result.Result == DialogHelper.DialogResult.OK)
 				{
 					if (result.Selected >= 0 && result.Selected < availableTargetNames.Count)
 					{

@@ -10,7 +10,6 @@ using Android.Webkit;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.Model;
 using com.torrolix.mobile.resources;
 using Java.Interop;
 

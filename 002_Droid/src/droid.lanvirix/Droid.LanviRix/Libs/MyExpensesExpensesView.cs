@@ -69,7 +69,7 @@ namespace com.torrolix.mobile.droid
 
                 if (false == CoreFacade.Instance.IsSynchronizing())
                 {
-                    CoreFacade.Instance.Sync(new[] { SynchronizationType.ExpenseReports });
+                    CoreFacade.Instance.Sync(new[] { UpdateType.ExpenseReports });
                 }
 
                 if (_adapter != null && _adapter.Organization != CoreFacade.Instance.CurrentlySelectedOrganization)
@@ -257,7 +257,7 @@ namespace com.torrolix.mobile.droid
                         var countMarkedCompleted = CoreFacade.Instance.GetExpenseRecordMarkedCompletedCountByExpenseReport(expenseReport.Id);
 
                         string expenseCount;
-                        if (expenseReport.HasRejectedExpenseRecords && expenseReport.Status == StatusType.Rejected)
+                        if (expenseReport.HasRejectedExpenseRecords && expenseReport.Status == StatusType.REJECTED)
                             expenseCount = string.Format("{0} - {1} {2}", StringResourceAccessor.GetString("REPORT_STATUS_REJECTED"), count.ToString(), count > 1 ? StringResourceAccessor.GetString("EXPENSES") : StringResourceAccessor.GetString("EXPENSE"));
                         else if (!string.IsNullOrEmpty(expenseReport.ReportStatus))
                             expenseCount = string.Format("{0} - {1} {2}", expenseReport.ReportStatus, count.ToString(), count > 1 ? StringResourceAccessor.GetString("EXPENSES") : StringResourceAccessor.GetString("EXPENSE"));

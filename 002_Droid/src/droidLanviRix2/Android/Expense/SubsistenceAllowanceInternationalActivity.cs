@@ -140,7 +140,7 @@ namespace com.torrolix.mobile.droid
 				CoreFacade.Instance.PushJintEngine();
 			}
 			CoreFacade.Instance.SetJintCallback(this);
-			CoreFacade.Instance.SetContainer(CustomFieldContainerType.expenseRecord);
+			CoreFacade.Instance.SetContainer(CustomFieldContainerType.EXPENSE_RECORD);
 			this._report = Application.TheApplication.ExpenseReport;
 
 			CoreFacade.Instance.Synchronized += this._syncHelper.Handler;
@@ -378,9 +378,9 @@ namespace com.torrolix.mobile.droid
 
 		private void AddOnClickToSaveButton()
 		{
-			if (btnSave != null)
+			if (_saveButton != null)
 			{
-				btnSave.Click += (object o, EventArgs e) =>
+				_saveButton.Click += (object o, EventArgs e) =>
 				{
 					if (!_readonly)
 					{
@@ -388,7 +388,7 @@ namespace com.torrolix.mobile.droid
 						{
 							new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("UNCHECKED_DEDUCTIONS") + "\r\n" + StringResourceAccessor.GetString("VALIDATION_FAILED_SAVE_ANYWAY"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 							{
-								if (result.Result == DialogHelper.ASKYESNO.Yes)
+								if (result.Result == DialogHelper.DialogResult.OK)
 								{
 									Save();
 								}
@@ -410,9 +410,9 @@ namespace com.torrolix.mobile.droid
 			{
 				new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_EXPENSE_RECORD"), StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"), async result =>
 				{
-					if (result.Result == DialogHelper.ASKYESNO.Yes)
+					if (result.Result == DialogHelper.DialogResult.OK)
 					{
-						this._record.Status = StatusType.Deleted;
+						this._record.Status = StatusType.DELETED;
 						ExpenseRecord updatedRecord = await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _record);
 
 						// null värde från await betyder att någonting gick fel.
@@ -509,7 +509,7 @@ namespace com.torrolix.mobile.droid
 		{
 			if (resultCode == Result.Ok)
 			{
-				if (requestCode == (int)RequestCode.DeductionsAndAccommodation)
+				if (requestCode == Application.Constants.REQUEST_SHOW_TRAVEL_DEDUCTIONS)
 				{
 					this._travelExpense.Deductions = Application.TheApplication.TravelDedutions;
 					this._travelExpense.Accomodations = Application.TheApplication.TravelAccommodations;
@@ -588,7 +588,7 @@ namespace com.torrolix.mobile.droid
 							{
 								new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("UNCHECKED_DEDUCTIONS") + "\r\n" + StringResourceAccessor.GetString("VALIDATION_FAILED_SAVE_ANYWAY"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 								{
-									if (result.Result == DialogHelper.ASKYESNO.Yes)
+									if (result.Result == DialogHelper.DialogResult.OK)
 									{
 										Save();
 									}
@@ -607,9 +607,9 @@ namespace com.torrolix.mobile.droid
 					{
 						new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_EXPENSE_RECORD"), StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"), async result =>
 						{
-							if (result.Result == DialogHelper.ASKYESNO.Yes)
+							if (result.Result == DialogHelper.DialogResult.OK)
 							{
-								this._record.Status = StatusType.Deleted;
+								this._record.Status = StatusType.DELETED;
 								ExpenseRecord updatedRecord = await Helpers.UpdateExpenseRecordAsync(SupportFragmentManager, this, _record);
 
 								// null värde från await betyder att någonting gick fel.
@@ -642,7 +642,7 @@ namespace com.torrolix.mobile.droid
 			{
 				new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("WARN_LOOSE_CHANGES"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 				{
-					if (result.Result == DialogHelper.ASKYESNO.Yes)
+					if (result.Result == DialogHelper.DialogResult.OK)
 					{
 						SetResult(Result.Canceled);
 						Finish();
@@ -886,7 +886,7 @@ namespace com.torrolix.mobile.droid
 			new DialogHelper(this.SupportFragmentManager, this).AskForOption(StringResourceAccessor.GetString("SELECT_ACTIVITY"), options, currentReportIndex != -1 ? (currentReportIndex + 2) : 0, result =>
 			{
 
-				if (result.Result == DialogHelper.YESNOCANCEL.Yes)
+				if (result.Result == DialogHelper.DialogResult.OK)
 				{
 
 					if (result.Selected == 0)
@@ -902,7 +902,7 @@ namespace com.torrolix.mobile.droid
 
 						new DialogHelper(SupportFragmentManager, this).EditValue(StringResourceAccessor.GetString("NEW_EXPENSE_REPORT"), defaultName, false, false, false, StringResourceAccessor.GetString("NAME"), resultName =>
 						{
-							if (resultName.Result == DialogHelper.OKCANCEL.Ok)
+							if (resultName.Result == DialogHelper.DialogResult.OK)
 							{
 								this._report = CoreFacade.Instance.CreateExpenseReport(resultName.Value1, this._organizationId);
 								this._tlActivity.EditText.Text = resultName.Value1;
@@ -948,7 +948,7 @@ namespace com.torrolix.mobile.droid
 			new DialogHelper(this.SupportFragmentManager, this).AskForOption(StringResourceAccessor.GetString("ACCOMMODATION_TYPE"), options, currentAccomodationIndex, result =>
 			{
 
-				if (result.Result == DialogHelper.YESNOCANCEL.Yes)
+				if (result.Result == DialogHelper.DialogResult.OK)
 				{
 					_travelExpense.AccommodationType = _accommodationTypes[result.Selected].Type;
 					this._tlAccomodation.EditText.Text = options[result.Selected];
@@ -996,7 +996,7 @@ namespace com.torrolix.mobile.droid
 			intent.PutExtra("param_readonly", _readonly);
 			intent.PutExtra("param_organization_id", _organizationId);
 
-			this.StartActivityForResult(intent, (int)RequestCode.DeductionsAndAccommodation);
+			this.StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_TRAVEL_DEDUCTIONS);
 		}
 
 		private void HandleExpensesUploaded(object sender, UploadFinishedEventArgs args)
@@ -1063,7 +1063,7 @@ namespace com.torrolix.mobile.droid
 
 				new DialogHelper(SupportFragmentManager, null).AskForOption(StringResourceAccessor.GetString("SELECT_DESTINATION"), options, currentDestinationIndex, result =>
 				{
-					if (result.Result == DialogHelper.YESNOCANCEL.Yes)
+					if (result.Result == DialogHelper.DialogResult.OK)
 					{
 						Destination c = coun[result.Selected];
 						spec.CountryId = c.Id;
@@ -1095,7 +1095,7 @@ namespace com.torrolix.mobile.droid
 			{
 				new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("MEAL_DEDUCTIONS_EXIST_WARNING"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 				{
-					if (result.Result == DialogHelper.ASKYESNO.Yes)
+					if (result.Result == DialogHelper.DialogResult.OK)
 					{
 						task.SetResult(true);
 					}
@@ -1356,7 +1356,7 @@ namespace com.torrolix.mobile.droid
 						{
 							new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("SPECIFICATION_CHANGED_REMOVAL_WARNING"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 							{
-								if (result.Result == DialogHelper.ASKYESNO.Yes)
+								if (result.Result == DialogHelper.DialogResult.OK)
 								{
 									RemoveSpecification(cardView, eDate1, eDate2, specification, tlDestination);
 								}
@@ -1482,7 +1482,7 @@ namespace com.torrolix.mobile.droid
 				{
 					new DialogHelper(SupportFragmentManager, this).AskForConfirmation(StringResourceAccessor.GetString("VALIDATION_FAILED"), ValidateResponse.FormatText(responses) + "\r\n" + StringResourceAccessor.GetString("VALIDATION_FAILED_SAVE_ANYWAY"), StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"), result =>
 					{
-						if (result.Result == DialogHelper.ASKYESNO.Yes)
+						if (result.Result == DialogHelper.DialogResult.OK)
 						{
 							tcs.SetResult(true);
 						}

@@ -73,7 +73,7 @@ namespace com.torrolix.mobile.droid
             }
             
             TextView textView = view.FindViewById<TextView>(Resource.Id.InfositeRow_HeaderTextView);
-            if (notification.Status == StatusType.Draft)
+            if (notification.Status == StatusType.NEW)
             {
                 textView.SetTypeface(null, TypefaceStyle.BoldItalic);
             }
@@ -88,7 +88,7 @@ namespace com.torrolix.mobile.droid
             }
 
             textView = view.FindViewById<TextView>(Resource.Id.InfositeRow_DescriptionTextView);
-            if (notification.Status == StatusType.Draft)
+            if (notification.Status == StatusType.NEW)
             {
                 textView.SetTypeface(null, TypefaceStyle.Italic);
             }

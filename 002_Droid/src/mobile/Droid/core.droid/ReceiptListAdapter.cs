@@ -12,7 +12,6 @@ using Android.Widget;
 using Android.Views;
 using Android.Support.V7.Widget;
 using ZXing;
-using ZXing.Mobile;
 
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
@@ -100,7 +99,7 @@ namespace com.torrolix.mobile.droid
                 // Set the various texts
                 TextView textView = (TextView)view.FindViewById(Resource.Id.ReceiptListRow_DescriptionTextView);
                 textView.SetText(receipt.Description, TextView.BufferType.Normal);
-                if (receipt.Status == StatusType.Draft)
+                if (receipt.Status == StatusType.NEW)
                 {
                     textView.SetTypeface(null, TypefaceStyle.BoldItalic);
                 }
@@ -111,7 +110,7 @@ namespace com.torrolix.mobile.droid
                 
                 textView = (TextView)view.FindViewById(Resource.Id.ReceiptListRow_AmountTextView);
                 textView.SetText(receipt.AmountFormatted, TextView.BufferType.Normal);
-                if (receipt.Status == StatusType.Draft)
+                if (receipt.Status == StatusType.NEW)
                 {
                     textView.SetTypeface(null, TypefaceStyle.BoldItalic);
                 }
@@ -127,7 +126,7 @@ namespace com.torrolix.mobile.droid
                     store_name = receipt.Store.Name;
                 }
                 textView.SetText(store_name, TextView.BufferType.Normal);
-                if (receipt.Status == StatusType.Draft)
+                if (receipt.Status == StatusType.NEW)
                 {
                     textView.SetTypeface(null, TypefaceStyle.Italic);
                 }
@@ -210,7 +209,7 @@ namespace com.torrolix.mobile.droid
                 // Is locked?
                 bool islocked = false;
                 imgView = view.FindViewById<ImageView>(Resource.Id.ReceiptListRow_IsLockedImageView);
-                if (CoreFacade.Instance.IsLocked(receipt.Identifier, UploadType.Receipt))
+                if (CoreFacade.Instance.IsLocked(receipt.Identifier, UploadType.Receipts))
                 {
                     islocked = true;
                     imgView.Visibility = ViewStates.Visible;
@@ -241,7 +240,7 @@ namespace com.torrolix.mobile.droid
                 
                 // Is receipts being proccessed?
                 imgView = view.FindViewById<ImageView>(Resource.Id.ReceiptListRow_IsProcessingImageView);
-                if (receipt.Status == StatusType.Processing)
+                if (receipt.Status == StatusType.PENDING)
                 {
                     imgView.Visibility = ViewStates.Visible;
                 }

@@ -19,14 +19,11 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 
-using torrolix.mobile.core;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.DAL;
 using com.torrolix.mobile.droid;
-using com.torrolix.mobile.core.Providers;
 
 using com.torrolix.mobile.core.jint;
 
@@ -42,7 +39,7 @@ namespace com.torrolix.mobile.droid
 			if (!def.Visible)
 				return;
 
-			if ((_containerType == CustomFieldContainerType.Receipt) && ((_record == null) || (_record.ReceiptVerification == null)))
+			if ((_containerType == CustomFieldContainerType.RECEIPT) && ((_record == null) || (_record.ReceiptVerification == null)))
 			{
 				return;
 			}
@@ -56,7 +53,7 @@ namespace com.torrolix.mobile.droid
 
 			switch (def.ControlType)
 			{
-				case CustomFieldControlType.Header: //Header Label
+				case CustomFieldControlType.HEADER: //Header Label
 					{
 						rootView = CreateHeaderView(def.Placeholder);
 
@@ -67,7 +64,7 @@ namespace com.torrolix.mobile.droid
 
 						break;
 					}
-				case CustomFieldControlType.Attachment: //Attachment
+				case CustomFieldControlType.ATTACHMENTS: //Attachment
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_attachment_control, null);
 
@@ -75,11 +72,11 @@ namespace com.torrolix.mobile.droid
 						_gridLayout.UseDefaultMargins = true;
 						_gridLayout.ColumnCount = _itemsPerRow;
 
-						if (_containerType == CustomFieldContainerType.Receipt)
+						if (_containerType == CustomFieldContainerType.RECEIPT)
 						{
 							if (_record.ReceiptVerification.Content != null)
 							{
-								foreach (var receipt in _record.ReceiptVerification.Content.Where(t => t.Type == Content.AttachmentType.Photo && !t.Delete))
+								foreach (var receipt in _record.ReceiptVerification.Content.Where(t => t.Type == Content.AttachmentType.ATTACHMENT && !t.Delete))
 								{
 									CreateAddAttachmentItem(receipt);
 								}
@@ -89,19 +86,19 @@ namespace com.torrolix.mobile.droid
 						{
 							if (_receipt.Content != null)
 							{
-								foreach (var receipt in _receipt.Content.Where(t => t.Type == Content.AttachmentType.Photo && !t.Delete))
+								foreach (var receipt in _receipt.Content.Where(t => t.Type == Content.AttachmentType.ATTACHMENT && !t.Delete))
 								{
 									CreateAddAttachmentItem(receipt);
 								}
 							}
 						}
 
-						CreateAddAttachmentItem();
+						CreateAddAttachmentItem(null);
 
 						break;
 					}
-				case CustomFieldControlType.OptLockScanTransactionOrReadableNumber:
-				case CustomFieldControlType.ScanTransactionOrReadableNumber: 
+				case CustomFieldControlType.VERIFICATION_NUMBER:
+				case CustomFieldControlType.READONLY_TEXT: 
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -119,12 +116,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -157,7 +154,7 @@ namespace com.torrolix.mobile.droid
 						subView.Hint = def.Placeholder;
 						subView.EditText.Text = def.SelectedValue;
 
-						if (def.ControlType == CustomFieldControlType.ScanTransactionOrReadableNumber)
+						if (def.ControlType == CustomFieldControlType.READONLY_TEXT)
 						{
 							subView.EditText.Enabled = false;
 						}
@@ -167,36 +164,14 @@ namespace com.torrolix.mobile.droid
 						}
 						subView.EditText.InputType = InputTypes.ClassText | InputTypes.TextFlagCapSentences;
 						subView.EditText.SetSingleLine(true);
-						if (def.Type == CustomFieldType.VerificationNumber)
+						if (def.Type == CustomFieldType.VERIFICATION_NUMBER)
 						{   //Verification number string
 							_record.ReceiptVerification.VerificationNumber = def.SelectedValue;
 						}
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
 							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
-							CoreFacade.Instance.PopulateMappedFields(this);
-
-							if (def.Json != null)
-							{
-								if (nodeAndChildren.Contains(def.Json.Parent.Key))
-								{
-									PopulateCustomFields(def, subView.EditText.Text);
-								}
-
-								if (def.Json.Parent is JSONObject)
-								{
-									JSONObject jsonItem = (JSONObject)(def.Json.Parent as JSONObject);
-									JSONNode node;
-
-									if (jsonItem.TryGetValue("Mcc", out node))
-									{
-										if (node.Children.ToList().Count != 0)
-										{
-											nodeAndChildren.Add(node.Key);
-										}
-									}
-								}
-							}
+							PopulateMappedFields();
 						};
 
 						_views.Add(def.Id, rootView);
@@ -204,13 +179,13 @@ namespace com.torrolix.mobile.droid
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
 
-						if (def.ControlType != CustomFieldControlType.ScanTransactionOrReadableNumber)
+						if (def.ControlType != CustomFieldControlType.READONLY_TEXT)
 						{
-							Helpers.SetupBranding(subView, _appBranding, this);
+							Helpers.SetupBranding(subView, _organization, this);
 						}
 						break;
 					}
-				case CustomFieldControlType.TextBox: //Textbox string
+				case CustomFieldControlType.TEXT: //Textbox string
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_simple_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -228,9 +203,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
 							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
-							CoreFacade.Instance.PopulateMappedFields(this);
-							if (def.Json != null && nodeAndChildren.Contains(def.Json.Parent.Key))
-								PopulateCustomFields(def, subView.EditText.Text);
+							PopulateMappedFields();
 						};
 
 						_views.Add(def.Id, subView);
@@ -238,11 +211,11 @@ namespace com.torrolix.mobile.droid
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
 
-						Helpers.SetupBranding(subView, _appBranding, this);
+						Helpers.SetupBranding(subView, _organization, this);
 						break;
 					}
-				case CustomFieldControlType.OptNumberField:
-				case CustomFieldControlType.NumberField: //Numberfield decimal
+				case CustomFieldControlType.DOUBLE:
+				case CustomFieldControlType.INTEGER: //Numberfield decimal
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -260,12 +233,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -294,8 +267,8 @@ namespace com.torrolix.mobile.droid
 						rootView.Tag = tag;
 						cft = tag;
 
-						subView.Hint = (_category != null && _category.ShowRepresentation && def.Type == CustomFieldType.Amount) ? StringResourceAccessor.GetString("AMOUNT_INCL_VAT_AND_TIP") : def.Placeholder;
-						if (def.ControlType == CustomFieldControlType.OptNumberField)
+						subView.Hint = (_category != null && _category.ShowRepresentation && def.Type == CustomFieldType.AMOUNT) ? StringResourceAccessor.GetString("AMOUNT_INCL_VAT_AND_TIP") : def.Placeholder;
+						if (def.ControlType == CustomFieldControlType.DOUBLE)
 							subView.EditText.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagSigned | InputTypes.NumberFlagDecimal;
 						else
 							subView.EditText.InputType = InputTypes.ClassNumber;
@@ -305,9 +278,7 @@ namespace com.torrolix.mobile.droid
 						{
 
 							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
-							CoreFacade.Instance.PopulateMappedFields(this);
-							if (def.Json != null && nodeAndChildren.Contains(def.Json.Parent.Key))
-								PopulateCustomFields(def, subView.EditText.Text);
+							PopulateMappedFields();
 						};
 
 						_views.Add(def.Id, rootView);
@@ -315,12 +286,12 @@ namespace com.torrolix.mobile.droid
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
 
-						Helpers.SetupBranding(subView, _appBranding, this);
+						Helpers.SetupBranding(subView, _organization, this);
 						break;
 					}
-				case CustomFieldControlType.Organization: //Organization list
+				case CustomFieldControlType.ORGANIZATION: //Organization list
 					{
-						if (_disableOrganizationChange && (def.Type == CustomFieldType.Organization))
+						if (_disableOrganizationChange && (def.Type == CustomFieldType.ORGANIZATION))
 							return;
 						
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_control, null);
@@ -339,12 +310,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -406,19 +377,7 @@ namespace com.torrolix.mobile.droid
 
 						subView.EditText.Click += (sender, e) =>
 						{
-							Intent intent = new Intent(this, typeof(SelectItemActivity));
-							intent.PutExtra(GetString(Resource.String.KEY_CUSTOM_FIELD_DEF), (sender as View).Tag.ToString());
-							intent.PutExtra(GetString(Resource.String.KEY_ORGANIZATION_MODE), true);
-
-							if (!def.HasOnSearchHandler)
-							{
-								StartActivityForResult(intent, (int)Globals.Activities.SelectOrganization);
-							}
-							else
-							{
-								intent.PutExtra(GetString(Resource.String.KEY_CUSTOM_FIELD_TITLE), def.Placeholder);
-								StartActivityForResult(intent, (int)Globals.Activities.CustomFieldList);
-							}
+							PickListValue((sender as View).Tag as CustomFieldDefinitionTag);
 						};
 
 						_views.Add(def.Id, rootView);
@@ -428,7 +387,7 @@ namespace com.torrolix.mobile.droid
 
 						break;
 					}
-				case CustomFieldControlType.Vendor: //Vendor list
+				case CustomFieldControlType.LIST_SEARCHABLE: //Vendor list
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_vendorlist_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -475,7 +434,7 @@ namespace com.torrolix.mobile.droid
 							{
 								List<SearchItem> results;
 								CustomFieldDefinitionTag tempTag = (CustomFieldDefinitionTag)tagObject;
-								results = CoreFacade.Instance.GetCustomFieldVendorsForSearch(tempTag.CustomFieldDefinition, text);
+								results = CoreFacade.Instance.OnSearch(tempTag.CustomFieldDefinition, text);
 								return results;
 							},
 							rootView.Tag,
@@ -495,10 +454,10 @@ namespace com.torrolix.mobile.droid
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
 
-						Helpers.SetupBranding(subView, _appBranding, this);
+						Helpers.SetupBranding(subView, _organization, this);
 						break;
 					}
-				case CustomFieldControlType.DateField: //Date input
+				case CustomFieldControlType.DATE: //Date input
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -516,12 +475,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -557,9 +516,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.Enabled = !def.Disabled;
 						subView.EditText.Click += (sender, e) =>
 						{
-							Intent intent = new Intent(this, typeof(DateActivity));
-							intent.PutExtra("customFieldDefinition", cft.ToString());
-							StartActivityForResult(intent, (int)Globals.Activities.Date);
+							PickDate(cft);
 						};
 
 						_views.Add(def.Id, rootView);
@@ -567,10 +524,10 @@ namespace com.torrolix.mobile.droid
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
 
-						Helpers.SetupBranding(subView, _appBranding, this);
+						Helpers.SetupBranding(subView, _organization, this);
 						break;
 					}
-				case CustomFieldControlType.PaymentIcon: //Payment icon
+				case CustomFieldControlType.CARD_TRANSACTION: //Payment icon
 					{
 						if (_record.ReceiptVerification.CardTransaction == null)
 						{
@@ -622,10 +579,7 @@ namespace com.torrolix.mobile.droid
 							{
 								subView.EditText.Click += (sender, e) =>
 								{
-									Intent intent = new Intent(this, typeof(VerificationActivity));
-									intent.PutExtra(GetString(Resource.String.KEY_RECEIPT_ID), _record.Id.ToString());
-									intent.PutExtra(GetString(Resource.String.KEY_SELECT_PAYMENT), true);
-									StartActivityForResult(intent, (int)Globals.Activities.CardVerification);
+									PickCardTransaction();
 								};
 							}
 
@@ -646,7 +600,7 @@ namespace com.torrolix.mobile.droid
 						}
 						break;
 					}
-				case CustomFieldControlType.ExpenseReport: //Exense report
+				case CustomFieldControlType.EXPENSE_REPORT: //Exense report
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_simple_control, null);
 
@@ -680,9 +634,7 @@ namespace com.torrolix.mobile.droid
 						{
 							subView.EditText.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(ExpenseReportActivity));
-								intent.PutExtra("customFieldDefinitionTag", cft.ToString());
-								StartActivityForResult(intent, (int)Globals.Activities.ExpenseReport);
+								ShowReportChoices(subView, def);
 							};
 						}
 
@@ -691,7 +643,7 @@ namespace com.torrolix.mobile.droid
 
 						break;
 					}
-				case CustomFieldControlType.Representation: //Representation type, guests, number of guests, liquors
+				case CustomFieldControlType.REPRESENTATION: //Representation type, guests, number of guests, liquors
 					{
 
 						var repName = "";
@@ -711,7 +663,7 @@ namespace com.torrolix.mobile.droid
 						var guestListTitle = rootView.FindViewById<TextView>(Resource.Id.IDTextInputTitle);
 
 						var addGuestButton = rootView.FindViewById<ImageView>(Resource.Id.IDAddGuestImageView);
-						Helpers.SetupBranding(addGuestButton, _appBranding);
+						Helpers.SetupBranding(addGuestButton, _organization);
 
 						var inputLayoutNumberOfParticipants = rootView.FindViewById<TextInputLayout>(Resource.Id.IDNumberOfParticipants);
 						var inputLayoutNumberOfExternalParticipants = rootView.FindViewById<TextInputLayout>(Resource.Id.IDNumberOfExternalParticipants);
@@ -742,7 +694,7 @@ namespace com.torrolix.mobile.droid
 
 						if (_customRepresentationTypes.Count > 0)
 						{
-							var customRepresentationType = _customRepresentationTypes.FirstOrDefault(t => t.Type == _record.Representation.Type);
+							var customRepresentationType = _customRepresentationTypes.FirstOrDefault(t => t.Code == _record.Representation.Type);
 
 							if (_customRepresentationTypes.Count == 1)
 								showRepresentationType = false;
@@ -761,7 +713,7 @@ namespace com.torrolix.mobile.droid
 						{
 							repName = CoreFacade.Instance.Person.FirstName + ' ' + CoreFacade.Instance.Person.LastName;
 
-							repCompany = _appBranding != null ? (_appBranding.IsDefault ? "" : _appBranding.Name) : "";
+							repCompany = _organization != null ? (_organization.IsDefault ? "" : _organization.Name) : "";
 
 							AddGuest(repName, repCompany, guestListView, def);
 						}
@@ -778,9 +730,7 @@ namespace com.torrolix.mobile.droid
 
 							addGuestButton.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(AddGuestActivity));
-								intent.PutExtra("customFieldDefinition", ((View)(sender as View).Parent).Tag.ToString());
-								StartActivityForResult(intent, (int)Globals.Activities.Guest);
+								AddGuest("", "", guestListView, def);
 							};
 
 							guestListTitle.Text = StringResourceAccessor.GetString("GUESTS");
@@ -802,7 +752,7 @@ namespace com.torrolix.mobile.droid
 							//Check for attachment
 							if (_record.ReceiptVerification.Content != null)
 							{
-								var photo = _record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.Photo && ((Content)content).Delete == false; });
+								var photo = _record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.ATTACHMENT && ((Content)content).Delete == false; });
 
 								if (photo != null)
 								{
@@ -888,7 +838,7 @@ namespace com.torrolix.mobile.droid
 								//Check for attachment
 								if (_record.ReceiptVerification.Content != null)
 								{
-									if (_record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.Photo && ((Content)content).Delete == false; }) != null)
+									if (_record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.ATTACHMENT && ((Content)content).Delete == false; }) != null)
 									{
 										guestListAgreedTitle.SetTextColor(Android.Graphics.Color.Black);
 									}
@@ -912,9 +862,9 @@ namespace com.torrolix.mobile.droid
 						{
 							_record.Representation.IncludesLiquor = e.IsChecked;
 
-							if (_liquorCategories != null && _categoryCustomFieldDefinitionTag != null)
+							if (_liquorCategories != null && _categoryFieldDefinition != null)
 							{
-								if (_liquorCategories.Where(c => c == (_categoryCustomFieldDefinitionTag.CustomFieldDefinition.SelectedValue)).Any() && e.IsChecked)
+								if (_liquorCategories.Where(c => c == (_categoryFieldDefinition.SelectedValue)).Any() && e.IsChecked)
 								{
 									listLayout.Visibility = ViewStates.Gone;
 									_record.Representation.IncludesLiquor = false;
@@ -928,7 +878,7 @@ namespace com.torrolix.mobile.droid
 								}
 
 								
-								_record.Representation.IncludesAlcoholRelatedProducts = e.IsChecked;
+								_record.Representation.IncludesLiquor = e.IsChecked;
 							}
 							
 							if (e.IsChecked)
@@ -939,7 +889,7 @@ namespace com.torrolix.mobile.droid
 								{
 									if (_record.ReceiptVerification.Content != null)
 									{
-										if (_record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.Photo && ((Content)content).Delete == false; }) != null)
+										if (_record.ReceiptVerification.Content.Find(delegate (Content content) { return ((Content)content).Type == Content.AttachmentType.ATTACHMENT && ((Content)content).Delete == false; }) != null)
 										{
 											liquorText.SetTextColor(Android.Graphics.Color.Black);
 										}
@@ -978,20 +928,17 @@ namespace com.torrolix.mobile.droid
 
 						representationTypeTextInputLayout.EditText.Click += (sender, e) =>
 						{
-							Intent intent = new Intent(this, typeof(SelectItemActivity));
-
-							intent.PutExtra("customRepresentationTypes", SerializationHelper.Serialize(_customRepresentationTypes));
-							StartActivityForResult(intent, (int)Globals.Activities.SelectRepresentativeCategory);
+							PickRepresentationType(representationTypeTextInputLayout);
 						};
 
 						_views.Add(def.Id, rootView);
 
 						break;
 					}
-				case CustomFieldControlType.Dropdown: //Dropdown/listview
+				case CustomFieldControlType.LIST: //Dropdown/listview
 					{
 
-						if (_disableOrganizationChange && (def.Type == CustomFieldType.Organization))
+						if (_disableOrganizationChange && (def.Type == CustomFieldType.ORGANIZATION))
 							return;
 
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_simple_control, null);
@@ -1010,20 +957,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.Text = GetTagNames();
 						subView.EditText.Click += (sender, e) =>
 						{
-							var intent = new Intent(this, typeof(SelectItemActivity));
-
-							intent.PutExtra(GetString(Resource.String.KEY_CUSTOM_FIELD_DEF), cft.ToString());
-							intent.PutExtra(GetString(Resource.String.KEY_ORGANIZATION_MODE), false);
-
-							if (!def.HasOnSearchHandler)
-							{
-								StartActivityForResult(intent, (int)Globals.Activities.SelectOrganization);
-							}
-							else
-							{
-								intent.PutExtra(GetString(Resource.String.KEY_CUSTOM_FIELD_TITLE), def.Placeholder);
-								StartActivityForResult(intent, (int)Globals.Activities.CustomFieldList);
-							}
+							PickListValue(cft);
 
 						};
 
@@ -1034,7 +968,7 @@ namespace com.torrolix.mobile.droid
 
 						break;
 					}
-				case CustomFieldControlType.CategoryDropdown: //Category drop down
+				case CustomFieldControlType.EXPENSE_CATEGORY: //Category drop down
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_category_layout, null);
 
@@ -1054,12 +988,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -1122,8 +1056,7 @@ namespace com.torrolix.mobile.droid
 
 						textview.Click += (sender, e) =>
 						{
-							Intent intent = new Intent(this, typeof(CategoryActivity));
-							StartActivityForResult(intent, (int)Globals.Activities.Category);
+							SelectCategory();
 						};
 
 						_views.Add(def.Id, rootView);
@@ -1133,7 +1066,7 @@ namespace com.torrolix.mobile.droid
 
 						break;
 					}
-				case CustomFieldControlType.StoreList: //Store list
+				case CustomFieldControlType.STORE: //Store list
 					{
 						rootView = LayoutInflater.Inflate(Resource.Layout.custom_field_textinput_control, null);
 						subView = rootView.FindViewById<TextInputLayout>(Resource.Id.IDSubView);
@@ -1151,12 +1084,12 @@ namespace com.torrolix.mobile.droid
 						}
 						rightImageView.Click += (sender, e) =>
 							{
-								Intent intent = new Intent(this, typeof(CameraActivity));
+								Intent intent = new Intent(this, typeof(TakePhotoActivityPortrait));
 								_modifyCft = ((View)((View)sender).Parent).Tag as CustomFieldDefinitionTag;
 								CameraFrameCount = 0;
 								try
 								{
-									StartActivityForResult(intent, (int)Globals.Activities.Camera);
+									StartPhotoActivity(Content.AttachmentType.RECEIPT_VERIFICATION);
 								}
 								catch (Exception ex)
 								{
@@ -1213,12 +1146,7 @@ namespace com.torrolix.mobile.droid
 
 						subView.EditText.Click += (sender, e) =>
 						{
-							Intent intent = new Intent(this, typeof(SelectItemActivity));
-							intent.PutExtra(GetString(Resource.String.KEY_CUSTOM_FIELD_DEF), cft.ToString());
-							intent.PutExtra(GetString(Resource.String.KEY_ORGANIZATION_MODE), false);
-							intent.PutExtra(GetString(Resource.String.KEY_STORE_MODE), true);
-
-							StartActivityForResult(intent, (int)Globals.Activities.SelectOrganization);
+							PickStore();
 						};
 
 						_views.Add(def.Id, rootView);

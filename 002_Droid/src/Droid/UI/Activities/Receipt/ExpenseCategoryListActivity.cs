@@ -6,6 +6,7 @@ using Android.OS;
 using Android.Content.PM;
 using Android.Runtime;
 using com.torrolix.mobile.core.BL;
+using Service = com.torrolix.mobile.core.BL.Service;
 using com.torrolix.mobile.core.SAL;
 using com.torrolix.mobile.resources;
 using com.torrolix.mobile.core;
@@ -15,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Graphics;
 using System;
-using com.torrolix.mobile.core.Utils;
 
 
 namespace com.torrolix.mobile.droid
@@ -63,7 +63,7 @@ namespace com.torrolix.mobile.droid
             _organizationId = Intent.GetStringExtra(ExpenseCategoryActivity.PARAM_ORGANIZATION_ID);
 
             _organization = com.torrolix.mobile.core.CoreFacade.Instance.GetOrganization(_organizationId);
-            _verificationTypeFilter = (VerificationType)Intent.GetIntExtra("param_verification_type", (int)VerificationType.Error);
+            _verificationTypeFilter = (VerificationType)Intent.GetIntExtra("param_verification_type", (int)VerificationType.UNKNOWN);
             _transactionId = Intent.GetStringExtra("param_transaction_id");
             _disableOrganizationChange = Intent.GetBooleanExtra("param_disable_organization_change", false);
             _disableExpenseReportChange = Intent.GetBooleanExtra("param_disable_expensereport_change", false);
@@ -81,9 +81,9 @@ namespace com.torrolix.mobile.droid
             if (_organization != null && _organization.Services != null)
             {
                 _service = _organization.Services
-                    .Where(s => s.ClassType == Service.ServiceType.Expense).FirstOrDefault();
+                    .Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();
 
-                if (_service != null && _verificationTypeFilter != VerificationType.Error)
+                if (_service != null && _verificationTypeFilter != VerificationType.UNKNOWN)
                 {
                     _categories = _service.Categories.Where(c => c.Type == _verificationTypeFilter).ToList();
                 }
@@ -93,11 +93,11 @@ namespace com.torrolix.mobile.droid
                 }
 				if (filterStdCategories && _categories != null) {
 					for (int i = _categories.Count-1; i >= 0; i--) {
-						if (_categories [i].Type == VerificationType.Domestic_Subsistence || 
-							_categories [i].Type == VerificationType.Mileage || 
-							_categories [i].Type == VerificationType.Tachograph ||
-							_categories [i].Type == VerificationType.LiteMileage ||
-							_categories [i].Type == VerificationType.Error)
+						if (_categories [i].Type == VerificationType.SUBSISTENCE_ALLOWANCE || 
+							_categories [i].Type == VerificationType.CAR_SPECIFICATION || 
+							_categories [i].Type == VerificationType.CAR_SPECIFICATION ||
+							_categories [i].Type == VerificationType.CAR_SPECIFICATION ||
+							_categories [i].Type == VerificationType.UNKNOWN)
 							_categories.RemoveAt (i);
 					}
 				}
@@ -233,11 +233,11 @@ namespace com.torrolix.mobile.droid
                         intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                         intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
                         intent.PutExtra("param_transaction_id", _transactionId);
-                        StartActivityForResult(intent, (int)ActivityRequest.AddReceipt);
+                        StartActivityForResult(intent, Application.Constants.REQUEST_ADD_EXPENSE);
                     }
                     else
                     {
-                        if (cat.Category.Type == VerificationType.Mileage)
+                        if (cat.Category.Type == VerificationType.CAR_SPECIFICATION)
                         {
                             if (cat.Category.HasFleetManagement)
                             {
@@ -248,7 +248,7 @@ namespace com.torrolix.mobile.droid
                                 intent.PutExtra("param_category_id", cat.Category.Id);
                                 intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                                 intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
-                                StartActivityForResult(intent, (int)ActivityRequest.AddLogbookGPSEntry);
+                                StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_FLEETMANAGEMENT_TRIPS);
                             }
                             else
                             {
@@ -259,10 +259,10 @@ namespace com.torrolix.mobile.droid
                                 intent.PutExtra("param_category_id", cat.Category.Id);
                                 intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                                 intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
-                                StartActivityForResult(intent, (int)ActivityRequest.AddManualLogbookEntry);
+                                StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_MILEAGE);
                             }
                         }
-                        else if (cat.Category.Type == VerificationType.Domestic_Subsistence)
+                        else if (cat.Category.Type == VerificationType.SUBSISTENCE_ALLOWANCE)
                         {
                             if (cat.Category.Domestic)
                             {
@@ -274,7 +274,7 @@ namespace com.torrolix.mobile.droid
                                 intent.PutExtra("param_readonly", false);
                                 intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                                 intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
-                                StartActivityForResult(intent, (int)ActivityRequest.AddSubsistenceAllowance);
+                                StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_SUBSISTENCE_ALLOWANCE);
                             }
                             else
                             {
@@ -286,7 +286,7 @@ namespace com.torrolix.mobile.droid
                                 intent.PutExtra("param_readonly", false);
                                 intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                                 intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
-                                StartActivityForResult(intent, (int)ActivityRequest.AddSubsistenceAllowance);
+                                StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_SUBSISTENCE_ALLOWANCE);
                             }
                         }
                         else
@@ -301,7 +301,7 @@ namespace com.torrolix.mobile.droid
                             intent.PutExtra("param_disable_organization_change", _disableOrganizationChange);
                             intent.PutExtra("param_disable_expensereport_change", _disableExpenseReportChange);
                             intent.PutExtra("param_transaction_id", _transactionId);
-                            StartActivityForResult(intent, (int)ActivityRequest.AddReceipt);
+                            StartActivityForResult(intent, Application.Constants.REQUEST_ADD_EXPENSE);
                         }
                     }
                 }

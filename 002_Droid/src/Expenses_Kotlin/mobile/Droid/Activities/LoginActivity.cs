@@ -323,7 +323,7 @@ namespace com.torrolix.mobile.droid
 									})).Start();
 								}
 
-								CoreFacade.Instance.Sync(UpdateType.Settings, UpdateType.Me);
+								CoreFacade.Instance.Sync(UpdateType.ClientApplication, UpdateType.Person);
 								if(_showTodos || _fromSplash)
                                 {
 									if (!_gotUnauthorizedAccess)
@@ -631,8 +631,8 @@ namespace com.torrolix.mobile.droid
 								}
 								catch { }
 							})).Start();							
-							CoreFacade.Instance.Sync(forceSync: true);
-							CoreFacade.Instance.Sync(UpdateType.Me, UpdateType.Todo, UpdateType.Settings);
+							CoreFacade.Instance.SyncAll();
+							CoreFacade.Instance.Sync(UpdateType.Person, UpdateType.Notifications, UpdateType.ClientApplication);
 
 							Intent mainActivityIntent = new Intent(this, typeof(MainActivity));
 							mainActivityIntent.PutExtras(Intent);
@@ -1037,7 +1037,7 @@ namespace com.torrolix.mobile.droid
 		/// <summary>Handles the new message notification.</summary>
 		private void HandleNewMessageNotification(object sender, EventArgs e)
 		{
-			CoreFacade.Instance.Sync(UpdateType.NewsStream, true);
+			CoreFacade.Instance.Sync(UpdateType.Notifications, true);
 
 			Helpers.SafeRunOnUiThread(this, () =>
 			{

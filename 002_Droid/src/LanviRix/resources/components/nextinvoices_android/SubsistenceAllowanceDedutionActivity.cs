@@ -17,25 +17,6 @@ using PopupMenu = Android.Support.V7.Widget.PopupMenu;
 namespace com.torrolix.mobile.droid
 {
 
-    public class DeductionHolder : Java.Lang.Object
-    {
-        public com.torrolix.mobile.core.BL.TravelDeduction TravelDeduction { get; set; }
-        public TextInputLayout tilBreakFast;
-        public TextInputLayout tilLunch;
-        public TextInputLayout tilDinner;
-        public CheckBox cbBreakFast;
-        public CheckBox cbLunch;
-        public CheckBox cbDinner;
-        public string deductionTypeBreakfastPrev;
-        public string deductionTypeLunchPrev;
-        public string deductionTypeDinnerPrev;
-        }
-    public class AccommodationHolder : Java.Lang.Object
-    {
-        public com.torrolix.mobile.core.BL.TravelAccomodation TravelAccommodation { get; set; }
-        public DateTime? FromDate { get; set; }
-        public DateTime ToDate { get; set; }
-    }
     [Activity(Label = "", Theme = "@style/SparaKvittot.Theme7.Back", MainLauncher = false, Icon = "@drawable/icon", ScreenOrientation = ScreenOrientation.SensorPortrait)]
 
     public class SubsistenceAllowanceDedutionActivity : AppCompatActivity, Android.Views.View.IOnClickListener
@@ -344,7 +325,7 @@ namespace com.torrolix.mobile.droid
                 tilBreakfast.Tag = new DeductionHolder()
                 {
                     TravelDeduction = t,
-                    deductionTypeBreakfastPrev = t.DeductionTypeBreakfast != null && t.DeductionTypeBreakfast != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() || !_hasBreakfastDeductions ? t.DeductionTypeBreakfast : _category.AllowanceSettings.BreakfastDeductionTypes[0].Type
+                    deductionTypeBreakfastPrev = t.DeductionTypeBreakfast != null && t.DeductionTypeBreakfast != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() || !_hasBreakfastDeductions ? t.DeductionTypeBreakfast : _category.AllowanceSettings.BreakfastDeductionTypes[0].Type
                 };
 
                 if (!_hasBreakfastDeductions)
@@ -377,7 +358,7 @@ namespace com.torrolix.mobile.droid
                         firstBreakfastString = _category.AllowanceSettings.BreakfastDeductionTypes[0].Type;
                     }
 
-                    tilBreakfast.EditText.Text = t.DeductionTypeBreakfast != null ? (t.DeductionTypeBreakfast != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() ? deductionTypeBreakfastString : firstBreakfastString) : "";
+                    tilBreakfast.EditText.Text = t.DeductionTypeBreakfast != null ? (t.DeductionTypeBreakfast != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() ? deductionTypeBreakfastString : firstBreakfastString) : "";
                     tilBreakfast.EditText.Click += (sender, e) =>
                     {
                         Helpers.HideSoftKeyboard(this);
@@ -403,7 +384,7 @@ namespace com.torrolix.mobile.droid
                 tilLunch.Tag = new DeductionHolder()
                 {
                     TravelDeduction = t,
-                    deductionTypeLunchPrev = t.DeductionTypeLunch != null && t.DeductionTypeLunch != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() || !_hasLunchDeductions ? t.DeductionTypeLunch : _category.AllowanceSettings.LunchDeductionTypes[0].Type
+                    deductionTypeLunchPrev = t.DeductionTypeLunch != null && t.DeductionTypeLunch != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() || !_hasLunchDeductions ? t.DeductionTypeLunch : _category.AllowanceSettings.LunchDeductionTypes[0].Type
                 };
                 tilLunch.LayoutParameters = new LinearLayout.LayoutParams(_tilWidth, LinearLayout.LayoutParams.WrapContent);
 
@@ -437,7 +418,7 @@ namespace com.torrolix.mobile.droid
                     }
 
 
-                    tilLunch.EditText.Text = t.DeductionTypeLunch != null ? (t.DeductionTypeLunch != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() ? deductionTypeLunchString : firstBreakfastString) : "";
+                    tilLunch.EditText.Text = t.DeductionTypeLunch != null ? (t.DeductionTypeLunch != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() ? deductionTypeLunchString : firstBreakfastString) : "";
                     tilLunch.EditText.Click += (sender, e) =>
                     {
                         Helpers.HideSoftKeyboard(this);
@@ -463,7 +444,7 @@ namespace com.torrolix.mobile.droid
                 tilDinner.Tag = new DeductionHolder()
                 {
                     TravelDeduction = t,
-                    deductionTypeDinnerPrev = t.DeductionTypeDinner != null && t.DeductionTypeDinner != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() || !_hasDinnerDeductions ? t.DeductionTypeDinner : _category.AllowanceSettings.DinnerDeductionTypes[0].Type
+                    deductionTypeDinnerPrev = t.DeductionTypeDinner != null && t.DeductionTypeDinner != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() || !_hasDinnerDeductions ? t.DeductionTypeDinner : _category.AllowanceSettings.DinnerDeductionTypes[0].Type
                 };
                 tilDinner.LayoutParameters = new LinearLayout.LayoutParams(_tilWidth, LinearLayout.LayoutParams.WrapContent);
 
@@ -496,7 +477,7 @@ namespace com.torrolix.mobile.droid
                         firstBreakfastString = _category.AllowanceSettings.DinnerDeductionTypes[0].Type;
                     }
 
-                    tilDinner.EditText.Text = t.DeductionTypeDinner != null ? (t.DeductionTypeDinner != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString() ? deductionTypeDinnerString : firstBreakfastString) : "";
+                    tilDinner.EditText.Text = t.DeductionTypeDinner != null ? (t.DeductionTypeDinner != com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString() ? deductionTypeDinnerString : firstBreakfastString) : "";
                     tilDinner.EditText.Click += (sender, e) =>
                     {
                         Helpers.HideSoftKeyboard(this);
@@ -702,20 +683,20 @@ namespace com.torrolix.mobile.droid
             var item = popup.Menu.FindItem(Resource.Id.ACCOMMODATION_PAID_BY_SELF);
 
             item = popup.Menu.FindItem(Resource.Id.DEDUCTION_TYPE_VERKSAMHETSKOST);
-            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.DEDUCTION_TYPE_VERKSAMHETSKOST.ToString()));
+            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.FOOD_IN_REPRESENTATION.ToString()));
 
             item = popup.Menu.FindItem(Resource.Id.DEDUCTION_TYPE_KOST_INGAR);
             if (!breakfast)
             {
                 item.SetVisible(false);
             }
-            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.DEDUCTION_TYPE_KOST_INGAR.ToString()));
+            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.FOOD_IN_TICKET.ToString()));
 
             item = popup.Menu.FindItem(Resource.Id.DEDUCTION_TYPE_KOST_HOTEL_INGAR);
-            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.DEDUCTION_TYPE_KOST_HOTEL_INGAR.ToString()));
+            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.BREAKFAST_IN_HOTEL.ToString()));
 
             item = popup.Menu.FindItem(Resource.Id.DEDUCTION_TYPE_KOST_FRUKOST_LUNCH_MIDDAG);
-            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.DEDUCTION_TYPE_KOST_FRUKOST_LUNCH_MIDDAG.ToString()));
+            item.SetTitle(StringResourceAccessor.GetString(com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.FOOD_BENEFITS.ToString()));
 
             popup.MenuItemClick += callback;
 
@@ -792,7 +773,7 @@ namespace com.torrolix.mobile.droid
                             StringResourceAccessor.GetString("YES"), StringResourceAccessor.GetString("NO"),
                     (result) =>
                     {
-                        if (result.Result == DialogHelper.AskResult.Answer.POSITIVE)
+                        if (result.Result == DialogHelper.DialogResult.OK)
                         {
                             SetResult(Result.Canceled);
                             Finish();
@@ -856,7 +837,7 @@ namespace com.torrolix.mobile.droid
                             ((CheckBox)(v as CheckBox)).Text = StringResourceAccessor.GetString("BREAKFAST");
                             holder.tilBreakFast.Visibility = ViewStates.Invisible;
                             onlyBaseOnePeriodActive = !((CheckBox)(v as CheckBox)).Checked && !((CheckBox)holder.cbLunch).Checked && !((CheckBox)holder.cbDinner).Checked;
-                            holder.TravelDeduction.DeductionTypeBreakfast = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString();
+                            holder.TravelDeduction.DeductionTypeBreakfast = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString();
                         }
                     }
                     else
@@ -886,7 +867,7 @@ namespace com.torrolix.mobile.droid
                             ((CheckBox)(v as CheckBox)).Text = StringResourceAccessor.GetString("LUNCH");
                             holder.tilLunch.Visibility = ViewStates.Invisible;
                             onlyBaseOnePeriodActive = !((CheckBox)(v as CheckBox)).Checked && !((CheckBox)holder.cbBreakFast).Checked && !((CheckBox)holder.cbDinner).Checked;
-                            holder.TravelDeduction.DeductionTypeLunch = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString();
+                            holder.TravelDeduction.DeductionTypeLunch = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString();
                         }
                     }
                     else
@@ -916,7 +897,7 @@ namespace com.torrolix.mobile.droid
                             ((CheckBox)(v as CheckBox)).Text = StringResourceAccessor.GetString("DINNER");
                             holder.tilDinner.Visibility = ViewStates.Invisible;
                             onlyBaseOnePeriodActive = !((CheckBox)(v as CheckBox)).Checked && !((CheckBox)holder.cbBreakFast).Checked && !((CheckBox)holder.cbLunch).Checked;
-                            holder.TravelDeduction.DeductionTypeDinner = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.NONE.ToString();
+                            holder.TravelDeduction.DeductionTypeDinner = com.torrolix.mobile.core.BL.TravelDeduction.DeductionType.PAID_YOURSELF.ToString();
                         }
                     }
                     else

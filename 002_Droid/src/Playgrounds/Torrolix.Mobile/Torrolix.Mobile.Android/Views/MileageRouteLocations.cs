@@ -8,10 +8,8 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics.Drawables;
-using com.torrolix.mobile.data.objects;
 using com.torrolix.mobile.core;
 using Android.Content.PM;
-using Firebase.Analytics;
 using Android.Text;
 using Android.Locations;
 using Android.Graphics;
@@ -277,7 +275,7 @@ namespace com.torrolix.mobile.droid
 
                         dialogHelper.AskForOption(StringResourceAccessor.GetString("SELECT"), options, 0, result =>
                         {
-                            if (result.Result == DialogHelper.SingleChoiceResultEnum.Ok)
+                            if (result.Result == DialogHelper.DialogResult.OK)
                             {
                                 if (result.Selected == 0)
                                 {

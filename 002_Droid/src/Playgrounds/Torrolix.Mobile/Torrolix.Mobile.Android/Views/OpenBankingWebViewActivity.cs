@@ -8,9 +8,6 @@ using Android.Webkit;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
-using com.torrolix.mobile.core.PDV;
-using com.torrolix.mobile.data.access;
-using com.torrolix.mobile.external;
 using com.torrolix.mobile.resources;
 using Java.Interop;
 using Java.Lang;
@@ -122,7 +119,7 @@ namespace com.torrolix.mobile.droid
             intent.PutExtra("param_stay_readonly", false);
 
             Application.TheApplication.Receipt = null;
-            _activity.StartActivityForResult(intent, (int)ResultCodeEnum.RESULT_EXPENSE_UPDATED_IN_OPEN_BANKING);
+            _activity.StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_RECEIPT);
             Utilities.WriteLine("Callback is done");
         }
 
@@ -153,7 +150,7 @@ namespace com.torrolix.mobile.droid
                     intent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(string.Format("{0}{1}/{2}", AppTargetSelector.Instance.CurrentTarget.BaseAPIURL, "expensereports", expenseReport.Id)));
                     intent.PutExtra("param_webview_use_cache", false);
 					intent.PutExtra("param_show_take_back_report", false);
-                    _activity.StartActivityForResult(intent, (int)ResultCodeEnum.RESULT_SYNC_NEEDED_FOR_FORMS);
+                    _activity.StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_EXPENSE_REPORT);
                 }
                 else
                 {
@@ -163,7 +160,7 @@ namespace com.torrolix.mobile.droid
                     intent.PutExtra("param_stay_readonly", false);
 
                     Application.TheApplication.Receipt = null;
-                    _activity.StartActivityForResult(intent, (int)ResultCodeEnum.RESULT_EXPENSE_UPDATED_IN_OPEN_BANKING);
+                    _activity.StartActivityForResult(intent, Application.Constants.REQUEST_SHOW_RECEIPT);
                 }
             }
             Utilities.WriteLine("Callback is done");

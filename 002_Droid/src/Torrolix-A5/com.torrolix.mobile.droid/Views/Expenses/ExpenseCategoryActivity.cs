@@ -4,7 +4,9 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Widget;
 using System;
+using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using Service = com.torrolix.mobile.core.BL.Service;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,7 +64,7 @@ namespace com.torrolix.mobile.droid
 
 			_gridView = FindViewById<GridLayout>(Resource.Id.categoryGridview);
 			_organization_id = Intent.GetStringExtra(PARAM_ORGANIZATION_ID);
-			_verificationTypeFilter = (VerificationType)Intent.GetIntExtra("param_verification_type", (int)VerificationType.Normal);
+			_verificationTypeFilter = (VerificationType)Intent.GetIntExtra("param_verification_type", (int)VerificationType.UNKNOWN);
 			_returnAccountNumber = Intent.GetBooleanExtra("param_return_category", false);
 			_organization = CoreFacade.Instance.GetOrganization(_organization_id);
 			_disableOrganizationChange = Intent.GetBooleanExtra("param_disable_organization_change", false);
@@ -74,9 +76,9 @@ namespace com.torrolix.mobile.droid
 
 			if (_organization != null && _organization.Services != null)
 			{
-				_service = _organization.Services.Where(s => s.ClassType == Service.ServiceType.Expense).FirstOrDefault();
+				_service = _organization.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();
 
-				if (_verificationTypeFilter != VerificationType.Normal)
+				if (_verificationTypeFilter != VerificationType.UNKNOWN)
 					_categories = _service.Categories.Where(c => c.Type == _verificationTypeFilter).ToList();
 				else
 				{
@@ -88,7 +90,7 @@ namespace com.torrolix.mobile.droid
 				{
 					for (int i = _categories.Count - 1; i >= 0; i--)
 					{
-						if (_categories[i].Type == VerificationType.SubsistenceAllowance || _categories[i].Type == VerificationType.Mileage)
+						if (_categories[i].Type == VerificationType.SUBSISTENCE_ALLOWANCE || _categories[i].Type == VerificationType.CAR_SPECIFICATION)
 						{
 							_categories.RemoveAt(i);
 						}
@@ -335,7 +337,7 @@ namespace com.torrolix.mobile.droid
                     else
                     {
                         // Different types of expenses
-                        if (cat.Category.Type == VerificationType.Mileage)
+                        if (cat.Category.Type == VerificationType.CAR_SPECIFICATION)
                         {
                             if (cat.Category.HasFleetManagement)
                             {
@@ -360,7 +362,7 @@ namespace com.torrolix.mobile.droid
                                 StartActivityForResult(intent, 26);
                             }
                         }
-                        else if (cat.Category.Type == VerificationType.SubsistenceAllowance)
+                        else if (cat.Category.Type == VerificationType.SUBSISTENCE_ALLOWANCE)
                         {
                             if (cat.Category.Domestic)
                             {

@@ -270,7 +270,7 @@ namespace com.torrolix.mobile.droid
 
 			CoreFacade.Instance.Synchronized -= HandleSynchronized;
 			_syncHelper.Dispose();
-			CoreFacade.Instance.SearchFinished(CoreFacade.SearchType.SearchTypeStore);
+			CoreFacade.Instance.SearchFinished(CoreFacade.SearchType.STORES);
 
 			base.OnDestroy();
 		}
@@ -583,7 +583,7 @@ namespace com.torrolix.mobile.droid
 				store.Name = tag.StringValue;
 				store.IsCustomerCreated = true;
 				store.IsChanged = true;
-				store.Status = StatusType.Unknown;
+				store.Status = StatusType.NONE;
 				store.Address = new Address2();
 				store.Address.Country = GetDefaultCountry();
 				store.Id = null;
@@ -786,7 +786,7 @@ namespace com.torrolix.mobile.droid
 					StoreAddress = store.StoreLocation,
 					ImageUrl = store.StoreLogoUrl,
 					Type = ViewTag.TagType.SELECT_STORE_VIEW,
-					StoreId = store.Type == StoreType.Foursquare ? store.FoursquareId : store.Id,
+					StoreId = store.Type == StoreType.FOURSQUARE ? store.FoursquareId : store.Id,
 					StoreIdentifier = store.Identifier,
 					IsCustomerCreated = store.IsCustomerCreated,
 					StoreDistance = storeDistance,

@@ -10,9 +10,9 @@ namespace com.torrolix.mobile.droid
     {
         public TravelDeduction TravelDeduction { get; set; }
 
-        public string deductionTypeBreakfastPrev = TravelDeduction.DeductionType.Breakfast.ToString();
-        public string deductionTypeLunchPrev = TravelDeduction.DeductionType.Lunch.ToString();
-        public string deductionTypeDinnerPrev = TravelDeduction.DeductionType.Lunch.ToString();
+        public string deductionTypeBreakfastPrev = TravelDeduction.DeductionType.FOOD_IN_REPRESENTATION.ToString();
+        public string deductionTypeLunchPrev = TravelDeduction.DeductionType.FOOD_IN_REPRESENTATION.ToString();
+        public string deductionTypeDinnerPrev = TravelDeduction.DeductionType.FOOD_IN_REPRESENTATION.ToString();
         public long selectedPosition;
         public bool firstSelectionCalled = false;
         public TextInputLayout tilBreakFast;

@@ -144,19 +144,19 @@ namespace com.torrolix.mobile.droid
                 ImageView logo2 = (ImageView)view.FindViewById(Resource.Id.MyStoreLogo);
                 ImageView add_btn = view.FindViewById<ImageView>(Resource.Id.btn_add_store_calculator);
                 TextView my_store = view.FindViewById<TextView>(Resource.Id.TagIsFav);
-                if (item.StoreType == StoreType.Private)
+                if (item.StoreType == StoreType.CUSTOMER_CREATED)
                 {
                     my_store.Visibility = ViewStates.Visible;
                     logo2.Visibility = ViewStates.Invisible;
                     my_store.SetText(StringResourceAccessor.GetString("CREATED_BY_ME").ToUpper(), TextView.BufferType.Normal);
                 }
-                else if ((item.StoreType == StoreType.Standard) || (item.StoreType == StoreType.Starred))
+                else if ((item.StoreType == StoreType.CONNECTED) || (item.StoreType == StoreType.CONNECTED_INACTIVE))
                 {
                     my_store.Visibility = ViewStates.Visible;
                     logo2.Visibility = ViewStates.Invisible;
                     my_store.SetText(StringResourceAccessor.GetString("CONNECTED_STORE").ToUpper(), TextView.BufferType.Normal);
                 }
-                else if (item.StoreType == StoreType.Live)
+                else if (item.StoreType == StoreType.ONLINE)
                 {
                     my_store.Visibility = ViewStates.Invisible;
                     logo2.Visibility = ViewStates.Visible;
@@ -209,7 +209,7 @@ namespace com.torrolix.mobile.droid
 
 				bool isLocked = false;
                 ImageView lockIcon2 = view.FindViewById<ImageView>(Resource.Id.lock_icon2);
-                if (CoreFacade.Instance.IsLocked(item.StoreIdentifier, UploadType.Store) || (_lockedStores != null && _lockedStores.Contains(item.StoreIdentifier)) )
+                if (CoreFacade.Instance.IsLocked(item.StoreIdentifier, UploadType.Stores) || (_lockedStores != null && _lockedStores.Contains(item.StoreIdentifier)) )
 				{
                     lockIcon2.Visibility = ViewStates.Visible;
 					isLocked = true;

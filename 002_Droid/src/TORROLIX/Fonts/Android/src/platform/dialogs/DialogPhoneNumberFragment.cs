@@ -207,7 +207,7 @@ namespace com.torrolix.mobile.droid.dialogs
     {
       DialogHelper dlgHelper = new DialogHelper(this.Activity.SupportFragmentManager, this.Activity, null);
       dlgHelper.AskForOption(com.torrolix.mobile.resources.StringResourceAccessor.GetString("SELECT_REGION", null), _regions, _preselectedItem, (result) => {
-        if (result.Result == com.torrolix.mobile.core.DialogResult.OK)
+        if (result.Result == DialogHelper.DialogResult.OK)
         {
           _preselectedItem = result.Selected;
           _value1 = GetRegion(result.Selected);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NineOldAndroids.View;
 
 using Android.App;
 using Android.OS;
@@ -9,13 +8,9 @@ using Android.Views;
 using Android.Widget;
 using Android.Text;
 
-using DK.Ostebaronen.Droid.ViewPagerIndicator;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
 using Android.Graphics.Drawables;
-using Android.Text.Format;
-using com.torrolix.mobile.mobilesdk;
-using Android.Text.Util;
 
 using com.torrolix.mobile.core;
 
@@ -68,7 +63,7 @@ namespace com.torrolix.mobile.droid
             var callback = new DialogHelper(SupportFragmentManager, this, null);
             callback.AskForConfirmation(StringResourceAccessor.GetString("WARNING"), StringResourceAccessor.GetString("CONFIRM_REMOVE_RECIPIENT"), StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"), new DialogHelper.HandleAskResult((result) =>
             {
-                if (result.Result == DialogHelper.DialogResult.YES)
+                if (result.Result == DialogHelper.DialogResult.OK)
                 {
                     var tag = view.Tag as Tag;
                     var tr = (tag.RootView.Tag as Tag).RootView;
@@ -190,7 +185,7 @@ namespace com.torrolix.mobile.droid
             if (definition != null) {
                 var helper = new DialogHelper(SupportFragmentManager, this, null);
                 helper.AskForConfirmation (CoreFacade.Instance.GetCustomFieldDefinitionName (definition), dialogText, StringResourceAccessor.GetString ("OK"), StringResourceAccessor.GetString ("CANCEL"), new DialogHelper.HandleAskResult ((DialogHelper.AskResult result) => {
-                    if (result.Result == DialogHelper.DialogResult.YES) {
+                    if (result.Result == DialogHelper.DialogResult.OK) {
                         SetDirty (true);
                         InvalidateOptionsMenu ();
                         CoreFacade.Instance.OnClickResponse (definition, true);
@@ -303,8 +298,8 @@ namespace com.torrolix.mobile.droid
 				}
 				break;
 
-			case CustomFieldControlType.SINGLELINE_TEXT:
-			case CustomFieldControlType.MULTILINE_TEXT:
+			case CustomFieldControlType.TEXT:
+			case CustomFieldControlType.READONLY_TEXT:
 				view = LayoutInflater.Inflate(Resource.Layout.field_with_progress, null);
 				til = view.FindViewById<TextInputLayout>(Resource.Id.TextInputLayout);
 				progress = view.FindViewById<ProgressBar> (Resource.Id.Progress);
@@ -319,7 +314,7 @@ namespace com.torrolix.mobile.droid
 				til.Hint = def.Placeholder;
 				til.EditText.Text = def.SelectedValue;
                 
-			    if (def.ControlType == CustomFieldControlType.MULTILINE_TEXT)
+			    if (def.ControlType == CustomFieldControlType.READONLY_TEXT)
 			    {
 			        til.EditText.Enabled = false;
 			    }
@@ -347,7 +342,7 @@ namespace com.torrolix.mobile.droid
 				break;
 
 
-			case CustomFieldControlType.AREA:
+			case CustomFieldControlType.MULTI_LINE_TEXT:
 				view = LayoutInflater.Inflate(Resource.Layout.field_with_progress, null);
 				til = view.FindViewById<TextInputLayout>(Resource.Id.TextInputLayout);
 				progress = view.FindViewById<ProgressBar> (Resource.Id.Progress);
@@ -380,7 +375,7 @@ namespace com.torrolix.mobile.droid
 				break;
 
 
-			case CustomFieldControlType.DECIMAL:
+			case CustomFieldControlType.DOUBLE:
 			case CustomFieldControlType.INTEGER:
 				view = LayoutInflater.Inflate(Resource.Layout.field_with_progress, null);
 				til = view.FindViewById<TextInputLayout>(Resource.Id.TextInputLayout);
@@ -395,7 +390,7 @@ namespace com.torrolix.mobile.droid
 
 				til.Hint = def.Placeholder;
 
-				if (def.ControlType == CustomFieldControlType.DECIMAL) {
+				if (def.ControlType == CustomFieldControlType.DOUBLE) {
 					til.EditText.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagDecimal | InputTypes.NumberFlagSigned;
 				} else {
 					til.EditText.InputType = InputTypes.ClassNumber;
@@ -486,7 +481,7 @@ namespace com.torrolix.mobile.droid
                 }
                 break;
 
-			case CustomFieldControlType.EXTENDABLE_LIST:
+			case CustomFieldControlType.LIST_SEARCHABLE:
 				view = LayoutInflater.Inflate(Resource.Layout.field_extendable_list_with_progress, null);
 				til = view.FindViewById<TextInputLayout>(Resource.Id.TextInputLayout);
 				progress = view.FindViewById<ProgressBar> (Resource.Id.Progress);
@@ -591,9 +586,9 @@ namespace com.torrolix.mobile.droid
 				}
 				break;
 
-			case CustomFieldControlType.DATETIME:
-			case CustomFieldControlType.CALCULATION:
-			case CustomFieldControlType.HIDDEN_TEXT:
+			case CustomFieldControlType.DATE_TIME:
+			case CustomFieldControlType.ACCOUNTING:
+			case CustomFieldControlType.EXPENSE_REPORT:
 				break;
 			}
 

@@ -159,7 +159,7 @@ namespace com.torrolix.mobile.droid
                 dh.AskForConfirmation(StringResourceAccessor.GetString("CONNECT_EXPENSE"), StringResourceAccessor.GetString("WANT_TO_CONNECT_EXPENSE_TO_TRANSACTION") + ": " + _transaction.Description + " (" + _transaction.AmountFormatted + ")", StringResourceAccessor.GetString("OK"), StringResourceAccessor.GetString("CANCEL"), async (DialogHelper.AskResult result) =>
                 {
 
-                    if (result.Result == DialogHelper.PossibleResults.YES)
+                    if (result.Result == DialogHelper.DialogResult.OK)
                     {
                         ExpenseRecord selectedRecord = CoreFacade.Instance.GetExpenseRecord(tag.UniqueidStr);
 

@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using com.torrolix.mobile.core;
+using com.torrolix.mobile.core.BL;
+using Xunit;
+
+namespace Torrolix.Tests
+{
+	public class ServerSyncTests
+	{
+		// What the sign-in page's last step shows: the login JSON the app hands to the core.
+		static string SignInPage(string user)
+		{
+			using var http = new HttpClient();
+			return http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=" + user).Result;
+		}
+
+		internal static void SignIn()
+		{
+			TestSetup.StartServer();
+			if (!Utilities.LoginInfo.LoggedIn)
+				Assert.True(Utilities.PostLoginPageFinished("1.0", "14", SignInPage("anna"), "device-1"));
+		}
+
+		// What the server holds under a path, asked for with the signed-in person's token.
+		static string ServerGet(string path)
+		{
+			using var http = new HttpClient();
+			http.DefaultRequestHeaders.Add("X-Torrolix-AuthenticationToken", Utilities.LoginInfo.AuthenticationToken);
+			var response = http.GetAsync(TestSetup.BaseUrl + "/api/json/" + path).Result;
+			return response.IsSuccessStatusCode ? response.Content.ReadAsStringAsync().Result : null;
+		}
+
+		[Fact]
+		public void SignedInCoreDownloadsPersonOrganizationsAndReceipts()
+		{
+			SignIn();
+
+			Assert.True(TestSetup.WaitFor(() => CoreFacade.Instance.Person?.Organizations?.Count > 0), "person and organizations synced");
+			Assert.Equal("Anna", CoreFacade.Instance.Person.FirstName);
+			Assert.True(CoreFacade.Instance.DownloadAsync((int)UpdateType.Receipts).Wait(20000));
+			Assert.True(CoreFacade.Instance.GetReceiptCount() > 0);
+		}
+	
+		[Fact]
+		public void ReceiptMadeOnTheClientIsUploadedToTheServer()
+		{
+			SignIn();
+			var receipt = new Receipt { StoreName = "Corner Kiosk", Description = "Newspaper", Amount = 39, Currency = "SEK", PurchaseDateTime = DateTime.Today };
+
+			CoreFacade.Instance.AddReceipt(receipt);
+
+			Assert.True(TestSetup.WaitFor(() => ServerGet("receipts/" + receipt.Id)?.Contains("Corner Kiosk") == true), "the server holds the receipt");
+		}
+
+		[Fact]
+		public void RequestWithoutAValidTokenRaisesUnauthorizedAccess()
+		{
+			SignIn();
+			var token = Utilities.LoginInfo.AuthenticationToken;
+			bool unauthorized = false;
+			EventHandler handler = (s, e) => unauthorized = true;
+			Utilities.UnauthorizedAccess += handler;
+			try
+			{
+				Utilities.LoginInfo.AuthenticationToken = "not-a-token";
+				CoreFacade.Instance.DownloadAsync((int)UpdateType.Receipts).Wait(20000);
+				Assert.True(unauthorized);
+			}
+			finally
+			{
+				Utilities.UnauthorizedAccess -= handler;
+				Utilities.LoginInfo.AuthenticationToken = token;
+			}
+		}
+	}
+}
