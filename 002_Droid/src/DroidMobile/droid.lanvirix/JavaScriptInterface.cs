@@ -44,8 +44,13 @@ namespace com.torrolix.mobile.droid
         }
 
 
-        private void processContent()
+        [JavascriptInterface]
+        [Export]
+        public void processContent(string content)
         {
+            string osVersion, deviceId;
+            var appVersion = Push.FCMRegister.GetMobileParams(out osVersion, out deviceId, _activity);
+            Utilities.PostLoginPageFinished(appVersion, osVersion, content, deviceId);
             _activity.SetBackArrowVisibility(Android.Views.ViewStates.Gone);
         }
 

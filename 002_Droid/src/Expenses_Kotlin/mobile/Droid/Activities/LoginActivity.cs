@@ -35,7 +35,7 @@ using Android.Views.InputMethods;
 namespace com.torrolix.mobile.droid
 {
 	[Activity(Label = "@string/app_name"
-			, MainLauncher = false
+			, MainLauncher = true
 			, Theme = "@style/SparaKvittot.Theme7.Login"
 			, ScreenOrientation = ScreenOrientation.Portrait
 			, WindowSoftInputMode = SoftInput.AdjustResize)]
