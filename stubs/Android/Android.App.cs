@@ -170,25 +170,26 @@ namespace Android.App
 			ContentResolver.Query(uri, projection, selection, selectionArgs, sortOrder);
 
 		// Lifecycle steps for the device, which calls them in Android's order.
-		internal void PerformCreate(Bundle state) { OnCreate(state); StateChanged(1); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityCreated(this, state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
-		internal void PerformStart() { OnStart(); StateChanged(2); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStarted(this); }
+		internal void PerformCreate(Bundle state) { OnCreate(state); Move(1); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityCreated(this, state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
+		internal void PerformStart() { OnStart(); Move(2); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStarted(this); }
 		internal void PerformRestart() => OnRestart();
-		internal void PerformResume() { OnResume(); StateChanged(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); }
-		internal void PerformPause() { StateChanged(2); OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
-		internal void PerformStop() { StateChanged(1); OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
-		internal void PerformDestroy() { StateChanged(0); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
+		internal void PerformResume() { OnResume(); Move(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); }
+		internal void PerformPause() { Move(2); OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
+		internal void PerformStop() { Move(1); OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
+		internal void PerformDestroy() { Move(0); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
 		internal void PerformSaveInstanceState(Bundle outState) { OnSaveInstanceState(outState); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivitySaveInstanceState(this, outState); }
+		void Move(int state) { LifeState = state; StateChanged(state); }
+		internal int LifeState;
+		// The start request that made this activity (its caller and request code).
+		internal ActivityStart StartedBy;
 		// 0 none, 1 created, 2 started, 3 resumed: the state the activity's fragments follow.
 		internal virtual void StateChanged(int state) { }
-		// A finished activity's result goes to whoever started it for a result: this activity or one of its fragments.
+		// A finished activity's result goes to whoever started it for a result: this activity (which hands a support fragment's
+		// on, see FragmentActivity) or a platform fragment.
 		internal void DeliverResult(Java.Lang.Object source, int requestCode, Result resultCode, Intent data)
 		{
-			switch (source)
-			{
-				case Android.Support.V4.App.Fragment f: f.OnActivityResult(requestCode, (int)resultCode, data); break;
-				case Fragment f: f.OnActivityResult(requestCode, resultCode, data); break;
-				default: OnActivityResult(requestCode, resultCode, data); break;
-			}
+			if (source is Fragment f) f.OnActivityResult(requestCode, resultCode, data);
+			else OnActivityResult(requestCode, resultCode, data);
 		}
 	}
 

@@ -13,7 +13,7 @@ namespace Android.Content.Res
 		public static Resources System { get; } = new Resources();
 		public Configuration Configuration { get; } = new Configuration();
 		public Util.DisplayMetrics DisplayMetrics { get; } = new Util.DisplayMetrics();
-		static string Value(int id) { lock (Device.ResourceValues) return Device.ResourceValues.TryGetValue(id, out var v) ? v : null; }
+		static string Value(int id) { AppResources.LoadValues(); lock (Device.ResourceValues) return Device.ResourceValues.TryGetValue(id, out var v) ? v : null; }
 		public string GetString(int id) => Value(id) ?? "";
 		// Unknown ids give gray, as colour resources without a value.
 		public Color GetColor(int id) => Value(id) is string v && v.StartsWith("#") ? Color.ParseColor(v) : Color.Gray;
@@ -32,7 +32,7 @@ namespace Android.Content.Res
 			var resource = pkg == "android" ? typeof(Android.Resource) : AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
 				.FirstOrDefault(t => t.Name == "Resource" && t.Namespace == (pkg ?? Device.PackageName));
 			var f = resource?.GetNestedTypes().FirstOrDefault(t => string.Equals(t.Name, type, StringComparison.OrdinalIgnoreCase))
-				?.GetFields().FirstOrDefault(x => string.Equals(x.Name, n, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Name, n.Replace("_", ""), StringComparison.OrdinalIgnoreCase));
+				?.GetFields(global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Static).FirstOrDefault(x => string.Equals(x.Name, n, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Name, n.Replace("_", ""), StringComparison.OrdinalIgnoreCase));
 			return f == null ? 0 : Convert.ToInt32(f.GetValue(null));
 		}
 	}

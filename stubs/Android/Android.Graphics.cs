@@ -88,6 +88,11 @@ namespace Android.Graphics
 			return true;
 		}
 
+		internal static Bitmap Blank(int width, int height, BitmapFactory.Options opts)
+		{
+			if (opts != null) { opts.OutWidth = width; opts.OutHeight = height; if (opts.InJustDecodeBounds) return null; }
+			return new Bitmap(width, height, null);
+		}
 		internal static Bitmap Decode(byte[] data, BitmapFactory.Options opts)
 		{
 			if (!ImageSize(data, out var w, out var h)) return null;
@@ -173,9 +178,10 @@ namespace Android.Graphics
 		public static Bitmap DecodeByteArray(byte[] data, int offset, int length, Options opts) => Bitmap.Decode(new ArraySegment<byte>(data, offset, length).ToArray(), opts);
 		public static Bitmap DecodeFile(string pathName) => DecodeFile(pathName, null);
 		public static Bitmap DecodeFile(string pathName, Options opts) => File.Exists(pathName) ? Bitmap.Decode(File.ReadAllBytes(pathName), opts) : null;
-		// Drawable resources here are shapes and colours, which, as on Android, decode to no bitmap.
-		public static Bitmap DecodeResource(Content.Res.Resources res, int id) => null;
-		public static Bitmap DecodeResource(Content.Res.Resources res, int id, Options opts) => null;
+		// The app's drawables and mipmaps are blank placeholders of its images: they decode to a blank 96x96 picture; other ids to none.
+		public static Bitmap DecodeResource(Content.Res.Resources res, int id) => DecodeResource(res, id, null);
+		public static Bitmap DecodeResource(Content.Res.Resources res, int id, Options opts) =>
+			Host.AppResources.Name("Drawable", id) != null || Host.AppResources.Name("Mipmap", id) != null ? Bitmap.Blank(96, 96, opts) : null;
 		public class Options : Java.Lang.Object
 		{
 			public bool InJustDecodeBounds { get; set; }

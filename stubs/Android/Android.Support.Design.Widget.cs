@@ -61,21 +61,32 @@ namespace Android.Support.Design.Widget
 	{
 		readonly string text;
 		Action<View> action;
-		Snackbar(View view, string text) { this.text = text; View = new SnackbarLayout(view.Context, text); }
+		// Its view is the app's design_layout_snackbar_include (snackbar_text, snackbar_action) in a bar.
+		Snackbar(View view, string text)
+		{
+			this.text = text;
+			var bar = new SnackbarLayout(view.Context) { LayoutParameters = new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) };
+			var layout = AppResources.Id("Layout", "design_layout_snackbar_include");
+			if (layout != 0) LayoutInflater.From(view.Context).Inflate(layout, bar, true);
+			if (bar.FindViewById(AppResources.Id("Id", "snackbar_text")) is TextView t) t.Text = text;
+			View = bar;
+		}
 		public View View { get; }
 		internal string Text => text;
 		internal string ActionText { get; private set; }
 		public bool IsShown { get; private set; }
 		public static Snackbar Make(View view, string text, int duration) => new Snackbar(view, text);
 		public static Snackbar Make(View view, ICharSequence text, int duration) => new Snackbar(view, text?.ToString());
-		public Snackbar SetAction(string text, Action<View> clickHandler) { ActionText = text; action = clickHandler; return this; }
+		public Snackbar SetAction(string text, Action<View> clickHandler)
+		{
+			ActionText = text; action = clickHandler;
+			if (View.FindViewById(AppResources.Id("Id", "snackbar_action")) is TextView b) b.Text = text;
+			return this;
+		}
 		public void Show() { if (IsShown) return; IsShown = true; lock (Device.Toasts) Device.Toasts.Add(text); lock (Device.Windows) Device.Windows.Add(this); }
 		public void Dismiss() { IsShown = false; lock (Device.Windows) Device.Windows.Remove(this); }
 		// The action button pressed: the handler runs and the bar goes.
 		internal void PerformAction() { action?.Invoke(View); Dismiss(); }
-		sealed class SnackbarLayout : LinearLayout
-		{
-			public SnackbarLayout(Context context, string text) : base(context) { AddView(new TextView(context) { Text = text }); }
-		}
+		sealed class SnackbarLayout : LinearLayout { public SnackbarLayout(Context context) : base(context) { } }
 	}
 }

@@ -54,10 +54,10 @@ namespace Android.Support.V4.App
 		public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
 		public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 		public void StartActivity(Intent intent) => Activity.StartActivity(intent);
-		// The result comes back to this fragment.
-		public void StartActivityForResult(Intent intent, int requestCode) { lock (Device.Started) Device.Started.Add(new ActivityStart(this, intent, requestCode)); }
+		public void StartActivityForResult(Intent intent, int requestCode) => Activity.StartActivityFromFragment(this, intent, requestCode);
 
 		internal FragmentManager Children => childManager;
+		internal virtual void CreatingView() { }
 		internal virtual void ViewCreated() { }
 		internal virtual void Started() { }
 		internal virtual void DestroyingView() { }
@@ -83,10 +83,11 @@ namespace Android.Support.V4.App
 			Dialog?.Dismiss();
 			if (FragmentManager != null) FragmentManager.BeginTransaction().Remove(this).Commit();
 		}
+		// As on Android: the dialog is made before the fragment's view, which then becomes its content.
+		internal override void CreatingView() { if (ShowsDialog) Dialog = OnCreateDialog(SavedState); }
 		internal override void ViewCreated()
 		{
 			if (!ShowsDialog) return;
-			Dialog = OnCreateDialog(SavedState);
 			if (View != null) Dialog.SetContentView(View);
 			Dialog.SetCancelable(Cancelable);
 			Dialog.SetOnCancelListener(new Listener(this));
@@ -128,6 +129,21 @@ namespace Android.Support.V4.App
 	public class FragmentActivity : Activity
 	{
 		FragmentManager manager;
+		readonly List<Fragment> requesters = new List<Fragment>();
+		// As the support library does: the asking fragment's index rides in the request code's upper 16 bits, and the
+		// activity's OnActivityResult (the base one, when an override calls it) hands the result on to that fragment.
+		internal void StartActivityFromFragment(Fragment fragment, Intent intent, int requestCode)
+		{
+			if (requestCode == -1) { StartActivityForResult(intent, -1); return; }
+			if ((requestCode & ~0xffff) != 0) throw new Java.Lang.IllegalArgumentException("Can only use lower 16 bits for requestCode");
+			if (!requesters.Contains(fragment)) requesters.Add(fragment);
+			StartActivityForResult(intent, ((requesters.IndexOf(fragment) + 1) << 16) + requestCode);
+		}
+		protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+		{
+			int i = (requestCode >> 16) - 1;
+			if (i >= 0 && i < requesters.Count) requesters[i].OnActivityResult(requestCode & 0xffff, (int)resultCode, data);
+		}
 		public FragmentManager SupportFragmentManager => manager ??= new FragmentManager(this, null);
 		internal override void StateChanged(int state) => SupportFragmentManager.MoveToState(state);
 		internal override bool CreateOptionsMenu(IMenu menu)
@@ -193,11 +209,12 @@ namespace Android.Support.V4.App
 						f.Activity = host;
 						f.OnAttach(host);
 						f.OnCreate(f.SavedState);
+						f.CreatingView();
 						var container = Container(f.ContainerId);
 						f.View = f.OnCreateView(host.LayoutInflater, container, f.SavedState);
 						if (f.View != null && container != null) { container.AddView(f.View); if (f.IsHidden) f.View.Visibility = ViewStates.Gone; }
-						f.OnActivityCreated(f.SavedState);
 						f.ViewCreated();
+						f.OnActivityCreated(f.SavedState);
 						break;
 					case Created: f.Started(); break;
 					case Started: f.OnResume(); break;

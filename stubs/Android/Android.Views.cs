@@ -33,6 +33,10 @@ namespace Android.Views
 	public enum WindowManagerFlags { Fullscreen = 0x400 }
 
 	public interface IViewParent : IJavaObject { }
+	sealed class CalledFromWrongThreadException : Java.Lang.RuntimeException
+	{
+		internal CalledFromWrongThreadException() : base("Only the original thread that created a view hierarchy can touch its views.") { }
+	}
 
 	public class View : Java.Lang.Object
 	{
@@ -48,7 +52,8 @@ namespace Android.Views
 		public Context Context => context;
 		public virtual int Id { get; set; } = -1;
 		public Java.Lang.Object Tag { get; set; }
-		public virtual ViewStates Visibility { get; set; }
+		ViewStates visibility;
+		public virtual ViewStates Visibility { get => visibility; set { if (visibility != value) CheckThread(); visibility = value; } }
 		public virtual bool Enabled { get; set; } = true;
 		public bool Focusable { get; set; }
 		public bool FocusableInTouchMode { get; set; }
@@ -79,6 +84,11 @@ namespace Android.Views
 			}
 		}
 		internal bool IsWindowRoot;
+		// As Android's view root does: a view in a window changes only on the UI thread.
+		internal void CheckThread()
+		{
+			if (!Device.IsUiThread && Root.IsWindowRoot) throw new CalledFromWrongThreadException();
+		}
 		public IBinder WindowToken => IsShown ? WindowBinder.Instance : null;
 		sealed class WindowBinder : Java.Lang.Object, IBinder { public static readonly WindowBinder Instance = new WindowBinder(); }
 
@@ -179,7 +189,7 @@ namespace Android.Views
 		internal void AddView(View child, int index, LayoutParams @params)
 		{
 			if (child.Parent != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent. You must call removeView() on the child's parent first.");
-			child.LayoutParameters = @params ?? child.LayoutParameters ?? new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
+			child.LayoutParameters = @params ?? child.LayoutParameters ?? DefaultLayoutParams();
 			child.Parent = this;
 			if (index < 0 || index > children.Count) children.Add(child); else children.Insert(index, child);
 		}
@@ -187,6 +197,14 @@ namespace Android.Views
 		public void RemoveViewAt(int index) => RemoveView(children[index]);
 		public void RemoveViews(int start, int count) { foreach (var v in children.Skip(start).Take(count).ToList()) RemoveView(v); }
 		public void RemoveAllViews() { foreach (var v in children.ToList()) RemoveView(v); }
+		// Layout parameters of this group's kind (its nearest nested LayoutParams class), as Android generates them for a child.
+		internal LayoutParams DefaultLayoutParams()
+		{
+			for (var t = GetType(); t != null; t = t.BaseType)
+				if (t.GetNestedType("LayoutParams")?.GetConstructor(new[] { typeof(int), typeof(int) }) is System.Reflection.ConstructorInfo c)
+					return (LayoutParams)c.Invoke(new object[] { LayoutParams.WrapContent, LayoutParams.WrapContent });
+			return new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
+		}
 		public virtual bool OnInterceptTouchEvent(MotionEvent ev) => false;
 		public override bool DispatchTouchEvent(MotionEvent e) => OnInterceptTouchEvent(e) ? OnTouchEvent(e) : base.DispatchTouchEvent(e);
 		internal override IEnumerable<View> Traverse()
@@ -231,12 +249,85 @@ namespace Android.Views
 		sealed class DeviceLayoutInflater : LayoutInflater { public DeviceLayoutInflater(Context context) : base(context) { } }
 	}
 
-	// Makes the view tree of a layout resource and fills a menu from a menu resource. Plain version until the device reads the
-	// app's layout and menu XML: an empty FrameLayout, and no items.
+	// Makes the view tree of a layout resource from the app's layout XML, and fills a menu from its menu XML.
 	static class Layouts
 	{
-		internal static View Create(Context context, int layoutId, ViewGroup parent) => new Widget.FrameLayout(context);
-		internal static void InflateMenu(Context context, int menuRes, IMenu menu) { }
+		static Dictionary<string, Type> types;
+		static readonly System.Xml.Linq.XNamespace A = "http://schemas.android.com/apk/res/android";
+
+		internal static View Create(Context context, int layoutId, ViewGroup parent)
+		{
+			var xml = AppResources.Xml("layout", layoutId) ?? throw new Java.Lang.RuntimeException("Resource ID #0x" + layoutId.ToString("x") + " is not a layout");
+			var view = Build(context, xml);
+			if (parent != null) view.LayoutParameters ??= parent.DefaultLayoutParams();
+			return view;
+		}
+
+		static View Build(Context context, System.Xml.Linq.XElement e)
+		{
+			var tag = e.Name.LocalName;
+			var type = ViewType(tag) ?? throw new Java.Lang.RuntimeException("Binary XML file: Error inflating class " + tag);
+			var ctor = type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Context), typeof(IAttributeSet) }, null);
+			var view = (View)(ctor != null ? ctor.Invoke(new object[] { context, new Attributes() }) : Activator.CreateInstance(type, context));
+			string Attr(string name) => e.Attribute(A + name)?.Value;
+			if (Attr("id") is string id) view.Id = IdOf(id);
+			if (Attr("visibility") is string vis) view.Visibility = vis == "gone" ? ViewStates.Gone : vis == "invisible" ? ViewStates.Invisible : ViewStates.Visible;
+			if (Attr("enabled") is string en) view.Enabled = en == "true";
+			if (Attr("background") is string bg && bg.StartsWith("@")) view.Background = context.Resources.GetDrawable(AppResources.Id(bg.Substring(1, bg.IndexOf('/') - 1), bg.Substring(bg.IndexOf('/') + 1)));
+			if (view is Widget.TextView tv)
+			{
+				if (Attr("text") is string text) tv.Text = Text(context, text);
+				if (Attr("hint") is string hint) tv.Hint = Text(context, hint);
+			}
+			if (view is Widget.LinearLayout ll && Attr("orientation") is string o) ll.Orientation = o == "vertical" ? Widget.Orientation.Vertical : Widget.Orientation.Horizontal;
+			if (view is Widget.CompoundButton cb && Attr("checked") is string c) cb.Checked = c == "true";
+			if (view is ViewGroup g)
+				foreach (var child in e.Elements())
+				{
+					var v = Build(context, child);
+					g.AddView(v);
+					if (view is Support.Design.Widget.BottomNavigationView nav && v is Support.Design.Internal.BottomNavigationItemView)
+						nav.Menu.Add(0, v.Id, nav.Menu.Size(), Text(context, child.Attribute(A + "title")?.Value ?? AppResources.Name("Id", v.Id)));
+				}
+			return view;
+		}
+		sealed class Attributes : Java.Lang.Object, IAttributeSet { }
+
+		// "@+id/x", "@id/x" (the app's ids) and "@android:id/x" (the framework's).
+		static int IdOf(string value)
+		{
+			var i = value.IndexOf('/');
+			return AppResources.Id("Id", (value.StartsWith("@android:") ? "android:" : "") + value.Substring(i + 1));
+		}
+		static string Text(Context context, string value) => value.StartsWith("@string/") ? context.GetString(AppResources.Id("String", value.Substring(8))) : value;
+
+		// Platform widgets by short name; support, binding and app views by full name (Java package names are the namespaces in lower case).
+		static Type ViewType(string tag)
+		{
+			if (types == null)
+			{
+				var all = new Dictionary<string, Type>();
+				foreach (var a in new[] { typeof(View).Assembly, AppResources.Resource?.Assembly }.Where(a => a != null))
+					foreach (var t in a.GetTypes().Where(t => typeof(View).IsAssignableFrom(t) && !t.IsAbstract && t.FullName != null))
+						all.TryAdd(t.FullName.ToLowerInvariant(), t);
+				types = all;
+			}
+			var key = tag.ToLowerInvariant();
+			if (key.Contains('.')) return types.TryGetValue(key, out var t1) ? t1 : null;
+			foreach (var ns in new[] { "android.widget.", "android.views.", "android.webkit." })
+				if (types.TryGetValue(ns + key, out var t2)) return t2;
+			return null;
+		}
+
+		internal static void InflateMenu(Context context, int menuRes, IMenu menu)
+		{
+			var xml = AppResources.Xml("menu", menuRes) ?? throw new Java.Lang.RuntimeException("Resource ID #0x" + menuRes.ToString("x") + " is not a menu");
+			foreach (var item in xml.Descendants("item"))
+			{
+				var m = menu.Add(0, item.Attribute(A + "id") is System.Xml.Linq.XAttribute id ? IdOf(id.Value) : 0, menu.Size(), Text(context, item.Attribute(A + "title")?.Value ?? ""));
+				if (item.Attribute(A + "visible")?.Value == "false") m.SetVisible(false);
+			}
+		}
 	}
 
 	public class MenuInflater : Java.Lang.Object

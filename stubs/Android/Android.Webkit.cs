@@ -1,9 +1,14 @@
-// Stand-in for Android.Webkit (WebView keeping its URL, history and clients; its settings; cookies; mime types).
+// Stand-in for Android.Webkit (WebView loading pages over HTTP, keeping their text, links and forms, running their script in Jint; settings; cookies; mime types).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Android.Content;
 using Android.Graphics;
 using Android.Host;
@@ -11,6 +16,11 @@ using Android.Runtime;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
+using Jint;
+using Jint.Native;
+using Jint.Native.Object;
+using Jint.Runtime;
+using Jint.Runtime.Interop;
 
 namespace Android.Webkit
 {
@@ -22,9 +32,11 @@ namespace Android.Webkit
 
 	public class WebView : AbsoluteLayout
 	{
+		static readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = CookieManager.Instance.Cookies, AllowAutoRedirect = false });
 		WebViewClient client;
 		readonly List<string> history = new List<string>();
 		int index = -1;
+		Engine engine;
 		// The objects the page's JavaScript sees, by name.
 		internal readonly Dictionary<string, Java.Lang.Object> JavascriptInterfaces = new Dictionary<string, Java.Lang.Object>();
 		public WebView(Context context) : base(context) { }
@@ -35,6 +47,8 @@ namespace Android.Webkit
 		public WebSettings Settings { get; } = new WebSettings();
 		public string Url { get; private set; }
 		public string Title { get; internal set; }
+		// The page shown: its text, links and forms.
+		internal WebPage Page { get; private set; }
 		internal WebViewClient Client => client;
 		internal WebChromeClient ChromeClient { get; private set; }
 		internal bool IsDestroyed { get; private set; }
@@ -45,10 +59,11 @@ namespace Android.Webkit
 		public void LoadUrl(string url) => LoadUrl(url, null);
 		public void LoadUrl(string url, IDictionary<string, string> additionalHttpHeaders)
 		{
-			if (url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)) return;
-			Device.Post(() => Navigate(url, true));
+			if (url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)) Device.Post(() => RunScript(url.Substring(11)));
+			else Device.Post(() => Navigate(url, true, additionalHttpHeaders));
 		}
-		public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) => Device.Post(() => Navigate(baseUrl ?? "about:blank", true));
+		public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
+			Device.Post(() => Navigate(baseUrl ?? "about:blank", true, null, data ?? "", mimeType ?? "text/html"));
 		public void Reload() { if (Url != null) Device.Post(() => Navigate(Url, false)); }
 		public bool CanGoBack() => index > 0;
 		public void GoBack() { if (CanGoBack()) { index--; Device.Post(() => Navigate(history[index], false)); } }
@@ -59,25 +74,177 @@ namespace Android.Webkit
 		public void OnPause() => IsPaused = true;
 		public void OnResume() => IsPaused = false;
 		public void Destroy() => IsDestroyed = true;
-		// A link or redirect the page follows: the client may take it over.
+
+		// A link or form the page follows: the client may take it over; javascript: links run in the page.
 		internal void Follow(string url)
 		{
-			if (client != null && (client.ShouldOverrideUrlLoading(this, url) || client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url)))) return;
+			if (url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)) { RunScript(url.Substring(11)); return; }
+			if (client != null && client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url))) return;
 			Navigate(url, true);
 		}
-		// Plain navigation: the URL becomes current and the client hears the page start and finish.
-		internal void Navigate(string url, bool addToHistory)
+
+		// The page's first form sent (GET), its first visible field holding the given text.
+		internal void SubmitForm(string text)
+		{
+			var form = Page?.Forms.FirstOrDefault() ?? throw new InvalidOperationException("the page has no form");
+			if (!string.Equals(form.Method, "get", StringComparison.OrdinalIgnoreCase)) throw new NotSupportedException("only GET forms are sent");
+			bool filled = false;
+			var fields = form.Inputs.Select(i => (i.Name, Value: !filled && i.Type != "hidden" && (filled = true) ? text : i.Value)).ToList();
+			var query = string.Join("&", fields.Select(f => Uri.EscapeDataString(f.Name) + "=" + Uri.EscapeDataString(f.Value ?? "")));
+			var action = form.Action.Split('#')[0];
+			Follow(action + (action.Contains('?') ? "&" : "?") + query);
+		}
+
+		// Loads a URL (or shows the given content): the client hears the page start, redirects it may take over, and the page finish.
+		internal void Navigate(string url, bool addToHistory, IDictionary<string, string> headers = null, string content = null, string type = "text/html")
 		{
 			if (IsDestroyed) return;
+			client?.OnPageStarted(this, url, null);
+			try
+			{
+				for (int hops = 0; content == null; hops++)
+				{
+					var scheme = url.Split(':')[0].ToLowerInvariant();
+					if (scheme == "http" || scheme == "https")
+					{
+						var request = new HttpRequestMessage(HttpMethod.Get, url);
+						foreach (var h in headers ?? new Dictionary<string, string>()) request.Headers.TryAddWithoutValidation(h.Key, h.Value);
+						using var response = http.Send(request);
+						if ((int)response.StatusCode / 100 == 3 && response.Headers.Location != null && hops < 10)
+						{
+							url = new Uri(new Uri(url), response.Headers.Location).ToString();
+							headers = null;
+							if (client != null && client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url))) return;
+							continue;
+						}
+						content = response.Content.ReadAsStringAsync().Result;
+						type = response.Content.Headers.ContentType?.MediaType ?? "text/html";
+					}
+					else if (scheme == "file")
+					{
+						var path = new Uri(url).LocalPath;
+						type = MimeTypeMap.Singleton.GetMimeTypeFromExtension(System.IO.Path.GetExtension(path).TrimStart('.')) ?? "text/html";
+						content = File.ReadAllText(path);
+					}
+					else if (scheme == "about") content = "";
+					else throw new IOException("net::ERR_UNKNOWN_URL_SCHEME");
+				}
+			}
+			catch (Exception e) when (e is HttpRequestException || e is IOException || e is UnauthorizedAccessException)
+			{
+				client?.OnReceivedError(this, ClientError.Unknown, e.Message, url);
+				content = "Webpage not available\n" + url + "\n" + e.Message;
+				type = "text/plain";
+			}
 			if (addToHistory)
 			{
 				if (index < history.Count - 1) history.RemoveRange(index + 1, history.Count - index - 1);
 				history.Add(url);
 				index = history.Count - 1;
 			}
+			else if (index >= 0) history[index] = url;
 			Url = url;
-			client?.OnPageStarted(this, url, null);
+			Page = WebPage.Parse(content, type, url);
+			Title = Page.Title;
+			engine = null;
 			client?.OnPageFinished(this, url);
+		}
+
+		// Runs script in the page: document.body.innerText is the page's text, and the added interfaces are globals (window.NAME).
+		internal string RunScript(string code)
+		{
+			try
+			{
+				if (engine == null)
+				{
+					engine = new Engine();
+					engine.SetValue("__text", Page?.Text ?? "").SetValue("__title", Page?.Title ?? "").SetValue("__url", Url ?? "");
+					engine.Execute("var window = this; var document = { title: __title, body: { innerText: __text }, location: { href: __url } }; var location = document.location;");
+					foreach (var kv in JavascriptInterfaces) engine.SetValue(kv.Key, Bridge(engine, kv.Value));
+				}
+				var result = engine.Execute(code).GetCompletionValue();
+				return result.IsUndefined() || result.IsNull() ? null : result.ToString();
+			}
+			catch (Exception e) when (e is JavaScriptException || e is Jint.Parser.ParserException)
+			{
+				Util.Log.Debug("chromium", "Uncaught " + e.Message);
+				return null;
+			}
+		}
+
+		// The methods marked [JavascriptInterface] or [Export], called on a worker thread as Android's bridge does, the script waiting.
+		static ObjectInstance Bridge(Engine engine, Java.Lang.Object target)
+		{
+			var o = engine.Object.Construct(Arguments.Empty);
+			foreach (var m in target.GetType().GetMethods().Where(m => m.IsDefined(typeof(JavascriptInterfaceAttribute)) || m.IsDefined(typeof(Java.Interop.ExportAttribute))))
+			{
+				if (o.HasOwnProperty(m.Name)) continue;
+				var ps = m.GetParameters();
+				o.FastAddProperty(m.Name, new ClrFunctionInstance(engine, (self, args) =>
+				{
+					var values = new object[ps.Length];
+					for (int i = 0; i < ps.Length; i++)
+					{
+						var v = i < args.Length && !args[i].IsUndefined() && !args[i].IsNull() ? args[i].ToObject() : null;
+						var t = ps[i].ParameterType;
+						values[i] = t == typeof(string) ? (v == null ? null : Convert.ToString(v, CultureInfo.InvariantCulture))
+							: t == typeof(Java.Lang.String) ? (v == null ? null : new Java.Lang.String(Convert.ToString(v, CultureInfo.InvariantCulture)))
+							: v != null && t.IsPrimitive ? Convert.ChangeType(v, t, CultureInfo.InvariantCulture) : v;
+					}
+					object result = null;
+					try { result = Task.Run(() => m.Invoke(target, values)).GetAwaiter().GetResult(); }
+					catch (TargetInvocationException e) { lock (Device.Errors) Device.Errors.Add(e.InnerException); }
+					return result == null ? JsValue.Undefined : JsValue.FromObject(engine, result is Java.Lang.String js ? js.ToString() : result);
+				}, ps.Length), true, false, true);
+			}
+			return o;
+		}
+	}
+
+	// A loaded page as a reader sees it: title, text, links and forms.
+	sealed class WebPage
+	{
+		public string Title, Text;
+		public readonly List<(string Text, string Href)> Links = new List<(string, string)>();
+		public readonly List<Form> Forms = new List<Form>();
+		public sealed class Form
+		{
+			public string Action, Method;
+			public readonly List<(string Name, string Type, string Value)> Inputs = new List<(string, string, string)>();
+		}
+		static string Attr(string tag, string name) => Regex.Match(tag, "\\b" + name + "\\s*=\\s*(\"([^\"]*)\"|'([^']*)'|([^\\s>]+))", RegexOptions.IgnoreCase) is { Success: true } m
+			? WebUtility.HtmlDecode(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value) : null;
+		static string Plain(string html)
+		{
+			html = Regex.Replace(html, "<(br|hr|/?(p|div|h[1-6]|li|tr|table|ul|ol|form|pre|label|button|section|header|footer))\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+			html = WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " "));
+			return string.Join("\n", html.Split('\n').Select(l => Regex.Replace(l, "\\s+", " ").Trim()).Where(l => l.Length > 0));
+		}
+		static string Absolute(string baseUrl, string href) =>
+			href.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase) || !Uri.TryCreate(baseUrl, UriKind.Absolute, out var b) || !Uri.TryCreate(b, href, out var u) ? href : u.ToString();
+
+		public static WebPage Parse(string content, string type, string url)
+		{
+			var page = new WebPage();
+			if (!type.Contains("html")) { page.Text = type.StartsWith("text/") || type.Contains("json") || type.Contains("xml") ? content.Trim() : "(" + type + ")"; return page; }
+			var title = Regex.Match(content, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			page.Title = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : null;
+			var body = Regex.Replace(content, "<!--.*?-->|<(script|style|head)\\b.*?</\\1>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			page.Text = Plain(body);
+			foreach (Match a in Regex.Matches(body, "(<a\\b[^>]*>)(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+				if (Attr(a.Groups[1].Value, "href") is string href) page.Links.Add((Plain(a.Groups[2].Value), Absolute(url, href)));
+			foreach (Match f in Regex.Matches(body, "(<form\\b[^>]*>)(.*?)</form>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+			{
+				var form = new Form { Action = Absolute(url, Attr(f.Groups[1].Value, "action") ?? url), Method = Attr(f.Groups[1].Value, "method") ?? "get" };
+				foreach (Match i in Regex.Matches(f.Groups[2].Value, "<input\\b[^>]*>", RegexOptions.IgnoreCase))
+				{
+					var t = (Attr(i.Value, "type") ?? "text").ToLowerInvariant();
+					if (Attr(i.Value, "name") is string name && t != "submit" && t != "button" && t != "image" && t != "reset")
+						form.Inputs.Add((name, t, Attr(i.Value, "value") ?? ""));
+				}
+				page.Forms.Add(form);
+			}
+			return page;
 		}
 	}
 
@@ -85,7 +252,7 @@ namespace Android.Webkit
 	{
 		public WebViewClient() { }
 		public virtual bool ShouldOverrideUrlLoading(WebView view, string url) => false;
-		public virtual bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request) => false;
+		public virtual bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request) => ShouldOverrideUrlLoading(view, request.Url.ToString());
 		public virtual void OnPageStarted(WebView view, string url, Bitmap favicon) { }
 		public virtual void OnPageFinished(WebView view, string url) { }
 		public virtual void OnLoadResource(WebView view, string url) { }

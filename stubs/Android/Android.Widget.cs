@@ -67,6 +67,7 @@ namespace Android.Widget
 		{
 			var old = this.text;
 			var now = text ?? new Java.Lang.String("");
+			if (old.ToString() != now.ToString()) CheckThread();
 			foreach (var w in watchers.ToList()) w.BeforeTextChanged(old, 0, old.Length(), now.Length());
 			this.text = now;
 			foreach (var w in watchers.ToList()) w.OnTextChanged(now, 0, old.Length(), now.Length());
@@ -344,7 +345,7 @@ namespace Android.Widget
 
 	public class SearchView : LinearLayout
 	{
-		public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { AddView(new AutoCompleteTextView(context, null) { Id = Android.Resource.Id.SearchSrcText }); }
 		public string Query { get; private set; } = "";
 		internal string QueryHint { get; private set; }
 		public bool Iconified { get; set; } = true;

@@ -4,7 +4,12 @@ namespace Android
 	public sealed class Resource : Java.Lang.Object
 	{
 		public sealed class Attribute : Java.Lang.Object { public const int StateChecked = 0x010100a0, StatePressed = 0x010100a7; }
-		public sealed class Id : Java.Lang.Object { public const int Content = 0x01020002, List = 0x0102000a, Home = 0x0102002c; }
+		public sealed class Id : Java.Lang.Object
+		{
+			public const int Content = 0x01020002, List = 0x0102000a, Home = 0x0102002c;
+			// Not public on Android; the code finds it with GetIdentifier (the text field inside a SearchView).
+			internal const int SearchSrcText = 0x0102040b;
+		}
 		public sealed class String : Java.Lang.Object { public const int Ok = 0x0104000a; }
 		public sealed class Color : Java.Lang.Object
 		{

@@ -74,21 +74,24 @@ namespace Org.Opencv.Android
 	{
 		public JavaCameraView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		protected Camera MCamera { get; set; }
-		// Opens the camera; each photo the host gives becomes a frame for the listener.
+		// Opens the camera; each photo the host gives becomes a preview frame for the listener, and the camera waits for the next one.
 		protected override bool ConnectCamera(int width, int height)
 		{
 			MCamera = Camera.Open(CameraIndex);
 			MCamera.StartPreview();
-			Device.PendingPhoto = bytes =>
+			void Deliver(byte[] bytes)
 			{
 				var bmp = global::Android.Graphics.BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length);
 				var m = new Mat(bmp?.Height ?? height, bmp?.Width ?? width, CvType.Cv8uc4) { Picture = bytes };
+				if (MCamera != null) Device.PendingPhoto = Deliver;
 				Listener?.OnCameraFrame(new Frame(m));
-			};
+			}
+			Device.PendingPhoto = Deliver;
 			return true;
 		}
 		private protected override void DisconnectCamera()
 		{
+			Device.PendingPhoto = null;
 			MCamera?.StopPreview();
 			MCamera?.Release();
 			MCamera = null;

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
+	[Collection("App")]
 	public class CoreTests
 	{
 		[Fact]

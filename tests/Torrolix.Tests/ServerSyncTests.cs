@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
+	[Collection("App")]
 	public class ServerSyncTests
 	{
 		// What the sign-in page's last step shows: the login JSON the app hands to the core.

@@ -49,7 +49,6 @@ namespace Torrolix.Tests
 				_server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {new Uri(BaseUrl).Port}") { RedirectStandardOutput = true, UseShellExecute = false });
 				_server.OutputDataReceived += (s, e) => { };
 				_server.BeginOutputReadLine();
-				AppDomain.CurrentDomain.ProcessExit += (s, e) => _server.Kill();
 				using var http = new HttpClient();
 				for (int i = 0; i < 100; i++)
 				{
@@ -58,6 +57,11 @@ namespace Torrolix.Tests
 				}
 				throw new TimeoutException("The server stand-in did not start");
 			}
+		}
+
+		public static void StopServer()
+		{
+			_server?.Kill();
 		}
 
 		public static bool WaitFor(Func<bool> condition, int seconds = 20)
@@ -69,6 +73,16 @@ namespace Torrolix.Tests
 				Thread.Sleep(100);
 			}
 			return condition();
+		}
+	}
+
+	// All tests share one collection, so that the server stand-in is stopped once they have run.
+	[CollectionDefinition("App")]
+	public class AppCollection : ICollectionFixture<AppCollection.Server>
+	{
+		public class Server : IDisposable
+		{
+			public void Dispose() => TestSetup.StopServer();
 		}
 	}
 }

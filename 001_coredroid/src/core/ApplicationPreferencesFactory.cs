@@ -27,7 +27,7 @@ namespace com.torrolix.mobile.core
 
 			public bool Contains(string key) => _preferences.Contains(key);
 			public bool GetBoolean(string key) => _preferences.GetBoolean(key, false);
-			public string GetString(string key) => _preferences.GetString(key, null);
+			public string GetString(string key) => _preferences.GetString(key, "");
 			public int GetInt(string key) => _preferences.GetInt(key, 0);
 			public float GetFloat(string key) => _preferences.GetFloat(key, 0);
 

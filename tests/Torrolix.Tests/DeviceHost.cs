@@ -1,0 +1,28 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Torrolix.Tests
+{
+	// Drives the host (stubs/Device) as a child process with a device folder of its own, against the test server: the commands go
+	// to its standard input, and the screens it prints come back, [0] at the start and [i] after the i-th command.
+	static class DeviceHost
+	{
+		public static string[] Run(params string[] commands)
+		{
+			TestSetup.StartServer();
+			var folder = Path.Combine(Path.GetTempPath(), "torrolix-device-" + Guid.NewGuid().ToString("N"));
+			var dll = Path.Combine(TestSetup.RepoRoot, "stubs/Device/bin/Debug/net10.0/Torrolix.Device.dll");
+			var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --device \"{folder}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+			start.Environment["TORROLIX_BASE_URL"] = TestSetup.BaseUrl;
+			using var host = Process.Start(start);
+			var output = host.StandardOutput.ReadToEndAsync();
+			foreach (var c in commands.Append("quit")) host.StandardInput.WriteLine(c);
+			host.StandardInput.Close();
+			if (!host.WaitForExit(120000)) host.Kill(true);
+			Directory.Delete(folder, true);
+			return ("\n" + output.Result).Split("\n> ").Select(s => s.Substring(s.IndexOf('\n') + 1)).ToArray();
+		}
+	}
+}
