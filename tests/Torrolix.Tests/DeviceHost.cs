@@ -11,8 +11,18 @@ namespace Torrolix.Tests
 	{
 		public static string[] Run(params string[] commands)
 		{
+			var folder = NewDevice();
+			var screens = RunOn(folder, commands);
+			Directory.Delete(folder, true);
+			return screens;
+		}
+
+		public static string NewDevice() => Path.Combine(Path.GetTempPath(), "torrolix-device-" + Guid.NewGuid().ToString("N"));
+
+		// A start of the app on a device folder that stays, as the phone keeps the app's data between starts.
+		public static string[] RunOn(string folder, params string[] commands)
+		{
 			TestSetup.StartServer();
-			var folder = Path.Combine(Path.GetTempPath(), "torrolix-device-" + Guid.NewGuid().ToString("N"));
 			var dll = Path.Combine(TestSetup.RepoRoot, "stubs/Device/bin/Debug/net10.0/Torrolix.Device.dll");
 			var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --device \"{folder}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
 			start.Environment["TORROLIX_BASE_URL"] = TestSetup.BaseUrl;
@@ -21,7 +31,6 @@ namespace Torrolix.Tests
 			foreach (var c in commands.Append("quit")) host.StandardInput.WriteLine(c);
 			host.StandardInput.Close();
 			if (!host.WaitForExit(120000)) host.Kill(true);
-			Directory.Delete(folder, true);
 			return ("\n" + output.Result).Split("\n> ").Select(s => s.Substring(s.IndexOf('\n') + 1)).ToArray();
 		}
 	}
