@@ -15,7 +15,7 @@ using Java.Lang;
 namespace Android.App
 {
 	public enum Result { Canceled = 0, Ok = -1 }
-	public enum Importance { Foreground = 100 }
+	public enum Importance { Foreground = 100, Cached = 400 }
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ActivityAttribute : Attribute
@@ -173,7 +173,8 @@ namespace Android.App
 		internal void PerformCreate(Bundle state) { OnCreate(state); Move(1); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityCreated(this, state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
 		internal void PerformStart() { OnStart(); Move(2); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStarted(this); }
 		internal void PerformRestart() => OnRestart();
-		internal void PerformResume() { OnResume(); Move(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); }
+		// Once on screen the action bar asks for the options menu.
+		internal void PerformResume() { OnResume(); Move(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); Device.Post(() => { if (LifeState == 3) _ = OptionsMenu; }); }
 		internal void PerformPause() { Move(2); OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
 		internal void PerformStop() { Move(1); OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
 		internal void PerformDestroy() { Move(0); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
@@ -201,7 +202,8 @@ namespace Android.App
 
 	public class ActivityManager : Java.Lang.Object
 	{
-		public static void GetMyMemoryState(RunningAppProcessInfo outState) => outState.Importance = Importance.Foreground;
+		// In front while one of its activities is on screen; after the last one has gone the process stays, in the background.
+		public static void GetMyMemoryState(RunningAppProcessInfo outState) => outState.Importance = Device.Top?.LifeState == 3 ? Importance.Foreground : Importance.Cached;
 		public class RunningAppProcessInfo : Java.Lang.Object { public Importance Importance { get; set; } }
 	}
 

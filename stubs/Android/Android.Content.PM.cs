@@ -1,6 +1,7 @@
 // Stand-in for Android.Content.PM (package manager, package and activity info, permission and orientation enums).
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Android.Host;
 
 namespace Android.Content.PM
@@ -19,7 +20,12 @@ namespace Android.Content.PM
 		public IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags) =>
 			intent.ComponentType == null ? new List<ResolveInfo>() : new List<ResolveInfo> { new ResolveInfo { ActivityInfo = new ActivityInfo { PackageName = Device.PackageName, Name = intent.ComponentType.FullName } } };
 		public bool HasSystemFeature(string name) => true;
-		public Intent GetLaunchIntentForPackage(string packageName) => null;
+		// The app's launcher activity (marked MainLauncher), as the launcher starts it.
+		public Intent GetLaunchIntentForPackage(string packageName)
+		{
+			var type = packageName != Device.PackageName ? null : AppResources.Resource?.Assembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<App.ActivityAttribute>()?.MainLauncher == true);
+			return type == null ? null : new Intent(App.Application.Context, type) { Action = "android.intent.action.MAIN" }.AddCategory("android.intent.category.LAUNCHER");
+		}
 		public class NameNotFoundException : Util.AndroidException { internal NameNotFoundException(string name) : base(name) { } }
 	}
 

@@ -179,6 +179,7 @@ namespace Android.Content
 		int GetInt(string key, int defValue);
 		float GetFloat(string key, float defValue);
 		bool Contains(string key);
+		void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
 		void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener);
 	}
 	public interface ISharedPreferencesEditor : IJavaObject
@@ -228,7 +229,9 @@ namespace Android.Content
 		public int GetInt(string key, int defValue) => Read(key, defValue, Convert.ToInt32);
 		public float GetFloat(string key, float defValue) => Read(key, defValue, Convert.ToSingle);
 		public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
-		public void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) { }
+		readonly List<ISharedPreferencesOnSharedPreferenceChangeListener> listeners = new List<ISharedPreferencesOnSharedPreferenceChangeListener>();
+		public void RegisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) { lock (listeners) listeners.Add(listener); }
+		public void UnregisterOnSharedPreferenceChangeListener(ISharedPreferencesOnSharedPreferenceChangeListener listener) { lock (listeners) listeners.Remove(listener); }
 		public ISharedPreferencesEditor Edit() => new Editor(this);
 
 		sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
@@ -247,6 +250,7 @@ namespace Android.Content
 			public bool Commit()
 			{
 				string json;
+				var keys = changes.Keys.ToList();
 				lock (prefs.values)
 				{
 					if (clear) prefs.values.Clear();
@@ -256,6 +260,14 @@ namespace Android.Content
 				changes.Clear();
 				clear = false;
 				File.WriteAllText(prefs.path, json);
+				// The listeners hear of each changed key on the UI thread.
+				List<ISharedPreferencesOnSharedPreferenceChangeListener> listeners;
+				lock (prefs.listeners) listeners = prefs.listeners.ToList();
+				if (listeners.Count > 0 && keys.Count > 0)
+				{
+					Action tell = () => { foreach (var k in keys) foreach (var l in listeners) l.OnSharedPreferenceChanged(prefs, k); };
+					if (Device.IsUiThread) tell(); else Device.Post(tell);
+				}
 				return true;
 			}
 		}

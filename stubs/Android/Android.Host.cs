@@ -195,6 +195,8 @@ namespace Android.Host
 			if (wasTop && resumeNext && next != null && next.LifeState == 2) next.PerformResume();
 			if (done.LifeState == 2) done.PerformStop();
 			if (done.LifeState >= 1) done.PerformDestroy();
+			// Its windows go with it (Android removes them, reporting a leaked window).
+			lock (Windows) Windows.RemoveAll(w => w is Dialog d && d.Context == done);
 		}
 
 		// The back key: it cancels a waiting scanner, closes the open dialog or popup, then the action mode, then goes to the activity.
@@ -266,7 +268,7 @@ namespace Android.Host
 
 		public static XElement Xml(string kind, int id)
 		{
-			var name = Name(kind == "menu" ? "Menu" : "Layout", id);
+			var name = Name(kind == "menu" ? "Menu" : kind == "xml" ? "Xml" : "Layout", id);
 			var path = name == null || Folder == null ? null : Path.Combine(Folder, kind, name + ".xml");
 			return path != null && File.Exists(path) ? XElement.Load(path) : null;
 		}

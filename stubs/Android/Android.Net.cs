@@ -43,10 +43,19 @@ namespace Android.Net
 		public NetworkInfo ActiveNetworkInfo => Device.Connected ? new NetworkInfo() : null;
 		public void RegisterNetworkCallback(NetworkRequest request, NetworkCallback networkCallback)
 		{
-			callbacks.Add(networkCallback);
+			lock (callbacks) callbacks.Add(networkCallback);
 			if (Device.Connected) networkCallback.OnAvailable(new Network());
 		}
-		public void UnregisterNetworkCallback(NetworkCallback networkCallback) => callbacks.Remove(networkCallback);
+		public void UnregisterNetworkCallback(NetworkCallback networkCallback) { lock (callbacks) callbacks.Remove(networkCallback); }
+		// The network going away or coming back: the registered callbacks hear of it.
+		internal void SetConnected(bool connected)
+		{
+			if (Device.Connected == connected) return;
+			Device.Connected = connected;
+			List<NetworkCallback> all;
+			lock (callbacks) all = callbacks.ToList();
+			foreach (var c in all) if (connected) c.OnAvailable(new Network()); else c.OnLost(new Network());
+		}
 
 		public class NetworkCallback : Java.Lang.Object
 		{

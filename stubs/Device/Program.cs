@@ -126,6 +126,7 @@ namespace Torrolix.Device
 				case "screen": break;
 				case "tap":
 					Need(2);
+					if (words[1] == "notification" && words.Length == 3) { TapNotification(int.Parse(words[2])); break; }
 					var view = Find(words[1]);
 					if (view is WebView web && words.Length > 2) { Link(web, Rest(2)); break; }
 					if (!view.Enabled) throw new InvalidOperationException(words[1] + " is disabled");
@@ -166,6 +167,13 @@ namespace Torrolix.Device
 					Need(2);
 					Start(Activities().FirstOrDefault(t => t.Name == words[1] || t.FullName == words[1]) ?? throw new ArgumentException("no activity " + words[1]), words.Skip(2));
 					break;
+				case "network":
+					Need(2);
+					if (words[1] != "on" && words[1] != "off") throw new ArgumentException("network on|off");
+					var connectivity = (Android.Net.ConnectivityManager)Application.Context.GetSystemService(Context.ConnectivityService);
+					// The system tells the app's network callbacks on a thread of its own.
+					Task.Run(() => connectivity.SetConnected(words[1] == "on")).Wait();
+					break;
 				case "push":
 					Need(2);
 					var data = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(Rest(1)).ToDictionary(kv => kv.Key, kv => kv.Value.ValueKind == JsonValueKind.String ? kv.Value.GetString() : kv.Value.GetRawText());
@@ -175,6 +183,22 @@ namespace Torrolix.Device
 					break;
 				default: throw new ArgumentException("unknown command " + words[0]);
 			}
+		}
+
+		static NotificationManager Notifications => (NotificationManager)Application.Context.GetSystemService(Context.NotificationService);
+
+		// Touching a posted notification sends its intent (from outside the app, as the system does); an auto-cancel one goes away.
+		static void TapNotification(int n)
+		{
+			KeyValuePair<int, Notification> posted;
+			lock (Notifications.Posted)
+			{
+				if (n < 0 || n >= Notifications.Posted.Count) throw new ArgumentOutOfRangeException("notification", Notifications.Posted.Count + " notifications");
+				posted = Notifications.Posted.ElementAt(n);
+				if ((posted.Value.Flags & NotificationFlags.AutoCancel) != 0) Notifications.Posted.Remove(posted.Key);
+			}
+			var intent = posted.Value.ContentIntent?.Intent;
+			if (intent != null) lock (Device.Started) Device.Started.Add(new ActivityStart(null, intent, -1));
 		}
 
 		// An intent from outside the app (the launcher, or another app sharing something): action=, type=, data=, stream=<file>, other keys are extras.
@@ -287,6 +311,7 @@ namespace Torrolix.Device
 			var type = which switch { "positive" => DialogButtonType.Positive, "negative" => DialogButtonType.Negative, "neutral" => DialogButtonType.Neutral, _ => throw new ArgumentException("dialog positive|negative|neutral|<n>") };
 			var button = alert?.GetButton((int)type);
 			if (button == null || button.Visibility != ViewStates.Visible) throw new InvalidOperationException("the dialog has no " + which + " button");
+			if (!button.Enabled) throw new InvalidOperationException("the dialog's " + which + " button is disabled");
 			button.PerformClick();
 		}
 
@@ -305,6 +330,9 @@ namespace Torrolix.Device
 			List<Java.Lang.Object> windows;
 			lock (Device.Windows) windows = Device.Windows.ToList();
 			foreach (var w in windows) Window(w);
+			if (!Device.Connected) Out.WriteLine("(no network)");
+			lock (Notifications.Posted)
+				foreach (var (n, i) in Notifications.Posted.Values.Select((n, i) => (n, i))) Out.WriteLine("notification [" + i + "] " + Q(n.Title ?? "") + ": " + Q(n.Text ?? ""));
 			lock (Device.Toasts) for (; toastsSeen < Device.Toasts.Count; toastsSeen++) Out.WriteLine("toast: " + Device.Toasts[toastsSeen]);
 			lock (Device.Outside) for (; outsideSeen < Device.Outside.Count; outsideSeen++) Out.WriteLine("to another app: " + Device.Outside[outsideSeen]);
 			lock (Device.Errors) for (; errorsSeen < Device.Errors.Count; errorsSeen++) Out.WriteLine("error: " + Describe(Device.Errors[errorsSeen]));
@@ -403,7 +431,7 @@ namespace Torrolix.Device
 					for (int i = 0; i < (a?.Items?.Length ?? 0); i++) Out.WriteLine("  (" + i + ") " + a.Items[i] + (a.CheckedItem == i ? " [x]" : ""));
 					Tree(d.Window.DecorView, 1);
 					foreach (var (type, name) in new[] { (DialogButtonType.Positive, "positive"), (DialogButtonType.Negative, "negative"), (DialogButtonType.Neutral, "neutral") })
-						if (a?.GetButton((int)type) is Button b && b.Visibility == ViewStates.Visible) Out.WriteLine("  [" + name + "] " + Q(b.Text));
+						if (a?.GetButton((int)type) is Button b && b.Visibility == ViewStates.Visible) Out.WriteLine("  [" + name + "] " + Q(b.Text) + (b.Enabled ? "" : " (disabled)"));
 					break;
 				case Android.Widget.PopupMenu popup: MenuItems("popup menu:", popup.Menu); break;
 				case Snackbar bar: Out.WriteLine("snackbar: " + Q(bar.Text) + (bar.ActionText != null ? " [" + bar.ActionText + "]" : "")); break;

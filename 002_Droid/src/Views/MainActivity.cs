@@ -74,6 +74,8 @@ namespace com.torrolix.mobile.droid
 				 PersonUpdateHandler = this.HandlePersonUpdated
 			};
 			CoreFacade.Instance.Synchronized += this.HandleSynchronized;
+			this._bReceiver = new FragmentChangeBroadcastReceiver(this);
+			Android.Support.V4.Content.LocalBroadcastManager.GetInstance(this).RegisterReceiver(this._bReceiver, new IntentFilter("TorrolixFragmentChangeBroadcast"));
 			CoreFacade.Instance.Sync(Constants.FLAGS_SYNC_MESSAGES, true);
 			CoreFacade.Instance.Sync(Constants.FLAGS_SYNC_SERVICES_AND_RELATIONS, true);
 
@@ -357,6 +359,12 @@ namespace com.torrolix.mobile.droid
 				this.CleanUpAndLogout();
 			}
 			
+		}
+
+		protected override void OnDestroy()
+		{
+			Android.Support.V4.Content.LocalBroadcastManager.GetInstance(this).UnregisterReceiver(this._bReceiver);
+			base.OnDestroy();
 		}
 
 		public override void OnBackPressed()
@@ -944,6 +952,7 @@ namespace com.torrolix.mobile.droid
 		protected Android.Support.V4.App.Fragment _fragment;
 		protected Application _app;
 		protected SynchronizedHelper _syncHelper;
+		protected FragmentChangeBroadcastReceiver _bReceiver;
 		protected GenericBaseAdapter _adapter;
 
 		// View to show notification counter on top of todo menu

@@ -900,7 +900,7 @@ namespace com.torrolix.mobile.core
             IList<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
             foreach (CultureInfo culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
             {
-                RegionInfo region = new RegionInfo(culture.LCID);
+                RegionInfo region = new RegionInfo(culture.Name);
                 if (region != null && !result.Contains(new KeyValuePair<string, string>(region.TwoLetterISORegionName, region.EnglishName)))
                 {
                     result.Add(new KeyValuePair<string, string> (region.TwoLetterISORegionName, region.EnglishName));

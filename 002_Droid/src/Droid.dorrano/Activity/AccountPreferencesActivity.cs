@@ -291,6 +291,41 @@ namespace com.torrolix.mobile.droid
             protected string[] _currency_options;
             protected string[] _date_format_options;
 
+            public override void OnCreate(Bundle savedInstanceState)
+            {
+                base.OnCreate(savedInstanceState);
+                _parent = (AccountPreferencesActivity)Activity;
+                PreferenceManager.SharedPreferences.Edit().PutString(FirstNameKey, _parent.FirstName).PutString(LastNameKey, _parent.LastName)
+                    .PutString(MobilePhoneKey, CoreFacade.Instance.Person.MobilePhone).PutBoolean(AutoCalculateTaxAmountKey, _parent.AutoCalculateTaxAmount)
+                    .PutString(BankAccountNumberKey, _parent.BankAccountNumber).PutBoolean(UseOldCameraViewKey, _parent.UseOldCameraView)
+                    .PutBoolean(ShowCameraOnNewExpenseKey, _parent.ShowCameraOnNewExpense).PutBoolean(EnableOCRKey, _parent.EnableOCR).Commit();
+                AddPreferencesFromResource(Resource.Xml.account_preferences);
+                FindPreference(FirstNameKey).Summary = _parent.FirstName;
+                FindPreference(LastNameKey).Summary = _parent.LastName;
+                FindPreference(MobilePhoneKey).Summary = CoreFacade.Instance.Person.MobilePhone;
+                FindPreference(BankAccountNumberKey).Summary = _parent.BankAccountNumber;
+                FindPreference(IBANNumberKey).Summary = _parent.IBANNumber;
+                FindPreference(BICAddressKey).Summary = _parent.BICAddress;
+                FindPreference(MobilePhoneKey).PreferenceClick += (s, e) => new DialogHelper(_parent.SupportFragmentManager, Activity, null).EditPhoneNumber(CoreFacade.Instance.Person.MobilePhone, async result =>
+                {
+                    if (result.Result == DialogHelper.DialogResult.OK && await CoreFacade.Instance.SetPhoneNumber(result.Number, result.Region))
+                        AskForSMSVerificationCodeAndConfirm();
+                });
+                FindPreference(IBANNumberKey).PreferenceClick += (s, e) => new DialogHelper(_parent.SupportFragmentManager, Activity, null).EditValue("IBAN", _parent.IBANNumber, false, false, false, "", result =>
+                {
+                    if (result.Result == DialogHelper.DialogResult.OK)
+                        FindPreference(IBANNumberKey).Summary = _parent.IBANNumber = result.Value1;
+                }, new IBANValidator());
+                FindPreference(BICAddressKey).PreferenceClick += (s, e) => new DialogHelper(_parent.SupportFragmentManager, Activity, null).EditValue("BIC", _parent.BICAddress, false, false, false, "", result =>
+                {
+                    if (result.Result == DialogHelper.DialogResult.OK)
+                        FindPreference(BICAddressKey).Summary = _parent.BICAddress = result.Value1;
+                }, new BICAddressValidator());
+                FindPreference(DeleteAccountKey).PreferenceClick += (s, e) => DeleteAccountPressed();
+                PreferenceManager.SharedPreferences.RegisterOnSharedPreferenceChangeListener(this);
+                _initDone = true;
+            }
+
             public override void OnResume()
             {
                 View.SetBackgroundColor(Resources.GetColor(Resource.Color.preference_fragment_background));
