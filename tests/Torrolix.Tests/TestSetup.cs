@@ -74,6 +74,15 @@ namespace Torrolix.Tests
 			}
 			return condition();
 		}
+
+		// The lines the server stand-in prints from now on (the text messages it sends, for one).
+		public static System.Collections.Generic.List<string> ServerOutput()
+		{
+			StartServer();
+			var lines = new System.Collections.Generic.List<string>();
+			_server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+			return lines;
+		}
 	}
 
 	// All tests share one collection, so that the server stand-in is stopped once they have run.

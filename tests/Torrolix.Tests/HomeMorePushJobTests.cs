@@ -1,0 +1,193 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Torrolix.Tests
+{
+	static class JsonText
+	{
+		public static JsonNode Json(this string text) => JsonNode.Parse(text);
+	}
+
+	// Issue 12: home, to-dos, messages, More (purchases, account settings, web pages), push notifications, the network going and coming.
+	[Collection("App")]
+	public class HomeMorePushJobTests
+	{
+		const string ReceiptVerification = "com.torrolix.economy.accounting.travel.ReceiptVerification";
+
+		// The person on the web (another device, signed in as she is on the phone) calls the server's API.
+		static string Web(HttpMethod method, string path, JsonObject body = null)
+		{
+			TestSetup.StartServer();
+			using var http = new HttpClient();
+			var token = JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=anna").Result)["authenticationToken"].ToString();
+			var request = new HttpRequestMessage(method, TestSetup.BaseUrl + "/api/json/" + path) { Content = body == null ? null : new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
+			request.Headers.Add("X-Torrolix-AuthenticationToken", token);
+			return http.Send(request).Content.ReadAsStringAsync().Result;
+		}
+
+		static string AddExpenseOnWeb(string description) => Web(HttpMethod.Post, "expensereports", new JsonObject { ["status"] = "NEW", ["verification"] = new JsonObject {
+			["classType"] = ReceiptVerification, ["amount"] = 47.5, ["currency"] = "SEK", ["purchaseDate"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), ["description"] = description } }).Json()["id"].ToString();
+
+		static void DeleteExpenseOnWeb(string id) => Web(HttpMethod.Put, "expenses/" + id, new JsonObject { ["delete"] = true });
+
+		// Job 1. Home shows the person's organization with its header and feeds from the sync; Refresh syncs what came meanwhile.
+		[Fact]
+		public void HomeShowsTheOrganizationFeedsAndRefreshSyncs()
+		{
+			var description = "Parking " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			string id = null;
+			var device = DeviceHost.NewDevice();
+			var screens = DeviceHost.RunLive(device, "type webview anna", (Func<string>)(() => { id = AddExpenseOnWeb(description); return "screen"; }), "menu action_refresh");
+			DeleteExpenseOnWeb(id);
+			Directory.Delete(device, true);
+
+			Assert.Contains("viewheadPager ViewPager page 0 of 1", screens[1]);
+			Assert.Contains("TextView \" MY EXPENSES\"", screens[1]);
+			Assert.Contains("TextView \" ACME NEWS\"", screens[1]);
+			Assert.Contains("[0] New travel policy", screens[1]);
+			Assert.DoesNotContain(description, screens[2]);
+			Assert.Contains(description + " | ", screens[3]);
+		}
+
+		// Job 2. A to-do opens in its own page; once handled the to-do list and its badge no longer count it.
+		[Fact]
+		public void AHandledTodoLeavesTheTodoList()
+		{
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 2", "tap fragment_notifications_webview New travel policy",
+				"tap WebView Mark as handled", "tap WebView Back");
+
+			Assert.Contains("page \"To-dos\"", screens[2]);
+			Assert.Contains("link \"New travel policy\"", screens[2]);
+			Assert.Contains("== WebViewActivity", screens[3]);
+			Assert.Contains("| Take the train for trips under 500 km.", screens[3]);
+			Assert.Contains("page \"To-dos\"", screens[5]);
+			Assert.DoesNotContain("New travel policy", screens[5]);
+			int Badge(string s) => int.Parse(Regex.Match(s, "notificationMenu BottomNavigationItemView\\s+notificationsBadgeTextView TextView \"(\\d+)\"").Groups[1].Value);
+			Assert.Equal(Badge(screens[2]) - 1, Badge(screens[5]));
+		}
+
+		// Job 3. More → Messages lists the messages; one opens, and its Back link (the page's bridge) returns to the app.
+		[Fact]
+		public void MessagesOpenAndGoBack()
+		{
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap messagesOption", "tap WebView Welcome to Torrolix", "tap WebView Back");
+
+			Assert.Contains("== WebViewActivity \"Messages\"", screens[3]);
+			Assert.Contains("link \"Welcome to Torrolix\"", screens[3]);
+			Assert.Contains("| Photograph your receipts and turn them into expenses.", screens[4]);
+			Assert.Contains("== MainActivity", screens[5]);
+		}
+
+		// Job 4. My purchases: a purchase becomes an expense on the server; the page's bridge fetches it and opens it in the receipt screen.
+		[Fact]
+		public void APurchaseBecomesAnExpenseThatOpens()
+		{
+			var device = DeviceHost.NewDevice();
+			var screens = DeviceHost.RunOn(device, "type webview anna", "item bottomNavigation 3", "tap mypurchasesOption", "tap WebView Create expense", "tap WebView Edit the expense");
+			var id = Regex.Match(screens[4], "window\\.expenseCreated\\('(\\w+)'\\)").Groups[1].Value;
+			int stored;
+			using (var db = new SQLite.SQLiteConnection(Path.Combine(device, "Documents", "SparaKvittotDbProd.db3")))
+				stored = db.ExecuteScalar<int>("select count(*) from ExpenseRecord where Id = ?", id);
+			Directory.Delete(device, true);
+
+			Assert.Contains("== OpenBankingWebViewActivity \"My purchases\"", screens[3]);
+			Assert.Contains("page \"Expense created\"", screens[4]);
+			Assert.Contains("== ReceiptActivity", screens[5]);
+			Assert.Equal(1, stored);
+			Assert.Equal(id, Web(HttpMethod.Get, "expenses/" + id).Json()["id"].ToString());
+		}
+
+		// Job 5. Account settings: a new first name, auto tax switched, and a phone number confirmed with the code the server texted;
+		// saved, the changes reach the server.
+		[Fact]
+		public void AccountChangesWithTheSmsCodeReachTheServer()
+		{
+			var before = Web(HttpMethod.Get, "me").Json();
+			var sms = TestSetup.ServerOutput();
+			string Code() { TestSetup.WaitFor(() => { lock (sms) return sms.Any(l => l.Contains("SMS to 070-111 22 33")); }); lock (sms) return sms.Last(l => l.Contains("SMS to 070-111 22 33")).Split(' ').Last(); }
+			var device = DeviceHost.NewDevice();
+			var screens = DeviceHost.RunLive(device, "type webview anna", "item bottomNavigation 3", "tap myProfileOption", "item android:list 0", "type EditText Annika", "dialog positive",
+				"item android:list 3", "item android:list 2", "type editNumber 070-111 22 33", "dialog positive", (Func<string>)(() => "type dialog_keyedit_edit " + Code()), "dialog positive", "menu action_save");
+			var after = Web(HttpMethod.Get, "me").Json();
+			Web(HttpMethod.Put, "me", new JsonObject { ["firstName"] = before["firstName"].ToString(), ["mobilePhone"] = before["mobilePhone"].ToString(),
+				["mobilePhoneVerified"] = before["mobilePhoneVerified"].GetValue<bool>(), ["preferences"] = before["preferences"].DeepClone() });
+			Directory.Delete(device, true);
+
+			Assert.Contains("[0] First name | Annika", screens[6]);
+			Assert.Contains("dialog \"Enter the verification code you received\"", screens[10]);
+			Assert.Contains("usernameTextView TextView \"Annika Lind\"", screens[13]);
+			Assert.Equal("Annika", after["firstName"].ToString());
+			Assert.Equal("070-1112233", after["mobilePhone"].ToString());
+			Assert.True(after["mobilePhoneVerified"].GetValue<bool>());
+			Assert.Equal(!before["preferences"]["calculateTaxAmount"].GetValue<bool>(), after["preferences"]["calculateTaxAmount"].GetValue<bool>());
+		}
+
+		// Job 5, its checks: a bank account number with other than digits, a malformed IBAN and a wrong SMS code each get the code's message.
+		[Fact]
+		public void AccountMistakesGetTheCodesMessages()
+		{
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap myProfileOption", "item android:list 5", "type EditText 12-34", "dialog positive",
+				"dialog positive", "item android:list 6", "type dialog_keyedit_edit XX12", "back", "item android:list 2", "dialog positive", "type dialog_keyedit_edit 000000", "dialog positive");
+
+			Assert.Contains("dialog \"Validation failed\": \"The account number is not valid.\"", screens[6]);
+			Assert.Contains("validationtext TextView \"The IBAN is not valid.\"", screens[9]);
+			Assert.Contains("[positive] \"OK\" (disabled)", screens[9]);
+			Assert.Contains("dialog \"Incorrect account information\": \"The activation code you entered is incorrect.\"", screens[14]);
+		}
+
+		// Job 6. Support's mail link goes to the mail app; an additional service turned on through the server's page, and the page's
+		// way back to the app (the organization page) closes the web screen.
+		[Fact]
+		public void SupportMailsAndAServiceTurnsOn()
+		{
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap supportOption", "tap WebView support@torrolix.example", "back",
+				"tap additionalServicesOption", "tap WebView Turn on", "tap WebView Back to the app");
+			var licences = Web(HttpMethod.Get, "me/optionalserviceslicenses").Json()["activeOptionalServicesCategories"].ToJsonString();
+			Web(HttpMethod.Get, "applications/callback?applicationId=app-congestion&action=deactivate");
+
+			Assert.Contains("to another app: Intent { act=android.intent.action.SENDTO dat=mailto:support@torrolix.example }", screens[4]);
+			Assert.Contains("page \"Congestion tax is on\"", screens[7]);
+			Assert.Contains("== MainActivity", screens[8]);
+			Assert.Contains("CONGESTION", licences);
+		}
+
+		// Job 7. A push while the app is on screen is a toast; while it is away, a notification, whose touch opens the app through
+		// LoginActivity. The device's push token reached the server at sign-in.
+		[Fact]
+		public void PushShowsAToastOrANotificationThatOpensTheApp()
+		{
+			const string push = "push {\"text\":\"Your report was approved\",\"targetType\":\"EXPENSE\",\"targetSubType\":\"REPORT_STATUS_APPROVED\",\"targetObjectId\":\"r1\"}";
+			var screens = DeviceHost.Run("type webview anna", push, "back", push, "tap notification 0");
+
+			Assert.Contains("toast: Your report was approved", screens[2]);
+			Assert.Contains("(no activity on screen)", screens[3]);
+			Assert.Contains("notification [0] \"Approved\": \"Your report was approved\"", screens[4]);
+			Assert.Contains("== MainActivity", screens[5]);
+			Assert.DoesNotContain("notification [0]", screens[5]);
+			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", Web(HttpMethod.Get, "me").Json()["devices"].ToJsonString());
+		}
+
+		// Job 8. When the network comes back the home screen syncs the expenses and shows what was added meanwhile.
+		[Fact]
+		public void TheNetworkComingBackSyncsTheExpenses()
+		{
+			var description = "Taxi " + Guid.NewGuid().ToString("N").Substring(0, 6);
+			string id = null;
+			var device = DeviceHost.NewDevice();
+			var screens = DeviceHost.RunLive(device, "type webview anna", (Func<string>)(() => { id = AddExpenseOnWeb(description); return "network off"; }), "network on");
+			DeleteExpenseOnWeb(id);
+			Directory.Delete(device, true);
+
+			Assert.Contains("(no network)", screens[2]);
+			Assert.DoesNotContain(description, screens[2]);
+			Assert.DoesNotContain("(no network)", screens[3]);
+			Assert.Contains(description + " | ", screens[3]);
+		}
+	}
+}
