@@ -72,6 +72,22 @@ namespace Torrolix.Tests
 			Assert.Equal(Badge(screens[2]) - 1, Badge(screens[5]));
 		}
 
+		// Job 2. An expense the approver rejected is a to-do that opens the expense in its report.
+		[Fact]
+		public void ARejectedExpenseTodoOpensItsReport()
+		{
+			var report = Web(HttpMethod.Post, "expensereports", new JsonObject { ["name"] = "Trip to Malmö", ["status"] = "REJECTED" }).Json()["id"].ToString();
+			var expense = Web(HttpMethod.Post, "expensereports", new JsonObject { ["status"] = "REJECTED", ["approvalComment"] = "The receipt is missing", ["expenseReportId"] = report,
+				["verification"] = new JsonObject { ["classType"] = ReceiptVerification, ["amount"] = 120, ["currency"] = "SEK", ["description"] = "Hotel breakfast" } }).Json()["id"].ToString();
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 2", "tap fragment_notifications_webview Expense rejected: Hotel breakfast");
+			DeleteExpenseOnWeb(expense);
+			Web(HttpMethod.Put, "expensereports/" + report, new JsonObject { ["delete"] = true });
+
+			Assert.Contains("| Expense rejected: Hotel breakfast – The receipt is missing", screens[2]);
+			Assert.Contains("page \"Expense report: Trip to Malmö\"", screens[3]);
+			Assert.Contains("Hotel breakfast 120.00 SEK REJECTED", screens[3]);
+		}
+
 		// Job 3. More → Messages lists the messages; one opens, and its Back link (the page's bridge) returns to the app.
 		[Fact]
 		public void MessagesOpenAndGoBack()
