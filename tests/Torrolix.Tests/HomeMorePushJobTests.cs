@@ -173,7 +173,7 @@ namespace Torrolix.Tests
 			Assert.Contains("CONGESTION", licences);
 		}
 
-		// Job 7. A push while the app is on screen is a toast; while it is away, a notification, whose touch opens the app through
+		// Job 7. A push while the app is on screen is a toast; while it is away, a notification, whose touch opens the app's to-dos through
 		// LoginActivity. The device's push token reached the server at sign-in.
 		[Fact]
 		public void PushShowsAToastOrANotificationThatOpensTheApp()
@@ -185,6 +185,7 @@ namespace Torrolix.Tests
 			Assert.Contains("(no activity on screen)", screens[3]);
 			Assert.Contains("notification [0] \"Approved\": \"Your report was approved\"", screens[4]);
 			Assert.Contains("== MainActivity", screens[5]);
+			Assert.Contains("page \"To-dos\"", screens[5]);
 			Assert.DoesNotContain("notification [0]", screens[5]);
 			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", Web(HttpMethod.Get, "me").Json()["devices"].ToJsonString());
 		}

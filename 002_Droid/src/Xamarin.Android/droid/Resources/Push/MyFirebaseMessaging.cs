@@ -64,9 +64,10 @@ namespace com.torrolix.mobile.droid.Push
 
 			intent.AddFlags(ActivityFlags.ClearTop);
 			Bundle b = new Bundle();
-			b.PutString("targetObjectId", targetObjectId);
-			b.PutString("targetSubType", targetSubType);
-			b.PutString("targetType", targetType);
+			b.PutString(com.torrolix.mobile.droid.Application.Constants.PARAM_NOTIFICATION_TARGET_OBJECTIDS, targetObjectId);
+			b.PutString(com.torrolix.mobile.droid.Application.Constants.PARAM_NOTIFICATION_TARGET_SUBTYPE, targetSubType);
+			b.PutString(com.torrolix.mobile.droid.Application.Constants.PARAM_NOTIFICATION_TARGET_TYPE, targetType);
+			b.PutBoolean(com.torrolix.mobile.droid.Application.Constants.PARAM_NOTIFICATION_SHOW_TODOS, true);
 			b.PutString("text", body);
 			intent.PutExtras(b);
 			PendingIntent pendingIntent = PendingIntent.GetActivity(ApplicationContext, 0, intent, PendingIntentFlags.UpdateCurrent);
