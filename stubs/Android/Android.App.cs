@@ -341,7 +341,10 @@ namespace Android.App
 		public DatePickerDialog(Context context, EventHandler<DateSetEventArgs> callBack, int year, int monthOfYear, int dayOfMonth) : base(context)
 		{
 			UpdateDate(year, monthOfYear, dayOfMonth);
-			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(this, new DateSetEventArgs(Year, MonthOfYear, DayOfMonth)));
+			// The listener hears from the dialog's date picker view, as on Android.
+			var picker = new Android.Widget.DatePicker(context);
+			SetView(picker);
+			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(picker, new DateSetEventArgs(Year, MonthOfYear, DayOfMonth)));
 		}
 		internal int Year { get; private set; }
 		internal int MonthOfYear { get; private set; }
@@ -361,7 +364,9 @@ namespace Android.App
 		public TimePickerDialog(Context context, EventHandler<TimeSetEventArgs> callBack, int hourOfDay, int minute, bool is24HourView) : base(context)
 		{
 			UpdateTime(hourOfDay, minute);
-			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(this, new TimeSetEventArgs(HourOfDay, Minute)));
+			var picker = new Android.Widget.TimePicker(context);
+			SetView(picker);
+			SetButton((int)DialogButtonType.Positive, context.GetString(Android.Resource.String.Ok), (s, e) => callBack?.Invoke(picker, new TimeSetEventArgs(HourOfDay, Minute)));
 		}
 		internal int HourOfDay { get; private set; }
 		internal int Minute { get; private set; }

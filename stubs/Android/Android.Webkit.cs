@@ -88,9 +88,14 @@ namespace Android.Webkit
 		{
 			var form = Page?.Forms.FirstOrDefault() ?? throw new InvalidOperationException("the page has no form");
 			if (!string.Equals(form.Method, "get", StringComparison.OrdinalIgnoreCase)) throw new NotSupportedException("only GET forms are sent");
-			bool filled = false;
-			var fields = form.Inputs.Select(i => (i.Name, Value: !filled && i.Type != "hidden" && (filled = true) ? text : i.Value)).ToList();
-			var query = string.Join("&", fields.Select(f => Uri.EscapeDataString(f.Name) + "=" + Uri.EscapeDataString(f.Value ?? "")));
+			// "name=value name2=value2" fills those inputs (a check box is ticked by any value but an empty one); other text goes into the first visible input.
+			var named = Regex.Matches(text, "(?:^|\\s)([\\w.-]+)=").Cast<Match>().ToList();
+			var values = named.Count > 0 && named[0].Index == 0 && named.All(m => form.Inputs.Any(i => i.Name == m.Groups[1].Value))
+				? named.Select((m, k) => (Name: m.Groups[1].Value, Value: text.Substring(m.Index + m.Length, (k + 1 < named.Count ? named[k + 1].Index : text.Length) - m.Index - m.Length).Trim())).ToDictionary(x => x.Name, x => x.Value) : null;
+			bool filled = values != null;
+			var fields = form.Inputs.Select(i => (i.Name, Value: values != null && values.TryGetValue(i.Name, out var v) ? (i.Type == "checkbox" ? (v.Length > 0 ? "on" : null) : v)
+				: !filled && i.Type != "hidden" && (filled = true) ? text : i.Value)).Where(f => f.Value != null).ToList();
+			var query = string.Join("&", fields.Select(f => Uri.EscapeDataString(f.Name) + "=" + Uri.EscapeDataString(f.Value)));
 			var action = form.Action.Split('#')[0];
 			Follow(action + (action.Contains('?') ? "&" : "?") + query);
 		}
@@ -240,7 +245,8 @@ namespace Android.Webkit
 				{
 					var t = (Attr(i.Value, "type") ?? "text").ToLowerInvariant();
 					if (Attr(i.Value, "name") is string name && t != "submit" && t != "button" && t != "image" && t != "reset")
-						form.Inputs.Add((name, t, Attr(i.Value, "value") ?? ""));
+						// A check box is sent only when ticked, as a browser does.
+						form.Inputs.Add((name, t, t == "checkbox" ? (Regex.IsMatch(i.Value, "\\bchecked\\b", RegexOptions.IgnoreCase) ? Attr(i.Value, "value") ?? "on" : null) : Attr(i.Value, "value") ?? ""));
 				}
 				page.Forms.Add(form);
 			}

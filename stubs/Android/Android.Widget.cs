@@ -147,7 +147,9 @@ namespace Android.Widget
 			var item = Adapter.GetItem(position);
 			SetText(item?.ToString(), BufferType.Normal);
 			DismissDropDown();
-			itemClickListener?.OnItemClick(null, null, position, Adapter.GetItemId(position));
+			// The listener hears of it from the drop-down's list, with the item's view, as on Android.
+			var list = new ListView(Context) { Adapter = Adapter };
+			itemClickListener?.OnItemClick(list, Adapter.GetView(position, null, list), position, Adapter.GetItemId(position));
 		}
 	}
 
@@ -241,6 +243,10 @@ namespace Android.Widget
 		public Space(Context context) : base(context) { }
 		public Space(Context context, IAttributeSet attrs) : base(context, attrs) { }
 	}
+
+	// The views inside the date and time picker dialogs.
+	public class DatePicker : FrameLayout { public DatePicker(Context context) : base(context) { } }
+	public class TimePicker : FrameLayout { public TimePicker(Context context) : base(context) { } }
 
 	public class FrameLayout : ViewGroup
 	{

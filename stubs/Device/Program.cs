@@ -140,6 +140,7 @@ namespace Torrolix.Device
 						Device.PendingScan = null;
 						scanner(Rest(2));
 					}
+					else if (words[1] == "picker") Pick(Rest(2));
 					else Type(Find(words[1]), Rest(2));
 					break;
 				case "check":
@@ -148,7 +149,8 @@ namespace Torrolix.Device
 					break;
 				case "item":
 					Need(3);
-					Item(Find(words[1]), int.Parse(words[2]));
+					var items = Find(words[1]);
+					Item(items, int.TryParse(words[2], out var n) ? n : ItemWithText(items, Rest(2)));
 					break;
 				case "menu": Menu(words.Length > 1 ? words[1] : null); break;
 				case "dialog":
@@ -209,11 +211,14 @@ namespace Torrolix.Device
 		// A view on screen by its id name (a view without id by its type name): in the open dialog if there is one, else in the activity.
 		static View Find(string name)
 		{
+			// name#n: the n-th shown view of that name (views made from one layout share an id).
+			int hash = name.LastIndexOf('#'), nth = 1;
+			if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash); else nth = 1;
 			int id = AppResources.Id("Id", name);
 			var dialog = TopDialog();
 			var root = dialog?.Window.DecorView ?? Device.Top?.Window.DecorView ?? throw new InvalidOperationException("no activity on screen");
 			var views = root.Traverse().Where(v => id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name).ToList();
-			return views.FirstOrDefault(Shown) ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
+			return views.Where(Shown).Skip(nth - 1).FirstOrDefault() ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
 		}
 		static bool Shown(View v)
 		{
@@ -241,6 +246,17 @@ namespace Torrolix.Device
 					if (field is AutoCompleteTextView auto && auto.Adapter is IFilterable f && text.Length >= auto.Threshold) { f.Filter.InvokeFilter(text); auto.ShowDropDown(); }
 					break;
 				default: throw new InvalidOperationException("cannot type into a " + view.GetType().Name);
+			}
+		}
+
+		// The open date picker takes yyyy-mm-dd, the time picker hh:mm.
+		static void Pick(string text)
+		{
+			switch (TopDialog())
+			{
+				case DatePickerDialog d: var date = DateTime.ParseExact(text, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); d.UpdateDate(date.Year, date.Month - 1, date.Day); break;
+				case TimePickerDialog t: var time = TimeSpan.ParseExact(text, "hh\\:mm", System.Globalization.CultureInfo.InvariantCulture); t.UpdateTime(time.Hours, time.Minutes); break;
+				default: throw new InvalidOperationException("no date or time picker is open");
 			}
 		}
 
@@ -339,11 +355,12 @@ namespace Torrolix.Device
 				else if (!string.IsNullOrEmpty(t.Hint)) parts.Add("hint " + Q(t.Hint));
 			}
 			if (v is Android.Widget.SearchView s) parts.Add("query " + Q(s.Query));
+			if (v is Android.Support.Design.Widget.TextInputLayout til && !string.IsNullOrEmpty(til.Hint)) parts.Add("hint " + Q(til.Hint));
 			if (v is CompoundButton c) parts.Add(c.Checked ? "[x]" : "[ ]");
 			if (v is ViewPager p) parts.Add("page " + p.CurrentItem + " of " + (p.Adapter?.Count ?? 0));
 			if (v.Visibility != ViewStates.Visible) parts.Add("(" + v.Visibility.ToString().ToLowerInvariant() + ")");
 			if (!v.Enabled) parts.Add("(disabled)");
-			bool named = id != null || (v is TextView tv && tv.Text.Length > 0) || v is AdapterView || v is WebView;
+			bool named = id != null || (v is TextView tv && tv.Text.Length > 0) || v is EditText || v is AdapterView || v is WebView;
 			if (named) Out.WriteLine(Pad(depth++) + string.Join(" ", parts));
 			if (v.Visibility != ViewStates.Visible) return;
 			if (v is AdapterView list) Items(list.RawAdapter, list, depth);
@@ -359,16 +376,26 @@ namespace Torrolix.Device
 			for (int i = 0; i < Math.Min(count, 50); i++)
 			{
 				string text;
-				try
-				{
-					var item = adapter.GetView(i, null, list);
-					text = item == null ? "" : string.Join(" | ", item.Traverse().OfType<TextView>().Where(x => x.Text.Length > 0 && Visible(x, item)).Select(x => x.Text.Replace("\n", " ")));
-					if (text.Length == 0) text = adapter.GetItem(i)?.ToString();
-				}
+				try { text = ItemText(adapter, list, i); }
 				catch (Exception e) { text = "(error " + Describe(e) + ")"; }
 				Out.WriteLine(Pad(depth) + "[" + i + "] " + text + (list is AbsListView a && a.IsItemChecked(i) ? " [x]" : ""));
 			}
 			if (count > 50) Out.WriteLine(Pad(depth) + "... " + (count - 50) + " more");
+		}
+		static string ItemText(IAdapter adapter, ViewGroup list, int i)
+		{
+			var item = adapter.GetView(i, null, list);
+			var text = item == null ? "" : string.Join(" | ", item.Traverse().OfType<TextView>().Where(x => x.Text.Length > 0 && Visible(x, item)).Select(x => x.Text.Replace("\n", " ")));
+			return text.Length == 0 ? adapter.GetItem(i)?.ToString() : text;
+		}
+		// The item of a list whose text is the given text, else the first that holds it.
+		static int ItemWithText(View view, string text)
+		{
+			var list = view as AdapterView ?? throw new InvalidOperationException(view.GetType().Name + " has no items");
+			var texts = Enumerable.Range(0, list.Count).Select(i => ItemText(list.RawAdapter, list, i) ?? "").ToList();
+			int n = texts.FindIndex(t => string.Equals(t.Trim(), text, StringComparison.OrdinalIgnoreCase));
+			if (n < 0) n = texts.FindIndex(t => t.Contains(text, StringComparison.OrdinalIgnoreCase));
+			return n >= 0 ? n : throw new InvalidOperationException("no item \"" + text + "\"");
 		}
 		static bool Visible(View v, View root)
 		{
@@ -383,7 +410,7 @@ namespace Torrolix.Device
 			if (page == null) return;
 			foreach (var line in (page.Text ?? "").Split('\n').Take(40)) if (line.Length > 0) Out.WriteLine(Pad(depth) + "| " + line);
 			foreach (var (text, href) in page.Links) Out.WriteLine(Pad(depth) + "link " + Q(text) + " -> " + href);
-			foreach (var f in page.Forms) Out.WriteLine(Pad(depth) + "form " + f.Method.ToUpperInvariant() + " " + f.Action + ": " + string.Join(", ", f.Inputs.Select(i => i.Name + "=" + Q(i.Value))));
+			foreach (var f in page.Forms) Out.WriteLine(Pad(depth) + "form " + f.Method.ToUpperInvariant() + " " + f.Action + ": " + string.Join(", ", f.Inputs.Select(i => i.Name + "=" + (i.Type == "checkbox" ? (i.Value != null ? "[x]" : "[ ]") : Q(i.Value)))));
 		}
 
 		static void Window(Java.Lang.Object w)
