@@ -220,9 +220,9 @@ Put("expenses/{id}", c => S.SaveRecord(Body(c), Id(c), true) is JsonObject e ? J
 Get("expenses/fleetmanagementtrips", c =>
 {
 	var used = string.Join(",", S.Live("expenses").Select(e => e.O("verification")?.S("fleetManagementTripIds")));
-	return Json(new JsonObject { ["trips"] = Js.Arr(S.C["fleetManagementTrips"].Where(t => t.S("categoryId") == Q(c, "expenseCategoryId") && !Js.Has(used, t.S("id")))) });
+	return Json(new JsonObject { ["trips"] = Js.Arr(S.C["fleetManagementTrips"].Where(t => t.S("categoryId") == Q(c, "expenseCategoryId") && !Js.Has(used, t.S("tripId")))) });
 });
-Get("expenses/fleetmanagementtripoverviewurl", c => S.Category(Q(c, "expenseCategoryId")) is JsonObject cat && cat.B("hasFleetManagement") && S.Find("fleetManagementTrips", Q(c, "tripId")) is JsonObject t
+Get("expenses/fleetmanagementtripoverviewurl", c => S.Category(Q(c, "expenseCategoryId")) is JsonObject cat && cat.B("hasFleetManagement") && S.C["fleetManagementTrips"].FirstOrDefault(x => x.S("tripId") == Q(c, "tripId")) is JsonObject t
 	? Json(new JsonObject { ["url"] = $"{baseUrl}/api/json/maps/googleapis/routeimage?points={Uri.EscapeDataString(t.S("points"))}&width=480&height=480&scale=1" }) : Json(new JsonObject()));
 Get("expenses/representation/guests", c => Json(Js.Arr(S.Live("expenses").Where(e => Q(c, "organizationId") == null || e.S("organizationId") == Q(c, "organizationId"))
 	.SelectMany(e => e.O("representation").A("guests")).Where(g => !g.B("delete") && (Js.Has(g.S("name"), Q(c, "q")) || Js.Has(g.S("company"), Q(c, "q")) || string.IsNullOrEmpty(Q(c, "q"))))

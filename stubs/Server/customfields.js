@@ -23,11 +23,13 @@ var TorrolixScripts = (function () {
 	var app = null, http = null, homeCurrency = 'SEK', values = {}, touched = {}, ocrValues = {}, ocrRunning = false;
 
 	function fields() {
-		var kind = S.currentContainer === 'MILEAGE' || S.currentCategoryClassName === MILEAGE ? 'mileage' : 'receipt';
+		// Receipt fields for receipts and receipt categories; allowance and benefit categories have only the custom fields.
+		var kind = S.currentContainer === 'MILEAGE' || S.currentCategoryClassName === MILEAGE ? 'mileage'
+			: !S.currentCategoryClassName || /(Other|Representation)ExpenseCategory$/.test(S.currentCategoryClassName) ? 'receipt' : null;
 		var list = [], i, d;
 		if (FORMS.indexOf(S.currentContainer) < 0) return list;
 		for (i = 0; i < system.length; i++)
-			if (!system[i].kind || system[i].kind === kind) { system[i].order = i + 1; list.push(system[i]); }
+			if (kind && (!system[i].kind || system[i].kind === kind)) { system[i].order = i + 1; list.push(system[i]); }
 		if (S.currentContainer === 'RECEIPT') return list;
 		for (i = 0; i < CUSTOM_FIELD_DEFINITIONS.length; i++) {
 			d = CUSTOM_FIELD_DEFINITIONS[i];
@@ -95,6 +97,8 @@ var TorrolixScripts = (function () {
 			values.TAX_AMOUNT = round(values.AMOUNT * percent / (100 + percent));
 			changed.push('TAX_AMOUNT');
 		}
+		// The distance also comes from the app (a route's length): it is shown back in its field.
+		if (id === 'DISTANCE') changed.push('DISTANCE');
 		if ((id === 'DISTANCE' || id === 'RATE') && num(values.DISTANCE) !== null && num(values.RATE) !== null) {
 			values.AMOUNT = round(values.DISTANCE * values.RATE);
 			changed.push('AMOUNT');
