@@ -563,7 +563,7 @@ namespace com.torrolix.mobile.droid
 						{
 							this.AddExpense(VerificationType.RECEIPT);
 						}
-						else if (e2.Item.ItemId == Resource.Id.newMileage)
+						else if (e2.Item.ItemId == Resource.Id.item_mileage)
 						{
 							if (mileageCategories.Count > 1)
 							{
@@ -605,7 +605,7 @@ namespace com.torrolix.mobile.droid
 							intentCreateExpense.PutExtra("param_organization_id", CoreFacade.Instance.CurrentlySelectedOrganization.Id);
 							StartActivityForResult(intentCreateExpense, 9);
 						}
-						else if (e2.Item.ItemId == Resource.Id.newSubsitence)
+						else if (e2.Item.ItemId == Resource.Id.item_mealallowance)
 						{
 							if (allowanceCategories.Count > 1)
 							{
@@ -634,7 +634,7 @@ namespace com.torrolix.mobile.droid
 							}
 
 						}
-						else if (e2.Item.ItemId == Resource.Id.newExpense)
+						else if (e2.Item.ItemId == Resource.Id.item_foodbenefit)
 						{
 							var foodBenefitCategory = pk.GetExpenseCategory(ExpenseCategoryType.FOOD_BENEFIT);
 							var intentWebView = new Intent(this, typeof(WebViewActivity));
