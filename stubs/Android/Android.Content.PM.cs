@@ -9,8 +9,10 @@ namespace Android.Content.PM
 	{
 		internal static readonly PackageManager Instance = new PackageManager();
 		public const string FeatureCamera = "android.hardware.camera", FeatureCameraFlash = "android.hardware.camera.flash", FeatureCameraAutofocus = "android.hardware.camera.autofocus";
+		// Installed: the app, and Google Play services (which this stand-in also stands in for).
 		public PackageInfo GetPackageInfo(string packageName, int flags)
 		{
+			if (packageName == "com.google.android.gms") return new PackageInfo { PackageName = packageName, VersionName = "1.0", VersionCode = 1 };
 			if (packageName != Device.PackageName) throw new NameNotFoundException(packageName);
 			return new PackageInfo { PackageName = packageName, VersionName = Device.VersionName, VersionCode = Device.VersionCode };
 		}

@@ -72,6 +72,8 @@ namespace Android.Graphics
 		public int Width { get; }
 		public int Height { get; }
 		internal bool IsRecycled { get; private set; }
+		// Made from a picture's data (a file, a download), not a blank one.
+		internal bool IsPicture => encoded != null;
 		public void Recycle() { IsRecycled = true; }
 		public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height, null);
 		public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height) => new Bitmap(width, height, source.encoded);

@@ -16,6 +16,7 @@ namespace Android.OS
 		internal Bundle(Bundle b) { PutAll(b); }
 		internal void PutAll(Bundle b) { foreach (var kv in b.map) map[kv.Key] = kv.Value; }
 		internal bool ContainsKey(string key) => map.ContainsKey(key);
+		internal IEnumerable<KeyValuePair<string, object>> Items => map;
 		T Get<T>(string key, T def) => map.TryGetValue(key, out var v) && v is T t ? t : def;
 		public Java.Lang.Object Get(string key) => map.TryGetValue(key, out var v) ? v switch { null => null, Java.Lang.Object o => o, string s => s, int i => i, _ => new Java.Lang.Object.Boxed(v) } : null;
 		public void PutString(string key, string value) => map[key] = value;

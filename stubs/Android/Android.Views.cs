@@ -411,7 +411,8 @@ namespace Android.Views
 		}
 		public bool Start() => callback.OnCreateActionMode(this, Menu) && (callback.OnPrepareActionMode(this, Menu) || true);
 		public bool Click(IMenuItem item) => callback.OnActionItemClicked(this, item);
-		public override void Finish() { if (Finished) return; Finished = true; callback.OnDestroyActionMode(this); }
+		public override void Finish() { if (Finished) return; Finished = true; callback.OnDestroyActionMode(this); Ended?.Invoke(); }
+		internal Action Ended;
 	}
 
 	public class InputEvent : Java.Lang.Object { }

@@ -523,11 +523,16 @@ namespace Android.Widget
 			{
 				actionMode = new DeviceActionMode(Context, multiChoiceListener);
 				if (!actionMode.Start()) { actionMode = null; checkedPositions.Clear(); return; }
+				// The list's action mode is the activity's contextual bar; when it ends, the choices are cleared.
+				actionMode.Ended = checkedPositions.Clear;
+				if (Context is App.Activity activity) activity.CurrentActionMode = actionMode;
 			}
 			if (actionMode == null) return;
 			multiChoiceListener.OnItemCheckedStateChanged(actionMode, position, RawAdapter?.GetItemId(position) ?? position, value);
 			if (checkedPositions.Count == 0) actionMode.Finish();
 		}
+		// A long press on an item of a MultipleModal list, or a touch while its action mode is on, toggles the item's check.
+		internal void ToggleItemChecked(int position) => SetItemChecked(position, !checkedPositions.Contains(position));
 		public void SetOnScrollListener(IOnScrollListener l) => ScrollListener = l;
 		public void SetMultiChoiceModeListener(IMultiChoiceModeListener listener) => multiChoiceListener = listener;
 		public interface IOnScrollListener : IJavaObject

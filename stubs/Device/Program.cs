@@ -128,9 +128,14 @@ namespace Torrolix.Device
 					Need(2);
 					var view = Find(words[1]);
 					if (view is WebView web && words.Length > 2) { Link(web, Rest(2)); break; }
+					if (words.Length > 2) view = Find(words[1], Rest(2));
 					if (!view.Enabled) throw new InvalidOperationException(words[1] + " is disabled");
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0));
+					// A touch the view does not take goes to the view it lies in, as on Android.
+					for (var v = view; v != null; v = v.Parent as View)
+					{
+						v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
+						if (v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0))) break;
+					}
 					break;
 				case "type":
 					Need(2);
@@ -144,11 +149,13 @@ namespace Torrolix.Device
 					break;
 				case "check":
 					Need(2);
-					if (Find(words[1]) is CompoundButton box) box.PerformClick(); else throw new InvalidOperationException(words[1] + " is not a check box or switch");
+					if (words.Length > 2 && Find(words[1]) is AbsListView choices && choices.ChoiceMode == ChoiceMode.MultipleModal) choices.ToggleItemChecked(int.Parse(words[2]));
+					else if (Find(words[1]) is CompoundButton box) box.PerformClick(); else throw new InvalidOperationException(words[1] + " is not a check box or switch");
 					break;
 				case "item":
 					Need(3);
-					Item(Find(words[1]), int.Parse(words[2]));
+					if (words.Length > 3) Touch(Row(Find(words[1]), int.Parse(words[2])).Traverse().FirstOrDefault(v => v.Id == AppResources.Id("Id", words[3])) ?? throw new InvalidOperationException("no " + words[3] + " in item " + words[2]));
+					else Item(Find(words[1]), int.Parse(words[2]));
 					break;
 				case "menu": Menu(words.Length > 1 ? words[1] : null); break;
 				case "dialog":
@@ -156,6 +163,11 @@ namespace Torrolix.Device
 					Dialog(words[1]);
 					break;
 				case "back": Device.Back(); break;
+				case "wait":
+					// Time passes as for a user who waits (timers of the app run out); the screen settles after.
+					Need(2);
+					for (var until = DateTime.UtcNow.AddSeconds(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); DateTime.UtcNow < until; Thread.Sleep(10)) Device.RunPending(0);
+					break;
 				case "photo":
 					Need(2);
 					var camera = Device.PendingPhoto ?? throw new InvalidOperationException("no camera is waiting for a picture");
@@ -164,6 +176,8 @@ namespace Torrolix.Device
 					break;
 				case "start":
 					Need(2);
+					var fragment = app.GetTypes().FirstOrDefault(t => typeof(Android.Support.V4.App.Fragment).IsAssignableFrom(t) && (t.Name == words[1] || t.FullName == words[1]));
+					if (fragment != null) { Start(typeof(FragmentHost), words.Skip(2).Append("fragment=" + fragment.FullName)); break; }
 					Start(Activities().FirstOrDefault(t => t.Name == words[1] || t.FullName == words[1]) ?? throw new ArgumentException("no activity " + words[1]), words.Skip(2));
 					break;
 				case "push":
@@ -201,18 +215,35 @@ namespace Torrolix.Device
 						break;
 				}
 			}
-			lock (Device.Started) Device.Started.Add(new ActivityStart(null, intent, -1));
+			var start = new ActivityStart(null, intent, -1);
+			ownStarts.Add(start);
+			lock (Device.Started) Device.Started.Add(start);
+		}
+		static readonly List<ActivityStart> ownStarts = new List<ActivityStart>();
+		static readonly List<Activity> ownActivities = new List<Activity>();
+
+		// An activity started from outside that finishes with a result: the result shows, as a caller would get it.
+		static void Results()
+		{
+			ownActivities.AddRange(Device.Activities.Where(a => ownStarts.Contains(a.StartedBy) && !ownActivities.Contains(a)));
+			foreach (var a in ownActivities.Where(a => a.IsFinishing || !Device.Activities.Contains(a)).ToList())
+			{
+				ownActivities.Remove(a);
+				if (a.ResultCode != Result.Canceled || a.ResultData != null)
+					Out.WriteLine("result of " + a.GetType().Name + ": " + a.ResultCode + string.Concat((a.ResultData?.Extras?.Items ?? new KeyValuePair<string, object>[0]).Select(kv => " " + kv.Key + "=" + kv.Value)));
+			}
 		}
 
 		static Dialog TopDialog() { lock (Device.Windows) return Device.Windows.OfType<Dialog>().LastOrDefault(); }
 
 		// A view on screen by its id name (a view without id by its type name): in the open dialog if there is one, else in the activity.
-		static View Find(string name)
+		// With a text: the one of them showing that text.
+		static View Find(string name, string text = null)
 		{
 			int id = AppResources.Id("Id", name);
 			var dialog = TopDialog();
 			var root = dialog?.Window.DecorView ?? Device.Top?.Window.DecorView ?? throw new InvalidOperationException("no activity on screen");
-			var views = root.Traverse().Where(v => id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name).ToList();
+			var views = root.Traverse().Where(v => (id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name) && (text == null || (v as TextView)?.Text == text)).ToList();
 			return views.FirstOrDefault(Shown) ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
 		}
 		static bool Shown(View v)
@@ -244,12 +275,28 @@ namespace Torrolix.Device
 			}
 		}
 
+		static void Touch(View view)
+		{
+			if (!view.Enabled) throw new InvalidOperationException(AppResources.Name("Id", view.Id) + " is disabled");
+			view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
+			view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0));
+		}
+
+		// Item n of a list as its adapter makes it on screen.
+		static View Row(View view, int n)
+		{
+			var list = view as AdapterView ?? throw new InvalidOperationException(view.GetType().Name + " has no items");
+			if (n < 0 || n >= list.Count) throw new ArgumentOutOfRangeException("item", list.Count + " items");
+			return list.RawAdapter.GetView(n, null, list);
+		}
+
 		static void Item(View view, int n)
 		{
 			switch (view)
 			{
 				case AbsListView list:
 					if (n < 0 || n >= list.Count) throw new ArgumentOutOfRangeException("item", list.Count + " items");
+					if (list.ChoiceMode == ChoiceMode.MultipleModal && ActionMode(Device.Top) != null) { list.ToggleItemChecked(n); break; }
 					if (list.ChoiceMode == ChoiceMode.Single) list.SetItemChecked(n, true);
 					list.PerformItemClick(list.RawAdapter.GetView(n, null, list), n, list.RawAdapter.GetItemId(n));
 					break;
@@ -266,13 +313,15 @@ namespace Torrolix.Device
 			Android.Widget.PopupMenu popup;
 			lock (Device.Windows) popup = Device.Windows.LastOrDefault() as Android.Widget.PopupMenu;
 			var top = Device.Top ?? throw new InvalidOperationException("no activity on screen");
-			var menu = popup?.Menu ?? top.OptionsMenu;
+			var mode = ActionMode(top);
+			var menu = popup?.Menu ?? mode?.Menu ?? top.OptionsMenu;
 			if (name == null) { showMenu = true; return; }
 			int id = AppResources.Id("Id", name);
 			var item = menu?.FindItem(id) ?? (id == Android.Resource.Id.Home ? new MenuItem(id, "up") : throw new InvalidOperationException("no menu item " + name));
 			if (!item.IsVisible || !item.IsEnabled) throw new InvalidOperationException(name + " is not shown");
-			if (popup != null) popup.PerformItemClick(item); else top.SelectOptionsItem(item);
+			if (popup != null) popup.PerformItemClick(item); else if (mode != null) mode.Click(item); else top.SelectOptionsItem(item);
 		}
+		static DeviceActionMode ActionMode(Activity top) => top.CurrentActionMode is DeviceActionMode m && !m.Finished ? m : null;
 
 		static void Dialog(string which)
 		{
@@ -300,11 +349,14 @@ namespace Torrolix.Device
 				var title = (top as Android.Support.V7.App.AppCompatActivity)?.SupportActionBar.Title ?? top.Title;
 				Out.WriteLine("== " + top.GetType().Name + (string.IsNullOrEmpty(title) ? "" : " " + Q(title)));
 				Tree(top.Window.DecorView, 0);
-				if (showMenu) MenuItems("menu:", top.OptionsMenu);
+				var mode = ActionMode(top);
+				if (mode != null) Out.WriteLine("action mode " + Q(mode.Title ?? ""));
+				if (showMenu) MenuItems("menu:", mode?.Menu ?? top.OptionsMenu);
 			}
 			List<Java.Lang.Object> windows;
 			lock (Device.Windows) windows = Device.Windows.ToList();
 			foreach (var w in windows) Window(w);
+			Results();
 			lock (Device.Toasts) for (; toastsSeen < Device.Toasts.Count; toastsSeen++) Out.WriteLine("toast: " + Device.Toasts[toastsSeen]);
 			lock (Device.Outside) for (; outsideSeen < Device.Outside.Count; outsideSeen++) Out.WriteLine("to another app: " + Device.Outside[outsideSeen]);
 			lock (Device.Errors) for (; errorsSeen < Device.Errors.Count; errorsSeen++) Out.WriteLine("error: " + Describe(Device.Errors[errorsSeen]));
@@ -340,10 +392,13 @@ namespace Torrolix.Device
 			}
 			if (v is Android.Widget.SearchView s) parts.Add("query " + Q(s.Query));
 			if (v is CompoundButton c) parts.Add(c.Checked ? "[x]" : "[ ]");
+			var bitmap = ((v as ImageView)?.Drawable as Android.Graphics.Drawables.BitmapDrawable)?.Bitmap;
+			bool picture = bitmap?.IsPicture == true;
+			if (picture) parts.Add("picture " + bitmap.Width + "x" + bitmap.Height);
 			if (v is ViewPager p) parts.Add("page " + p.CurrentItem + " of " + (p.Adapter?.Count ?? 0));
 			if (v.Visibility != ViewStates.Visible) parts.Add("(" + v.Visibility.ToString().ToLowerInvariant() + ")");
 			if (!v.Enabled) parts.Add("(disabled)");
-			bool named = id != null || (v is TextView tv && tv.Text.Length > 0) || v is AdapterView || v is WebView;
+			bool named = id != null || (v is TextView tv && tv.Text.Length > 0) || v is AdapterView || v is WebView || picture;
 			if (named) Out.WriteLine(Pad(depth++) + string.Join(" ", parts));
 			if (v.Visibility != ViewStates.Visible) return;
 			if (v is AdapterView list) Items(list.RawAdapter, list, depth);
@@ -408,6 +463,19 @@ namespace Torrolix.Device
 				case Android.Widget.PopupMenu popup: MenuItems("popup menu:", popup.Menu); break;
 				case Snackbar bar: Out.WriteLine("snackbar: " + Q(bar.Text) + (bar.ActionText != null ? " [" + bar.ActionText + "]" : "")); break;
 			}
+		}
+	}
+
+	// A fragment no activity of the app hosts opens alone in an empty activity, as Android's fragment test harness (FragmentScenario)
+	// does; it is added hidden and then shown, as the app's fragment-switching main screen (SKFragmentChangeActivity) shows its fragments.
+	class FragmentHost : Android.Support.V7.App.AppCompatActivity
+	{
+		protected override void OnCreate(Android.OS.Bundle savedInstanceState)
+		{
+			base.OnCreate(savedInstanceState);
+			var fragment = (Android.Support.V4.App.Fragment)Activator.CreateInstance(Assembly.Load("Torrolix.Droid").GetType(Intent.GetStringExtra("fragment")));
+			SupportFragmentManager.BeginTransaction().Add(Android.Resource.Id.Content, fragment, fragment.GetType().Name).Hide(fragment).Commit();
+			SupportFragmentManager.BeginTransaction().Show(fragment).Commit();
 		}
 	}
 }

@@ -177,5 +177,32 @@ namespace Torrolix.Server
 			}
 			return svg + "</svg>";
 		}
+
+		// A barcode of the code as a grey PNG picture: each character's eight bits as bars (wide for 1, narrow for 0) between quiet zones.
+		public static byte[] BarcodePng(string code)
+		{
+			var bars = new List<byte>(Enumerable.Repeat((byte)255, 10));
+			foreach (var c in System.Text.Encoding.ASCII.GetBytes(code))
+				for (int i = 7; i >= 0; i--) bars.AddRange(Enumerable.Repeat((byte)0, (c >> i & 1) == 1 ? 3 : 1).Concat(new byte[] { 255, 255 }));
+			bars.AddRange(Enumerable.Repeat((byte)255, 8));
+			int width = bars.Count, height = 60;
+			var pixels = new System.IO.MemoryStream();
+			using (var z = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Optimal, true))
+				for (int y = 0; y < height; y++) { z.WriteByte(0); z.Write(bars.ToArray()); }
+			byte[] Be(int n) => new[] { (byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n };
+			var png = new System.IO.MemoryStream();
+			png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
+			void Chunk(string type, byte[] data)
+			{
+				var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+				uint crc = 0xFFFFFFFF;
+				foreach (var b in body) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1; }
+				png.Write(Be(data.Length)); png.Write(body); png.Write(Be((int)~crc));
+			}
+			Chunk("IHDR", Be(width).Concat(Be(height)).Concat(new byte[] { 8, 0, 0, 0, 0 }).ToArray());
+			Chunk("IDAT", pixels.ToArray());
+			Chunk("IEND", new byte[0]);
+			return png.ToArray();
+		}
 	}
 }

@@ -108,6 +108,7 @@ Get("me", c => Unchanged(c, S.Person, S.PersonOut));
 Put("me", c => S.UpdatePerson(Body(c)) is var p && p.S("result") == "failed" ? Json(p, 400) : Json(p));
 api.MapDelete("me", (HttpContext c) => Run(c, _ => { S.Reset(); S.Tokens.Clear(); return Ok(); }));
 Get("me/counters", c => Json(S.Counters()));
+Get("me/serviceid", c => Results.Bytes(Pages.BarcodePng(S.Person.S("id")), "image/png"));
 Get("me/feeds", c => Json(S.PersonalFeed()));
 Post("me/devices", c => { S.SaveDevice(Body(c)); return Ok(); });
 Post("me/phoneNumber", c => S.PhoneNumber(Body(c)) switch

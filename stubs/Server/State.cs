@@ -270,6 +270,7 @@ namespace Torrolix.Server
 			p["notificationCount"] = notes.Count;
 			p["newNotificationCount"] = notes.Count(o => o.S("status") == "NEW");
 			p["todosCount"] = Todos().Count;
+			p["serviceIdRenderUrl"] = Base + "/api/json/me/serviceid";
 			p["organizations"] = Js.Arr(C["organizations"].Select(o => new JsonObject { ["id"] = o.S("id"), ["name"] = o.S("name"), ["isDefault"] = o.B("isDefault"),
 				["status"] = o.S("status"), ["lastUpdated"] = o.S("lastUpdated"), ["employee"] = o.O("employee")?.DeepClone() }));
 			return p;
