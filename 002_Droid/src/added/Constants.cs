@@ -33,11 +33,11 @@ namespace com.torrolix.mobile.droid
 		public const int FLAGS_SYNC_CLIENT_APPLICATIONS = (int)UpdateType.ClientApplication;
 		public const int FLAGS_SYNC_ACTIVITIES = (int)UpdateType.ExpenseReportAndExpenses;
 
-		// TagListActivity's param_taglist_context: CORE saves the tags itself, IMAGE leaves saving to the caller.
-		public const int TAGLIST_CONTEXT_CORE_RECEIPT_TAGS = 0;
-		public const int TAGLIST_CONTEXT_CORE_STORE_TAGS = 1;
-		public const int TAGLIST_CONTEXT_IMAGE_RECEIPT_TAGS = 2;
-		public const int TAGLIST_CONTEXT_IMAGE_STORE_TAGS = 3;
+		// TagListActivity's param_taglist_context (0 and none: managing tags only): CORE saves the tags itself, IMAGE leaves saving to the caller.
+		public const int TAGLIST_CONTEXT_CORE_RECEIPT_TAGS = 1;
+		public const int TAGLIST_CONTEXT_CORE_STORE_TAGS = 2;
+		public const int TAGLIST_CONTEXT_IMAGE_RECEIPT_TAGS = 3;
+		public const int TAGLIST_CONTEXT_IMAGE_STORE_TAGS = 4;
 
 		public static string TODOS_URL => AppTargetSelector.Instance.CurrentTarget.BaseURL + "/ui/consumer/todos";
 		public static string SHOW_MY_PURCHASES_URL => AppTargetSelector.Instance.CurrentTarget.BaseURL + "/ui/consumer/mypurchases";

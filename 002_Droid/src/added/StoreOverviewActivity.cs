@@ -1,4 +1,5 @@
-// A store's details, editable when the caller allows it; hands the store back to the store lists.
+// A store's details, editable when the caller allows it, with its tags; saves the store when the caller asks it to (the caller then
+// refreshes, result 2), else hands the store back to the store lists.
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -6,6 +7,7 @@ using Android.Support.V7.App;
 using Android.Widget;
 using com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
+using com.torrolix.mobile.resources;
 
 namespace com.torrolix.mobile.droid
 {
@@ -23,6 +25,8 @@ namespace com.torrolix.mobile.droid
 			bool editable = Intent.GetBooleanExtra(Application.Constants.PARAM_ENABLE_STORE_EDIT, false);
 			if (_store.Address == null)
 				_store.Address = new Address2();
+			if (_store.Tags == null)
+				_store.Tags = new System.Collections.Generic.List<Tag>();
 			Title = _store.Name;
 
 			var name = Field(Resource.Id.store_name, _store.Name, editable);
@@ -31,6 +35,17 @@ namespace com.torrolix.mobile.droid
 			var city = Field(Resource.Id.store_city, _store.Address.City, editable);
 			var phone = Field(Resource.Id.store_phone, _store.Phone, editable);
 			var url = Field(Resource.Id.store_url, _store.StoreUrl, editable);
+
+			var tags = FindViewById<Button>(Resource.Id.store_tags);
+			tags.Text = StringResourceAccessor.GetString("TAGS");
+			tags.Visibility = Intent.GetBooleanExtra(Application.Constants.PARAM_ENABLE_EDITING_TAGS, false) ? Android.Views.ViewStates.Visible : Android.Views.ViewStates.Gone;
+			tags.Click += (sender, e) =>
+			{
+				Application.TheApplication.StoreToChange = _store;
+				var intent = new Intent(this, typeof(TagListActivity));
+				intent.PutExtra(Application.Constants.PARAM_TAGLIST_CONTEXT, Constants.TAGLIST_CONTEXT_IMAGE_STORE_TAGS);
+				StartActivityForResult(intent, Application.Constants.REQUEST_SELECT_TAGS);
+			};
 
 			var save = FindViewById<Button>(Resource.Id.store_save);
 			save.Enabled = editable;
@@ -43,15 +58,35 @@ namespace com.torrolix.mobile.droid
 				_store.Phone = phone.Text;
 				_store.StoreUrl = url.Text;
 				_store.IsChanged = true;
-				if (Intent.GetBooleanExtra(Application.Constants.PARAM_DO_SAVE_STORE_EDIT, false) && _store.Identifier > 0)
-					CoreFacade.Instance.UpdateStore(_store);
-
 				var result = new Intent();
-				result.PutExtra(Application.Constants.PARAM_STORE_PARCELABLE, new StoreParcelable(_store));
 				result.PutExtra(Application.Constants.PARAM_STORE_ID, _store.Id);
-				SetResult(Result.Ok, result);
+				if (Intent.GetBooleanExtra(Application.Constants.PARAM_DO_SAVE_STORE_EDIT, false))
+				{
+					if (_store.Identifier > 0)
+						CoreFacade.Instance.UpdateStore(_store);
+					else
+						CoreFacade.Instance.AddStore(_store);
+					SetResult((Result)2, result);
+				}
+				else
+				{
+					result.PutExtra(Application.Constants.PARAM_STORE_PARCELABLE, new StoreParcelable(_store));
+					SetResult(Result.Ok, result);
+				}
 				Finish();
 			};
+		}
+
+		// The tag list changed the store's tags in place; they are kept with the store's other changes.
+		protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+		{
+			if (requestCode == Application.Constants.REQUEST_SELECT_TAGS)
+			{
+				if (resultCode == Result.Ok && data != null && data.GetBooleanExtra("param_object_changed", false))
+					_store.IsChanged = true;
+				Application.TheApplication.StoreToChange = null;
+			}
+			base.OnActivityResult(requestCode, resultCode, data);
 		}
 
 		EditText Field(int id, string value, bool editable)

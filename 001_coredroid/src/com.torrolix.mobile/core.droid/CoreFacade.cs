@@ -350,6 +350,8 @@ namespace com.torrolix.mobile.core
 						}
 						break;
 
+					case (int)UpdateType.Receipts:
+					case (int)UpdateType.Stores:
 					case (int)UpdateType.Tags:
 					case (int)UpdateType.Offers:
 					case (int)UpdateType.Notifications:
@@ -364,7 +366,6 @@ namespace com.torrolix.mobile.core
 							needProcessing = true;
 						}
 
-						if (type != (int)UpdateType.Offers && type != (int)UpdateType.Tags)
 						{
 							_syncQueue.Enqueue(new SyncQueueItem(SyncQueueItemDirection.DOWN, type));
 							needProcessing = true;

@@ -387,7 +387,7 @@ namespace com.torrolix.mobile.droid
         #region View.IOnClickListener overrides
         public async void OnClick(View v)
         {
-            if (v.Id == Resource.Id.row_tag_radio)
+            if (v.Id == Resource.Id.tagCheck)
             {
                 if (v is RadioButton)
                 {
@@ -396,7 +396,7 @@ namespace com.torrolix.mobile.droid
                     HandleSelect(tag);
                 }
             }
-            else if (v.Id == Resource.Id.row_tag_text)
+            else if (v.Id == Resource.Id.editIcon)
             {
                 TagListItem tag = v.Tag as TagListItem;
 
