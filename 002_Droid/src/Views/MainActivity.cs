@@ -559,11 +559,11 @@ namespace com.torrolix.mobile.droid
 						{
 							((PopupMenu)sender2).Dismiss();
 						}
-						if (e2.Item.ItemId == Resource.Id.newReceipt)
+						if (e2.Item.ItemId == Resource.Id.item_expense)
 						{
 							this.AddExpense(VerificationType.RECEIPT);
 						}
-						else if (e2.Item.ItemId == Resource.Id.newMileage)
+						else if (e2.Item.ItemId == Resource.Id.item_mileage)
 						{
 							if (mileageCategories.Count > 1)
 							{
@@ -593,7 +593,7 @@ namespace com.torrolix.mobile.droid
 
 							}
 						}
-						else if (e2.Item.ItemId == Resource.Id.newSportsGift)
+						else if (e2.Item.ItemId == Resource.Id.item_expensereport)
 						{
 							var expenseReportPrefix = StringResourceAccessor.GetString("EXPENSE_REPORT_PREFIX");
 							var firstName = CoreFacade.Instance.Person != null && !string.IsNullOrEmpty(CoreFacade.Instance.Person.FirstName) ? CoreFacade.Instance.Person.FirstName : string.Empty;
@@ -605,7 +605,7 @@ namespace com.torrolix.mobile.droid
 							intentCreateExpense.PutExtra("param_organization_id", CoreFacade.Instance.CurrentlySelectedOrganization.Id);
 							StartActivityForResult(intentCreateExpense, 9);
 						}
-						else if (e2.Item.ItemId == Resource.Id.newSubsitence)
+						else if (e2.Item.ItemId == Resource.Id.item_mealallowance)
 						{
 							if (allowanceCategories.Count > 1)
 							{
@@ -634,7 +634,7 @@ namespace com.torrolix.mobile.droid
 							}
 
 						}
-						else if (e2.Item.ItemId == Resource.Id.newExpense)
+						else if (e2.Item.ItemId == Resource.Id.item_foodbenefit)
 						{
 							var foodBenefitCategory = pk.GetExpenseCategory(ExpenseCategoryType.FOOD_BENEFIT);
 							var intentWebView = new Intent(this, typeof(WebViewActivity));
@@ -643,7 +643,7 @@ namespace com.torrolix.mobile.droid
 							intentWebView.PutExtra("param_webview_use_cache", false);
 							intentWebView.PutExtra("param_webview_title", StringResourceAccessor.GetString("NEW_FOOD_BENEFIT"));
 							StartActivity(intentWebView);
-						} else if (e2.Item.ItemId == Resource.Id.showExpenses)
+						} else if (e2.Item.ItemId == Resource.Id.item_expense_from_purchase)
 						{
 							this.ShowMyPurchases();
 						}

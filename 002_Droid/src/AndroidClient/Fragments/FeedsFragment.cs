@@ -419,7 +419,7 @@ namespace com.torrolix.mobile.droid
                 Helpers.SetupCardTransactionMenu(Activity, tv, (object sender2, PopupMenu.MenuItemClickEventArgs e2) => 
                                                  {
                     // mark private
-                    if (e2.Item.ItemId == Resource.Id.menu_mark_private_id)
+                    if (e2.Item.ItemId == Resource.Id.item_mark_as_private)
                     {
                         var trans = core.CoreFacade.Instance.GetCardTransaction(item.UniqueidStr);
                         if (trans != null)
@@ -442,7 +442,7 @@ namespace com.torrolix.mobile.droid
                         }
                     } 
                     // add as expense
-                    else if (e2.Item.ItemId == Resource.Id.menu_add_as_expense_id)
+                    else if (e2.Item.ItemId == Resource.Id.item_connect_to_existing_expense)
                     {
                         Intent tei = new Intent(Activity, typeof (TransactionExpenseListActivity));
                         tei.PutExtra("param_organization_id", _organization.Id);
@@ -450,7 +450,7 @@ namespace com.torrolix.mobile.droid
                         ParentFragment.StartActivityForResult(tei, 32);
                     }
                     // add as receipt
-                    else if (e2.Item.ItemId == Resource.Id.menu_add_as_receipt_id)
+                    else if (e2.Item.ItemId == Resource.Id.item_create_expense)
                     {
                         AddExpense(null, core.BL.VerificationType.RECEIPT, item.UniqueidStr);
                     }
@@ -638,11 +638,11 @@ namespace com.torrolix.mobile.droid
 					{
 						try
 						{
-							if (e.Item.ItemId == Resource.Id.report_receipt_id)
+							if (e.Item.ItemId == Resource.Id.item_expense)
 							{
 								AddExpense(report, core.BL.VerificationType.RECEIPT);
 							}
-							else if (e.Item.ItemId == Resource.Id.report_mileage_id)
+							else if (e.Item.ItemId == Resource.Id.item_mileage)
 							{
 								if (mileageCategories.Count > 1)
 								{
@@ -676,7 +676,7 @@ namespace com.torrolix.mobile.droid
 
 								}
 							}
-							else if (e.Item.ItemId == Resource.Id.report_expense_id)
+							else if (e.Item.ItemId == Resource.Id.item_expensereport)
 							{
 								Intent i = new Intent(Activity, typeof (ExpenseActivityContentActivity));
 								i.PutExtra ("param_new_expense", true);
@@ -684,7 +684,7 @@ namespace com.torrolix.mobile.droid
 								Application.TheApplication.ExpenseReport = report;
 								ParentFragment.StartActivityForResult (i, 9);
 							}
-							else if (e.Item.ItemId == Resource.Id.report_daily_allowance_id)
+							else if (e.Item.ItemId == Resource.Id.item_mealallowance)
 							{
 								if (allowanceCategories.Count > 1)
 								{
@@ -719,7 +719,7 @@ namespace com.torrolix.mobile.droid
 									}
 								}
 							}
-							else if (e.Item.ItemId == Resource.Id.report_motorcycle_benefit_id)
+							else if (e.Item.ItemId == Resource.Id.item_foodbenefit)
 							{
 								var ftgCategory = _organization.GetExpenseCategory(core.BL.ExpenseCategoryType.FOOD_BENEFIT);
 								Intent i = new Intent (this.Activity, typeof (WebViewActivity));

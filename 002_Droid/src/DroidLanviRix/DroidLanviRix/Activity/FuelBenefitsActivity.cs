@@ -388,7 +388,7 @@ namespace com.torrolix.mobile.droid
                     {
                         try
                         {
-                            if (e2.Item.ItemId == Resource.Id.FabBusinessTrip)
+                            if (e2.Item.ItemId == Resource.Id.item_mileage)
                             {
                                 var businessTripIntent = new Intent(this, typeof (MileageActivity));
                                 businessTripIntent.PutExtra("param_organization_id", org.Id);

@@ -269,16 +269,16 @@ namespace com.torrolix.mobile.droid
 		{
 			switch (item.ItemId)
 			{
-				case Resource.Id.action_SaveExpense:
+				case Resource.Id.menu_save:
 					DoSaveExpense();
 					return true;
-				case Resource.Id.action_RemoveReceipt:
+				case Resource.Id.menu_remove_receipt:
 					DeleteExpense(true);
 					return true;
-				case Resource.Id.action_AddReceiptPicture:
+				case Resource.Id.menu_camera:
 					PictureSelected(Content.AttachmentType.RECEIPT_VERIFICATION);
 					return true;
-				case Resource.Id.action_OCR:
+				case Resource.Id.menu_ocr_scan:
 					if (_record.ReceiptVerification != null && _record.ReceiptVerification.Content != null)
 					{
 						var content = _record.ReceiptVerification.Content.FirstOrDefault(c => c.Type == Content.AttachmentType.RECEIPT_VERIFICATION);
@@ -293,7 +293,7 @@ namespace com.torrolix.mobile.droid
 				case Android.Resource.Id.Home:
 					OnBackPressed();
 					return true;
-				case Resource.Id.action_Share:
+				case Resource.Id.menu_share_receipt:
 					Content content2 = null;
 					if (_receipt.Content != null)
 					{
@@ -326,7 +326,7 @@ namespace com.torrolix.mobile.droid
 						HandOverReceipt();
 					}
 					break;
-				case Resource.Id.action_CancelHandOverReceipt:
+				case Resource.Id.menu_hand_over_to_customer:
 					TakeBackReceipt();
 					break;
 			}
