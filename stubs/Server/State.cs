@@ -69,6 +69,8 @@ namespace Torrolix.Server
 			C = Collections.ToDictionary(n => n, n => Seed.A(n).Select(o => o.Copy()).ToList());
 			C["customFieldLists"].Add(new JsonObject { ["id"] = "CURRENCY_LIST", ["listKey"] = "CURRENCY_LIST",
 				["values"] = Js.Arr(Seed.A("currencies").Select((c, i) => new JsonObject { ["id"] = c.S("code"), ["value"] = c.S("name"), ["sortOrder"] = i })) });
+			C["customFieldLists"].Add(new JsonObject { ["id"] = "PAYMENT_TYPES", ["listKey"] = "PAYMENT_TYPES",
+				["values"] = Js.Arr(C["organizations"].SelectMany(Services).SelectMany(s => s.A("paymentTypes")).Select((p, i) => new JsonObject { ["id"] = p.S("id"), ["value"] = p.S("name"), ["sortOrder"] = i })) });
 			foreach (var o in C.Values.SelectMany(l => l).Append(Person).Append(ClientApp).Append(Licenses))
 				o["lastUpdated"] ??= Js.Now();
 			Files = new Dictionary<string, (byte[], string)>();

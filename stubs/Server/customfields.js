@@ -7,6 +7,7 @@ var TorrolixScripts = (function () {
 	var CONTAINERS = ['EXPENSE_RECORD', 'RECEIPT', 'RECEIPT_VERIFICATION', 'MILEAGE', 'ALLOWANCE', 'CONGESTION', 'FOOD_BENEFITS', 'FUEL_BENEFITS', 'EXPENSE_REPORT'];
 	// Fields mapped on properties of the container object (the expense's verification, or the receipt).
 	var system = [
+		{ id: 'EXPENSE_CATEGORY', key: 'EXPENSE_CATEGORY', name: 'Category', dataType: 'SYSTEM', controlType: 'EXPENSE_CATEGORY', kind: 'receipt' },
 		{ id: 'DESCRIPTION', key: 'DESCRIPTION', name: 'Description', dataType: 'STRING', controlType: 'TEXT', props: ['Description'], kind: 'receipt', mandatory: true, ocr: true },
 		{ id: 'PURCHASE_DATE', key: 'PURCHASE_DATE', name: 'Date', dataType: 'DATE', controlType: 'DATE', props: ['PurchaseDate', 'PurchaseDateTime'], kind: 'receipt', mandatory: true, ocr: true },
 		{ id: 'DISTANCE', key: 'CUSTOM', name: 'Distance (km)', dataType: 'DOUBLE', controlType: 'DOUBLE', props: ['Distance'], kind: 'mileage', mandatory: true, translationKey: 'MILEAGE.verification.distance' },
@@ -14,7 +15,11 @@ var TorrolixScripts = (function () {
 		{ id: 'AMOUNT', key: 'AMOUNT', name: 'Amount', dataType: 'DOUBLE', controlType: 'DOUBLE', props: ['Amount'], mandatory: true, ocr: true, translationKey: 'RECEIPT.verification.amount' },
 		{ id: 'TAX_AMOUNT', key: 'TAX_AMOUNT', name: 'VAT', dataType: 'DOUBLE', controlType: 'DOUBLE', props: ['TaxAmount'], kind: 'receipt', ocr: true },
 		{ id: 'CURRENCY', key: 'CURRENCY', name: 'Currency', dataType: 'LIST', controlType: 'LIST', listKey: 'CURRENCY_LIST', props: ['Currency'], kind: 'receipt', ocr: true },
-		{ id: 'COMMENT', key: 'COMMENT', name: 'Comment', dataType: 'STRING', controlType: 'MULTI_LINE_TEXT', props: ['Comment'], kind: 'receipt' }
+		{ id: 'COMMENT', key: 'COMMENT', name: 'Comment', dataType: 'STRING', controlType: 'TEXT', props: ['Comment'], kind: 'receipt' },
+		{ id: 'STORE_NAME', key: 'STORE_NAME', name: 'Store', dataType: 'STRING', controlType: 'TEXT', props: ['StoreName'], kind: 'receipt', ocr: true },
+		{ id: 'PAYMENT_TYPE', key: 'PAYMENT_TYPE', name: 'Payment type', dataType: 'LIST', controlType: 'LIST', listKey: 'PAYMENT_TYPES', props: ['PaymentTypeId'], record: true, kind: 'receipt' },
+		{ id: 'REPRESENTATION', key: 'REPRESENTATION', name: 'Guests', dataType: 'SYSTEM', controlType: 'REPRESENTATION', kind: 'receipt', representation: true },
+		{ id: 'ATTACHMENTS', key: 'ATTACHMENTS', name: 'Attachments', dataType: 'SYSTEM', controlType: 'ATTACHMENTS', kind: 'receipt' }
 	];
 	var S = {
 		currentContainer: 'EXPENSE_RECORD', currentOrganizationId: null, currentCategoryClassName: null, currentCategory: null,
@@ -27,7 +32,7 @@ var TorrolixScripts = (function () {
 		var list = [], i, d;
 		if (FORMS.indexOf(S.currentContainer) < 0) return list;
 		for (i = 0; i < system.length; i++)
-			if (!system[i].kind || system[i].kind === kind) { system[i].order = i + 1; list.push(system[i]); }
+			if ((!system[i].kind || system[i].kind === kind) && (!system[i].representation || S.currentCategory && S.currentCategory.ShowRepresentation)) { system[i].order = i + 1; list.push(system[i]); }
 		if (S.currentContainer === 'RECEIPT') return list;
 		for (i = 0; i < CUSTOM_FIELD_DEFINITIONS.length; i++) {
 			d = CUSTOM_FIELD_DEFINITIONS[i];
@@ -57,7 +62,7 @@ var TorrolixScripts = (function () {
 		if (f.dataType === 'LIST') return v.Value;
 		return v instanceof Date ? v.toISOString() : String(v);
 	}
-	function tag(code) { return empty(code) ? null : app.CreateCustomFieldValueTag(code, code, 0); }
+	function tag(code, listKey) { return empty(code) ? null : app.CreateCustomFieldValueTag(code, listKey && app.GetCustomFieldListValue(code, listKey) || code, 0); }
 
 	// The field as JintHelper.ParseCustomFieldDefinitions reads it.
 	function def(f) {
@@ -172,7 +177,7 @@ var TorrolixScripts = (function () {
 		each(fields(), function (f) {
 			var v = values[f.id];
 			if (v === undefined) return;
-			if (!f.custom) put(t, f.props, f.dataType === 'LIST' ? (v ? v.Id : null) : v);
+			if (!f.custom) { if (f.props) put(f.record ? obj : t, f.props, f.dataType === 'LIST' ? (v ? v.Id : null) : v); }
 			else {
 				try { app.SetCustomFieldValue(t, f.id, text(f, v), f.dataType === 'LIST' ? v : null, f.customKey || null); }
 				catch (e) { console.log('SetCustomFieldValue ' + f.id + ': ' + e); }
@@ -189,9 +194,9 @@ var TorrolixScripts = (function () {
 			if (f.custom) {
 				try { var cv = app.GetCustomFieldObject(t, f.id); if (cv) v = fromValue(f, cv); } catch (e) { }
 			}
-			else {
-				v = get(t, f.props);
-				if (f.dataType === 'LIST') v = tag(v);
+			else if (f.props) {
+				v = get(f.record ? obj : t, f.props);
+				if (f.dataType === 'LIST') v = tag(v, f.listKey);
 			}
 			if (!empty(v)) values[f.id] = v;
 		});
@@ -203,6 +208,7 @@ var TorrolixScripts = (function () {
 		ocrSet('TAX_AMOUNT', transaction.VatAmount, true, changed);
 		ocrSet('CURRENCY', tag(transaction.BillingCurrencyCode || transaction.CurrencyCode), true, changed);
 		ocrSet('DESCRIPTION', transaction.Description || transaction.PosName, true, changed);
+		ocrSet('STORE_NAME', transaction.PosName, true, changed);
 		ocrSet('PURCHASE_DATE', transaction.DateCreated, true, changed);
 		notify(changed);
 	};
@@ -233,7 +239,7 @@ var TorrolixScripts = (function () {
 			ocrSet('TAX_AMOUNT', s.TaxAmount, ignorePopulatedFields, changed);
 			ocrSet('PURCHASE_DATE', s.PurchaseDate, ignorePopulatedFields, changed);
 			ocrSet('CURRENCY', tag(s.Currency), ignorePopulatedFields, changed);
-			if (s.Store) ocrSet('DESCRIPTION', s.Store.Name, ignorePopulatedFields, changed);
+			if (s.Store) { ocrSet('DESCRIPTION', s.Store.Name, ignorePopulatedFields, changed); ocrSet('STORE_NAME', s.Store.Name, ignorePopulatedFields, changed); }
 		}
 		notify(changed);
 		status();

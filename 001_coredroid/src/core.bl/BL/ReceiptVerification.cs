@@ -10,7 +10,7 @@ namespace com.torrolix.mobile.core.BL
     using System.Linq;
     using com.torrolix.mobile.resources;
 
-	public class ReceiptVerification : BusinessEntityBase, IVerification
+	public class ReceiptVerification : BusinessEntityBase, IVerification, jint.IJintCustomFieldValueContract
 	{
 		public ReceiptVerification ()
 		{

@@ -72,7 +72,7 @@ namespace com.torrolix.mobile.droid
 						_gridLayout.UseDefaultMargins = true;
 						_gridLayout.ColumnCount = _itemsPerRow;
 
-						if (_containerType == CustomFieldContainerType.RECEIPT)
+						if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
 						{
 							if (_record.ReceiptVerification.Content != null)
 							{
@@ -206,7 +206,7 @@ namespace com.torrolix.mobile.droid
 							PopulateMappedFields();
 						};
 
-						_views.Add(def.Id, subView);
+						_views.Add(def.Id, rootView);
 
 						if (def.Hidden)
 							rootView.Visibility = ViewStates.Gone;
@@ -954,7 +954,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.InputType = InputTypes.Null;
 						subView.EditText.Focusable = false;
 						subView.EditText.Enabled = !def.Disabled;
-						subView.EditText.Text = GetTagNames();
+						subView.EditText.Text = def.selectedItem != null ? def.selectedItem.Value : def.SelectedValue;
 						subView.EditText.Click += (sender, e) =>
 						{
 							PickListValue(cft);

@@ -323,7 +323,7 @@ namespace com.torrolix.mobile.droid
 									})).Start();
 								}
 
-								CoreFacade.Instance.Sync(UpdateType.ClientApplication, UpdateType.Person);
+								CoreFacade.Instance.Sync(UpdateType.CustomFieldScripts, UpdateType.Person);
 								if(_showTodos || _fromSplash)
                                 {
 									if (!_gotUnauthorizedAccess)
@@ -632,7 +632,7 @@ namespace com.torrolix.mobile.droid
 								catch { }
 							})).Start();							
 							CoreFacade.Instance.SyncAll();
-							CoreFacade.Instance.Sync(UpdateType.Person, UpdateType.Notifications, UpdateType.ClientApplication);
+							CoreFacade.Instance.Sync(UpdateType.Person, UpdateType.Notifications, UpdateType.CustomFieldScripts);
 
 							Intent mainActivityIntent = new Intent(this, typeof(MainActivity));
 							mainActivityIntent.PutExtras(Intent);
