@@ -129,8 +129,12 @@ namespace Torrolix.Device
 					var view = Field(Find(words[1]));
 					if (view is WebView web && words.Length > 2) { Link(web, Rest(2)); break; }
 					if (!view.Enabled) throw new InvalidOperationException(words[1] + " is disabled");
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0));
+					// A touch the view does not take goes on to the views it lies in, as Android dispatches it.
+					for (var v = view; v != null; v = v.Parent as View)
+					{
+						v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
+						if (v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0))) break;
+					}
 					break;
 				case "type":
 					Need(2);

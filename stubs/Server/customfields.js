@@ -227,7 +227,8 @@ var TorrolixScripts = (function () {
 		});
 	};
 	S.shouldStartOCR = function (ignorePopulatedFields) {
-		var start = find(function (f) { return f.ocr && f.kind === 'receipt'; }) !== null && (ignorePopulatedFields || empty(values.AMOUNT));
+		// Without ignorePopulatedFields a scan only fills the fields still empty: it starts when one is.
+		var start = find(function (f) { return f.ocr && f.kind === 'receipt'; }) !== null && (ignorePopulatedFields || find(function (f) { return f.ocr && empty(values[f.id]); }) !== null);
 		if (start) { ocrRunning = true; status(); }
 		return !!start;
 	};

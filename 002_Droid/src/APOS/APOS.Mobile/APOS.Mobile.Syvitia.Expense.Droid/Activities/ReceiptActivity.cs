@@ -170,7 +170,7 @@ namespace com.torrolix.mobile.droid
 						}
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
-							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
+							SetValue(def, subView.EditText.Text);
 							PopulateMappedFields();
 						};
 
@@ -202,7 +202,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.Enabled = !def.Disabled;
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
-							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
+							SetValue(def, subView.EditText.Text);
 							PopulateMappedFields();
 						};
 
@@ -277,7 +277,7 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
 
-							CoreFacade.Instance.SetValue(def, subView.EditText.Text);
+							SetValue(def, subView.EditText.Text);
 							PopulateMappedFields();
 						};
 
