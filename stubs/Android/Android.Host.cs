@@ -192,7 +192,8 @@ namespace Android.Host
 			if (wasTop && resumeNext && next != null && next.LifeState < 2) { next.PerformRestart(); next.PerformStart(); }
 			if (start != null && start.RequestCode >= 0 && start.Caller is Activity caller && !caller.IsDestroyed)
 				caller.DeliverResult(start.Source, start.RequestCode, done.ResultCode, done.ResultData);
-			if (wasTop && resumeNext && next != null && next.LifeState == 2) next.PerformResume();
+			// An activity that finished itself on the result is not resumed (Android 9 skips resuming a finishing activity).
+			if (wasTop && resumeNext && next != null && next.LifeState == 2 && !next.IsFinishing) next.PerformResume();
 			if (done.LifeState == 2) done.PerformStop();
 			if (done.LifeState >= 1) done.PerformDestroy();
 		}

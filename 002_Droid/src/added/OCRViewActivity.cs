@@ -1,5 +1,6 @@
 // The screen that shows a scanned or shared receipt (the OCR result page) and creates an expense from it.
 using System;
+using System.Collections.Generic;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -8,6 +9,7 @@ using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using com.torrolix.mobile.core;
+using com.torrolix.mobile.core.BL;
 
 namespace com.torrolix.mobile.droid
 {
@@ -33,13 +35,16 @@ namespace com.torrolix.mobile.droid
 
 			var create = FindViewById<Button>(Resource.Id.ocr_create_expense);
 			create.Visibility = Intent.GetBooleanExtra(Application.Constants.PARAM_OCR_CREATE_NEW_RECEIPT, false) ? ViewStates.Visible : ViewStates.Gone;
+			// The shared document (Application.CameraPicture) becomes the receipt image of a new expense, stored and uploaded as the receipt screen saves one.
 			create.Click += (sender, e) =>
 			{
-				var intent = new Intent(this, typeof(ReceiptActivity));
-				intent.PutExtra(Application.Constants.PARAM_RECEIPT_NEW, true);
-				intent.PutExtra(Application.Constants.PARAM_READONLY, false);
-				intent.PutExtra(Application.Constants.PARAM_ORGANIZATION_ID, CoreFacade.Instance.CurrentlySelectedOrganization?.Id);
-				StartActivityForResult(intent, Application.Constants.REQUEST_ADD_EXPENSE);
+				var record = CoreFacade.Instance.PrepareReceiptVerification(new ExpenseRecord { DateCreated = DateTime.UtcNow }, CoreFacade.Instance.CurrentlySelectedOrganization?.Id);
+				record.ReceiptVerification.Content = new List<Content> { new Content { Type = Content.AttachmentType.RECEIPT_VERIFICATION, IsCustomerCreated = true,
+					ContentType = Intent.GetStringExtra(Application.Constants.PARAM_OCR_MIME_TYPE), FileName = System.IO.Path.GetFileName(_url),
+					Data = Convert.ToBase64String(Application.TheApplication.CameraPicture.ImageArray) } };
+				CoreFacade.Instance.AddExpenseRecord(record, true, false);
+				SetResult(Result.Ok);
+				Finish();
 			};
 		}
 
@@ -47,16 +52,6 @@ namespace com.torrolix.mobile.droid
 		public void reload(string language)
 		{
 			RunOnUiThread(() => _webView.LoadUrl(_url + (_url.Contains("?") ? "&" : "?") + "language=" + Uri.EscapeDataString(language)));
-		}
-
-		protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
-		{
-			base.OnActivityResult(requestCode, resultCode, data);
-			if (requestCode == Application.Constants.REQUEST_ADD_EXPENSE)
-			{
-				SetResult(resultCode);
-				Finish();
-			}
 		}
 	}
 }
