@@ -141,13 +141,14 @@ namespace Android.Widget
 		public bool IsPopupShowing { get; private set; }
 		public void ShowDropDown() => IsPopupShowing = true;
 		public void DismissDropDown() => IsPopupShowing = false;
-		// A choice from the drop-down: its text goes into the view, then the listener hears of it.
+		// A choice from the drop-down: its text goes into the view, then the listener hears of it with the item's view in the drop-down.
 		internal void PerformCompletion(int position)
 		{
 			var item = Adapter.GetItem(position);
+			var view = Adapter.GetView(position, null, Parent as ViewGroup);
 			SetText(item?.ToString(), BufferType.Normal);
 			DismissDropDown();
-			itemClickListener?.OnItemClick(null, null, position, Adapter.GetItemId(position));
+			itemClickListener?.OnItemClick(null, view, position, Adapter.GetItemId(position));
 		}
 	}
 

@@ -211,9 +211,13 @@ namespace Torrolix.Device
 		static Dialog TopDialog() { lock (Device.Windows) return Device.Windows.OfType<Dialog>().LastOrDefault(); }
 
 		// A view on screen by its id name (a view without id by its type name): in the open dialog if there is one, else in the activity.
-		// With "@label" (id@label), the one of the views with that id whose label, hint or text (its own or its children's) holds the label.
+		// With "@label" (id@label), the one of the views with that id whose label, hint or text (its own or its children's) holds the label;
+		// with "#n" at the end, the n-th (from 0) of the shown ones.
 		static View Find(string name)
 		{
+			var hash = name.LastIndexOf('#');
+			int nth = hash > 0 && int.TryParse(name.Substring(hash + 1), out var n) ? n : 0;
+			if (hash > 0 && nth.ToString() == name.Substring(hash + 1)) name = name.Substring(0, hash);
 			var at = name.IndexOf('@');
 			string label = at > 0 ? name.Substring(at + 1) : null;
 			if (label != null) name = name.Substring(0, at);
@@ -223,7 +227,7 @@ namespace Torrolix.Device
 			var views = root.Traverse().Where(v => id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name)
 				.Where(v => label == null || v.Traverse().Any(x => (x as TextInputLayout)?.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true
 					|| x is TextView t && (t.Text.Contains(label, StringComparison.OrdinalIgnoreCase) || t.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true))).ToList();
-			return views.FirstOrDefault(Shown) ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
+			return views.Where(Shown).Skip(nth).FirstOrDefault() ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
 		}
 		// A touch or typing on a text input layout reaches its text field.
 		static View Field(View v) => v is TextInputLayout layout && layout.EditText != null ? layout.EditText : v;

@@ -248,7 +248,7 @@ Post("expensereports/preview", c =>
 
 // Card transactions, offers, notifications
 Get("cardtransactions", c => Json(List(c, "cardTransactions", S.C["cardTransactions"], null, (a, b) => Cmp(b, a, "dateCreated"))));
-Put("cardtransactions/{id}", c => S.Upsert("cardTransactions", Body(c), Id(c), false) is JsonObject t ? Json(t.Copy()) : Fail(404, "Unknown card transaction"));
+Put("cardtransactions/{id}", c => S.Upsert("cardTransactions", Body(c), Id(c), false) is JsonObject t ? Json(S.Connect(t).Copy()) : Fail(404, "Unknown card transaction"));
 var offerSort = new Dictionary<string, string> { ["created"] = "dateCreated", ["name"] = "header", ["validTo"] = "validTo", ["validFrom"] = "validFrom", ["lastUpdated"] = "lastUpdated" };
 Get("offers", c => Json(List(c, "offers", S.C["offers"], null, Sort(c, offerSort, "dateCreated"))));
 Get("offers/{id}", c => S.Find("offers", Id(c)) is not JsonObject o ? Fail(404, "Unknown offer") : WantsJson(c) ? Json(o.Copy()) : Html(Pages.Offer(S, o)));

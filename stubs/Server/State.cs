@@ -385,6 +385,7 @@ namespace Torrolix.Server
 			r["status"] ??= "NEW";
 			if (r.O("verification") is JsonObject v)
 			{
+				v["id"] ??= Js.NewId();
 				TakeContent(v);
 				var cls = v.S("classType") ?? "";
 				if (v.D("amount") == null && cls.EndsWith("CarSpecification"))
@@ -402,6 +403,7 @@ namespace Torrolix.Server
 				if (Find("cardTransactions", v.O("cardTransaction")?.S("id")) is JsonObject t2)
 				{
 					t2["status"] = "USED_AS_EXPENSE";
+					t2["voucherId"] = r.S("id");
 					t2["lastUpdated"] = Js.Now();
 				}
 			}
@@ -459,6 +461,17 @@ namespace Torrolix.Server
 			r["sent"] = Js.Now();
 			r["lastUpdated"] = Js.Now();
 			return warnings;
+		}
+
+		// A transaction given a voucher (the verification of an expense) becomes that expense's card transaction.
+		public JsonObject Connect(JsonObject t)
+		{
+			var e = Live("expenses").FirstOrDefault(x => t.S("voucherId") != null && x.O("verification")?.S("id") == t.S("voucherId"));
+			if (e == null) return t;
+			t["status"] = "USED_AS_EXPENSE";
+			e.O("verification")["cardTransaction"] = t.Copy();
+			e["lastUpdated"] = Js.Now();
+			return t;
 		}
 
 		public bool Swap(string transactionId, string fromId, string toId)

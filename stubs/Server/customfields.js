@@ -17,6 +17,7 @@ var TorrolixScripts = (function () {
 		{ id: 'CURRENCY', key: 'CURRENCY', name: 'Currency', dataType: 'LIST', controlType: 'LIST', listKey: 'CURRENCY_LIST', props: ['Currency'], kind: 'receipt', ocr: true },
 		{ id: 'COMMENT', key: 'COMMENT', name: 'Comment', dataType: 'STRING', controlType: 'TEXT', props: ['Comment'], kind: 'receipt' },
 		{ id: 'STORE_NAME', key: 'STORE_NAME', name: 'Store', dataType: 'STRING', controlType: 'TEXT', props: ['StoreName'], kind: 'receipt', ocr: true },
+		{ id: 'CARD_TRANSACTION', key: 'CARD_TRANSACTION', name: 'Card transaction', dataType: 'SYSTEM', controlType: 'CARD_TRANSACTION', kind: 'receipt' },
 		{ id: 'PAYMENT_TYPE', key: 'PAYMENT_TYPE', name: 'Payment type', dataType: 'LIST', controlType: 'LIST', listKey: 'PAYMENT_TYPES', props: ['PaymentTypeId'], record: true, kind: 'receipt' },
 		{ id: 'REPRESENTATION', key: 'REPRESENTATION', name: 'Guests', dataType: 'SYSTEM', controlType: 'REPRESENTATION', kind: 'receipt', representation: true },
 		{ id: 'ATTACHMENTS', key: 'ATTACHMENTS', name: 'Attachments', dataType: 'SYSTEM', controlType: 'ATTACHMENTS', kind: 'receipt' }

@@ -283,6 +283,19 @@ namespace com.torrolix.mobile.droid
 							}
 						}
 
+						foreach (var ct in _cardTransactions) {
+							fi = new FeedItem ();
+							fi.Id = CardTransactionId;
+							fi.ObjectId = ct.Id;
+							fi.Title = ct.AmountFormatted;
+							fi.Description = ct.Description;
+							fi.Date = ct.DateCreated ?? DateTime.MinValue;
+							fi.Image = ct.IconUrl;
+							fi.Tag = new FeedItemTag () { IsChanged = ct.IsChanged, Identifier = ct.Identifier };
+							_feedTitles.Add (fi.Title);
+							feedItems.Add (fi);
+						}
+
 						var unusedExpRecordsFeed = new Feed ();
 						unusedExpRecordsFeed.Name = StringResourceAccessor.GetString ("ACTION_MY_EXPENSES");
 						unusedExpRecordsFeed.Items = feedItems;
