@@ -152,7 +152,8 @@ namespace Torrolix.Device
 					break;
 				case "item":
 					Need(3);
-					Item(Find(words[1]), int.Parse(words[2]));
+					var list = Find(words[1]);
+					Item(list, int.TryParse(words[2], out var nth) ? nth : ItemIndex(list, Rest(2)));
 					break;
 				case "menu": Menu(words.Length > 1 ? words[1] : null); break;
 				case "dialog":
@@ -258,6 +259,16 @@ namespace Torrolix.Device
 					break;
 				default: throw new InvalidOperationException("cannot type into a " + view.GetType().Name);
 			}
+		}
+
+		// The item of a list or drop-down with a text that is the given text, else the first whose texts hold it.
+		static int ItemIndex(View view, string text)
+		{
+			var adapter = view is AdapterView a ? a.RawAdapter : (view as AutoCompleteTextView)?.Adapter;
+			var texts = Enumerable.Range(0, adapter?.Count ?? 0).Select(i => adapter.GetView(i, null, view as ViewGroup ?? view.Parent as ViewGroup).Traverse().OfType<TextView>().Select(t => t.Text).ToList()).ToList();
+			int n = texts.FindIndex(l => l.Any(t => string.Equals(t.Trim(), text, StringComparison.OrdinalIgnoreCase)));
+			if (n < 0) n = texts.FindIndex(l => l.Any(t => t.Contains(text, StringComparison.OrdinalIgnoreCase)));
+			return n >= 0 ? n : throw new InvalidOperationException("no item \"" + text + "\" in " + view.GetType().Name);
 		}
 
 		static void Item(View view, int n)
