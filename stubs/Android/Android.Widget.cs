@@ -141,15 +141,16 @@ namespace Android.Widget
 		public bool IsPopupShowing { get; private set; }
 		public void ShowDropDown() => IsPopupShowing = true;
 		public void DismissDropDown() => IsPopupShowing = false;
-		// A choice from the drop-down: its text goes into the view, then the listener hears of it.
+		// A choice from the drop-down: its text goes into the view, then the listener hears of it with the item's view in the drop-down.
 		internal void PerformCompletion(int position)
 		{
 			var item = Adapter.GetItem(position);
+			var view = Adapter.GetView(position, null, Parent as ViewGroup);
 			SetText(item?.ToString(), BufferType.Normal);
 			DismissDropDown();
 			// The listener hears of it from the drop-down's list, with the item's view, as on Android.
 			var list = new ListView(Context) { Adapter = Adapter };
-			itemClickListener?.OnItemClick(list, Adapter.GetView(position, null, list), position, Adapter.GetItemId(position));
+			itemClickListener?.OnItemClick(list, view, position, Adapter.GetItemId(position));
 		}
 	}
 

@@ -127,11 +127,11 @@ namespace Torrolix.Device
 				case "tap":
 					Need(2);
 					if (words[1] == "notification" && words.Length == 3) { TapNotification(int.Parse(words[2])); break; }
-					var view = Find(words[1]);
+					var view = Field(Find(words[1]));
 					if (view is WebView web && words.Length > 2) { Link(web, Rest(2)); break; }
 					if (words.Length > 2) view = Find(words[1], Rest(2));
 					if (!view.Enabled) throw new InvalidOperationException(words[1] + " is disabled");
-					// A touch the view does not take goes to the view it lies in, as on Android.
+					// A touch the view does not take goes on to the views it lies in, as Android dispatches it.
 					for (var v = view; v != null; v = v.Parent as View)
 					{
 						v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
@@ -147,7 +147,7 @@ namespace Torrolix.Device
 						scanner(Rest(2));
 					}
 					else if (words[1] == "picker") Pick(Rest(2));
-					else Type(Find(words[1]), Rest(2));
+					else Type(Field(Find(words[1])), Rest(2));
 					break;
 				case "check":
 					Need(2);
@@ -158,7 +158,7 @@ namespace Torrolix.Device
 					Need(3);
 					var items = Find(words[1]);
 					if (words.Length == 4 && int.TryParse(words[2], out var row) && AppResources.Id("Id", words[3]) != 0) Touch(Row(items, row).Traverse().FirstOrDefault(v => v.Id == AppResources.Id("Id", words[3])) ?? throw new InvalidOperationException("no " + words[3] + " in item " + words[2]));
-					else Item(items, int.TryParse(words[2], out var n) ? n : ItemWithText(items, Rest(2)));
+					else Item(items, int.TryParse(words[2], out var n) ? n : ItemIndex(items, Rest(2)));
 					break;
 				case "menu": Menu(words.Length > 1 ? words[1] : null); break;
 				case "dialog":
@@ -263,18 +263,25 @@ namespace Torrolix.Device
 		static Dialog TopDialog() { lock (Device.Windows) return Device.Windows.OfType<Dialog>().LastOrDefault(); }
 
 		// A view on screen by its id name (a view without id by its type name): in the open dialog if there is one, else in the activity.
-		// With a text: the one of them showing that text.
+		// With "@label" (id@label), the one of the views with that id whose label, hint or text (its own or its children's) holds the label;
+		// with "#n" at the end, the n-th (from 1) of the shown ones (views made from one layout share an id); with a text, the one showing that text.
 		static View Find(string name, string text = null)
 		{
-			// name#n: the n-th shown view of that name (views made from one layout share an id).
 			int hash = name.LastIndexOf('#'), nth = 1;
 			if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash); else nth = 1;
+			var at = name.IndexOf('@');
+			string label = at > 0 ? name.Substring(at + 1) : null;
+			if (label != null) name = name.Substring(0, at);
 			int id = AppResources.Id("Id", name);
 			var dialog = TopDialog();
 			var root = dialog?.Window.DecorView ?? Device.Top?.Window.DecorView ?? throw new InvalidOperationException("no activity on screen");
-			var views = root.Traverse().Where(v => (id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name) && (text == null || (v as TextView)?.Text == text)).ToList();
+			var views = root.Traverse().Where(v => (id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name) && (text == null || (v as TextView)?.Text == text))
+				.Where(v => label == null || v.Traverse().Any(x => (x as TextInputLayout)?.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true
+					|| x is TextView t && (t.Text.Contains(label, StringComparison.OrdinalIgnoreCase) || t.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true))).ToList();
 			return views.Where(Shown).Skip(nth - 1).FirstOrDefault() ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
 		}
+		// A touch or typing on a text input layout reaches its text field.
+		static View Field(View v) => v is TextInputLayout layout && layout.EditText != null ? layout.EditText : v;
 		static bool Shown(View v)
 		{
 			for (; v != null; v = v.Parent as View) if (v.Visibility != ViewStates.Visible) return false;
@@ -328,6 +335,16 @@ namespace Torrolix.Device
 			var list = view as AdapterView ?? throw new InvalidOperationException(view.GetType().Name + " has no items");
 			if (n < 0 || n >= list.Count) throw new ArgumentOutOfRangeException("item", list.Count + " items");
 			return list.RawAdapter.GetView(n, null, list);
+		}
+
+		// The item of a list or drop-down with a text that is the given text, else the first whose texts hold it.
+		static int ItemIndex(View view, string text)
+		{
+			var adapter = view is AdapterView a ? a.RawAdapter : (view as AutoCompleteTextView)?.Adapter;
+			var texts = Enumerable.Range(0, adapter?.Count ?? 0).Select(i => adapter.GetView(i, null, view as ViewGroup ?? view.Parent as ViewGroup).Traverse().OfType<TextView>().Select(t => t.Text).ToList()).ToList();
+			int n = texts.FindIndex(l => l.Any(t => string.Equals(t.Trim(), text, StringComparison.OrdinalIgnoreCase)));
+			if (n < 0) n = texts.FindIndex(l => l.Any(t => t.Contains(text, StringComparison.OrdinalIgnoreCase)));
+			return n >= 0 ? n : throw new InvalidOperationException("no item \"" + text + "\" in " + view.GetType().Name);
 		}
 
 		static void Item(View view, int n)
@@ -435,7 +452,7 @@ namespace Torrolix.Device
 				else if (!string.IsNullOrEmpty(t.Hint)) parts.Add("hint " + Q(t.Hint));
 			}
 			if (v is Android.Widget.SearchView s) parts.Add("query " + Q(s.Query));
-			if (v is Android.Support.Design.Widget.TextInputLayout til && !string.IsNullOrEmpty(til.Hint)) parts.Add("hint " + Q(til.Hint));
+			if (v is TextInputLayout layout && !string.IsNullOrEmpty(layout.Hint)) parts.Add("label " + Q(layout.Hint));
 			if (v is CompoundButton c) parts.Add(c.Checked ? "[x]" : "[ ]");
 			var bitmap = ((v as ImageView)?.Drawable as Android.Graphics.Drawables.BitmapDrawable)?.Bitmap;
 			bool picture = bitmap?.IsPicture == true;
@@ -472,14 +489,6 @@ namespace Torrolix.Device
 			return text.Length == 0 ? adapter.GetItem(i)?.ToString() : text;
 		}
 		// The item of a list whose text is the given text, else the first that holds it.
-		static int ItemWithText(View view, string text)
-		{
-			var list = view as AdapterView ?? throw new InvalidOperationException(view.GetType().Name + " has no items");
-			var texts = Enumerable.Range(0, list.Count).Select(i => ItemText(list.RawAdapter, list, i) ?? "").ToList();
-			int n = texts.FindIndex(t => string.Equals(t.Trim(), text, StringComparison.OrdinalIgnoreCase));
-			if (n < 0) n = texts.FindIndex(t => t.Contains(text, StringComparison.OrdinalIgnoreCase));
-			return n >= 0 ? n : throw new InvalidOperationException("no item \"" + text + "\"");
-		}
 		static bool Visible(View v, View root)
 		{
 			for (; v != null && v != root; v = v.Parent as View) if (v.Visibility != ViewStates.Visible) return false;

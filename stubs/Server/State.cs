@@ -69,6 +69,8 @@ namespace Torrolix.Server
 			C = Collections.ToDictionary(n => n, n => Seed.A(n).Select(o => o.Copy()).ToList());
 			C["customFieldLists"].Add(new JsonObject { ["id"] = "CURRENCY_LIST", ["listKey"] = "CURRENCY_LIST",
 				["values"] = Js.Arr(Seed.A("currencies").Select((c, i) => new JsonObject { ["id"] = c.S("code"), ["value"] = c.S("name"), ["sortOrder"] = i })) });
+			C["customFieldLists"].Add(new JsonObject { ["id"] = "PAYMENT_TYPES", ["listKey"] = "PAYMENT_TYPES",
+				["values"] = Js.Arr(C["organizations"].SelectMany(Services).SelectMany(s => s.A("paymentTypes")).Select((p, i) => new JsonObject { ["id"] = p.S("id"), ["value"] = p.S("name"), ["sortOrder"] = i })) });
 			foreach (var o in C.Values.SelectMany(l => l).Append(Person).Append(ClientApp).Append(Licenses))
 				o["lastUpdated"] ??= Js.Now();
 			Files = new Dictionary<string, (byte[], string)>();
@@ -384,6 +386,7 @@ namespace Torrolix.Server
 			r["status"] ??= "NEW";
 			if (r.O("verification") is JsonObject v)
 			{
+				v["id"] ??= Js.NewId();
 				TakeContent(v);
 				var cls = v.S("classType") ?? "";
 				if (v.D("amount") == null && cls.EndsWith("CarSpecification"))
@@ -401,6 +404,7 @@ namespace Torrolix.Server
 				if (Find("cardTransactions", v.O("cardTransaction")?.S("id")) is JsonObject t2)
 				{
 					t2["status"] = "USED_AS_EXPENSE";
+					t2["voucherId"] = r.S("id");
 					t2["lastUpdated"] = Js.Now();
 				}
 			}
@@ -458,6 +462,17 @@ namespace Torrolix.Server
 			r["sent"] = Js.Now();
 			r["lastUpdated"] = Js.Now();
 			return warnings;
+		}
+
+		// A transaction given a voucher (the verification of an expense) becomes that expense's card transaction.
+		public JsonObject Connect(JsonObject t)
+		{
+			var e = Live("expenses").FirstOrDefault(x => t.S("voucherId") != null && x.O("verification")?.S("id") == t.S("voucherId"));
+			if (e == null) return t;
+			t["status"] = "USED_AS_EXPENSE";
+			e.O("verification")["cardTransaction"] = t.Copy();
+			e["lastUpdated"] = Js.Now();
+			return t;
 		}
 
 		public bool Swap(string transactionId, string fromId, string toId)

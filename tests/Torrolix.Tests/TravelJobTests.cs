@@ -39,7 +39,7 @@ namespace Torrolix.Tests
 		static string Unique(string text) => text + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
 		static void Field(string screen, string hint, string value) =>
-			Assert.Matches("hint \"" + Regex.Escape(hint) + "\"\\s+EditText \"" + Regex.Escape(value) + "\"", screen);
+			Assert.Matches("label \"" + Regex.Escape(hint) + "\"\\s+EditText \"" + Regex.Escape(value) + "\"", screen);
 
 		// Job 1: a mileage in the own-vehicle category: the route gives the distance, the car type's rate (from the organization) times the
 		// distance gives the amount; the mileage goes into a new expense report and up to the server.

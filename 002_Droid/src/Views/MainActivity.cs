@@ -567,7 +567,7 @@ namespace com.torrolix.mobile.droid
 						{
 							((PopupMenu)sender2).Dismiss();
 						}
-						if (e2.Item.ItemId == Resource.Id.newReceipt)
+						if (e2.Item.ItemId == Resource.Id.item_expense)
 						{
 							this.AddExpense(VerificationType.RECEIPT);
 						}
@@ -601,7 +601,7 @@ namespace com.torrolix.mobile.droid
 
 							}
 						}
-						else if (e2.Item.ItemId == Resource.Id.newSportsGift)
+						else if (e2.Item.ItemId == Resource.Id.item_expensereport)
 						{
 							var expenseReportPrefix = StringResourceAccessor.GetString("EXPENSE_REPORT_PREFIX");
 							var firstName = CoreFacade.Instance.Person != null && !string.IsNullOrEmpty(CoreFacade.Instance.Person.FirstName) ? CoreFacade.Instance.Person.FirstName : string.Empty;
@@ -651,7 +651,7 @@ namespace com.torrolix.mobile.droid
 							intentWebView.PutExtra("param_webview_use_cache", false);
 							intentWebView.PutExtra("param_webview_title", StringResourceAccessor.GetString("NEW_FOOD_BENEFIT"));
 							StartActivity(intentWebView);
-						} else if (e2.Item.ItemId == Resource.Id.showExpenses)
+						} else if (e2.Item.ItemId == Resource.Id.item_expense_from_purchase)
 						{
 							this.ShowMyPurchases();
 						}
