@@ -68,7 +68,8 @@ namespace Android.Views
 		public int Height { get; internal set; }
 		public int Left { get; internal set; }
 		public int Top { get; internal set; }
-		public int Right { get; internal set; }
+		// Nothing lays views out: a view reaches to the right edge of the screen, as a full-width field does on a portrait phone.
+		public int Right { get; internal set; } = Android.Content.Res.Resources.System.DisplayMetrics.WidthPixels;
 		public float Elevation { get; set; }
 		public float TranslationZ { get; set; }
 		// Shown when it and all its parents are visible and it hangs in a window.

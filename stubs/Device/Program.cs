@@ -126,11 +126,15 @@ namespace Torrolix.Device
 				case "screen": break;
 				case "tap":
 					Need(2);
-					var view = Find(words[1]);
+					var view = Field(Find(words[1]));
 					if (view is WebView web && words.Length > 2) { Link(web, Rest(2)); break; }
 					if (!view.Enabled) throw new InvalidOperationException(words[1] + " is disabled");
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
-					view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0));
+					// A touch the view does not take goes on to the views it lies in, as Android dispatches it.
+					for (var v = view; v != null; v = v.Parent as View)
+					{
+						v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, 0, 0));
+						if (v.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, 0, 0))) break;
+					}
 					break;
 				case "type":
 					Need(2);
@@ -140,7 +144,7 @@ namespace Torrolix.Device
 						Device.PendingScan = null;
 						scanner(Rest(2));
 					}
-					else Type(Find(words[1]), Rest(2));
+					else Type(Field(Find(words[1])), Rest(2));
 					break;
 				case "check":
 					Need(2);
@@ -207,14 +211,26 @@ namespace Torrolix.Device
 		static Dialog TopDialog() { lock (Device.Windows) return Device.Windows.OfType<Dialog>().LastOrDefault(); }
 
 		// A view on screen by its id name (a view without id by its type name): in the open dialog if there is one, else in the activity.
+		// With "@label" (id@label), the one of the views with that id whose label, hint or text (its own or its children's) holds the label;
+		// with "#n" at the end, the n-th (from 0) of the shown ones.
 		static View Find(string name)
 		{
+			var hash = name.LastIndexOf('#');
+			int nth = hash > 0 && int.TryParse(name.Substring(hash + 1), out var n) ? n : 0;
+			if (hash > 0 && nth.ToString() == name.Substring(hash + 1)) name = name.Substring(0, hash);
+			var at = name.IndexOf('@');
+			string label = at > 0 ? name.Substring(at + 1) : null;
+			if (label != null) name = name.Substring(0, at);
 			int id = AppResources.Id("Id", name);
 			var dialog = TopDialog();
 			var root = dialog?.Window.DecorView ?? Device.Top?.Window.DecorView ?? throw new InvalidOperationException("no activity on screen");
-			var views = root.Traverse().Where(v => id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name).ToList();
-			return views.FirstOrDefault(Shown) ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
+			var views = root.Traverse().Where(v => id != 0 ? v.Id == id : v.Id == -1 && v.GetType().Name == name)
+				.Where(v => label == null || v.Traverse().Any(x => (x as TextInputLayout)?.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true
+					|| x is TextView t && (t.Text.Contains(label, StringComparison.OrdinalIgnoreCase) || t.Hint?.Contains(label, StringComparison.OrdinalIgnoreCase) == true))).ToList();
+			return views.Where(Shown).Skip(nth).FirstOrDefault() ?? throw new InvalidOperationException(name + (views.Count > 0 ? " is not shown" : " is not on the screen") + (dialog != null ? " (a dialog is open)" : ""));
 		}
+		// A touch or typing on a text input layout reaches its text field.
+		static View Field(View v) => v is TextInputLayout layout && layout.EditText != null ? layout.EditText : v;
 		static bool Shown(View v)
 		{
 			for (; v != null; v = v.Parent as View) if (v.Visibility != ViewStates.Visible) return false;
@@ -339,6 +355,7 @@ namespace Torrolix.Device
 				else if (!string.IsNullOrEmpty(t.Hint)) parts.Add("hint " + Q(t.Hint));
 			}
 			if (v is Android.Widget.SearchView s) parts.Add("query " + Q(s.Query));
+			if (v is TextInputLayout layout && !string.IsNullOrEmpty(layout.Hint)) parts.Add("label " + Q(layout.Hint));
 			if (v is CompoundButton c) parts.Add(c.Checked ? "[x]" : "[ ]");
 			if (v is ViewPager p) parts.Add("page " + p.CurrentItem + " of " + (p.Adapter?.Count ?? 0));
 			if (v.Visibility != ViewStates.Visible) parts.Add("(" + v.Visibility.ToString().ToLowerInvariant() + ")");

@@ -30,19 +30,24 @@ namespace Torrolix.Server
 		// An expense report with its expenses and their total, for the preview and the report's own page.
 		public static string Report(State s, JsonObject r, List<JsonObject> records)
 		{
+			DateTime? dateOf(JsonObject e) { var v = e.O("verification") ?? e; return v.T("purchaseDate") ?? v.T("travelDate") ?? v.T("voucherDate") ?? e.T("dateCreated"); }
+			// The period the client leaves unset (year 1) is the span of the expenses' dates.
+			DateTime? period(string k, Func<IEnumerable<DateTime>, DateTime> pick) => r.T(k) is DateTime d && d.Year > 1 ? d
+				: records.Select(dateOf).OfType<DateTime>().ToList() is { Count: > 0 } l ? pick(l) : null;
 			var rows = records.Select(e =>
 			{
 				var v = e.O("verification") ?? e;
-				var date = v.T("purchaseDate") ?? v.T("travelDate") ?? v.T("voucherDate") ?? e.T("dateCreated");
+				var date = dateOf(e);
 				return $"<tr><td>{Day(date)}</td><td>{E(s.Category(e.S("categoryId"))?.S("name"))}</td><td>{E(State.Describe(e))}</td>" +
 					$"<td>{Js.Num(v.D("amount") ?? 0)} {E(Currency(s, e))}</td><td>{E(e.S("status"))}</td></tr>\n";
 			});
 			var total = records.Sum(e => State.Amount(e) ?? 0);
 			return Page("Expense report: " + r.S("name"),
-				$"<p>Status: {E(r.S("status"))}</p>\n<p>Period: {Day(r.T("periodStart"))} – {Day(r.T("periodEnd"))}</p>\n" +
+				$"<p>Status: {E(r.S("status"))}</p>\n<p>Period: {Day(period("periodStart", Enumerable.Min))} – {Day(period("periodEnd", Enumerable.Max))}</p>\n" +
 				(r.S("comment") is string c ? $"<p>Comment: {E(c)}</p>\n" : "") + (r.S("recipients") is string to ? $"<p>Recipients: {E(to)}</p>\n" : "") +
 				"<table>\n<tr><th>Date</th><th>Category</th><th>Description</th><th>Amount</th><th>Status</th></tr>\n" + string.Concat(rows) + "</table>\n" +
 				$"<p>Total: {Js.Num(total)} {E(s.Services(s.Org(r.S("organizationId"))).Select(x => x.S("expenseBaseCurrency")).FirstOrDefault(x => x != null) ?? s.Person.S("homeCurrency"))}</p>\n" +
+				(r.A("messages").Any() ? "<h2>Messages</h2>\n" + Items(r.A("messages").Select(m => $"{Day(m.T("date"))} {E(m.S("text"))}"), "") + "\n" : "") +
 				$"<p>{Bridge("window.goBack()", "Back")}</p>");
 		}
 
@@ -112,6 +117,7 @@ namespace Torrolix.Server
 				$"<form method=\"get\" action=\"{s.Base}/ui/consumer/foodbenefit/save\">\n" +
 				$"<input type=\"hidden\" name=\"id\" value=\"{E(record?.S("id") ?? "new")}\">\n<input type=\"hidden\" name=\"organizationId\" value=\"{E(record?.S("organizationId") ?? q("organizationId"))}\">\n" +
 				$"<input type=\"hidden\" name=\"categoryId\" value=\"{E(record?.S("categoryId") ?? q("categoryId"))}\">\n" +
+				$"<input type=\"hidden\" name=\"expenseReportId\" value=\"{E(record?.S("expenseReportId") ?? q("expenseReportId"))}\">\n" +
 				$"<label>Date <input type=\"date\" name=\"date\" value=\"{Day(v.T("voucherDate") ?? DateTime.UtcNow)}\"></label>\n" + box("breakfast") + box("lunch") + box("dinner") +
 				$"<label>Description <input type=\"text\" name=\"description\" value=\"{E(v.S("voucherDescription"))}\"></label>\n<button type=\"submit\">Save</button>\n</form>\n" +
 				$"<p>{Bridge("window.foodBenefitAction()", "Cancel")}</p>");
@@ -125,6 +131,7 @@ namespace Torrolix.Server
 			var b = new JsonObject { ["organizationId"] = org.S("id"), ["categoryId"] = cat?.S("id"), ["status"] = "NEW", ["verification"] = new JsonObject {
 				["classType"] = "com.torrolix.economy.accounting.travel.FoodBenefitsSpecification", ["voucherDate"] = Js.Iso(date.Date.AddHours(12)),
 				["voucherDescription"] = q("description") ?? "", ["breakfast"] = q("breakfast") != null, ["lunch"] = q("lunch") != null, ["dinner"] = q("dinner") != null } };
+			if (!string.IsNullOrEmpty(q("expenseReportId"))) b["expenseReportId"] = q("expenseReportId");
 			return (s.SaveRecord(b, q("id") == "new" ? null : q("id"), true)).S("id");
 		}
 

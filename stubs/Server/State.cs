@@ -412,6 +412,8 @@ namespace Torrolix.Server
 		public JsonObject ReportOut(JsonObject r)
 		{
 			var o = r.Copy();
+			o.Remove("messages");
+			if (r.A("messages").LastOrDefault() is JsonObject m) o["message"] = m.Copy();
 			var records = Records(r.S("id"));
 			o["totalAmount"] = Math.Round(records.Sum(e => Amount(e) ?? 0), 2);
 			o["hasRejectedExpenseRecords"] = records.Any(e => e.S("status") == "REJECTED");
@@ -422,11 +424,15 @@ namespace Torrolix.Server
 		{
 			var records = b["expenseRecords"] as JsonArray;
 			b.Remove("expenseRecords");
+			// A report the client made carries no status yet (NONE): a new one starts open for editing (NORMAL).
+			if (b.S("status") == "NONE") b.Remove("status");
+			b.Remove("message");
+			var before = Find("expenseReports", id ?? b.S("id"))?.S("status");
 			var r = Upsert("expenseReports", b, id, create);
 			if (r == null) return null;
 			r["organizationId"] ??= DefaultOrg.S("id");
 			r["owner"] ??= Person.S("email");
-			r["status"] ??= "NEW";
+			r["status"] ??= "NORMAL";
 			foreach (var rec in records?.OfType<JsonObject>().ToList() ?? new List<JsonObject>())
 			{
 				records.Remove(rec);
@@ -435,12 +441,24 @@ namespace Torrolix.Server
 			}
 			if (r.S("status") == "SEND") Send(r);
 			else if (!Locked.Contains(r.S("status")))
+			{
+				if (Locked.Contains(before)) AddMessage(r, $"Taken back by {Person.S("firstName")} {Person.S("lastName")}");
 				foreach (var e in Records(r.S("id")).Where(e => e.B("isLocked")))
 				{
 					e["isLocked"] = false;
 					e["lastUpdated"] = Js.Now();
 				}
+			}
 			return ReportOut(r);
+		}
+
+		// A report's message history; the latest message goes out with the report, its page (renderUrl) shows them all.
+		void AddMessage(JsonObject r, string text)
+		{
+			var list = r["messages"] as JsonArray ?? new JsonArray();
+			r["messages"] = list;
+			list.Add(new JsonObject { ["id"] = Js.NewId(), ["expenseReportId"] = r.S("id"), ["text"] = text, ["date"] = Js.Now(),
+				["renderUrl"] = Base + "/api/json/expensereports/" + r.S("id") });
 		}
 
 		// Sending locks the report's expenses; expenses without an amount give warnings (HTML text, as the client decodes it).
@@ -454,6 +472,7 @@ namespace Torrolix.Server
 				e["lastUpdated"] = Js.Now();
 			}
 			r["status"] = "SENT";
+			AddMessage(r, $"Sent by {Person.S("firstName")} {Person.S("lastName")} to {r.S("recipients")}" + (string.IsNullOrEmpty(r.S("comment")) ? "" : ": " + r.S("comment")));
 			r["sent"] = Js.Now();
 			r["lastUpdated"] = Js.Now();
 			return warnings;

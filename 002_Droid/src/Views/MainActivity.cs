@@ -593,7 +593,7 @@ namespace com.torrolix.mobile.droid
 
 							}
 						}
-						else if (e2.Item.ItemId == Resource.Id.newSportsGift)
+						else if (e2.Item.ItemId == Resource.Id.item_expensereport)
 						{
 							var expenseReportPrefix = StringResourceAccessor.GetString("EXPENSE_REPORT_PREFIX");
 							var firstName = CoreFacade.Instance.Person != null && !string.IsNullOrEmpty(CoreFacade.Instance.Person.FirstName) ? CoreFacade.Instance.Person.FirstName : string.Empty;

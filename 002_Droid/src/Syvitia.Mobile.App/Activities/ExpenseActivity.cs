@@ -442,7 +442,7 @@ namespace com.torrolix.mobile.droid {
 
                         try {
                             if (e2.Item.ItemId == 2131296434) {
-                                AddExpense(VerificationType.NONE);
+                                AddExpense(VerificationType.RECEIPT);
                             } else if (e2.Item.ItemId == 2131296436) {
                                 if (categoryFoundMileage.Count > 1) {
                                     AddExpense(VerificationType.CAR_SPECIFICATION);

@@ -638,11 +638,11 @@ namespace com.torrolix.mobile.droid
                 {
                     if (CoreFacade.Instance.ExpenseReportTransaction.InTransaction && !_readonly && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.SEND && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.READY_TO_SEND && CoreFacade.Instance.ExpenseReportTransaction.Report.Status != StatusType.SENT)
                     {
-                        optionsMenuItem.SetVisible(false);
+                        optionsMenuItem.SetVisible(true);
                     }
                     else
                     {
-                        optionsMenuItem.SetVisible(true);
+                        optionsMenuItem.SetVisible(false);
                     }
                 }
                 else

@@ -82,7 +82,7 @@ namespace com.torrolix.mobile.droid
                     if (tableRow != null && tableRow.ChildCount > 0)
                     {
                         Android.Views.View view2 = tableRow.GetChildAt(0);
-                        Android.Widget.RadioButton radioButton = view2.FindViewById<Android.Widget.RadioButton>(Resource.Id.select);
+                        Android.Widget.RadioButton radioButton = view2.FindViewById<Android.Widget.RadioButton>(Resource.Id.i_expincluded_radio);
                         radioButton.Enabled = !_readonly;
                         if (CoreFacade.Instance.ExpenseReportTransaction.Report.IsFtg)
                         {
@@ -111,7 +111,7 @@ namespace com.torrolix.mobile.droid
                     if (tableRow != null && tableRow.ChildCount > 0)
                     {
                         Android.Views.View view2 = tableRow.GetChildAt(0);
-                        Android.Widget.RadioButton radioButton = view2.FindViewById<Android.Widget.RadioButton>(Resource.Id.select);
+                        Android.Widget.RadioButton radioButton = view2.FindViewById<Android.Widget.RadioButton>(Resource.Id.i_expincluded_radio);
                         radioButton.Enabled = !_readonly;
                         SetDispatcher(radioButton, 0, OnClickListener);
                         ExpenseActivityContentActivity.Tag tag = radioButton.Tag as ExpenseActivityContentActivity.Tag;
