@@ -9,7 +9,7 @@ using Xunit;
 namespace Torrolix.Tests
 {
 	[Collection("App")]
-	public class CoreTests
+	public class CoreTests : IClassFixture<FreshServer>
 	{
 		[Fact]
 		public void ReceiptIsStoredWithItsChildrenAndReadBack()
@@ -48,6 +48,7 @@ namespace Torrolix.Tests
 		public void CustomFieldScriptSetsTheVatFromTheAmount()
 		{
 			ServerSyncTests.SignIn();
+			Assert.True(TestSetup.WaitFor(() => CoreFacade.Instance.Person?.Organizations?.Count > 0), "person synced");
 			CoreFacade.Instance.Sync((int)UpdateType.CustomFieldScripts, true);
 			Assert.True(TestSetup.WaitFor(() => CoreFacade.Instance.SetContainer(CustomFieldContainerType.EXPENSE_RECORD)), "script engine loaded");
 			var callback = new ScriptCallback();

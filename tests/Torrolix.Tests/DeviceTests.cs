@@ -4,7 +4,7 @@ namespace Torrolix.Tests
 {
 	// The app's own screens driven through the host's commands.
 	[Collection("App")]
-	public class DeviceTests
+	public class DeviceTests : IClassFixture<FreshServer>
 	{
 		// The launcher's LoginActivity shows the server's sign-in page; a user name typed into its form signs in and the home screen comes.
 		[Fact]

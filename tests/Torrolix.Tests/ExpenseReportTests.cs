@@ -12,7 +12,7 @@ namespace Torrolix.Tests
 	// Expense reports and My expenses through the app's screens. Each test brings its own loose expenses to the server (as expenses made
 	// elsewhere reach the user), dated later than any other so that they head the report's list of other expenses, and removes what it made.
 	[Collection("App")]
-	public class ExpenseReportTests : IDisposable
+	public class ExpenseReportTests : IClassFixture<FreshServer>, IDisposable
 	{
 		readonly HttpClient http = new HttpClient();
 		readonly List<string> expenses = new List<string>();
@@ -61,7 +61,7 @@ namespace Torrolix.Tests
 			var taken = Expense("Lunch with team", 210);
 
 			var commands = NewReport(With(new[] { "type til@Comment Client visit", "tap til@Cost", "dialog 1", "dialog positive", "tap til@Project", "dialog positive" },
-				Recipient, new[] { "tap i_expincluded_radio#0", "menu expenseEditSaveMenuItem", "item bottomNavigation 1" }));
+				Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1" }));
 			var screens = DeviceHost.Run(commands);
 
 			Assert.Contains(name + " | 1 expense", screens[commands.Length]);
@@ -77,8 +77,8 @@ namespace Torrolix.Tests
 		public void ReportOpenedFromMyExpensesIsChangedAndGetsAndLosesAnExpense()
 		{
 			var kept = Expense("Hotel Bergen", 1200);
-			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#0", "menu expenseEditSaveMenuItem", "item bottomNavigation 1", "item list 1",
-				"tap fab_button", "menu item_foodbenefit", "type WebView " + day.ToString("yyyy-MM-dd"), "type til@Comment Changed plans", "tap i_expincluded_radio#0", "menu expenseEditSaveMenuItem" }));
+			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1", "item list 1",
+				"tap fab_button", "menu item_foodbenefit", "type WebView " + day.ToString("yyyy-MM-dd"), "type til@Comment Changed plans", "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem" }));
 			var screens = DeviceHost.Run(commands);
 			var food = Get("expenses?includeFoodBenefitsRecords=true").AsObject()["expenseRecords"].AsArray()
 				.First(e => ((string)e["verification"]["voucherDate"])?.StartsWith(day.ToString("yyyy-MM-dd")) == true);
@@ -100,7 +100,7 @@ namespace Torrolix.Tests
 			Expense("Train ticket", 76.55, "cat-travel");
 			Expense("Dinner", 123.45);
 
-			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#0", "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem",
+			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#1", "tap i_expincluded_radio#2", "menu expenseEditSaveMenuItem",
 				"item bottomNavigation 1", "item list 1", "menu expenseEditPreviewMenuItem" }));
 			var preview = DeviceHost.Run(commands)[commands.Length];
 
@@ -119,7 +119,7 @@ namespace Torrolix.Tests
 		{
 			var expense = Expense("Conference fee", 950);
 			var device = DeviceHost.NewDevice();
-			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#0", "menu expenseEditSaveMenuItem", "item bottomNavigation 1",
+			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1",
 				"item list 1", "tap TextView@SEND", "dialog positive" }));
 			var sent = DeviceHost.RunOn(device, commands)[commands.Length];
 			var status = (string)Report()["status"];
@@ -164,7 +164,7 @@ namespace Torrolix.Tests
 		{
 			var expense = Expense("Office chair", 1490);
 
-			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#0", "menu expenseEditSaveMenuItem", "item bottomNavigation 1", "item list 1",
+			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1", "item list 1",
 				"menu expenseEditDeleteMenuItem", "dialog positive" }));
 			var screens = DeviceHost.Run(commands);
 

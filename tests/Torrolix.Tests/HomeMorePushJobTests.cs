@@ -16,7 +16,7 @@ namespace Torrolix.Tests
 
 	// Issue 12: home, to-dos, messages, More (purchases, account settings, web pages), push notifications, the network going and coming.
 	[Collection("App")]
-	public class HomeMorePushJobTests
+	public class HomeMorePushJobTests : IClassFixture<FreshServer>
 	{
 		const string ReceiptVerification = "com.torrolix.economy.accounting.travel.ReceiptVerification";
 

@@ -12,7 +12,7 @@ namespace Torrolix.Tests
 	// The screens no other screen starts (issue 13), opened through the host's `start` and driven to their results.
 	// Each test works on objects of its own on the shared server, or only reads the seeded ones.
 	[Collection("App")]
-	public class OrphanScreenJobTests
+	public class OrphanScreenJobTests : IClassFixture<FreshServer>
 	{
 		// A session of the test's own on the server, as another device of the same person would have.
 		static string Token()

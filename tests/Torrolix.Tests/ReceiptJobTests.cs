@@ -12,7 +12,7 @@ namespace Torrolix.Tests
 {
 	// Issue 9: receipts and expenses, each job from the app's start through the host, and the rules they rest on.
 	[Collection("App")]
-	public class ReceiptJobTests
+	public class ReceiptJobTests : IClassFixture<FreshServer>
 	{
 		// A JPEG whose comment carries the text the server's OCR reads.
 		static string Jpeg(string text)
@@ -132,7 +132,7 @@ namespace Torrolix.Tests
 				"type IDSubView@Amount 300", "type IDSubView@VAT ", "tap moreOptionsWhite", "menu action_OCR");
 			File.Delete(photo);
 
-			Assert.DoesNotMatch("label \"VAT\"\\s+EditText", screens[8]);
+			Assert.DoesNotMatch("label \"VAT\"\\s+EditText \"", screens[8]);
 			Assert.Contains("action_OCR \"Scan receipt\"", screens[9]);
 			Assert.Matches("label \"VAT\"\\s+EditText \"26.25\"", screens[10]);
 			Assert.Matches("label \"Amount \\*\"\\s+EditText \"300\"", screens[10]);

@@ -8,7 +8,7 @@ using Xunit;
 namespace Torrolix.Tests
 {
 	[Collection("App")]
-	public class ServerSyncTests
+	public class ServerSyncTests : IClassFixture<FreshServer>
 	{
 		// What the sign-in page's last step shows: the login JSON the app hands to the core.
 		static string SignInPage(string user)
@@ -17,11 +17,15 @@ namespace Torrolix.Tests
 			return http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=" + user).Result;
 		}
 
+		static int _signedInOn;
+
+		// Signed in on the server stand-in as it runs now (a fresh server knows no earlier sign-in).
 		internal static void SignIn()
 		{
 			TestSetup.StartServer();
-			if (!Utilities.LoginInfo.LoggedIn)
+			if (!Utilities.LoginInfo.LoggedIn || _signedInOn != TestSetup.ServerStarts)
 				Assert.True(Utilities.PostLoginPageFinished("1.0", "14", SignInPage("anna"), "device-1"));
+			_signedInOn = TestSetup.ServerStarts;
 		}
 
 		// What the server holds under a path, asked for with the signed-in person's token.

@@ -38,13 +38,22 @@ namespace Torrolix.Tests
 			com.torrolix.mobile.core.Utilities.SetAndroidContext(null);
 		}
 
-		// The backend stand-in, started once for the test run.
-		public static void StartServer()
+		// How many times the server stand-in has started (each start begins from its seed data).
+		public static int ServerStarts;
+
+		// The backend stand-in, started once for the test run, or anew from its seed data (each test class starts with a fresh one).
+		public static void StartServer(bool fresh = false)
 		{
 			lock (typeof(TestSetup))
 			{
-				if (_server != null)
+				if (_server != null && !fresh)
 					return;
+				if (_server != null)
+				{
+					_server.Kill();
+					_server.WaitForExit();
+				}
+				ServerStarts++;
 				var dll = Path.Combine(RepoRoot, "stubs/Server/bin/Debug/net10.0/Torrolix.Server.dll");
 				_server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {new Uri(BaseUrl).Port}") { RedirectStandardOutput = true, UseShellExecute = false });
 				_server.OutputDataReceived += (s, e) => { };
@@ -83,6 +92,12 @@ namespace Torrolix.Tests
 			_server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
 			return lines;
 		}
+	}
+
+	// A test class's own server: the seed data, whatever the classes before it changed.
+	public class FreshServer
+	{
+		public FreshServer() => TestSetup.StartServer(fresh: true);
 	}
 
 	// All tests share one collection, so that the server stand-in is stopped once they have run.

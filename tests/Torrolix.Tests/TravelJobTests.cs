@@ -13,7 +13,7 @@ namespace Torrolix.Tests
 	// Travel: mileage, routes, fleet trips, subsistence allowances with deductions, fuel and food benefits, driven through the host.
 	// The custom-field scripts (the mileage fields) come with the home screen's Refresh, as on a new device.
 	[Collection("App")]
-	public class TravelJobTests
+	public class TravelJobTests : IClassFixture<FreshServer>
 	{
 		static readonly string[] SignIn = { "type webview anna", "menu action_refresh" };
 		static readonly string[] Route = { "tap EditText#1", "type etOrigin#1 Storgatan", "item etOrigin#1 0", "type etOrigin#2 Uppsala", "item etOrigin#2 0" };
