@@ -401,6 +401,17 @@ namespace Torrolix.Server
 					var f = Seed.O("foodBenefitValues");
 					v["amount"] = new[] { "breakfast", "lunch", "dinner" }.Where(v.B).Sum(k => f.D(k) ?? 0);
 				}
+				// A fuel benefit's business trips (references by expense id, removed with delete) carry the benefit's id.
+				foreach (var t in v.A("carSpecificationRecords"))
+				{
+					var link = t.B("delete") ? null : v.S("id");
+					if (Find("expenses", t.S("id")) is JsonObject trip && trip.S("fuelBenefitSpecificationId") != link)
+					{
+						trip["fuelBenefitSpecificationId"] = link;
+						trip["lastUpdated"] = Js.Now();
+					}
+					if (link == null) (v["carSpecificationRecords"] as JsonArray).Remove(t);
+				}
 				if (Find("cardTransactions", v.O("cardTransaction")?.S("id")) is JsonObject t2)
 				{
 					t2["status"] = "USED_AS_EXPENSE";
