@@ -92,6 +92,8 @@ app.Use(async (c, next) =>
 			}
 			return;
 		}
+		// A page opened with the token in its address starts the browser's session, as the sign-in does.
+		if (!path.StartsWith("/api") && token == Q(c, "authenticationToken")) c.Response.Cookies.Append("torrolix_token", token);
 	}
 	await next();
 });
