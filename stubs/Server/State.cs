@@ -226,6 +226,10 @@ namespace Torrolix.Server
 			if (r == null) return null;
 			r["type"] ??= "CUSTOMER_CREATED";
 			r["uploaded"] = true;
+			// A hand-over puts the receipt in transfer to the recipient until it is taken back.
+			var transfer = r.O("transfer")?.S("action");
+			if (transfer == "HAND_OVER") r["status"] = "TRANSFER";
+			if (transfer == "TAKE_BACK") { r["status"] = "NORMAL"; r["transfer"] = null; }
 			TakeContent(r);
 			TagGroups(r, "tagGroups");
 			return r.Copy();

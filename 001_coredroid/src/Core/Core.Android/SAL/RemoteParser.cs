@@ -631,6 +631,7 @@ namespace com.torrolix.mobile.core.SAL
 				client.ExecuteAsync(request, response =>
 				{
 					this.StatusCode = response.StatusCode;
+					Content = response.Content;
 
 					if (response.StatusCode != 0)
 					{
