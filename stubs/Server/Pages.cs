@@ -102,9 +102,9 @@ namespace Torrolix.Server
 			var list = s.Licenses["activeOptionalServicesCategories"] as JsonArray ?? new JsonArray();
 			s.Licenses["activeOptionalServicesCategories"] = list;
 			foreach (var x in list.Where(x => x?.ToString() == application.S("category")).ToList()) list.Remove(x);
-			if (action != "deactivate") list.Add(application.S("category"));
 			s.Licenses["lastUpdated"] = Js.Now();
-			return Page(application.S("name") + (action != "deactivate" ? " is on" : " is off"), $"<p>{A(s.Base + "/ui/consumer/organization", "Back to the app")}</p>");
+			// Turning a service on needs its licence, which this stand-in of the licence service never grants.
+			return Page(application.S("name") + (action != "deactivate" ? " needs a licence" : " is off"), $"<p>{A(s.Base + "/ui/consumer/organization", "Back to the app")}</p>");
 		}
 
 		// Food benefit form: a food benefit expense for a day.

@@ -119,6 +119,7 @@ Post("me/phoneNumber", c => S.PhoneNumber(Body(c)) switch
 	"" => Json(new JsonObject { ["result"] = "failed", ["message"] = "The verification code is not valid" }),
 	var n => Json(new JsonObject { ["result"] = "success", ["newPhoneNumber"] = n }),
 });
+// The licence service: it grants no optional service (the app's licence check stays in force).
 Get("me/optionalserviceslicenses", c => Unchanged(c, S.Licenses, S.Licenses.Copy));
 Get("me/customfields/scripts", c => Json(Q(c, "updateChecksum") == S.Checksum ? new JsonObject { ["updateChecksum"] = S.Checksum }
 	: new JsonObject { ["scriptPackage"] = S.Script, ["updateChecksum"] = S.Checksum }));

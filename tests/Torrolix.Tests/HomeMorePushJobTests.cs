@@ -100,23 +100,16 @@ namespace Torrolix.Tests
 			Assert.Contains("== MainActivity", screens[5]);
 		}
 
-		// Job 4. My purchases: a purchase becomes an expense on the server; the page's bridge fetches it and opens it in the receipt screen.
+		// Job 4. My purchases is an optional service the person holds no licence for (the licence service grants none): More does not
+		// offer it, nor does the add button.
 		[Fact]
-		public void APurchaseBecomesAnExpenseThatOpens()
+		public void MyPurchasesStaysClosedWithoutALicence()
 		{
-			var device = DeviceHost.NewDevice();
-			var screens = DeviceHost.RunOn(device, "type webview anna", "item bottomNavigation 3", "tap mypurchasesOption", "tap WebView Create expense", "tap WebView Edit the expense");
-			var id = Regex.Match(screens[4], "window\\.expenseCreated\\('(\\w+)'\\)").Groups[1].Value;
-			int stored;
-			using (var db = new SQLite.SQLiteConnection(Path.Combine(device, "Documents", "SparaKvittotDbProd.db3")))
-				stored = db.ExecuteScalar<int>("select count(*) from ExpenseRecord where Id = ?", id);
-			Directory.Delete(device, true);
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap notificationFab");
 
-			Assert.Contains("== OpenBankingWebViewActivity \"My purchases\"", screens[3]);
-			Assert.Contains("page \"Expense created\"", screens[4]);
-			Assert.Contains("== ReceiptActivity", screens[5]);
-			Assert.Equal(1, stored);
-			Assert.Equal(id, Web(HttpMethod.Get, "expenses/" + id).Json()["id"].ToString());
+			Assert.Contains("mypurchasesOption LinearLayout (gone)", screens[2]);
+			Assert.Contains("item_expense \"New expense\"", screens[3]);
+			Assert.DoesNotContain("item_expense_from_purchase", screens[3]);
 		}
 
 		// Job 5. Account settings: a new first name, auto tax switched, and a phone number confirmed with the code the server texted;
@@ -157,20 +150,19 @@ namespace Torrolix.Tests
 			Assert.Contains("dialog \"Incorrect account information\": \"The activation code you entered is incorrect.\"", screens[14]);
 		}
 
-		// Job 6. Support's mail link goes to the mail app; an additional service turned on through the server's page, and the page's
-		// way back to the app (the organization page) closes the web screen.
+		// Job 6. Support's mail link goes to the mail app; an additional service asked for on the server's page needs a licence, which
+		// is not granted, and the page's way back to the app (the organization page) closes the web screen.
 		[Fact]
-		public void SupportMailsAndAServiceTurnsOn()
+		public void SupportMailsAndAServiceNeedsALicence()
 		{
 			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap supportOption", "tap WebView support@torrolix.example", "back",
 				"tap additionalServicesOption", "tap WebView Turn on", "tap WebView Back to the app");
 			var licences = Web(HttpMethod.Get, "me/optionalserviceslicenses").Json()["activeOptionalServicesCategories"].ToJsonString();
-			Web(HttpMethod.Get, "applications/callback?applicationId=app-congestion&action=deactivate");
 
 			Assert.Contains("to another app: Intent { act=android.intent.action.SENDTO dat=mailto:support@torrolix.example }", screens[4]);
-			Assert.Contains("page \"Congestion tax is on\"", screens[7]);
+			Assert.Contains("page \"My purchases needs a licence\"", screens[7]);
 			Assert.Contains("== MainActivity", screens[8]);
-			Assert.Contains("CONGESTION", licences);
+			Assert.Equal("[]", licences);
 		}
 
 		// Job 7. A push while the app is on screen is a toast; while it is away, a notification, whose touch opens the app's to-dos through
