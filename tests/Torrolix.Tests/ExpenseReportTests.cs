@@ -14,23 +14,14 @@ namespace Torrolix.Tests
 	[Collection("App")]
 	public class ExpenseReportTests : IClassFixture<FreshServer>, IDisposable
 	{
-		readonly HttpClient http = new HttpClient();
 		readonly List<string> expenses = new List<string>();
 		readonly string name = "Trip " + Guid.NewGuid().ToString("N").Substring(0, 8);
 		readonly DateTime day = DateTime.UtcNow.Date.AddYears(70);
 
-		public ExpenseReportTests()
-		{
-			TestSetup.StartServer();
-			var login = JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=tests").Result);
-			http.DefaultRequestHeaders.Add("X-Torrolix-AuthenticationToken", (string)login["authenticationToken"]);
-		}
-
 		public void Dispose()
 		{
 			foreach (var path in expenses.Select(id => "expenses/" + id).Concat(Reports().Select(r => "expensereports/" + r["id"])))
-				http.PutAsync(TestSetup.BaseUrl + "/api/json/" + path, new StringContent("{\"delete\":true}", Encoding.UTF8, "application/json")).Wait();
-			http.Dispose();
+				TestSetup.Api(path, HttpMethod.Put, "{\"delete\":true}");
 		}
 
 		// A loose expense on the server; the later made, the higher in the report's list.
@@ -39,13 +30,12 @@ namespace Torrolix.Tests
 			var date = day.AddMinutes(expenses.Count).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
 			var body = $"{{\"organizationId\":\"acme0000000000000000000000000001\",\"categoryId\":\"{category}\",\"status\":\"NORMAL\",\"verification\":{{\"classType\":" +
 				$"\"com.torrolix.economy.accounting.travel.ReceiptVerification\",\"amount\":{amount.ToString(CultureInfo.InvariantCulture)},\"currency\":\"SEK\",\"purchaseDate\":\"{date}\",\"description\":\"{description}\"}}}}";
-			var made = JsonNode.Parse(http.PostAsync(TestSetup.BaseUrl + "/api/json/expensereports", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+			var made = TestSetup.Api("expensereports", HttpMethod.Post, body);
 			expenses.Add((string)made["id"]);
 			return (string)made["id"];
 		}
 
-		JsonNode Get(string path) => JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/api/json/" + path).Result);
-		List<JsonNode> Reports() => Get("expensereports").AsObject()["expenseReports"].AsArray().Where(r => (string)r["name"] == name).ToList();
+		List<JsonNode> Reports() => TestSetup.Api("expensereports").AsObject()["expenseReports"].AsArray().Where(r => (string)r["name"] == name).ToList();
 		JsonNode Report() => Assert.Single(Reports());
 
 		// Signed in, the custom-field scripts fetched (home's refresh; the report's validation runs them), a new report named by the test.
@@ -68,8 +58,8 @@ namespace Torrolix.Tests
 			var report = Report();
 			Assert.Equal(("NORMAL", "Client visit", "boss@acme.example", "cc-200", "project-apollo"),
 				((string)report["status"], (string)report["comment"], (string)report["recipients"], (string)report["costCenterId"], (string)report["projectId"]));
-			Assert.Equal((string)report["id"], (string)Get("expenses/" + taken)["expenseReportId"]);
-			Assert.Null(Get("expenses/" + left)["expenseReportId"]);
+			Assert.Equal((string)report["id"], (string)TestSetup.Api("expenses/" + taken)["expenseReportId"]);
+			Assert.Null(TestSetup.Api("expenses/" + left)["expenseReportId"]);
 		}
 
 		// Job 2: opened from My expenses, a food benefit added from inside the report (its FAB), the comment changed, the new expense removed again.
@@ -80,7 +70,7 @@ namespace Torrolix.Tests
 			var commands = NewReport(With(Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1", "item list 1",
 				"tap fab_button", "menu item_foodbenefit", "type WebView " + day.ToString("yyyy-MM-dd"), "type til@Comment Changed plans", "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem" }));
 			var screens = DeviceHost.Run(commands);
-			var food = Get("expenses?includeFoodBenefitsRecords=true").AsObject()["expenseRecords"].AsArray()
+			var food = TestSetup.Api("expenses?includeFoodBenefitsRecords=true").AsObject()["expenseRecords"].AsArray()
 				.First(e => ((string)e["verification"]["voucherDate"])?.StartsWith(day.ToString("yyyy-MM-dd")) == true);
 			expenses.Add((string)food["id"]);
 
@@ -88,7 +78,7 @@ namespace Torrolix.Tests
 			Assert.Matches("INCLUDED EXPENSES(.|\n)*Food benefit(.|\n)*Hotel Bergen(.|\n)*OTHER EXPENSES", added);
 			Assert.Contains("== MainActivity", screens[commands.Length]);
 			Assert.Equal("Changed plans", (string)Report()["comment"]);
-			Assert.Equal((string)Report()["id"], (string)Get("expenses/" + kept)["expenseReportId"]);
+			Assert.Equal((string)Report()["id"], (string)TestSetup.Api("expenses/" + kept)["expenseReportId"]);
 			Assert.Null(food["expenseReportId"]);
 		}
 
@@ -123,7 +113,7 @@ namespace Torrolix.Tests
 				"item list 1", "tap TextView@SEND", "dialog positive" }));
 			var sent = DeviceHost.RunOn(device, commands)[commands.Length];
 			var status = (string)Report()["status"];
-			var locked = (bool?)Get("expenses/" + expense)["isLocked"];
+			var locked = (bool?)TestSetup.Api("expenses/" + expense)["isLocked"];
 			var rows = sent.Split('\n').Where(l => l.TrimStart().StartsWith("[")).ToList();
 			var submitted = rows.FindIndex(l => l.Contains("SUBMITTED"));
 			var again = DeviceHost.RunOn(device, "item bottomNavigation 1", "item list " + (submitted + 1), "item list 0", "menu TakeBack", "dialog positive", "item list 1", "tap tv_readCount");
@@ -140,7 +130,7 @@ namespace Torrolix.Tests
 			Assert.Contains("tv_readCount TextView \"Taken back by Anna Lind\"", again[6]);
 			Assert.Matches("Messages(.|\n)*Sent by Anna Lind to boss@acme.example(.|\n)*Taken back by Anna Lind", again[7]);
 			Assert.Equal("NORMAL", (string)Report()["status"]);
-			Assert.Equal(false, (bool?)Get("expenses/" + expense)["isLocked"]);
+			Assert.Equal(false, (bool?)TestSetup.Api("expenses/" + expense)["isLocked"]);
 		}
 
 		// Job 5: sending without a recipient, then without expenses, shows the code's own messages; the unsaved new report is dropped on leaving.
@@ -171,7 +161,7 @@ namespace Torrolix.Tests
 			Assert.Contains("Do you want to remove the expense report?", screens[commands.Length - 1]);
 			Assert.DoesNotContain(name, screens[commands.Length]);
 			Assert.Empty(Reports());
-			Assert.Null(Get("expenses/" + expense)["expenseReportId"]);
+			Assert.Null(TestSetup.Api("expenses/" + expense)["expenseReportId"]);
 		}
 	}
 }

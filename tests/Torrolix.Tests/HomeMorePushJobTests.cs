@@ -9,32 +9,16 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
-	static class JsonText
-	{
-		public static JsonNode Json(this string text) => JsonNode.Parse(text);
-	}
-
 	// Issue 12: home, to-dos, messages, More (purchases, account settings, web pages), push notifications, the network going and coming.
 	[Collection("App")]
 	public class HomeMorePushJobTests : IClassFixture<FreshServer>
 	{
 		const string ReceiptVerification = "com.torrolix.economy.accounting.travel.ReceiptVerification";
 
-		// The person on the web (another device, signed in as she is on the phone) calls the server's API.
-		static string Web(HttpMethod method, string path, JsonObject body = null)
-		{
-			TestSetup.StartServer();
-			using var http = new HttpClient();
-			var token = JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=anna").Result)["authenticationToken"].ToString();
-			var request = new HttpRequestMessage(method, TestSetup.BaseUrl + "/api/json/" + path) { Content = body == null ? null : new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
-			request.Headers.Add("X-Torrolix-AuthenticationToken", token);
-			return http.Send(request).Content.ReadAsStringAsync().Result;
-		}
+		static string AddExpenseOnWeb(string description) => TestSetup.Api("expensereports", HttpMethod.Post, new JsonObject { ["status"] = "NEW", ["verification"] = new JsonObject {
+			["classType"] = ReceiptVerification, ["amount"] = 47.5, ["currency"] = "SEK", ["purchaseDate"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), ["description"] = description } }.ToJsonString())["id"].ToString();
 
-		static string AddExpenseOnWeb(string description) => Web(HttpMethod.Post, "expensereports", new JsonObject { ["status"] = "NEW", ["verification"] = new JsonObject {
-			["classType"] = ReceiptVerification, ["amount"] = 47.5, ["currency"] = "SEK", ["purchaseDate"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), ["description"] = description } }).Json()["id"].ToString();
-
-		static void DeleteExpenseOnWeb(string id) => Web(HttpMethod.Put, "expenses/" + id, new JsonObject { ["delete"] = true });
+		static void DeleteExpenseOnWeb(string id) => TestSetup.Api("expenses/" + id, HttpMethod.Put, new JsonObject { ["delete"] = true }.ToJsonString());
 
 		// Job 1. Home shows the person's organization with its header and feeds from the sync; Refresh syncs what came meanwhile.
 		[Fact]
@@ -76,12 +60,12 @@ namespace Torrolix.Tests
 		[Fact]
 		public void ARejectedExpenseTodoOpensItsReport()
 		{
-			var report = Web(HttpMethod.Post, "expensereports", new JsonObject { ["name"] = "Trip to Malmö", ["status"] = "REJECTED" }).Json()["id"].ToString();
-			var expense = Web(HttpMethod.Post, "expensereports", new JsonObject { ["status"] = "REJECTED", ["approvalComment"] = "The receipt is missing", ["expenseReportId"] = report,
-				["verification"] = new JsonObject { ["classType"] = ReceiptVerification, ["amount"] = 120, ["currency"] = "SEK", ["description"] = "Hotel breakfast" } }).Json()["id"].ToString();
+			var report = TestSetup.Api("expensereports", HttpMethod.Post, new JsonObject { ["name"] = "Trip to Malmö", ["status"] = "REJECTED" }.ToJsonString())["id"].ToString();
+			var expense = TestSetup.Api("expensereports", HttpMethod.Post, new JsonObject { ["status"] = "REJECTED", ["approvalComment"] = "The receipt is missing", ["expenseReportId"] = report,
+				["verification"] = new JsonObject { ["classType"] = ReceiptVerification, ["amount"] = 120, ["currency"] = "SEK", ["description"] = "Hotel breakfast" } }.ToJsonString())["id"].ToString();
 			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 2", "tap fragment_notifications_webview Expense rejected: Hotel breakfast");
 			DeleteExpenseOnWeb(expense);
-			Web(HttpMethod.Put, "expensereports/" + report, new JsonObject { ["delete"] = true });
+			TestSetup.Api("expensereports/" + report, HttpMethod.Put, new JsonObject { ["delete"] = true }.ToJsonString());
 
 			Assert.Contains("| Expense rejected: Hotel breakfast – The receipt is missing", screens[2]);
 			Assert.Contains("page \"Expense report: Trip to Malmö\"", screens[3]);
@@ -117,15 +101,15 @@ namespace Torrolix.Tests
 		[Fact]
 		public void AccountChangesWithTheSmsCodeReachTheServer()
 		{
-			var before = Web(HttpMethod.Get, "me").Json();
+			var before = TestSetup.Api("me");
 			var sms = TestSetup.ServerOutput();
 			string Code() { TestSetup.WaitFor(() => { lock (sms) return sms.Any(l => l.Contains("SMS to 070-111 22 33")); }); lock (sms) return sms.Last(l => l.Contains("SMS to 070-111 22 33")).Split(' ').Last(); }
 			var device = DeviceHost.NewDevice();
 			var screens = DeviceHost.RunLive(device, "type webview anna", "item bottomNavigation 3", "tap myProfileOption", "item android:list 0", "type EditText Annika", "dialog positive",
 				"item android:list 3", "item android:list 2", "type editNumber 070-111 22 33", "dialog positive", (Func<string>)(() => "type dialog_keyedit_edit " + Code()), "dialog positive", "menu action_save");
-			var after = Web(HttpMethod.Get, "me").Json();
-			Web(HttpMethod.Put, "me", new JsonObject { ["firstName"] = before["firstName"].ToString(), ["mobilePhone"] = before["mobilePhone"].ToString(),
-				["mobilePhoneVerified"] = before["mobilePhoneVerified"].GetValue<bool>(), ["preferences"] = before["preferences"].DeepClone() });
+			var after = TestSetup.Api("me");
+			TestSetup.Api("me", HttpMethod.Put, new JsonObject { ["firstName"] = before["firstName"].ToString(), ["mobilePhone"] = before["mobilePhone"].ToString(),
+				["mobilePhoneVerified"] = before["mobilePhoneVerified"].GetValue<bool>(), ["preferences"] = before["preferences"].DeepClone() }.ToJsonString());
 			Directory.Delete(device, true);
 
 			Assert.Contains("[0] First name | Annika", screens[6]);
@@ -157,7 +141,7 @@ namespace Torrolix.Tests
 		{
 			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap supportOption", "tap WebView support@torrolix.example", "back",
 				"tap additionalServicesOption", "tap WebView Turn on", "tap WebView Back to the app");
-			var licences = Web(HttpMethod.Get, "me/optionalserviceslicenses").Json()["activeOptionalServicesCategories"].ToJsonString();
+			var licences = TestSetup.Api("me/optionalserviceslicenses")["activeOptionalServicesCategories"].ToJsonString();
 
 			Assert.Contains("to another app: Intent { act=android.intent.action.SENDTO dat=mailto:support@torrolix.example }", screens[4]);
 			Assert.Contains("page \"My purchases needs a licence\"", screens[7]);
@@ -179,7 +163,7 @@ namespace Torrolix.Tests
 			Assert.Contains("== MainActivity", screens[5]);
 			Assert.Contains("page \"To-dos\"", screens[5]);
 			Assert.DoesNotContain("notification [0]", screens[5]);
-			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", Web(HttpMethod.Get, "me").Json()["devices"].ToJsonString());
+			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", TestSetup.Api("me")["devices"].ToJsonString());
 		}
 
 		// Job 8. When the network comes back the home screen syncs the expenses and shows what was added meanwhile.

@@ -14,31 +14,13 @@ namespace Torrolix.Tests
 	[Collection("App")]
 	public class OrphanScreenJobTests : IClassFixture<FreshServer>
 	{
-		// A session of the test's own on the server, as another device of the same person would have.
-		static string Token()
-		{
-			TestSetup.StartServer();
-			using var http = new HttpClient();
-			return JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=anna").Result)["authenticationToken"].ToString();
-		}
-
-		static JsonNode Api(string token, string path, string postJson = null)
-		{
-			using var http = new HttpClient();
-			var url = TestSetup.BaseUrl + "/api/json/" + path + (path.Contains('?') ? "&" : "?") + "authenticationToken=" + token;
-			var text = postJson == null ? http.GetStringAsync(url).Result
-				: http.PostAsync(url, new StringContent(postJson, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-			return JsonNode.Parse(text);
-		}
-
-		static string NewReceipt(string token, string store, string description) =>
-			Api(token, "receipts", $"{{\"storeName\":\"{store}\",\"description\":\"{description}\",\"amount\":54,\"currency\":\"SEK\",\"purchaseDate\":\"{DateTime.UtcNow:yyyy-MM-dd'T'HH:mm:ss'Z'}\",\"status\":\"NORMAL\"}}")["id"].ToString();
+		static string NewReceipt(string store, string description) =>
+			TestSetup.Api("receipts", HttpMethod.Post, $"{{\"storeName\":\"{store}\",\"description\":\"{description}\",\"amount\":54,\"currency\":\"SEK\",\"purchaseDate\":\"{DateTime.UtcNow:yyyy-MM-dd'T'HH:mm:ss'Z'}\",\"status\":\"NORMAL\"}}")["id"].ToString();
 
 		[Fact]
 		public void ReceiptBoxListsSearchesAndDeletesReceipts()
 		{
-			var token = Token();
-			var id = NewReceipt(token, "Bakery Nord", "Buns for the team");
+			var id = NewReceipt("Bakery Nord", "Buns for the team");
 			var screens = DeviceHost.Run("type webview anna", "start ReceiptBoxFragment", "type search_text buns", "wait 2",
 				"check android:list 0", "menu action_delete", "dialog positive");
 
@@ -48,7 +30,7 @@ namespace Torrolix.Tests
 			Assert.Contains("Bakery Nord", screens[4]);
 			Assert.DoesNotContain("SJ | Train ticket Uppsala", screens[4]);
 			Assert.DoesNotContain("Bakery Nord", screens[7]);
-			Assert.Equal("DELETED", Api(token, "receipts/" + id)["status"].ToString());
+			Assert.Equal("DELETED", TestSetup.Api("receipts/" + id)["status"].ToString());
 		}
 
 		// A new tag's name starting "Aa" puts it first in the private group, row 4 (under PROJECTS, Apollo, Zephyr, PRIVATE); Travel is row 5
@@ -56,8 +38,7 @@ namespace Torrolix.Tests
 		[Fact]
 		public void TagsAreCreatedRenamedDeletedAndPutOnReceipts()
 		{
-			var token = Token();
-			var id = NewReceipt(token, "Kiosk Syd", "Newspaper");
+			var id = NewReceipt("Kiosk Syd", "Newspaper");
 			var name = Guid.NewGuid().ToString("N").Substring(0, 6);
 			var screens = DeviceHost.Run("type webview anna", "start TagListActivity param_taglist_context=0", "menu menu_item_with_save_add_tag",
 				"type dialog_keyedit_edit Aa" + name, "dialog positive", "item android:list 4 editIcon", "type dialog_keyedit_edit Ab" + name, "dialog positive",
@@ -69,9 +50,9 @@ namespace Torrolix.Tests
 			Assert.DoesNotContain("Ab" + name, screens[11]);
 			Assert.Contains("[0] Kiosk Syd", screens[13]);
 			Assert.Contains("[5] Travel", screens[15]);
-			var tag = Api(token, "tags?changedSince=2000-01-01T00:00:00Z")["tags"].AsArray().Single(t => t["name"].ToString() == "Ab" + name);
+			var tag = TestSetup.Api("tags?changedSince=2000-01-01T00:00:00Z")["tags"].AsArray().Single(t => t["name"].ToString() == "Ab" + name);
 			Assert.Equal("DELETED", tag["status"].ToString());
-			Assert.Contains("tag-travel", Api(token, "receipts/" + id)["tagGroups"].ToJsonString());
+			Assert.Contains("tag-travel", TestSetup.Api("receipts/" + id)["tagGroups"].ToJsonString());
 		}
 
 		// Travel is row 5 of the tag list (PROJECTS, Apollo, Zephyr, PRIVATE, Private, Travel).
@@ -95,7 +76,7 @@ namespace Torrolix.Tests
 			Assert.DoesNotContain("Circle K", screens[6]);
 			Assert.Contains("[5] Travel", screens[11]);
 			Assert.Contains("== StoreSearchActivity", screens[13]);
-			var store = Api(Token(), "stores")["stores"].AsArray().Single(s => s["name"].ToString() == name);
+			var store = TestSetup.Api("stores")["stores"].AsArray().Single(s => s["name"].ToString() == name);
 			Assert.Equal("Uppsala", store["address"]["city"].ToString());
 			Assert.Contains("tag-travel", store["defaultGroups"].ToJsonString());
 		}
@@ -148,7 +129,7 @@ namespace Torrolix.Tests
 
 			Assert.Contains("toast: A tag with that name already exists.", screens[5]);
 			Assert.Contains("dialog \"Tag name\"", screens[5]);
-			Assert.Single(Api(Token(), "tags")["tags"].AsArray(), t => t["name"].ToString().ToLower() == "travel");
+			Assert.Single(TestSetup.Api("tags")["tags"].AsArray(), t => t["name"].ToString().ToLower() == "travel");
 		}
 	}
 }

@@ -25,16 +25,8 @@ namespace Torrolix.Tests
 		}
 		const string Receipt = "Clarion Hotel Sign\nTotal 245,00 SEK\nMoms 26,25\n2026-03-02\n";
 
-		// What the server holds under an API path, asked for with the token of the device's signed-in user.
-		static JsonNode Server(string device, string path)
-		{
-			using var db = new SQLite.SQLiteConnection(Path.Combine(device, "Documents", "SparaKvittotDbProd.db3"));
-			using var http = new HttpClient();
-			http.DefaultRequestHeaders.Add("X-Torrolix-AuthenticationToken", db.ExecuteScalar<string>("select AuthenticationToken from LoginInfo"));
-			return JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/api/json/" + path).Result);
-		}
 		static JsonNode Expense(string device, string description) =>
-			Server(device, "expenses").AsObject()["expenseRecords"].AsArray().FirstOrDefault(e => (string)e["verification"]["description"] == description);
+			TestSetup.Api("expenses").AsObject()["expenseRecords"].AsArray().FirstOrDefault(e => (string)e["verification"]["description"] == description);
 		static string Custom(JsonNode expense, string id) =>
 			(string)expense["verification"]["customFields"].AsArray().FirstOrDefault(c => (string)c["fieldDefinitionId"] == id)?["stringValue"];
 
@@ -56,7 +48,7 @@ namespace Torrolix.Tests
 			var screens = Run(device, "type webview anna", "tap newReceiptButton", "dialog positive", "photo " + photo, "tap btnSnap", "photo " + photo,
 				"tap IDCategoryName", "item list Meals", "type IDSubView@Amount 300", "tap IDSubView@Payment", "dialog 1", "dialog positive",
 				"tap IDSubView@Project", "dialog 1", "dialog positive", "type IDSubView@Purpose " + purpose, "tap saveButtonWhite", "dialog positive");
-			var expense = Server(device, "expenses")["expenseRecords"].AsArray().First(e => Custom(e, "cf-purpose") == purpose);
+			var expense = TestSetup.Api("expenses")["expenseRecords"].AsArray().First(e => Custom(e, "cf-purpose") == purpose);
 
 			Assert.Contains("label \"Project code\"", screens[2]);
 			Assert.Matches("label \"VAT\"\\s+EditText \"32.14\"", screens[9]);
@@ -146,7 +138,7 @@ namespace Torrolix.Tests
 			var photo = Jpeg("Shared " + Guid.NewGuid().ToString("N"));
 			var device = DeviceHost.NewDevice();
 			var screens = Run(device, "type webview anna", "start LoginActivity action=android.intent.action.SEND type=image/jpeg stream=" + photo, "tap ocr_create_expense");
-			var urls = Server(device, "expenses")["expenseRecords"].AsArray().SelectMany(e => e["verification"]["content"].AsArray()).Select(c => (string)c["url"]).ToList();
+			var urls = TestSetup.Api("expenses")["expenseRecords"].AsArray().SelectMany(e => e["verification"]["content"].AsArray()).Select(c => (string)c["url"]).ToList();
 			using var db = new SQLite.SQLiteConnection(Path.Combine(device, "Documents", "SparaKvittotDbProd.db3"));
 			using var http = new HttpClient();
 			var token = "?authenticationToken=" + db.ExecuteScalar<string>("select AuthenticationToken from LoginInfo");
@@ -185,7 +177,7 @@ namespace Torrolix.Tests
 			var device = DeviceHost.NewDevice();
 			var screens = Run(device, "type webview anna", "menu action_refresh", "item list Circle K", "menu item_create_expense", "dialog positive", "back",
 				"tap IDCategoryName", "item list Fuel", "tap saveButtonWhite", "dialog positive", "item list Taxi Berlin", "menu item_mark_as_private", "dialog positive");
-			var transactions = Server(device, "cardtransactions")["cardTransactions"].AsArray();
+			var transactions = TestSetup.Api("cardtransactions")["cardTransactions"].AsArray();
 			var expense = Expense(device, "Circle K Gothenburg");
 
 			Assert.Contains("Circle K Gothenburg | ", screens[2]);

@@ -10,13 +10,6 @@ namespace Torrolix.Tests
 	[Collection("App")]
 	public class ReceiptJobTests2 : IClassFixture<FreshServer>
 	{
-		static JsonNode Receipt(string id)
-		{
-			using var http = new HttpClient();
-			var token = JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/login/submit?username=anna").Result)["authenticationToken"];
-			return JsonNode.Parse(http.GetStringAsync(TestSetup.BaseUrl + "/api/json/receipts/" + id + "?authenticationToken=" + token).Result);
-		}
-
 		[Fact]
 		public void ReceiptIsHandedOverAndTakenBack()
 		{
@@ -24,7 +17,7 @@ namespace Torrolix.Tests
 			var device = DeviceHost.NewDevice();
 			var screens = DeviceHost.RunLive(device, "type webview anna", "start ReceiptBoxFragment", "item android:list Coffee and sandwiches",
 				"tap moreOptionsWhite", "menu action_Share", "type editValue1 bob@example.com", "type editValue2 For your report", "dialog positive",
-				(Func<string>)(() => { handedOver = Receipt("receipt-seed-1"); return "item android:list Coffee and sandwiches"; }),
+				(Func<string>)(() => { handedOver = TestSetup.Api("receipts/receipt-seed-1"); return "item android:list Coffee and sandwiches"; }),
 				"tap moreOptionsWhite", "menu action_CancelHandOverReceipt", "dialog positive", "item android:list Coffee and sandwiches", "tap moreOptionsWhite");
 
 			Assert.Contains("dialog \"Add recipient\"", screens[5]);
@@ -33,7 +26,7 @@ namespace Torrolix.Tests
 			Assert.Contains("action_CancelHandOverReceipt \"Cancel hand-over\"", screens[10]);
 			Assert.DoesNotContain("action_Share", screens[10]);
 			Assert.Contains("action_Share \"Share\"", screens[14]);
-			Assert.Equal("NORMAL", (string)Receipt("receipt-seed-1")["status"]);
+			Assert.Equal("NORMAL", (string)TestSetup.Api("receipts/receipt-seed-1")["status"]);
 			Assert.DoesNotContain(screens, s => s.Contains("error:") || s.Contains("crashed"));
 		}
 

@@ -28,15 +28,6 @@ namespace Torrolix.Tests
 			_signedInOn = TestSetup.ServerStarts;
 		}
 
-		// What the server holds under a path, asked for with the signed-in person's token.
-		static string ServerGet(string path)
-		{
-			using var http = new HttpClient();
-			http.DefaultRequestHeaders.Add("X-Torrolix-AuthenticationToken", Utilities.LoginInfo.AuthenticationToken);
-			var response = http.GetAsync(TestSetup.BaseUrl + "/api/json/" + path).Result;
-			return response.IsSuccessStatusCode ? response.Content.ReadAsStringAsync().Result : null;
-		}
-
 		[Fact]
 		public void SignedInCoreDownloadsPersonOrganizationsAndReceipts()
 		{
@@ -56,7 +47,7 @@ namespace Torrolix.Tests
 
 			CoreFacade.Instance.AddReceipt(receipt);
 
-			Assert.True(TestSetup.WaitFor(() => ServerGet("receipts/" + receipt.Id)?.Contains("Corner Kiosk") == true), "the server holds the receipt");
+			Assert.True(TestSetup.WaitFor(() => TestSetup.Api("receipts/" + receipt.Id)?.ToJsonString().Contains("Corner Kiosk") == true), "the server holds the receipt");
 		}
 
 		[Fact]

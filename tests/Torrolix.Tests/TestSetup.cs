@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 
@@ -66,6 +68,27 @@ namespace Torrolix.Tests
 				}
 				throw new TimeoutException("The server stand-in did not start");
 			}
+		}
+
+		static string _token;
+		static int _tokenOn;
+
+		// The server's API (a path under /api/json/) as the person signed in on another device, with a session of its own:
+		// the answer's JSON, or null when the server refuses.
+		public static JsonNode Api(string path, HttpMethod method = null, string json = null)
+		{
+			StartServer();
+			using var http = new HttpClient();
+			if (_tokenOn != ServerStarts)
+			{
+				_token = JsonNode.Parse(http.GetStringAsync(BaseUrl + "/login/submit?username=anna").Result)["authenticationToken"].ToString();
+				_tokenOn = ServerStarts;
+			}
+			var request = new HttpRequestMessage(method ?? HttpMethod.Get, BaseUrl + "/api/json/" + path) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
+			request.Headers.Add("X-Torrolix-AuthenticationToken", _token);
+			var response = http.Send(request);
+			var text = response.Content.ReadAsStringAsync().Result;
+			return response.IsSuccessStatusCode && text.Length > 0 ? JsonNode.Parse(text) : null;
 		}
 
 		public static void StopServer()

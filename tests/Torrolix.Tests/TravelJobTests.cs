@@ -23,14 +23,8 @@ namespace Torrolix.Tests
 		{
 			var device = DeviceHost.NewDevice();
 			var screens = DeviceHost.RunOn(device, commands);
-			string token;
-			using (var db = new SQLite.SQLiteConnection(Path.Combine(device, "Documents", "SparaKvittotDbProd.db3")))
-				token = db.ExecuteScalar<string>("select AuthenticationToken from LoginInfo");
 			Directory.Delete(device, true);
-			using var http = new HttpClient();
-			http.DefaultRequestHeaders.Add("X-Torrolix-AuthenticationToken", token);
-			var json = http.GetStringAsync(TestSetup.BaseUrl + "/api/json/expenses?includeFuelBenefitRecords=true&includeFoodBenefitsRecords=true").Result;
-			return (screens, (JsonArray)JsonNode.Parse(json)["expenseRecords"]);
+			return (screens, (JsonArray)TestSetup.Api("expenses?includeFuelBenefitRecords=true&includeFoodBenefitsRecords=true")["expenseRecords"]);
 		}
 
 		static JsonNode Find(JsonArray expenses, string key, string value) =>
