@@ -136,7 +136,8 @@ namespace Android.App
 
 		public virtual void Finish() => IsFinishing = true;
 		public void SetResult(Result resultCode) => SetResult(resultCode, null);
-		public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
+		// Android takes the result when the activity finishes: one set after Finish is not handed back.
+		public void SetResult(Result resultCode, Intent data) { if (IsFinishing) return; ResultCode = resultCode; ResultData = data; }
 		public override void StartActivity(Intent intent) => StartActivityForResult(intent, -1);
 		public virtual void StartActivityForResult(Intent intent, int requestCode) { lock (Device.Started) Device.Started.Add(new ActivityStart(this, intent, requestCode)); }
 		public void RunOnUiThread(Action action) { if (Device.IsUiThread) action(); else Device.Post(action); }
@@ -177,7 +178,7 @@ namespace Android.App
 		internal void PerformResume() { OnResume(); Move(3); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityResumed(this); Device.Post(() => { if (LifeState == 3) _ = OptionsMenu; }); }
 		internal void PerformPause() { Move(2); OnPause(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityPaused(this); }
 		internal void PerformStop() { Move(1); OnStop(); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityStopped(this); }
-		internal void PerformDestroy() { Move(0); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
+		internal void PerformDestroy() { Move(0); foreach (var f in fragmentManager?.Fragments.ToList() ?? new List<Fragment>()) f.OnDestroy(); OnDestroy(); IsDestroyed = true; foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivityDestroyed(this); }
 		internal void PerformSaveInstanceState(Bundle outState) { OnSaveInstanceState(outState); foreach (var c in Application.LifecycleCallbacks.ToList()) c.OnActivitySaveInstanceState(this, outState); }
 		void Move(int state) { LifeState = state; StateChanged(state); }
 		internal int LifeState;

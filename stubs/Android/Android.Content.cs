@@ -250,11 +250,17 @@ namespace Android.Content
 			public bool Commit()
 			{
 				string json;
-				var keys = changes.Keys.ToList();
+				var keys = new List<string>();
 				lock (prefs.values)
 				{
 					if (clear) prefs.values.Clear();
-					foreach (var c in changes) if (c.Value == null) prefs.values.Remove(c.Key); else prefs.values[c.Key] = c.Value;
+					// A key put with the value it already has is not changed: its listeners hear nothing of it.
+					foreach (var c in changes)
+					{
+						if (prefs.values.TryGetValue(c.Key, out var old) ? Equals(old, c.Value) : c.Value == null) continue;
+						keys.Add(c.Key);
+						if (c.Value == null) prefs.values.Remove(c.Key); else prefs.values[c.Key] = c.Value;
+					}
 					json = System.Text.Json.JsonSerializer.Serialize(prefs.values);
 				}
 				changes.Clear();

@@ -493,11 +493,11 @@ namespace Android.Views
 		public SurfaceView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public SurfaceView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
 		public ISurfaceHolder Holder { get; } = new SurfaceHolder();
+		// The surface is made once the screen is shown: its callbacks hear of it being created and sized.
 		sealed class SurfaceHolder : Java.Lang.Object, ISurfaceHolder
 		{
-			public readonly List<ISurfaceHolderCallback> Callbacks = new List<ISurfaceHolderCallback>();
 			public void SetType(SurfaceType type) { }
-			public void AddCallback(ISurfaceHolderCallback callback) => Callbacks.Add(callback);
+			public void AddCallback(ISurfaceHolderCallback callback) => Device.Post(() => { callback.SurfaceCreated(this); callback.SurfaceChanged(this, Format.Unknown, 1080, 1920); });
 		}
 	}
 }

@@ -156,8 +156,9 @@ namespace Android.Widget
 
 	public class Button : TextView
 	{
-		public Button(Context context) : base(context) { }
-		public Button(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		// A button has the platform's default background (a state list) until the app sets another.
+		public Button(Context context) : base(context) { Background = new StateListDrawable(); }
+		public Button(Context context, IAttributeSet attrs) : base(context, attrs) { Background = new StateListDrawable(); }
 	}
 
 	public abstract class CompoundButton : Button

@@ -47,6 +47,9 @@ namespace Torrolix.Device
 			Console.SetOut(logcat);
 			Console.SetError(logcat);
 			Device.BecomeUiThread();
+			// The phone's language: Android gives the app's process both cultures from it at start.
+			System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture =
+				System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("en-GB");
 			AppDomain.CurrentDomain.UnhandledException += (s, e) => { Out.WriteLine("the app crashed: " + Describe(e.ExceptionObject as Exception)); Out.Flush(); };
 			// Where the device is: TORROLIX_LOCATION="latitude,longitude" (none by default).
 			var at = (Environment.GetEnvironmentVariable("TORROLIX_LOCATION") ?? "").Split(',');

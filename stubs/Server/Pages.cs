@@ -91,6 +91,10 @@ namespace Torrolix.Server
 
 		static bool Active(State s, JsonObject application) => (s.Licenses["activeOptionalServicesCategories"] as JsonArray)?.Any(x => x?.ToString() == application.S("category")) == true;
 
+		// A licensed service's page asked for without its licence: the licence page that "Turn on" shows (null with the licence).
+		static string Unlicensed(State s, string category) => s.Seed.A("applications").FirstOrDefault(a => a.S("category") == category) is JsonObject a && !Active(s, a)
+			? Page(a.S("name") + " needs a licence", $"<p>{A(s.Base + "/ui/consumer/organization", "Back to the app")}</p>") : null;
+
 		public static string AdditionalServices(State s) => Page("Additional services", Items(s.Seed.A("applications").Select(a =>
 			$"{E(a.S("name"))} – {E(a.S("description"))} ({(Active(s, a) ? "active" : "not active")}) " +
 			A($"{s.Base}/api/json/applications/callback?applicationId={a.S("id")}&action={(Active(s, a) ? "deactivate" : "activate")}", Active(s, a) ? "Turn off" : "Turn on")), "No services."));
@@ -140,6 +144,7 @@ namespace Torrolix.Server
 		// My purchases (open banking): the card transactions, turned into expenses on request.
 		public static string MyPurchases(State s, string orgId)
 		{
+			if (Unlicensed(s, "MY_PURCHASES") is string refused) return refused;
 			var org = s.Org(orgId);
 			return Page("My purchases", Items(s.Live("cardTransactions").Where(t => t.S("organizationId") == org.S("id") && !t.B("isPrivate")).Select(t =>
 				$"{Day(t.T("dateCreated"))} {E(t.S("description") ?? t.S("posName"))} {Js.Num(t.D("billingAmount") ?? t.D("transAmount") ?? 0)} {E(t.S("billingCurrencyCode") ?? t.S("currencyCode"))} " +
@@ -149,6 +154,7 @@ namespace Torrolix.Server
 
 		public static string CreateFromPurchase(State s, string transactionId, string orgId)
 		{
+			if (Unlicensed(s, "MY_PURCHASES") is string refused) return refused;
 			if (s.Find("cardTransactions", transactionId) is not JsonObject t) return Page("Unknown purchase", $"<p>{A(s.Base + "/ui/consumer/mypurchases?organizationId=" + orgId, "Back")}</p>");
 			var record = RecordOf(s, transactionId);
 			if (record == null)

@@ -5,7 +5,7 @@ var TorrolixScripts = (function () {
 	var FORMS = ['RECEIPT', 'RECEIPT_VERIFICATION', 'EXPENSE_RECORD', 'MILEAGE'];
 	// CustomFieldContainerType in its order: init gets the enum as a number.
 	var CONTAINERS = ['EXPENSE_RECORD', 'RECEIPT', 'RECEIPT_VERIFICATION', 'MILEAGE', 'ALLOWANCE', 'CONGESTION', 'FOOD_BENEFITS', 'FUEL_BENEFITS', 'EXPENSE_REPORT'];
-	// Fields mapped on properties of the container object (the expense's verification, or the receipt).
+	// Fields mapped on properties of the container object (the expense's verification, or the receipt); expenseOnly: not on a receipt.
 	var system = [
 		{ id: 'EXPENSE_CATEGORY', key: 'EXPENSE_CATEGORY', name: 'Category', dataType: 'SYSTEM', controlType: 'EXPENSE_CATEGORY', kind: 'receipt' },
 		{ id: 'DESCRIPTION', key: 'DESCRIPTION', name: 'Description', dataType: 'STRING', controlType: 'TEXT', props: ['Description'], kind: 'receipt', mandatory: true, ocr: true },
@@ -17,7 +17,7 @@ var TorrolixScripts = (function () {
 		{ id: 'CURRENCY', key: 'CURRENCY', name: 'Currency', dataType: 'LIST', controlType: 'LIST', listKey: 'CURRENCY_LIST', props: ['Currency'], kind: 'receipt', ocr: true },
 		{ id: 'COMMENT', key: 'COMMENT', name: 'Comment', dataType: 'STRING', controlType: 'TEXT', props: ['Comment'], kind: 'receipt' },
 		{ id: 'STORE_NAME', key: 'STORE_NAME', name: 'Store', dataType: 'STRING', controlType: 'TEXT', props: ['StoreName'], kind: 'receipt', ocr: true },
-		{ id: 'CARD_TRANSACTION', key: 'CARD_TRANSACTION', name: 'Card transaction', dataType: 'SYSTEM', controlType: 'CARD_TRANSACTION', kind: 'receipt' },
+		{ id: 'CARD_TRANSACTION', key: 'CARD_TRANSACTION', name: 'Card transaction', dataType: 'SYSTEM', controlType: 'CARD_TRANSACTION', kind: 'receipt', expenseOnly: true },
 		{ id: 'PAYMENT_TYPE', key: 'PAYMENT_TYPE', name: 'Payment type', dataType: 'LIST', controlType: 'LIST', listKey: 'PAYMENT_TYPES', props: ['PaymentTypeId'], record: true, kind: 'receipt' },
 		{ id: 'REPRESENTATION', key: 'REPRESENTATION', name: 'Guests', dataType: 'SYSTEM', controlType: 'REPRESENTATION', kind: 'receipt', representation: true },
 		{ id: 'ATTACHMENTS', key: 'ATTACHMENTS', name: 'Attachments', dataType: 'SYSTEM', controlType: 'ATTACHMENTS', kind: 'receipt' }
@@ -27,6 +27,8 @@ var TorrolixScripts = (function () {
 		currentScript: 'torrolix-fields-1', currentCardTransaction: null, disableCallbacks: false
 	};
 	var app = null, http = null, homeCurrency = 'SEK', values = {}, touched = {}, ocrValues = {}, ocrRunning = false;
+	// The values a new expense starts with (the home currency): OCR may replace them.
+	var starting = {};
 
 	function fields() {
 		// Receipt fields for receipts and receipt categories; allowance and benefit categories have only the custom fields.
@@ -35,7 +37,7 @@ var TorrolixScripts = (function () {
 		var list = [], i, d;
 		if (FORMS.indexOf(S.currentContainer) < 0) return list;
 		for (i = 0; i < system.length; i++)
-			if (kind && (!system[i].kind || system[i].kind === kind) && (!system[i].representation || S.currentCategory && S.currentCategory.ShowRepresentation)) { system[i].order = i + 1; list.push(system[i]); }
+			if (kind && (!system[i].kind || system[i].kind === kind) && !(system[i].expenseOnly && S.currentContainer === 'RECEIPT') && (!system[i].representation || S.currentCategory && S.currentCategory.ShowRepresentation)) { system[i].order = i + 1; list.push(system[i]); }
 		if (S.currentContainer === 'RECEIPT') return list;
 		for (i = 0; i < CUSTOM_FIELD_DEFINITIONS.length; i++) {
 			d = CUSTOM_FIELD_DEFINITIONS[i];
@@ -138,7 +140,7 @@ var TorrolixScripts = (function () {
 		}
 	}
 	function ocrSet(id, v, ignorePopulatedFields, changed) {
-		if (empty(v) || (!ignorePopulatedFields && !empty(values[id]))) return;
+		if (empty(v) || (!ignorePopulatedFields && !empty(values[id]) && values[id] !== starting[id])) return;
 		values[id] = v;
 		ocrValues[id] = v;
 		changed.push(id);
@@ -164,7 +166,7 @@ var TorrolixScripts = (function () {
 	S.getCustomFieldByTranslationKey = function (key) { var f = find(function (x) { return x.translationKey === key; }); return f ? def(f) : null; };
 	S.setValue = function (id, value) { values[id] = value; touched[id] = true; rules(id); };
 	S.setListValue = function (id, value) { values[id] = value && !empty(value.Id) ? value : null; touched[id] = true; rules(id); };
-	S.clearFieldValues = function () { values = {}; touched = {}; ocrValues = {}; };
+	S.clearFieldValues = function () { values = {}; touched = {}; ocrValues = {}; starting = { CURRENCY: tag(homeCurrency, 'CURRENCY_LIST') }; values.CURRENCY = starting.CURRENCY; };
 	S.setCurrentValues = function (customFieldValues) {
 		each(customFieldValues, function (cv) { var f = find(function (x) { return x.id === cv.FieldDefinitionId; }); if (f) values[f.id] = fromValue(f, cv); });
 	};

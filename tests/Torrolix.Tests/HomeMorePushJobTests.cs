@@ -85,15 +85,18 @@ namespace Torrolix.Tests
 		}
 
 		// Job 4. My purchases is an optional service the person holds no licence for (the licence service grants none): More does not
-		// offer it, nor does the add button.
+		// offer it, nor does the add button; the server's page, opened directly, refuses and creates nothing.
 		[Fact]
 		public void MyPurchasesStaysClosedWithoutALicence()
 		{
-			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap notificationFab");
+			var screens = DeviceHost.Run("type webview anna", "item bottomNavigation 3", "tap notificationFab",
+				"start OpenBankingWebViewActivity expense_preview_url=" + TestSetup.BaseUrl + "/ui/consumer/mypurchases/create?transactionId=ct-1001");
 
 			Assert.Contains("mypurchasesOption LinearLayout (gone)", screens[2]);
 			Assert.Contains("item_expense \"New expense\"", screens[3]);
 			Assert.DoesNotContain("item_expense_from_purchase", screens[3]);
+			Assert.Contains("page \"My purchases needs a licence\"", screens[4]);
+			Assert.DoesNotContain(TestSetup.Api("expenses")["expenseRecords"].AsArray(), e => (string)e["verification"]["cardTransaction"]?["id"] == "ct-1001");
 		}
 
 		// Job 5. Account settings: a new first name, auto tax switched, and a phone number confirmed with the code the server texted;

@@ -38,7 +38,8 @@ namespace Torrolix.Tests
 		}
 
 		// Job 1: new expense from the home screen with a photo of the receipt (read by the server's OCR), a category, the organization's
-		// custom fields and a payment type; the script computes the VAT from the category's rate; saved, it is on the feed and the server.
+		// custom fields and a payment type; the script computes the VAT from the category's rate, again for a second amount; the date picked
+		// is the date saved; saved, it is on the feed and the server.
 		[Fact]
 		public void NewExpenseIsSavedWithCategoryCustomFieldsAndPhotoAndUploaded()
 		{
@@ -46,17 +47,20 @@ namespace Torrolix.Tests
 			var device = DeviceHost.NewDevice();
 			var purpose = "Lunch " + Guid.NewGuid().ToString("N").Substring(0, 6);
 			var screens = Run(device, "type webview anna", "tap newReceiptButton", "dialog positive", "photo " + photo, "tap btnSnap", "photo " + photo,
-				"tap IDCategoryName", "item list Meals", "type IDSubView@Amount 300", "tap IDSubView@Payment", "dialog 1", "dialog positive",
+				"tap IDCategoryName", "item list Meals", "type IDSubView@Amount 300", "type IDSubView@Amount 336",
+				"tap IDSubView@Date", "type picker 2026-11-05", "dialog positive", "tap IDSubView@Payment", "dialog 1", "dialog positive",
 				"tap IDSubView@Project", "dialog 1", "dialog positive", "type IDSubView@Purpose " + purpose, "tap saveButtonWhite", "dialog positive");
 			var expense = TestSetup.Api("expenses")["expenseRecords"].AsArray().First(e => Custom(e, "cf-purpose") == purpose);
 
 			Assert.Contains("label \"Project code\"", screens[2]);
 			Assert.Matches("label \"VAT\"\\s+EditText \"32.14\"", screens[9]);
-			Assert.Contains("== MainActivity", screens[18]);
-			Assert.Contains("Clarion Hotel Sign | 02/03/2026 12:00 | SEK300.00", screens[18]);
+			Assert.Matches("label \"VAT\"\\s+EditText \"36\"", screens[10]);
+			Assert.Contains("== MainActivity", screens[22]);
+			Assert.Contains("Clarion Hotel Sign | 05/11/2026 12:00 | SEK336.00", screens[22]);
+			Assert.StartsWith("2026-11-05", (string)expense["verification"]["purchaseDate"]);
 			Assert.Equal(purpose, Custom(expense, "cf-purpose"));
 			Assert.Equal("P-1002", (string)expense["verification"]["customFields"].AsArray().First(c => (string)c["fieldDefinitionId"] == "cf-project")["tag"]["id"]);
-			Assert.Equal(("cat-meals", "pay-company", 32.14), ((string)expense["categoryId"], (string)expense["paymentTypeId"], (double)expense["verification"]["taxAmount"]));
+			Assert.Equal(("cat-meals", "pay-company", 36.0), ((string)expense["categoryId"], (string)expense["paymentTypeId"], (double)expense["verification"]["taxAmount"]));
 			Assert.Equal("RECEIPT_VERIFICATION", (string)expense["verification"]["content"][0]["type"]);
 			Directory.Delete(device, true);
 			File.Delete(photo);

@@ -215,6 +215,7 @@ namespace com.torrolix.mobile.core
 			}
 			else
 			{
+				ClearFieldValues();
 				record.Verification = new ReceiptVerification();
 				record.ReceiptVerification.PurchaseDate = DateTime.UtcNow;
 				if (!String.IsNullOrEmpty(organizationId))
@@ -278,6 +279,7 @@ namespace com.torrolix.mobile.core
 			}
 			else
 			{
+				ClearFieldValues();
 				record.Verification = new CarSpecificationVerification();
 				record.Verification.ClassType = VerificationType.CAR_SPECIFICATION;
 				record.CarSpecificationVerification.TravelDate = DateTime.UtcNow;
@@ -345,6 +347,7 @@ namespace com.torrolix.mobile.core
 			}
 			else
 			{
+				ClearFieldValues();
 				record.Verification = new TravelExpenseVerification();
 				record.Verification.ClassType = VerificationType.SUBSISTENCE_ALLOWANCE;
 				record.TravelExpenseVerification.Date = DateTime.UtcNow;

@@ -590,7 +590,8 @@ namespace com.torrolix.mobile.core.DL
 			List<Store> stores = new List<Store>();
 			foreach (IGrouping<string, Receipt> group in receipts)
 			{
-				Store store = me.Table<Store>().FirstOrDefault(x => x.Id == group.Key);
+				string storeId = group.Key;
+				Store store = me.Table<Store>().FirstOrDefault(x => x.Id == storeId);
 				if (store != null)
 				{
 					store = me.GetWithChildren<Store>(store.Identifier, false);

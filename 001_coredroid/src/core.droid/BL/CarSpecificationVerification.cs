@@ -9,7 +9,7 @@ namespace com.torrolix.mobile.core.BL
     using System.Text;
     using com.torrolix.mobile.core.jint;
 
-	public class CarSpecificationVerification : BusinessEntityBase, IVerification
+	public class CarSpecificationVerification : BusinessEntityBase, IVerification, IJintCustomFieldValueContract
 	{
 		public CarSpecificationVerification ()
 		{

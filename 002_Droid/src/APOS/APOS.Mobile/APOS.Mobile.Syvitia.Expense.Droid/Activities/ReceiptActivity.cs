@@ -39,7 +39,7 @@ namespace com.torrolix.mobile.droid
 			if (!def.Visible)
 				return;
 
-			if ((_containerType == CustomFieldContainerType.RECEIPT) && ((_record == null) || (_record.ReceiptVerification == null)))
+			if ((_containerType == CustomFieldContainerType.EXPENSE_RECORD) && ((_record == null) || (_record.ReceiptVerification == null)))
 			{
 				return;
 			}
@@ -170,8 +170,13 @@ namespace com.torrolix.mobile.droid
 						}
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
-							SetValue(def, subView.EditText.Text);
-							PopulateMappedFields();
+							if (tag.DoSave)
+							{
+								SetValue(def, subView.EditText.Text);
+								PopulateMappedFields();
+							}
+							else
+								tag.DoSave = true;
 						};
 
 						_views.Add(def.Id, rootView);
@@ -202,8 +207,13 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.Enabled = !def.Disabled;
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
-							SetValue(def, subView.EditText.Text);
-							PopulateMappedFields();
+							if (tag.DoSave)
+							{
+								SetValue(def, subView.EditText.Text);
+								PopulateMappedFields();
+							}
+							else
+								tag.DoSave = true;
 						};
 
 						_views.Add(def.Id, rootView);
@@ -276,9 +286,13 @@ namespace com.torrolix.mobile.droid
 						subView.EditText.Enabled = !def.Disabled;
 						subView.EditText.AfterTextChanged += (sender, e) =>
 						{
-
-							SetValue(def, subView.EditText.Text);
-							PopulateMappedFields();
+							if (tag.DoSave)
+							{
+								SetValue(def, subView.EditText.Text);
+								PopulateMappedFields();
+							}
+							else
+								tag.DoSave = true;
 						};
 
 						_views.Add(def.Id, rootView);
