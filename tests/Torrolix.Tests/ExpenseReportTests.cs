@@ -24,12 +24,14 @@ namespace Torrolix.Tests
 				TestSetup.Api(path, HttpMethod.Put, "{\"delete\":true}");
 		}
 
-		// A loose expense on the server; the later made, the higher in the report's list.
+		// A loose expense on the server (a receipt, or with a category of mileage a mileage of that many km); the later made, the higher in the report's list.
 		string Expense(string description, double amount, string category = "cat-meals")
 		{
 			var date = day.AddMinutes(expenses.Count).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+			var verification = category.StartsWith("cat-mileage") ? $"CarSpecification\",\"distance\":{amount.ToString(CultureInfo.InvariantCulture)},\"distanceUnit\":\"KM\",\"travelDate\":\"{date}\",\"comment"
+				: $"ReceiptVerification\",\"purchaseDate\":\"{date}\",\"description";
 			var body = $"{{\"organizationId\":\"acme0000000000000000000000000001\",\"categoryId\":\"{category}\",\"status\":\"NORMAL\",\"verification\":{{\"classType\":" +
-				$"\"com.torrolix.economy.accounting.travel.ReceiptVerification\",\"amount\":{amount.ToString(CultureInfo.InvariantCulture)},\"currency\":\"SEK\",\"purchaseDate\":\"{date}\",\"description\":\"{description}\"}}}}";
+				$"\"com.torrolix.economy.accounting.travel.{verification}\":\"{description}\",\"amount\":{amount.ToString(CultureInfo.InvariantCulture)},\"currency\":\"SEK\"}}}}";
 			var made = TestSetup.Api("expensereports", HttpMethod.Post, body);
 			expenses.Add((string)made["id"]);
 			return (string)made["id"];
@@ -43,15 +45,16 @@ namespace Torrolix.Tests
 		static readonly string[] Recipient = { "tap expense_activity_RP_header_button", "tap i_expmail_address", "type dialog_keyedit_edit boss@acme.example", "dialog positive" };
 		static string[] With(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
-		// Job 1: a new report with comment, cost centre, project, a recipient and one of two expenses, saved: on the server and on My expenses.
+		// Job 1: a new report with comment, cost centre, project, a recipient and one of three loose expenses (one a mileage), saved: on the server and on My expenses.
 		[Fact]
 		public void NewReportIsSavedWithItsDetailsAndIncludedExpense()
 		{
 			var left = Expense("Taxi to airport", 345.50, "cat-travel");
 			var taken = Expense("Lunch with team", 210);
+			var mileage = Expense("Drive to client", 63, "cat-mileage-own");
 
 			var commands = NewReport(With(new[] { "type til@Comment Client visit", "tap til@Cost", "dialog 1", "dialog positive", "tap til@Project", "dialog positive" },
-				Recipient, new[] { "tap i_expincluded_radio#1", "menu expenseEditSaveMenuItem", "item bottomNavigation 1" }));
+				Recipient, new[] { "tap i_expincluded_radio#2", "menu expenseEditSaveMenuItem", "item bottomNavigation 1" }));
 			var screens = DeviceHost.Run(commands);
 
 			Assert.Contains(name + " | 1 expense", screens[commands.Length]);
@@ -60,6 +63,7 @@ namespace Torrolix.Tests
 				((string)report["status"], (string)report["comment"], (string)report["recipients"], (string)report["costCenterId"], (string)report["projectId"]));
 			Assert.Equal((string)report["id"], (string)TestSetup.Api("expenses/" + taken)["expenseReportId"]);
 			Assert.Null(TestSetup.Api("expenses/" + left)["expenseReportId"]);
+			Assert.Null(TestSetup.Api("expenses/" + mileage)["expenseReportId"]);
 		}
 
 		// Job 2: opened from My expenses, a food benefit added from inside the report (its FAB), the comment changed, the new expense removed again.

@@ -311,7 +311,7 @@ namespace com.torrolix.mobile.droid
                         }
 
                         bool bNotCompletedPeriod = false;
-                        if ((expense.VerificationType == VerificationType.CAR_SPECIFICATION) && (expense.FuelBenefitsSpecificationVerification.IsNotCompletedPeriod))
+                        if ((expense.VerificationType == VerificationType.FUEL_BENEFITS) && (expense.FuelBenefitsSpecificationVerification.IsNotCompletedPeriod))
                         {
                             bNotCompletedPeriod = true;
                             _exlcudedExpenseRecord = expense;
