@@ -530,7 +530,7 @@ namespace com.torrolix.mobile.core
 			}
 			catch
 			{
-				return null;
+				throw;
 			}
 
 			_searchPosition += result.Stores.Count;
@@ -662,8 +662,12 @@ namespace com.torrolix.mobile.core
 			} else if (personCount > _stores.Count) {
 				if (InSearchMode) {
 
-					_searchStoreList = await FindMoreStores();
-					result.SetResult(_searchStoreList.Stores);
+					try {
+						_searchStoreList = await FindMoreStores();
+						result.SetResult(_searchStoreList.Stores);
+					} catch {
+						result.SetResult(null);
+					}
 				} else {
 					var searchPosition = DataManager.GetUploadedStoresCount();
 					if (searchPosition < 0) {
