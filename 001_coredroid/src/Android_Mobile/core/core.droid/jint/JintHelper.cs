@@ -633,7 +633,7 @@ namespace com.torrolix.mobile.core.jint
                     {
                         try
                         {
-                            custValue.IntValue = (int)properties["integerValue"];
+                            custValue.IntValue = (int)(double)properties["integerValue"];
                         }
                         catch
                         {
@@ -854,7 +854,7 @@ namespace com.torrolix.mobile.core.jint
                                         }
                                         else
                                         {
-                                            var value = (int)properties["selectedValue"];
+                                            var value = (int)(double)properties["selectedValue"];
                                             custDef.SelectedValue = value.ToString();
                                         }
                                     }
