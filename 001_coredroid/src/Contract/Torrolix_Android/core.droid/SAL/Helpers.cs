@@ -121,15 +121,20 @@ namespace com.torrolix.mobile.core.SAL
 				{
                     Utilities.WriteLine(EscapeBraces(response.ErrorException.Message));
 				}
+                Exception described = null;
                 try
                 {
                     Response resp = DeserializeResponse(response.Content);
                     if (resp != null)
                     {
-                        throw new Exception(EscapeBraces(resp.Description), e);
+                        described = new Exception(EscapeBraces(resp.Description), e);
                     }
                 }
                 catch {}
+                if (described != null)
+                {
+                    throw described;
+                }
 
                 throw e;			
 			}
@@ -141,7 +146,7 @@ namespace com.torrolix.mobile.core.SAL
             {
                 NullValueHandling = NullValueHandling.Ignore,
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
-                DateFormatString = "yyyy-mm-dd HH:mm:ss"
+                DateFormatString = "yyyy-MM-dd HH:mm:ss"
             };
 
             return JsonConvert.DeserializeObject<T>(json, settings);
@@ -153,7 +158,7 @@ namespace com.torrolix.mobile.core.SAL
             {
                 NullValueHandling = NullValueHandling.Ignore,
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
-                DateFormatString = "yyyy-mm-dd HH:mm:ss",
+                DateFormatString = "yyyy-MM-dd HH:mm:ss",
                 ContractResolver = new ContractResolverAll()
             };
 
@@ -474,10 +479,21 @@ namespace com.torrolix.mobile.core.SAL
 				client.ExecuteAsync(
 					   req,
 					   response => {
+						   try
+						   {
 						   if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                             {
                                 throw new System.UnauthorizedAccessException();
                             }
+                            if (response.ErrorException != null)
+                            {
+                                throw response.ErrorException;
+                            }
+						   }
+						   catch (Exception e)
+						   {
+                                Utilities.WriteLine("Helpers::PostObject {0} - {1}", resource, e);
+						   }
 					   });
 					
 			}
