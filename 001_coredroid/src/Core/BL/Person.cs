@@ -49,7 +49,13 @@ namespace com.torrolix.mobile.core.BL
 		public string HomeCurrency {
 			get {
 				// For backwards compatibility, if there's no currency set, get it from the current culture's region
-	            return String.IsNullOrEmpty(_homeCurrency) ? new RegionInfo(Thread.CurrentThread.CurrentUICulture.Name).ISOCurrencySymbol : _homeCurrency;
+	            if (!String.IsNullOrEmpty(_homeCurrency))
+	                return _homeCurrency;
+	            try {
+	                return new RegionInfo(Thread.CurrentThread.CurrentUICulture.Name).ISOCurrencySymbol;
+	            } catch (ArgumentException) {
+	                return RegionInfo.CurrentRegion.ISOCurrencySymbol;
+	            }
 			}
 			set { _homeCurrency = value; }
 		}
