@@ -306,7 +306,7 @@ namespace com.torrolix.mobile.core.BL
 
         public bool Equals(Receipt r1, Receipt r2)
         {
-            return (r1.Identifier == r2.Identifier && r1.Id.Equals(r2.Id));
+            return (r1.Identifier == r2.Identifier && string.Equals(r1.Id, r2.Id));
         }
 
         public int GetHashCode(Receipt r)
