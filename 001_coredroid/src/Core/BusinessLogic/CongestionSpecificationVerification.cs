@@ -48,7 +48,7 @@ namespace com.torrolix.mobile.core.BL
         public DateTime? VoucherDate { get; set; }
 
         [JsonProperty("voucherDescription")]
-        public DateTime? VoucherDescription { get; set; }
+        public string VoucherDescription { get; set; }
 
         public DateTime? Date { get { return VoucherDate; } set { } }
         [JsonIgnore]
