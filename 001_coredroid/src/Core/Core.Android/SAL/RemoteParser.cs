@@ -766,7 +766,7 @@ namespace com.torrolix.mobile.core.SAL
                         }
                         else
                         {
-                            this.Exception = response.ErrorException;
+                            this.Exception = response.ErrorException ?? new Exception("Bad http response");
                             action();
                         }
                     }
@@ -858,6 +858,8 @@ namespace com.torrolix.mobile.core.SAL
 						}
 						else
 						{
+							this.Content = "";
+							this.Exception = response.ErrorException ?? new Exception("Bad http response");
 							action();
 						}
 					}
