@@ -244,7 +244,7 @@ namespace com.torrolix.mobile.core.BL {
 					}
 					Utilities.WriteLine("UpdateManager: GetReceipts max: " + Utilities.ReceiptFetchMoreCount + " offset: " + Utilities.ReceiptOffset);
 					offsetFetch = true;
-					receiptParser.GetReceipts(dbReceiptCount, Utilities.ReceiptOffset, SAL.ReceiptParser.SortParameter.DATE, SAL.ReceiptParser.SortOrder.DESCENDING, "", DateTime.MinValue, getReceiptsCompletedAction);
+					receiptParser.GetReceipts(Utilities.ReceiptFetchMoreCount, Utilities.ReceiptOffset, SAL.ReceiptParser.SortParameter.DATE, SAL.ReceiptParser.SortOrder.DESCENDING, "", DateTime.MinValue, getReceiptsCompletedAction);
 				} else {
 					DateTime lastUpdated = Utilities.LoginInfo.LastUpdatedReceipts;
 					Utilities.WriteLine("UpdateManager: Downloading receipt changes since " + lastUpdated);
@@ -367,18 +367,22 @@ namespace com.torrolix.mobile.core.BL {
 
 						DateTime dateTime = Utilities.LoginInfo.LastUpdatedDestinations;
 
-						foreach (Organization organization in organizationList.Organizations) {
-							DestinationList destinationList = await personParser.GetDestinations(dateTime, organization.Id);
-							if (destinationList == null || destinationList.Destinations == null || destinationList.Destinations.Count == 0) {
-								Utilities.WriteLine("UpdateManager: No destination data downloaded for " + organization.Id + ", skipping");
-							} else {
-								Utilities.WriteLine("UpdateManager: Found " + destinationList.Destinations.Count + " new destinations for " + organization.Id);
-								SaveToDatabase(destinationList.Destinations, organization.Id);
+						try {
+							foreach (Organization organization in organizationList.Organizations) {
+								DestinationList destinationList = await personParser.GetDestinations(dateTime, organization.Id);
+								if (destinationList == null || destinationList.Destinations == null || destinationList.Destinations.Count == 0) {
+									Utilities.WriteLine("UpdateManager: No destination data downloaded for " + organization.Id + ", skipping");
+								} else {
+									Utilities.WriteLine("UpdateManager: Found " + destinationList.Destinations.Count + " new destinations for " + organization.Id);
+									SaveToDatabase(destinationList.Destinations, organization.Id);
+								}
 							}
-						}
 
-						Utilities.LoginInfo.LastUpdatedDestinations = organizationList.ServerTime;
-						DAL.DataManager.SaveLoginInfo(Utilities.LoginInfo);
+							Utilities.LoginInfo.LastUpdatedDestinations = organizationList.ServerTime;
+							DAL.DataManager.SaveLoginInfo(Utilities.LoginInfo);
+						} catch (Exception e) {
+							Utilities.WriteLine("UpdateManager: Failed to update destinations exception {0}", e.Message);
+						}
 					}
 					UpdateOrganizationsFinished(null, ea);
 					UpdateFinished(null, ea);
