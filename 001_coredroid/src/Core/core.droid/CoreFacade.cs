@@ -44,6 +44,8 @@ namespace com.torrolix.mobile.core
             TaskCompletionSource<IList<ValidateResponse>> tcs = new TaskCompletionSource<IList<ValidateResponse>>();
             new Thread(async () =>
             {
+                try
+                {
                 IList<ValidateResponse> ret = new List<ValidateResponse>();
 
                 var fakeAnswer = await Instance.Validate();
@@ -136,6 +138,11 @@ namespace com.torrolix.mobile.core
                 }
 
                 tcs.SetResult(ret);
+                }
+                catch (Exception e)
+                {
+                    tcs.TrySetResult(new List<ValidateResponse> { new ValidateResponse { Error = ValidateResponse.ErrorCode.INTERNAL, ErrorText = e.Message } });
+                }
             }).Start();
             return await tcs.Task;
         }
