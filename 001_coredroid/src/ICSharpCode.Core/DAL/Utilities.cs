@@ -612,10 +612,7 @@ namespace com.torrolix.mobile.core
             if (query.IndexOf("?") < 0)
                 return null;
 
-            if (query.StartsWith("?"))
-            {
-                query = query.Substring(1);
-            }
+            query = query.Substring(query.IndexOf("?") + 1);
 
 			if (query.Equals(string.Empty))
 			{
