@@ -98,7 +98,7 @@ namespace com.torrolix.mobile.core.jint
             string baseUrl = AppTargetSelector.Instance.CurrentTarget.BaseAPIURL;
             string requestUrl = url;
 
-            int n = url.IndexOf(":", 0, 6);
+            int n = url.IndexOf(":", 0, Math.Min(6, url.Length));
             if (n == 4 || n == 5)
             {
                 if (url.Substring(0, 4) == "http")
@@ -231,7 +231,7 @@ namespace com.torrolix.mobile.core.jint
             string baseUrl = AppTargetSelector.Instance.CurrentTarget.BaseAPIURL;
             string requestUrl = url;
 
-            int n = url.IndexOf(":", 0, 6);
+            int n = url.IndexOf(":", 0, Math.Min(6, url.Length));
             if (n == 4 || n == 5)
             {
                 if (url.Substring(0, 4) == "http")
@@ -277,7 +277,7 @@ namespace com.torrolix.mobile.core.jint
 
         public bool Ok()
         {
-            return (int)(this._response.StatusCode) == 200;
+            return _useCacheData || (this._response != null && (int)(this._response.StatusCode) == 200);
         }
 
         public void Then(object callback)
