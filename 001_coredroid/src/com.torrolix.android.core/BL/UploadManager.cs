@@ -636,7 +636,7 @@ namespace com.torrolix.mobile.core.BL
                 }
                 else
                 {
-                    tcs.SetResult(expenseReports.Select(i => i.Id).ToList());
+                    tcs.SetResult(new List<string>());
 
                     uploadFinishedEventArgs.Success = true;
 
@@ -812,6 +812,10 @@ namespace com.torrolix.mobile.core.BL
                     tcs.SetException(ex);
                 }
             }
+            else
+            {
+                tcs.SetResult(null);
+            }
 
             return await tcs.Task;
         }
@@ -905,6 +909,10 @@ namespace com.torrolix.mobile.core.BL
                 {
                     tcs.SetException(ex);
                 }
+            }
+            else
+            {
+                tcs.SetResult(null);
             }
 
             return await tcs.Task;
@@ -1136,6 +1144,10 @@ namespace com.torrolix.mobile.core.BL
                 {
                     tcs.SetException(ex);
                 }
+            }
+            else
+            {
+                tcs.SetResult(null);
             }
 
             return await tcs.Task;
