@@ -332,7 +332,7 @@ namespace com.torrolix.mobile.core
 
             _inAsyncCall = false;
             ReleaseOffers();
-            return result.Task.Result;
+            return await result.Task;
         }
 
         public async Task<Response> RedeemCoupon(string couponId)
