@@ -27,6 +27,11 @@ namespace com.torrolix.mobile.core.BL
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
             JObject jObject = JObject.Load(reader);
             string classType = (string) jObject.Property("classType");
 
