@@ -254,13 +254,20 @@ namespace com.torrolix.mobile.core
                     var receiptWithMatchingId = GetReceipt(r.Id);
                     if (r.Id != null && receiptWithMatchingId == null)
                     {
-                        await Instance.UpdateRemoteReceipt(r);
-                        receiptsUpdatedRemote.Add(r);
-                        Person.ReceiptCount = Person.ReceiptCount - 1;
-                        UpdatePerson();
-                        if (Instance.InSearchMode && _searchReceiptList != null)
+                        try
                         {
-                            _receipts.Remove(r);
+                            await Instance.UpdateRemoteReceipt(r);
+                            receiptsUpdatedRemote.Add(r);
+                            Person.ReceiptCount = Person.ReceiptCount - 1;
+                            UpdatePerson();
+                            if (Instance.InSearchMode && _searchReceiptList != null)
+                            {
+                                _receipts.Remove(r);
+                            }
+                        }
+                        catch (System.Exception exc)
+                        {
+                            Utilities.WriteLine("Exception: {0}", exc.Message);
                         }
                     }
                     else
