@@ -27,6 +27,10 @@ namespace com.torrolix.mobile.core.BL
         public void AddTag(Tag tag, string tagGroupId)
         {
             IsChanged = true;
+            if (Tags == null)
+            {
+                Tags = new List<Tag>();
+            }
             Tag tmpTag = Tags.Find(t => t.Id == tag.Id);
             if (tmpTag == null)
             {
@@ -123,6 +127,9 @@ namespace com.torrolix.mobile.core.BL
 		protected void RemoveTagFromGroup (Tag tag)
 		{
 			var found = false;
+			if (TagGroups == null) {
+				return;
+			}
 			for (var i = TagGroups.Count - 1; i >= 0 && !found; i--) {
 				var group = TagGroups [i];
 				for (var j = group.Tags.Count - 1; j >= 0; j--) {
