@@ -80,7 +80,14 @@ namespace com.torrolix.mobile.core.SAL
 						{
 							var responseCode = parser.StatusCode;
 						}
+						else
+						{
+							ErrorResponse = parser.ErrorResponse;
+							Exception = parser.Exception;
+						}
+						action();
 					});
+					return;
 				}
 			}
 			action();
