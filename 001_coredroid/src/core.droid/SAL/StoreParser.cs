@@ -138,8 +138,8 @@ namespace com.torrolix.mobile.core.SAL
 			Dictionary<string, string> dict = new Dictionary<string, string> ();
 			dict.Add ("q", query);
             dict.Add("includeUserStores", includeUserStores ? "true" : "false");
-			dict.Add ("longitude", longitude.ToString ());
-			dict.Add ("latitude", latitude.ToString ());
+			dict.Add ("longitude", longitude.ToString (System.Globalization.CultureInfo.InvariantCulture));
+			dict.Add ("latitude", latitude.ToString (System.Globalization.CultureInfo.InvariantCulture));
 			dict.Add ("max", max.ToString ());
 			dict.Add ("offset", offset.ToString ());
             dict.Add(sortParameter.Key, sortParameter.Value);
