@@ -282,7 +282,7 @@ namespace com.torrolix.mobile.core
 		{
 			get
 			{
-                lock (_receipts)
+                lock (_storesLocker)
                 {
                     IList<Store> ret = new List<Store>();
 
@@ -541,7 +541,7 @@ namespace com.torrolix.mobile.core
 		/// Handles the completion of a succesful sync operation.
 		/// </summary>
 		/// <param name="ea">Event arguments.</param>
-		private async void HandleFinishedUpdateInternal(EventArgs ea)
+		private void HandleFinishedUpdateInternal(EventArgs ea)
 		{
 			UpdateFinishedEventArgs updateEvent = (UpdateFinishedEventArgs)ea;
 			if (updateEvent.UpdateType == UpdateType.Receipts) {
