@@ -221,7 +221,7 @@ namespace com.torrolix.mobile.core
         {
             Receipt receipt = null;
 
-            var records = CoreFacade.Instance.GetUnusedExpenseRecordsByOrganization(_report.OrganizationId).OrderByDescending(e => e.Verification.Date).ToList();
+            var records = CoreFacade.Instance.GetUnusedExpenseRecordsByOrganization(_report.OrganizationId).OrderByDescending(e => e.Verification?.Date).ToList();
             foreach (var record in records)
             {
                 if (_report.Status == StatusType.APPROVAL && record.IsRejected ||
@@ -262,7 +262,7 @@ namespace com.torrolix.mobile.core
                 }
             }
 
-            var includedRecords = CoreFacade.Instance.GetExpenseRecordsByExpenseReport(_report.Id).OrderByDescending(e => e.Verification.Date).ToList();
+            var includedRecords = CoreFacade.Instance.GetExpenseRecordsByExpenseReport(_report.Id).OrderByDescending(e => e.Verification?.Date).ToList();
             foreach (var record in includedRecords)
             {
                 receipt = null;
@@ -414,7 +414,7 @@ namespace com.torrolix.mobile.core
                     }
                     else
                     {
-                        throw new KeyNotFoundException("Expense was not in excluded expense list.");
+                        validateResponses.SetException(new KeyNotFoundException("Expense was not in excluded expense list."));
                     }
                 }
                 else
@@ -431,7 +431,7 @@ namespace com.torrolix.mobile.core
                     }
                     else
                     {
-                        throw new KeyNotFoundException("Expense was not in excluded expense list.");
+                        validateResponses.SetException(new KeyNotFoundException("Expense was not in excluded expense list."));
                     }
                 }
             });
