@@ -125,7 +125,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
@@ -252,7 +252,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
@@ -333,7 +333,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
@@ -498,7 +498,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
@@ -1011,7 +1011,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
@@ -1107,7 +1107,7 @@ namespace com.torrolix.mobile.droid
 								}
 								catch (Exception ex)
 								{
-									if (ex.InnerException.GetType() == typeof(Java.Lang.RuntimeException))
+									if (ex.InnerException?.GetType() == typeof(Java.Lang.RuntimeException))
 									{
 										//could not open camera, check permissions
 										AlertDialog.Builder builder = new AlertDialog.Builder(this);
