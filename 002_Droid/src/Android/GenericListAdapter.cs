@@ -816,7 +816,7 @@ namespace com.torrolix.mobile.droid
                         icon.Visibility = ViewStates.Gone;
                     }
                     icon = view.FindViewById<ImageView>(2131296705);
-                    if (feedTag.Record.ReceiptVerification != null && !string.IsNullOrEmpty(feedTag.Record.ReceiptVerification.StoreIconUrl))
+                    if (feedTag != null && feedTag.Record.ReceiptVerification != null && !string.IsNullOrEmpty(feedTag.Record.ReceiptVerification.StoreIconUrl))
                     {
                         icon.Visibility = ViewStates.Visible;
                         Helpers.BeginDownloadingImageAsync(feedTag.Record.ReceiptVerification.StoreIconUrl, icon, true, progress, null, 60, 60, null, null, false);
@@ -963,6 +963,7 @@ namespace com.torrolix.mobile.droid
                 TextView textView = view.FindViewById<TextView>(2131296440);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
                 textView = (TextView)view.FindViewById(2131296439);
+                textView.Visibility = ViewStates.Visible;
                 if (item.DateTimeString != null)
                     textView.SetText(item.DateTimeString, TextView.BufferType.Normal);
                 else
@@ -982,6 +983,7 @@ namespace com.torrolix.mobile.droid
                 TextView textView = view.FindViewById<TextView>(2131296440);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
                 textView = (TextView)view.FindViewById(2131296439);
+                textView.Visibility = ViewStates.Visible;
                 if (item.DateTimeString != null)
                     textView.SetText(item.DateTimeString, TextView.BufferType.Normal);
                 else
