@@ -220,6 +220,7 @@ namespace com.torrolix.mobile.droid
                     }
                     else
                     {
+                        _progressDialogPreview.Dismiss();
                         new Helpers.Alert("Unable to upload report dependencies", "Error", this);
                     }
                 }
@@ -247,6 +248,8 @@ namespace com.torrolix.mobile.droid
                 else
                 {
                     _progressDialogSave.Dismiss();
+                    _disableDispatch = false;
+                    return;
                 }
                 Intent result = new Intent();
                 result.PutExtra("param_expensereport_changed", true);
