@@ -410,6 +410,12 @@ namespace com.torrolix.mobile.droid
                     return;
                 }
 
+                if (key == AccountPreferencesActivity.DateDisplayTypeKey)
+                {
+                    _parent.DateDisplayType = (DateDisplayType)sharedPreferences.GetInt(key, (int)_parent.DateDisplayType);
+                    return;
+                }
+
                 if (key == AccountPreferencesActivity.EnableOCRKey)
                 {
                     _parent.EnableOCR = sharedPreferences.GetBoolean(key, false);
