@@ -518,11 +518,12 @@ namespace com.torrolix.mobile.droid
 
 		protected override void OnDestroy()
 		{
-			if (CoreFacade.Instance.ExpenseReportTransaction.InTransaction)
+			if (_syncHelper != null && CoreFacade.Instance.ExpenseReportTransaction.InTransaction)
 				CoreFacade.Instance.PopJintEngine();
 
 			CoreFacade.Instance.SetJintCallback(null);			
-			CoreFacade.Instance.Synchronized -= _syncHelper.Handler;
+			if (_syncHelper != null)
+				CoreFacade.Instance.Synchronized -= _syncHelper.Handler;
 
 			if (_tlCity != null)
 				_tlCity.EditText.AfterTextChanged -= HandleCityChange;
@@ -960,6 +961,7 @@ namespace com.torrolix.mobile.droid
 							 Finish();
 						 }
 					 });
+				return;
 			}
 			else
 			{
