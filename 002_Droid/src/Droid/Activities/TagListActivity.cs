@@ -575,6 +575,8 @@ namespace com.torrolix.mobile.droid
 		                        }
 		                    }
 
+                            _adapter.NotifyDataSetChanged();
+
                             CoreFacade.Instance.UpdateTags(allTags);
 
 		                    _selectedRowsInActionMode.Clear ();
