@@ -113,7 +113,7 @@ namespace com.torrolix.mobile.droid
                         else
                             tag.DoSave = true;
                     };                    
-                    _customViews.Add(def.Id, topLMain);
+                    _customViews.Add(def.Id, view);
                     if (def.Hidden)
                         view.Visibility = ViewStates.Gone;
                     Helpers.SetupBranding(topLMain, organization, focusListener);
@@ -570,9 +570,9 @@ namespace com.torrolix.mobile.droid
                                         }, 900);
                                     }
 
-                                    if (definition.ShowSpinner)
+                                    if (definition.ShowSpinner && tag.ProgressBar != null)
                                         tag.ProgressBar.Visibility = ViewStates.Visible;
-                                    else
+                                    else if (tag.ProgressBar != null)
                                         tag.ProgressBar.Visibility = ViewStates.Gone;
                                     _mainLayout.EditText.Enabled = !definition.Disabled;
                                     tag.RootView.Visibility = (definition.Hidden ? ViewStates.Gone : ViewStates.Visible);
