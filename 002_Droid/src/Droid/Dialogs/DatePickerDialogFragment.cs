@@ -36,6 +36,16 @@ namespace com.torrolix.mobile.droid.dialogs
 		}
 
 
+		public DatePickerDialogFragment ()
+		{
+			_date = DateTime.Today;
+		}
+
+		public DatePickerDialogFragment (IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
+		{
+			_date = DateTime.Today;
+		}
+
 		public DatePickerDialogFragment (Context context, DateTime date, OnSetDataListener listener, IDialogInterfaceOnShowListener onShowListener = null)
         {
 			_context = context;
@@ -45,14 +55,14 @@ namespace com.torrolix.mobile.droid.dialogs
 		}
 		public override Dialog OnCreateDialog(Bundle savedState)
 		{
-			_datePicker = _dlg = new DatePickerDialog(_context, HandleDateSet, _date.Year, _date.Month - 1, _date.Day);
+			_datePicker = _dlg = new DatePickerDialog(_context ?? Activity, HandleDateSet, _date.Year, _date.Month - 1, _date.Day);
 			_dlg.SetOnShowListener(_onShowListener);
 			return _dlg;
 		}
 
 		private void HandleDateSet(Object sender, DatePickerDialog.DateSetEventArgs e)
 		{
-			_listener.Invoke(this, e);
+			_listener?.Invoke(this, e);
 		}
 	}
 }
