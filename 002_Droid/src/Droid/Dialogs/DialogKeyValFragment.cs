@@ -233,7 +233,14 @@ namespace com.torrolix.mobile.droid.dialogs
 			}
 			if (_okButton != null && !_okButton.Enabled)
 			{
-				_okButton.SetTextColor(Color.ParseColor(CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor));
+				if (CoreFacade.Instance.CurrentlySelectedOrganization != null && CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor != null)
+				{
+					try
+					{
+						_okButton.SetTextColor(Color.ParseColor(CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor));
+					}
+					catch { }
+				}
 				_okButton.Enabled = true;
 			}
 			if (_numeric)
