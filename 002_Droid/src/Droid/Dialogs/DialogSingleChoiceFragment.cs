@@ -36,6 +36,8 @@ namespace com.torrolix.mobile.droid.dialogs
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            if (_args == null)
+                _args = Arguments;
         }
 
         public static DialogSingleChoiceFragment NewInstance(Bundle args,
@@ -44,7 +46,7 @@ namespace com.torrolix.mobile.droid.dialogs
                                                              bool initialDirtyState = false,
                                                              IDialogInterfaceOnShowListener onShowListener = null)
         {
-            return new DialogSingleChoiceFragment() { _tag = tag, _args = args, _listener = listener, _dirty = initialDirtyState, _onShowListener = onShowListener };
+            return new DialogSingleChoiceFragment() { Arguments = args, _tag = tag, _args = args, _listener = listener, _dirty = initialDirtyState, _onShowListener = onShowListener };
         }
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
