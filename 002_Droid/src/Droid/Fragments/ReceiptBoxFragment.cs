@@ -461,6 +461,11 @@ namespace com.torrolix.mobile.droid
 			{
 				Helpers.CreateGAEvent( _app.GATracker, "Receipts", "ButtonPressed", "NewReceipt" );
 
+				if( _orgs == null )
+				{
+					return true;
+				}
+
 				_orgnameAndIds = new OrgnameAndId[_orgs.Count()];
 				string[] orgs_array = new string[_orgs.Count()];
 				int i = 0;
@@ -549,9 +554,9 @@ namespace com.torrolix.mobile.droid
 
 		public async Task SearchAndDisplayReceipts( string searchString )
 		{
-			_receipts.Clear();
 			Helpers.SafeRunOnUiThread( this.Activity, async () =>
 			{
+				_receipts.Clear();
 				UpdateListAdapter( _receipts );
 				_statusText.SetText( StringResourceAccessor.GetString( "SEARCHING" ), TextView.BufferType.Normal );
 
