@@ -118,6 +118,8 @@ namespace com.torrolix.mobile.droid
 			}
 
 			var feedItemsNew = new List<IList<FeedItem>> ();
+			var feedIconsNew = new List<Drawable> ();
+			var feedTitlesNew = new List<string> ();
 
 			IsLoadingFeeds = true;
 			try {
@@ -238,7 +240,7 @@ namespace com.torrolix.mobile.droid
 								tagObj.IconUrl = r.BankIconUrl;
 							}
 
-							_feedTitles.Add (fi.Title);
+							feedTitlesNew.Add (fi.Title);
 							feedItems.Add (fi);
 						}
 
@@ -276,7 +278,7 @@ namespace com.torrolix.mobile.droid
 								
 								fi.Tag = tagObj;
 
-								_feedTitles.Add (fi.Title);
+								feedTitlesNew.Add (fi.Title);
 								feedItems.Add (fi);
 							} catch (System.Exception e) {
 								Utilities.WriteLine ("Failed: {0}", e.Message);
@@ -292,7 +294,7 @@ namespace com.torrolix.mobile.droid
 							fi.Date = ct.DateCreated ?? DateTime.MinValue;
 							fi.Image = ct.IconUrl;
 							fi.Tag = new FeedItemTag () { IsChanged = ct.IsChanged, Identifier = ct.Identifier };
-							_feedTitles.Add (fi.Title);
+							feedTitlesNew.Add (fi.Title);
 							feedItems.Add (fi);
 						}
 
@@ -302,8 +304,8 @@ namespace com.torrolix.mobile.droid
 						unusedExpRecordsFeed.Id = ActivityFeedId;
 						_feeds.Insert (0, unusedExpRecordsFeed);
 					}
-					_feedIcons.Clear ();
-					_feedTitles.Clear ();
+					feedIconsNew.Clear ();
+					feedTitlesNew.Clear ();
 
 					if (_feeds != null) {
 						int size = (int)ScreenMetrics.DpToPixels (HomePageFragment.TabPageHeight / 2, _parent.Activity);
@@ -311,18 +313,18 @@ namespace com.torrolix.mobile.droid
 							if (feed.Icon != null) {
 								Drawable bmp = new BitmapDrawable (await Helpers.BeginDownloadingImageAsync (feed.Icon, true, size, size));
 								bmp = ImageUtils.ScaleDrawable(bmp, size, size);
-								_feedIcons.Add (bmp);
+								feedIconsNew.Add (bmp);
 							} else if (feed.Id == ActivityFeedId) {
-								_feedIcons.Add (Application.TheApplication.ActivityFeedItemPicture);
+								feedIconsNew.Add (Application.TheApplication.ActivityFeedItemPicture);
 							} else {
-								_feedIcons.Add (null);
+								feedIconsNew.Add (null);
 							}
-							_feedTitles.Add (" " + feed.Name);
+							feedTitlesNew.Add (" " + feed.Name);
 							feedItemsNew.Add (feed.Items);
 						}
 					} else {
-						_feedIcons.Add (Application.TheApplication.ActivityFeedItemPicture);
-						_feedTitles.Add ("");
+						feedIconsNew.Add (Application.TheApplication.ActivityFeedItemPicture);
+						feedTitlesNew.Add ("");
 						feedItemsNew.Add (new List<FeedItem> ());
 						Utilities.WriteLine ("Feeds is null!");
 					}
@@ -333,6 +335,14 @@ namespace com.torrolix.mobile.droid
 				_feedItems.Clear ();
 				foreach (var item in feedItemsNew) {
 					_feedItems.Add (item);
+				}
+				_feedIcons.Clear ();
+				foreach (var icon in feedIconsNew) {
+					_feedIcons.Add (icon);
+				}
+				_feedTitles.Clear ();
+				foreach (var title in feedTitlesNew) {
+					_feedTitles.Add (title);
 				}
 				_isLoaded = true;
 				_feedsLoaded = true;
