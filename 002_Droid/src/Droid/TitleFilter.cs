@@ -17,6 +17,8 @@ namespace com.torrolix.mobile.droid
 
         protected GenericListAdapter _adapter;
 
+        private ViewTag[] _pendingMatches;
+
         protected override FilterResults PerformFiltering(ICharSequence constraint)
         {
             FilterResults results = new FilterResults();
@@ -33,7 +35,7 @@ namespace com.torrolix.mobile.droid
                 foreach (var item in query)
                     list.Add(item);
 
-            _adapter.MatchList = list.ToArray();
+            _pendingMatches = list.ToArray();
 
             Java.Lang.Object[] b = new Java.Lang.Object[list.Count];
             for (int i = 0; i < list.Count; i++)
@@ -47,6 +49,8 @@ namespace com.torrolix.mobile.droid
 
         protected override void PublishResults(ICharSequence constraint, FilterResults results)
         {
+            if (results.Values != null)
+                _adapter.MatchList = _pendingMatches;
             _adapter.NotifyDataSetChanged();
         }
     }
