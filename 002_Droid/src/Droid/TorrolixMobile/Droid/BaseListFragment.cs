@@ -51,6 +51,12 @@ namespace com.torrolix.mobile.droid
 			base.OnCreate(savedInstanceState);
 		}
 
+		public override void OnDestroy()
+		{
+			Utilities.UnauthorizedAccess -= HandleUnauthorizedAccess;
+			base.OnDestroy();
+		}
+
 		#endregion
 
 		#region Private Methods
