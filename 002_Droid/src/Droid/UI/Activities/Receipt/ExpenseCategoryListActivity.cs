@@ -205,7 +205,7 @@ namespace com.torrolix.mobile.droid
 						(int)ScreenMetrics.DpToPixels(30, this), (int)ScreenMetrics.DpToPixels(30, this));
 				}
 
-				beArgs.View.FindViewById<TextView> (2131296370).Text = (beArgs.Item.Object as ExpenseCategory).Name;
+				beArgs.View.FindViewById<TextView> (Resource.Id.txtCategoryName).Text = (beArgs.Item.Object as ExpenseCategory).Name;
 			}
 		}
 
