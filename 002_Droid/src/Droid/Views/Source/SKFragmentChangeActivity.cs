@@ -812,7 +812,7 @@ namespace com.torrolix.mobile.droid
                     string supportUrl = "";
                     if (Utilities.LoginInfo.ClientApplication != null && !String.IsNullOrEmpty(Utilities.LoginInfo.ClientApplication.SupportUrl))
                     {
-                        supportUrl = String.Format("{0}?name={1}&useremail={2}", Utilities.LoginInfo.ClientApplication.SupportUrl, System.Uri.EscapeDataString(CoreFacade.Instance.Person.FirstName), CoreFacade.Instance.Person.Email);
+                        supportUrl = String.Format("{0}?name={1}&useremail={2}", Utilities.LoginInfo.ClientApplication.SupportUrl, System.Uri.EscapeDataString(CoreFacade.Instance.Person.FirstName ?? ""), System.Uri.EscapeDataString(CoreFacade.Instance.Person.Email ?? ""));
                     }
                     webIntent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(supportUrl));
 
