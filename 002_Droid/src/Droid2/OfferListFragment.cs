@@ -123,7 +123,7 @@ namespace com.torrolix.mobile.droid {
 		public override void OnDestroy() {
 			base.OnDestroy();
 
-			_app.NewOfferNotification -= HandleNewOfferNotification;
+			if (_app != null) _app.NewOfferNotification -= HandleNewOfferNotification;
 			CoreFacade.Instance.Synchronized -= HandleSynchronized;
 
 			if (Activity != null && _swipeContainer != null) _swipeContainer.Refresh -= HandleRefresh;
