@@ -47,6 +47,12 @@ namespace com.torrolix.mobile.droid
 			CreateCustomTitleView();
 		}
 
+		public override void OnDestroy()
+		{
+			Utilities.UnauthorizedAccess -= HandleUnauthorizedAccess;
+			base.OnDestroy();
+		}
+
 		private void HandleUnauthorizedAccess(Object sender, EventArgs e)
 		{
 			lock (_unauthorizedExceptionLocker)
