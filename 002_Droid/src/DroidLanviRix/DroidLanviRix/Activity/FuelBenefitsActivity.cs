@@ -163,7 +163,7 @@ namespace com.torrolix.mobile.droid
             _organization = CoreFacade.Instance.GetOrganization(_organizationId);
             if (_organization != null && _organization.Services != null)
             {
-                if (Resources.GetString(Resource.Color.AccentColor).Substring(3) != _organization.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21)
+                if (!string.IsNullOrEmpty(_organization.AccentColor) && (Resources.GetString(Resource.Color.AccentColor).Substring(3) != _organization.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21))
                 {
                     SetTheme(Resource.Style.BrandedTheme);
                 }
@@ -456,6 +456,11 @@ namespace com.torrolix.mobile.droid
             {
                 intent = new Intent(this, typeof (ExpenseCategoryListActivity));
                 intent.PutExtra("param_verification_type", (int)verType);
+            }
+
+            if (intent == null)
+            {
+                return;
             }
 
             intent.PutExtra("param_disable_organization_change", true);
@@ -795,8 +800,8 @@ namespace com.torrolix.mobile.droid
                 }
                 else
                 {
-                    var expenseReport = await Helpers.GetExpenseReportAsync(this.SupportFragmentManager, this, _report.Id);
-                    if (expenseReport == null)
+                    var expenseReport = _report == null ? null : await Helpers.GetExpenseReportAsync(this.SupportFragmentManager, this, _report.Id);
+                    if (_report != null && expenseReport == null)
                     {
                         CoreFacade.Instance.ExpenseReportTransaction.CloseTransaction();
 
@@ -896,7 +901,7 @@ namespace com.torrolix.mobile.droid
                         }
                         else
                         {
-                            throw new KeyNotFoundException("Business trip was not in included list.");
+                            tcs.SetResult(false);
                         }
                     }
                 })).Start();
