@@ -78,7 +78,6 @@ namespace com.torrolix.mobile.droid
                 _activity.StartActivityForResult(intent, 1);
 
                 view.PostDelayed(() => { _activity.PreventCloseFromRunning = false; }, 2000);
-                _activity.StartActivity(intent);
                 return true;
             }
             else if (url.StartsWith(AppTargetSelector.Instance.CurrentTarget.BaseAPIURL)
