@@ -198,7 +198,7 @@ namespace com.torrolix.mobile.droid
 			_view.Settings.SavePassword = false;
 			_view.Settings.DomStorageEnabled = true;
 			_view.ClearFormData();
-			try { _view.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow; } catch { }
+			try { _view.Settings.MixedContentMode = MixedContentHandling.CompatibilityMode; } catch { }
 
 			if (ApplicationPreferencesFactory.Preferences(this).GetString("UUID").Length == 0)
 			{
@@ -731,10 +731,12 @@ namespace com.torrolix.mobile.droid
 						if (localFile.Exists())
 						{
 							_documentBuffer = new byte[DEFAULT_BUFFER_SIZE = (int)localFile.Length()];
-							iStream.Read(_documentBuffer, 0, DEFAULT_BUFFER_SIZE);
+							int readTotal = 0, readCount;
+							while (readTotal < DEFAULT_BUFFER_SIZE && (readCount = iStream.Read(_documentBuffer, readTotal, DEFAULT_BUFFER_SIZE - readTotal)) > 0)
+								readTotal += readCount;
 							localFile.Dispose();
 
-							iStream.ReadAsync(_documentBuffer, 0, DEFAULT_BUFFER_SIZE).ContinueWith(n =>
+							iStream.ReadAsync(_documentBuffer, readTotal, DEFAULT_BUFFER_SIZE - readTotal).ContinueWith(n =>
 							{
 								iStream.Close();
 								iStream.Dispose();
@@ -794,6 +796,20 @@ namespace com.torrolix.mobile.droid
 									StartActivityForResult(intent, 23);
 								}
 							});
+						}
+					}
+					else
+					{
+						iStream.Close();
+						iStream.Dispose();
+
+						if (ask.Result == DialogHelper.DialogResult.OK)
+						{
+							_progressDlgAnalyzing.Dismiss();
+						}
+						else
+						{
+							_progressDlg.Dismiss();
 						}
 					}
 				}
