@@ -124,7 +124,7 @@ namespace com.torrolix.mobile.droid
             _organization = com.torrolix.mobile.core.CoreFacade.Instance.GetOrganization(orgId);
             if (_organization != null)
             {
-                if (!Resources.GetString(Resource.Color.org_accent).Substring(3).Equals(_organization.AccentColor.Substring(1)) || (int)Build.VERSION.SdkInt < 21)
+                if (_organization.AccentColor != null && !Resources.GetString(Resource.Color.org_accent).Substring(3).Equals(_organization.AccentColor.Substring(1)) || (int)Build.VERSION.SdkInt < 21)
                 {
                     SetTheme(Resource.Style.SparaKvittot_Theme4_Toolbar);
                 }
@@ -259,7 +259,7 @@ namespace com.torrolix.mobile.droid
 
                 if ((int)Build.VERSION.SdkInt >= 23)
                 {
-                    if (_organization.AccentColor != null)
+                    if (_organization != null && _organization.AccentColor != null)
                         try
                         {
                             breakFast.ButtonDrawable.SetColorFilter(Android.Graphics.Color.ParseColor(_organization.AccentColor), Android.Graphics.PorterDuff.Mode.SrcIn);
@@ -283,7 +283,7 @@ namespace com.torrolix.mobile.droid
 
                 if ((int)Build.VERSION.SdkInt >= 23)
                 {
-                    if (_organization.AccentColor != null)
+                    if (_organization != null && _organization.AccentColor != null)
                         try
                         {
                             lunch.ButtonDrawable.SetColorFilter(Android.Graphics.Color.ParseColor(_organization.AccentColor), Android.Graphics.PorterDuff.Mode.SrcIn);
@@ -307,7 +307,7 @@ namespace com.torrolix.mobile.droid
                 dinner.Visibility = _category.AllowanceSettings.UseDinnerDeduction ? ViewStates.Visible : ViewStates.Invisible;
                 if ((int)Build.VERSION.SdkInt >= 23)
                 {
-                    if (_organization.AccentColor != null)
+                    if (_organization != null && _organization.AccentColor != null)
                         try
                         {
                             dinner.ButtonDrawable.SetColorFilter(Android.Graphics.Color.ParseColor(_organization.AccentColor), Android.Graphics.PorterDuff.Mode.SrcIn);
@@ -593,7 +593,7 @@ namespace com.torrolix.mobile.droid
 
             if ((int)Build.VERSION.SdkInt >= 23)
             {
-                if (_organization.AccentColor != null)
+                if (_organization != null && _organization.AccentColor != null)
                     try
                     {
                         paidByCompany.ButtonDrawable.SetColorFilter(Android.Graphics.Color.ParseColor(_organization.AccentColor), Android.Graphics.PorterDuff.Mode.SrcIn);
