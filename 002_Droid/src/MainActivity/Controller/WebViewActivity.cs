@@ -357,6 +357,10 @@ namespace com.torrolix.mobile.droid
 									this.RequestPermissions(permissions, 1);
 
 								}
+								else
+								{
+									this._requestingPermissions = false;
+								}
 							});
 						return;
 					}
