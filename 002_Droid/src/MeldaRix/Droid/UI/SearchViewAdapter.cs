@@ -125,6 +125,8 @@ public class SearchViewAdapter : BaseAdapter<SearchItem>, IFilterable
 		private Object _tag;
 		private Activity _context;
 		private bool _supportEmptyRequests;
+		private com.torrolix.mobile.core.SearchItem[] _pendingItems;
+		private bool _hasPendingItems;
 
 		public SearchFilter (SearchViewAdapter adapter, 
 			Func<string, Object, List<com.torrolix.mobile.core.SearchItem>> searchFunc, 
@@ -155,7 +157,8 @@ public class SearchViewAdapter : BaseAdapter<SearchItem>, IFilterable
 		protected override FilterResults PerformFiltering (ICharSequence constraint)
 		{
 			if (constraint == null && !_supportEmptyRequests) {
-				_adapter.MatchItems = null;
+				_pendingItems = null;
+				_hasPendingItems = true;
 
 				return new FilterResults ();
 			}
@@ -169,7 +172,8 @@ public class SearchViewAdapter : BaseAdapter<SearchItem>, IFilterable
 				matches = matches.OrderBy (item => item.SortOrder).ToList ();
 
 				results.Count = matches.Count;
-				_adapter.MatchItems = matches.ToArray ();
+				_pendingItems = matches.ToArray ();
+				_hasPendingItems = true;
 
 				Object[] objectItems = new Object[matches.Count];
 				for (int i = 0; i < matches.Count; i++) {
@@ -218,6 +222,10 @@ public class SearchViewAdapter : BaseAdapter<SearchItem>, IFilterable
 
 		protected override void PublishResults (ICharSequence constraint, FilterResults results)
 		{
+			if (_hasPendingItems) {
+				_adapter.MatchItems = _pendingItems;
+				_hasPendingItems = false;
+			}
 			_adapter.NotifyDataSetChanged ();
 		}
 
