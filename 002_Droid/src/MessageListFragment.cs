@@ -329,7 +329,7 @@ namespace com.torrolix.mobile.droid {
 
 					_adapter.NotifyDataSetChanged();
 
-					_statusText.SetText(String.Format("{0}/{1}", _messages.Count, CoreFacade.Instance.Person.NotificationCount), TextView.BufferType.Normal);
+					_statusText.SetText(String.Format("{0}/{1}", _messages.Count, CoreFacade.Instance.Person?.NotificationCount), TextView.BufferType.Normal);
 				}
 				_synchronizedFirstTime = true;
 				_loading_new_messages = false;
