@@ -334,7 +334,7 @@ namespace com.torrolix.mobile.droid
                     TextInputLayout tilHint = _root.FindViewById(_wayPointsIndexs[i]).Tag as TextInputLayout;
                     if (tilHint == null || tilHint.EditText.Text.Length == 0)
                     {
-                        break;
+                        continue;
                     }
 
                     wayPoints.Add(tilHint.EditText.Text);
