@@ -76,7 +76,10 @@ namespace com.torrolix.mobile.droid
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Android.App.Result resultCode, Intent data)
         {
-            _view.Reload();
+            if (requestCode != 1)
+            {
+                _view.Reload();
+            }
             base.OnActivityResult(requestCode, resultCode, data);
         }
     }
@@ -241,8 +244,6 @@ namespace com.torrolix.mobile.droid
                 {
                     _activity.PreventCloseFromRunning = false;
                 }, 2000);
-
-                _activity.StartActivity(intent);
 
                 return true;
             }
