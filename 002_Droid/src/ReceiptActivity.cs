@@ -97,7 +97,7 @@ namespace com.torrolix.mobile.droid
                             if (!folder.Exists())
                                 folder.Mkdirs();
 
-                            Java.IO.File file = new Java.IO.File(folder, imagePath);
+                            Java.IO.File file = new Java.IO.File(folder, System.IO.Path.GetFileName(imagePath));
                             if (file.Exists())
                                 file.Delete();
 
@@ -333,7 +333,7 @@ namespace com.torrolix.mobile.droid
                 }
                 catch (System.Exception ex)
                 {
-                    Toast.MakeText(this, string.Format("Unable to prepare image: {0}", ex.Message), ToastLength.Short);
+                    RunOnUiThread(() => Toast.MakeText(this, string.Format("Unable to prepare image: {0}", ex.Message), ToastLength.Short).Show());
                     tcs.SetResult(false);
                 }
             });
