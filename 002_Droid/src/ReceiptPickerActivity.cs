@@ -214,6 +214,11 @@ namespace com.torrolix.mobile.droid
             catch (Exception ex)
             {
                 Utilities.WriteLine("DoSearch exception " + ex.Message);
+                _is_searching = false;
+                Helpers.SafeRunOnUiThread(this, () =>
+                {
+                    _searchView.Enabled = true;
+                });
             }
 
             
@@ -262,9 +267,13 @@ namespace com.torrolix.mobile.droid
                 {
                     _searchCount = result.SearchCount;
                     _totalCount = result.TotalCount;
+                    tcs.SetResult(result.Receipts.Count);
+                    _receipts.AddRange(result.Receipts);
                 }
-                tcs.SetResult(result.Receipts.Count);
-                _receipts.AddRange(result.Receipts);
+                else
+                {
+                    tcs.SetResult(0);
+                }
                 _adapter.NotifyDataSetChanged();
                     SetStatusText();
             }
