@@ -123,9 +123,12 @@ namespace com.torrolix.mobile.droid
                                 _dragging = false;
                                 return true;
                             }
-                            Utilities.WriteLine("Base got event {0}", new object[] { _downEvent.ActionMasked.ToString() });
-                            TopViewContent.OnTouchEvent(_downEvent);
-                            base.OnTouchEvent(_downEvent);
+                            if (_downEvent != null)
+                            {
+                                Utilities.WriteLine("Base got event {0}", new object[] { _downEvent.ActionMasked.ToString() });
+                                TopViewContent.OnTouchEvent(_downEvent);
+                                base.OnTouchEvent(_downEvent);
+                            }
                         }
                         _dragging = false;
                     }
