@@ -497,6 +497,8 @@ namespace com.torrolix.mobile.droid
                         {
                             Task.Run(async () =>
                             {
+                              try
+                              {
                                 Utilities.WriteLine("Saving stuff");
                                 CoreFacade.Instance.ExpenseReportTransaction.Commit(doUpload,
                                     PrepareContentBeforeSaving, SaveProcessCallback );
@@ -520,6 +522,12 @@ namespace com.torrolix.mobile.droid
                                 // We want to update the UI in the main activity
                                 _hasChanged = true;
                                 tcs.SetResult(true);
+                              }
+                              catch (Exception taskEx)
+                              {
+                                  Utilities.WriteLine("{0}", taskEx.Message);
+                                  tcs.TrySetResult(false);
+                              }
                             });
                         }
                         catch (Exception ex)
@@ -597,7 +605,7 @@ namespace com.torrolix.mobile.droid
             }
             catch (Exception ex)
             {
-                Toast.MakeText(this, string.Format("Unable to prepare content: {0}", ex.Message), ToastLength.Short);
+                RunOnUiThread(() => Toast.MakeText(this, string.Format("Unable to prepare content: {0}", ex.Message), ToastLength.Short).Show());
             }
         }
 
