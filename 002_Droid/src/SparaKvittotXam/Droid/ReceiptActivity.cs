@@ -391,8 +391,12 @@ namespace com.torrolix.mobile.droid
 					var intent = new Intent (this, typeof (TransactionExpenseListActivity));
 					_currentRequestCode = 39;
 					intent.PutExtra ("param_organization_id", _organizationId);
-					intent.PutExtra ("param_expense_record_id", _record.Id);
-					intent.PutExtra ("param_transaction_id", _record.ReceiptVerification.CardTransaction.Id);
+					if (_record != null) {
+						intent.PutExtra ("param_expense_record_id", _record.Id);
+						if (_record.ReceiptVerification.CardTransaction != null) {
+							intent.PutExtra ("param_transaction_id", _record.ReceiptVerification.CardTransaction.Id);
+						}
+					}
 					StartActivityForResult (intent, 39);
 				}
 			}, true);
