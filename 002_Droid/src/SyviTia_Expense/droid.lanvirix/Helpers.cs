@@ -182,6 +182,7 @@ namespace com.torrolix.mobile.droid
 				bitmap.Recycle();
 				bitmap.Dispose();
 			}
+			_resourceBitmapsCache.Clear();
 		}
 
 		public static SpannableString ToSpannableString(this string text, AssetManager assetManager, string option = null)
@@ -361,7 +362,7 @@ namespace com.torrolix.mobile.droid
 						else
 						{
 							if (crop)
-								sizeString = string.Format("&width={0}&height={1}", sizeW, sizeH);
+								sizeString = string.Format("?width={0}&height={1}", sizeW, sizeH);
 							else
 								sizeString = string.Format("?maxWidth={0}&maxHeight={1}", sizeW, sizeH);
 						}
@@ -470,12 +471,6 @@ namespace com.torrolix.mobile.droid
 					Core.Utilities.WriteLine(e.Message + @" error for url: " + url);
 				}
 
-				// clear bitmap if not cached
-				if (!cache && img != null)
-				{
-					img.Dispose();
-					img = null; // Might help if memory is the problem
-				}
 			}
 			catch (System.Exception e)
 			{
@@ -524,12 +519,6 @@ namespace com.torrolix.mobile.droid
 					Core.Utilities.WriteLine(e.Message + @" error for url: " + url);
 				}
 
-				// clear bitmap if not cached
-				if (!cache && img != null)
-				{
-					img.Dispose();
-					img = null; // Might help if memory is the problem
-				}
 			}
 			catch (System.Exception e)
 			{
