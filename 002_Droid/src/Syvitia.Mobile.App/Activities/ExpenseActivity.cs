@@ -232,7 +232,7 @@ namespace com.torrolix.mobile.droid {
 
             pk = CoreFacade.Instance.GetOrganization(_organizationId);
 
-            if (Resources.GetString(Resource.String.AppTheme_Color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
+            if (string.IsNullOrEmpty(pk.AccentColor) || Resources.GetString(Resource.String.AppTheme_Color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
                 SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
             }
 
@@ -323,6 +323,7 @@ namespace com.torrolix.mobile.droid {
                 } else {
                     SetResult(Android.App.Result.Canceled);
                     Finish();
+                    return;
                 }
             } else {
                 if (_newExpense) {
@@ -340,6 +341,7 @@ namespace com.torrolix.mobile.droid {
                 } else {
                     SetResult(Android.App.Result.Canceled);
                     Finish();
+                    return;
                 }
             }
 
