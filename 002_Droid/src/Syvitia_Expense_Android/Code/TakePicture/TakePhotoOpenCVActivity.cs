@@ -233,7 +233,7 @@ namespace com.torrolix.mobile.droid
 
 			Utilities.WriteLine("OnCameraFrame Number of contours: " + contours.Count);
 		
-			var ordered = contours.OrderByDescending(s => s.Size().Area());
+			var ordered = contours.OrderByDescending(s => Imgproc.ContourArea(s));
 			Utilities.WriteLine("OnCameraFrame Number of contours sorted ");
 			if (ordered.Any())
 			{
@@ -245,7 +245,9 @@ namespace com.torrolix.mobile.droid
 					{
 						var maxContour = firstEnum.Current;
 						Utilities.WriteLine("OnCameraFrame check arclen and do approxPolyDP ");
-						var arclen = Imgproc.ArcLength(new MatOfPoint2f(maxContour.ToArray()), true);
+						var contourF = new MatOfPoint2f(maxContour.ToArray());
+						var arclen = Imgproc.ArcLength(contourF, true);
+						contourF.Release();
 						Utilities.WriteLine("ArcLen is calculated");
 						_currentContour = ApproxPolyDP(maxContour, arclen * 0.02, true);
 
@@ -286,6 +288,10 @@ namespace com.torrolix.mobile.droid
 			hierarchy.Release();
 			edges.Release();
 			dst.Release();
+			blur.Release();
+			lest.Release();
+			foreach (var c in contours)
+				c.Release();
 
 			return _intermediateMat;
 		}
@@ -389,7 +395,10 @@ namespace com.torrolix.mobile.droid
 					{
 						return;
 					}
-					Org.Opencv.Imgcodecs.Imgcodecs.Imwrite(_photoFile, srcBitmap);
+					var bgrMat = new Mat();
+					Imgproc.CvtColor(srcBitmap, bgrMat, Imgproc.ColorRgba2bgr);
+					Org.Opencv.Imgcodecs.Imgcodecs.Imwrite(_photoFile, bgrMat);
+					bgrMat.Release();
 					srcBitmap.Release();
 					
 					_currentOrgPic.Release();
