@@ -210,8 +210,8 @@ namespace com.torrolix.mobile.droid.dialogs
         if (result.Result == DialogHelper.DialogResult.OK)
         {
           _preselectedItem = result.Selected;
-          _value1 = GetRegion(result.Selected);
-          _regionEditText.SetText(_value1, Android.Widget.TextView.BufferType.Normal);
+          _value1 = GetRegionCode(result.Selected);
+          _regionEditText.SetText(GetRegion(result.Selected), Android.Widget.TextView.BufferType.Normal);
         }
       }, false);
     }
