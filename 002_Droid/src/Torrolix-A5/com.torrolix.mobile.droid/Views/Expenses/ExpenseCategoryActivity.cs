@@ -78,7 +78,7 @@ namespace com.torrolix.mobile.droid
 			{
 				_service = _organization.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();
 
-				if (_verificationTypeFilter != VerificationType.UNKNOWN)
+				if (_service != null && _verificationTypeFilter != VerificationType.UNKNOWN)
 					_categories = _service.Categories.Where(c => c.Type == _verificationTypeFilter).ToList();
 				else
 				{
@@ -86,7 +86,7 @@ namespace com.torrolix.mobile.droid
 						_categories = _service.Categories;
 				}
 
-				if (noStandardCategories)
+				if (noStandardCategories && _categories != null)
 				{
 					for (int i = _categories.Count - 1; i >= 0; i--)
 					{
