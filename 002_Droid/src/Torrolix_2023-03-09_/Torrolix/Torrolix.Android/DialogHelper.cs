@@ -307,7 +307,8 @@ namespace com.torrolix.mobile.droid
             {
                 if(args is DialogKeyVal2Fragment.KeyValEventArgs || 
                    args is DialogKeyValFragment.KeyValEventArgs || 
-                   args is DialogReceiptCode.KeyValEventArgs)
+                   args is DialogReceiptCode.KeyValEventArgs ||
+                   args is DialogReceiptTransferData.KeyValEventArgs)
                 {
                     _editResultHandler(new EditResult(DialogResult.CANCEL, _userObject));
                 }
