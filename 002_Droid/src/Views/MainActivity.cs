@@ -364,6 +364,8 @@ namespace com.torrolix.mobile.droid
 		protected override void OnDestroy()
 		{
 			Android.Support.V4.Content.LocalBroadcastManager.GetInstance(this).UnregisterReceiver(this._bReceiver);
+			CoreFacade.Instance.Synchronized -= this.HandleSynchronized;
+			Utilities.UnauthorizedAccess -= this.HandleUnauthorizedAccess;
 			base.OnDestroy();
 		}
 
@@ -739,6 +741,7 @@ namespace com.torrolix.mobile.droid
 									  {
 										  if (result.Result == DialogHelper.DialogResult.OK) //Logout
 										  {
+											  new Thread(() => { try { FirebaseInstanceId.Instance.DeleteInstanceId(); } catch { } }).Start();
 											  this.CleanUpAndLogout();
 										  }
 										  else if (result.Result == DialogHelper.DialogResult.NEUTRAL) //Synchronize
@@ -888,7 +891,7 @@ namespace com.torrolix.mobile.droid
 
 				string deviceLang = deviceLanguage.Replace("-", "_");
 				string langISOCode = deviceLanguage.Split("_")[0];
-				string countryISOCode = deviceLanguage.Split("_")[1];
+				string countryISOCode = deviceLanguage.Split("_").Length > 1 ? deviceLanguage.Split("_")[1] : string.Empty;
 
 			var enGBCulture = CultureInfo.GetCultures(CultureTypes.AllCultures | CultureTypes.UserCustomCulture).Where(c => c.Name == "en-GB").FirstOrDefault();
 			var defaultLang = CultureInfo.CurrentCulture;
@@ -896,7 +899,7 @@ namespace com.torrolix.mobile.droid
 			if (deviceLang != defaultLang.Name && !defaultLang.Name.Contains(langISOCode))
 				{
 					// Select culture from device locale
-					var cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures | CultureTypes.UserCustomCulture).Where(c => c.TwoLetterISOLanguageName == langISOCode && c.Name.EndsWith(countryISOCode)).FirstOrDefault();
+					var cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures | CultureTypes.UserCustomCulture).Where(c => c.TwoLetterISOLanguageName == langISOCode && countryISOCode.Length > 0 && c.Name.EndsWith(countryISOCode)).FirstOrDefault();
 					if (cultureInfo == null)
 					{
 						// Try to match language if country is not found
@@ -928,7 +931,7 @@ namespace com.torrolix.mobile.droid
 					}
 					catch (Exception ex)
 					{
-						Utilities.WriteLine("Language " + cultureInfo.Name + " is not supported. Proceeding with default en_GB");
+						Utilities.WriteLine("Language " + cultureInfo?.Name + " is not supported. Proceeding with default en_GB");
 						cultureInfo = enGBCulture;
 					}
 
