@@ -307,7 +307,7 @@ namespace com.torrolix.mobile.droid {
 
 				_readonly = false;
 				_expenseRecord = new ExpenseRecord();
-                CoreFacade.Instance.PrepareCarSpecificationVerification(_expenseRecord, _organization_id, _categoryId, (CarSpecificationVerification.DistanceUnitType)service.DefaultDistanceUnit);
+                CoreFacade.Instance.PrepareCarSpecificationVerification(_expenseRecord, _organization_id, _categoryId, _distanceUnitType);
 				_report = _reportIn = Application.TheApplication.ExpenseReport;
 
                 if (_carTypesActive != null && _carTypesActive.Count > 0) {
@@ -317,8 +317,8 @@ namespace com.torrolix.mobile.droid {
                         _defaultAmountPerDistance = _defaultCarType.Remuneration;
                     } else {
                         _carType = _carTypesActive[0];
-                        _mileage = category.CarTypes[0].Remuneration.ToString();
-                        _defaultAmountPerDistance = category.CarTypes[0].Remuneration;
+                        _mileage = category.CarTypes.First(t => t.Active).Remuneration.ToString();
+                        _defaultAmountPerDistance = category.CarTypes.First(t => t.Active).Remuneration;
                     }
                 }
 
@@ -370,7 +370,7 @@ namespace com.torrolix.mobile.droid {
 
 			_disableExpenseReportChange = Intent.GetBooleanExtra("param_disable_expensereport_change", false);
 
-            UseNewMileage = pk.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault().UseNewMileageView;
+            UseNewMileage = service != null && service.UseNewMileageView;
 
             if (UseNewMileage) {
                 CoreFacade.Instance.CarTypeUpdated(_carType);
@@ -457,6 +457,9 @@ namespace com.torrolix.mobile.droid {
             }
 
 			if(item.ItemId == Resource.Id.menu_accounting && !_readonly) {
+				_editDateHandlerSet = _editDescriptionHandlerSet = _editCarTypeHandlerSet = _editDestinationHandlerSet = false;
+				_editDistanceHandlerSet = _editMileageHandleSet = _editExpenseReportHandleSet = false;
+				_customViews.Clear();
 				CreateView();
 				InvalidateOptionsMenu();
 				return true;
@@ -963,6 +966,10 @@ namespace com.torrolix.mobile.droid {
 						_tilMileage.EditText.AfterTextChanged += delegate(object senderTextChange, Android.Text.AfterTextChangedEventArgs e) {
 							if(_amountPerDistanceEditable) {
                                 _mileage = e.Editable.ToString();
+                                var dist = String.IsNullOrEmpty(_mileage_distance_km) ? 0 : Helpers.StringToDouble(_mileage_distance_km);
+                                var remuneration = String.IsNullOrEmpty(_mileage) ? 0 : Helpers.StringToDouble(_mileage);
+                                _mileage_sum = (dist * remuneration).ToString();
+                                _tilMileageSum.EditText.Text = _mileage_sum;
 							}
 							SetDirty( true);
 						};
