@@ -35,7 +35,8 @@ namespace com.torrolix.mobile.droid.Push
 				return;
 			}
 			else{
-				ShowMessage(message.Data["text"]);
+				if (message.Data.ContainsKey("text"))
+					ShowMessage(message.Data["text"]);
 				CoreFacade.Instance.Sync(1, true);
 				CoreFacade.Instance.Sync(8192);
 			}
@@ -70,7 +71,8 @@ namespace com.torrolix.mobile.droid.Push
 			b.PutBoolean(com.torrolix.mobile.droid.Application.Constants.PARAM_NOTIFICATION_SHOW_TODOS, true);
 			b.PutString("text", body);
 			intent.PutExtras(b);
-			PendingIntent pendingIntent = PendingIntent.GetActivity(ApplicationContext, 0, intent, PendingIntentFlags.UpdateCurrent);
+			int notificationId = new Random().Next();
+			PendingIntent pendingIntent = PendingIntent.GetActivity(ApplicationContext, notificationId, intent, PendingIntentFlags.UpdateCurrent);
 
 			var notificationManager = (NotificationManager)GetSystemService(NotificationService);
 			string NOTIFICATION_CHANNEL_ID = (targetType == "EXPENSE") ? "4" : "3";
@@ -82,7 +84,7 @@ namespace com.torrolix.mobile.droid.Push
 				.SetSmallIcon(Resource.Drawable.notification)
 				.SetContentIntent(pendingIntent);
 
-			notificationManager.Notify(new Random().Next(), notificationBuilder.Build());
+			notificationManager.Notify(notificationId, notificationBuilder.Build());
 		}
 	}
 }
