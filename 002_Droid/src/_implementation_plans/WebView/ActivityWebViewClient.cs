@@ -78,8 +78,6 @@ namespace com.torrolix.mobile.droid
                     _activity.PreventCloseFromRunning = false;
                 }, 2000L);
 
-                _activity.StartActivity(bankIdIntent);
-
                 return true;
             }
 
@@ -204,7 +202,7 @@ namespace com.torrolix.mobile.droid
                         Utilities.LoginInfo.AuthenticationToken = System.Uri.UnescapeDataString(queryStringDictionary["newAuthenticationToken"]);
                         Utilities.SaveLoginInfo();
                         Utilities.CookieContainer = new System.Net.CookieContainer();
-                        Utilities.WriteLine("Got new auth token: {0}", Utilities.LoginInfo.AuthenticationToken);
+                        Utilities.WriteLine("Got new auth token");
                     }
                 }
 
