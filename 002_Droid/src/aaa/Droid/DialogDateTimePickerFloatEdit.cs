@@ -95,7 +95,7 @@ namespace com.torrolix.mobile.droid
 
 		void EnableDisable()
 		{
-			if (_date.Value == DateTime.MinValue){
+			if (!_date.HasValue || _date.Value == DateTime.MinValue){
 				if (_readonly == true)
 					_il.EditText.Enabled = false;
 				else
@@ -128,7 +128,7 @@ namespace com.torrolix.mobile.droid
 		{
 			get
 			{
-				return _date.Value;
+				return _date.GetValueOrDefault();
 			}
 			set
 			{
