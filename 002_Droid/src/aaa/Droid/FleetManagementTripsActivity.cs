@@ -244,10 +244,15 @@ namespace com.torrolix.mobile.droid
 			}
             else if(v.Id == Resource.Drawable.minimap || v.Id == Resource.Drawable.minimap_invert)
             {
-                ivMap = new ImageView(this);
-			    ivMap.SetOnClickListener(this);
-                Helpers.BeginDownloadingImageAsync(await CoreFacade.Instance.GetFleetManagementTripOverviewURL(_categoryId, tag.Trip.Trip.TripId), ivMap);
+                ImageView map = new ImageView(this);
+			    map.SetOnClickListener(this);
+                Helpers.BeginDownloadingImageAsync(await CoreFacade.Instance.GetFleetManagementTripOverviewURL(_categoryId, tag.Trip.Trip.TripId), map);
 
+				if (ivMap != null)
+				{
+					((ViewGroup)this.Window.DecorView).RemoveView(ivMap);
+				}
+				ivMap = map;
 				((ViewGroup)this.Window.DecorView).AddView(ivMap);
             }
 			else if (ivMap != null) {
