@@ -257,6 +257,10 @@ namespace com.torrolix.mobile.droid.Fragments
 		private void AnimateClick(View view)
 		{
 			Color grey = Helpers.IsDarkMode() ? Resources.GetColor(Resource.Color.expense_details_dark_content_background) : Color.White;
+			if (string.IsNullOrEmpty(CoreFacade.Instance.CurrentlySelectedOrganization?.AccentColor))
+			{
+				return;
+			}
 			Color red = Color.ParseColor(CoreFacade.Instance.CurrentlySelectedOrganization.AccentColor);
 
 			ObjectAnimator colorAnim = ObjectAnimator.OfInt((Java.Lang.Object) view, "backgroundColor", (int) grey, (int) red);
@@ -388,7 +392,7 @@ namespace com.torrolix.mobile.droid.Fragments
 			TextView actionTitle = view.FindViewById<TextView>(Resource.Id.action_title);
 			SetOptionNameOnTextView(actionTitle, name);
 
-			if (view.Id == Resource.Id.messagesOption && _messagesBadgeView == null)
+			if (view.Id == Resource.Id.messagesOption)
 			{
 				var badgeAnchor = view.FindViewById<Space>(Resource.Id.badgeAnchor);
 				_messagesBadgeView = new BadgeView(CompatActivity, badgeAnchor)
@@ -498,7 +502,7 @@ namespace com.torrolix.mobile.droid.Fragments
 			{
 				Intent intent = new Intent(CompatActivity, typeof(WebViewActivity));
 
-                intent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(Utilities.LoginInfo.ClientApplication.MailReceiptSupportUrl));
+                intent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(Utilities.LoginInfo.ClientApplication != null ? Utilities.LoginInfo.ClientApplication.MailReceiptSupportUrl : string.Empty));
                 intent.PutExtra("param_webview_use_cache", true);
                 intent.PutExtra("param_webview_use_history", false);
                 intent.PutExtra("from_fragment", true);
@@ -534,7 +538,7 @@ namespace com.torrolix.mobile.droid.Fragments
                 if (Utilities.LoginInfo.ClientApplication != null && !string.IsNullOrEmpty(Utilities.LoginInfo.ClientApplication.SupportUrl))
                 {
                     url = string.Format("{0}?name={1}&useremail={2}", Utilities.LoginInfo.ClientApplication.SupportUrl,
-                        System.Uri.EscapeDataString(CoreFacade.Instance.Person.FirstName),
+                        System.Uri.EscapeDataString(CoreFacade.Instance.Person.FirstName ?? string.Empty),
                         System.Uri.EscapeDataString(CoreFacade.Instance.Person.Email ?? string.Empty));
                 }
 
