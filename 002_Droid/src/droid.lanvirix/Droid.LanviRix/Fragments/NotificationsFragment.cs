@@ -69,6 +69,13 @@ namespace com.torrolix.mobile.droid
             CoreFacade.Instance.Synchronized += HandleSynchronized;
         }
 
+        public override void OnDestroy()
+        {
+            CoreFacade.Instance.Synchronized -= HandleSynchronized;
+
+            base.OnDestroy();
+        }
+
         public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Bundle savedInstanceState)
         {
             CookieManager.Instance.SetAcceptCookie(true);
@@ -88,7 +95,7 @@ namespace com.torrolix.mobile.droid
             
             try
             {
-                _webView.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow;
+                _webView.Settings.MixedContentMode = MixedContentHandling.CompatibilityMode;
             }
             catch
             {
@@ -243,8 +250,8 @@ namespace com.torrolix.mobile.droid
             
 
             view.LoadUrl("javascript:window.goBack = function() {{ window.INTERFACE.goBack(); }}");
-            view.LoadUrl("javascript:window.closeDialog = function() {{ window.INTERFACE.closeDialog(); }}");
-            view.LoadUrl("javascript:window.todoHandled = function() {{ window.INTERFACE.todoHandled(); }}");
+            view.LoadUrl("javascript:window.closeDialog = function() {{ window.NOTIFICATION_INTERFACE.closeDialog(); }}");
+            view.LoadUrl("javascript:window.todoHandled = function() {{ window.NOTIFICATION_INTERFACE.todoHandled(); }}");
 
             base.OnPageFinished(view, url);
         }
