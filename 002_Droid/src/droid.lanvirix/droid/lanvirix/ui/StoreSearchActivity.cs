@@ -288,6 +288,8 @@ namespace com.torrolix.mobile.droid
 				_statusText.SetText(StringResourceAccessor.GetString("SEARCHING"), TextView.BufferType.Normal);
 				_stores.Clear();
 				_tags.Clear();
+				if (_adapter != null)
+					_adapter.NotifyDataSetChanged();
 				DoSearch();
 				Helpers.HideSoftKeyboard(this);
 			}
@@ -300,6 +302,8 @@ namespace com.torrolix.mobile.droid
 				_statusText.SetText(StringResourceAccessor.GetString("SEARCHING"), TextView.BufferType.Normal);
 				_stores.Clear();
 				_tags.Clear();
+				if (_adapter != null)
+					_adapter.NotifyDataSetChanged();
 				_searching = false;
 				DoSearch();
 				Helpers.HideSoftKeyboard(this);
@@ -645,6 +649,8 @@ namespace com.torrolix.mobile.droid
 			{
 				int loc = firstVisibleItem + visibleItemCount;
 				this._loading_new_stores = true;
+				try
+				{
 				if (loc > this._stores.Count - Utilities.StoreFetchMoreCount) // we need new stores!
 				{
 					List<Store> newstores = await CoreFacade.Instance.LoadMoreStores(Utilities.StoreFetchMoreCount);
@@ -658,8 +664,17 @@ namespace com.torrolix.mobile.droid
 					}
 					tcs.SetResult(newstores != null ? newstores.Count : 0);
 				}
-				_loading_new_stores = false;
+				}
+				catch (Exception ex)
+				{
+					Utilities.WriteLine("Load more stores exception: {0}", ex.Message);
+				}
+				finally
+				{
+					_loading_new_stores = false;
+				}
 			}
+			tcs.TrySetResult(0);
 			return await tcs.Task;
 		}
 		#endregion
