@@ -482,12 +482,15 @@ namespace com.torrolix.mobile.droid
 
 		protected override void OnDestroy()
 		{
-			if (CoreFacade.Instance.ExpenseReportTransaction.InTransaction)
+			if (this._syncHelper != null && CoreFacade.Instance.ExpenseReportTransaction.InTransaction)
 			{
 				CoreFacade.Instance.PopJintEngine();
 			}
 			CoreFacade.Instance.SetJintCallback(null);
-			CoreFacade.Instance.Synchronized -= this._syncHelper.Handler;
+			if (this._syncHelper != null)
+			{
+				CoreFacade.Instance.Synchronized -= this._syncHelper.Handler;
+			}
 
 			if (_tlDescription != null)
 			{
@@ -721,6 +724,7 @@ namespace com.torrolix.mobile.droid
 			if (_specEnd.Date2 == DateTime.MinValue)
 				_specEnd.Date2 = null;
 
+			_travelExpense.Specifications.RemoveAll(s => _specsContinue.Contains(s) || _specsToDelete.Contains(s));
 			foreach (TravelSpecification spec in this._specsContinue)
 			{
 				_travelExpense.Specifications.Insert(insertIndex++, spec);
