@@ -117,11 +117,16 @@ namespace com.torrolix.mobile.droid
             // Load icon
             ProgressBar progressBar = view.FindViewById(Resource.Id.Row_ProgressBar) as ProgressBar;
             progressBar.Visibility = ViewStates.Visible;
+            ImageView icon = view.FindViewById<ImageView>(Resource.Id.Row_IconImageView);
+            icon.SetImageBitmap(null);
             if (notification.IconUrl != null)
             {
-			    ImageView icon = view.FindViewById<ImageView>(Resource.Id.Row_IconImageView);
-			    icon.SetImageBitmap(null);
 			    Helpers.BeginDownloadingImageAsync(notification.IconUrl, icon, true, progressBar);
+            }
+            else
+            {
+                progressBar.Visibility = ViewStates.Gone;
+                icon.SetImageResource(_default_image_resid);
             }
             
             return view;  
