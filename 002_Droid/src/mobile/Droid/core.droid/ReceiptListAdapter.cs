@@ -255,7 +255,7 @@ namespace com.torrolix.mobile.droid
             {
                 Utilities.WriteLine("Exception: {0}", e.Message);
             }
-            return null;
+            return convertView ?? _context.LayoutInflater.Inflate(Resource.Layout.ReceiptsListRow, parent, false);
         }
     } 
 } 
