@@ -29,7 +29,7 @@ namespace com.torrolix.mobile.droid
             if (webView != null && !string.IsNullOrEmpty(urlToLoad) && !string.IsNullOrEmpty(com.torrolix.mobile.core.Utilities.LoginInfo.AuthenticationToken))
             {
                 //Note: It may be an url not intended to be encrypted. Only use on urls pointing to exposed service, otherwise (currently) leave as is
-                if ((urlToLoad.Contains(com.torrolix.mobile.core.AppTargetSelector.Instance.CurrentTarget.BaseURL) && onlyForUrlsStartingWithWLBaseUrl) || !onlyForUrlsStartingWithWLBaseUrl)
+                if ((urlToLoad.StartsWith(com.torrolix.mobile.core.AppTargetSelector.Instance.CurrentTarget.BaseURL, StringComparison.Ordinal) && onlyForUrlsStartingWithWLBaseUrl) || !onlyForUrlsStartingWithWLBaseUrl)
                 {
                     url = Utilities.UriWithLangParameter(urlToLoad);
 
