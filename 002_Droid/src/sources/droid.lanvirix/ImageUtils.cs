@@ -339,7 +339,7 @@ namespace com.torrolix.mobile.droid
             Bitmap outputBitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);
 
             Path path = new Path();
-            path.AddCircle(((float)(width / 2)), ((float)(height / 2)), (float)System.Math.Min(width, (height / 2)), Path.Direction.Ccw);  
+            path.AddCircle(((float)(width / 2)), ((float)(height / 2)), (float)System.Math.Min((width / 2), (height / 2)), Path.Direction.Ccw);  
 
             Canvas canvas = new Canvas(outputBitmap);
             canvas.ClipPath(path);
