@@ -172,6 +172,8 @@ namespace com.torrolix.mobile.droid
 
         void HandleFocusChange(object sender, View.FocusChangeEventArgs e)
         {
+            if (!e.HasFocus)
+                return;
             Utilities.WriteLine("HandleSearchClick was called");
             var intent = new Intent(this, typeof(StoreSearchActivity));
             intent.PutExtra("param_store_standalone", _inStandaloneMode);
@@ -813,7 +815,7 @@ namespace com.torrolix.mobile.droid
                 ViewTag tag = null;
                 Utilities.WriteLine(string.Format("reached end. table "));
                 var storeCount  = CoreFacade.Instance.GetStoreCount(); // DB
-                var lastStoreCount = CoreFacade.Instance.Person.StoreCount; // last stored count from last retrieved person
+                var lastStoreCount = CoreFacade.Instance.Person == null ? storeCount : CoreFacade.Instance.Person.StoreCount; // last stored count from last retrieved person
                 if (storeCount > _all_stores.Count) // check if local store has stores not visible
                 {
                     IList<Store> incrementalStores = null;
@@ -856,6 +858,7 @@ namespace com.torrolix.mobile.droid
                     _loading_new_stores = false;
                 }
             }
+            tcs.TrySetResult(0);
             return await tcs.Task;
         }
 
