@@ -144,8 +144,8 @@ namespace com.torrolix.mobile.droid
 			{
 				_ongoingExpenseReports = CoreFacade.Instance.GetOngoingExpenseReports(_organization.Id).Where(r => r.HasRejectedExpenseRecords == false && !r.IsFtg).ToList();
 
-				if (Resources.GetString(Resource.Color.colorAccent).Substring(3) != _organization.AccentColor.Substring(1)
-					|| Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
+				if (!string.IsNullOrEmpty(_organization.AccentColor) && (Resources.GetString(Resource.Color.colorAccent).Substring(3) != _organization.AccentColor.Substring(1)
+					|| Build.VERSION.SdkInt < BuildVersionCodes.Lollipop))
 					SetTheme(Resource.Style.SparaKvittot_Theme7_Back_postlogin);
 			}
 

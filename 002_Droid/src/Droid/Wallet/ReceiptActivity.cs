@@ -262,7 +262,7 @@ namespace com.torrolix.mobile.droid
 			
 			_hasCamera = PackageManager.HasSystemFeature(PackageManager.FeatureCamera);
 
-			if (_organization != null && (Resources.GetString(Resource.Color.theme_primary_color).Substring(3) != _organization.AccentColor.Substring (1)
+			if (_organization != null && !string.IsNullOrEmpty(_organization.AccentColor) && (Resources.GetString(Resource.Color.theme_primary_color).Substring(3) != _organization.AccentColor.Substring (1)
 			    || Build.VERSION.SdkInt < BuildVersionCodes.Lollipop))
 			{
 				SetTheme(Resource.Style.SparaKvittot_Theme7_Back_StrictColors_Styptic);

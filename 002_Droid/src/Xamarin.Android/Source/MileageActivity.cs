@@ -209,7 +209,7 @@ namespace com.torrolix.mobile.droid {
 
             Service service = null;
 			if(pk != null && pk.Services != null) {
-                if (Resources.GetString(Resource.String.primary_color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21) {
+                if (!string.IsNullOrEmpty(pk.AccentColor) && (Resources.GetString(Resource.String.primary_color).Substring(3) != pk.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21)) {
                     SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
                 }
                 service = pk.Services.Where(s => s.ClassType == Service.ServiceType.EXPENSE_MANAGEMENT_SERVICE).FirstOrDefault();

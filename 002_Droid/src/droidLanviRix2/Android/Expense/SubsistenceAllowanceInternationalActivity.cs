@@ -159,7 +159,7 @@ namespace com.torrolix.mobile.droid
 			if (this._organization != null)
 			{
 				this._ongoingExpenseReports = CoreFacade.Instance.GetOngoingExpenseReports(this._organization.Id).Where(r => !r.IsFtg && !r.HasRejectedExpenseRecords).ToList();
-				if (Resources.GetString(Resource.Color.Primary_Document).Substring(3) != _organization.AccentColor.Substring(1) || (int)Android.OS.Build.VERSION.SdkInt < 21)
+				if (!string.IsNullOrEmpty(_organization.AccentColor) && (Resources.GetString(Resource.Color.Primary_Document).Substring(3) != _organization.AccentColor.Substring(1) || (int)Android.OS.Build.VERSION.SdkInt < 21))
 					SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
 			}
 			_disableExpenseReportChange = Intent.GetBooleanExtra("param_disable_expensereport_change", false);

@@ -57,7 +57,7 @@ namespace com.torrolix.mobile.droid
             string organizationId = Intent.GetStringExtra("param_organization_id");
             _organization = CoreFacade.Instance.GetOrganization(organizationId);
 
-            if (Resources.GetString(Resource.Color.colorAccentBase).Substring(3) != _organization.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21)
+            if (!string.IsNullOrEmpty(_organization.AccentColor) && (Resources.GetString(Resource.Color.colorAccentBase).Substring(3) != _organization.AccentColor.Substring(1) || (int)Build.VERSION.SdkInt < 21))
             {
                 SetTheme(Resource.Style.SparaKvittot_Theme7_Back);
             }
