@@ -152,20 +152,22 @@ namespace Torrolix.Tests
 			Assert.Equal("[]", licences);
 		}
 
-		// Job 7. A push while the app is on screen is a toast; while it is away, a notification, whose touch opens the app's to-dos through
+		// Job 7. A push while the app is on screen is a toast (one without a text only syncs); while it is away, a notification, whose touch opens the app's to-dos through
 		// LoginActivity. The device's push token reached the server at sign-in.
 		[Fact]
 		public void PushShowsAToastOrANotificationThatOpensTheApp()
 		{
 			const string push = "push {\"text\":\"Your report was approved\",\"targetType\":\"EXPENSE\",\"targetSubType\":\"REPORT_STATUS_APPROVED\",\"targetObjectId\":\"r1\"}";
-			var screens = DeviceHost.Run("type webview anna", push, "back", push, "tap notification 0");
+			var screens = DeviceHost.Run("type webview anna", "push {\"targetType\":\"EXPENSE\",\"targetSubType\":\"REPORT_STATUS_APPROVED\",\"targetObjectId\":\"r1\"}",
+				push, "back", push, "tap notification 0");
 
-			Assert.Contains("toast: Your report was approved", screens[2]);
-			Assert.Contains("(no activity on screen)", screens[3]);
-			Assert.Contains("notification [0] \"Approved\": \"Your report was approved\"", screens[4]);
-			Assert.Contains("== MainActivity", screens[5]);
-			Assert.Contains("page \"To-dos\"", screens[5]);
-			Assert.DoesNotContain("notification [0]", screens[5]);
+			Assert.DoesNotContain("error:", screens[2]);
+			Assert.Contains("toast: Your report was approved", screens[3]);
+			Assert.Contains("(no activity on screen)", screens[4]);
+			Assert.Contains("notification [0] \"Approved\": \"Your report was approved\"", screens[5]);
+			Assert.Contains("== MainActivity", screens[6]);
+			Assert.Contains("page \"To-dos\"", screens[6]);
+			Assert.DoesNotContain("notification [0]", screens[6]);
 			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", TestSetup.Api("me")["devices"].ToJsonString());
 		}
 

@@ -35,22 +35,22 @@ namespace Torrolix.Tests
 		static void Field(string screen, string hint, string value) =>
 			Assert.Matches("label \"" + Regex.Escape(hint) + "\"\\s+EditText \"" + Regex.Escape(value) + "\"", screen);
 
-		// Job 1: a mileage in the own-vehicle category: the route gives the distance, the car type's rate (from the organization) times the
-		// distance gives the amount; the mileage goes into a new expense report and up to the server.
+		// Job 1: a mileage in the own-vehicle category, its fields built again by Accounting: the route gives the distance, the car type's
+		// rate (from the organization) times the distance gives the amount; the mileage goes into a new expense report and up to the server.
 		[Fact]
 		public void MileageAmountIsDistanceTimesTheCarTypesRate()
 		{
 			var text = Unique("Customer visit");
-			var (s, expenses) = Run(SignIn.Concat(new[] { "tap notificationFab", "menu item_mileage", "item android:list Mileage, own vehicle" }).Concat(Route)
-				.Concat(new[] { "menu action_save", "tap EditText#4", "dialog 1", "dialog positive", "type EditText#10 " + text,
+			var (s, expenses) = Run(SignIn.Concat(new[] { "tap notificationFab", "menu item_mileage", "item android:list Mileage, own vehicle", "menu menu_accounting" })
+				.Concat(Route).Concat(new[] { "menu action_save", "tap EditText#4", "dialog 1", "dialog positive", "type EditText#10 " + text,
 					"tap EditText#2", "dialog 1", "dialog positive", "dialog positive", "menu menu_edit" }).ToArray());
 
 			Assert.Contains("== MileageActivity \"Mileage allowance\"", s[5]);
-			Field(s[11], "Distance (km) *", "63");
-			Field(s[11], "Rate per km", "2.5");
-			Field(s[11], "Amount *", "157.5");
-			Field(s[14], "Vehicle type", "Motorcycle over 125 cc");
-			Field(s[14], "Amount *", "78.75");
+			Field(s[12], "Distance (km) *", "63");
+			Field(s[12], "Rate per km", "2.5");
+			Field(s[12], "Amount *", "157.5");
+			Field(s[15], "Vehicle type", "Motorcycle over 125 cc");
+			Field(s[15], "Amount *", "78.75");
 			var v = Find(expenses, "comment", text);
 			Assert.Equal(63.0, (double)v["distance"]);
 			Assert.Equal("KM", (string)v["distanceUnit"]);
@@ -60,19 +60,20 @@ namespace Torrolix.Tests
 			Assert.NotNull((string)v.Parent["expenseReportId"]);
 		}
 
-		// Job 2: a route with a stop on the way and back home: the route's length is doubled, and the stops are kept as the way points.
+		// Job 2: a route with a stop on the way (after a stop field left empty) and back home: the route's length is doubled, and the stops
+		// are kept as the way points.
 		[Fact]
 		public void RouteWithAWayPointAndReturnSetsTheMileagesRoute()
 		{
 			var text = Unique("Airport run");
 			var (s, expenses) = Run(SignIn.Concat(new[] { "tap notificationFab", "menu item_mileage", "item android:list Mileage, own vehicle" }).Concat(Route)
-				.Concat(new[] { "tap FloatingActionButton", "type etOrigin#2 Arlanda", "item etOrigin#2 0", "check CheckBox", "menu action_save",
+				.Concat(new[] { "tap FloatingActionButton", "tap FloatingActionButton", "type etOrigin#3 Arlanda", "item etOrigin#3 0", "check CheckBox", "menu action_save",
 					"type EditText#10 " + text, "menu menu_edit" }).ToArray());
 
-			Assert.Contains("etOrigin AutoCompleteTextView \"Stockholm Arlanda Airport\"", s[13]);
-			Field(s[15], "From - To *", "Storgatan 1, Stockholm -> Stockholm Arlanda Airport -> Uppsala Central Station");
-			Field(s[15], "Distance (km) *", "128");
-			Field(s[15], "Amount *", "320");
+			Assert.Contains("etOrigin AutoCompleteTextView \"Stockholm Arlanda Airport\"", s[14]);
+			Field(s[16], "From - To *", "Storgatan 1, Stockholm -> Stockholm Arlanda Airport -> Uppsala Central Station");
+			Field(s[16], "Distance (km) *", "128");
+			Field(s[16], "Amount *", "320");
 			var v = Find(expenses, "comment", text);
 			Assert.Equal("Storgatan 1, Stockholm|Stockholm Arlanda Airport|Uppsala Central Station", (string)v["wayPoints"]);
 			Assert.True((bool)v["roundTrip"]);
