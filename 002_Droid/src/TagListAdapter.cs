@@ -112,9 +112,9 @@ namespace com.torrolix.mobile.droid {
 				} else {
 					editIcon.Visibility = ViewStates.Visible;
 					if (item.Tag.Identifier < 0 || CoreFacade.Instance.IsLocked(item.Tag.Identifier, UploadType.Tags)) {
-						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230909 : 2131230908, 0, 0));
+						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? Resource.Drawable.sync_locked_dark : Resource.Drawable.sync_locked, 0, 0));
 					} else {
-						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));
+						editIcon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, 0, 0));
 					}
 				}
 

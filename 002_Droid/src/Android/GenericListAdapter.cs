@@ -163,7 +163,7 @@ namespace com.torrolix.mobile.droid
         {
             var ret = new StateListDrawable();
             ret.AddState(new int[] { Android.Resource.Attribute.StatePressed }, this._darkSelectedColorDrawable);
-            ret.AddState(new int[] { }, new ColorDrawable(_context.Resources.GetColor(2131099764)));
+            ret.AddState(new int[] { }, new ColorDrawable(_context.Resources.GetColor(Resource.Color.selected_background_dark)));
             return ret;
         }
 
@@ -262,10 +262,10 @@ namespace com.torrolix.mobile.droid
                 types.Add(ViewTag.TagType.PERSON_PASSWORD);
                 types.Add(ViewTag.TagType.PERSON_CONFIRM_PASSWORD);
                 bool reused = false;
-                view = GetView(convertView, parent, types, 2131492955, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, types, Resource.Layout.list_item_float_edit, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 floatLabel.SetHint(item.Title);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 SetEditTextEnableStatus(editText, item);
@@ -280,30 +280,30 @@ namespace com.torrolix.mobile.droid
             {
                 bool reused = false;
                 if (item.Type == ViewTag.TagType.NOTES)
-                    view = GetView(convertView, parent, ViewTag.TagType.NOTES, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.NOTES, Resource.Layout.list_item_float_edit_multiline, out reused);
 
                 if (item.Type == ViewTag.TagType.BANK_ACCOUNT_NUMBER)
-                    view = GetView(convertView, parent, ViewTag.TagType.BANK_ACCOUNT_NUMBER, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.BANK_ACCOUNT_NUMBER, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_NAME_SINGLE_LINE)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_NAME_SINGLE_LINE, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_NAME_SINGLE_LINE, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_ORG_NUMBER)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_ORG_NUMBER, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_ORG_NUMBER, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_STREET)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_STREET, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_STREET, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_CITY)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_CITY, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_CITY, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_ZIP_CODE)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_ZIP_CODE, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_ZIP_CODE, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_PHONE)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_PHONE, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_PHONE, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_WEB)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_WEB, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_WEB, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.CARD_TRANSACTION_PROP)
-                    view = GetView(convertView, parent, ViewTag.TagType.CARD_TRANSACTION_PROP, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.CARD_TRANSACTION_PROP, Resource.Layout.list_item_float_edit, out reused);
 
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 floatLabel.SetHint(item.Title);
                 SetEditTextColor(item, editText);
@@ -319,15 +319,15 @@ namespace com.torrolix.mobile.droid
             {
                 bool reused = false;
                 if (item.Type == ViewTag.TagType.AMOUNT)
-                    view = GetView(convertView, parent, ViewTag.TagType.AMOUNT, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.AMOUNT, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.ACTIVITY_NAME)
-                    view = GetView(convertView, parent, ViewTag.TagType.ACTIVITY_NAME, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.ACTIVITY_NAME, Resource.Layout.list_item_float_edit, out reused);
                 else
-                    view = GetView(convertView, parent, ViewTag.TagType.DESCRIPTION, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.DESCRIPTION, Resource.Layout.list_item_float_edit, out reused);
 
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 floatLabel.SetHint(item.Title);
                 SetEditTextEnableStatus(editText, item);
@@ -341,10 +341,10 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.PERSONAL_NUMBER)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.PERSONAL_NUMBER, 2131492954, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, ViewTag.TagType.PERSONAL_NUMBER, Resource.Layout.list_item_float_edit_multiline, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 floatLabel.SetHint(item.Title);
                 editText.SetText(StringResourceAccessor.GetString("CHANGE", null), TextView.BufferType.Normal);
                 editText.Tag = item;
@@ -359,25 +359,25 @@ namespace com.torrolix.mobile.droid
             {
                 bool reused = false;
                 if (item.Type == ViewTag.TagType.RECEIPTTAG)
-                    view = GetView(convertView, parent, ViewTag.TagType.RECEIPTTAG, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.RECEIPTTAG, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_NAME)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_NAME, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_NAME, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.DATE_FORMAT)
-                    view = GetView(convertView, parent, ViewTag.TagType.DATE_FORMAT, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.DATE_FORMAT, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.PERSON_EMAIL)
-                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_EMAIL, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_EMAIL, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.PERSON_PHONE)
-                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_PHONE, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_PHONE, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.STORE_COUNTRY)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORE_COUNTRY, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORE_COUNTRY, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.STORETAG)
-                    view = GetView(convertView, parent, ViewTag.TagType.STORETAG, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.STORETAG, Resource.Layout.list_item_float_edit_multiline, out reused);
                 else if (item.Type == ViewTag.TagType.PERSON_EXTRA_EMAIL)
-                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_EXTRA_EMAIL, 2131492954, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.PERSON_EXTRA_EMAIL, Resource.Layout.list_item_float_edit_multiline, out reused);
 
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 if (item.Type == ViewTag.TagType.RECEIPTTAG || item.Type == ViewTag.TagType.STORETAG)
                     editText.SetText(item.TagNames, TextView.BufferType.Normal);
                 else
@@ -394,10 +394,10 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.DATE_OF_PURCHASE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.DATE_OF_PURCHASE, 2131492955, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, ViewTag.TagType.DATE_OF_PURCHASE, Resource.Layout.list_item_float_edit, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 if (item.Datetime.HasValue)
                     editText.SetText(item.Datetime.Value.ToShortDateString(), TextView.BufferType.Normal);
                 SetHintDateTime(item, editText);
@@ -413,10 +413,10 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.VERIFICATIONNUMBER)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.VERIFICATIONNUMBER, 2131492999, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, ViewTag.TagType.VERIFICATIONNUMBER, Resource.Layout.list_item_verification_number, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296778);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.verification_edit);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 floatLabel.SetHint(item.Title);
                 SetTextColor(item, editText);
@@ -426,10 +426,10 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.CUSTOM_FIELD)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.CUSTOM_FIELD, 2131492955, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, ViewTag.TagType.CUSTOM_FIELD, Resource.Layout.list_item_float_edit, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 floatLabel.SetHint(item.Title + " (" + item.TitleExtra + ")");
                 SetEditTextColor(item, editText);
@@ -444,35 +444,35 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.PERSON_PASSWORD_WEB)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.PERSON_PASSWORD_WEB, 2131492949, out reused);
-                view.FindViewById<TextView>(2131296605).SetText(item.Title, TextView.BufferType.Normal);
+                view = GetView(convertView, parent, ViewTag.TagType.PERSON_PASSWORD_WEB, Resource.Layout.list_item_password_web, out reused);
+                view.FindViewById<TextView>(Resource.Id.password_web_title).SetText(item.Title, TextView.BufferType.Normal);
                 InitializeCallbacks(item, view, false, true);
             }
             else if (item.Type == ViewTag.TagType.GRAY_SEPARATOR)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.GRAY_SEPARATOR, 2131492965, out reused);
+                view = GetView(convertView, parent, ViewTag.TagType.GRAY_SEPARATOR, Resource.Layout.list_item_gray_separator, out reused);
             }
             else if (item.Type == ViewTag.TagType.STORE_CREATE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.STORE_CREATE, 2131492944, out reused);
-                TextView textView = (TextView)view.FindViewById(2131296570);
+                view = GetView(convertView, parent, ViewTag.TagType.STORE_CREATE, Resource.Layout.list_item_store_create, out reused);
+                TextView textView = (TextView)view.FindViewById(Resource.Id.store_create_value);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
                 SetHint(item, textView, "");
-                ImageButton button = view.FindViewById(2131296393) as ImageButton;
+                ImageButton button = view.FindViewById(Resource.Id.store_create_button) as ImageButton;
                 InitializeCallbacks(item, button, false, false);
-                textView = (TextView)view.FindViewById(2131296524);
+                textView = (TextView)view.FindViewById(Resource.Id.store_create_title);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.CURRENCY || item.Type == ViewTag.TagType.PAYMENT_TYPE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, item.Type, 2131492954, out reused);
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                view = GetView(convertView, parent, item.Type, Resource.Layout.list_item_float_edit_multiline, out reused);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.TextWatcher = item.TextWatcher;
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 editText.Tag = item;
                 floatLabel.SetHint(item.Title);
@@ -487,15 +487,15 @@ namespace com.torrolix.mobile.droid
             {
                 bool reused = false;
                 if (item.Type == ViewTag.TagType.VAT)
-                    view = GetView(convertView, parent, ViewTag.TagType.VAT, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.VAT, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.TIP)
-                    view = GetView(convertView, parent, ViewTag.TagType.TIP, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.TIP, Resource.Layout.list_item_float_edit, out reused);
                 else if (item.Type == ViewTag.TagType.EXCHANGE_RATE)
-                    view = GetView(convertView, parent, ViewTag.TagType.EXCHANGE_RATE, 2131492955, out reused);
+                    view = GetView(convertView, parent, ViewTag.TagType.EXCHANGE_RATE, Resource.Layout.list_item_float_edit, out reused);
 
-                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(2131296448);
+                FloatLabeledEditText floatLabel = view.FindViewById<FloatLabeledEditText>(Resource.Id.fletTotalAmount);
                 floatLabel.Tag = item;
-                EditText editText = (EditText)view.FindViewById(2131296742);
+                EditText editText = (EditText)view.FindViewById(Resource.Id.row_text);
                 editText.SetText(item.StringValue, TextView.BufferType.Normal);
                 floatLabel.SetHint(item.Title);
                 SetEditTextColor(item, editText);
@@ -510,14 +510,14 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.HEADER)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.HEADER, 2131492966, out reused);
-                ((TextView)view.FindViewById(2131296757)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
+                view = GetView(convertView, parent, ViewTag.TagType.HEADER, Resource.Layout.list_item_section_header, out reused);
+                ((TextView)view.FindViewById(Resource.Id.header_text)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.REQUIRED_FIELD_HINT)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.HEADER, 2131492985, out reused);
-                ((TextView)view.FindViewById(2131296757)).SetText(item.Title, TextView.BufferType.Normal);
+                view = GetView(convertView, parent, ViewTag.TagType.HEADER, Resource.Layout.list_item_required_hint, out reused);
+                ((TextView)view.FindViewById(Resource.Id.header_text)).SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.HEADER_REPRESENTATION || item.Type == ViewTag.TagType.HEADER_ACCOUNTING || item.Type == ViewTag.TagType.HEADER_RECEIPIENT)
             {
@@ -526,9 +526,9 @@ namespace com.torrolix.mobile.droid
                 types.Add(ViewTag.TagType.HEADER_ACCOUNTING);
                 types.Add(ViewTag.TagType.HEADER_RECEIPIENT);
                 bool reused = false;
-                view = GetView(convertView, parent, types, 2131492967, out reused);
-                ((TextView)view.FindViewById(2131296757)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
-                ImageView icon = (ImageView)view.FindViewById(2131296485);
+                view = GetView(convertView, parent, types, Resource.Layout.list_item_header_with_icon, out reused);
+                ((TextView)view.FindViewById(Resource.Id.header_text)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
+                ImageView icon = (ImageView)view.FindViewById(Resource.Id.header_icon);
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Invisible;
@@ -545,9 +545,9 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.HEADER_ATTACHMENTS)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, item.Type, 2131492967, out reused);
-                ((TextView)view.FindViewById(2131296757)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
-                ImageView icon = (ImageView)view.FindViewById(2131296485);
+                view = GetView(convertView, parent, item.Type, Resource.Layout.list_item_header_with_icon, out reused);
+                ((TextView)view.FindViewById(Resource.Id.header_text)).SetText(item.Title.ToUpper(), TextView.BufferType.Normal);
+                ImageView icon = (ImageView)view.FindViewById(Resource.Id.header_icon);
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Invisible;
@@ -563,30 +563,30 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.HEADER3)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.HEADER3, 2131492968, out reused);
-                ((TextView)view.FindViewById(2131296795)).SetText(item.Title, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296825)).SetText(item.StringValue, TextView.BufferType.Normal);
-                ((ImageView)view.FindViewById(2131296275)).SetImageBitmap(Helpers.GetResourceBitmap(item.IconResource, 0, 0));
+                view = GetView(convertView, parent, ViewTag.TagType.HEADER3, Resource.Layout.list_item_header3, out reused);
+                ((TextView)view.FindViewById(Resource.Id.subject_title)).SetText(item.Title, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.subject_text)).SetText(item.StringValue, TextView.BufferType.Normal);
+                ((ImageView)view.FindViewById(Resource.Id.subject_icon)).SetImageBitmap(Helpers.GetResourceBitmap(item.IconResource, 0, 0));
                 InitializeCallbacks(item, view, false, false);
             }
             else if (item.Type == ViewTag.TagType.CREATE_STORE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.CREATE_STORE, 2131492951, out reused);
-                ((TextView)view.FindViewById(2131296795)).SetText(item.Title, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296825)).SetText(item.StringValue, TextView.BufferType.Normal);
-                ((ImageView)view.FindViewById(2131296275)).SetImageBitmap(Helpers.GetResourceBitmap(item.IconResource, 0, 0));
+                view = GetView(convertView, parent, ViewTag.TagType.CREATE_STORE, Resource.Layout.list_item_create_store, out reused);
+                ((TextView)view.FindViewById(Resource.Id.subject_title)).SetText(item.Title, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.subject_text)).SetText(item.StringValue, TextView.BufferType.Normal);
+                ((ImageView)view.FindViewById(Resource.Id.subject_icon)).SetImageBitmap(Helpers.GetResourceBitmap(item.IconResource, 0, 0));
                 InitializeCallbacks(item, view, false, false);
             }
             else if (item.Type == ViewTag.TagType.COST_CENTER)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.COST_CENTER, 2131492950, out reused);
-                TextView textView = (TextView)view.FindViewById(2131296739);
+                view = GetView(convertView, parent, ViewTag.TagType.COST_CENTER, Resource.Layout.list_item_cost_center, out reused);
+                TextView textView = (TextView)view.FindViewById(Resource.Id.cost_center_label);
                 textView.SetText(item.CostCenter, TextView.BufferType.Normal);
                 SetHint(item, textView, "");
                 InitializeCallbacks(item, textView, false, false);
-                textView = (TextView)view.FindViewById(2131296749);
+                textView = (TextView)view.FindViewById(Resource.Id.cost_center_value);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.REPRESENTATION || item.Type == ViewTag.TagType.ACCOUNTING)
@@ -595,11 +595,11 @@ namespace com.torrolix.mobile.droid
                 types.Add(ViewTag.TagType.REPRESENTATION);
                 types.Add(ViewTag.TagType.ACCOUNTING);
                 bool reused = false;
-                view = GetView(convertView, parent, types, 2131492981, out reused);
-                ((TextView)view.FindViewById(2131296768)).SetText(item.Title, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296769)).SetText(item.StringValue, TextView.BufferType.Normal);
-                ImageView icon = view.FindViewById(2131296491) as ImageView;
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230899, 0, 0));
+                view = GetView(convertView, parent, types, Resource.Layout.list_item_accounting, out reused);
+                ((TextView)view.FindViewById(Resource.Id.accounting_title)).SetText(item.Title, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.accounting_text)).SetText(item.StringValue, TextView.BufferType.Normal);
+                ImageView icon = view.FindViewById(Resource.Id.accounting_edit) as ImageView;
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_edit_row, 0, 0));
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Gone;
@@ -609,8 +609,8 @@ namespace com.torrolix.mobile.droid
                     icon.Visibility = ViewStates.Visible;
                     InitializeCallbacks(item, icon, false, false);
                 }
-                icon = view.FindViewById(2131296493) as ImageView;
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230902 : 2131230901, 0, 0));
+                icon = view.FindViewById(Resource.Id.accounting_icon) as ImageView;
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? Resource.Drawable.ic_accounting_dark : Resource.Drawable.ic_accounting, 0, 0));
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Gone;
@@ -624,12 +624,12 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.ATTACHMENT)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ATTACHMENT, 2131492945, out reused);
-                TextView textView = (TextView)view.FindViewById(2131296738);
+                view = GetView(convertView, parent, ViewTag.TagType.ATTACHMENT, Resource.Layout.list_item_attachment, out reused);
+                TextView textView = (TextView)view.FindViewById(Resource.Id.attachment_text);
                 if (string.IsNullOrEmpty(item.StringValue))
                 {
                     textView.Text = "";
-                    textView.SetHint(2131624013);
+                    textView.SetHint(Resource.String.hint_add_attachment);
                     textView.SetHintTextColor(Color.Red);
                 }
                 else
@@ -646,12 +646,12 @@ namespace com.torrolix.mobile.droid
                     textView.SetTextColor(new Color((int)(Helpers.IsDarkMode() ? Color.White : Color.Black)));
                     textView.SetOnClickListener(null);
                 }
-                ProgressBar progress = view.FindViewById(2131296480) as ProgressBar;
+                ProgressBar progress = view.FindViewById(Resource.Id.row_progress) as ProgressBar;
                 progress.Visibility = ViewStates.Visible;
-                ImageView editIcon = view.FindViewById(2131296488) as ImageView;
-                editIcon.SetImageBitmap(Helpers.GetResourceBitmap(2131230899, 0, 0));
+                ImageView editIcon = view.FindViewById(Resource.Id.attachment_edit) as ImageView;
+                editIcon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_edit_row, 0, 0));
                 InitializeCallbacks(item, editIcon, false, false);
-                ImageView placeholder = view.FindViewById(2131296492) as ImageView;
+                ImageView placeholder = view.FindViewById(Resource.Id.attachment_placeholder) as ImageView;
                 if (!item.IsCustomerCreated)
                 {
                     placeholder.SetImageBitmap(Helpers.GetResourceBitmap(Android.Resource.Drawable.IcMenuGallery, 0, 0));
@@ -659,10 +659,10 @@ namespace com.torrolix.mobile.droid
                 }
                 else
                 {
-                    placeholder.SetImageBitmap(Helpers.GetResourceBitmap(2131230818, 0, 0));
+                    placeholder.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.attachment_placeholder_image, 0, 0));
                     editIcon.Visibility = ViewStates.Visible;
                 }
-                ImageView thumbnail = view.FindViewById(2131296487) as ImageView;
+                ImageView thumbnail = view.FindViewById(Resource.Id.attachment_thumbnail) as ImageView;
                 if (item.ImageViewBitmap != null)
                 {
                     thumbnail.SetImageBitmap(item.ImageViewBitmap);
@@ -687,14 +687,14 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.REPRESENTATION_HEADER)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.REPRESENTATION_HEADER, 2131492983, out reused);
-                TextView textView = (TextView)view.FindViewById(2131296766);
+                view = GetView(convertView, parent, ViewTag.TagType.REPRESENTATION_HEADER, Resource.Layout.list_item_representation_header, out reused);
+                TextView textView = (TextView)view.FindViewById(Resource.Id.representation_title);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
-                textView = (TextView)view.FindViewById(2131296767);
+                textView = (TextView)view.FindViewById(Resource.Id.representation_text);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
                 SetHint(item, textView, "");
-                ImageView icon = view.FindViewById(2131296490) as ImageView;
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230899, 0, 0));
+                ImageView icon = view.FindViewById(Resource.Id.representation_edit) as ImageView;
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_edit_row, 0, 0));
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Gone;
@@ -704,8 +704,8 @@ namespace com.torrolix.mobile.droid
                     icon.Visibility = ViewStates.Visible;
                     InitializeCallbacks(item, icon, false, false);
                 }
-                icon = view.FindViewById(2131296486) as ImageView;
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230897, 0, 0));
+                icon = view.FindViewById(Resource.Id.representation_add) as ImageView;
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_add_row, 0, 0));
                 if (_readOnly)
                 {
                     icon.Visibility = ViewStates.Gone;
@@ -720,27 +720,27 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.EXPENSE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.EXPENSE, 2131492956, out reused);
-                (view.FindViewById(2131296742) as TextView).SetText(item.Title, TextView.BufferType.Normal);
-                (view.FindViewById(2131296741) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
-                view.FindViewById<TextView>(2131296736).SetText(item.Amount, TextView.BufferType.Normal);
-                ImageView icon = view.FindViewById<ImageView>(2131296431);
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));
+                view = GetView(convertView, parent, ViewTag.TagType.EXPENSE, Resource.Layout.list_item_expense, out reused);
+                (view.FindViewById(Resource.Id.row_text) as TextView).SetText(item.Title, TextView.BufferType.Normal);
+                (view.FindViewById(Resource.Id.row_subtext) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.expense_amount).SetText(item.Amount, TextView.BufferType.Normal);
+                ImageView icon = view.FindViewById<ImageView>(Resource.Id.expense_changed_icon);
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, 0, 0));
                 if (!item.IsChanged)
                     icon.Visibility = ViewStates.Invisible;
                 else
                     icon.Visibility = ViewStates.Visible;
-                icon = view.FindViewById<ImageView>(2131296497);
+                icon = view.FindViewById<ImageView>(Resource.Id.expense_status_icon);
                 icon.Visibility = ViewStates.Gone;
-                RadioButton radio = view.FindViewById(2131296621) as RadioButton;
+                RadioButton radio = view.FindViewById(Resource.Id.expense_radio) as RadioButton;
                 radio.Checked = item.IsSelected;
                 InitializeCallbacks(item, radio, false, false);
             }
             else if (item.Type == ViewTag.TagType.ONGOING_EXPENSE || item.Type == ViewTag.TagType.ONGOING_EXPENSE_PICK)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.EXPENSE, 2131492956, out reused);
-                TextView textView = view.FindViewById(2131296742) as TextView;
+                view = GetView(convertView, parent, ViewTag.TagType.EXPENSE, Resource.Layout.list_item_expense, out reused);
+                TextView textView = view.FindViewById(Resource.Id.row_text) as TextView;
                 string typeName = "";
                 if (item.VerificationType == VerificationType.CAR_SPECIFICATION)
                     typeName = StringResourceAccessor.GetString("CATEGORY_TYPE_NAME_MILEAGE", null);
@@ -759,9 +759,9 @@ namespace com.torrolix.mobile.droid
                 StyleSpan boldSpan = new StyleSpan(TypefaceStyle.Bold);
                 spannable.SetSpan(boldSpan, 0, typeName.Length, SpanTypes.ExclusiveExclusive);
                 textView.SetText(spannable, TextView.BufferType.Normal);
-                textView = view.FindViewById(2131296741) as TextView;
+                textView = view.FindViewById(Resource.Id.row_subtext) as TextView;
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
-                textView = view.FindViewById<TextView>(2131296736);
+                textView = view.FindViewById<TextView>(Resource.Id.expense_amount);
                 if (item.Type == ViewTag.TagType.ONGOING_EXPENSE)
                 {
                     string amount = item.Amount + "  " + item.TitleExtra;
@@ -772,18 +772,18 @@ namespace com.torrolix.mobile.droid
                 else
                 {
                     textView.SetText(item.Amount, TextView.BufferType.Normal);
-                    textView.SetTextColor(_context.ApplicationContext.Resources.GetColor(2131099648));
+                    textView.SetTextColor(_context.ApplicationContext.Resources.GetColor(Resource.Color.amount_text));
                 }
-                ImageView icon = view.FindViewById<ImageView>(2131296431);
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));
+                ImageView icon = view.FindViewById<ImageView>(Resource.Id.expense_changed_icon);
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, 0, 0));
                 if (!item.IsChanged)
                     icon.Visibility = ViewStates.Invisible;
                 else
                     icon.Visibility = ViewStates.Visible;
-                icon = view.FindViewById<ImageView>(2131296369);
+                icon = view.FindViewById<ImageView>(Resource.Id.expense_category_icon);
                 icon.SetImageBitmap(Helpers.GetResourceBitmap(Android.Resource.Drawable.IcMenuGallery, 0, 0));
                 ((FrameLayout.LayoutParams)icon.LayoutParameters).SetMargins((int)ScreenMetrics.DpToPixels(5f, _context), 0, (int)ScreenMetrics.DpToPixels(5f, _context), 0);
-                ProgressBar progress = view.FindViewById<ProgressBar>(2131296615);
+                ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.expense_progress);
                 if (item.ImageUrl != null)
                 {
                     Helpers.BeginDownloadingImageAsync(item.ImageUrl, icon, true, progress, null, 60, 60, null, null, false);
@@ -791,11 +791,11 @@ namespace com.torrolix.mobile.droid
                 else
                 {
                     progress.Visibility = ViewStates.Invisible;
-                    icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230885, 0, 0));
+                    icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_expense_default, 0, 0));
                 }
-                (view.FindViewById(2131296621) as RadioButton).Visibility = ViewStates.Gone;
-                icon = view.FindViewById<ImageView>(2131296497);
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230894 : 2131230893, 0, 0));
+                (view.FindViewById(Resource.Id.expense_radio) as RadioButton).Visibility = ViewStates.Gone;
+                icon = view.FindViewById<ImageView>(Resource.Id.expense_status_icon);
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? Resource.Drawable.ic_expense_state_dark : Resource.Drawable.ic_expense_state, 0, 0));
                 if (item.Type == ViewTag.TagType.ONGOING_EXPENSE)
                 {
                     FeedItemTag feedTag = item.Tag as FeedItemTag;
@@ -803,7 +803,7 @@ namespace com.torrolix.mobile.droid
                     {
                         if (feedTag.Record.ReceiptVerification != null && feedTag.Record.ReceiptVerification.CardTransaction != null)
                         {
-                            icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230924 : 2131230923, 0, 0));
+                            icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? Resource.Drawable.ic_card_payment_dark : Resource.Drawable.ic_card_payment, 0, 0));
                             icon.Visibility = ViewStates.Visible;
                         }
                         else
@@ -815,7 +815,7 @@ namespace com.torrolix.mobile.droid
                     {
                         icon.Visibility = ViewStates.Gone;
                     }
-                    icon = view.FindViewById<ImageView>(2131296705);
+                    icon = view.FindViewById<ImageView>(Resource.Id.expense_extra_icon);
                     if (feedTag != null && feedTag.Record.ReceiptVerification != null && !string.IsNullOrEmpty(feedTag.Record.ReceiptVerification.StoreIconUrl))
                     {
                         icon.Visibility = ViewStates.Visible;
@@ -829,7 +829,7 @@ namespace com.torrolix.mobile.droid
                 else
                 {
                     if (reused)
-                        icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? 2131230894 : 2131230893, 0, 0));
+                        icon.SetImageBitmap(Helpers.GetResourceBitmap(Helpers.IsDarkMode() ? Resource.Drawable.ic_expense_state_dark : Resource.Drawable.ic_expense_state, 0, 0));
                     icon.SetOnClickListener(item.Listener);
                     icon.Tag = item;
                 }
@@ -837,21 +837,21 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.CARD_TRANSACTION)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.CARD_TRANSACTION, 2131492956, out reused);
-                (view.FindViewById(2131296742) as TextView).SetText(item.Title, TextView.BufferType.Normal);
-                (view.FindViewById(2131296741) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
-                TextView amountView = view.FindViewById<TextView>(2131296736);
+                view = GetView(convertView, parent, ViewTag.TagType.CARD_TRANSACTION, Resource.Layout.list_item_expense, out reused);
+                (view.FindViewById(Resource.Id.row_text) as TextView).SetText(item.Title, TextView.BufferType.Normal);
+                (view.FindViewById(Resource.Id.row_subtext) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
+                TextView amountView = view.FindViewById<TextView>(Resource.Id.expense_amount);
                 amountView.SetText(item.Amount, TextView.BufferType.Normal);
-                amountView.SetTextColor(_context.ApplicationContext.Resources.GetColor(2131099648));
-                ImageView icon = view.FindViewById<ImageView>(2131296431);
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));
+                amountView.SetTextColor(_context.ApplicationContext.Resources.GetColor(Resource.Color.amount_text));
+                ImageView icon = view.FindViewById<ImageView>(Resource.Id.expense_changed_icon);
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, 0, 0));
                 if (!item.IsChanged)
                     icon.Visibility = ViewStates.Invisible;
                 else
                     icon.Visibility = ViewStates.Visible;
-                icon = view.FindViewById<ImageView>(2131296369);
+                icon = view.FindViewById<ImageView>(Resource.Id.expense_category_icon);
                 ((FrameLayout.LayoutParams)icon.LayoutParameters).SetMargins((int)ScreenMetrics.DpToPixels(5f, _context), 0, (int)ScreenMetrics.DpToPixels(5f, _context), 0);
-                ProgressBar progress = view.FindViewById<ProgressBar>(2131296615);
+                ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.expense_progress);
                 if (item.ImageUrl != null)
                 {
                     Helpers.BeginDownloadingImageAsync(item.ImageUrl, icon, true, progress, null, 60, 60, null, null, false);
@@ -859,17 +859,17 @@ namespace com.torrolix.mobile.droid
                 else
                 {
                     progress.Visibility = ViewStates.Invisible;
-                    icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230866, 0, 0));
+                    icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_card_transaction, 0, 0));
                 }
-                (view.FindViewById(2131296621) as RadioButton).Visibility = ViewStates.Gone;
-                icon = view.FindViewById<ImageView>(2131296497);
+                (view.FindViewById(Resource.Id.expense_radio) as RadioButton).Visibility = ViewStates.Gone;
+                icon = view.FindViewById<ImageView>(Resource.Id.expense_status_icon);
                 icon.Visibility = ViewStates.Gone;
             }
             else if (item.Type == ViewTag.TagType.ONGOING_EXPENSE_HEADER || item.Type == ViewTag.TagType.GUESTS_HEADER)
             {
                 FrameLayout header = new FrameLayout(_context.ApplicationContext);
                 AbsListView.LayoutParams headerParams = new AbsListView.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)ScreenMetrics.DpToPixels(35f, _context));
-                header.SetBackgroundColor(_context.ApplicationContext.Resources.GetColor(2131099838));
+                header.SetBackgroundColor(_context.ApplicationContext.Resources.GetColor(Resource.Color.list_header_background));
                 header.LayoutParameters = headerParams;
                 TextView headerText = new TextView(_context.ApplicationContext);
                 if (Helpers.IsDarkMode())
@@ -882,7 +882,7 @@ namespace com.torrolix.mobile.droid
                 if (item.Type == ViewTag.TagType.GUESTS_HEADER)
                 {
                     ImageView addIcon = new ImageView(_context);
-                    addIcon.SetImageBitmap(Helpers.GetResourceBitmap(2131230897, 0, 0));
+                    addIcon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.ic_add_row, 0, 0));
                     FrameLayout.LayoutParams iconParams = new FrameLayout.LayoutParams((int)ScreenMetrics.DpToPixels(25f, _context), (int)ScreenMetrics.DpToPixels(25f, _context));
                     iconParams.Gravity = GravityFlags.CenterVertical | GravityFlags.Right;
                     iconParams.SetMargins(0, 0, (int)ScreenMetrics.DpToPixels(10f, _context), 0);
@@ -899,37 +899,37 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.ORG_EXPENSES_NOT_SENT)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_NOT_SENT, 2131492959, out reused);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_NOT_SENT, Resource.Layout.list_item_org_expenses, out reused);
                 SetupOrgExpenseView(view, item);
             }
             else if (item.Type == ViewTag.TagType.ORG_EXPENSES_PAID)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_PAID, 2131492959, out reused);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_PAID, Resource.Layout.list_item_org_expenses, out reused);
                 SetupOrgExpenseView(view, item);
             }
             else if (item.Type == ViewTag.TagType.ORG_EXPENSES_SENT)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_SENT, 2131492959, out reused);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_EXPENSES_SENT, Resource.Layout.list_item_org_expenses, out reused);
                 SetupOrgExpenseView(view, item);
             }
             else if (item.Type == ViewTag.TagType.ORG_ONGOING_ACTIVITIES)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_ONGOING_ACTIVITIES, 2131492975, out reused);
-                view.FindViewById<TextView>(2131296642).SetText(item.Title, TextView.BufferType.Normal);
-                view.FindViewById<TextView>(2131296640).SetText(item.StringValue, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296641)).SetText(Helpers.FormatDateTime(item.Datetime.Value, CoreFacade.Instance.Person.Preferences), TextView.BufferType.Normal);
-                ProgressBar progress = view.FindViewById(2131296480) as ProgressBar;
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_ONGOING_ACTIVITIES, Resource.Layout.list_item_ongoing_activities, out reused);
+                view.FindViewById<TextView>(Resource.Id.ongoing_title).SetText(item.Title, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.ongoing_text).SetText(item.StringValue, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.ongoing_date)).SetText(Helpers.FormatDateTime(item.Datetime.Value, CoreFacade.Instance.Person.Preferences), TextView.BufferType.Normal);
+                ProgressBar progress = view.FindViewById(Resource.Id.row_progress) as ProgressBar;
                 progress.Visibility = ViewStates.Visible;
-                ImageView icon = view.FindViewById<ImageView>(2131296313);
-                icon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, 0, 0));
+                ImageView icon = view.FindViewById<ImageView>(Resource.Id.changed_icon);
+                icon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, 0, 0));
                 if (!item.IsChanged)
                     icon.Visibility = ViewStates.Invisible;
                 else
                     icon.Visibility = ViewStates.Visible;
-                icon = view.FindViewById<ImageView>(2131296590);
+                icon = view.FindViewById<ImageView>(Resource.Id.ongoing_status_icon);
                 icon.SetImageBitmap(Helpers.GetResourceBitmap(Android.Resource.Drawable.IcMenuGallery, 0, 0));
                 if (item.ImageUrl != null)
                 {
@@ -940,85 +940,85 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.ORG_FEEDITEM)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_FEEDITEM, 2131492963, out reused);
-                view.FindViewById<TextView>(2131296744).SetText(item.Title, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296439)).SetText(item.DateTimeString, TextView.BufferType.Normal);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_FEEDITEM, Resource.Layout.list_item_org_feed, out reused);
+                view.FindViewById<TextView>(Resource.Id.org_feed_title).SetText(item.Title, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.feed_date)).SetText(item.DateTimeString, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.ORG_FEEDITEM_PIC)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_FEEDITEM_PIC, 2131492962, out reused);
-                ProgressBar progress = view.FindViewById<ProgressBar>(2131296480);
-                ImageView picture = view.FindViewById<ImageView>(2131296495);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_FEEDITEM_PIC, Resource.Layout.list_item_org_feed_pic, out reused);
+                ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.row_progress);
+                ImageView picture = view.FindViewById<ImageView>(Resource.Id.feed_picture);
                 picture.SetImageBitmap(Helpers.GetResourceBitmap(_default_image_resid, 0, 0));
                 float size = ScreenMetrics.DpToPixels(45f, _context);
                 Helpers.BeginDownloadingImageAsync(item.ImageUrl, picture, true, progress, null, (int)size, (int)size, null, null, false);
-                view.FindViewById<TextView>(2131296744).SetText(item.Title, TextView.BufferType.Normal);
-                ((TextView)view.FindViewById(2131296439)).SetText(item.DateTimeString, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.org_feed_title).SetText(item.Title, TextView.BufferType.Normal);
+                ((TextView)view.FindViewById(Resource.Id.feed_date)).SetText(item.DateTimeString, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.FIRSTPAGE_FEEDITEM)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.FIRSTPAGE_FEEDITEM, 2131492961, out reused);
-                TextView textView = view.FindViewById<TextView>(2131296440);
+                view = GetView(convertView, parent, ViewTag.TagType.FIRSTPAGE_FEEDITEM, Resource.Layout.list_item_firstpage_feed, out reused);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.feed_title);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
-                textView = (TextView)view.FindViewById(2131296439);
+                textView = (TextView)view.FindViewById(Resource.Id.feed_date);
                 textView.Visibility = ViewStates.Visible;
                 if (item.DateTimeString != null)
                     textView.SetText(item.DateTimeString, TextView.BufferType.Normal);
                 else
                     textView.Visibility = ViewStates.Gone;
-                textView = view.FindViewById<TextView>(2131296441);
+                textView = view.FindViewById<TextView>(Resource.Id.feed_text);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.FIRSTPAGE_FEEDITEM_PIC)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.FIRSTPAGE_FEEDITEM_PIC, 2131492960, out reused);
-                ProgressBar progress = view.FindViewById<ProgressBar>(2131296480);
-                ImageView picture = view.FindViewById<ImageView>(2131296495);
+                view = GetView(convertView, parent, ViewTag.TagType.FIRSTPAGE_FEEDITEM_PIC, Resource.Layout.list_item_firstpage_feed_pic, out reused);
+                ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.row_progress);
+                ImageView picture = view.FindViewById<ImageView>(Resource.Id.feed_picture);
                 picture.SetImageBitmap(Helpers.GetResourceBitmap(Android.Resource.Drawable.IcMenuGallery, 0, 0));
                 float size = ScreenMetrics.DpToPixels(45f, _context);
                 Helpers.BeginDownloadingImageAsync(item.ImageUrl, picture, true, progress, null, (int)size, (int)size, null, null, false);
-                TextView textView = view.FindViewById<TextView>(2131296440);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.feed_title);
                 textView.SetText(item.StringValue, TextView.BufferType.Normal);
-                textView = (TextView)view.FindViewById(2131296439);
+                textView = (TextView)view.FindViewById(Resource.Id.feed_date);
                 textView.Visibility = ViewStates.Visible;
                 if (item.DateTimeString != null)
                     textView.SetText(item.DateTimeString, TextView.BufferType.Normal);
                 else
                     textView.Visibility = ViewStates.Gone;
-                textView = view.FindViewById<TextView>(2131296441);
+                textView = view.FindViewById<TextView>(Resource.Id.feed_text);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.RECEIPIENT)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.RECEIPIENT, 2131492980, out reused);
-                TextView textView = view.FindViewById<TextView>(2131296762);
+                view = GetView(convertView, parent, ViewTag.TagType.RECEIPIENT, Resource.Layout.list_item_recipient, out reused);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.recipient_text);
                 textView.Text = item.Title;
                 InitializeCallbacks(item, textView, false, false);
                 textView.Tag = item;
                 SetHint(item, textView, "");
                 SetTextColor(item, textView);
-                ImageView icon = view.FindViewById<ImageView>(2131296489);
+                ImageView icon = view.FindViewById<ImageView>(Resource.Id.recipient_edit);
                 InitializeCallbacks(item, icon, false, false);
                 icon.Tag = item;
-                icon = view.FindViewById<ImageView>(2131296507);
+                icon = view.FindViewById<ImageView>(Resource.Id.people_icon);
                 InitializeCallbacks(item, icon, false, false);
                 icon.Tag = item;
             }
             else if (item.Type == ViewTag.TagType.ORG_PROPERTY)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ORG_PROPERTY, 2131492976, out reused);
-                TextView textView = view.FindViewById<TextView>(2131296761);
+                view = GetView(convertView, parent, ViewTag.TagType.ORG_PROPERTY, Resource.Layout.list_item_org_property, out reused);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.org_title);
                 textView.Text = item.Title;
                 textView.Tag = item;
                 InitializeCallbacks(item, textView, false, false);
-                ImageView picture = view.FindViewById<ImageView>(2131296499);
+                ImageView picture = view.FindViewById<ImageView>(Resource.Id.org_picture);
                 picture.SetImageBitmap(Helpers.GetResourceBitmap(_default_image_resid, 0, 0));
-                ProgressBar progress = view.FindViewById<ProgressBar>(2131296480);
+                ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.row_progress);
                 if (item.ImageUrl != null && item.ImageUrl.Length > 0)
                 {
                     picture.Visibility = ViewStates.Visible;
@@ -1034,48 +1034,48 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.ACCOUNT_HEADER_PROFILE_PICTURE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ACCOUNT_HEADER_PROFILE_PICTURE, 2131492942, out reused);
-                ImageView picture = view.FindViewById<ImageView>(2131296613);
+                view = GetView(convertView, parent, ViewTag.TagType.ACCOUNT_HEADER_PROFILE_PICTURE, Resource.Layout.list_item_account_header_profile, out reused);
+                ImageView picture = view.FindViewById<ImageView>(Resource.Id.profile_picture);
                 if (_app.ProfilePicture != null)
                     picture.SetImageBitmap(_app.ProfilePicture);
                 else if (!string.IsNullOrEmpty(item.ImageUrl))
                     Helpers.BeginDownloadingImageAsync(item.ImageUrl, picture, true, null, null, 0, 0, null, null, false);
                 else
                     picture.SetImageBitmap(_app.StandardProfilePicture);
-                picture = view.FindViewById<ImageView>(2131296808);
+                picture = view.FindViewById<ImageView>(Resource.Id.profile_edit);
                 if (_readOnly)
                     picture.Visibility = ViewStates.Invisible;
                 else
                     picture.Visibility = ViewStates.Visible;
                 InitializeCallbacks(item, picture, false, false);
-                view.FindViewById<TextView>(2131296614).SetText(item.Title, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.profile_title).SetText(item.Title, TextView.BufferType.Normal);
                 InitializeCallbacks(item, view, false, false);
             }
             else if (item.Type == ViewTag.TagType.ACCOUNT_HEADER_BG_PICTURE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ACCOUNT_HEADER_BG_PICTURE, 2131492941, out reused);
-                ImageView picture = view.FindViewById<ImageView>(2131296337);
+                view = GetView(convertView, parent, ViewTag.TagType.ACCOUNT_HEADER_BG_PICTURE, Resource.Layout.list_item_account_header_bg, out reused);
+                ImageView picture = view.FindViewById<ImageView>(Resource.Id.header_bg_picture);
                 if (_app.ProfileBackgroundPictureLarge != null)
                     picture.SetImageBitmap(_app.ProfileBackgroundPictureLarge);
                 else if (!string.IsNullOrEmpty(item.ImageUrl))
                     Helpers.BeginDownloadingImageAsync(item.ImageUrl, picture, true, null, null, 0, 0, null, null, false);
                 else
                     picture.SetImageBitmap(_app.StandardBackgroundPicture);
-                picture = view.FindViewById<ImageView>(2131296807);
+                picture = view.FindViewById<ImageView>(Resource.Id.header_bg_edit);
                 if (_readOnly)
                     picture.Visibility = ViewStates.Invisible;
                 else
                     picture.Visibility = ViewStates.Visible;
                 InitializeCallbacks(item, picture, false, false);
-                view.FindViewById<TextView>(2131296338).SetText(item.Title, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.header_bg_title).SetText(item.Title, TextView.BufferType.Normal);
                 InitializeCallbacks(item, view, false, false);
             }
             else if (item.Type == ViewTag.TagType.CALCULATE_TAX || item.Type == ViewTag.TagType.LIQUOR_INCLUDED_SWITCH)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.CALCULATE_TAX, 2131492947, out reused);
-                TextView textView = view.FindViewById<TextView>(2131296752);
+                view = GetView(convertView, parent, ViewTag.TagType.CALCULATE_TAX, Resource.Layout.list_item_switch, out reused);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.switch_text);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
                 if (item.Type != ViewTag.TagType.LIQUOR_INCLUDED_SWITCH)
                 {
@@ -1086,7 +1086,7 @@ namespace com.torrolix.mobile.droid
                 {
                     textView.SetTextSize(ComplexUnitType.Sp, 16f);
                 }
-                Switch toggle = view.FindViewById<Switch>(2131296790);
+                Switch toggle = view.FindViewById<Switch>(Resource.Id.switch_toggle);
                 if (item.Type == ViewTag.TagType.LIQUOR_INCLUDED_SWITCH)
                 {
                     toggle.TextOff = StringResourceAccessor.GetString("NO", null);
@@ -1114,12 +1114,12 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.USE_OLD_CAMERA_PROP || item.Type == ViewTag.TagType.DISABLE_OCR || item.Type == ViewTag.TagType.SHOW_CAMERA_ON_NEW_EXPENSE)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, item.Type, 2131492947, out reused);
-                TextView textView = view.FindViewById<TextView>(2131296752);
+                view = GetView(convertView, parent, item.Type, Resource.Layout.list_item_switch, out reused);
+                TextView textView = view.FindViewById<TextView>(Resource.Id.switch_text);
                 textView.SetText(item.Title, TextView.BufferType.Normal);
                 SetTextColor(item, textView);
                 textView.SetTextSize(ComplexUnitType.Sp, 18f);
-                Switch toggle = view.FindViewById<Switch>(2131296790);
+                Switch toggle = view.FindViewById<Switch>(Resource.Id.switch_toggle);
                 toggle.TextOff = StringResourceAccessor.GetString("NO", null);
                 toggle.TextOn = StringResourceAccessor.GetString("YES", null);
                 if (toggle.Tag == null)
@@ -1139,25 +1139,25 @@ namespace com.torrolix.mobile.droid
             else if (item.Type == ViewTag.TagType.NEW_ACTIVITY_FEEDITEM)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.NEW_ACTIVITY_FEEDITEM, 2131492971, out reused);
-                view.FindViewById<TextView>(2131296573).SetText(item.Title, TextView.BufferType.Normal);
+                view = GetView(convertView, parent, ViewTag.TagType.NEW_ACTIVITY_FEEDITEM, Resource.Layout.list_item_new_activity_feed, out reused);
+                view.FindViewById<TextView>(Resource.Id.new_activity_text).SetText(item.Title, TextView.BufferType.Normal);
             }
             else if (item.Type == ViewTag.TagType.ACTIVITY_FEEDITEM)
             {
                 bool reused = false;
-                view = GetView(convertView, parent, ViewTag.TagType.ACTIVITY_FEEDITEM, 2131492943, out reused);
-                view.FindViewById<TextView>(2131296314).SetText(item.Title, TextView.BufferType.Normal);
-                view.FindViewById<TextView>(2131296311).SetText(item.StringValue, TextView.BufferType.Normal);
-                view.FindViewById<TextView>(2131296310).SetText(item.DateTimeString, TextView.BufferType.Normal);
-                ImageView changedIcon = view.FindViewById<ImageView>(2131296313);
+                view = GetView(convertView, parent, ViewTag.TagType.ACTIVITY_FEEDITEM, Resource.Layout.list_item_activity_feed, out reused);
+                view.FindViewById<TextView>(Resource.Id.activity_feed_title).SetText(item.Title, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.activity_feed_text).SetText(item.StringValue, TextView.BufferType.Normal);
+                view.FindViewById<TextView>(Resource.Id.activity_feed_date).SetText(item.DateTimeString, TextView.BufferType.Normal);
+                ImageView changedIcon = view.FindViewById<ImageView>(Resource.Id.changed_icon);
                 int iconSize = (int)ScreenMetrics.DpToPixels(20f, _context);
-                changedIcon.SetImageBitmap(Helpers.GetResourceBitmap(2131230905, iconSize, iconSize));
+                changedIcon.SetImageBitmap(Helpers.GetResourceBitmap(Resource.Drawable.sync_changed, iconSize, iconSize));
                 if (!item.IsChanged)
                     changedIcon.Visibility = ViewStates.Invisible;
                 else
                     changedIcon.Visibility = ViewStates.Visible;
-                ImageView brandImage = view.FindViewById<ImageView>(2131296341);
-                FloatingActionButton addButton = view.FindViewById<FloatingActionButton>(2131296318);
+                ImageView brandImage = view.FindViewById<ImageView>(Resource.Id.brand_image);
+                FloatingActionButton addButton = view.FindViewById<FloatingActionButton>(Resource.Id.activity_feed_add);
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
                     addButton.Elevation = 10f;
@@ -1197,11 +1197,11 @@ namespace com.torrolix.mobile.droid
 
         private void SetupOrgExpenseView(View view, ViewTag item)
         {
-            (view.FindViewById(2131296761) as TextView).SetText(item.Title, TextView.BufferType.Normal);
-            (view.FindViewById(2131296758) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
-            ImageView picture = view.FindViewById<ImageView>(2131296499);
+            (view.FindViewById(Resource.Id.org_title) as TextView).SetText(item.Title, TextView.BufferType.Normal);
+            (view.FindViewById(Resource.Id.org_text) as TextView).SetText(item.StringValue, TextView.BufferType.Normal);
+            ImageView picture = view.FindViewById<ImageView>(Resource.Id.org_picture);
             picture.SetImageBitmap(Helpers.GetResourceBitmap(_default_image_resid, 0, 0));
-            ProgressBar progress = view.FindViewById<ProgressBar>(2131296480);
+            ProgressBar progress = view.FindViewById<ProgressBar>(Resource.Id.row_progress);
             float size = ScreenMetrics.DpToPixels(60f, _context);
             Helpers.BeginDownloadingImageAsync(item.ImageUrl, picture, true, progress, null, (int)size, (int)size, null, null, false);
             InitializeCallbacks(item, picture, false, false);
@@ -1213,13 +1213,13 @@ namespace com.torrolix.mobile.droid
             {
                 if (item.StringValue == null || item.StringValue.Length == 0)
                 {
-                    tv.SetHint(2131624014);
+                    tv.SetHint(Resource.String.hint_required);
                     if (item.Listener != null)
                         tv.SetHintTextColor(Color.Red);
                 }
                 else if (item.TagNames == null || item.TagNames.Length == 0)
                 {
-                    tv.SetHint(2131624014);
+                    tv.SetHint(Resource.String.hint_required);
                     if (item.Listener != null)
                         tv.SetHintTextColor(Color.Red);
                 }
@@ -1237,13 +1237,13 @@ namespace com.torrolix.mobile.droid
             {
                 if (item.StringValue == null || item.StringValue.Length == 0)
                 {
-                    tv.SetHint(2131624014);
+                    tv.SetHint(Resource.String.hint_required);
                     tv.SetHintTextColor(color);
                     return;
                 }
                 if (item.TagNames == null || item.TagNames.Length == 0)
                 {
-                    tv.SetHint(2131624014);
+                    tv.SetHint(Resource.String.hint_required);
                     tv.SetHintTextColor(color);
                 }
             }
@@ -1258,7 +1258,7 @@ namespace com.torrolix.mobile.droid
         {
             if (item.Datetime == System.DateTime.MinValue)
             {
-                tv.SetHint(2131624014);
+                tv.SetHint(Resource.String.hint_required);
                 tv.SetHintTextColor(Color.Red);
             }
         }
@@ -1369,10 +1369,10 @@ namespace com.torrolix.mobile.droid
                     if (!header)
                         v.SetBackgroundDrawable(new ColorDrawable(Color.Transparent));
                     else
-                        v.SetBackgroundDrawable(new ColorDrawable(_context.Resources.GetColor(2131099764)));
+                        v.SetBackgroundDrawable(new ColorDrawable(_context.Resources.GetColor(Resource.Color.selected_background_dark)));
                     TextView tv = v as TextView;
                     if (tv != null)
-                        tv.SetTextColor(_context.Resources.GetColor(2131099762));
+                        tv.SetTextColor(_context.Resources.GetColor(Resource.Color.selectable_text));
                 }
                 v.Tag = item;
             }
@@ -1421,7 +1421,7 @@ namespace com.torrolix.mobile.droid
 		/// Gets a darker color used in selected state.
 		/// </summary>
 		protected static readonly Android.Graphics.Color _dark_selected_color = new Android.Graphics.Color(195, 195, 195);
-        protected static int _lvi_store_header_view = 2131492979;
+        protected static int _lvi_store_header_view = Resource.Layout.list_item_store_header;
         public int OnTouchPosition { get; set; }
 
 		/// <summary>
@@ -1532,7 +1532,7 @@ namespace com.torrolix.mobile.droid
 		/// <summary>
 		/// The default image resource id to use for store images.
 		/// </summary>
-		protected int _default_store_image_resid = 2131230927;
+		protected int _default_store_image_resid = Resource.Drawable.store_default_image;
 		/// <summary>
 		/// Contains <see cref="WindowManager.DefaultDisplay"/>.
 		/// </summary>

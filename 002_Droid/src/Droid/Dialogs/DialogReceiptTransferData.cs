@@ -65,17 +65,17 @@ namespace com.torrolix.mobile.droid.dialogs
             Helpers.CreateGAScreenView((Activity.ApplicationContext as Application).GATracker, "HandoverReceipt");
             AlertDialog.Builder builder = new AlertDialog.Builder(Activity);
 
-            View view = Activity.LayoutInflater.Inflate(2131492922, null);
+            View view = Activity.LayoutInflater.Inflate(Resource.Layout.dialog_receipt_transfer_data, null);
 
             builder.SetView(view);
 
             string val1 = _args.GetString("param_value");
 
             builder.SetTitle(_args.GetString("param_title"));
-            (view.FindViewById(2131296747) as TextView).SetText(_args.GetString("param_label"), TextView.BufferType.Normal);
-            (view.FindViewById(2131296748) as TextView).SetText(_args.GetString("param_label2"), TextView.BufferType.Normal);
+            (view.FindViewById(Resource.Id.dialog_label1) as TextView).SetText(_args.GetString("param_label"), TextView.BufferType.Normal);
+            (view.FindViewById(Resource.Id.dialog_label2) as TextView).SetText(_args.GetString("param_label2"), TextView.BufferType.Normal);
 
-            _etEmail = view.FindViewById(2131296416) as EditText;
+            _etEmail = view.FindViewById(Resource.Id.editValue1) as EditText;
             _etEmail.AfterTextChanged += AfterEdit;
             _etEmail.SetText(val1, TextView.BufferType.Normal);
             if (val1 != null)
@@ -83,11 +83,11 @@ namespace com.torrolix.mobile.droid.dialogs
 
             _kbdView = _etEmail;
 
-            EditText et2 = view.FindViewById(2131296417) as EditText;
+            EditText et2 = view.FindViewById(Resource.Id.editValue2) as EditText;
             et2.AfterTextChanged += AfterEdit;
             et2.SetText(_args.GetString("param_value2"), TextView.BufferType.Normal);
 
-            ImageView peopleIV = view.FindViewById<ImageView>(2131296507);
+            ImageView peopleIV = view.FindViewById<ImageView>(Resource.Id.people_icon);
             peopleIV.SetOnClickListener(this);
 
             Intent intent = new Intent(Intent.ActionPick, ContactsContract.Contacts.ContentUri);
@@ -307,7 +307,7 @@ namespace com.torrolix.mobile.droid.dialogs
         {
             View v = sender as View;
 
-            if (v.Id == 2131296416)
+            if (v.Id == Resource.Id.editValue1)
             {
                 _email = e.Editable.ToString();
             }
@@ -316,12 +316,12 @@ namespace com.torrolix.mobile.droid.dialogs
                 _message = e.Editable.ToString();
             }
 
-            if (v.Id == 2131296416 && !_value1HasBeenPopulated)
+            if (v.Id == Resource.Id.editValue1 && !_value1HasBeenPopulated)
             {
                 _value1HasBeenPopulated = true;
                 return;
             }
-            else if (v.Id == 2131296417 && !_value2HasBeenPopulated)
+            else if (v.Id == Resource.Id.editValue2 && !_value2HasBeenPopulated)
             {
                 _value2HasBeenPopulated = true;
                 return;

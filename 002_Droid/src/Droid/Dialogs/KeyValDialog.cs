@@ -29,13 +29,13 @@ namespace com.torrolix.mobile.droid.dialogs
 
             _tag = tag;
 
-            View view = ctx.LayoutInflater.Inflate(2131492916, null);
+            View view = ctx.LayoutInflater.Inflate(Resource.Layout.key_val_dialog, null);
 
             builder.SetView(view);
 
             builder.SetTitle(args.GetString("param_title"));
 
-            EditText etKeyVal = view.FindViewById(2131296415) as EditText;
+            EditText etKeyVal = view.FindViewById(Resource.Id.editValue) as EditText;
 
             etKeyVal.AfterTextChanged += AfterEdit;
             etKeyVal.SetText(args.GetString("param_value"), TextView.BufferType.Normal);

@@ -151,7 +151,7 @@ namespace com.torrolix.mobile.droid
         protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            SetContentView(2131493029);
+            SetContentView(Resource.Layout.receipt_activity);
             if (Application.TheApplication.GotUnAuthenticationEvent)
             {
                 Finish();

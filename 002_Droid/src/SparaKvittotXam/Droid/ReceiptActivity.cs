@@ -36,7 +36,7 @@ namespace com.torrolix.mobile.droid
 
 			var message = new SpannableStringBuilder ();
 			message.Append (" ");
-			message.SetSpan (new ImageSpan (this, 2131230816), message.Length () - 1, message.Length (), 0);
+			message.SetSpan (new ImageSpan (this, Resource.Drawable.ic_ocr_analyzing), message.Length () - 1, message.Length (), 0);
 			message.Append ("   ");
 			message.Append (StringResourceAccessor.GetString ("OCR_ANALYZING_RECEIPT"));
 
@@ -465,9 +465,9 @@ namespace com.torrolix.mobile.droid
 			}
 
 			var builder = new AlertDialog.Builder (this);
-			View dialogView = LayoutInflater.Inflate (2131493042, null);
+			View dialogView = LayoutInflater.Inflate (Resource.Layout.dialog_photo_hint, null);
 
-			var dontShowAgain = dialogView.FindViewById<CheckBox> (2131296688);
+			var dontShowAgain = dialogView.FindViewById<CheckBox> (Resource.Id.cbDontShowAgain);
 			dontShowAgain.SetText (StringResourceAccessor.GetString ("DONT_SHOW_MESSAGE_AGAIN"), TextView.BufferType.Normal);
 
 			builder.SetView (dialogView);

@@ -42,10 +42,10 @@ namespace com.torrolix.mobile.droid {
     [Activity(Label = "", Theme = "@style/SparaKvittot.Theme7.Back", Icon = "@drawable/icon", ScreenOrientation = Android.Content.PM.ScreenOrientation.SensorPortrait, WindowSoftInputMode = Android.Views.SoftInput.AdjustResize | Android.Views.SoftInput.StateHidden)]
     public partial class ExpenseActivityContentActivity : BaseAppcompatActivity, Android.Views.View.IOnClickListener, IJintScriptCallback, Android.Widget.AdapterView.IOnItemClickListener, Android.Views.View.IOnTouchListener {
 
-        protected const int SUMMARY_VIEW_ID = 2131492966;
-        protected const int NAME_VIEW_ID = 2131492893;
-        protected const int COMMENT_VIEW_ID = 2131492893;
-        protected const int TOTAL_AMOUNT_VIEW_ID = 2131492955;
+        protected const int SUMMARY_VIEW_ID = Resource.Layout.list_item_section_header;
+        protected const int NAME_VIEW_ID = Resource.Layout.name_comment_view;
+        protected const int COMMENT_VIEW_ID = Resource.Layout.name_comment_view;
+        protected const int TOTAL_AMOUNT_VIEW_ID = Resource.Layout.list_item_float_edit;
         protected const int SAVE_VIEW_ID = 100;
         protected const int SAVE_AND_SEND_VIEW_ID = 101;
         protected const int PREVIEW_VIEW_ID = 102;
@@ -53,7 +53,7 @@ namespace com.torrolix.mobile.droid {
         protected const int PREVIEW_MESSAGE_HISTORY_VIEW_ID = 102;
 
         protected const int RECIPIENTS_VIEW_ID = -1;
-        protected const int EXPENSES_HEADER_VIEW_ID = 2131492966;
+        protected const int EXPENSES_HEADER_VIEW_ID = Resource.Layout.list_item_section_header;
         protected const int VIEW_INDEX_START = 0;
 
         protected int _current_view_index = VIEW_INDEX_START;
@@ -443,9 +443,9 @@ namespace com.torrolix.mobile.droid {
                     Helpers.SetupFABMenu(this, _fab_button, pk, false, showItemMileage, showItemAllowance, showNewExpense, showNewFoodBenefit, showNewFuelBenefit, false, false, "", (sender2, e2) => {
 
                         try {
-                            if (e2.Item.ItemId == 2131296434) {
+                            if (e2.Item.ItemId == Resource.Id.item_expense) {
                                 AddExpense(VerificationType.RECEIPT);
-                            } else if (e2.Item.ItemId == 2131296436) {
+                            } else if (e2.Item.ItemId == Resource.Id.item_mileage) {
                                 if (categoryFoundMileage.Count > 1) {
                                     AddExpense(VerificationType.CAR_SPECIFICATION);
                                 } else if (categoryFoundMileage[0].HasFleetManagement) {
@@ -469,7 +469,7 @@ namespace com.torrolix.mobile.droid {
                                     Application.TheApplication.ExpenseReport = CoreFacade.Instance.ExpenseReportTransaction.Report;
                                     StartActivityForResult(intent, 26);
                                 }
-                            } else if (e2.Item.ItemId == 2131296437) {
+                            } else if (e2.Item.ItemId == Resource.Id.item_expensereport) {
 
                                 var person = CoreFacade.Instance.Person;
                                 var reportName = string.Format("{0} {1} {2}",
@@ -482,7 +482,7 @@ namespace com.torrolix.mobile.droid {
                                 newReportIntent.PutExtra("param_new_expense", true);
                                 newReportIntent.PutExtra("param_organization_id", organization.Id);
                                 StartActivityForResult(newReportIntent, 9);
-                            } else if (e2.Item.ItemId == 2131296438) {
+                            } else if (e2.Item.ItemId == Resource.Id.item_mealallowance) {
                                 if (categoryFoundAllowance.Count > 1) {
                                     AddExpense(VerificationType.SUBSISTENCE_ALLOWANCE);
                                 } else if (categoryFoundAllowance[0].Domestic) {
@@ -508,7 +508,7 @@ namespace com.torrolix.mobile.droid {
                                     Application.TheApplication.ExpenseReport = CoreFacade.Instance.ExpenseReportTransaction.Report;
                                     StartActivityForResult(intent, 30);
                                 }
-                            } else if (e2.Item.ItemId == 2131296435) {
+                            } else if (e2.Item.ItemId == Resource.Id.item_foodbenefit) {
                                 var category = pk.GetExpenseCategory(ExpenseCategoryType.FOOD_BENEFIT);
                                 Intent intent = new Intent(this, typeof(WebViewActivity));
                                 intent.PutExtra("expense_preview_url", Utilities.UriWithAuthToken(Constants.FOOD_BENEFIT_URL +
