@@ -766,7 +766,7 @@ namespace com.torrolix.mobile.core
             {
                 bool insert = true;
 
-                // CASE 550: Don't save the value if an empty value is selected
+                // Don't save the value if an empty value is selected
                 if (customFieldDefinition.ControlType == CustomFieldControlType.LIST ||
                     customFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE)
                 {

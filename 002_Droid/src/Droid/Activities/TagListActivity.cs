@@ -118,7 +118,7 @@ namespace com.torrolix.mobile.droid
             {
                 if (_app.ReceiptToChange != null)
                 {
-                    // #22113 - view context with only one receipt can't change tag name.
+                    // view context with only one receipt can't change tag name.
                     _allowNameChange = false;
 
                     _selectedObjects.Add(new Integer(_app.ReceiptToChange.Identifier));
@@ -184,7 +184,7 @@ namespace com.torrolix.mobile.droid
             {
                 if (_app.StoreToChange != null)
                 {
-                    // #22113 - view context with only one store can't change tag name.
+                    // view context with only one store can't change tag name.
                     _allowNameChange = false;
 
                     _selectedObjects.Add(new Integer(_app.StoreToChange.Identifier));
@@ -464,7 +464,7 @@ namespace com.torrolix.mobile.droid
                 {
                     if (result.Result == DialogHelper.DialogResult.CANCEL || result.Result == DialogHelper.DialogResult.DISMISS)
                     {
-                        // Bug #22318 - Om man inte anger namn på taggen så låser sig appen
+                        // Om man inte anger namn på taggen så låser sig appen
                         if (!statusSet)
                         {
                             statusSet = true;
@@ -734,7 +734,6 @@ namespace com.torrolix.mobile.droid
                             return;
                         }
 
-                        // #22113
                         Tag tag = new Tag();
 						tag.Identifier = --_newTagIdentifier; // Gives possibility to create more than one new tag
 						tag.Id = System.Guid.NewGuid().ToString(); // Will be thrown away when sent up to the Middleware.

@@ -1252,7 +1252,7 @@ namespace com.torrolix.mobile.droid
 			Utilities.ClearExpenseReports3_9_3(ApplicationContext);
 			// version 4.0.0
 			Utilities.ClearFullApplicationByVersionKey("CLEARED_APPLICATION_4_0_0", ApplicationContext, true, false);
-			// version 4.4.0 (EXP-3533: Clear database explicitly because of filtering introduced in the expense report)
+			// version 4.4.0 (Clear database explicitly because of filtering introduced in the expense report)
 			Utilities.ClearFullApplicationByVersionKey("CLEARED_APPLICATION_4_4_0", ApplicationContext, true, false);
 			// version 4.7.8
 			Utilities.ClearApplication4_7_8(ApplicationContext);
