@@ -150,12 +150,12 @@ namespace com.torrolix.mobile.core.jint
                 queryPs.Add("includeFoodBenefitsCategories", "true");
                 queryPs.Add("includeFuelBenefitCategories", "true");
 
-                JintHttpClient nLookAside = PerformGet(baseUrl, requestUrl, queryPs);
+                JintHttpClient organizationClient = PerformGet(baseUrl, requestUrl, queryPs);
                 if (_response != null)
                 {
                     if (_response.StatusCode != System.Net.HttpStatusCode.OK)
                     {
-                        return nLookAside;
+                        return organizationClient;
                     }
 
                     _responseContent = null;
@@ -191,7 +191,7 @@ namespace com.torrolix.mobile.core.jint
 
                 }
 
-                return nLookAside;
+                return organizationClient;
             }
             else
             {

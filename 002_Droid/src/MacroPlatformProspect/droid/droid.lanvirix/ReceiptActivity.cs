@@ -14,7 +14,7 @@ using Android.Support.V4.App;
 using Android.Views.InputMethods;
 using Android.Widget;
 using com.torrolix.mobile.core;
-using tip = com.torrolix.mobile.core;
+using Core = com.torrolix.mobile.core;
 using com.torrolix.mobile.core.BL;
 using com.torrolix.mobile.core.jint;
 using Android.Webkit;
@@ -401,7 +401,7 @@ namespace com.torrolix.mobile.droid
 					Uri uri = null;
 
 					_progressDlg.Show();
-					uri = await tip.Utilities.GetImageAsync(content.ShareUrl, false, new LocalContentUriConverter(StringResourceAccessor.GetString("SHARE_NAME_RECEIPT") + fileExtension));
+					uri = await Core.Utilities.GetImageAsync(content.ShareUrl, false, new LocalContentUriConverter(StringResourceAccessor.GetString("SHARE_NAME_RECEIPT") + fileExtension));
 					_progressDlg.Dismiss();
 
 					shareIntent.PutExtra(Intent.ExtraStream, uri);
@@ -633,7 +633,7 @@ namespace com.torrolix.mobile.droid
 											}
 											catch (System.Exception)
 											{
-												tip.Utilities.WriteLine("Unable to delete temporary content file {0}", content.FileName);
+												Core.Utilities.WriteLine("Unable to delete temporary content file {0}", content.FileName);
 											}
 											_record.ReceiptVerification.Content.Remove(content);
 										}
