@@ -45,7 +45,7 @@ namespace Torrolix.Tests
 		static readonly string[] Recipient = { "tap expense_activity_RP_header_button", "tap i_expmail_address", "type dialog_keyedit_edit boss@acme.example", "dialog positive" };
 		static string[] With(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
-		// Job 1: a new report with comment, cost centre, project, a recipient and one of three loose expenses (one a mileage), saved: on the server and on My expenses.
+		// A new report with comment, cost centre, project, a recipient and one of three loose expenses (one a mileage), saved: on the server and on My expenses.
 		[Fact]
 		public void NewReportIsSavedWithItsDetailsAndIncludedExpense()
 		{
@@ -66,7 +66,7 @@ namespace Torrolix.Tests
 			Assert.Null(TestSetup.Api("expenses/" + mileage)["expenseReportId"]);
 		}
 
-		// Job 2: opened from My expenses, a food benefit added from inside the report (its FAB), the comment changed, the new expense removed again.
+		// Opened from My expenses, a food benefit added from inside the report (its FAB), the comment changed, the new expense removed again.
 		[Fact]
 		public void ReportOpenedFromMyExpensesIsChangedAndGetsAndLosesAnExpense()
 		{
@@ -86,7 +86,7 @@ namespace Torrolix.Tests
 			Assert.Null(food["expenseReportId"]);
 		}
 
-		// Job 3 and the total: the preview is the server's page of the report, with the included expenses only and their sum.
+		// The preview is the server's page of the report, with the included expenses only and their sum.
 		[Fact]
 		public void PreviewShowsTheIncludedExpensesAndTheirTotal()
 		{
@@ -106,7 +106,7 @@ namespace Torrolix.Tests
 			Assert.Contains("Total: 200.00 SEK", preview);
 		}
 
-		// Job 4, job 6 and the message history: a sent report is locked and listed as submitted (ExpenseReportListActivity), its page offers
+		// A sent report is locked and listed as submitted (ExpenseReportListActivity), its page offers
 		// to take it back; taken back it is open again and its message history tells both.
 		[Fact]
 		public void SentReportIsSubmittedAndLockedUntilTakenBack()
@@ -137,7 +137,7 @@ namespace Torrolix.Tests
 			Assert.Equal(false, (bool?)TestSetup.Api("expenses/" + expense)["isLocked"]);
 		}
 
-		// Job 5: sending without a recipient, then without expenses, shows the code's own messages; the unsaved new report is dropped on leaving.
+		// Sending without a recipient, then without expenses, shows the code's own messages; the unsaved new report is dropped on leaving.
 		[Fact]
 		public void SendingWithoutRecipientOrExpensesIsRefused()
 		{
@@ -152,7 +152,7 @@ namespace Torrolix.Tests
 			Assert.Empty(Reports());
 		}
 
-		// Job 4: a saved draft deleted from its menu is gone from My expenses and the server, its expense loose again.
+		// A saved draft deleted from its menu is gone from My expenses and the server, its expense loose again.
 		[Fact]
 		public void DeletedDraftReleasesItsExpenses()
 		{

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
-	// The screens no other screen starts (issue 13), opened through the host's `start` and driven to their results.
+	// The screens no other screen starts, opened through the host's `start` and driven to their results.
 	// Each test works on objects of its own on the shared server, or only reads the seeded ones.
 	[Collection("App")]
-	public class OrphanScreenJobTests : IClassFixture<FreshServer>
+	public class OrphanScreenTests : IClassFixture<FreshServer>
 	{
 		static string NewReceipt(string store, string description) =>
 			TestSetup.Api("receipts", HttpMethod.Post, $"{{\"storeName\":\"{store}\",\"description\":\"{description}\",\"amount\":54,\"currency\":\"SEK\",\"purchaseDate\":\"{DateTime.UtcNow:yyyy-MM-dd'T'HH:mm:ss'Z'}\",\"status\":\"NORMAL\"}}")["id"].ToString();

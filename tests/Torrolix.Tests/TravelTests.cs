@@ -13,7 +13,7 @@ namespace Torrolix.Tests
 	// Travel: mileage, routes, fleet trips, subsistence allowances with deductions, fuel and food benefits, driven through the host.
 	// The custom-field scripts (the mileage fields) come with the home screen's Refresh, as on a new device.
 	[Collection("App")]
-	public class TravelJobTests : IClassFixture<FreshServer>
+	public class TravelTests : IClassFixture<FreshServer>
 	{
 		static readonly string[] SignIn = { "type webview anna", "menu action_refresh" };
 		static readonly string[] Route = { "tap EditText#1", "type etOrigin#1 Storgatan", "item etOrigin#1 0", "type etOrigin#2 Uppsala", "item etOrigin#2 0" };
@@ -35,7 +35,7 @@ namespace Torrolix.Tests
 		static void Field(string screen, string hint, string value) =>
 			Assert.Matches("label \"" + Regex.Escape(hint) + "\"\\s+EditText \"" + Regex.Escape(value) + "\"", screen);
 
-		// Job 1: a mileage in the own-vehicle category, its fields built again by Accounting: the route gives the distance, the car type's
+		// A mileage in the own-vehicle category, its fields built again by Accounting: the route gives the distance, the car type's
 		// rate (from the organization) times the distance gives the amount; the mileage goes into a new expense report and up to the server.
 		[Fact]
 		public void MileageAmountIsDistanceTimesTheCarTypesRate()
@@ -60,7 +60,7 @@ namespace Torrolix.Tests
 			Assert.NotNull((string)v.Parent["expenseReportId"]);
 		}
 
-		// Job 2: a route with a stop on the way (after a stop field left empty) and back home: the route's length is doubled, and the stops
+		// A route with a stop on the way (after a stop field left empty) and back home: the route's length is doubled, and the stops
 		// are kept as the way points.
 		[Fact]
 		public void RouteWithAWayPointAndReturnSetsTheMileagesRoute()
@@ -80,7 +80,7 @@ namespace Torrolix.Tests
 			Assert.Equal(128.0, (double)v["distance"]);
 		}
 
-		// Job 3: a logged fleet trip picked into a mileage: its id, distance and car type go with it.
+		// A logged fleet trip picked into a mileage: its id, distance and car type go with it.
 		[Fact]
 		public void FleetTripPickedIntoAMileage()
 		{
@@ -98,7 +98,7 @@ namespace Torrolix.Tests
 			Assert.Equal("COMPANY_CAR_DIESEL", (string)v["carType"]);
 		}
 
-		// Job 4: a domestic allowance over three calendar days: a deduction row a day with the category's defaults (breakfast at the hotel
+		// A domestic allowance over three calendar days: a deduction row a day with the category's defaults (breakfast at the hotel
 		// from the second day), home country on both ends; the home screen shows the days.
 		[Fact]
 		public void DomesticAllowanceCountsItsDaysAndDefaultDeductions()
@@ -119,7 +119,7 @@ namespace Torrolix.Tests
 			Assert.Equal("BREAKFAST_IN_HOTEL", (string)deductions[1]["deductionTypeBreakfast"]);
 		}
 
-		// Jobs 4 and 5: an international allowance (to Germany, back home) in 24-hour periods; a dinner provided on the first and a night's
+		// An international allowance (to Germany, back home) in 24-hour periods; a dinner provided on the first and a night's
 		// accommodation paid on the second change its deductions and accommodations.
 		[Fact]
 		public void InternationalAllowanceWithMealDeductionAndAccommodation()
@@ -142,7 +142,7 @@ namespace Torrolix.Tests
 			Assert.StartsWith("2026-11-03", (string)night["fromDate"]);
 		}
 
-		// Job 6: the month's fuel benefit takes a business trip (a mileage) and the odometer at the end: the distance driven is end minus start.
+		// The month's fuel benefit takes a business trip (a mileage) and the odometer at the end: the distance driven is end minus start.
 		[Fact]
 		public void FuelBenefitTakesABusinessTripAndTheOdometer()
 		{
@@ -160,7 +160,7 @@ namespace Torrolix.Tests
 			Assert.Equal("fuelbenefit-spec-1", (string)expenses.Single(e => (string)e["id"] == trip)["fuelBenefitSpecificationId"]);
 		}
 
-		// Job 6: a food benefit through the server's web form: the meals ticked give its value.
+		// A food benefit through the server's web form: the meals ticked give its value.
 		[Fact]
 		public void FoodBenefitFromTheWebForm()
 		{
@@ -175,7 +175,7 @@ namespace Torrolix.Tests
 			Assert.Equal(232.0, (double)v["amount"]);
 		}
 
-		// Job 7: a return home before the departure is refused with the app's own message.
+		// A return home before the departure is refused with the app's own message.
 		[Fact]
 		public void AllowanceEndingBeforeItStartsIsRefused()
 		{

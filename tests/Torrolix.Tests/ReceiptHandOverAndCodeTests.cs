@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
-	// Issue 9, job 7: a receipt of the receipt box handed over and taken back through its options menu; connecting a receipt by code.
+	// A receipt of the receipt box handed over and taken back through its options menu; connecting a receipt by code.
 	[Collection("App")]
-	public class ReceiptJobTests2 : IClassFixture<FreshServer>
+	public class ReceiptHandOverAndCodeTests : IClassFixture<FreshServer>
 	{
 		[Fact]
 		public void ReceiptIsHandedOverAndTakenBack()

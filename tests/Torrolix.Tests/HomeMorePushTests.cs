@@ -9,9 +9,9 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
-	// Issue 12: home, to-dos, messages, More (purchases, account settings, web pages), push notifications, the network going and coming.
+	// Home, to-dos, messages, More (purchases, account settings, web pages), push notifications, the network going and coming.
 	[Collection("App")]
-	public class HomeMorePushJobTests : IClassFixture<FreshServer>
+	public class HomeMorePushTests : IClassFixture<FreshServer>
 	{
 		const string ReceiptVerification = "com.torrolix.economy.accounting.travel.ReceiptVerification";
 
@@ -20,7 +20,7 @@ namespace Torrolix.Tests
 
 		static void DeleteExpenseOnWeb(string id) => TestSetup.Api("expenses/" + id, HttpMethod.Put, new JsonObject { ["delete"] = true }.ToJsonString());
 
-		// Job 1. Home shows the person's organization with its header and feeds from the sync; Refresh syncs what came meanwhile.
+		// Home shows the person's organization with its header and feeds from the sync; Refresh syncs what came meanwhile.
 		[Fact]
 		public void HomeShowsTheOrganizationFeedsAndRefreshSyncs()
 		{
@@ -39,7 +39,7 @@ namespace Torrolix.Tests
 			Assert.Contains(description + " | ", screens[3]);
 		}
 
-		// Job 2. A to-do opens in its own page; once handled the to-do list and its badge no longer count it.
+		// A to-do opens in its own page; once handled the to-do list and its badge no longer count it.
 		[Fact]
 		public void AHandledTodoLeavesTheTodoList()
 		{
@@ -56,7 +56,7 @@ namespace Torrolix.Tests
 			Assert.Equal(Badge(screens[2]) - 1, Badge(screens[5]));
 		}
 
-		// Job 2. An expense the approver rejected is a to-do that opens the expense in its report.
+		// An expense the approver rejected is a to-do that opens the expense in its report.
 		[Fact]
 		public void ARejectedExpenseTodoOpensItsReport()
 		{
@@ -72,7 +72,7 @@ namespace Torrolix.Tests
 			Assert.Contains("Hotel breakfast 120.00 SEK REJECTED", screens[3]);
 		}
 
-		// Job 3. More → Messages lists the messages; one opens, and its Back link (the page's bridge) returns to the app.
+		// More → Messages lists the messages; one opens, and its Back link (the page's bridge) returns to the app.
 		[Fact]
 		public void MessagesOpenAndGoBack()
 		{
@@ -84,7 +84,7 @@ namespace Torrolix.Tests
 			Assert.Contains("== MainActivity", screens[5]);
 		}
 
-		// Job 4. My purchases is an optional service the person holds no licence for (the licence service grants none): More does not
+		// My purchases is an optional service the person holds no licence for (the licence service grants none): More does not
 		// offer it, nor does the add button; the server's page, opened directly, refuses and creates nothing.
 		[Fact]
 		public void MyPurchasesStaysClosedWithoutALicence()
@@ -99,7 +99,7 @@ namespace Torrolix.Tests
 			Assert.DoesNotContain(TestSetup.Api("expenses")["expenseRecords"].AsArray(), e => (string)e["verification"]["cardTransaction"]?["id"] == "ct-1001");
 		}
 
-		// Job 5. Account settings: a new first name, auto tax switched, and a phone number confirmed with the code the server texted;
+		// Account settings: a new first name, auto tax switched, and a phone number confirmed with the code the server texted;
 		// saved, the changes reach the server.
 		[Fact]
 		public void AccountChangesWithTheSmsCodeReachTheServer()
@@ -124,7 +124,7 @@ namespace Torrolix.Tests
 			Assert.Equal(!before["preferences"]["calculateTaxAmount"].GetValue<bool>(), after["preferences"]["calculateTaxAmount"].GetValue<bool>());
 		}
 
-		// Job 5, its checks: a bank account number with other than digits, a malformed IBAN and a wrong SMS code each get the code's message.
+		// Account settings' checks: a bank account number with other than digits, a malformed IBAN and a wrong SMS code each get the code's message.
 		[Fact]
 		public void AccountMistakesGetTheCodesMessages()
 		{
@@ -137,7 +137,7 @@ namespace Torrolix.Tests
 			Assert.Contains("dialog \"Incorrect account information\": \"The activation code you entered is incorrect.\"", screens[14]);
 		}
 
-		// Job 6. Support's mail link goes to the mail app; an additional service asked for on the server's page needs a licence, which
+		// Support's mail link goes to the mail app; an additional service asked for on the server's page needs a licence, which
 		// is not granted, and the page's way back to the app (the organization page) closes the web screen.
 		[Fact]
 		public void SupportMailsAndAServiceNeedsALicence()
@@ -152,8 +152,8 @@ namespace Torrolix.Tests
 			Assert.Equal("[]", licences);
 		}
 
-		// Job 7. A push while the app is on screen is a toast (one without a text only syncs); while it is away, a notification, whose touch opens the app's to-dos through
-		// LoginActivity. The device's push token reached the server at sign-in.
+		// A push while the app is on screen is a toast (one without a text only syncs); while it is away, a notification, whose touch
+		// opens the app's to-dos through LoginActivity. The device's push token reached the server at sign-in.
 		[Fact]
 		public void PushShowsAToastOrANotificationThatOpensTheApp()
 		{
@@ -171,7 +171,7 @@ namespace Torrolix.Tests
 			Assert.Contains("\"pushIdentifier\":\"torrolix-device-token\"", TestSetup.Api("me")["devices"].ToJsonString());
 		}
 
-		// Job 8. When the network comes back the home screen syncs the expenses and shows what was added meanwhile.
+		// When the network comes back the home screen syncs the expenses and shows what was added meanwhile.
 		[Fact]
 		public void TheNetworkComingBackSyncsTheExpenses()
 		{

@@ -10,9 +10,9 @@ using Xunit;
 
 namespace Torrolix.Tests
 {
-	// Issue 9: receipts and expenses, each job from the app's start through the host, and the rules they rest on.
+	// Receipts and expenses, each from the app's start through the host, and the rules they rest on.
 	[Collection("App")]
-	public class ReceiptJobTests : IClassFixture<FreshServer>
+	public class ReceiptTests : IClassFixture<FreshServer>
 	{
 		// A JPEG whose comment carries the text the server's OCR reads.
 		static string Jpeg(string text)
@@ -37,7 +37,7 @@ namespace Torrolix.Tests
 			return screens;
 		}
 
-		// Job 1: new expense from the home screen with a photo of the receipt (read by the server's OCR), a category, the organization's
+		// New expense from the home screen with a photo of the receipt (read by the server's OCR), a category, the organization's
 		// custom fields and a payment type; the script computes the VAT from the category's rate, again for a second amount; the date picked
 		// is the date saved; saved, it is on the feed and the server.
 		[Fact]
@@ -66,7 +66,7 @@ namespace Torrolix.Tests
 			File.Delete(photo);
 		}
 
-		// Job 2: an expense opened from the home feed takes a new amount and custom field value; then it is deleted.
+		// An expense opened from the home feed takes a new amount and custom field value; then it is deleted.
 		[Fact]
 		public void ExpenseFromTheFeedIsEditedThenDeleted()
 		{
@@ -85,7 +85,7 @@ namespace Torrolix.Tests
 			Directory.Delete(device, true);
 		}
 
-		// Job 3: saving without the mandatory amount shows the script's validation in the app's own message; declining saves nothing.
+		// Saving without the mandatory amount shows the script's validation in the app's own message; declining saves nothing.
 		[Fact]
 		public void SavingWithoutAmountWarnsAndSavesNothing()
 		{
@@ -100,7 +100,7 @@ namespace Torrolix.Tests
 			Directory.Delete(device, true);
 		}
 
-		// Job 4: a photo taken for an attachment is listed in the attachment rows and uploaded with the expense.
+		// A photo taken for an attachment is listed in the attachment rows and uploaded with the expense.
 		[Fact]
 		public void AttachmentPhotoIsListedAndUploaded()
 		{
@@ -119,7 +119,7 @@ namespace Torrolix.Tests
 			File.Delete(photo);
 		}
 
-		// Job 5: the receipt menu's scan sends the photo to the server's OCR and fills the fields that are empty.
+		// The receipt menu's scan sends the photo to the server's OCR and fills the fields that are empty.
 		[Fact]
 		public void ScanFromTheReceiptMenuFillsTheEmptyFields()
 		{
@@ -135,7 +135,7 @@ namespace Torrolix.Tests
 			Assert.Contains("toast:     Analysing receipt...", screens[10]);
 		}
 
-		// Job 6: a photo shared into the app (LoginActivity → OCRViewActivity) becomes a new expense with that photo, uploaded.
+		// A photo shared into the app (LoginActivity → OCRViewActivity) becomes a new expense with that photo, uploaded.
 		[Fact]
 		public void SharedPhotoBecomesAnExpenseWithThePhoto()
 		{
@@ -155,7 +155,7 @@ namespace Torrolix.Tests
 			File.Delete(photo);
 		}
 
-		// Job 7: guests of a representation expense are saved with it; a later expense finds them by the server's guest search.
+		// Guests of a representation expense are saved with it; a later expense finds them by the server's guest search.
 		[Fact]
 		public void RepresentationGuestsAreSavedAndFoundAgain()
 		{
@@ -174,7 +174,7 @@ namespace Torrolix.Tests
 			Directory.Delete(device, true);
 		}
 
-		// Job 8: the home feed lists the card transactions (after a refresh); one becomes an expense, another is marked private.
+		// The home feed lists the card transactions (after a refresh); one becomes an expense, another is marked private.
 		[Fact]
 		public void CardTransactionBecomesAnExpenseAndAnotherIsMarkedPrivate()
 		{
