@@ -1,343 +1,645 @@
-using Android.App;
-using Android.Content.PM;
-using Android.Graphics;
-using Android.OS;
-using Android.Support.Design.Widget;
-using Android.Support.V4.Widget;
-using Android.Support.V7.Widget;
-using Android.Text;
-using Android.Text.Method;
-using Android.Util;
-using Android.Views;
-using Android.Views.InputMethods;
-using Android.Widget;
-using com.torrolix.mobile.core;
-using com.torrolix.mobile.core.BL;
-using static com.torrolix.mobile.core.BL.Content;
-using com.torrolix.mobile.core.jint;
-using com.torrolix.mobile.resources;
-using Java.Lang;
-using Newtonsoft.Json.Linq;
 using System;
+using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using Uri = Android.Net.Uri;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+using Android.Support.Design.Widget;
+using Com.Sothree.Slidinguppanel;
+using com.torrolix.mobile.resources;
+using com.torrolix.mobile.core.BL;
+using com.torrolix.mobile.core;
+using com.torrolix.mobile.core.jint;
 
 namespace com.torrolix.mobile.droid
 {
-    public partial class ReceiptActivity : BaseAppcompatActivity, IJintScriptCallback, View.IOnTouchListener, AdapterView.IOnItemClickListener
+    [Activity(Label = "", Icon = "@drawable/icon", Theme = "@style/SparaKvittot.Theme7.Back.No.ActionBar", ScreenOrientation = ScreenOrientation.SensorPortrait)]
+    public partial class ReceiptActivity : BaseAppcompatActivity, IJintScriptCallback, AdapterView.IOnItemClickListener, View.IOnTouchListener
     {
-        private Bitmap PrepareImageAndAddToContent(string imagePath, AttachmentType type, bool compress = true, bool fixRotation = true, bool photoWasTaken = true)
+        private Application _app;
+
+        //Scaned Document
+        private View _receiptPicRoot;
+        private ScrollView _slidingTopView;
+        private LinearLayout _slidingTopViewContentView;
+        private LinearLayout _dragView;
+        private LinearLayout _headerDragView;
+        SlidingUpPanelLayout _slidingPanel;
+        private Android.Webkit.WebView _receiptWebView;
+        private readonly Hashtable _views = new Hashtable();
+        private bool _useOldPhotoActivity = true;
+        private WebViewWithSpinnerInDecoreView _attachmentPreviewWebView;
+        private Hashtable _bitmapAndKeysTable = new Hashtable();
+
+        private int _currentAttachmentId = -1;
+        private string _photoAbsolutePath = "";
+        private string[] _myPermissions = new string[] { "android.permission.WRITE_EXTERNAL_STORAGE", "android.permission.CAMERA" };
+        private ImageView _dragImage;
+        private ImageView _storeIcon;
+        private TextView _storeName;
+        private ImageView _receiptPictureAdd;
+        private IMenu _menu;
+        private IMenuItem _menuSave;
+        private ProgressDialog _progressDlg;
+        private ProgressBar _progressBar;
+        private Helpers.SKSnackBar _snackBarOCRScanning;
+        private GridLayout _gridLayout;
+        private ImageView _saveButtonWhite, _saveButtonBlack, _moreOptionsWhite, _moreOptionsBlack, _arrowBackWhite, _arrowBackBlack;
+        private Android.Support.V7.Widget.Toolbar _toolBar;
+        private SynchronizedHelper _syncHelper;
+
+        private ReceiptVerification _verification;
+        private Receipt _receipt;
+        private ExpenseRecord _record;
+        private ExpenseReport _expenseReport;
+        private ExpenseReport _expenseReportIn;
+        private Store _currentStore = null;
+        private bool _newExpense;
+        private bool _readOnly;
+        private bool _disableOrganizationChange;
+        private bool _disableExpenseReportChange;
+        private bool _restoredFromSavedInstance;
+
+        private string _organizationId;
+        private string _cardTransactionId;
+        private string _categoryId;
+        private string _incomingCategoryId;
+        private string _expenseId;
+        private string _receiptId;
+        private int _receiptIdentifier;
+        private int _currentAttachmentRow;
+        private int _currentAttachmentCol;
+        private int _currentRequestCode;
+        private Intent _currentRequestData;
+        private bool _isDirty;
+        private ExpenseReport _newExpenseReport;
+        private string _latestRepCompanyUsed;
+        private CustomFieldContainerType _containerType;
+        private bool _isCustomerCreated;
+
+        List<ExpenseCategory> _suggestedCategories = null;
+        CustomFieldDefinition _activeDefinition = null;
+
+        // Handle adding of attachments after the activity has been destroyed
+        private bool _handleAddAttachment = false;
+        // Handle adding of new expense receipts after the activity has been destroyed
+        private bool _newRecordReceived = false;
+
+        #region Restore keys   
+        const string NewExpenseReportKey = "NewExpenseReportKey";
+        const string ExpenseRecordKey = "ExpenseReportKey";
+        const string PhotoPathKey = "PhotoPathKey";
+        const string CurrentAttachmentHolderKey = "CurrentAttachmentHolderKey";
+        const string CurrentAttachmentColKey = "CurrentAttachmentColKey";
+        const string CurrentAttachmentIdKey = "CurrentAttachmentIdKey";
+        const string CurrentAttachmentRowKey = "CurrentAttachmentRowKey";
+        const string CurrentRequestCodeKey = "CurrentRequestCodeKey";
+        const string CurrentRequestDataKey = "CurrentRequestDataKey";
+        #endregion
+        const string CurrentHandleAttachmentKey = "CurrentHandleAttachmentKey";
+        const string CurrentHandleNewExpenseRecordKey = "CurrentHandleNewExpenseRecordKey";
+        const string IsDirtyKey = "IsDirtyKey";
+        const string LastRepCompanyUsedKey = "LastRepCompanyUsedKey";
+        //Lifecycle keys
+        const string PREF_KEY_ASKED_FOR_PERMISSIONS_DENIED_ROA = "PrefKeyAskedForPermissionDeniedROA";
+
+        // OCR+fillmap support
+        CancellationTokenSource _ocrCancellationTokenSource = null;
+
+        private string[] _representation_types;
+        List<CustomRepresentationType> _customRepresentationTypes;
+        bool _useCustomRepresentationTypes;
+
+        #region AttachmentHolder variables
+        AttachmentHolder _currentAttachmentHolder;
+        #endregion
+
+        bool _receiptHasImage;
+
+        private IList<CustomFieldDefinition> _customFieldList;
+        private ExpenseCategory _category;
+        private string _representationType;
+        private CustomFieldDefinition _categoryFieldDefinition;
+        protected bool _showCameraRequest;
+        protected bool _expenseTimeout;
+        protected bool _expenseRefund;
+        private bool _hasCamera;
+        private bool _hasAllRequiredPermissions;
+        private bool _hasStoragePermission;
+        private bool _hasCameraPermission;
+        private bool _askedForPermissionsDenied;
+        private int _itemsPerRow;
+        private int _heightPerItem;
+        private int _widthPerItem;
+        private int _eachSpaceWidth;
+        private const float _anchorPoint = 0.6f;
+
+        public ReceiptActivity()
         {
-            try
+            Utilities.WriteLine("Creating ReceiptActivity");
+        }
+
+        ~ReceiptActivity()
+        {
+            Utilities.WriteLine("Killing ReceiptActivity");
+        }
+
+        protected override async void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            SetContentView(Resource.Layout.receipt_activity);
+            if (Application.TheApplication.GotUnAuthenticationEvent)
             {
-                SetDirty();
+                Finish();
+                return;
+            }
+            Utilities.UnauthorizedAccess += HandleUnauthorizedAccess;
+            OnCreateInternal(savedInstanceState);
+        }
 
-                Bitmap thumbnail = null;
+        void Synchronized(object sender, EventArgs e)
+        {
+            _syncHelper.Delegate(sender, e);
+        }
 
-                int orientation = 0;
+        #region IJintScriptCallback implementation
 
-                if (fixRotation)
+        public void HandleCustomScriptsUpdated(object sender, EventArgs args)
+        {
+            var eventArgs = args as UpdateFinishedEventArgs;
+            if (eventArgs.AffectedIdentifiers != null && eventArgs.AffectedIdentifiers.Count > 0)
+            {
+                Helpers.SafeRunOnUiThread(this, () =>
                 {
-                    Android.Media.ExifInterface exif = new Android.Media.ExifInterface(imagePath);
-                    Android.Media.Orientation orient = (Android.Media.Orientation)exif.GetAttributeInt("Orientation", 0);
+                    _views.Clear();
+                    InitUI();
+                });
+            }
+        }
 
-                    orientation = !_useOldPhotoActivity && photoWasTaken ? 90 : 0;
+        public void ExternalReceiptLoaded(object receipt)
+        {
+            Utilities.WriteLine("ExternalReceiptLoaded called");
 
-                    if (orient == Android.Media.Orientation.Rotate270)
-                        orientation = 270;
-                    else if (orient == Android.Media.Orientation.Rotate180)
-                        orientation = 180;
-                    else if (orient == Android.Media.Orientation.Rotate90)
-                        orientation = 90;
-                }
-
-                if (type == AttachmentType.ATTACHMENT)
-                    thumbnail = CreateThumbnail(imagePath, type, photoWasTaken);
-
-                var options = new BitmapFactory.Options();
-                options.InJustDecodeBounds = true;
-                using (var imageStream = BitmapFactory.DecodeFile(imagePath, options)){}
-                options.InJustDecodeBounds = false;
-                options.InPurgeable = true;
-
-                if (compress)
-                    options.InSampleSize = ImageUtils.CalculateInSampleSize2(options, 1080, 1920);
-                else
-                    options.InSampleSize = 1;
-
-                Bitmap image = BitmapFactory.DecodeFile(imagePath, options);
-
-                if (fixRotation)
+            if (CoreFacade.Instance.PrepareFromExternalReceipt(_record, receipt))
+            {
+                if (_record.ReceiptVerification.Content != null)
                 {
-                    if (orientation != 0)
-                        image = ImageUtils.RotateImage(image, orientation);
-                }
-                
-                System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                image.Compress(Bitmap.CompressFormat.Jpeg, 100, ms);
-
-                image.Recycle();
-                image.Dispose();
-
-                byte[] temp = ms.ToArray();
-                
-                if (compress)
-                {
-                    Java.IO.File newFile = null;
-
-                    if (type == AttachmentType.RECEIPT_VERIFICATION || type == AttachmentType.RECEIPT)
+                    for (int i = _record.ReceiptVerification.Content.Count - 1; i >= 0; i--)
                     {
-                        if (string.IsNullOrEmpty(_photoAbsolutePath))
-                        {
-                            Java.IO.File folder = new Java.IO.File(ApplicationContext.FilesDir, "SparaKvittotPictures");
+                        var content = _record.ReceiptVerification.Content[i];
+                        if (content.Type == Content.AttachmentType.RECEIPT_VERIFICATION)
+                            _record.ReceiptVerification.Content.Remove(content);
+                    }
 
-                            if (!folder.Exists())
-                                folder.Mkdirs();
+                    if (!String.IsNullOrEmpty(_record.ReceiptVerification.ReceiptRenderUrl))
+                    {
+                        WebViewLoadUrlHelper.LoadUrlWithAuthentication( ref _receiptWebView, _record.ReceiptVerification.ReceiptRenderUrl, WebViewLoadUrlHelper.authenticationAction.ADD_AUTH, WebViewLoadUrlHelper.authenticationAction.ADD_AUTH, true);
 
-                            Java.IO.File file = new Java.IO.File(folder, System.IO.Path.GetFileName(imagePath));
-                            if (file.Exists())
-                                file.Delete();
-
-                            _photoAbsolutePath = file.AbsolutePath;
-                        }
-
-                        newFile = new Java.IO.File(_photoAbsolutePath);
-
-                        if (newFile.Exists())
-                            newFile.Delete();
-                        else
-                            newFile.CreateNewFile();
+                        _receiptHasImage = true;
+                        _receiptPictureAdd.Visibility = ViewStates.Gone;
+                        _receiptWebView.Visibility = ViewStates.Visible;
                     }
                     else
                     {
-                        newFile = new Java.IO.File(imagePath);
-
-                        if (newFile.Exists())
-                            newFile.Delete();
-
-                        newFile.CreateNewFile();
+                        _receiptHasImage = false;
+                        _receiptPictureAdd.Visibility = ViewStates.Visible;
+                        _receiptWebView.Visibility = ViewStates.Invisible;
+                        _receiptWebView.LoadUrl("");
                     }
-                    
-                    Java.IO.FileOutputStream fileOutput = new Java.IO.FileOutputStream(newFile);
-
-                    fileOutput.Write(temp);
-
-                    fileOutput.Close();
-                    fileOutput.Dispose();
-                }
-                
-                ms.Dispose();
-
-                System.GC.Collect(System.GC.MaxGeneration, GCCollectionMode.Forced, false);
-
-                AddContentToVerification(temp, type, imagePath);
-
-                return type == AttachmentType.ATTACHMENT ? thumbnail : null;
-
-            }
-            catch (OutOfMemoryError ex)
-            {
-                System.GC.Collect(System.GC.MaxGeneration, GCCollectionMode.Forced, false);
-
-                // force exit
-                SetResult((Result)100);
-                Finish();
-
-                return null;
-            }
-            catch (System.Exception e)
-            {
-                Toast.MakeText(this, string.Format("Unable to prepare image: {0}", e.Message), ToastLength.Long).Show();
-
-                return null;
+                        
+                    SetDirty();
+                }           
             }
         }
 
-        private Bitmap CreateThumbnail(string imagePath, AttachmentType type, bool photoWasTaken = false)
+        public bool BeforePropertyChanged(object[] objDefinitions)
         {
-            byte[] temp = null;
-            Bitmap thumbnail = null;
-            int orientation = !_useOldPhotoActivity && photoWasTaken ? 90 : 0;
-            Android.Media.ExifInterface exif = new Android.Media.ExifInterface(imagePath);
-            Android.Media.Orientation orient = (Android.Media.Orientation)exif.GetAttributeInt("Orientation", 0);
-
-            if (orient == Android.Media.Orientation.Rotate270)
-                orientation = 270;
-            else if (orient == Android.Media.Orientation.Rotate180)
-                orientation = 180;
-            else if (orient == Android.Media.Orientation.Rotate90)
-                orientation = 90;
-
-            if (exif.HasThumbnail)
-                temp = exif.GetThumbnail();
-
-            if (temp != null)
-            {
-                thumbnail = BitmapFactory.DecodeByteArray(temp, 0, temp.Length);
-
-                if (orientation != 0)
-                    thumbnail = ImageUtils.RotateImage(thumbnail, orientation);
-
-                return thumbnail;
-            }
-
-            if (thumbnail == null)
-            {
-                var options = new BitmapFactory.Options();
-                options.InJustDecodeBounds = true;
-                using (var imageStream = BitmapFactory.DecodeFile(imagePath, options)) { }
-                options.InJustDecodeBounds = false;
-                options.InSampleSize = ImageUtils.CalculateInSampleSize2(options, 60, 106);
-                options.InPurgeable = true;
-
-                thumbnail = BitmapFactory.DecodeFile(imagePath, options);
-
-                if (orientation != 0)
-                    thumbnail = ImageUtils.RotateImage(thumbnail, orientation);
-            }
-
-            return thumbnail;
+            return true;
         }
 
-        private void AddContentToVerification(byte[] image, AttachmentType type, string imagePath)
+        public void PropertyChanged(object[] objDefinitions)
         {
-            Utilities.WriteLine("Adding content {0} to verification {1}", imagePath, type.ToString());
-
-            List<Content> ContentList = null;
-            
-            if (_containerType == CustomFieldContainerType.EXPENSE_RECORD)
+            Helpers.SafeRunOnUiThread(this, () =>
             {
-                if (_record.ReceiptVerification.Content == null)
-                    _record.ReceiptVerification.Content = ContentList = new List<Content>();
-                else
-                    ContentList = _record.ReceiptVerification.Content;
-            }
-
-            if (_containerType == CustomFieldContainerType.RECEIPT)
-            {
-                if (_receipt.Content == null)
-                    _receipt.Content = ContentList = new List<Content>();
-                else
-                    ContentList = _receipt.Content;
-            }
-
-            if (type == AttachmentType.RECEIPT_VERIFICATION || type == AttachmentType.RECEIPT)
-            {
-                AttachmentType type_to_find = _containerType == CustomFieldContainerType.RECEIPT ? AttachmentType.RECEIPT : AttachmentType.RECEIPT_VERIFICATION;
-                Content content = ContentList.SingleOrDefault(c => c.Type == type_to_find);
-
-                if (content != null)
+                IList<CustomFieldDefinition> customFieldDefinitions = JintHelper.ParseCustomFieldDefinitions(objDefinitions);
+                Utilities.WriteLine("PropertyChanged called for {0}", customFieldDefinitions[0].Name);
+                for (int i = 0; i < customFieldDefinitions.Count; i++)
                 {
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.Url);
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.ShareUrl);
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.ThumbnailUrl);
+                    CustomFieldDefinition definition = customFieldDefinitions[i];
+                    string key = definition.Id;
 
-                    content.FileName = imagePath;
-                    content.ContentType = "image/jpeg";
-                    content.Type = type;
-                    content.Url = null;
-                }
-                else
-                {
-                    content = new Content()
+                    if (_views.Contains(key))
                     {
-                        FileName = imagePath,
-                        ContentType = "image/jpeg",
-                        Type = type,
-                        Identifier = -999, 
-                        IsCustomerCreated = true
-                    };
-
-                    ContentList.Add(content);
-                }
-
-                StartOCR(content, false, !_newExpense, true);
-
-                _receiptHasImage = true;
-            }
-            else if (type == AttachmentType.ATTACHMENT)
-            {
-                var content = ContentList.SingleOrDefault(c => c.Identifier == _currentAttachmentHolder.Content.Identifier);
-                 
-                if (content == null)
-                {
-                    _currentAttachmentHolder.Content.FileName = imagePath;
-                    _currentAttachmentHolder.Content.ContentType = "image/jpg";
-                    _currentAttachmentHolder.Content.Type = AttachmentType.ATTACHMENT;
-                    _currentAttachmentHolder.Content.Url = null;
-                    _currentAttachmentHolder.Content.ThumbnailUrl = null;
-
-                    ContentList.Add(_currentAttachmentHolder.Content);
-                }
-
-                if (content != null)
-                {
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.Url);
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.ShareUrl);
-                    Application.TheApplication.BmpCache.InvalidateEntry(content.ThumbnailUrl);
-
-                    content.FileName = imagePath;
-                    content.ContentType = "image/jpeg";
-                    content.IsChanged = true;
-                    content.Url = null;
-                    content.ThumbnailUrl = null;
-                }
-            }
-        }
-
-        private async Task<bool> PrepareContentDataBeforeSave(Content content, bool deleteFile = true)
-        {
-            TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
-
-            // Offload prep work to background thread to improve perf
-            await Task.Run(() =>
-            {
-                try
-                {
-                    if (!string.IsNullOrEmpty(content.FileName))
-                    {
-                        Java.IO.File file = new Java.IO.File(content.FileName);
-                        if (file.Exists())
+                        var view = _views[key] as View;
+                        if (definition.Hidden)
                         {
-                            Android.Media.ExifInterface exif = new Android.Media.ExifInterface(content.FileName);
-                            int orientation = exif.GetAttributeInt("Orientation", 0);
+                            view.Visibility = ViewStates.Gone;
+                        }
+                        else
+                        {
+                            view.Visibility = ViewStates.Visible;
+                        }
 
-                            var options = new BitmapFactory.Options();
-                            options.InJustDecodeBounds = false;
-                            options.InPurgeable = true;
+                        var tag = view.Tag as CustomFieldDefinitionTag;
+                        tag.CustomFieldDefinition = definition;
+                        TextInputLayout subView;
+                        switch (tag.CustomFieldDefinition.ControlType)
+                        {
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.CARD_TRANSACTION:
+                            case CustomFieldControlType.LIST:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.EMAIL:
+                            case CustomFieldControlType.VERIFICATION_NUMBER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.STORE:
+                                tag.DoSave = false;
+                                subView = tag.SubView as TextInputLayout;
+                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.CARD_TRANSACTION)
+                                {
+                                    if (definition.SetActive)
+                                    {
+                                        _activeDefinition = definition;
 
-                            Bitmap image = BitmapFactory.DecodeFile(content.FileName, options);
+                                        subView.PostDelayed(() =>
+                                        {
+                                            // hack to open up the editor when popping up a new accounting dimension page
+                                            _slidingPanel.SetPanelState(SlidingUpPanelLayout.PanelState.Anchored);
+                                        }, 500);
 
-                            
-                            System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                            image.Compress(Bitmap.CompressFormat.Jpeg, 100, ms);
+                                        subView.PostDelayed(() =>
+                                        {
+                                            Helpers.ShowSoftKeyboard(this);
+                                        }, 700);
 
-                            image.Recycle();
-                            image.Dispose();
+                                        subView.PostDelayed(() =>
+                                        {
+                                            subView.RequestFocus();
+                                        }, 900);
+                                    }
 
-                            byte[] temp = ms.ToArray();
+                                    if (definition.ShowSpinner)
+                                    {
+                                        tag.ProgressBar.Visibility = ViewStates.Visible;
+                                    }
+                                    else
+                                        tag.ProgressBar.Visibility = ViewStates.Gone;
+                                    if (definition.EqualsOcrValue == 1 && tag.RightImageView != null)
+                                    {
+                                        tag.RightImageView.Visibility = ViewStates.Visible;
+                                    }
+                                    else if (tag.RightImageView != null)
+                                    {
+                                        tag.RightImageView.Visibility = ViewStates.Invisible;
+                                    }
+                                    if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE)
+                                    {
+                                        subView.EditText.Text = definition.DateInLocalTime;
+                                    }
+                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.DATE_TIME)
+                                    {
+                                        subView.EditText.Text = definition.DateTimeInLocalTime;
+                                    }
+                                    else if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.TEXT && _containerType == CustomFieldContainerType.RECEIPT)
+                                    {
+                                        subView.EditText.Text = definition.SelectedValue != null ? definition.SelectedValue : _receipt?.StoreName;
+                                    }
+                                    else
+                                    {
+                                        subView.EditText.Text = definition.SelectedValue;
+                                    }
+                                    if (definition.Hidden)
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Gone;
+                                    }
+                                    else
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Visible;
+                                    }
+                                    if (definition.SelectedValue != null)
+                                    {
+                                        subView.EditText.SetSelection(subView.EditText.Text.Length);
+                                    }
+                                }
+                                subView.EditText.Enabled = !definition.Disabled;
 
-                            content.Data = System.Convert.ToBase64String(temp);
+                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.CARD_TRANSACTION)
+                                {
+                                    if (definition.Hidden)
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Gone;
+                                    }
+                                    else
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Visible;
+                                    }
+                                    if (_record.ReceiptVerification.CardTransaction != null)
+                                    {
+                                        if (_record.ReceiptVerification.CardTransaction.IsPrivate)
+                                        {
+                                            subView.EditText.Text = _record.ReceiptVerification.CardTransaction.PosName + " (" + StringResourceAccessor.GetString("PRIVATE") + ")";
+                                        }
+                                        else
+                                        {
+                                            subView.EditText.Text = _record.ReceiptVerification.CardTransaction.PosName;
+                                        }
+                                    }
+                                }
+                               
+                                break;
+                            case CustomFieldControlType.LIST_SEARCHABLE:
+                                subView = tag.SubView as TextInputLayout;
+                                subView.EditText.Enabled = !definition.Disabled;
+                                subView.EditText.Text = definition.SelectedValue;
+                                if (!String.IsNullOrEmpty(definition.HintError))
+                                {
+                                    subView.Hint = definition.Placeholder + " (" + definition.HintError + ")";
+                                }
+                                else
+                                {
+                                    subView.Hint = definition.Placeholder;
+                                }
 
-                            System.GC.Collect(System.GC.MaxGeneration, GCCollectionMode.Forced, true);
-
-                            if (deleteFile)
-                                file.Delete();
+                                break;
+                            case CustomFieldControlType.EXPENSE_CATEGORY:
+                                if (definition.ShowSpinner)
+                                {
+                                    tag.ProgressBar.Visibility = ViewStates.Visible;
+                                }
+                                else
+                                    tag.ProgressBar.Visibility = ViewStates.Gone;
+                                if (definition.EqualsOcrValue == 1 && tag.RightImageView != null)
+                                {
+                                    tag.RightImageView.Visibility = ViewStates.Visible;
+                                }
+                                else if (tag.RightImageView != null)
+                                {
+                                    tag.RightImageView.Visibility = ViewStates.Invisible;
+                                }
+                                break;
                         }
                     }
 
-                    tcs.SetResult(true);
-                }
-                catch (System.Exception ex)
-                {
-                    RunOnUiThread(() => Toast.MakeText(this, string.Format("Unable to prepare image: {0}", ex.Message), ToastLength.Short).Show());
-                    tcs.SetResult(false);
                 }
             });
-            return await tcs.Task;
         }
+
+        public void PropertyStatusChanged(object[] objDefinitions)
+        {
+            Helpers.SafeRunOnUiThread(this, () =>
+            {
+                IList<CustomFieldDefinition> customFieldDefinitions = JintHelper.ParseCustomFieldDefinitions(objDefinitions);
+                Utilities.WriteLine("PropertyStatusChanged called for {0}", customFieldDefinitions[0].Name);
+                for (int i = 0; i < customFieldDefinitions.Count; i++)
+                {
+                    CustomFieldDefinition definition = customFieldDefinitions[i];
+
+                    string key = definition.Id;
+                    if (_views.Contains(key))
+                    {
+
+                        var view = _views[key] as View;
+                        if (definition.Hidden)
+                        {
+                            view.Visibility = ViewStates.Gone;
+                        }
+                        else
+                        {
+                            view.Visibility = ViewStates.Visible;
+                        }
+                        var tag = view.Tag as CustomFieldDefinitionTag;
+                        tag.CustomFieldDefinition = definition;
+                        TextInputLayout subView;
+
+
+                        switch (tag.CustomFieldDefinition.ControlType)
+                        {
+                            case CustomFieldControlType.TEXT:
+                            case CustomFieldControlType.CARD_TRANSACTION:
+                            case CustomFieldControlType.LIST:
+                            case CustomFieldControlType.DATE:
+                            case CustomFieldControlType.DATE_TIME:
+                            case CustomFieldControlType.INTEGER:
+                            case CustomFieldControlType.EMAIL:
+                            case CustomFieldControlType.VERIFICATION_NUMBER:
+                            case CustomFieldControlType.DOUBLE:
+                            case CustomFieldControlType.STORE:
+                                subView = tag.SubView as TextInputLayout;
+                                if (subView != null && tag.CustomFieldDefinition.ControlType != CustomFieldControlType.CARD_TRANSACTION)
+                                {
+                                    if (definition.SetActive)
+                                    {
+                                        subView.PostDelayed(() =>
+                                        {
+                                            // hack to open up the editor when popping up a new accounting dimension page
+                                            _slidingPanel.SetPanelState(SlidingUpPanelLayout.PanelState.Expanded);
+                                        }, 500);
+
+                                        subView.PostDelayed(() =>
+                                        {
+                                            Helpers.ShowSoftKeyboard(this);
+                                        }, 700);
+
+                                        subView.PostDelayed(() =>
+                                        {
+                                            subView.RequestFocus();
+                                        }, 900);
+                                    }
+
+                                    if (definition.ShowSpinner)
+                                    {
+                                        tag.ProgressBar.Visibility = ViewStates.Visible;
+                                    }
+                                    else
+                                        tag.ProgressBar.Visibility = ViewStates.Gone;
+                                    if (definition.EqualsOcrValue == 1 && tag.RightImageView != null)
+                                    {
+                                        tag.RightImageView.Visibility = ViewStates.Visible;
+                                    }
+                                    else if (tag.RightImageView != null)
+                                    {
+                                        tag.RightImageView.Visibility = ViewStates.Invisible;
+                                    }
+
+                                    if (definition.Hidden)
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Gone;
+                                    }
+                                    else
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Visible;
+                                    }
+                                }
+                                subView.EditText.Enabled = !definition.Disabled;
+
+                                if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.CARD_TRANSACTION)
+                                {
+                                    if (definition.Hidden)
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Gone;
+                                    }
+                                    else
+                                    {
+                                        tag.RootView.Visibility = ViewStates.Visible;
+                                    }
+                                }
+
+                                break;
+                            case CustomFieldControlType.LIST_SEARCHABLE:
+                                subView = tag.SubView as TextInputLayout;
+                                subView.EditText.Enabled = !definition.Disabled;
+
+                                break;
+                            case CustomFieldControlType.EXPENSE_CATEGORY:
+                                if (definition.ShowSpinner)
+                                {
+                                    tag.ProgressBar.Visibility = ViewStates.Visible;
+                                }
+                                else
+                                    tag.ProgressBar.Visibility = ViewStates.Gone;
+                                if (definition.EqualsOcrValue == 1 && tag.RightImageView != null)
+                                {
+                                    tag.RightImageView.Visibility = ViewStates.Visible;
+                                }
+                                else if (tag.RightImageView != null)
+                                {
+                                    tag.RightImageView.Visibility = ViewStates.Invisible;
+                                }
+                                break;
+                        }
+                    }
+
+                }
+
+            });
+
+        }
+
+        public void Confirm(string definitionId, string dialogText)
+        {
+            Utilities.WriteLine("Confirm");
+            CustomFieldDefinition definition = CoreFacade.Instance.GetCustomFieldByKey(definitionId);
+            if (definition != null)
+            {
+                var dialogHelper = new DialogHelper(SupportFragmentManager, this);
+                dialogHelper.AskForConfirmation(CoreFacade.Instance.GetCustomFieldDefinitionName(definition),
+                                    dialogText,
+                                    StringResourceAccessor.GetString("OK"),
+                                    StringResourceAccessor.GetString("CANCEL"),
+                                    (result) =>
+                                    {
+                                        if (result.Result == DialogHelper.DialogResult.OK)
+                                        {
+                                            SetDirty();
+                                            InvalidateOptionsMenu();
+                                            CoreFacade.Instance.OnClickResponse(definition, true);
+                                        }
+                                        else if (result.Result == DialogHelper.DialogResult.CANCEL)
+                                        {
+                                            CoreFacade.Instance.OnClickResponse(definition, false);
+                                        }
+                                    });
+            }
+
+        }
+
+      
+        public string JsonIfyContainer(bool includeImages, bool populateContainerObject = true)
+        {
+            if (populateContainerObject)
+            {
+                CoreFacade.Instance.PopulateContainer(_record);
+            }
+            return com.torrolix.mobile.core.SAL.Helpers.SerializeAll(_record);
+        }
+        #endregion
+
+
+        #region ListView
+
+        public void OnItemClick(AdapterView parent, View view, int position, long id)
+        {
+            CustomFieldDefinitionTag tag = view.Tag as CustomFieldDefinitionTag;
+
+            if (tag != null && tag.CustomFieldDefinition.ControlType == CustomFieldControlType.REPRESENTATION && position < tag.SearchItems.Count)
+            {
+                GuestHolder holder = tag.Tag as GuestHolder;
+                if (holder != null)
+                {
+                    SearchItem si = tag.SearchItems[position];
+                    holder.Guest.Company = si.RealValue;
+                    holder.Guest.Name = si.Id;
+                    (tag.SubView as TextInputLayout).EditText.Text = holder.Guest.Company;
+                    (tag.RootView as TextInputLayout).EditText.Text = holder.Guest.Name;
+                    tag.SearchItems.Clear();
+
+                    Helpers.HideSoftKeyboard(this);
+                    SetDirty();
+                }
+            }
+            else if (tag != null && tag.SearchItems != null && position < tag.SearchItems.Count)
+            {
+                SearchItem si = tag.SearchItems[position];
+                CustomFieldValueTag value = new CustomFieldValueTag() { Id = si.Id, Value = si.Value, SortOrder = si.SortOrder };
+                SetListValue(tag.CustomFieldDefinition, value);
+                Helpers.HideSoftKeyboard(this);
+                Utilities.WriteLine("Position selected: {0}", si.Value);
+
+            }
+
+
+        }
+
+        #endregion
+
+        #region touch
+
+        public bool OnTouch(View v, MotionEvent e)
+        {
+            CustomFieldDefinitionTag tag = (v.Tag as CustomFieldDefinitionTag);
+            AutoCompleteTextView autoCompleteTextView = (v as AutoCompleteTextView);
+            if(tag != null)
+            {
+                var editText = (v as EditText);
+                const int DRAWABLE_RIGHT = 2;
+                if (e.RawX >= (editText.Right - editText.GetCompoundDrawables()[DRAWABLE_RIGHT].Bounds.Width()))
+                {
+
+                    if (e.Action == MotionEventActions.Up)
+                    {
+                        editText.Text = "";
+                        SetDirty();
+                        if (tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE || tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST)
+                        {
+                            tag.CustomFieldDefinition.selectedItem = null;
+                            CustomFieldValueTag value = new CustomFieldValueTag() { Id = null, Value = null, SortOrder = -1 };
+                            SetListValue(tag.CustomFieldDefinition, value);
+                        }
+                    }
+
+                    return true;
+                }
+                else if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P &&
+                        autoCompleteTextView != null &&
+                        e.Action == MotionEventActions.Up &&
+                        autoCompleteTextView.EditableText.Length() == 0 &&
+                        tag.CustomFieldDefinition.ControlType == CustomFieldControlType.LIST_SEARCHABLE)
+                {
+                    SearchViewAdapter.SearchFilter filter = (SearchViewAdapter.SearchFilter)((SearchViewAdapter)autoCompleteTextView.Adapter).Filter;
+                    filter.Search("");
+                }
+                return false;
+            }
+            return false;
+        }
+
+        #endregion
     }
 }
