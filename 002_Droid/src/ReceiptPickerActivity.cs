@@ -15,6 +15,7 @@ using System;
 using Android.Util;
 using Android.Support.V7.Widget;
 using static Android.Widget.AdapterView;
+using SearchView = Android.Widget.SearchView;
 
 
 namespace com.torrolix.mobile.droid

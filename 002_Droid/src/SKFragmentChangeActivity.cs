@@ -51,7 +51,7 @@ namespace com.torrolix.mobile.droid
 
         //BroadcastReceivers
 
-        FragmentChangeBroadcastReceiver _bReceiver = null;
+        ProfilePictureUpdateBroadcastReceiver _bReceiver = null;
         ProfilePictureUpdateBroadcastReceiver _bPicUpdateReceiver = null;
 
         //Menu Elements
@@ -210,7 +210,7 @@ namespace com.torrolix.mobile.droid
             Utilities.UnauthorizedAccess += HandleUnauthorizedAccess;
             _app = (Application)ApplicationContext;
             LocalBroadcastManager lbm = LocalBroadcastManager.GetInstance(this);
-            _bReceiver = new FragmentChangeBroadcastReceiver(new MainActivity());
+            _bReceiver = new ProfilePictureUpdateBroadcastReceiver(this);
             _bPicUpdateReceiver = new ProfilePictureUpdateBroadcastReceiver(this);
 
             lbm.RegisterReceiver(_bReceiver, new IntentFilter("TorrolixFragmentChangeBroadcast"));

@@ -363,10 +363,10 @@ namespace com.torrolix.mobile.core.DL
 			for (int p = 0; p < receipts.Count; p++)
 			{
 				receipts[p] = me.GetWithChildren<Receipt>(receipts[p].Identifier, false);
+				InitializeTagGroups(receipts[p]);
 				if (receipts[p].ExpenseRecord != null)
 				{
 					receipts[p].ExpenseRecord = me.GetWithChildren<ExpenseRecord>(receipts[p].ExpenseRecord.Identifier, false);
-					InitializeTagGroups(receipts[p]);
 					if (receipts[p].ExpenseRecord != null)
 					{
 						GetExpenseRecordChildren(receipts[p].ExpenseRecord);
@@ -386,10 +386,10 @@ namespace com.torrolix.mobile.core.DL
 			for (int p = 0; p < receipts.Count; p++)
 			{
 				receipts[p] = me.GetWithChildren<Receipt>(receipts[p].Identifier, false);
+				InitializeTagGroups(receipts[p]);
 				if (receipts[p].ExpenseRecord != null)
 				{
 					receipts[p].ExpenseRecord = me.GetWithChildren<ExpenseRecord>(receipts[p].ExpenseRecord.Identifier, false);
-					InitializeTagGroups(receipts[p]);
 					if (receipts[p].ExpenseRecord != null)
 					{
 						GetExpenseRecordChildren(receipts[p].ExpenseRecord);
